@@ -1,0 +1,21 @@
+/*
+ * Holds the outcome for one archive entry: where it sits, its raw path bytes, whether it was
+ * mapped to an output path, its flags and size, and its diagnostics.
+ */
+using AndroidBackupCrypto;
+using WeChatDecrypt.Recovery.Core.Acquisition.AndroidBackup;
+
+namespace Backup;
+
+internal sealed record BackupFileEntry(
+    long EntryOffset,
+    ReadOnlyMemory<byte> ArchivePathUtf8,
+    string ContentHash,
+    bool IsMaterialized,
+    string? MaterializedRelativePath,
+    string? KnownDomain,
+    PayloadKind DomainKind,
+    DecodeState EntryFlags,
+    long FileSize,
+    string DisplayPath,
+    IReadOnlyList<AndroidBackupDiagnostic> Diagnostics);

@@ -1,0 +1,11 @@
+/*
+ * Carries the actual size and the allowed maximum when an input is too large.
+ */
+namespace Carving;
+
+internal sealed partial class SizeLimitException : Exception
+{
+    internal long ActualSize { get; }
+
+    internal long MaxSize { get; }
+}

@@ -1,0 +1,11 @@
+/*
+ * Immutable outcome of one inspection, with an optional exact length and issue offset.
+ */
+namespace WeChatDecrypt.Recovery.Core.Media;
+
+public sealed record MediaInspectionResult(
+    MediaInspectionStatus Status,
+    MediaContainerFormat Format,
+    long? ExactLength,
+    MediaInspectionIssueCode IssueCode,
+    long? IssueOffset = null);

@@ -1,0 +1,3 @@
+namespace App.Records;
+
+internal sealed record LoginState(bool IsAuthorized, string? Message);

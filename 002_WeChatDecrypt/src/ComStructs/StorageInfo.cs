@@ -1,0 +1,30 @@
+namespace ComStructs {
+	using System.CodeDom.Compiler;
+	using System.Diagnostics.CodeAnalysis;
+	using System.Runtime.InteropServices;
+
+	[StructLayout(LayoutKind.Sequential)]
+	[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
+	internal struct StorageInfo {
+		internal ComPointerUnion Header;
+
+		internal StorageInfo.PayloadUnion Payload;
+
+		[UnscopedRef]
+		internal ref HandleWrapper AsHandle => ref this.Payload.Handle;
+
+		[UnscopedRef]
+		internal ref global::Interop.NativeItemRecord AsRecord => ref this.Payload.Record;
+
+		[StructLayout(LayoutKind.Explicit)]
+		[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
+		internal struct PayloadUnion {
+			[FieldOffset(0)]
+			internal HandleWrapper Handle;
+
+			[FieldOffset(0)]
+			internal global::Interop.NativeItemRecord Record;
+		}
+
+	}
+}

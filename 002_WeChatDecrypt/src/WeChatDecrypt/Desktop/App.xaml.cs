@@ -1,0 +1,892 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using WeChatDecrypt.Desktop.Services;
+using WeChatDecrypt.Desktop.ViewModels;
+using WeChatDecrypt.Desktop.Views;
+using WeChatDecrypt.Recovery.Core.Services;
+using LocalizedStrings = global::LocalizedText.LocalizedStrings;
+using CacheKeyBuilder = global::MediaResolving.CacheKeyBuilder;
+
+namespace WeChatDecrypt.Desktop;
+
+public partial class App : Application
+{
+	private static readonly Lazy<MainViewModel> mainViewModel=new(() => new MainViewModel(null),LazyThreadSafetyMode.ExecutionAndPublication);
+
+	private MainWindow? mainWindow;
+
+	private ModuleSelectWindow? moduleSelectWindow;
+
+	private DouyinRecoveryWindow? douyinWindow;
+
+	private DiskPhotoRecoveryWindow? diskPhotoWindow;
+
+	private SystemToolboxWindow? toolboxWindow;
+
+	private FileRepairWindow? fileRepairWindow;
+
+	private DeliveryGate? deliveryGate;
+
+	private DispatcherTimer? heartbeatTimer;
+
+	private bool isOpeningModule;
+
+	private int moduleOpenId;
+
+	private bool shutdownStarted;
+
+	private readonly global::Sources.f qzoneWindows=new global::Sources.f();
+
+	private global::l.D? recoveryStore;
+
+	private global::C.g? keyInfoSource;
+
+	private Task backgroundTask=Task.CompletedTask;
+
+	private string? storeErrorMessage;
+
+	private bool cleanupStarted;
+
+	private global::B.c? shellCoordinator;
+
+	private global::B.D? sessionManager;
+
+	private bool isCliMode;
+
+	private bool isDecryptCommandMode;
+
+	public static MainViewModel MainViewModel => mainViewModel.Value;
+
+	internal static bool IsViewModelCreated => mainViewModel.IsValueCreated;
+
+	private IReadOnlyList<ModuleCardInfo> modules=ProductShell.Modules;
+
+	internal static Task<int?> ExecuteCliAsync(string[] args,Func<global::D.E,CancellationToken,Task<global::D.d>> handler,CancellationToken cancellationToken)
+	{
+		return global::D.e.A(args,handler,cancellationToken);
+	}
+
+	protected override void OnStartup(StartupEventArgs e)
+	{
+		base.OnStartup(e);
+		// Windows are hidden and swapped rather than closed, so the process must end only through
+		// an explicit Shutdown call and never when the last window goes away.
+		ShutdownMode=ShutdownMode.OnExplicitShutdown;
+		if(e.Args.Length!=0&&
+			(string.Equals(e.Args[0],LocalizedStrings.m(),StringComparison.Ordinal)||
+				string.Equals(e.Args[0],LocalizedStrings.N(),StringComparison.Ordinal)||
+				string.Equals(e.Args[0],LocalizedStrings.n(),StringComparison.Ordinal)))
+		{
+			isDecryptCommandMode=true;
+			// Command modes return before temp cleanup, the session manager and heartbeat are set
+			// up. Send priority runs the job ahead of other queued dispatcher work. Faults are
+			// swallowed by ObserveClosureAsync, and the job itself always ends in Shutdown.
+			_=ObserveClosureAsync(Dispatcher.InvokeAsync(()=>RunDecryptCommandAsync(e.Args),DispatcherPriority.Send).Task.Unwrap());
+			return;
+		}
+		if(e.Args.Length!=0&&string.Equals(e.Args[0],LocalizedStrings.O(),StringComparison.Ordinal))
+		{
+			isCliMode=true;
+			_=ObserveClosureAsync(Dispatcher.InvokeAsync(()=>RunAndExitAsync(e.Args),DispatcherPriority.Send).Task.Unwrap());
+			return;
+		}
+		TempFileManager.CleanupStaleFiles();
+		bool decryptEnabled=IsDecryptCommandEnabled();
+		qzoneWindows.A(QzoneWindow_Closed);
+		OpenRecoveryStore();
+		shellCoordinator=new global::B.c(decryptEnabled,
+			OpenQzoneWindow,
+			OpenModule,
+			async(TimeSpan timeout,CancellationToken cancellationToken)=>
+			{
+				await GetKeyInfoAsync(keyInfoSource,timeout,cancellationToken).ConfigureAwait(false);
+			},
+			ClosePhotoRecoveryWindowsAsync,
+			TimeSpan.FromSeconds(30),
+			TimeProvider.System);
+		// This must run before ShowModuleSelect, because the module select window is built from
+		// the list stored here.
+		modules=shellCoordinator.A();
+		backgroundTask=shellCoordinator.a();
+		_=ObserveClosureAsync(backgroundTask);
+		sessionManager=new global::B.D(()=>shutdownStarted,
+			()=>MainViewModel.License.IsActive,
+			()=>MainViewModel.Auth.IsLoggedIn,
+			ModuleSelectWindow_AccountsChanging,
+			StopHeartbeatLoop,
+			shellCoordinator.A,
+			MainViewModel.Auth.Logout,
+			CloseAllModuleWindows,
+			ShowStartupWindow,
+			()=>StartShell(false),
+			ReturnToModuleSelect,
+			HandleHeartbeatResult,
+			TerminateForSupersededAuth);
+		MainViewModel.Auth.SessionTerminated+=Auth_SessionTerminated;
+		MainViewModel.MembershipChanged+=ExpiredLicense_MembershipChanged;
+		// A persisted session enters the shell at once and is verified in the background.
+		// Otherwise the startup dialog has to succeed or the app shuts down.
+		if(MainViewModel.License.IsActive||MainViewModel.Auth.HasPersistedSession)
+		{
+			StartShell(MainViewModel.Auth.HasPersistedSession);
+			return;
+		}
+		if(!ShowStartupWindow(null))
+		{
+			TerminateForSupersededAuth();
+			return;
+		}
+		StartShell(false);
+	}
+
+	private async Task RunAndExitAsync(string[] args)
+	{
+		// A null result from the CLI handler is reported as exit code 1.
+		int exitCode=(await ExecuteCliAsync(args,global::D.e.A,CancellationToken.None)).GetValueOrDefault(1);
+		Environment.ExitCode=exitCode;
+		Shutdown(exitCode);
+	}
+
+	private async Task RunDecryptCommandAsync(string[] args)
+	{
+		// Any early return below, such as a wrong argument count or a failed parse, leaves this
+		// value as 4. An exception also yields 4.
+		int exitCode=4;
+		try
+		{
+			try
+			{
+				// This needs exactly five arguments and a non-blank second one. The last three
+				// must parse into a command that accepts the current process path.
+				if(args.Length!=5||string.IsNullOrWhiteSpace(args[1])||!global::C.z.A(args[2],args[3],args[4],out global::C.z command)||command is null||!command.b(Environment.ProcessPath))
+				{
+					return;
+				}
+				if(string.Equals(args[0],LocalizedStrings.N(),StringComparison.Ordinal)||string.Equals(args[0],LocalizedStrings.n(),StringComparison.Ordinal))
+				{
+					OpenRecoveryStore();
+					if(recoveryStore==null)return;
+					exitCode=await new global::C.T(recoveryStore,command).A(args[1],CancellationToken.None);
+				}
+				else
+				{
+					// This verb also requires its own environment variable to match and the
+					// decrypt switch to be enabled.
+					if(!string.Equals(Environment.GetEnvironmentVariable(LocalizedStrings.arz()),LocalizedStrings.aSA(),StringComparison.Ordinal)||!IsDecryptCommandEnabled())
+					{
+						return;
+					}
+					OpenRecoveryStore();
+					if(recoveryStore==null||keyInfoSource==null)return;
+					global::Sources.A handler=new global::l.L(new global::e.k(Dispatcher,new global::B.M(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
+					exitCode=await new global::Sources.e(recoveryStore,command).A(args[1],handler,CancellationToken.None);
+				}
+			}
+			catch
+			{
+				exitCode=4;
+			}
+		}
+		finally
+		{
+			// Cleanup runs only if a store or key source was actually created. ExitCode and
+			// Shutdown are set in every case.
+			if(recoveryStore!=null||keyInfoSource!=null)await CleanupAsync();
+			Environment.ExitCode=exitCode;
+			Shutdown(exitCode);
+		}
+	}
+
+	private void StartShell(bool restoreSession)
+	{
+		if(restoreSession)
+		{
+			// This is fire-and-forget, so the shell and heartbeat start without waiting for the
+			// restore.
+			_=VerifyPersistedSessionAsync();
+		}
+		StartHeartbeatLoop();
+		ShowModuleSelect();
+	}
+
+	private async Task VerifyPersistedSessionAsync()
+	{
+		AuthClient authClient=MainViewModel.Auth;
+		AuthResult authResult=await authClient.RestoreSessionAsync();
+		if (authResult.Success)
+		{
+			HandleHeartbeatResult();
+		}
+	}
+
+	private bool ShowStartupWindow(string? message)
+	{
+		StartupWindow startupWindow=new StartupWindow(MainViewModel.License,MainViewModel.Auth,MainViewModel.LicenseMachineHash,message);
+		return startupWindow.ShowDialog().GetValueOrDefault()&&ProductShell.ShouldEnterShell(startupWindow.Result);
+	}
+
+	/// <summary>
+	/// This is an async void handler, so any exception is swallowed here rather than left to reach
+	/// the dispatcher.
+	/// </summary>
+	private async void Auth_SessionTerminated(object? sender,AuthSessionTermination termination)
+	{
+		try
+		{
+			global::B.D? manager=sessionManager;
+			if(manager!=null)
+			{
+				bool isCurrent()=>MainViewModel.Auth.IsSessionTerminationCurrent(termination);
+				if(Dispatcher.CheckAccess())
+				{
+					// The handler checks that the termination is still current before acting. The
+					// isCurrent delegate lets the manager check again after its own awaits.
+					if(MainViewModel.Auth.IsSessionTerminationCurrent(termination))await manager.A(termination.Message,QzonePhotoWindowCloseReason.SessionTerminated,false,isCurrent);
+				}
+				else await Dispatcher.InvokeAsync(()=>
+					{
+						if(MainViewModel.Auth.IsSessionTerminationCurrent(termination))return manager.A(
+							termination.Message,
+							QzonePhotoWindowCloseReason.SessionTerminated,
+							false,
+							isCurrent);
+						return Task.CompletedTask;
+					}).Task.Unwrap();
+			}
+		}
+		catch
+		{
+		}
+	}
+
+	private void StartHeartbeatLoop()
+	{
+		if(heartbeatTimer==null)
+		{
+			heartbeatTimer=new DispatcherTimer{
+				Interval=AuthClient.HeartbeatInterval};
+		}
+		// Removing the handler before adding it keeps repeated calls from attaching the tick
+		// handler twice.
+		heartbeatTimer.Tick-=HeartbeatTick;
+		heartbeatTimer.Tick+=HeartbeatTick;
+		if(MainViewModel.Auth.IsLoggedIn)
+		{
+			// While logged out the timer stays stopped. Membership changes and returning to module
+			// select call this again.
+			heartbeatTimer.Start();
+		}
+	}
+
+	private void StopHeartbeatLoop()
+	{
+		heartbeatTimer?.Stop();
+	}
+
+	private async void HeartbeatTick(object? sender,EventArgs e)
+	{
+		AuthClient authClient=MainViewModel.Auth;
+		if(!authClient.IsLoggedIn)
+		{
+			StopHeartbeatLoop();
+			return;
+		}
+		await authClient.HeartbeatAsync();
+		// The heartbeat may have logged the user out, so the timer is re-armed only if still
+		// logged in.
+		HandleHeartbeatResult();
+		if(authClient.IsLoggedIn)
+		{
+			StartHeartbeatLoop();
+		}
+	}
+
+	private async void LogoutRequested(object? sender,EventArgs e)
+	{
+		try
+		{
+			if(sessionManager!=null)
+			{
+				await sessionManager.A(null,QzonePhotoWindowCloseReason.Logout,true,null);
+			}
+		}
+		catch
+		{
+		}
+	}
+
+	private void CloseAllModuleWindows()
+	{
+		// Bumping moduleOpenId makes any module open still in flight see itself as superseded.
+		AckModalOpened();
+		(mainWindow?.DataContext as MainViewModel)?.CancelOneClickRecovery();
+		// Module windows are hidden, never closed, because each Closed handler shuts the whole app
+		// down.
+		douyinWindow?.A();
+		diskPhotoWindow?.A();
+		toolboxWindow?.A();
+		fileRepairWindow?.A();
+		douyinWindow?.Hide();
+		diskPhotoWindow?.Hide();
+		toolboxWindow?.Hide();
+		fileRepairWindow?.Hide();
+		mainWindow?.Hide();
+		moduleSelectWindow?.Hide();
+	}
+
+	private bool ModuleSelectWindow_AccountsChanging()
+	{
+		return(mainWindow?.IsVisible==true)||
+			(moduleSelectWindow?.IsVisible==true)||
+			(douyinWindow?.IsVisible==true)||
+			(diskPhotoWindow?.IsVisible==true)||
+			(toolboxWindow?.IsVisible==true)||
+			(fileRepairWindow?.IsVisible==true);
+	}
+
+	private void ReturnToModuleSelect()
+	{
+		StartHeartbeatLoop();
+		HandleHeartbeatResult();
+		ShowModuleSelect();
+	}
+
+	private void HandleHeartbeatResult()
+	{
+		MainViewModel.RefreshLicensePresentation();
+		moduleSelectWindow?.RefreshLicenseHeader();
+		(douyinWindow?.DataContext as global::e.p)?.C();
+		(diskPhotoWindow?.DataContext as global::e.p)?.C();
+		(toolboxWindow?.DataContext as global::e.w)?.d();
+		(fileRepairWindow?.DataContext as global::e.S)?.i();
+	}
+
+	private void ExpiredLicense_MembershipChanged(object? sender,EventArgs e)
+	{
+		StartHeartbeatLoop();
+		HandleHeartbeatResult();
+	}
+
+	public void ShowModuleSelect()
+	{
+		mainWindow?.Hide();
+		if(moduleSelectWindow==null)
+		{
+			moduleSelectWindow=new ModuleSelectWindow(MainViewModel.License,MainViewModel.Auth,MainViewModel.LicenseMachineHash,modules);
+			moduleSelectWindow.WorkspaceChosen+=ModuleSelectWindow_WorkspaceChosen;
+			moduleSelectWindow.LogoutRequested+=LogoutRequested;
+			moduleSelectWindow.MembershipChanged+=ExpiredLicense_MembershipChanged;
+			// Closing this window, as opposed to hiding it, ends the application.
+			moduleSelectWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
+		}
+		moduleSelectWindow.RefreshLicenseHeader();
+		// Application.MainWindow is kept pointing at whichever shell window is currently shown.
+		MainWindow=moduleSelectWindow;
+		moduleSelectWindow.Show();
+		moduleSelectWindow.Activate();
+	}
+
+	private async void ModuleSelectWindow_WorkspaceChosen(object? sender,ProductModule selectedModule)
+	{
+		// Only one module open may run at a time, so a second request just shows a hint.
+		if(!Negate(isOpeningModule))
+		{
+			moduleSelectWindow?.ShowHint(LocalizedStrings.ary());
+			return;
+		}
+		isOpeningModule=true;
+		// The token is compared with moduleOpenId later. A newer open, CloseAllModuleWindows or
+		// shutdown bumps the counter and invalidates this attempt.
+		int selectedWorkspaceToken=Interlocked.Increment(ref moduleOpenId);
+		try
+		{
+			await EnterWorkspaceAsync(selectedModule,selectedWorkspaceToken);
+		}
+		catch (Exception ex)
+		{
+			if(EnsureCurrentWorkspace(selectedWorkspaceToken))moduleSelectWindow?.ShowHint(LocalizedStrings.arZ()+ex.Message);
+		}
+		finally
+		{
+			// Only the current attempt clears the busy flag. Whoever superseded it has already
+			// cleared the flag through AckModalOpened.
+			if (EnsureCurrentWorkspace(selectedWorkspaceToken)) isOpeningModule = false;
+		}
+	}
+
+	private async Task EnterWorkspaceAsync(ProductModule selectedModule,int selectedWorkspaceToken)
+	{
+		if (selectedModule == ProductModule.WeChat)
+		{
+			moduleSelectWindow?.ShowHint(LocalizedStrings.arY());
+			// This succeeds only if entering the workspace succeeded and this attempt is still
+			// current.
+			if(!await AndAsync(MainViewModel.EnterWeChatWorkspaceAsync(),()=>EnsureCurrentWorkspace(selectedWorkspaceToken)))
+			{
+				if(EnsureCurrentWorkspace(selectedWorkspaceToken))moduleSelectWindow?.ShowHint(MainViewModel.StatusMessage);
+				return;
+			}
+
+			moduleSelectWindow?.ShowHint(string.Empty);
+		}
+		if(!EnsureCurrentWorkspace(selectedWorkspaceToken))return;
+		(shellCoordinator??throw new InvalidOperationException()).A(selectedModule);
+	}
+
+	private void OpenQzoneWindow()
+	{
+		moduleSelectWindow?.Hide();
+		qzoneWindows.A(()=>new QzonePhotoRecoveryWindow(new global::B.M(CreateQzoneViewModel)));
+	}
+
+	private void OpenModule(ProductModule module)
+	{
+		if(module==ProductModule.Douyin)
+		{
+			if(douyinWindow==null)
+			{
+				douyinWindow=new DouyinRecoveryWindow(new global::n.y(SharedDeliveryGate));
+				douyinWindow.ReturnHomeRequested+=ReturnHomeFromModule_Requested;
+				douyinWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
+			}
+			ShowModuleWindow(douyinWindow);
+			return;
+		}
+		if(module==ProductModule.DiskPhoto)
+		{
+			if(diskPhotoWindow==null)
+			{
+				diskPhotoWindow=new DiskPhotoRecoveryWindow(new global::n.Y(SharedDeliveryGate));
+				diskPhotoWindow.ReturnHomeRequested+=ReturnHomeFromModule_Requested;
+				diskPhotoWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
+			}
+			ShowModuleWindow(diskPhotoWindow);
+			return;
+		}
+		if(module==ProductModule.SystemToolbox)
+		{
+			if(toolboxWindow==null)
+			{
+				toolboxWindow=new SystemToolboxWindow(new global::e.w(SharedDeliveryGate));
+				toolboxWindow.ReturnHomeRequested+=ReturnHomeFromModule_Requested;
+				toolboxWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
+			}
+			ShowModuleWindow(toolboxWindow);
+			return;
+		}
+		if(module==ProductModule.FileRepair)
+		{
+			if(fileRepairWindow==null)
+			{
+				fileRepairWindow=new FileRepairWindow(new global::e.S(SharedDeliveryGate));
+				fileRepairWindow.ReturnHomeRequested+=ReturnHomeFromModule_Requested;
+				fileRepairWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
+			}
+			ShowModuleWindow(fileRepairWindow);
+			return;
+		}
+		// Any module not matched above uses the shared main window. Only GeneralData and Qq switch
+		// its workspace here.
+		moduleSelectWindow?.Hide();
+		if(mainWindow==null)
+		{
+			mainWindow=new MainWindow{DataContext=MainViewModel};
+			mainWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
+		}
+		MainWindow=mainWindow;
+		mainWindow.Show();
+		mainWindow.Activate();
+		if(module==ProductModule.GeneralData)
+		{
+			MainViewModel.EnterGeneralDataWorkspace();
+			return;
+		}
+		if(module==ProductModule.Qq)
+		{
+			MainViewModel.EnterQqWorkspace();
+		}
+	}
+
+	/// <summary>
+	/// This single gate is created lazily and shared by the four module windows, and it is disposed
+	/// in ShutdownAsync. Qzone view models create their own gates.
+	/// </summary>
+	private DeliveryGate SharedDeliveryGate => deliveryGate??=new DeliveryGate(MainViewModel.License,MainViewModel.Auth);
+
+	private void ShowModuleWindow(Window window)
+	{
+		window.Show();
+		MainWindow=window;
+		moduleSelectWindow?.Hide();
+		window.Activate();
+	}
+
+	private void ReturnHomeFromModule_Requested(object? sender,EventArgs e)
+	{
+		Window? window=sender as Window;
+		window?.Hide();
+		ShowModuleSelect();
+	}
+
+	internal static bool IsCurrentOpen(int token,int currentToken,bool shuttingDown)
+	{
+		return !shuttingDown&&token==currentToken;
+	}
+
+	internal static bool Negate(bool value)
+	{
+		return !value;
+	}
+
+	internal static async Task<bool> AndAsync(Task<bool> task,Func<bool> condition)
+	{
+		return await task&&condition();
+	}
+
+	private bool EnsureCurrentWorkspace(int token)
+	{
+		// Once shutdown has started, every token counts as stale.
+		return token==Volatile.Read(ref moduleOpenId)&&!shutdownStarted;
+	}
+
+	private void AckModalOpened()
+	{
+		Interlocked.Increment(ref moduleOpenId);
+		isOpeningModule=false;
+	}
+
+	private void TerminateForSupersededAuth()
+	{
+		// The first caller wins. Later closes of other windows do not start a second shutdown.
+		if (shutdownStarted) return;
+		AckModalOpened();
+		shutdownStarted=true;
+		_=ShutdownAsync();
+	}
+
+	internal static bool IsExpectedArg(string? value)
+	{
+		return string.Equals(value,LocalizedStrings.o(),StringComparison.Ordinal);
+	}
+
+	private static bool IsDecryptCommandEnabled()
+	{
+		return string.Equals(Environment.GetEnvironmentVariable(LocalizedStrings.P()),LocalizedStrings.o(),StringComparison.Ordinal);
+	}
+
+	internal static bool IsUnrestricted(ProductModule module)
+	{
+		// Values 3 through 7 are restricted. The unsigned cast makes values below 3 wrap to large
+		// numbers. For example, module 2 gives 4294967295, which is unrestricted, module 7 gives
+		// 4, which is restricted, and module 8 gives 5, which is unrestricted.
+		bool restricted=(uint)((int)module-3)<=4u;
+		return !restricted;
+	}
+
+	internal static ValueTask<global::C.G> GetKeyInfoAsync(global::C.g? source,TimeSpan timeout,CancellationToken cancellationToken)
+	{
+		// Without a source this returns an all-zero result at once and never waits.
+		if(source==null)return ValueTask.FromResult(new global::C.G(0,0,0,0,false));
+		// The timeout is capped at 30 seconds, so 45 s becomes 30 s while 10 s stays 10 s.
+		TimeSpan limitedTimeout=timeout>TimeSpan.FromSeconds(30)?TimeSpan.FromSeconds(30):timeout;
+		return source.A(limitedTimeout,cancellationToken);
+	}
+
+	private void OpenRecoveryStore()
+	{
+		try
+		{
+			global::Sources.H<global::l.D> result=global::l.D.A(CacheKeyBuilder.C());
+			if(!result.a()||result.B()==null)
+			{
+				// On failure the message is kept so that Qzone view models can report it later.
+				storeErrorMessage=result.b()?.a()??LocalizedStrings.p();
+				return;
+			}
+			recoveryStore=result.B()!;
+			keyInfoSource=new global::l.a(CacheKeyBuilder.c(),recoveryStore,new OwnedDirectoryTreeCleaner(),new global::M.M(),TimeProvider.System);
+		}
+		catch
+		{
+			// A partly opened store is disposed and both fields are cleared, so later null checks
+			// treat the store as absent.
+			storeErrorMessage=LocalizedStrings.Q();
+			recoveryStore?.Dispose();
+			recoveryStore=null;
+			keyInfoSource=null;
+		}
+	}
+
+	private global::e.U CreateQzoneViewModel(ContentControl host)
+	{
+		// Each Qzone view model opens a separate store instead of reusing recoveryStore.
+		global::Sources.H<global::l.D> result=global::l.D.A(CacheKeyBuilder.C());
+		if(!result.a()||result.B()==null)
+		{
+			return CreateUnavailableViewModel(result.b()?.a()??storeErrorMessage??LocalizedStrings.Q());
+		}
+		global::l.D store=result.B()!;
+		try
+		{
+			global::l.a keyInfo=new global::l.a(CacheKeyBuilder.c(),store,new OwnedDirectoryTreeCleaner(),new global::M.M(),TimeProvider.System);
+			global::Sources.v sessionClock=new global::Sources.v(TimeProvider.System,null);
+			global::l.d cache=new global::l.d(new global::l.e(),sessionClock,global::C.k.A(),67108864);
+			global::l.cpx client=new global::l.cpx(host,keyInfo,new global::M.C(),new global::M.c(),TimeProvider.System);
+			SessionFactory sessionFactory=new SessionFactory(sessionClock,new global::l.c(new DeliveryGate(MainViewModel.License,MainViewModel.Auth),LocalizedStrings.q()),new global::l.x(CacheKeyBuilder.B(),store,TimeProvider.System),TimeProvider.System);
+			// From here on the holder owns the store. The catch below disposes the store only when
+			// construction fails before anything owns it.
+			StoreHolder storeHolder=new StoreHolder(store);
+			return global::e.U.A(client,NullRecoveryService.Instance,cache,NullRecoveryService.Instance,new global::e.v(),new global::e.W(),new global::e.V(Dispatcher),TimeProvider.System,sessionFactory,storeHolder);
+		}
+		catch
+		{
+			store.Dispose();
+			return CreateUnavailableViewModel(LocalizedStrings.Q());
+		}
+	}
+
+	private global::e.U CreateUnavailableViewModel(string message)
+	{
+		return new global::e.U(new UnavailableRecoveryClient(message),NullRecoveryService.Instance,NullRecoveryService.Instance,NullRecoveryService.Instance,new global::e.v(),new global::e.W(),new global::e.V(Dispatcher),TimeProvider.System);
+	}
+
+	private void QzoneWindow_Closed(object? sender,EventArgs e)
+	{
+		if(!shutdownStarted)ShowModuleSelect();
+	}
+
+	private async Task ClosePhotoRecoveryWindowsAsync(QzonePhotoWindowCloseReason reason)
+	{
+		qzoneWindows.A(reason);
+		try
+		{
+			// This waits up to 11 seconds for Qzone windows to close. A timeout is ignored so
+			// shutdown can still proceed, and ConfigureAwait(true) resumes on the dispatcher.
+			await qzoneWindows.a().WaitAsync(TimeSpan.FromSeconds(11)).ConfigureAwait(true);
+		}
+		catch (TimeoutException)
+		{
+		}
+	}
+
+	/// <summary>
+	/// The order is: stop module work, dispose the gate, close the coordinator's windows, release
+	/// the store, then end the process.
+	/// </summary>
+	private async Task ShutdownAsync()
+	{
+		(mainWindow?.DataContext as MainViewModel)?.CancelOneClickRecovery();
+		await Task.WhenAll(
+			douyinWindow?.A()??Task.CompletedTask,
+			diskPhotoWindow?.A()??Task.CompletedTask,
+			toolboxWindow?.A()??Task.CompletedTask,
+			fileRepairWindow?.A()??Task.CompletedTask);
+		if(deliveryGate!=null)await deliveryGate.DisposeAsync();
+		if(shellCoordinator!=null)await shellCoordinator.a(QzonePhotoWindowCloseReason.Shutdown);
+		await CleanupAsync();
+		Shutdown();
+	}
+
+	private async Task CleanupAsync()
+	{
+		// ShutdownAsync, the decrypt command and OnExit all reach this method, and the flag makes
+		// it run only once.
+		if(cleanupStarted)return;
+		cleanupStarted=true;
+		// The background task is drained first, and its faults are ignored.
+		await ObserveClosureAsync(backgroundTask).ConfigureAwait(false);
+		try
+		{
+			if(shellCoordinator!=null)await shellCoordinator.B().ConfigureAwait(false);
+			else await Task.Run(async()=>await GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),CancellationToken.None).ConfigureAwait(false)).ConfigureAwait(false);
+		}
+		catch
+		{
+		}
+		recoveryStore?.Dispose();
+		recoveryStore=null;
+		keyInfoSource=null;
+	}
+
+	private async static Task ObserveClosureAsync(Task closed)
+	{
+		try
+		{
+			await closed.ConfigureAwait(false);
+		}
+		catch
+		{
+		}
+	}
+
+	protected override void OnExit(ExitEventArgs e)
+	{
+		// Command modes never set up the heartbeat, the Qzone subscription or temp files, so they
+		// skip that teardown.
+		if(isCliMode||isDecryptCommandMode)
+		{
+			base.OnExit(e);
+			return;
+		}
+		StopHeartbeatLoop();
+		qzoneWindows.a(QzoneWindow_Closed);
+		// Cleanup runs synchronously only if no earlier path has started it.
+		if(!cleanupStarted)CleanupAsync().GetAwaiter().GetResult();
+		TempFileManager.ForceCleanupAll();
+		base.OnExit(e);
+	}
+
+	private sealed class SessionFactory : global::B.N
+	{
+		private readonly global::Sources.v sessionClock;
+
+		private readonly global::C.K deliveryClient;
+
+		private readonly global::Sources.P sessionStore;
+
+		private readonly TimeProvider timeProvider;
+
+		internal SessionFactory(global::Sources.v sessionClock,global::C.K deliveryClient,global::Sources.P sessionStore,TimeProvider timeProvider)
+		{
+			this.sessionClock=sessionClock;
+			this.deliveryClient=deliveryClient;
+			this.sessionStore=sessionStore;
+			this.timeProvider=timeProvider;
+		}
+
+		public global::B.m A(global::Sources.X account)
+		{
+			global::Sources.E session=new global::Sources.E(account,new global::M.b(),sessionClock,timeProvider);
+			global::C.S state=new global::C.S();
+			return new SessionScope(session,new global::l.m(session,state),new global::l.X(account,session,state,deliveryClient,sessionStore,timeProvider));
+		}
+	}
+
+	private sealed class StoreHolder : global::B.n, IAsyncDisposable
+	{
+		private global::l.D? store;
+
+		internal StoreHolder(global::l.D store)
+		{
+			// A null store throws at construction.
+			this.store=store??throw new ArgumentNullException(LocalizedStrings.agp());
+		}
+
+		public ValueTask DisposeAsync()
+		{
+			// Exchanging the field for null makes the store dispose at most once, even across
+			// repeated or concurrent calls.
+			Interlocked.Exchange(ref store,null)?.Dispose();
+			return ValueTask.CompletedTask;
+		}
+	}
+
+	private sealed class SessionScope : global::B.m, IAsyncDisposable
+	{
+		private global::Sources.E? session;
+
+		private readonly global::Sources.d store;
+
+		private readonly global::Sources.F policy;
+
+		internal SessionScope(global::Sources.E session,global::Sources.d store,global::Sources.F policy)
+		{
+			this.session=session;
+			this.store=store;
+			this.policy=policy;
+		}
+
+		public global::Sources.d A => store;
+
+		public global::Sources.F a => policy;
+
+		public ValueTask DisposeAsync()
+		{
+			// Exchanging the field for null makes the session dispose at most once.
+			return Interlocked.Exchange(ref session,null)?.DisposeAsync()??ValueTask.CompletedTask;
+		}
+	}
+
+	/// <summary>
+	/// Every request fails, carrying the message given at construction.
+	/// </summary>
+	private sealed class UnavailableRecoveryClient : global::C.e, IAsyncDisposable
+	{
+		private readonly string message;
+
+		internal UnavailableRecoveryClient(string message)
+		{
+			this.message=message;
+		}
+
+		public Task<global::C.d> A(string account,Guid sessionId,CancellationToken cancellationToken)
+		{
+			return Task.FromResult(new global::C.d(false,null,message));
+		}
+
+		public Task<global::C.E> A(global::Sources.X account,CancellationToken cancellationToken)
+		{
+			return Task.FromResult(new global::C.E(false,default(global::Sources.h?),LocalizedStrings.ajh()));
+		}
+
+		public ValueTask A(CancellationToken cancellationToken)
+		{
+			return ValueTask.CompletedTask;
+		}
+
+		public ValueTask DisposeAsync()
+		{
+			return ValueTask.CompletedTask;
+		}
+	}
+
+	/// <summary>
+	/// One shared instance answers every call with a failed result or an empty page and stores
+	/// nothing.
+	/// </summary>
+	private sealed class NullRecoveryService : global::Sources.d, global::C.l, global::Sources.F
+	{
+		private static readonly NullRecoveryService instance=new NullRecoveryService();
+
+		internal static NullRecoveryService Instance => instance;
+
+		public void A(Guid sessionId)
+		{
+		}
+
+		public Task<global::Sources.H<global::C.L>> A(Guid sessionId,global::Sources.l request,CancellationToken cancellationToken)
+		{
+			return Task.FromResult(new global::Sources.H<global::C.L>(false,null,new global::Sources.g(LocalizedStrings.aiH(),null,null)));
+		}
+
+		public Task<global::C.r<global::Sources.L>> A(global::Sources.h session,CancellationToken cancellationToken)
+		{
+			return Task.FromResult(EmptyPage<global::Sources.L>());
+		}
+
+		public Task<global::C.r<global::Sources.M>> A(global::Sources.h session,string sourceAlbumId,CancellationToken cancellationToken)
+		{
+			return Task.FromResult(EmptyPage<global::Sources.M>());
+		}
+
+		public Task<global::C.r<global::Sources.m>> a(global::Sources.h session,CancellationToken cancellationToken)
+		{
+			return Task.FromResult(EmptyPage<global::Sources.m>());
+		}
+
+		public Task<global::Sources.V> A(global::Sources.U request,CancellationToken cancellationToken)
+		{
+			return Task.FromResult(new global::Sources.V(global::Sources.r.B,LocalizedStrings.aiH(),request.b().a(),null,false,global::Sources.S.A,Array.Empty<global::Sources.u>(),global::Sources.Q.A,null));
+		}
+
+		private static global::C.r<T> EmptyPage<T>()
+		{
+			return new global::C.r<T>(Array.Empty<T>(),global::C.Q.D,null,0,0,new global::Sources.g(LocalizedStrings.aiH(),null,null),null);
+		}
+	}
+}
