@@ -110,7 +110,7 @@ internal static class BackupCipher
     /// </summary>
     internal static CipherContext UnlockKeyEnvelope(BackupSession session, AndroidBackupPassword? password)
     {
-        ArgumentNullException.ThrowIfNull(session, Resources.Messages.SessionParamName);
+        ArgumentNullException.ThrowIfNull(session, Resources.Messages.SessionParamName());
         if (password is null || password.IsEmpty)
         {
             throw BackupCipher.CreateException(AndroidBackupIssueCode.PasswordRequired, AndroidBackupStage.Kdf);
@@ -160,7 +160,7 @@ internal static class BackupCipher
     /// </summary>
     internal static Stream OpenDecryptedStream(Stream source, CipherContext context, bool leaveOpen)
     {
-        ArgumentNullException.ThrowIfNull(source, Resources.Messages.SourceParamName);
+        ArgumentNullException.ThrowIfNull(source, Resources.Messages.SourceParamName());
         ArgumentNullException.ThrowIfNull(context, Resources.Messages.ContextParamName);
 
         long remaining;

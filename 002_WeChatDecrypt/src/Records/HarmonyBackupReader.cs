@@ -554,7 +554,7 @@ internal static class HarmonyBackupReader
         {
             Username = conversation.Username,
             NickName = conversation.Username,
-            Type = conversation.Username.EndsWith(UiStrings.ChatroomSuffix, StringComparison.OrdinalIgnoreCase) ? 2 : 0,
+            Type = conversation.Username.EndsWith(UiStrings.ChatroomSuffix(), StringComparison.OrdinalIgnoreCase) ? 2 : 0,
             SourceKind = ContactSourceKind.Session,
         };
     }

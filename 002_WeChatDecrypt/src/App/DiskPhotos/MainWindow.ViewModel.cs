@@ -365,7 +365,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
             var outputDirectory = Path.Combine(
                 DataPaths.GetLogDirectory(),
                 GetSelectedSource().Id + UiStrings.OutputFolderSeparator
-                    + DateTime.Now.ToString(UiStrings.TimestampFormat, CultureInfo.InvariantCulture));
+                    + DateTime.Now.ToString(UiStrings.TimestampFormat(), CultureInfo.InvariantCulture));
             isHarmonyBackup = IsHarmonyBackupInput();
             // A Harmony password is passed exactly as typed, keeping its spaces. Other sources get
             // a trimmed one. A blank password reaches Extract as null.
@@ -437,7 +437,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         }
         if (encrypted && string.IsNullOrWhiteSpace(GetPassword()))
         {
-            SetDetailText(UiStrings.PasswordRequired);
+            SetDetailText(UiStrings.PasswordRequired());
             SetLogText(UiStrings.PasswordRequiredLog);
             return;
         }
@@ -466,7 +466,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
             {
                 SetDetailText(
                     $"{UiStrings.ImportedPrefix}{result.GetRetryCount()}{UiStrings.ImportedCountSuffix}"
-                    + $"{UiStrings.SkippedLabel}{result.GetTimeoutSeconds()}{UiStrings.SkippedSuffix}"
+                    + $"{UiStrings.SkippedLabel()}{result.GetTimeoutSeconds()}{UiStrings.SkippedSuffix}"
                     + UiStrings.ImportCompletedTail);
                 SetLogText(UiStrings.ImportSucceededLog);
                 SetErrorText(result.GetDryRun() ? UiStrings.ImportPartialWarning : string.Empty);
@@ -716,9 +716,9 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         // A new timestamped subfolder is created under the chosen folder, so earlier exports are
         // not overwritten.
         var folderName = UiStrings.ExportFolderPrefix
-            + DateTime.Now.ToString(UiStrings.TimestampFormat, CultureInfo.InvariantCulture);
+            + DateTime.Now.ToString(UiStrings.TimestampFormat(), CultureInfo.InvariantCulture);
         using var cancellation = new CancellationTokenSource();
-        SetOperation(cancellation, UiStrings.ExportingStatus);
+        SetOperation(cancellation, UiStrings.ExportingStatus());
         try
         {
             // When ExportAsync throws InvalidOperationException or ArgumentException, neither

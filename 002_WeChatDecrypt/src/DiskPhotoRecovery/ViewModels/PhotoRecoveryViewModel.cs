@@ -330,11 +330,11 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
 
     public string ScanSummaryText => scanSession is null
         ? UiStrings.NotScanned
-        : $"{UiStrings.CountPrefix}{CandidateCount}{UiStrings.CandidateCountInfix}{DeletedCount}{UiStrings.CountSuffix}";
+        : $"{UiStrings.CountPrefix}{CandidateCount}{UiStrings.CandidateCountInfix}{DeletedCount}{UiStrings.CountSuffix()}";
 
     public string FilterSummaryText => scanSession is null
         ? UiStrings.NotScanned
-        : $"{UiStrings.FilterSummaryPrefix}{filteredCandidates.Count}{UiStrings.Slash}{candidates.Count}{UiStrings.CountSuffix}";
+        : $"{UiStrings.FilterSummaryPrefix}{filteredCandidates.Count}{UiStrings.Slash}{candidates.Count}{UiStrings.CountSuffix()}";
 
     public DiskPhotoItemViewModel? SelectedCandidate
     {
@@ -595,7 +595,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
         // The busy indicator is replaced by a full bar once the export returns.
         IsIndeterminate = false;
         ProgressPercent = 100;
-        ScanStatus = $"{UiStrings.ExportedPrefix}{exported.Count}{UiStrings.CountSuffix}";
+        ScanStatus = $"{UiStrings.ExportedPrefix}{exported.Count}{UiStrings.CountSuffix()}";
         return exported.Count;
     }
 
@@ -687,13 +687,13 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
         OnPropertyChanged(nameof(CandidateCount));
         IsIndeterminate = false;
         ProgressPercent = 100;
-        ScanStatus = $"{FileSystemDescription}{UiStrings.ScanResultInfix}{candidates.Count}{UiStrings.CountSuffix}";
+        ScanStatus = $"{FileSystemDescription}{UiStrings.ScanResultInfix}{candidates.Count}{UiStrings.CountSuffix()}";
         // An unknown file system is reported as a read failure, even when some candidates were
         // found. An incomplete session is reported as partial, with its count.
         string status = session.FileSystem == DiskPhotoFileSystemKind.Unknown
             ? UiStrings.ScanVolumeReadFailed
             : !session.IsComplete
-                ? $"{UiStrings.ScanPartialPrefix}{candidates.Count}{UiStrings.ScanPartialSuffix}"
+                ? $"{UiStrings.ScanPartialPrefix()}{candidates.Count}{UiStrings.ScanPartialSuffix}"
                 : $"{UiStrings.ScanCompletePrefix}{candidates.Count}{UiStrings.ScanCompleteSuffix}";
         SetStatusText(status);
     }
@@ -714,7 +714,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
     private string BuildScanProgressText(DiskScanProgress progress)
     {
         string phase = DescribeScanPhase(progress.Phase);
-        string found = $"{UiStrings.CountPrefix}{progress.FoundCount}{UiStrings.CountSuffix}";
+        string found = $"{UiStrings.CountPrefix}{progress.FoundCount}{UiStrings.CountSuffix()}";
         if (progress.TotalBytes <= 0)
         {
             return $"{FileSystemDescription}{UiStrings.PhaseSeparator}{phase}{UiStrings.Comma}{found}";

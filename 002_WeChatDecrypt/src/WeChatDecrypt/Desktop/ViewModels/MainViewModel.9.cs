@@ -54,7 +54,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 if (IsSameLoadGeneration(account, dataStore, generation))
                 {
                     IosPhoneDataStatus = UiStrings.IosPhoneDataExportedCountPrefix
-                                         + count.ToString(UiStrings.CountFormat)
+                                         + count.ToString(UiStrings.CountFormat())
                                          + UiStrings.IosPhoneDataSmsExportedTo
                                          + csvPath;
                     StatusMessage = AppendLicenseWatermark(UiStrings.IosPhoneDataSmsDone);
@@ -98,7 +98,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 if (IsSameLoadGeneration(account, dataStore, generation))
                 {
                     IosPhoneDataStatus = UiStrings.IosPhoneDataExportedCountPrefix
-                                         + count.ToString(UiStrings.CountFormat)
+                                         + count.ToString(UiStrings.CountFormat())
                                          + UiStrings.ItemSeparator
                                          + countLabel
                                          + UiStrings.IosPhoneDataExportedTo

@@ -1,0 +1,9 @@
+// Stand-in for the program's hidden string table Localization.SmsLiterals: every member returns its own name.
+namespace Localization;
+
+public static class SmsLiterals
+{
+    public static string DefaultSourceDatabasePath() => nameof(DefaultSourceDatabasePath);
+    public static string NotAssessedStatus() => nameof(NotAssessedStatus);
+    public static string TimelineDatabaseRole() => nameof(TimelineDatabaseRole);
+}
