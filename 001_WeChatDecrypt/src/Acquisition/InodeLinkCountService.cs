@@ -138,7 +138,7 @@ internal sealed class Ext4PathReader
             state.Source,
             state.Inode.InodeNumber,
             Ext4FileType.SymbolicLink,
-            F.B,
+            ExtentPayloadKind.SymbolicLink,
             treeOptions,
             cancellationToken).ConfigureAwait(false);
         SymlinkTargetReader.VerifyImageUnchanged(state.Source, cancellationToken);

@@ -20,7 +20,7 @@ internal sealed class MetadataReadCache
     internal System.Threading.Tasks.ValueTask<DirectoryReadResult> ReadMetadataAsync(
         WeChatDecrypt.Recovery.Core.DiskImages
             .IRandomAccessImageSource imageSource, uint imageOffset,
-        i policy,
+        DirectoryReadKind policy,
         System.Threading.CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -37,10 +37,10 @@ internal sealed class MetadataReadCache
         lock (this.entries)
         {
             entry = this.FindEntry(imageSource, imageOffset, policy);
-            // With policy i.a and no exact entry, an entry stored under i.A is accepted instead,
+            // With policy DirectoryReadKind.ParentOnly and no exact entry, an entry stored under DirectoryReadKind.FullListing is accepted instead,
             // matching the pairing IsUsable allows. No fallback runs the other way.
-            if (entry == null && policy == i.a)
-                entry = this.FindEntry(imageSource, imageOffset, i.A);
+            if (entry == null && policy == DirectoryReadKind.ParentOnly)
+                entry = this.FindEntry(imageSource, imageOffset, DirectoryReadKind.FullListing);
         }
 
         if (entry == null)
@@ -72,7 +72,7 @@ internal sealed class MetadataReadCache
     internal void CacheMetadata(
         WeChatDecrypt.Recovery.Core.DiskImages
             .IRandomAccessImageSource imageSource,
-        uint imageOffset, i policy, DirectoryReadResult result)
+        uint imageOffset, DirectoryReadKind policy, DirectoryReadResult result)
     {
         System.ArgumentNullException.ThrowIfNull(
             (object)imageSource,
@@ -127,7 +127,7 @@ internal sealed class MetadataReadCache
     private MetadataReadCache.CacheEntry FindEntry(
         WeChatDecrypt.Recovery.Core.DiskImages
             .IRandomAccessImageSource imageSource, uint imageOffset,
-        i policy)
+        DirectoryReadKind policy)
     {
         for (int index = 0; index < this.entries.Count; ++index)
         {
@@ -141,19 +141,19 @@ internal sealed class MetadataReadCache
     }
 
     /// <summary>
-    /// Requires a policy match, either exact or i.a accepting an i.A session. The result must be
+    /// Requires a policy match, either exact or DirectoryReadKind.ParentOnly accepting an DirectoryReadKind.FullListing session. The result must be
     /// Success, its session current for this image and offset under the session's own read kind,
     /// and the result current for that session. It also needs a non-null ParentObservation whose A
     /// accepts the session.
     /// </summary>
     private static bool IsUsable(DirectoryReadResult result,
         WeChatDecrypt.Recovery.Core.DiskImages
-        .IRandomAccessImageSource imageSource, uint imageOffset, i policy)
+        .IRandomAccessImageSource imageSource, uint imageOffset, DirectoryReadKind policy)
     {
         DirectoryReadSession session = result.Volume();
         return (session.ReadKind() == policy ||
-                policy == i.a &&
-                session.ReadKind() == i.A) &&
+                policy == DirectoryReadKind.ParentOnly &&
+                session.ReadKind() == DirectoryReadKind.FullListing) &&
                result.Status() == WeChatDecrypt.Recovery.Core.DiskImages
                    .Ext4.Ext4MetadataReadStatus.Success && session.IsCurrentFor(imageSource,
                    session.BlockGroup(), imageOffset, session.ReadKind()) &&
@@ -172,13 +172,13 @@ internal sealed class MetadataReadCache
 
         private readonly uint imageOffset;
 
-        private readonly i policy;
+        private readonly DirectoryReadKind policy;
 
         private readonly DirectoryReadResult result;
 
         internal CacheEntry(
             WeChatDecrypt.Recovery.Core.DiskImages
-                .IRandomAccessImageSource imageSource, uint imageOffset, i policy, DirectoryReadResult result)
+                .IRandomAccessImageSource imageSource, uint imageOffset, DirectoryReadKind policy, DirectoryReadResult result)
         {
             this.imageSource = imageSource;
             this.imageOffset = imageOffset;
@@ -198,7 +198,7 @@ internal sealed class MetadataReadCache
             return this.imageOffset;
         }
 
-        internal i Policy()
+        internal DirectoryReadKind Policy()
         {
             return this.policy;
         }

@@ -427,6 +427,28 @@ internal static partial class Mp4Repairer
     }
 
     // ── 参考样本 ────────────────────────────────────────────────
+    /// <summary>
+    /// Returns the reference sample's header box, or null when no sample is given, it cannot be
+    /// read, or it has no header box.
+    /// </summary>
+    private static byte[]? ReadReferenceHeader(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
+        try
+        {
+            using var stream = FileHelper.OpenRead(path);
+            var length = stream.Length;
+            var start = FindFirstBoxOffset(stream, length);
+            var spans = ParseTopLevelStrict(stream, start, length, out _, out _, out _);
+            var headerBox = Find(spans, Resources.Messages.Lu());
+            return headerBox is null ? null : ReadBox(stream, headerBox.Value);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            return null;
+        }
+    }
+
     private static bool TryLoadReferenceContext(string? path, out RepairContext? context, out string? reason)
     {
         // Loads the reference sample's movie box through the same top-level scan and movie-box

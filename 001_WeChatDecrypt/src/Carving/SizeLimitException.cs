@@ -8,4 +8,11 @@ internal sealed partial class SizeLimitException : Exception
     internal long ActualSize { get; }
 
     internal long MaxSize { get; }
+
+    internal SizeLimitException(long actualSize, long maxSize)
+        : base($"The input is {actualSize} bytes, above the limit of {maxSize} bytes.")
+    {
+        ActualSize = actualSize;
+        MaxSize = maxSize;
+    }
 }

@@ -13,7 +13,9 @@ public enum ContactCategory
     Stranger = 8,
     Hidden = 9,
     DeletedFriend = 10,
-    Other = 11
+    Other = 11,
+    DeletedContact = DeletedFriend,
+    DeletedChatroomCandidate = 12
 }
 
 public enum ContactSourceKind

@@ -1,3 +1,4 @@
+using Localization;
 namespace WeChatDecrypt.Desktop.Models {
 	/// <summary>
 	/// Unlike the other emoticon records, SourceTable has no preset table name, so it stays empty

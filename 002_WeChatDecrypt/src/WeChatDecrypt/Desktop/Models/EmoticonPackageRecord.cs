@@ -1,3 +1,4 @@
+using Localization;
 namespace WeChatDecrypt.Desktop.Models {
 	/// <summary>
 	/// One sticker pack row. The source fields default to the emoticon database and its package

@@ -1,3 +1,4 @@
+using Localization;
 namespace WeChatDecrypt.Desktop.Models {
 	/// <summary>
 	/// One sticker in a pack, tied to its pack through PackageId and to EmoticonOrderRecord through

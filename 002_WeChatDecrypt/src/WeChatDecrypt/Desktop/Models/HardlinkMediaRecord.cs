@@ -8,6 +8,13 @@ namespace WeChatDecrypt.Desktop.Models;
 /// </summary>
 public sealed record HardlinkMediaRecord
 {
+    public const string ImageKind = "image";
+    public const string FileKind = "file";
+    public const string VoiceKind = "voice";
+    public const string AvailableStatus = "available";
+    public const string UnavailableStatus = "unavailable";
+    public const string FailedStatus = "failed";
+
     public string MediaKind { get; init; } = string.Empty;
     public long Md5Hash { get; init; }
     public string Md5 { get; init; } = string.Empty;

@@ -19,6 +19,12 @@ public class AsyncRelayCommand : ICommand
         _canExecute = canExecute;
     }
 
+    public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
+        : this(execute is null ? null! : _ => execute(),
+               canExecute is null ? null : _ => canExecute())
+    {
+    }
+
     public event EventHandler? CanExecuteChanged
     {
         add => CommandManager.RequerySuggested += value;

@@ -121,12 +121,12 @@ public sealed class DeletedFriendsClueViewModel : ViewModelBase
 
     public bool IsFilterSearchable
     {
-        get => filter == DeletedFriendClueFilter.Searchable;
+        get => filter == DeletedFriendClueFilter.SearchableWeChatId;
         set
         {
             if (value)
             {
-                SetFilter(DeletedFriendClueFilter.Searchable);
+                SetFilter(DeletedFriendClueFilter.SearchableWeChatId);
             }
         }
     }
@@ -145,12 +145,12 @@ public sealed class DeletedFriendsClueViewModel : ViewModelBase
 
     public bool IsFilterHistory
     {
-        get => filter == DeletedFriendClueFilter.WithHistory;
+        get => filter == DeletedFriendClueFilter.HasHistory;
         set
         {
             if (value)
             {
-                SetFilter(DeletedFriendClueFilter.WithHistory);
+                SetFilter(DeletedFriendClueFilter.HasHistory);
             }
         }
     }
@@ -272,10 +272,10 @@ public sealed class DeletedFriendsClueViewModel : ViewModelBase
             {
                 await Task.Run(async () =>
                 {
-                    // Exports always omit details, whatever the membership level.
+                    // A restricted view has returned above, so the export is the unrestricted one.
                     var content = asHtml
-                        ? DeletedFriendClueAnalyzer.ExportHtml(summary, allowDetails: false)
-                        : DeletedFriendClueAnalyzer.ExportCsv(summary, allowDetails: false);
+                        ? DeletedFriendClueAnalyzer.ExportHtml(summary, isPreviewRestricted: false)
+                        : DeletedFriendClueAnalyzer.ExportCsv(summary, isPreviewRestricted: false);
                     cancellationToken.ThrowIfCancellationRequested();
                     await using var stream = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, FileOptions.Asynchronous);
                     // This is set only after the stream exists, so the finally block deletes only

@@ -119,7 +119,7 @@ public static partial class HarmonyNextBackupExtractor
         // backup-level fields are empty.
         return new HarmonyNextBackupManifest(
             root,
-            GuidStringOrRoot(metadata),
+            IsHarmonyNextBackupManifest(metadata),
             hasEncryptedModule || modules.Any(module => module.IsEncrypted),
             StringOrFirstMatching(metadata, fileTypeInfo, Resources.Messages.aYR(), Resources.Messages.aYr()),
             StringOrFirstMatching(metadata, fileTypeInfo, Resources.Messages.aYS())
@@ -574,6 +574,14 @@ public static partial class HarmonyNextBackupExtractor
             try { using var stream = new MemoryStream(data, writable: false); extractor.WriteFile(target, stream, stream.Length); }
             finally { CryptographicOperations.ZeroMemory(data); }
         }
+    }
+    // Reads and decrypts a module's list entry file, then parses it as JSON; the plaintext is wiped.
+    private static JsonDocument ParseListEntry(string path, byte[]? key, byte[] iv, long maximumBytes,
+        CancellationToken cancellationToken)
+    {
+        byte[] data = ReadSegmentPayload(path, key, iv, maximumBytes, cancellationToken);
+        try { return ParseManifest(data); }
+        finally { CryptographicOperations.ZeroMemory(data); }
     }
     // Reads a file within the size limit and decrypts it when a key is given.
     private static byte[] ReadSegmentPayload(string path, byte[]? key, byte[] iv, long maximumBytes,

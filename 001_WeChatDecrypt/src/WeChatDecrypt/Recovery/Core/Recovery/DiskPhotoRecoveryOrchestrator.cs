@@ -198,7 +198,7 @@ public static class DiskPhotoRecoveryOrchestrator
             candidate.Format,
             candidate.CandidateLength,
             candidate.ArtifactSha256,
-            candidate.Method == DiskRecoveryCandidateMethod.NtfsDeletedRecord
+            candidate.Method == DiskRecoveryMethod.NtfsDeletedFile
                 ? DiskPhotoSourceKind.NtfsDeletedRecord
                 : DiskPhotoSourceKind.NtfsResidentOrFragmentSignature,
             true)));

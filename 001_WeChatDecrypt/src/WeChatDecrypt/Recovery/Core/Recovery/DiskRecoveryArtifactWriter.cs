@@ -240,7 +240,7 @@ public static partial class DiskRecoveryArtifactWriter
             // An unallocated candidate has no runs to copy, so its whole content comes from
             // GetArtifactBytesAsync with provenance. It is written in one call and reported as a
             // single chunk.
-            if (Candidate.Allocation == DiskRecoveryFileAllocation.None)
+            if (Candidate.Allocation == DiskAllocationEvidence.None)
             {
                 if (Provenance is null)
                 {

@@ -119,7 +119,7 @@ public sealed class OppoMinaClient : IAsyncDisposable
 
         // The reported protocol version must equal the codec's exactly, and blank model or ColorOS
         // strings are treated as a malformed payload.
-        if (info.ProtocolVersion != _codec.ProtocolVersion()
+        if (info.ProtocolVersion != _codec.ProtocolVersion
             || string.IsNullOrWhiteSpace(info.Model)
             || string.IsNullOrWhiteSpace(info.ColorOsVersion))
         {
@@ -307,7 +307,7 @@ public sealed class OppoMinaClient : IAsyncDisposable
     private async Task<OppoMinaFrame> ReceiveFrameAsync(CancellationToken cancellationToken)
     {
         // Each read is capped at the codec's maximum payload size.
-        OppoMinaFrame frame = await _codec.ReadFrameAsync(_stream, _codec.MaxPayload(), cancellationToken).ConfigureAwait(false);
+        OppoMinaFrame frame = await _codec.ReadFrameAsync(_stream, _codec.MaxPayload, cancellationToken).ConfigureAwait(false);
 
         // Error frames never reach callers as frames, so ExpectFrameAsync and the download loop
         // only see other frame types.

@@ -1,0 +1,20 @@
+namespace App.NtfsStreams;
+
+public enum Ext4InodeKind
+{
+    Primary,
+    Secondary,
+    Tertiary,
+}
+
+public enum Ext4Outcome
+{
+    Failed,
+    OkAlternate,
+    Ok,
+}
+
+public enum DirectoryScanKind
+{
+    Data,
+}

@@ -1,0 +1,8 @@
+namespace WeChatDecrypt.Recovery.Core.Acquisition.Preflight;
+
+public enum DevicePreflightProfile
+{
+    AndroidUsb,
+    IosDirect,
+    HarmonyHdc,
+}

@@ -1,0 +1,9 @@
+namespace WeChatDecrypt.Recovery.Core.Acquisition.Preflight;
+
+public enum PreflightCheckStatus
+{
+    Ready,
+    Warning,
+    OptionalMissing,
+    Blocked,
+}

@@ -1,0 +1,10 @@
+namespace WeChatDecrypt.Recovery.Core.Acquisition.Samsung;
+
+public enum SamsungBackupResultState
+{
+    Unknown,
+    Succeeded,
+    Failed,
+    Encrypted,
+    Cancelled,
+}

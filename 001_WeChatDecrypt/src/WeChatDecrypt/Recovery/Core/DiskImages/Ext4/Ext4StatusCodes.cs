@@ -1,0 +1,398 @@
+namespace WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
+
+public enum Ext4MetadataReadStatus
+{
+    Success,
+    Pending,
+    Rejected,
+    Unsupported,
+    Unreadable,
+    NotAllocated,
+    BudgetExceeded,
+    DecodeFailed,
+    MalformedByteRange,
+    ResourceLimited,
+    NotFound,
+    Loaded = Success,
+    Complete = Success,
+    Valid = Success,
+    Completed = Success,
+}
+
+public enum Ext4DirectoryIssueCode
+{
+    None,
+    MissingDirectoryChecksumTail,
+    InvalidDirectoryChecksumTail,
+    DirectoryChecksumMismatch,
+    InvalidDirectoryRecordLength,
+    InvalidDirectoryNameLength,
+    RecordBudgetExceeded,
+    NameByteBudgetExceeded,
+    InvalidDotEntry,
+    InvalidDotDotEntry,
+    InvalidDirectoryFileType,
+    InvalidReferencedInode,
+    InvalidDirectoryName,
+    EntryBudgetExceeded,
+    DirectoryMaximumBlocksExceeded,
+    DirectoryBlockSizeExceeded,
+    SparseDirectoryBlock,
+    UnwrittenDirectoryBlock,
+    DuplicateDirectoryName,
+    UnsupportedFileType,
+    EncryptedDirectory,
+    CompressedDirectory,
+    VerityDirectoryUnverified,
+    ExtendedAttributeValueInode,
+    HtreeInvalidNodeBlock,
+    HtreeInvalidNodeCountLimit,
+    HtreeNodeChecksumMismatch,
+    BlockBudgetExceeded,
+    ByteBudgetExceeded,
+    HtreeInvalidHashOrder,
+    HtreeInvalidTailBlock,
+    HtreeInvalidCasefoldTailBlock,
+    HtreeInvalidHashRange,
+    HtreeInvalidLeafBlockPointer,
+    HtreeInvalidIndexBlockPointer,
+    DirectoryHole,
+    HtreeCycleDetected,
+    HtreeDuplicateIndexBlock,
+    HtreeDuplicateLeafBlock,
+    HtreeUnreferencedBlock,
+    InlineContentHolePlaceholder,
+    InlineContentDirectoryPlaceholder,
+    DirectoryIndexFeatureUnavailable,
+    CaseFoldedDirectoryPending,
+    FeatureMetadataPending,
+    DirectoryHashAlgorithmPending,
+    UnsupportedDirectoryHashAlgorithm,
+    DirectoryEndOfFileUnaligned,
+    IndexedDirectoryPending,
+    CasefoldedDirectoryPending,
+    LegacyDirectoryEntryFormatPending,
+    HtreeDepthPending,
+    HtreeSipHashPending,
+    HtreeLargeDirPending,
+    HtreeHashFlagsPending,
+    InvalidDirectorySize,
+    HtreeInvalidDotEntry,
+    HtreeInvalidDxRootInfo,
+    HtreeInvalidCountLimit,
+    HtreeHashCollision,
+    HtreeDuplicateLeafBlockPointer,
+    HtreeMissingIndexChecksum,
+    HtreeInvalidIndexChecksum,
+    HtreeIndexChecksumMismatch,
+    HtreeInvalidNodeBlockPointer,
+    HtreeDuplicateNodeBlockPointer,
+    HtreeInvalidDotDotEntry,
+    HtreeInvalidHashFlags,
+    HtreeInvalidDepth,
+}
+
+public enum Ext4PathIssueCode
+{
+    None,
+    EmptyPath,
+    RelativePath,
+    PathContainsNul,
+    ComponentTooLong,
+    BudgetExceeded,
+    SymlinkTargetReadFailed,
+    SymlinkTargetOpenFailed,
+    InvalidSymlinkShape,
+    SymlinkTargetForkPending,
+    InvalidSymlinkEncoding,
+    SymlinkTargetPolicyPending,
+    SymlinkPayloadRejected,
+    ExtentLoadFailed,
+    SymlinkUnsupportedSparseTarget,
+    RootInodeReadFailed,
+    RootInodeNotLive,
+    RootInodeNotDirectory,
+    DirectoryReadFailed,
+    DirectoryEntryNotFound,
+    DuplicateDirectoryName,
+    ChildInodeReadFailed,
+    ChildInodeNotLive,
+    InvalidChildInodeType,
+    IntermediateComponentNotDirectory,
+    TrailingSlashRequiresDirectory,
+    ReservedChildInode,
+    SelfReferentialDirectoryEntry,
+    InlineDirectoryPending,
+    CasefoldedDirectoryLookupPending,
+}
+
+public enum Ext4MetadataIssueCode
+{
+    InvalidGroupFlags,
+    InodeGroupUninitialized,
+    ArithmeticOverflow,
+    RangeOutsidePartition,
+    TruncatedMetadata,
+    InodeBitmapChecksumMismatch,
+    InodeFreeCountMismatch,
+    InvalidGroupDescriptor,
+    InodeNotAllocated,
+    VolumeNotFound,
+    VolumeNotTraversalReady,
+    VolumeProbeRejected,
+    GroupDescriptorChecksumMismatch,
+    InvalidInodeTable,
+    MetadataOverlap,
+    UnsupportedCreatorOperatingSystem,
+    InvalidExtraInodeSize,
+    InodeChecksumMismatch,
+    InvalidInodeFlags,
+    InvalidInodeSizeHigh,
+    InvalidFileAclBlock,
+    InvalidExtentRoot,
+}
+
+public enum Ext4PathBudgetDimension
+{
+    None,
+    SymlinkTargetBytes,
+    Extents,
+    ExtentExternalBytes,
+    ExtentExternalNodes,
+    InputBytes,
+    Components,
+    InodeReads,
+    DirectoryReads,
+    DirectoryBlocks,
+    DirectoryBytes,
+    DirectoryRecords,
+    DirectoryEntries,
+    DirectoryNameBytes,
+}
+
+public enum Ext4IssueCode
+{
+    TruncatedImage,
+    InvalidMagic,
+    InvalidFeatureCombination,
+    InvalidGeometry,
+    ArithmeticOverflow,
+    RangeOutsidePartition,
+    InvalidInodeSize,
+    UnsupportedRevision,
+    InvalidDescriptorSize,
+    UnsupportedChecksumType,
+    SuperblockChecksumMismatch,
+    UnsupportedIncompatibleFeature,
+    UnsupportedReadOnlyCompatibleFeature,
+    JournalReplayRequired,
+    FilesystemNotClean,
+    FileSystemErrors,
+    OrphanRecoveryPending,
+}
+
+public enum Ext4FileType
+{
+    Unknown,
+    Directory,
+    SymbolicLink,
+    RegularFile,
+    Fifo,
+    CharacterDevice,
+    BlockDevice,
+    Socket,
+    Unsupported,
+}
+
+public enum Ext4ExtentMapIssueCode
+{
+    ExternalNodeBudgetExceeded,
+    ExtentBudgetExceeded,
+    InvalidExtentLength,
+    LogicalAddressOverflow,
+    ChildLogicalRangeViolation,
+    ExtentEntriesOutOfOrder,
+    ExtentLogicalOverlap,
+    PhysicalRangeOutsideVolume,
+    ExtentOverlapsTreeNode,
+    ExternalExtentTreePending,
+    ExternalNodeRangeOutsideVolume,
+    ExternalNodeCycle,
+    DuplicateExternalNode,
+    TruncatedExternalNode,
+    ChildLogicalStartMismatch,
+    IndexEntriesOutOfOrder,
+    UnsupportedInodeFork,
+    InvalidExtentRoot,
+    InvalidExternalNodeMagic,
+    InvalidExternalNodeCapacity,
+    InvalidExternalNodeEntryCount,
+    UnexpectedExternalNodeDepth,
+    EmptyExternalLeaf,
+    ExternalNodeChecksumMismatch,
+}
+
+public enum Ext4MetadataIntegrityLevel
+{
+    None,
+    ChecksumVerified,
+    StructuralOnly,
+    CrossChecked,
+    Validated,
+    PartiallyVerified,
+    Unverified,
+    MetadataChecksumVerified,
+    MetadataChecksum,
+    LegacyGroupChecksum,
+}
+
+public enum Ext4InodeAllocationState
+{
+    Unknown,
+    Unallocated,
+    Allocated,
+}
+
+public enum Ext4DirectoryEntryFileType : byte
+{
+    Unknown = 0,
+    RegularFile = 1,
+    Directory = 2,
+    CharacterDevice = 3,
+    BlockDevice = 4,
+    Fifo = 5,
+    Socket = 6,
+    SymbolicLink = 7,
+}
+
+public enum Ext4PathComponentKind
+{
+    Dot,
+    DotDot,
+    Normal,
+}
+
+public enum Ext4ExtentSegmentKind
+{
+    Hole,
+    Unwritten,
+    Data,
+    Mapped = Data,
+    Allocated = Data,
+    Materialized = Data,
+    Written = Data,
+}
+
+public enum Ext4InodeForkKind
+{
+    InlineData,
+    ExtentTree,
+    RawBlockMap,
+}
+
+public enum Ext4ExtentMapStatus
+{
+    Pending,
+    Rejected,
+    Success,
+}
+
+public enum Ext4FilePayloadIssueCode
+{
+    None,
+    Successful,
+    UnsupportedFileType,
+    EncryptedPayload,
+    CompressedPayload,
+    VerityPayloadUnverified,
+    ExtendedAttributeValueInode,
+    SegmentReadPending,
+    StreamDisposed,
+}
+
+public enum Ext4ProbeStatus
+{
+    NotFound,
+    Pending,
+    Success,
+    ValidatedWithIssues,
+    Rejected,
+    Traversable = Success,
+    Validated = Success,
+    Completed = Success,
+}
+
+public enum DirectoryReadKind
+{
+    FullListing,
+    ParentOnly,
+    Entries = FullListing,
+    RootBlock = ParentOnly,
+}
+
+public enum PathParseStatus
+{
+    Success,
+    Invalid,
+    Rejected = Invalid,
+    Valid = Success,
+}
+
+public enum Ext4PathDiagnosticCode
+{
+    None,
+    DirectoryEntryTypeMismatch,
+    DotDotParentMismatch,
+}
+
+public enum DirectoryEntryOrigin
+{
+    Primary,
+}
+
+public enum Ext4RecoveryMode
+{
+    Recovering,
+}
+
+public enum Ext4ReadContentPolicy
+{
+    LogicalContents,
+}
+
+public enum Ext4InodeReadStatus
+{
+    Success,
+}
+
+public enum ExtentPayloadKind
+{
+    Directory2,
+    SymbolicLink,
+}
+
+public enum DirectoryHashAlgorithm
+{
+    Unresolved,
+    Conflicting,
+}
+
+public enum DirectoryHashSignedness
+{
+    Signed,
+    Unsigned,
+}
+
+public enum Ext4DirectoryReadKind
+{
+    BlockMetadata,
+}
+
+public enum Ext4BlockLocationKind
+{
+}
+
+public enum PayloadValidationMode
+{
+    Strict,
+}

@@ -1,0 +1,7 @@
+namespace WeChatDecrypt.Recovery.Core.IosBackup;
+
+public enum IosBackupMode
+{
+    Full,
+    Incremental,
+}

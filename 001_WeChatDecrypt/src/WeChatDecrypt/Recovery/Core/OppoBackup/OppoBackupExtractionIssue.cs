@@ -1,0 +1,7 @@
+namespace WeChatDecrypt.Recovery.Core.OppoBackup;
+
+public enum OppoBackupExtractionIssue
+{
+    UnsupportedArchive,
+    EncryptedArchive,
+}

@@ -1,0 +1,9 @@
+namespace WeChatDecrypt.Recovery.Core.Packaging;
+
+public enum BundledToolSource
+{
+    EnvironmentOverride,
+    BundledTools,
+    UserInstalledTools,
+    Path,
+}

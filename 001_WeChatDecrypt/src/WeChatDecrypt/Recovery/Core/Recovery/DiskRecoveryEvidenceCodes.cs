@@ -1,0 +1,117 @@
+namespace WeChatDecrypt.Recovery.Core.Models;
+
+public enum DiskRecoveryMaterializationIssueCode
+{
+    OutputIo,
+    ArtifactValidationFailed,
+    HashMismatch,
+    VerificationFailed,
+    CandidateChanged,
+    InvalidProvenance,
+    InputSource,
+    ReportIo,
+}
+
+public enum DiskRecoveryRejectionReason
+{
+    UnsupportedContent,
+    ContainerLengthMismatch,
+    LengthAnchorMissing,
+    RecoveryInProgress,
+    DataIntegrityUnverified,
+    ClusterNotFree,
+    CandidateByteBudgetExceeded,
+    ContainerTruncated,
+    ContainerValidationFailed,
+    CandidateBudgetExceeded,
+    InspectionAttemptBudgetExceeded,
+    ByteBudgetExceeded,
+    ReservedRecord,
+    ExtensionRecord,
+    MetadataUnavailable,
+    DuplicateDefaultData,
+    InvalidMetadata,
+    InUseRecord,
+    DirectoryRecord,
+    UnsupportedRecordFlags,
+    MetadataExtensionPending,
+    NamedData,
+    ResidentIndexedData,
+    CompressedData,
+    EncryptedData,
+    SparseData,
+    EmptyData,
+    MultipleDataRuns,
+    ValidDataLengthUnsupported,
+    RunOutOfBounds,
+}
+
+public enum DiskImageRecoveryIssueCode
+{
+    None,
+    CandidateBudgetExceeded,
+    InspectionAttemptBudgetExceeded,
+    ByteBudgetExceeded,
+    LayoutNotFound,
+    LayoutPending,
+    LayoutAmbiguous,
+    LayoutRejected,
+    NtfsMetadataPending,
+    NtfsMetadataRejected,
+}
+
+public enum DiskImageRecoveryStatus
+{
+    Completed,
+    PartialLimitReached,
+    Unavailable,
+    Incomplete,
+}
+
+public enum DiskContainerIntegrity
+{
+    LengthAnchoredRaw,
+    Complete,
+}
+
+public enum DiskRecoverySourceTransform
+{
+    None,
+    NtfsUsaRepair,
+}
+
+public enum DiskRecoveryMethod
+{
+    NtfsFreeClusterCarve,
+    NtfsDeletedFile,
+}
+
+public enum DiskOwnershipConfidence
+{
+    Unlinked,
+}
+
+public enum DiskAllocationEvidence
+{
+    None,
+    SingleFreeExtent,
+    ResidentInDeletedMftRecord,
+    DeletedRunAllClustersFree,
+}
+
+public enum DecodeStatus
+{
+    Unknown,
+    NotApplicable,
+    Ok,
+}
+
+public enum ConfidenceLevel
+{
+    Unknown,
+    High,
+    Confirmed,
+    DeterministicParse,
+    LooseValidation,
+    Low,
+}
