@@ -29,7 +29,7 @@ internal sealed class BlockEvidence
         // when the read status is Success. When it is given, a hash is required, Matches must
         // hold, and its FileOffset must fall inside the first block: with a block size of 4096,
         // offsets 0 to 4095 pass and 4096 throws.
-        if (!DirectoryScanner.IsSentinel(token) || !ReferenceEquals(scanResult.GetInode(), session.InodeContext()) || scanResult.GetDirectoryOffset() != 0UL || !scanResult.GetIsIndexed() || (scanResult.GetReadStatus() == Ext4MetadataReadStatus.Success) != (parentEvidence != null) || (parentEvidence != null && (!scanResult.GetHashValue().HasValue || !parentEvidence.Matches(session.InodeContext(), scanResult.GetHashValue()!.Value, parentEvidence.FileOffset()) || parentEvidence.FileOffset() < scanResult.GetDirectoryOffset() || parentEvidence.FileOffset() >= checked(scanResult.GetDirectoryOffset() + (ulong)session.InodeContext().kf_.BlockSize))))
+        if (!DirectoryScanner.IsSentinel(token) || !ReferenceEquals(scanResult.GetInode(), session.InodeContext) || scanResult.GetDirectoryOffset() != 0UL || !scanResult.GetIsIndexed() || (scanResult.GetReadStatus() == Ext4MetadataReadStatus.Success) != (parentEvidence != null) || (parentEvidence != null && (!scanResult.GetHashValue().HasValue || !parentEvidence.Matches(session.InodeContext, scanResult.GetHashValue()!.Value, parentEvidence.FileOffset()) || parentEvidence.FileOffset() < scanResult.GetDirectoryOffset() || parentEvidence.FileOffset() >= checked(scanResult.GetDirectoryOffset() + (ulong)session.InodeContext.kf_.BlockSize))))
             throw new System.ArgumentException(Resources.Messages.Bkn());
         this.session = session;
         this.token = token;
@@ -52,8 +52,8 @@ internal sealed class BlockEvidence
     /// check, and also requires that the candidate is the stored session object.
     /// </summary>
     internal bool IsValidFor(DirectoryReadSession candidate)
-    => ReferenceEquals(self, this) && ReferenceEquals(Volume(), candidate) && DirectoryScanner.IsSentinel(token) && ReferenceEquals(ExtentNode().GetInode(), candidate.InodeContext()) && ExtentNode().GetDirectoryOffset() == 0UL && ExtentNode().GetIsIndexed() && (ExtentNode().GetReadStatus() == Ext4MetadataReadStatus.Success) == (ParentEvidence != null) &&
-       (ParentEvidence == null || (ExtentNode().GetHashValue().HasValue && ParentEvidence.Matches(candidate.InodeContext(), ExtentNode().GetHashValue()!.Value, ParentEvidence.FileOffset())));
+    => ReferenceEquals(self, this) && ReferenceEquals(Volume(), candidate) && DirectoryScanner.IsSentinel(token) && ReferenceEquals(ExtentNode().GetInode(), candidate.InodeContext) && ExtentNode().GetDirectoryOffset() == 0UL && ExtentNode().GetIsIndexed() && (ExtentNode().GetReadStatus() == Ext4MetadataReadStatus.Success) == (ParentEvidence != null) &&
+       (ParentEvidence == null || (ExtentNode().GetHashValue().HasValue && ParentEvidence.Matches(candidate.InodeContext, ExtentNode().GetHashValue()!.Value, ParentEvidence.FileOffset())));
 }
 
 internal sealed class DirectoryObservation
@@ -77,7 +77,7 @@ internal sealed class DirectoryObservation
         System.ArgumentNullException.ThrowIfNull(evidence, Resources.Messages.BkP());
         // Rejects evidence that belongs to a different inode than the session, so InodeNumber
         // always equals the session's inode number.
-        if (evidence.InodeNumber() != session.InodeNumber())
+        if (evidence.InodeNumber() != session.InodeNumber)
             throw new System.ArgumentException(Resources.Messages.Bkp(), Resources.Messages.BkP());
         this.session = session;
         this.token = token;
@@ -150,7 +150,7 @@ internal sealed class DirectoryReadResult
         System.ArgumentNullException.ThrowIfNull(metrics, Resources.Messages.BIX());
         // Enum.IsDefined rejects out-of-range casted values, and the extent tree result must be
         // the very object that the session's BlockGroup().a() returns.
-        if (!System.Enum.IsDefined(status) || !ReferenceEquals(extentTreeResult, session.BlockGroup().a()))
+        if (!System.Enum.IsDefined(status) || !ReferenceEquals(extentTreeResult, session.BlockGroup.a()))
             throw new System.ArgumentException(Resources.Messages.BkQ());
         // Copies the issues once, so later changes to the caller's sequence have no effect. The
         // first null issue, None code or issue for another inode throws, while duplicates are
@@ -158,12 +158,12 @@ internal sealed class DirectoryReadResult
         var issues = new System.Collections.Generic.List<Ext4DirectoryIssue>();
         foreach (var issue in reportedIssues)
         {
-            if (issue == null || issue.Code == Ext4DirectoryIssueCode.None || issue.DirectoryInodeNumber != session.InodeNumber())
+            if (issue == null || issue.Code == Ext4DirectoryIssueCode.None || issue.DirectoryInodeNumber != session.InodeNumber)
                 throw new System.ArgumentException(Resources.Messages.Bkq(), Resources.Messages.BIk());
             issues.Add(issue);
         }
         var dataDone = status == Ext4MetadataReadStatus.Success;
-        var validatedEmpty = session.ReadKind() == i.A;
+        var validatedEmpty = session.ReadKind == i.A;
         var resultSuccess = extentTreeResult.Status == Ext4MetadataReadStatus.Success;
         // If the extent tree read failed, the status must repeat its status, with no issues and
         // empty metrics.
@@ -172,12 +172,12 @@ internal sealed class DirectoryReadResult
 
         // If the tree succeeded but BlockGroup().A() did not, the status must repeat A(), with
         // exactly one issue and empty metrics.
-        if (resultSuccess && session.BlockGroup().A() != Ext4MetadataReadStatus.Success && (status != session.BlockGroup().A() || issues.Count != 1 || !IsEmpty(metrics)))
+        if (resultSuccess && session.BlockGroup.A() != Ext4MetadataReadStatus.Success && (status != session.BlockGroup.A() || issues.Count != 1 || !IsEmpty(metrics)))
             throw new System.ArgumentException(Resources.Messages.Bkr());
 
         // If both earlier steps succeeded but this read did not, only Pending or Rejected are
         // allowed, each with exactly one issue.
-        if (resultSuccess && session.BlockGroup().A() == Ext4MetadataReadStatus.Success && !dataDone && ((status != Ext4MetadataReadStatus.Pending && status != Ext4MetadataReadStatus.Rejected) || issues.Count != 1))
+        if (resultSuccess && session.BlockGroup.A() == Ext4MetadataReadStatus.Success && !dataDone && ((status != Ext4MetadataReadStatus.Pending && status != Ext4MetadataReadStatus.Rejected) || issues.Count != 1))
             throw new System.ArgumentException(Resources.Messages.BkS());
 
         if (dataDone)
@@ -186,14 +186,14 @@ internal sealed class DirectoryReadResult
             // A snapshot must be present exactly when ReadKind is i.A, and it must hold the
             // session's inode, bind to it, share this metrics object and report Generation as its
             // parent inode.
-            if (!resultSuccess || session.BlockGroup().A() != Ext4MetadataReadStatus.Success || issues.Count != 0 || parentObservation == null || !parentObservation.IsCurrentFor(session) || validatedEmpty != (snapshot != null) ||
-                snapshot != null && (!snapshot.HasInode() || !ReferenceEquals(snapshot.GetHandle(), session.InodeContext()) || !snapshot.BindHandle(session.InodeContext()) || !ReferenceEquals(snapshot.GetReadMetrics(), metrics) || snapshot.GetParentInode() != parentObservation.Generation()))
+            if (!resultSuccess || session.BlockGroup.A() != Ext4MetadataReadStatus.Success || issues.Count != 0 || parentObservation == null || !parentObservation.IsCurrentFor(session) || validatedEmpty != (snapshot != null) ||
+                snapshot != null && (!snapshot.HasInode() || !ReferenceEquals(snapshot.GetHandle(), session.InodeContext) || !snapshot.BindHandle(session.InodeContext) || !ReferenceEquals(snapshot.GetReadMetrics(), metrics) || snapshot.GetParentInode() != parentObservation.Generation()))
                 throw new System.ArgumentException(Resources.Messages.Bks());
             // Otherwise the metrics must describe exactly one block: 1 block, 2 records, 0 entries
             // and 3 live name bytes. Checksum fields follow HasMetadataChecksum: with a 4096-byte
             // block and checksums, BytesRead must be 4096, ChecksummedBlocks 1 and the integrity
             // level ChecksumVerified.
-            if (!validatedEmpty && (metrics.BlocksRead != 1 || metrics.BytesRead != session.InodeContext().kf_.BlockSize || metrics.RecordsValidated != 2 || metrics.EntriesValidated != 0 || metrics.LiveNameBytes != 3 || metrics.ChecksummedBlocks != (session.InodeContext().kf_.HasMetadataChecksum ? 1 : 0) || metrics.IntegrityLevel != (session.InodeContext().kf_.HasMetadataChecksum ? Ext4MetadataIntegrityLevel.ChecksumVerified : Ext4MetadataIntegrityLevel.StructuralOnly)))
+            if (!validatedEmpty && (metrics.BlocksRead != 1 || metrics.BytesRead != session.InodeContext.kf_.BlockSize || metrics.RecordsValidated != 2 || metrics.EntriesValidated != 0 || metrics.LiveNameBytes != 3 || metrics.ChecksummedBlocks != (session.InodeContext.kf_.HasMetadataChecksum ? 1 : 0) || metrics.IntegrityLevel != (session.InodeContext.kf_.HasMetadataChecksum ? Ext4MetadataIntegrityLevel.ChecksumVerified : Ext4MetadataIntegrityLevel.StructuralOnly)))
                 throw new System.ArgumentException(Resources.Messages.Bks());
         }
         else if (snapshot != null || parentObservation != null || (resultSuccess && issues.Count != 1) || (!resultSuccess && issues.Count != 0))
@@ -252,6 +252,6 @@ internal sealed class DirectoryReadResult
     /// candidate, which calls BindHandle again.
     /// </summary>
     internal bool Matches(DirectoryReadSession candidate, object candidateToken)
-    => ReferenceEquals(Volume(), candidate) && token == candidateToken && ReferenceEquals(ExtentTreeResult(), candidate.BlockGroup().a()) && (Snapshot == null || (ReferenceEquals(Snapshot.GetHandle(), candidate.InodeContext()) && Snapshot.BindHandle(candidate.InodeContext()))) && (ParentObservation == null || ParentObservation.Matches(candidate, candidateToken));
+    => ReferenceEquals(Volume(), candidate) && token == candidateToken && ReferenceEquals(ExtentTreeResult(), candidate.BlockGroup.a()) && (Snapshot == null || (ReferenceEquals(Snapshot.GetHandle(), candidate.InodeContext) && Snapshot.BindHandle(candidate.InodeContext))) && (ParentObservation == null || ParentObservation.Matches(candidate, candidateToken));
 }
 }

@@ -374,11 +374,11 @@ internal sealed class DirectoryReadSession
             directoryReader.AcceptRequest(token, block.Length);
             MetadataProof proof = HtreeBlockParser.GetInstance().OpenBlockCursor(block, token, this);
             blockEvidence = proof;
-            status = proof.Evidence.Status;
-            issue = proof.Evidence.Issue;
-            crossChecked = proof.Evidence.CrossChecked;
-            entryCount = proof.Evidence.DecodedEntryCount;
-            bytesScanned = proof.Evidence.BytesScanned;
+            status = proof.Evidence().Status;
+            issue = proof.Evidence().Issue;
+            crossChecked = proof.Evidence().CrossChecked;
+            entryCount = proof.Evidence().DecodedEntryCount;
+            bytesScanned = proof.Evidence().BytesScanned;
         }
         else
         {
@@ -387,11 +387,11 @@ internal sealed class DirectoryReadSession
             BlockSpan limits = new BlockSpan(options.MaximumRecords, options.MaximumEntries, options.MaximumNameBytes);
             BlockEvidence scan = DirectoryScanner.ScanVerified(block, 0ul, InodeContext, true, limits, this);
             blockEvidence = scan;
-            status = scan.ExtentNode.Status;
-            issue = scan.ExtentNode.Issue;
-            crossChecked = scan.ExtentNode.CrossChecked;
-            entryCount = scan.ExtentNode.DecodedEntryCount;
-            bytesScanned = scan.ExtentNode.BytesScanned;
+            status = scan.ExtentNode().Status;
+            issue = scan.ExtentNode().Issue;
+            crossChecked = scan.ExtentNode().CrossChecked;
+            entryCount = scan.ExtentNode().DecodedEntryCount;
+            bytesScanned = scan.ExtentNode().BytesScanned;
         }
 
         // Example: a cross-checked scan of 12 entries over 4096 bytes in a 4096-byte block gives
@@ -656,13 +656,13 @@ internal sealed class DirectoryReadSession
                 && ReferenceEquals(candidate.Volume, session)
                 && session != null
                 && candidate.Matches(session, SyncRoot)
-                && Matches(session, imageSource, candidate.Volume.BlockGroup, candidate.Volume.InodeNumber, candidate.Volume.ReadKind)
-                && ReferenceEquals(candidate.ExtentTreeResult, candidate.Volume.BlockGroup.ExtentTreeResult))
+                && Matches(session, imageSource, candidate.Volume().BlockGroup, candidate.Volume().InodeNumber, candidate.Volume().ReadKind)
+                && ReferenceEquals(candidate.ExtentTreeResult, candidate.Volume().BlockGroup.ExtentTreeResult))
             {
                 // A view, when present, must belong to the session's inode handle. An attached
                 // observation must itself be current, so one stale part makes the whole result not
                 // current.
-                if (candidate.Snapshot == null || ReferenceEquals(candidate.Snapshot.GetHandle(), candidate.Volume.InodeContext))
+                if (candidate.Snapshot == null || ReferenceEquals(candidate.Snapshot.GetHandle(), candidate.Volume().InodeContext))
                 {
                     return candidate.ParentObservation == null || IsObservationCurrent(candidate.ParentObservation);
                 }

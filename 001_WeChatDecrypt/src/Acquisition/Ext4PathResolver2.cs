@@ -482,7 +482,7 @@ internal sealed class Ext4PathResolver2
     {
         if (!System.Enum.IsDefined(result.Status()) ||
             !result.IsCurrentFor(result.Volume()) ||
-            !object.ReferenceEquals(result.ExtentTreeResult(), result.Volume().BlockGroup().ExtentTreeResult()))
+            !object.ReferenceEquals(result.ExtentTreeResult(), result.Volume().BlockGroup.ExtentTreeResult))
             throw new System.ArgumentException(
                 Resources.Messages.BkD(),
                 Resources.Messages.BKz());

@@ -71,7 +71,7 @@ internal sealed class ExtentEvidence
             Resources.Messages.BhS());
         if (!handle.Matches(handle.GetInodeNumber(), handle.GetReadSession()) ||
             handle.GetReadSession()
-                .Status() !=
+                .Status !=
             WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4MetadataReadStatus
                 .Success ||
             handle.Inode == null)
@@ -80,7 +80,7 @@ internal sealed class ExtentEvidence
                 Resources.Messages.BhS());
         WeChatDecrypt.Recovery.Core.DiskImages.Ext4
             .Ext4ExtentSegment segment = global::App.NtfsStreams.ExtentSegmentLookup.FindSegment(
-                                             (handle.GetReadSession().ExtentTreeResult()
+                                             (handle.GetReadSession().ExtentTreeResult
                                                      .ExtentMap ??
                                                  throw new System.
                                                      ArgumentException(
@@ -115,7 +115,7 @@ internal sealed class ExtentEvidence
         if (InodeNumber() != handle.GetInodeNumber() || BlockSize() != blockSize || FileOffset() != fileOffset)
             return false;
         WeChatDecrypt.Recovery.Core.DiskImages.Ext4
-            .Ext4ExtentMapResult extentMap = handle.GetReadSession().ExtentTreeResult().ExtentMap;
+            .Ext4ExtentMapResult extentMap = handle.GetReadSession().ExtentTreeResult.ExtentMap;
         WeChatDecrypt.Recovery.Core.DiskImages.Ext4
             .Ext4ExtentSegment segment = extentMap == null
                 ? null

@@ -36,7 +36,7 @@ internal static class InodeBitmapInspector
         ArgumentNullException.ThrowIfNull(reader, Resources.Messages.BHn());
         ArgumentNullException.ThrowIfNull(group, Resources.Messages.BjY());
 
-        Ext4VolumeDescriptor volume = reader.Volume();
+        Ext4VolumeDescriptor volume = reader.Volume;
 
         // 检查 inode 编号范围
         if (inodeNumber == 0 || inodeNumber > volume.InodesCount)

@@ -410,7 +410,7 @@ internal sealed class Ext4PathReader
 
             // A null TreeOptions on the resolver's remaining budget becomes an
             // InvalidOperationException.
-            return resolver.RemainingBudget.TreeOptions
+            return resolver.RemainingBudget().TreeOptions
                 ?? throw new InvalidOperationException(Resources.Messages.bKk());
         }
 

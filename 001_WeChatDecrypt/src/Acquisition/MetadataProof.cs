@@ -47,17 +47,17 @@ internal sealed class MetadataProof
         // block, that is 20492.
         if (!parser.IsOwner(ownerToken) ||
             !object.ReferenceEquals(
-                scanResult.Node().a(),
-                session.InodeContext()) ||
-            !scanResult.IsOwnedBy(scanResult.Node()) ||
-            scanResult.Status() ==
+                scanResult.Node.a(),
+                session.InodeContext) ||
+            !scanResult.IsOwnedBy(scanResult.Node) ||
+            scanResult.Status ==
             WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4MetadataReadStatus
                 .Success !=
             (parentEvidence != null) ||
             parentEvidence != null &&
-            !HasMatchingEvidence(session, parentEvidence, scanResult.Inode(),
-                checked(scanResult.Node().B() *
-                        (ulong)session.InodeContext().Volume.BlockSize +
+            !HasMatchingEvidence(session, parentEvidence, scanResult.Inode,
+                checked(scanResult.Node.B() *
+                        (ulong)session.InodeContext.Volume.BlockSize +
                         12UL)))
             throw new System.ArgumentException(
                 Resources.Messages.BkN());
@@ -97,16 +97,16 @@ internal sealed class MetadataProof
                object.ReferenceEquals(this.MetadataRead(), session) &&
                this.parser.IsOwner(this.ownerToken) &&
                object.ReferenceEquals(
-                   this.Evidence().Node().a(),
-                   session.InodeContext()) &&
-               this.Evidence().IsOwnedBy(this.Evidence().Node()) &&
-               this.Evidence().Status() ==
+                   this.Evidence().Node.a(),
+                   session.InodeContext) &&
+               this.Evidence().IsOwnedBy(this.Evidence().Node) &&
+               this.Evidence().Status ==
                WeChatDecrypt.Recovery.Core.DiskImages.Ext4
                    .Ext4MetadataReadStatus.Success == (this.ParentEvidence != null) &&
                (this.ParentEvidence == null ||
-                HasMatchingEvidence(session, this.ParentEvidence, this.Evidence().Inode(),
-                    checked(this.Evidence().Node().B() *
-                            (ulong)session.InodeContext().Volume.BlockSize +
+                HasMatchingEvidence(session, this.ParentEvidence, this.Evidence().Inode,
+                    checked(this.Evidence().Node.B() *
+                            (ulong)session.InodeContext.Volume.BlockSize +
                             12UL)));
     }
 
@@ -117,6 +117,6 @@ internal sealed class MetadataProof
     private static bool HasMatchingEvidence(DirectoryReadSession session, ExtentEvidence evidence,
         uint? inodeNumber, ulong fileOffset)
     {
-        return inodeNumber.HasValue && evidence.Matches(session.InodeContext(), inodeNumber.Value, fileOffset);
+        return inodeNumber.HasValue && evidence.Matches(session.InodeContext, inodeNumber.Value, fileOffset);
     }
 }

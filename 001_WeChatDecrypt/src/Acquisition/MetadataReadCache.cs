@@ -87,8 +87,8 @@ internal sealed class MetadataReadCache
             (object)result,
             Resources.Messages.BKz());
         DirectoryReadSession session = result.Volume();
-        if (session.ReadKind() != policy ||
-            !session.IsCurrentFor(imageSource, session.BlockGroup(), imageOffset, policy) ||
+        if (session.ReadKind != policy ||
+            !session.IsCurrentFor(imageSource, session.BlockGroup, imageOffset, policy) ||
             !result.IsCurrentFor(session))
             throw new System.ArgumentException(
                 Resources.Messages.Bki(),
@@ -151,12 +151,12 @@ internal sealed class MetadataReadCache
         .IRandomAccessImageSource imageSource, uint imageOffset, DirectoryReadKind policy)
     {
         DirectoryReadSession session = result.Volume();
-        return (session.ReadKind() == policy ||
+        return (session.ReadKind == policy ||
                 policy == DirectoryReadKind.ParentOnly &&
-                session.ReadKind() == DirectoryReadKind.FullListing) &&
+                session.ReadKind == DirectoryReadKind.FullListing) &&
                result.Status() == WeChatDecrypt.Recovery.Core.DiskImages
                    .Ext4.Ext4MetadataReadStatus.Success && session.IsCurrentFor(imageSource,
-                   session.BlockGroup(), imageOffset, session.ReadKind()) &&
+                   session.BlockGroup, imageOffset, session.ReadKind) &&
                result.IsCurrentFor(session) && result.ParentObservation != null &&
                result.ParentObservation.A(session);
     }

@@ -93,11 +93,11 @@ internal static class SymlinkTargetReader
             throw new InvalidOperationException("The symbolic-link payload decision does not belong to this inode.");
         }
 
-        if (!decision.HasPayload())
+        if (!decision.HasPayload)
         {
             // A missing payload wraps the decision's single issue, if there is one, as a nested
             // issue under SymlinkPayloadRejected with zero bytes read.
-            Ext4FilePayloadIssue? decisionIssue = decision.Issue();
+            Ext4FilePayloadIssue? decisionIssue = decision.Issue;
             IReadOnlyList<Ext4FilePayloadIssue> decisionIssues = decisionIssue is not null
                 ? new[] { decisionIssue }
                 : Array.Empty<Ext4FilePayloadIssue>();
@@ -105,7 +105,7 @@ internal static class SymlinkTargetReader
                 Ext4MetadataReadStatus.Pending,
                 context.CreateIssue(
                     Ext4PathIssueCode.SymlinkPayloadRejected,
-                    decision.Issue()?.Offset,
+                    decision.Issue?.Offset,
                     null,
                     null,
                     null,
@@ -204,7 +204,7 @@ internal static class SymlinkTargetReader
         FileReadOutcome readOutcome = await context.ReadSymlinkTargetAsync(
             extentOptions,
             cancellationToken).ConfigureAwait(false);
-        Ext4ExtentTreeReadResult extentResult = readOutcome.ExtentTreeResult();
+        Ext4ExtentTreeReadResult extentResult = readOutcome.ExtentTreeResult;
         // Only the first of the two budget codes is singled out here. Any other extent-map issue
         // falls through to the status check below.
         Ext4ExtentMapIssue? extentLoadIssue = extentResult.ExtentMap?.Issues.FirstOrDefault(issue =>
@@ -231,12 +231,12 @@ internal static class SymlinkTargetReader
         }
         // Any status other than Loaded becomes ExtentLoadFailed and carries that status through.
         // The offset prefers the first inode metadata issue, then the first extent-map issue.
-        if (readOutcome.Status() != Ext4MetadataReadStatus.Loaded)
+        if (readOutcome.Status != Ext4MetadataReadStatus.Loaded)
         {
-            IReadOnlyList<Ext4MetadataIssue> metadataIssues = readOutcome.ExtentTreeResult().InodeReadResult.Issues;
-            IReadOnlyList<Ext4ExtentMapIssue> extentMapIssues = readOutcome.ExtentTreeResult().ExtentMap?.Issues ?? Array.Empty<Ext4ExtentMapIssue>();
+            IReadOnlyList<Ext4MetadataIssue> metadataIssues = readOutcome.ExtentTreeResult.InodeReadResult.Issues;
+            IReadOnlyList<Ext4ExtentMapIssue> extentMapIssues = readOutcome.ExtentTreeResult.ExtentMap?.Issues ?? Array.Empty<Ext4ExtentMapIssue>();
             return VerifyImageAndReturn(source, cancellationToken, context.CreateResult(
-                readOutcome.Status(),
+                readOutcome.Status,
                 context.CreateIssue(
                     Ext4PathIssueCode.ExtentLoadFailed,
                     MetadataOffset(metadataIssues, extentMapIssues),
@@ -250,10 +250,10 @@ internal static class SymlinkTargetReader
         }
         // Single() requires exactly one payload issue to accompany a missing decision or reader.
         // Zero or several issues throw.
-        if (readOutcome.Decision?.HasPayload() != true ||
+        if (readOutcome.Decision?.HasPayload != true ||
             readOutcome.Reader is null)
         {
-            IReadOnlyList<Ext4FilePayloadIssue> payloadIssues = readOutcome.Issues();
+            IReadOnlyList<Ext4FilePayloadIssue> payloadIssues = readOutcome.Issues;
             Ext4FilePayloadIssue payloadIssue = payloadIssues.Single();
             return VerifyImageAndReturn(source, cancellationToken, context.CreateResult(
                 Ext4MetadataReadStatus.Rejected,

@@ -24,9 +24,9 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             try
             {
                 this.EnsureUsable();
-                // Only entries of kind PayloadKind.a reach this path; file payloads use
-                // PayloadKind.A in WriteFromRecordAsync.
-                RequireEntryMode(request, PayloadKind.a);
+                // Only entries of kind PayloadKind.Directory reach this path; file payloads use
+                // PayloadKind.File in WriteFromRecordAsync.
+                RequireEntryMode(request, PayloadKind.Directory);
                 DirectoryHandle directory = await this.source.A(request.MaterializedRelativePath, cancellationToken).ConfigureAwait(false);
                 await using (directory)
                 {
@@ -99,7 +99,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             try
             {
                 this.EnsureUsable();
-                RequireEntryMode(sink.Source, PayloadKind.A);
+                RequireEntryMode(sink.Source, PayloadKind.File);
                 cancellationToken.ThrowIfCancellationRequested();
                 string sourcePath = sink.Source.MaterializedRelativePath;
                 // The entry's declared size is charged against the retained-bytes budget before

@@ -18,4 +18,21 @@ internal sealed record BackupFileEntry(
     DecodeState EntryFlags,
     long FileSize,
     string DisplayPath,
-    IReadOnlyList<AndroidBackupDiagnostic> Diagnostics);
+    IReadOnlyList<AndroidBackupDiagnostic> Diagnostics)
+{
+    internal long GetEntryOffset() => EntryOffset;
+
+    internal string GetContentHash() => ContentHash;
+
+    internal bool GetIsMaterialized() => IsMaterialized;
+
+    internal PayloadKind GetDomainKind() => DomainKind;
+
+    internal DecodeState GetEntryFlags() => EntryFlags;
+
+    internal long GetFileSize() => FileSize;
+
+    internal string GetDisplayPath() => DisplayPath;
+
+    internal IReadOnlyList<AndroidBackupDiagnostic> GetDiagnostics() => Diagnostics;
+}

@@ -292,7 +292,7 @@ internal static class MediaCarver
                     cancellationToken.ThrowIfCancellationRequested();
                     image.VerifyUnchanged();
                     // Only fresh chunk bytes are charged, as in ScanRangesAsync.
-                    state.SetScannedBytes(checked(state.ScannedBytes + chunkLength));
+                    state.ScannedBytes = checked(state.ScannedBytes + chunkLength);
 
                     var index = 0;
                     while (index < physicalBytes && !state.ScanStopped)
@@ -436,10 +436,8 @@ internal static class MediaCarver
                             ArtifactSha256 = artifact
                         };
                         // The fingerprint is computed from the candidate as built and stored on
-                        // the Clone result, which then replaces it.
-                        var keyed = candidate.Clone();
-                        keyed.OccurrenceKey = CandidateFingerprint.ComputeFingerprint(candidate);
-                        candidate = keyed;
+                        // a copy, which then replaces it.
+                        candidate = candidate with { OccurrenceKey = CandidateFingerprint.ComputeFingerprint(candidate) };
                         // A refused add ends this chunk's loop without advancing carvedThrough.
                         if (!state.TryAddCarvedCandidate(candidate))
                         {

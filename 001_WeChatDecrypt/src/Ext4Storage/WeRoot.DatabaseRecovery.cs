@@ -54,14 +54,14 @@ internal sealed record class InodeReadHandle : IExt4ChunkVisitor
 		ownsSource = validated;
 		// An outcome whose extent-tree status is not Success still gives a validated handle, but
 		// Inode and Volume are left at their defaults.
-		if (!validated || outcome.ExtentTreeResult().Status != Ext4MetadataReadStatus.Success)
+		if (!validated || outcome.ExtentTreeResult.Status != Ext4MetadataReadStatus.Success)
 		{
 			return;
 		}
 
-		var inode = outcome.ExtentTreeResult().InodeReadResult.Inode
+		var inode = outcome.ExtentTreeResult.InodeReadResult.Inode
 			?? throw new ArgumentException("The read outcome carries no inode.", nameof(outcome));
-		var inodeVolume = outcome.ExtentTreeResult().InodeReadResult.Volume
+		var inodeVolume = outcome.ExtentTreeResult.InodeReadResult.Volume
 			?? throw new ArgumentException("The read outcome carries no volume.", nameof(outcome));
 		// This stops an outcome that was read for another inode from being cached under this
 		// number.

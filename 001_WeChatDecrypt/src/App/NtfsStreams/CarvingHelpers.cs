@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using WeChatDecrypt.Recovery.Core.DiskImages;
 using WeChatDecrypt.Recovery.Core.DiskImages.Fat;
 using WeChatDecrypt.Recovery.Core.Media;
+using WeChatDecrypt.Recovery.Core.Recovery;
 using WeChatDecrypt.Recovery.Core.Recovery.Universal;
 
 namespace App.NtfsStreams;
@@ -171,7 +172,7 @@ internal static class CarvingHelpers
 
         // A length greater than total means the format claims more bytes than the chain holds, so
         // the candidate is rejected.
-        if (result.Status != ContainerInspectionStatus.Complete || result.ExactLength is not long exactLength || exactLength <= 0 || exactLength > total)
+        if (result.Status != MediaInspectionStatus.Success || result.ExactLength is not long exactLength || exactLength <= 0 || exactLength > total)
         {
             return null;
         }
@@ -377,3 +378,9 @@ internal static class CarvingHelpers
         }
     }
 }
+
+/// <summary>A media container found over a cluster chain, with its exact length and SHA-256.</summary>
+internal readonly record struct ContiguousFileMatch(MediaContainerFormat Format, long Length, string Sha256);
+
+/// <summary>A file of any known format found over a cluster chain, with its category and extension.</summary>
+internal readonly record struct NamedFileMatch(UniversalFileFormat Format, DiskRecoveryFileCategory Category, string Extension, long Length, string Sha256);

@@ -34,10 +34,10 @@ internal sealed class DirectoryReadSnapshot {
         _continuation = payload;
         // In the first shape the session's extent-tree stage did not succeed. No extent result or
         // payload may be supplied, and everything except the session status stays empty.
-        if (GetPayload().ExtentTreeResult().Status != Ext4MetadataReadStatus.Success) {
+        if (GetPayload().ExtentTreeResult.Status != Ext4MetadataReadStatus.Success) {
             if (extentTreeReadResult is not null || payload is not null)
                 throw new ArgumentException("An incomplete descriptor-level directory operation must not carry root extent or payload records.", "extentTreeReadResult");
-            _status = GetPayload().Status();
+            _status = GetPayload().Status;
             _parentInodeNumber = null;
             _entries = EmptyEntries;
             _issues = EmptyIssues;
@@ -72,9 +72,9 @@ internal sealed class DirectoryReadSnapshot {
         // single issue maps canonically. For example, a session issue EncryptedPayload on inode 12
         // at offset X needs an extent issue EncryptedDirectory for directory 12 at source offset
         // X.
-        if (GetPayload().Status() is not Ext4MetadataReadStatus.Success) {
-            if (GetPayload().Status() is not Ext4MetadataReadStatus.Pending ||
-                extentTreeReadResult.GetReadStatus() != GetPayload().Status() ||
+        if (GetPayload().Status is not Ext4MetadataReadStatus.Success) {
+            if (GetPayload().Status is not Ext4MetadataReadStatus.Pending ||
+                extentTreeReadResult.GetReadStatus() != GetPayload().Status ||
                 payload is not null ||
                 !IsCanonicalPayloadIssue(operation, GetPayload(), extentTreeReadResult.GetIssue()))
                 throw new ArgumentException("The composed operation carries noncanonical directory status or extent-tree state.", "extentTreeReadResult");
@@ -164,9 +164,9 @@ internal sealed class DirectoryReadSnapshot {
     /// source offset and no logical offset or referenced inode.
     /// </summary>
     private static bool IsCanonicalPayloadIssue(InodeReadHandle operation, FileReadOutcome readSession, Ext4DirectoryIssue issue) {
-        if (readSession.Issues().Count != 1)
+        if (readSession.Issues.Count != 1)
             return false;
-        Ext4DirectoryIssueCode direct = readSession.Issues()[0].Code switch {
+        Ext4DirectoryIssueCode direct = readSession.Issues[0].Code switch {
             Ext4FilePayloadIssueCode.UnsupportedFileType => Ext4DirectoryIssueCode.UnsupportedFileType,
             Ext4FilePayloadIssueCode.EncryptedPayload => Ext4DirectoryIssueCode.EncryptedDirectory,
             Ext4FilePayloadIssueCode.CompressedPayload => Ext4DirectoryIssueCode.CompressedDirectory,
@@ -174,7 +174,7 @@ internal sealed class DirectoryReadSnapshot {
             Ext4FilePayloadIssueCode.ExtendedAttributeValueInode => Ext4DirectoryIssueCode.ExtendedAttributeValueInode,
             _ => Ext4DirectoryIssueCode.None
         };
-        var payload = readSession.Issues()[0];
+        var payload = readSession.Issues[0];
         return direct != Ext4DirectoryIssueCode.None &&
             issue.Code == direct &&
             payload.InodeNumber == operation.GetInodeNumber() && issue.DirectoryInodeNumber == operation.GetInodeNumber() &&

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace WeChatDecrypt.Desktop.Models;
 
-public sealed class IosFriendRequestRecord
+public sealed partial class IosFriendRequestRecord
 {
     private long sourceLocalId;
     private long serverId;

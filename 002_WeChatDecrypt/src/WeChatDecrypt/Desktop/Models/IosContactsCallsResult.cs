@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace WeChatDecrypt.Desktop.Models;
 
-public sealed class IosContactRecord
+public sealed partial class IosContactRecord
 {
     private string sourceDatabasePath = string.Empty;
     private string sourceTable = string.Empty;
@@ -62,7 +62,7 @@ public sealed class IosContactRecord
         : null;
 }
 
-public sealed class IosCallRecord
+public sealed partial class IosCallRecord
 {
     private string sourceDatabasePath = string.Empty;
     private string sourceTable = string.Empty;

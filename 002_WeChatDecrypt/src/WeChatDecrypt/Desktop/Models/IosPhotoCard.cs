@@ -79,7 +79,7 @@ public sealed class IosPhotoCard
     public string TrashedDateText => Record.TrashedTime <= 0 ? string.Empty : DateTimeOffset.FromUnixTimeSeconds(Record.TrashedTime).ToLocalTime().ToString(SharedStrings.Cs("性能页.SmsDbView.IsjX", "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm"));
 }
 
-public sealed class IosPhotoRecord
+public sealed partial class IosPhotoRecord
 {
     public string FileId { get; set; } = string.Empty;
     public string FileName { get; set; } = string.Empty;

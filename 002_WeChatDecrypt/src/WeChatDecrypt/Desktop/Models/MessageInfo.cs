@@ -4,7 +4,7 @@ using WeChatDecrypt.Desktop.Services;
 
 namespace WeChatDecrypt.Desktop.Models
 {
-    public class MessageInfo : INotifyPropertyChanged
+    public partial class MessageInfo : INotifyPropertyChanged
     {
         private const int TextMessageType = 1;
         private const int SystemMessageType = 10000;

@@ -3,7 +3,7 @@ namespace WeChatDecrypt.Desktop.Models;
 /// <summary>
 /// 消息保存的审计结果。全局指纹缓存只能作为内存候选集，不能再当作消息行已落盘的证明。
 /// </summary>
-public sealed record MessageSaveResult
+public sealed partial record MessageSaveResult
 {
     /// <summary>
     /// All init-only properties, so this one shared instance cannot be changed by one caller under

@@ -7,7 +7,7 @@ namespace WeChatDecrypt.Desktop.Models;
 /// One captured note, with a stable title/preview and the body plus its
 /// decode flag for the detail pane.
 /// </summary>
-public sealed class IosNoteRecord
+public sealed partial class IosNoteRecord
 {
     /// <summary>
     /// Empty, not null, is the "unknown" value for every string here, so the cards test Length
@@ -45,7 +45,7 @@ public sealed class IosNoteRecord
 
 /// <summary>One captured voice memo. Label is the user-visible name; the
 /// RelativePath locates the recording relative to the backup root.</summary>
-public sealed class IosVoiceMemoRecord
+public sealed partial class IosVoiceMemoRecord
 {
     public string SourceDatabasePath { get; set; } = string.Empty;
 
@@ -73,7 +73,7 @@ public sealed class IosVoiceMemoRecord
 
 /// <summary>One captured calendar event.
 /// <see cref="StartTime"/> / <see cref="EndTime"/> are Unix epoch seconds.</summary>
-public sealed class IosCalendarEventRecord
+public sealed partial class IosCalendarEventRecord
 {
     public string SourceDatabasePath { get; set; } = string.Empty;
 
@@ -105,7 +105,7 @@ public sealed class IosCalendarEventRecord
 /// <summary>One captured reminder. <see cref="DueTime"/> /
 /// <see cref="CompletedTime"/> are nullable — reminders without a due date
 /// are common.</summary>
-public sealed class IosReminderRecord
+public sealed partial class IosReminderRecord
 {
     public string SourceDatabasePath { get; set; } = string.Empty;
 
@@ -133,7 +133,7 @@ public sealed class IosReminderRecord
 }
 
 /// <summary>One captured Safari URL.</summary>
-public sealed class IosBookmarkRecord
+public sealed partial class IosBookmarkRecord
 {
     public string SourceDatabasePath { get; set; } = string.Empty;
 

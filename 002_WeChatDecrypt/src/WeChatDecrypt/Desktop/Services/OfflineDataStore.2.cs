@@ -141,79 +141,6 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore, IOfflineDat
         }
     }
 
-    public async Task SaveContactsAsync(IEnumerable<global::WeChatDecrypt.Desktop.Models.ContactInfo> contacts, CancellationToken cancellationToken = default)
-    {
-        // The sequence is materialised once so it is enumerated a single time. An empty list
-        // returns without opening a connection.
-        IReadOnlyList<global::WeChatDecrypt.Desktop.Models.ContactInfo> list = contacts.ToList();
-        if (list.Count == 0)
-        {
-            return;
-        }
-        using SqliteConnection connection = OpenConnection();
-        using SqliteTransaction transaction = connection.BeginTransaction();
-        SqliteCommand command = null;
-        try
-        {
-            command = connection.CreateCommand();
-            command.Transaction = transaction;
-            // One command serves every contact; its parameters are bound once and only their
-            // values are replaced per contact.
-            command.CommandText = global::Localization.UiStrings.fgasd();
-            SqliteParameter usernameParameter = command.Parameters.Add(global::Localization.UiStrings.mcasd(), SqliteType.Text);
-            SqliteParameter aliasParameter = command.Parameters.Add(global::Localization.UiStrings.bbasd(), SqliteType.Text);
-            SqliteParameter remarkParameter = command.Parameters.Add(global::Localization.UiStrings.babsa(), SqliteType.Text);
-            SqliteParameter nickNameParameter = command.Parameters.Add(global::Localization.UiStrings.bcsa(), SqliteType.Text);
-            SqliteParameter bigHeadUrlParameter = command.Parameters.Add(global::Localization.UiStrings.csasd(), SqliteType.Text);
-            SqliteParameter smallHeadUrlParameter = command.Parameters.Add(global::Localization.UiStrings.casd(), SqliteType.Text);
-            SqliteParameter sourceParameter = command.Parameters.Add(global::Localization.UiStrings.cbsa(), SqliteType.Text);
-            SqliteParameter sessionParameter = command.Parameters.Add(global::Localization.UiStrings.cbasd(), SqliteType.Integer);
-            SqliteParameter sessionUsernameParameter = command.Parameters.Add(global::Localization.UiStrings.ccsa(), SqliteType.Text);
-            SqliteParameter flagParameter = command.Parameters.Add(global::Localization.UiStrings.ccasd(), SqliteType.Integer);
-            SqliteParameter verifyFlagParameter = command.Parameters.Add(global::Localization.UiStrings.cdsa(), SqliteType.Integer);
-            SqliteParameter labelIdsParameter = command.Parameters.Add(global::Localization.UiStrings.cdasd(), SqliteType.Text);
-            SqliteParameter pyInitializerParameter = command.Parameters.Add(global::Localization.UiStrings.cesa(), SqliteType.Text);
-            SqliteParameter quanPinParameter = command.Parameters.Add(global::Localization.UiStrings.ceasd(), SqliteType.Text);
-            SqliteParameter displayNameParameter = command.Parameters.Add(global::Localization.UiStrings.cfsa(), SqliteType.Text);
-            SqliteParameter normalizedRemarkParameter = command.Parameters.Add(global::Localization.UiStrings.cfasd(), SqliteType.Text);
-            SqliteParameter normalizedNickNameParameter = command.Parameters.Add(global::Localization.UiStrings.cgsa(), SqliteType.Text);
-            foreach (global::WeChatDecrypt.Desktop.Models.ContactInfo contact in list)
-            {
-                // Cancelling mid-loop throws before Commit, and disposing the uncommitted
-                // transaction rolls back every contact from this call.
-                cancellationToken.ThrowIfCancellationRequested();
-                usernameParameter.Value = contact.Username;
-                aliasParameter.Value = contact.Alias;
-                remarkParameter.Value = contact.Remark;
-                nickNameParameter.Value = contact.NickName;
-                bigHeadUrlParameter.Value = contact.BigHeadImgUrl;
-                smallHeadUrlParameter.Value = contact.SmallHeadImgUrl;
-                // The enum member name is stored, so renaming a SourceType member changes the text
-                // written for new rows.
-                sourceParameter.Value = contact.SourceType.ToString();
-                sessionParameter.Value = contact.IsInSessionList ? 1 : 0;
-                sessionUsernameParameter.Value = contact.SessionUsername;
-                flagParameter.Value = contact.ContactFlag;
-                verifyFlagParameter.Value = contact.VerifyFlag;
-                labelIdsParameter.Value = contact.LabelIds;
-                pyInitializerParameter.Value = contact.PyInitializer;
-                quanPinParameter.Value = contact.QuanPin;
-                displayNameParameter.Value = contact.DisplayName;
-                // The normalised remark and nickname are stored beside the raw values, not instead
-                // of them.
-                normalizedRemarkParameter.Value = ContactDisplayHelper.NormalizeLocalizedName(contact.Remark);
-                normalizedNickNameParameter.Value = ContactDisplayHelper.NormalizeLocalizedName(contact.NickName);
-                await command.ExecuteNonQueryAsync(cancellationToken);
-            }
-        }
-        finally
-        {
-            command?.Dispose();
-        }
-
-        transaction.Commit();
-    }
-
     public async Task<int> EnsureSessionsAsync(IEnumerable<global::WeChatDecrypt.Desktop.Models.ContactInfo> contacts, CancellationToken cancellationToken = default)
     {
         // Names are trimmed and deduplicated ignoring case, and null or blank ones are dropped. An
@@ -573,8 +500,8 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore, IOfflineDat
                     value.DisplayPath = rawPath;
                 }
                 // A path becomes the resolved one only if it is a supported file type and its
-                // resolve score is below value.Limit().
-                if (global::ComInterop.FileTypeChecker.IsSupportedFile(rawPath) && res < value.Limit())
+                // resolve score is below value.ResolvedScore.
+                if (global::ComInterop.FileTypeChecker.IsSupportedFile(rawPath) && res < value.ResolvedScore)
                 {
                     value.ResolvedScore = res;
                     value.ResolvedPath = rawPath;

@@ -81,8 +81,8 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore, IOfflineDat
                     hashParameter.Value = group.Key;
                     // Microsoft.Data.Sqlite cannot bind a parameter whose Value is null, so a
                     // missing primary path or marker is written as DBNull.
-                    primaryParameter.Value = (object?)group.Value.PrimaryPath() ?? DBNull.Value;
-                    markerParameter.Value = (object?)group.Value.Marker() ?? DBNull.Value;
+                    primaryParameter.Value = (object?)group.Value.DisplayPath ?? DBNull.Value;
+                    markerParameter.Value = (object?)group.Value.ResolvedPath ?? DBNull.Value;
                     await insertGroups.ExecuteNonQueryAsync(ct);
                 }
             }

@@ -469,88 +469,6 @@ public partial class OfflineDataStore : IOfflineDataStore, IAssociatedMessageDat
         }
     }
 
-    private async Task<long> CountPendingMessagesAsync(string tableName, CancellationToken cancellationToken)
-    {
-        // SQL cannot bind a table name as a parameter, so the name is interpolated. The allow-list
-        // limits that text to these two tables. It throws before the try, so the argument error is
-        // not swallowed.
-        if (tableName != "tbIosPendingMessages" && tableName != "tbIosFriendRequests")
-        {
-            throw new ArgumentException($"Unknown table name: {tableName}", nameof(tableName));
-        }
-
-        long count = 0;
-        try
-        {
-            using var conn = await OpenConnectionAsync(cancellationToken);
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = $"SELECT COUNT(*) FROM {tableName}";
-            var result = await cmd.ExecuteScalarAsync(cancellationToken);
-            count = result != null && result != DBNull.Value ? Convert.ToInt64(result) : 0;
-        }
-        catch
-        {
-            // Table may not exist yet - caller shows 0.
-        }
-        // The count stays 0 when the query fails for any reason.
-        return count;
-    }
-
-    private static async Task InitializeSchemaAsync(SqliteConnection conn, CancellationToken cancellationToken)
-    {
-        // create_time is an INTEGER PRIMARY KEY, an alias of rowid. Two pending messages with the
-        // same create_time cannot both be stored.
-        await CreateTableIfMissingAsync(conn, "tbIosPendingMessages", """
-            CREATE TABLE IF NOT EXISTS tbIosPendingMessages (
-                create_time INTEGER PRIMARY KEY,
-                username TEXT NOT NULL,
-                message_content TEXT NOT NULL,
-                from_chat_room TEXT,
-                from_client_data TEXT,
-                deleted INTEGER NOT NULL DEFAULT 0,
-                deleted_at INTEGER,
-                deleted_by INTEGER
-            )
-            """, cancellationToken);
-        // The column order mirrors the WHERE and ORDER BY in GetIosPendingMessagesAsync, so the
-        // read can be served from this index.
-        await CreateIndexIfMissingAsync(conn,
-            "IX_tbIosPendingMessages_username_create_sort",
-            "CREATE INDEX IF NOT EXISTS IX_tbIosPendingMessages_username_create_sort ON tbIosPendingMessages(username, deleted, create_time DESC);",
-            cancellationToken);
-    }
-
-    private static async Task ApplyMigrationsAsync(SqliteConnection conn, CancellationToken cancellationToken)
-    {
-        // This table has no primary key and no unique constraint. Identical rows can coexist and
-        // are told apart only by rowid.
-        await CreateTableIfMissingAsync(conn, "tbIosFriendRequests", """
-            CREATE TABLE IF NOT EXISTS tbIosFriendRequests (
-                from_username TEXT NOT NULL,
-                to_username TEXT NOT NULL,
-                v1_greeting TEXT,
-                v2 TEXT,
-                snappy_raw_blob BLOB,
-                friendflag INTEGER NOT NULL DEFAULT 0,
-                approve_greeting TEXT,
-                approve_labels TEXT,
-                gcm_encrypt_flag INTEGER NOT NULL DEFAULT 0,
-                source_direction TEXT NOT NULL DEFAULT 'source',
-                received_at INTEGER NOT NULL
-            )
-            """, cancellationToken);
-        // rowid DESC orders requests that share a received_at.
-        await CreateIndexIfMissingAsync(conn,
-            "IX_tbIosFriendRequests_direction_received",
-            "CREATE INDEX IF NOT EXISTS IX_tbIosFriendRequests_direction_received ON tbIosFriendRequests(source_direction, received_at DESC, rowid DESC);",
-            cancellationToken);
-        // This supports lookups by sender and recipient pair.
-        await CreateIndexIfMissingAsync(conn,
-            "IX_tbIosFriendRequests_from_to",
-            "CREATE INDEX IF NOT EXISTS IX_tbIosFriendRequests_from_to ON tbIosFriendRequests(from_username, to_username);",
-            cancellationToken);
-    }
-
     public async Task<MessageSaveResult> SaveIosContactsAsync(IEnumerable<IosContactRecord> records, CancellationToken cancellationToken = default)
     {
         var list = records?.ToList() ?? [];
@@ -956,55 +874,7 @@ public partial class OfflineDataStore : IOfflineDataStore, IAssociatedMessageDat
         return new MessageSaveResult { TotalInDb = await CountMessagesAllAsync(cancellationToken), NewCount = 0, SkippedMissingUsernameCount = 0 };
     }
 
-    public async Task<IReadOnlyList<IosReminderRecord>> GetIosRemindersAsync(CancellationToken cancellationToken = default)
-    {
-        var list = new List<IosReminderRecord>();
-        try
-        {
-            using var conn = await OpenConnectionAsync(cancellationToken);
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = """
-                SELECT reminder_id, owner_user, content, subject, remind_time, complete_time,
-                       completed, list_type, create_time, object_id, is_marked
-                FROM WeChatArchive_Reminders ORDER BY remind_time DESC
-                """;
-            using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
-            while (await reader.ReadAsync(cancellationToken))
-            {
-                list.Add(new IosReminderRecord
-                {
-                    ReminderId = reader.IsDBNull(0) ? "" : reader.GetString(0),
-                    OwnerUser = reader.IsDBNull(1) ? "" : reader.GetString(1),
-                    Content = reader.IsDBNull(2) ? "" : reader.GetString(2),
-                    Subject = reader.IsDBNull(3) ? "" : reader.GetString(3),
-                    RemindTime = reader.IsDBNull(4) ? 0 : reader.GetInt64(4),
-                    CompleteTime = reader.IsDBNull(5) ? 0 : reader.GetInt64(5),
-                    Completed = reader.IsDBNull(6) ? 0 : reader.GetInt32(6),
-                    ListType = reader.IsDBNull(7) ? 0 : reader.GetInt32(7),
-                    CreateTime = reader.IsDBNull(8) ? 0 : reader.GetInt64(8),
-                    ObjectId = reader.IsDBNull(9) ? "" : reader.GetString(9),
-                    IsMarked = reader.IsDBNull(10) ? 0 : reader.GetInt32(10)
-                });
-            }
-        }
-        catch
-        {
-            // Table may not exist yet.
-        }
-        return list;
-    }
-
     // ==================== iOS: bookmarks ====================
-
-    public async Task<MessageSaveResult> SaveIosBookmarksAsync(IEnumerable<IosBookmarkRecord> records, CancellationToken cancellationToken = default)
-    {
-        var list = records?.ToList() ?? [];
-        if (list.Count == 0)
-        {
-            return new MessageSaveResult { TotalInDb = await CountMessagesAllAsync(cancellationToken), NewCount = 0, SkippedMissingUsernameCount = 0 };
-        }
-        return new MessageSaveResult { TotalInDb = await CountMessagesAllAsync(cancellationToken), NewCount = 0, SkippedMissingUsernameCount = 0 };
-    }
 
     public async Task<IReadOnlyList<IosBookmarkRecord>> GetIosBookmarksAsync(CancellationToken cancellationToken = default)
     {

@@ -41,16 +41,16 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore, IOfflineDat
 
     private sealed class MediaHashGroup
     {
-        public string? Cursor { get; set; }
+        public string? DisplayPath { get; set; }
 
         /// <summary>
-        /// Offset and Limit start at int.MaxValue until they are set.
+        /// DisplayScore and ResolvedScore start at int.MaxValue until they are set.
         /// </summary>
-        public int Offset { get; set; } = int.MaxValue;
+        public int DisplayScore { get; set; } = int.MaxValue;
 
-        public string? Marker { get; set; }
+        public string? ResolvedPath { get; set; }
 
-        public int Limit { get; set; } = int.MaxValue;
+        public int ResolvedScore { get; set; } = int.MaxValue;
     }
 
     /// <summary>

@@ -211,6 +211,9 @@ public sealed class DeletedFriendsClueViewModel : ViewModelBase
         }
     }
 
+    /// <summary>File name the save dialog proposes, stamped with the time of the request.</summary>
+    public string SuggestedExportFileName => $"已删除好友线索_{DateTime.Now:yyyyMMdd_HHmmss}";
+
     public async Task<bool> ExportToAsync(string path, bool asHtml, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(path))
@@ -331,9 +334,9 @@ public sealed class DeletedFriendsClueViewModel : ViewModelBase
         }
         finally
         {
-            // Any early return or exception that leaves the lease Reserved aborts it here, so a
+            // Any early return or exception that leaves the lease Active (reserved, not settled) aborts it here, so a
             // reservation is never left open.
-            if (exportLease is { Allowed: true, State: DeliveryLeaseState.Reserved })
+            if (exportLease is { Allowed: true, State: DeliveryLeaseState.Active })
             {
                 await exportLease.AbortAsync();
             }

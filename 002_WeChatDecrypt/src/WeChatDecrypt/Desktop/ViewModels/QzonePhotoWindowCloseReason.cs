@@ -1,4 +1,3 @@
-using WeChatDecrypt.Desktop.Infrastructure;
 using WeChatDecrypt.Desktop.Services;
 using WeChatDecrypt.Desktop.Services.Interfaces;
 using WeChatDecrypt.Desktop.Views;

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Input;
 
 namespace WeChatDecrypt.Desktop.Views;
@@ -36,5 +38,15 @@ public partial class ChatView : UserControl
         var lines = e.Delta / 120.0;
         _host.ScrollToVerticalOffset(_host.VerticalOffset - lines * ScrollStepY);
         e.Handled = true;
+    }
+
+    private static T? FindAncestor<T>(DependencyObject child) where T : DependencyObject
+    {
+        for (var current = VisualTreeHelper.GetParent(child); current != null; current = VisualTreeHelper.GetParent(current))
+        {
+            if (current is T match) return match;
+        }
+
+        return null;
     }
 }

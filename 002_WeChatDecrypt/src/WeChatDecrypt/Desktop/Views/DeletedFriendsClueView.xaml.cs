@@ -67,8 +67,8 @@ public partial class DeletedFriendsClueView : UserControl
         var dialog = new SaveFileDialog
         {
             Title = "导出已删除好友结果",
-            Filter = "CSV 制表符表格（*.tsv）|*.tsv|JSON（*.json）|*.json",
-            DefaultExt = ".tsv",
+            Filter = "CSV（*.csv）|*.csv|HTML（*.html）|*.html",
+            DefaultExt = ".csv",
             FileName = viewModel.SuggestedExportFileName,
             AddExtension = true
         };
@@ -77,17 +77,17 @@ public partial class DeletedFriendsClueView : UserControl
         var result = owner is null ? dialog.ShowDialog() : dialog.ShowDialog(owner);
         if (result != true) return;
 
-        // The chosen extension alone picks the format. ".json" in any case gives JSON; anything
-        // else, .tsv included, gets the tab-separated table.
-        var jsonRequested = string.Equals(
+        // The chosen extension alone picks the format. ".html" in any case gives HTML; anything
+        // else gets the CSV table.
+        var htmlRequested = string.Equals(
             System.IO.Path.GetExtension(dialog.FileName),
-            ".json",
+            ".html",
             StringComparison.OrdinalIgnoreCase);
         // Failures become a message box, because an exception escaping this async void handler
         // would go unhandled on the dispatcher.
         try
         {
-            await viewModel.ExportToAsync(dialog.FileName, jsonRequested);
+            await viewModel.ExportToAsync(dialog.FileName, htmlRequested);
         }
         catch (Exception exception)
         {

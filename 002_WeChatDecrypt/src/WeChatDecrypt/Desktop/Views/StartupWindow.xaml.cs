@@ -23,9 +23,9 @@ public partial class StartupWindow : Window
         _authClient = authClient;
         machineHashTextBox.Text = machineHash;
         versionText.Text = "版本 " + UpdateService.GetCurrentVersion();
-        // Only the Missing status gets its own wording; every other status shows the service's
+        // Only the NotActivated status gets its own wording; every other status shows the service's
         // text.
-        statusText.Text = licenseService.Status == LicenseStatus.Missing ? "未发现授权" : licenseService.StatusText;
+        statusText.Text = licenseService.Status == LicenseStatus.NotActivated ? "未发现授权" : licenseService.StatusText;
         hintText.Text = licenseService.Status switch
         {
             LicenseStatus.Expired => "激活码已过期，可购买新的激活码",

@@ -126,7 +126,7 @@ public partial class VendorNoRootAcquisitionWindow : Window
         };
 
         // Collection starts only if the dialog returned true and the preflight was accepted.
-        if (window.ShowDialog() == true && window.IsAccepted())
+        if (window.ShowDialog() == true && window.IsAccepted)
         {
             CollectOverTcp();
         }

@@ -33,12 +33,12 @@ public partial class XiaomiMainWechatRecoveryWindow : Window
     protected override void OnClosing(CancelEventArgs e)
     {
         // Closing is refused while busy and unfinished, and OpenCommand runs instead when it can.
-        if (_viewModel.IsBusy() && !_viewModel.IsFinished())
+        if (_viewModel.IsBusy && !_viewModel.IsFinished)
         {
             e.Cancel = true;
-            if (_viewModel.OpenCommand().CanExecute(null))
+            if (_viewModel.OpenCommand.CanExecute(null))
             {
-                _viewModel.OpenCommand().Execute(null);
+                _viewModel.OpenCommand.Execute(null);
             }
 
             return;

@@ -161,7 +161,7 @@ public static partial class MediaContainerInspector
         internal MemoryImageSource(ReadOnlyMemory<byte> bytes)
         {
             this.data = bytes;
-            this.identity = new ImageSourceIdentity(Guid.Empty, bytes.Length, DateTimeOffset.UnixEpoch, string.Empty);
+            this.identity = new ImageSourceIdentity(Guid.Empty.ToString(), bytes.Length, DateTimeOffset.UnixEpoch, string.Empty);
         }
 
         public long Length => this.data.Length;

@@ -327,7 +327,7 @@ public static partial class MediaContainerInspector
 
         MediaInspectionResult result;
         // TIFF and CR2 share one format-driven checker, HEIC and CR3 share a segment checker, and
-        // WXGF uses the range inspector. Every other detected format goes to InspectAsync.
+        // WXGF uses the range inspector. Every other detected format goes to InspectWindowAsync.
         switch (format)
         {
             case MediaContainerFormat.Tiff:
@@ -344,7 +344,7 @@ public static partial class MediaContainerInspector
                 result = await InspectRangeAsync(source, offset, length, cancellationToken).ConfigureAwait(false);
                 break;
             default:
-                result = await InspectAsync(source, offset, length, cancellationToken).ConfigureAwait(false);
+                result = await InspectWindowAsync(source, offset, length, cancellationToken).ConfigureAwait(false);
                 break;
         }
 

@@ -54,7 +54,7 @@ public static partial class MediaContainerInspector
         var headerBytes = new byte[13];
         while (true)
         {
-            reader.Token().ThrowIfCancellationRequested();
+            reader.Token.ThrowIfCancellationRequested();
             // Caps the walk at 65,536 chunks, so a stream of tiny chunks cannot loop indefinitely;
             // the 65,537th header is never read.
             if (++chunkCount > 65_536)
@@ -95,7 +95,7 @@ public static partial class MediaContainerInspector
             var isEnd = System.MemoryExtensions.SequenceEqual(chunkType.Span, "IEND"u8);
             // The running CRC starts from the four type bytes and skips the length field, because
             // PNG checksums cover only the type and the data.
-            var crcState = Crc32.Update(Crc32.GetInitialCrc(), chunkType.Span, reader.Token());
+            var crcState = Crc32.Update(Crc32.GetInitialCrc(), chunkType.Span, reader.Token);
             if (isHeader)
             {
                 // An IHDR of the wrong length is rejected before any data is read, while a correct
@@ -107,7 +107,7 @@ public static partial class MediaContainerInspector
                         : SuccessForCursorLength(reader, MediaContainerFormat.Png);
                 }
 
-                crcState = Crc32.Update(crcState, headerBytes, reader.Token());
+                crcState = Crc32.Update(crcState, headerBytes, reader.Token);
             }
             else
             {
@@ -121,11 +121,11 @@ public static partial class MediaContainerInspector
                         return SuccessForCursorLength(reader, MediaContainerFormat.Png);
                     }
 
-                    var chunk = reader.CurrentBuffer();
+                    var chunk = reader.CurrentBuffer;
                     // Clamping to the remaining length leaves bytes past this chunk unconsumed for
                     // the CRC read that follows.
                     var count = (int)System.Math.Min(remaining, chunk.Length);
-                    crcState = Crc32.Update(crcState, chunk.Span.Slice(0, count), reader.Token());
+                    crcState = Crc32.Update(crcState, chunk.Span.Slice(0, count), reader.Token);
                     // The zlib bytes may span chunks: if the first IDAT holds one byte, the second
                     // byte comes from the next IDAT.
                     if (isData && zlibHeaderLength < 2)
@@ -216,7 +216,7 @@ public static partial class MediaContainerInspector
 
             // The reader now sits just past the IEND CRC, so its position is the image length
             // measured from the start of the window.
-            return CreateSuccessResult(MediaContainerFormat.Png, reader.Position());
+            return CreateSuccessResult(MediaContainerFormat.Png, reader.Position);
         }
     }
 

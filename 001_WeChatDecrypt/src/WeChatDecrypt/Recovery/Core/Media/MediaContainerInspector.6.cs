@@ -18,7 +18,7 @@ namespace WeChatDecrypt.Recovery.Core.Media;
 
 public static partial class MediaContainerInspector
 {
-    private static async ValueTask<MediaInspectionResult> InspectRiffWebPAsync(MediaStreamReader reader)
+    private static async ValueTask<MediaInspectionResult> InspectWebPAsync(MediaStreamReader reader)
     {
         // The fixed header is "RIFF", a little-endian 32-bit size, then "WEBP".
         byte[] header = new byte[12];

@@ -115,20 +115,20 @@ public static partial class MediaContainerInspector
 
         // limit marks this chunk's end, because the header already consumed 16 of the chunkSize
         // bytes.
-        long limit = checked(reader.Position() + chunkSize - 16);
+        long limit = checked(reader.Position + chunkSize - 16);
         bool video = false;
         byte[] chunkHeader = new byte[8];
-        while (reader.Position() < limit)
+        while (reader.Position < limit)
         {
-            reader.Token().ThrowIfCancellationRequested();
+            reader.Token.ThrowIfCancellationRequested();
             // A failed read at the end of the data is Truncated, while a sub-chunk header that
             // cannot fit before limit is Invalid.
-            if (limit - reader.Position() < 8 || !await reader.ReadIntoAsync(chunkHeader))
-                return new ChunkHeaderResult(reader.AtEnd() ? BoxDescriptor.Truncated : BoxDescriptor.Invalid);
+            if (limit - reader.Position < 8 || !await reader.ReadIntoAsync(chunkHeader))
+                return new ChunkHeaderResult(reader.AtEnd ? BoxDescriptor.Truncated : BoxDescriptor.Invalid);
             var type = chunkHeader.AsMemory(0, 4);
             uint size = BinaryPrimitives.ReadUInt32LittleEndian(chunkHeader.AsSpan(4, 4));
             // Sub-chunks are padded to even length, so a size of 5 needs 6 bytes before limit.
-            if (checked(reader.Position() + size + (size & 1u)) > limit)
+            if (checked(reader.Position + size + (size & 1u)) > limit)
                 return new ChunkHeaderResult(BoxDescriptor.Invalid);
 
             if (type.Span.SequenceEqual("VP8 "u8))
@@ -152,7 +152,7 @@ public static partial class MediaContainerInspector
         }
         // The result is Valid only when the walk ends exactly at limit and at least one lossy or
         // lossless image chunk was seen.
-        return new ChunkHeaderResult(reader.Position() == limit && video ? BoxDescriptor.Valid : BoxDescriptor.Invalid);
+        return new ChunkHeaderResult(reader.Position == limit && video ? BoxDescriptor.Valid : BoxDescriptor.Invalid);
     }
 
     private static async ValueTask<BoxDescriptor> ReadBoxAsync(

@@ -7,5 +7,11 @@ public sealed record MediaInspectionResult(
     MediaInspectionStatus Status,
     MediaContainerFormat Format,
     long? ExactLength,
-    MediaInspectionIssueCode IssueCode,
-    long? IssueOffset = null);
+    MediaInspectionIssueCode IssueCode = default,
+    long? IssueOffset = null)
+{
+    public MediaInspectionResult(MediaInspectionStatus status, MediaContainerFormat format, MediaInspectionIssueCode issue)
+        : this(status, format, null, issue)
+    {
+    }
+}

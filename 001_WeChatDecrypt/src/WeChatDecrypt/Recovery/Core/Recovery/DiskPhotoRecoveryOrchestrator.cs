@@ -243,7 +243,7 @@ public static class DiskPhotoRecoveryOrchestrator
             ct).ConfigureAwait(false);
         // Carving is skipped without error unless the probe succeeds with exactly one volume; the
         // session then holds only the structured candidates.
-        if (layout.Status != DiskRecoveryStatus.Success || layout.Volumes.Count != 1)
+        if (layout.Status != DiskLayoutProbeStatus.Success || layout.Volumes.Count != 1)
             return;
 
         var volume = layout.Volumes[0];
@@ -252,7 +252,7 @@ public static class DiskPhotoRecoveryOrchestrator
             volume,
             new NtfsMetadataReadOptions(4096, 8),
             ct).ConfigureAwait(false);
-        if (metadataResult.Status != DiskRecoveryStatus.Success || metadataResult.Metadata is null)
+        if (metadataResult.Status != NtfsMetadataReadStatus.Success || metadataResult.Metadata is null)
             return;
 
         // A non-positive cluster size would turn every extent into an offset of zero or less, so
@@ -588,7 +588,7 @@ public static class DiskPhotoRecoveryOrchestrator
         await using var source = await OpenSourceAsync(sourcePath, ct).ConfigureAwait(false);
         // Reopening must give the same length and SHA-256 as when the session was built; a changed
         // source throws ImageSourceChangedException instead of exporting wrong bytes.
-        if (source.Identity.Length != session.SourceIdentity().Length || source.Identity.Sha256 != session.SourceIdentity().Sha256)
+        if (source.Identity.Length != session.SourceIdentity.Length || source.Identity.Sha256 != session.SourceIdentity.Sha256)
             throw new ImageSourceChangedException(Messages.bdR());
 
         if (session.RecoveryReport is { } reportSession)
@@ -596,8 +596,8 @@ public static class DiskPhotoRecoveryOrchestrator
             // IDs in this map were made by the free-space carve; every other selected ID is
             // exported through the NTFS report.
             var carvedById = new Dictionary<string, CarvedLocation>(StringComparer.Ordinal);
-            foreach (var location in session.CarvedLocations())
-                carvedById[location.GetCandidate().Id] = location;
+            foreach (var location in session.CarvedLocations)
+                carvedById[location.Candidate.Id] = location;
 
             var recordPaths = new List<string>();
             var structuredIds = new HashSet<string>(
@@ -680,7 +680,7 @@ public static class DiskPhotoRecoveryOrchestrator
         await using var source = await OpenSourceAsync(access, ct).ConfigureAwait(false);
         // The same identity check as export, so a preview never shows bytes from a source changed
         // since the scan.
-        if (source.Identity.Length != session.SourceIdentity().Length || source.Identity.Sha256 != session.SourceIdentity().Sha256)
+        if (source.Identity.Length != session.SourceIdentity.Length || source.Identity.Sha256 != session.SourceIdentity.Sha256)
             throw new ImageSourceChangedException(Messages.bdR());
 
         if (session.FatScan is { } fat)
@@ -713,11 +713,11 @@ public static class DiskPhotoRecoveryOrchestrator
         {
             // Carved NTFS hits are read straight from the recorded offset and length, which equal
             // the item's size because both come from the same carve hit.
-            if (session.CarvedLocations().Any(l => l.GetCandidate().Id == itemId))
+            if (session.CarvedLocations.Any(l => l.Candidate.Id == itemId))
             {
-                var target = session.CarvedLocations().First(l => l.GetCandidate().Id == itemId);
-                var bytes = new byte[checked((int)target.GetLength())];
-                await FatVolumeProbe.ReadFullyAsync(source, target.GetOffset(), bytes, ct).ConfigureAwait(false);
+                var target = session.CarvedLocations.First(l => l.Candidate.Id == itemId);
+                var bytes = new byte[checked((int)target.Length)];
+                await FatVolumeProbe.ReadFullyAsync(source, target.Offset, bytes, ct).ConfigureAwait(false);
                 return bytes;
             }
 
@@ -728,8 +728,8 @@ public static class DiskPhotoRecoveryOrchestrator
 
         if (session.Ext4Scan is { } ext4)
         {
-            // The record whose a().Id equals the item ID is looked up; no match returns null.
-            var record = ext4.A().FirstOrDefault(r => r.a().Id == itemId);
+            // The record whose Item.Id equals the item ID is looked up; no match returns null.
+            var record = ext4.Candidates.FirstOrDefault(r => r.Item.Id == itemId);
             if (record is null)
                 return null;
 
@@ -739,9 +739,9 @@ public static class DiskPhotoRecoveryOrchestrator
                 67108864L,
                 262144);
             var bytes = new byte[checked((int)item.SizeBytes)];
-            // When B() yields a value, the bytes come through Ext4FilePayloadReader; the opened
+            // When InodeNumber holds a value, the bytes come through Ext4FilePayloadReader; the opened
             // content must be exactly the item's size or the preview is null.
-            if (record.B() is { } inode)
+            if (record.InodeNumber is { } inode)
             {
                 var content = (await Ext4FilePayloadReader.OpenAsync(
                     source,
@@ -756,8 +756,8 @@ public static class DiskPhotoRecoveryOrchestrator
             }
 
             // Otherwise item.SizeBytes contiguous bytes are read from the source starting at the
-            // value of b().
-            await FatVolumeProbe.ReadFullyAsync(source, record.b()!.Value, bytes, ct).ConfigureAwait(false);
+            // value of Offset.
+            await FatVolumeProbe.ReadFullyAsync(source, record.Offset!.Value, bytes, ct).ConfigureAwait(false);
             return bytes;
         }
 
@@ -967,8 +967,8 @@ public static class DiskPhotoRecoveryOrchestrator
         CancellationToken ct)
     {
         Directory.CreateDirectory(outputDirectory);
-        // Records are matched by a().Id; selected IDs with no record are skipped without error.
-        var files = report.A().Where(record => selectedIds.Contains(record.a().Id)).ToArray();
+        // Records are matched by Item.Id; selected IDs with no record are skipped without error.
+        var files = report.Candidates.Where(record => selectedIds.Contains(record.Item.Id)).ToArray();
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var temporaryFiles = new List<(string TemporaryPath, string FinalPath)>();
         var outputFiles = new List<string>();
@@ -984,7 +984,7 @@ public static class DiskPhotoRecoveryOrchestrator
             foreach (var file in files)
             {
                 ct.ThrowIfCancellationRequested();
-                var item = file.a();
+                var item = file.Item;
                 var outputPath = BuildOutputPath(
                     outputDirectory,
                     item.DisplayPath,
@@ -1004,9 +1004,9 @@ public static class DiskPhotoRecoveryOrchestrator
                 temporaryFiles.Add((temporaryPath, outputPath));
 
                 Func<long, Memory<byte>, CancellationToken, ValueTask<int>> read;
-                // When B() yields a value, the content opened from it must have exactly the
+                // When InodeNumber holds a value, the content opened from it must have exactly the
                 // recorded size, otherwise the export fails before any bytes are written.
-                if (file.B() is { } inode)
+                if (file.InodeNumber is { } inode)
                 {
                     var openResult = await Ext4FilePayloadReader.OpenAsync(
                         source,
@@ -1023,8 +1023,8 @@ public static class DiskPhotoRecoveryOrchestrator
                 }
                 else
                 {
-                    var baseOffset = file.b()!.Value;
-                    // Without B(), reads are taken from the source at b()'s value plus the
+                    var baseOffset = file.Offset!.Value;
+                    // Without InodeNumber, reads are taken from the source at Offset plus the
                     // relative offset, as one contiguous run.
                     read = (offset, destination, token) => source.ReadAtAsync(baseOffset + offset, destination, token);
                 }
@@ -1099,7 +1099,7 @@ public static class DiskPhotoRecoveryOrchestrator
             foreach (var export in exports)
             {
                 ct.ThrowIfCancellationRequested();
-                var item = export.GetCandidate();
+                var item = export.Candidate;
                 var outputPath = BuildOutputPath(outputDirectory, item.DisplayPath, item.Format, item.Sha256, used);
                 var temporaryPath = Path.Combine(
                     outputDirectory,
@@ -1113,8 +1113,8 @@ public static class DiskPhotoRecoveryOrchestrator
                     FileOptions.Asynchronous);
                 temporaryFiles.Add((temporaryPath, outputPath));
 
-                var sourceOffset = export.GetOffset();
-                var remaining = export.GetLength();
+                var sourceOffset = export.Offset;
+                var remaining = export.Length;
                 long copied = 0;
                 while (remaining > 0)
                 {

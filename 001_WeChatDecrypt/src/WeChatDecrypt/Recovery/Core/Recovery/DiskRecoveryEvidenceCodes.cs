@@ -115,3 +115,28 @@ public enum ConfidenceLevel
     LooseValidation,
     Low,
 }
+
+public enum RecoveryMethod
+{
+    SqliteTable,
+}
+
+/// <summary>Where a recovered record came from and how far its decoding can be trusted.</summary>
+public sealed record RecoveredRecord
+{
+    public required string SourceFile { get; init; }
+
+    public RecoveryMethod Method { get; init; }
+
+    public string? SessionId { get; init; }
+
+    public string? SenderId { get; init; }
+
+    public long? Timestamp { get; init; }
+
+    public DecodeStatus Decode { get; init; }
+
+    public ConfidenceLevel Confidence { get; init; }
+
+    public bool IsDuplicateOfNormal { get; init; }
+}

@@ -506,7 +506,7 @@ public static class Ext4MediaRecoveryScanner
                         mediaLength,
                         sha256,
                         DiskPhotoSourceKind.Ext4Carved,
-                        RequiresDecode: true);
+                        IsDeleted: true);
                     // Carved records keep the byte offset in place of an inode number.
                     candidates.Add(new CandidateRecord(carvedItem, null, absoluteOffset));
                 }
@@ -632,3 +632,15 @@ public sealed record Ext4MediaScanOptions(
     int MaxDirectories = 4096,
     int MaxFiles = 65_536,
     bool ScanUnallocatedCarving = true);
+
+/// <summary>
+/// One ext4 candidate: a file found through its inode, or media carved from free blocks at an
+/// absolute image offset.
+/// </summary>
+public sealed record CandidateRecord(DiskPhotoCandidateItem Item, uint? InodeNumber, long? Offset);
+
+/// <summary>The probe of the ext4 volume, the candidates found on it and whether the scan ran to the end.</summary>
+public sealed record Ext4MediaScanResult(Ext4ProbeResult Probe, IReadOnlyList<CandidateRecord> Candidates, bool IsComplete)
+{
+    public IReadOnlyList<DiskPhotoCandidateItem> Items => Candidates.Select(candidate => candidate.Item).ToList();
+}

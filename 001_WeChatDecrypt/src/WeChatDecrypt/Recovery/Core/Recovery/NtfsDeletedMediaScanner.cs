@@ -101,7 +101,7 @@ public static class NtfsDeletedMediaScanner
         // the state reports that the scan stopped, for example after TryAddMftCandidate refused a
         // candidate.
         scanner.MergeRanges();
-        if (!scanner.ScanStopped())
+        if (!scanner.ScanStopped)
         {
             await MediaCarver
                 .ScanFreeClustersAsync(
@@ -141,7 +141,7 @@ public static class NtfsDeletedMediaScanner
             // rejection details.
             if (envelope.RecordNumber < FirstUserRecordNumber)
             {
-                scanner.SetMftSkippedCount(scanner.MftSkippedCount() + 1);
+                scanner.MftSkippedCount++;
                 continue;
             }
 
@@ -220,7 +220,7 @@ public static class NtfsDeletedMediaScanner
             // A record with no data attribute at all is counted as skipped, not rejected.
             if (dataAttributes.Length == 0)
             {
-                scanner.SetMftSkippedCount(scanner.MftSkippedCount() + 1);
+                scanner.MftSkippedCount++;
                 continue;
             }
             // Alternate (named) streams reject the whole record. Only a single unnamed default
@@ -304,7 +304,7 @@ public static class NtfsDeletedMediaScanner
             scanner.RecordMftRejection(DiskRecoveryRejectionReason.EmptyData, envelope, null);
             return null;
         }
-        if (bytes.Length > scanner.Options().MaximumCandidateBytes)
+        if (bytes.Length > scanner.Options.MaximumCandidateBytes)
         {
             scanner.RecordMftRejection(DiskRecoveryRejectionReason.CandidateByteBudgetExceeded, envelope, null);
             return null;
@@ -333,9 +333,9 @@ public static class NtfsDeletedMediaScanner
         var candidate = new DiskRecoveryCandidate
         {
             OccurrenceKey = string.Empty,
-            SourceImageSha256 = scanner.ImageSource().Identity.Sha256,
-            PartitionOffset = scanner.Volume().PartitionOffset,
-            VolumeIdentity = scanner.VolumeIdentity(),
+            SourceImageSha256 = scanner.ImageSource.Identity.Sha256,
+            PartitionOffset = scanner.Volume.PartitionOffset,
+            VolumeIdentity = scanner.VolumeIdentity,
             SourceByteOffset = null,
             CandidateLength = bytes.Length,
             MftRecordNumber = envelope.RecordNumber,
@@ -398,7 +398,7 @@ public static class NtfsDeletedMediaScanner
         }
 
         var length = attribute.DataSize.Value;
-        if (length > scanner.Options().MaximumCandidateBytes)
+        if (length > scanner.Options.MaximumCandidateBytes)
         {
             scanner.RecordMftRejection(DiskRecoveryRejectionReason.CandidateByteBudgetExceeded, envelope, null);
             return null;
@@ -467,7 +467,7 @@ public static class NtfsDeletedMediaScanner
             OccurrenceKey = string.Empty,
             SourceImageSha256 = source.Identity.Sha256,
             PartitionOffset = volume.PartitionOffset,
-            VolumeIdentity = scanner.VolumeIdentity(),
+            VolumeIdentity = scanner.VolumeIdentity,
             SourceByteOffset = sourceOffset,
             CandidateLength = length,
             MftRecordNumber = envelope.RecordNumber,

@@ -26,7 +26,7 @@ public sealed class OverflowPageSource : IDisposable
         {
             // Older valid copies of a pgno are dead history; the newest live slot
             // of that database is the committed snapshot.
-            if (slot.Status != SlotStatus.Valid || slot.PlaintextPage is null)
+            if (slot.Status != WalSlotStatus.Valid || slot.PlaintextPage is null)
             {
                 continue;
             }

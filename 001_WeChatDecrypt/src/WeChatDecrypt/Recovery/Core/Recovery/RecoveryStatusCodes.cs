@@ -103,6 +103,7 @@ public enum SqlCipherCarveMaterializeStatus
 
 public enum WalSlotStatus
 {
+    Valid,
 }
 
 public enum WalSlotScope
@@ -114,18 +115,8 @@ public enum SqlCipherVolumeCarveStatus
     Success,
 }
 
-public enum SlotStatus
-{
-    Valid,
-}
-
 public enum RollbackJournalRecordStatus
 {
-}
-
-public enum CandidateSource
-{
-    WalFrame,
 }
 
 public enum DiskRecoveryFileCategory
@@ -141,4 +132,15 @@ public enum DiskRecoveryFileCategory
     Database,
     Voice,
     Attachment,
+}
+
+public enum MessageCarveSource
+{
+    Freeblock,
+    Unallocated,
+    LiveCell,
+    Freelist,
+    Allocated,
+    LiveArchive,
+    WalFrame,
 }

@@ -51,7 +51,7 @@ public static class SqlitePageReader
     public static SqlitePageHeader ParsePageHeader(
         ReadOnlySpan<byte> page,
         int pageNumber,
-        int reservedBytes)
+        int reservedBytes = 0)
     {
         // Page numbers are 1-based, so zero or a negative number is rejected before any byte is
         // read.
@@ -170,7 +170,7 @@ public static class SqlitePageReader
     public static SqliteCell[] ReadCells(
         ReadOnlySpan<byte> page,
         in SqlitePageHeader header,
-        int reservedBytes)
+        int reservedBytes = 0)
     {
         if (!header.IsValid)
             return Array.Empty<SqliteCell>();
@@ -191,7 +191,7 @@ public static class SqlitePageReader
     public static SqliteFreeblockScan ReadFreeblockChain(
         ReadOnlySpan<byte> page,
         in SqlitePageHeader header,
-        int reservedBytes)
+        int reservedBytes = 0)
     {
         if (!header.IsValid)
             return SqliteFreeblockScan.A(Messages.pc() + header.RejectReason, Array.Empty<SqliteFreeblock>());

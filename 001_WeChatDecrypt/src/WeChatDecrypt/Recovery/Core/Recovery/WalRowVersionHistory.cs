@@ -57,7 +57,7 @@ public static class WalRowVersionHistory
 
             // Only candidates sourced from WAL frames form row histories; other sources are
             // skipped and not counted.
-            if (candidate.Source != CandidateSource.WalFrame)
+            if (candidate.Source != MessageCarveSource.WalFrame)
             {
                 continue;
             }
@@ -263,18 +263,18 @@ public static class WalRowVersionHistory
             // versionIndex is the position among all runs, RowIdReused ones included. The fields
             // come from the run's first candidate, while the slots come from the merged span.
             versions.Add(new WalRowVersion(
-                localId: localId,
-                versionIndex: i,
-                firstWalSlot: u.GetFirstSlot(),
-                lastWalSlot: u.GetLastSlot(),
-                createTime: c.CreateTime,
-                serverId: c.ServerId,
-                localType: c.LocalTypeRaw,
-                content: c.ContentText ?? string.Empty,
-                contentFingerprint: u.ContentSha256,
-                state: state,
-                hasSentinelConflictWarning: sentinelWarning,
-                provenance: c.Provenance));
+                localId,
+                i,
+                u.GetFirstSlot(),
+                u.GetLastSlot(),
+                c.CreateTime,
+                c.ServerId,
+                c.LocalTypeRaw,
+                c.ContentText ?? string.Empty,
+                u.ContentSha256,
+                state,
+                sentinelWarning,
+                c.Provenance));
         }
 
         // These flags are derived from the finished versions, so they always agree with the labels
@@ -288,11 +288,11 @@ public static class WalRowVersionHistory
         }
 
         return new WalRowTimeline(
-            localId: localId,
-            versions: versions,
-            hasPreModMsg: anyPre,
-            hasOrphanedLocalId: anyDel,
-            rowIdReuse: rowIdReused);
+            localId,
+            versions,
+            anyPre,
+            anyDel,
+            rowIdReused);
     }
 
     private static bool RowIdentityRegressed(ContentRun previous, ContentRun next)

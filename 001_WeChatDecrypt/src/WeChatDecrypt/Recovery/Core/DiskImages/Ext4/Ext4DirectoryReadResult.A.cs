@@ -27,7 +27,7 @@ public sealed class Ext4DirectoryReadResult {
         ParentInodeNumber = result.GetParentInodeNumber();
         // This comes through GetPayload, which returns the read session. It therefore reports the
         // descriptor-level stage even when Status is Pending or Rejected and Entries is empty.
-        ExtentTreeReadResult = result.GetPayload().ExtentTreeResult();
+        ExtentTreeReadResult = result.GetPayload().ExtentTreeResult;
         Entries = result.GetEntries();
         Issues = result.GetIssues();
         Metrics = result.GetMetrics();

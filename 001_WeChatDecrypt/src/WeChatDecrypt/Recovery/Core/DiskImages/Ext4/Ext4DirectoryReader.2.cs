@@ -85,7 +85,7 @@ public static class Ext4DirectoryReader
             source,
             inodeNumber,
             Ext4FileType.Directory,
-            Ext4ReadContentPolicy.LogicalContents,
+            ExtentPayloadKind.LogicalContents,
             resolvedOptions.TreeOptions,
             cancellationToken);
         // When the extent mapping finished synchronously, its result is used directly and the
@@ -156,7 +156,7 @@ public static class Ext4DirectoryReader
         IRandomAccessImageSource source,
         InodeReadHandle payload,
         Ext4DirectoryReadOptions options,
-        Acquisition.DirectoryReadSession? pathOperation,
+        global::Acquisition.DirectoryReadSession? pathOperation,
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -168,8 +168,8 @@ public static class Ext4DirectoryReader
         // and still current for this source, read session and inode; any mismatch throws instead
         // of attaching evidence to the wrong directory.
         if (pathOperation is not null
-            && (pathOperation.ReadKind() != Ext4PathResult.Directory
-                || !ReferenceEquals(pathOperation.InodeContext(), payload)
+            && (pathOperation.ReadKind != Ext4PathResult.Directory
+                || !ReferenceEquals(pathOperation.InodeContext, payload)
                 || !pathOperation.IsCurrentFor(
                     source,
                     payload.GetReadSession(),
@@ -203,7 +203,7 @@ public static class Ext4DirectoryReader
 
         // The extent tree is known to have succeeded at this point, because TryValidateInode
         // returned false.
-        var extents = payload.GetReadSession().ExtentTreeResult();
+        var extents = payload.GetReadSession().ExtentTreeResult;
         var inode = payload.Inode;
         var volume = payload.Volume;
         // Indexed directories go to ReadIndexedAsync before the segment scan and the up-front
@@ -310,7 +310,7 @@ public static class Ext4DirectoryReader
 
         // For the root directory, the case-fold and hash-algorithm checks below are skipped.
         var isRoot = pathResult.GetValueOrDefault() == Ext4PathResult.Root;
-        var extents = payload.GetReadSession().ExtentTreeResult();
+        var extents = payload.GetReadSession().ExtentTreeResult;
         // An extent tree failure is returned with the tree's own status and no issue.
         if (extents.Status != Ext4MetadataReadStatus.Success)
         {
@@ -321,7 +321,7 @@ public static class Ext4DirectoryReader
         // A payload that is not Success becomes Pending with its single payload issue translated
         // by CreatePayloadIssue, which throws unless the session is Pending with exactly one
         // issue.
-        if (payload.GetReadSession().Status() != Ext4MetadataReadStatus.Success)
+        if (payload.GetReadSession().Status != Ext4MetadataReadStatus.Success)
         {
             metadataStatus = Ext4MetadataReadStatus.Pending;
             issue = CreatePayloadIssue(payload);
@@ -335,7 +335,7 @@ public static class Ext4DirectoryReader
         var hasher = volume.GetContext();
         // An indexed inode on a volume whose context reports no directory index is rejected, with
         // the issue pointing at the superblock's compat-feature field.
-        if (indexed && !hasher.HasDirIndex())
+        if (indexed && !hasher.HasDirIndex)
         {
             metadataStatus = Ext4MetadataReadStatus.Rejected;
             issue = new Ext4DirectoryIssue(
@@ -369,7 +369,7 @@ public static class Ext4DirectoryReader
         // Hash algorithm, for non-root indexed directories only: Unresolved leaves the read
         // Pending, and Conflicting below rejects it; both issues point at the superblock flags
         // field.
-        if (!isRoot && indexed && hasher.Algorithm() == DirectoryHashAlgorithm.Unresolved)
+        if (!isRoot && indexed && hasher.Algorithm == DirectoryHashSignedness.Unresolved)
         {
             metadataStatus = Ext4MetadataReadStatus.Pending;
             issue = new Ext4DirectoryIssue(
@@ -379,7 +379,7 @@ public static class Ext4DirectoryReader
                 checked(volume.SuperblockOffset + SuperblockFlagsOffset));
             return true;
         }
-        if (!isRoot && indexed && hasher.Algorithm() == DirectoryHashAlgorithm.Conflicting)
+        if (!isRoot && indexed && hasher.Algorithm == DirectoryHashSignedness.Conflicting)
         {
             metadataStatus = Ext4MetadataReadStatus.Rejected;
             issue = new Ext4DirectoryIssue(
@@ -428,7 +428,7 @@ public static class Ext4DirectoryReader
         CancellationToken cancellationToken,
         InodeReadHandle payload,
         Ext4DirectoryReadOptions options,
-        Acquisition.DirectoryReadSession? pathOperation)
+        global::Acquisition.DirectoryReadSession? pathOperation)
     {
         // The session's reader maps logical directory offsets to image bytes; if it is absent, the
         // method throws rather than reporting a directory issue.
@@ -441,13 +441,13 @@ public static class Ext4DirectoryReader
         BlockEvidence? evidence = null;
         // Loop progress comes from the scanner's counters; blockOffset is both the read position
         // and the offset recorded in budget issues.
-        while (scanner.BlocksRead() < inode.Size)
+        while (scanner.BlocksRead < inode.Size)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var blockOffset = scanner.BlocksRead();
+            var blockOffset = scanner.BlocksRead;
             // Budgets are checked before each read, so a stop returns the entries already
             // accepted, with status Pending and the offset of the block that was not read.
-            if (scanner.RecordCount() >= options.MaximumBlocks)
+            if (scanner.RecordCount >= options.MaximumBlocks)
             {
                 return Incomplete(
                     source,
@@ -464,7 +464,7 @@ public static class Ext4DirectoryReader
             // The remaining budget is computed by subtracting from MaximumBytes instead of adding
             // to the running total. For example, a budget of 10000 with 8192 used leaves 1808, so
             // a 4096-byte block stops the read.
-            if (volume.BlockSize > options.MaximumBytes - scanner.BytesRead())
+            if (volume.BlockSize > options.MaximumBytes - scanner.BytesRead)
             {
                 return Incomplete(
                     source,
@@ -492,7 +492,7 @@ public static class Ext4DirectoryReader
                 throw new EndOfStreamException("A directory block byte read ended before its exact length.");
             }
 
-            Acquisition.DirectoryScanResult block;
+            global::Acquisition.DirectoryScanResult block;
             // Only the first block of a path-resolution read is scanned in verified mode; its
             // evidence is kept for AttachEvidence after the loop, and all later blocks use the
             // plain scan.
@@ -563,7 +563,7 @@ public static class Ext4DirectoryReader
         CancellationToken cancellationToken,
         InodeReadHandle payload,
         Ext4DirectoryReadOptions options,
-        Acquisition.DirectoryReadSession? pathOperation)
+        global::Acquisition.DirectoryReadSession? pathOperation)
     {
         var blockReader = payload.GetReadSession().Reader ?? throw new InvalidOperationException(
             "A resolved directory payload must retain its prepared logical fragment map.");
@@ -594,14 +594,14 @@ public static class Ext4DirectoryReader
         var session = Ext4Directories.DirectoryReadSession.Create(payload, walker, blockSet, state);
         // Each node's binding from BeginRead is passed to the parser and then back to
         // CompleteRead, pairing the parse with that node.
-        foreach (var node in blockSet.Nodes())
+        foreach (var node in blockSet.Nodes)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var binding = session.BeginRead(node);
             // VisitBlockAsync overwrites blockBuffer, so each node must be parsed before the next
             // node is read.
             await VisitBlockAsync(node).ConfigureAwait(false);
-            var cursor = Acquisition.DirectoryReader.Instance().ReadDirectory(blockBuffer, binding);
+            var cursor = global::Acquisition.DirectoryReader.Instance.ReadDirectory(blockBuffer, binding);
             var issue = session.CompleteRead(binding, cursor);
             if (issue is not null)
             {
@@ -645,8 +645,8 @@ public static class Ext4DirectoryReader
                 source,
                 cancellationToken,
                 payload,
-                failure.Status(),
-                failure.Issue(),
+                failure.Status,
+                failure.Issue,
                 DirectoryReadResult2.BindHandle(failure));
         }
 
@@ -680,7 +680,7 @@ public static class Ext4DirectoryReader
                     }
                     break;
                 case Ext4InodeKind.Secondary:
-                    scanned = HtreeNodeParser.Instance().ReadNode(blockBuffer, visit);
+                    scanned = HtreeNodeParser.Instance.ReadNode(blockBuffer, visit);
                     break;
                 default:
                     throw new InvalidOperationException(
@@ -694,7 +694,7 @@ public static class Ext4DirectoryReader
                 return false;
             }
 
-            foreach (var child in scanned.Children())
+            foreach (var child in scanned.Children)
             {
                 var next = walker.RequestIndexedBlock(child);
                 if (next is null)
@@ -744,14 +744,14 @@ public static class Ext4DirectoryReader
     private static Ext4DirectoryIssue CreatePayloadIssue(InodeReadHandle payload)
     {
         var readSession = payload.GetReadSession();
-        if (readSession.Status() != Ext4MetadataReadStatus.Pending || readSession.Issues().Count != 1)
+        if (readSession.Status != Ext4MetadataReadStatus.Pending || readSession.Issues.Count != 1)
         {
             throw new ArgumentException(
                 "A pending directory payload must carry exactly one payload issue.",
                 nameof(payload));
         }
 
-        var payloadIssue = readSession.Issues()[0];
+        var payloadIssue = readSession.Issues[0];
         Ext4DirectoryIssueCode code;
         switch (payloadIssue.Code)
         {

@@ -62,7 +62,7 @@ public sealed record Ext4ExtentTreeReadResult(
     Ext4ExtentTreeReadMetrics Metrics);
 
 /// <summary>The partition offset of the ext4 volume, and its length when known.</summary>
-public sealed record Ext4ProbeOptions(long PartitionOffset, long? PartitionLength = null);
+public sealed record Ext4ProbeOptions(long PartitionOffset = 0, long? PartitionLength = null);
 
 /// <summary>One superblock problem, at an image offset, with the flags or value that raised it.</summary>
-public sealed record Ext4ProbeIssue(Ext4IssueCode Code, long Offset, ulong? Value);
+public sealed record Ext4ProbeIssue(Ext4IssueCode Code, long? Offset, ulong? Value);

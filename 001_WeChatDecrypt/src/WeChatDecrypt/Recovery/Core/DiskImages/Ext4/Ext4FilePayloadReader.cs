@@ -1,6 +1,6 @@
 /*
  * Opens an inode from an ext4 image as a regular file and wraps the outcome in a result object.
- * OpenAsync hands the work to Acquisition.ContentReader in lazy mode and asks only for a regular
+ * OpenAsync hands the work to global::Acquisition.ExtentFileReader in lazy mode and asks only for a regular
  * file. CreateResult builds a content view only when a reader came back, and the result
  * constructor then checks that status, extents, content and issues agree. Reads through the view
  * go straight to the captured reader, so file bytes are fetched only when asked for.
@@ -28,29 +28,29 @@ public sealed class Ext4FilePayloadOpenResult
     /// extents, with no issues. Pending must have no content, no reader and exactly one issue. Any
     /// other shape throws.
     /// </summary>
-    internal Ext4FilePayloadOpenResult(Acquisition.OpenState metadata, Ext4FileContentView? content)
+    internal Ext4FilePayloadOpenResult(global::Acquisition.FileReadOutcome metadata, Ext4FileContentView? content)
     {
         ArgumentNullException.ThrowIfNull(metadata);
         // Enum.IsDefined rejects status values cast from integers outside the enum.
-        if (!Enum.IsDefined(metadata.Status()))
+        if (!Enum.IsDefined(metadata.Status))
         {
             throw new ArgumentOutOfRangeException(nameof(metadata));
         }
 
-        Ext4ExtentTreeReadResult extents = metadata.ExtentTreeResult();
+        Ext4ExtentTreeReadResult extents = metadata.ExtentTreeResult;
         // Issues are copied and validated before the shape checks, so each count below refers to
         // the checked, fixed list.
-        IReadOnlyList<Ext4FilePayloadIssue> issues = CopyIssues(metadata.Issues());
+        IReadOnlyList<Ext4FilePayloadIssue> issues = CopyIssues(metadata.Issues);
         if (extents.Status != Ext4MetadataReadStatus.Success)
         {
             // For example, extents that report a failure while the metadata reports Pending breaks
             // the first test and throws.
-            if (metadata.Status() != extents.Status || content is not null || issues.Count != 0)
+            if (metadata.Status != extents.Status || content is not null || issues.Count != 0)
             {
                 throw new ArgumentException("A non-successful payload status cannot carry additional content or issue data.", nameof(metadata));
             }
         }
-        else if (metadata.Status() == Ext4MetadataReadStatus.Success)
+        else if (metadata.Status == Ext4MetadataReadStatus.Success)
         {
             Ext4InodeRecord inode = extents.InodeReadResult.Inode
                 ?? throw new ArgumentException("A successful payload result must contain a validated inode.", nameof(metadata));
@@ -68,7 +68,7 @@ public sealed class Ext4FilePayloadOpenResult
                 throw new ArgumentException("A successful payload result must expose exactly the validated extents and metadata closure.", nameof(content));
             }
         }
-        else if (metadata.Status() == Ext4MetadataReadStatus.Pending)
+        else if (metadata.Status == Ext4MetadataReadStatus.Pending)
         {
             if (content is not null || metadata.Reader is not null || issues.Count != 1)
             {
@@ -82,7 +82,7 @@ public sealed class Ext4FilePayloadOpenResult
             throw new ArgumentException("Only open and pending statuses may accompany payload metadata issues.", nameof(metadata));
         }
 
-        Status = metadata.Status();
+        Status = metadata.Status;
         ExtentTreeReadResult = extents;
         Content = content;
         Issues = issues;
@@ -140,13 +140,13 @@ public sealed class Ext4FilePayloadOpenResult
 /// </summary>
 public sealed class Ext4FileContentView
 {
-    private readonly Acquisition.ContentReader _content;
+    private readonly global::Acquisition.ExtentFileReader _content;
 
     /// <summary>
     /// Inode number, size and read result are read once here, and the properties never ask the
     /// reader again.
     /// </summary>
-    internal Ext4FileContentView(Acquisition.ContentReader content)
+    internal Ext4FileContentView(global::Acquisition.ExtentFileReader content)
     {
         ArgumentNullException.ThrowIfNull(content);
         _content = content;
@@ -173,7 +173,7 @@ public sealed class Ext4FileContentView
     /// <summary>
     /// Exposed only so the result constructor can check the reader's identity.
     /// </summary>
-    internal Acquisition.ContentReader GetReader() => _content;
+    internal global::Acquisition.ExtentFileReader GetReader() => _content;
 
     /// <summary>
     /// Reads from an exact file offset through the captured trusted source and validated extents.
@@ -202,11 +202,11 @@ public static class Ext4FilePayloadReader
     {
         // Asking for RegularFile makes the acquisition layer report other inode types as a typed
         // status instead of content.
-        ValueTask<Acquisition.OpenState> pending = Acquisition.ContentReader.OpenAsync(
+        ValueTask<global::Acquisition.FileReadOutcome> pending = global::Acquisition.ExtentFileReader.OpenAsync(
             source,
             inodeNumber,
             Ext4FileType.RegularFile,
-            Acquisition.ReadMode.Lazy,
+            ExtentPayloadKind.Lazy,
             options,
             cancellationToken);
         // A ValueTask may be consumed only once, and each branch consumes it exactly once. The
@@ -216,10 +216,10 @@ public static class Ext4FilePayloadReader
             : OpenPendingAsync(pending);
     }
 
-    private static async ValueTask<Ext4FilePayloadOpenResult> OpenPendingAsync(ValueTask<Acquisition.OpenState> pending)
+    private static async ValueTask<Ext4FilePayloadOpenResult> OpenPendingAsync(ValueTask<global::Acquisition.FileReadOutcome> pending)
         => CreateResult(await pending.ConfigureAwait(false));
 
-    private static Ext4FilePayloadOpenResult CreateResult(Acquisition.OpenState metadata)
+    private static Ext4FilePayloadOpenResult CreateResult(global::Acquisition.FileReadOutcome metadata)
     {
         // A missing reader yields null content, which is what the constructor requires for pending
         // and failed results.

@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 using Acquisition;
 using App.NtfsStreams;
 using WeChatDecrypt.Recovery.Core;
-using WeChatDecrypt.Recovery.Core.DiskImages.Partitioning;
+using global::Acquisition;
 
 /// <summary>Positions one inode entry without interpreting regular content.</summary>
 public static class Ext4InodeReader {
@@ -97,8 +97,8 @@ public static class Ext4InodeReader {
               new Ext4MetadataIssue(
                   probeCode,
                   ProbeOffset(probe, probeOptions.PartitionOffset),
-                  groupNumber: GroupNumber(probe.Volume, inodeNumber),
-                  inodeNumber: inodeNumber)));
+                  GroupNumber: GroupNumber(probe.Volume, inodeNumber),
+                  InodeNumber: inodeNumber)));
     }
 
     Ext4VolumeDescriptor volume = probe.Volume;
@@ -130,8 +130,8 @@ public static class Ext4InodeReader {
               new Ext4MetadataIssue(
                   Ext4MetadataIssueCode.UnsupportedCreatorOperatingSystem,
                   checked(volume.SuperblockOffset + 72L),
-                  groupNumber: groupNumber,
-                  inodeNumber: inodeNumber)));
+                  GroupNumber: groupNumber,
+                  InodeNumber: inodeNumber)));
     }
 
     // From here on, reads are partition-relative through this reader, and every result passes
@@ -218,8 +218,8 @@ public static class Ext4InodeReader {
           new Ext4MetadataIssue(
               Ext4MetadataIssueCode.TruncatedMetadata,
               checked(inodeOffset + bytesRead),
-              groupNumber: groupNumber,
-              inodeNumber: inodeNumber)));
+              GroupNumber: groupNumber,
+              InodeNumber: inodeNumber)));
     }
 
     // The extra size at 128 exists only when the inode is larger than 128 bytes. It must be a
@@ -533,8 +533,8 @@ public static class Ext4InodeReader {
       uint inode) => new(
       code,
       checked(offset + relativeOffset),
-      groupNumber: group,
-      inodeNumber: inode);
+      GroupNumber: group,
+      InodeNumber: inode);
 
   /// <summary>
   /// The top four mode bits select the type; unlisted values map to Unknown.

@@ -117,7 +117,7 @@ public sealed partial class Ext4PathResolveResult
         // The input bytes are parsed again rather than taking the components on trust, so the
         // component list is tied to what the path actually says.
         var parse = Ext4PathParser.Parse(inputBytes);
-        if (parse.ResultKind() == PathParseStatus.Rejected)
+        if (parse.ResultKind == PathParseStatus.Rejected)
         {
             ValidateRejectedParse(
                 parse,
@@ -915,7 +915,7 @@ public sealed partial class Ext4PathResolveResult
             authenticatedPrefixLength == 0 &&
             lastAuthenticatedInodeNumber is null &&
             issues.Count == 1 &&
-            issues[0].Code == parse.Issue() &&
+            issues[0].Code == parse.Issue &&
             diagnostics.Count == 0 &&
             metrics.ComponentsDeclared == 0 &&
             metrics.ComponentsProcessed == 0 &&
@@ -932,17 +932,17 @@ public sealed partial class Ext4PathResolveResult
     {
         // A trailing slash in the input is what sets requiresDirectory. The component count must
         // equal the parser's count, so the indexed loop below stays within both lists.
-        Ext4PathComponentResult.Require(requiresDirectory == parse.HasTrailingSlash() &&
-            components.Count == parse.Components().Count,
+        Ext4PathComponentResult.Require(requiresDirectory == parse.HasTrailingSlash &&
+            components.Count == parse.Components.Count,
             nameof(requiresDirectory));
-        for (var index = 0; index < parse.Components().Count; index++)
+        for (var index = 0; index < parse.Components.Count; index++)
         {
-            var parsed = parse.Components()[index];
+            var parsed = parse.Components[index];
             var component = components[index];
             Ext4PathComponentResult.Require(component.Index == parsed.Index() &&
-                component.InputByteOffset == parsed.Offset() &&
-                component.Kind == parsed.Kind() &&
-                component.NameBytes.SequenceEqual(parsed.Bytes()),
+                component.InputByteOffset == parsed.Offset &&
+                component.Kind == parsed.Kind &&
+                component.NameBytes.SequenceEqual(parsed.Bytes),
                 nameof(components));
         }
 

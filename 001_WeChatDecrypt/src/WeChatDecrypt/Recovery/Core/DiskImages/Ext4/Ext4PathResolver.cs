@@ -459,7 +459,7 @@ public static class Ext4PathResolver
                     parentDirectory,
                     TestsIndexFlag(parentLineage.Inode),
                     TestsCasefoldFlag(parentLineage.Inode),
-                    parentScan.Metrics.IntegrityLevel,
+                    parentScan.Metrics().IntegrityLevel,
                     parentDirectory.IntegrityLevel);
                 pathBudget.CountComponent();
 
@@ -606,7 +606,7 @@ public static class Ext4PathResolver
                     null,
                     TestsIndexFlag(parentDirectory),
                     TestsCasefoldFlag(parentDirectory),
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     null);
                 pathBudget.CountComponent();
                 return Complete(
@@ -642,7 +642,7 @@ public static class Ext4PathResolver
                     component,
                     parentDirectory,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     Ext4PathComponentState.ChildInodeRejected);
                 pathBudget.CountComponent();
                 return Complete(
@@ -673,7 +673,7 @@ public static class Ext4PathResolver
                     component,
                     parentDirectory,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     Ext4PathComponentState.ChildInodeRejected);
                 pathBudget.CountComponent();
                 return Complete(
@@ -704,7 +704,7 @@ public static class Ext4PathResolver
                     component,
                     parentDirectory,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     Ext4PathComponentState.ChildInodePending);
                 pathBudget.CountComponent();
                 return Complete(
@@ -749,7 +749,7 @@ public static class Ext4PathResolver
                     component,
                     parentDirectory,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     childPendingState);
                 pathBudget.CountComponent();
                 return Complete(
@@ -789,7 +789,7 @@ public static class Ext4PathResolver
                     component,
                     parentDirectory,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     Ext4PathComponentState.ChildInodeRejected);
                 pathBudget.CountComponent();
                 return Complete(
@@ -818,7 +818,7 @@ public static class Ext4PathResolver
                     component,
                     parentDirectory,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     Ext4PathComponentState.ChildInodeRejected);
                 pathBudget.CountComponent();
                 return Complete(
@@ -849,7 +849,7 @@ public static class Ext4PathResolver
                     component,
                     parentDirectory,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     Ext4PathComponentState.ChildInodeRejected);
                 pathBudget.CountComponent();
                 return Complete(
@@ -897,7 +897,7 @@ public static class Ext4PathResolver
                     component,
                     childParent,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     childInode,
                     Ext4PathComponentState.IntermediateNotDirectory);
                 pathBudget.CountComponent();
@@ -930,7 +930,7 @@ public static class Ext4PathResolver
                     component,
                     childParent,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     childInode,
                     Ext4PathComponentState.InlineDirectoryPending);
                 pathBudget.CountComponent();
@@ -962,7 +962,7 @@ public static class Ext4PathResolver
                     component,
                     childParent,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     childInode,
                     Ext4PathComponentState.Resolved);
                 pathBudget.CountComponent();
@@ -978,7 +978,7 @@ public static class Ext4PathResolver
                     component,
                     childParent,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     childInode,
                     Ext4PathComponentState.TrailingSlashRequiresDirectory);
                 pathBudget.CountComponent();
@@ -1022,7 +1022,7 @@ public static class Ext4PathResolver
                         component,
                         childParent,
                         candidate,
-                        directory.Metrics.IntegrityLevel,
+                        directory.Metrics().IntegrityLevel,
                         childInode,
                         Ext4PathComponentState.Resolved);
                     pathBudget.CountComponent();
@@ -1055,7 +1055,7 @@ public static class Ext4PathResolver
                     component,
                     childParent,
                     candidate,
-                    directory.Metrics.IntegrityLevel,
+                    directory.Metrics().IntegrityLevel,
                     childInode,
                     symlinkState);
                 pathBudget.CountComponent();
@@ -1087,7 +1087,7 @@ public static class Ext4PathResolver
                 component,
                 childParent,
                 candidate,
-                directory.Metrics.IntegrityLevel,
+                directory.Metrics().IntegrityLevel,
                 childInode,
                 Ext4PathComponentState.Resolved);
             pathBudget.CountComponent();
@@ -1295,7 +1295,7 @@ public static class Ext4PathResolver
         int componentIndex,
         uint inodeNumber)
     {
-        Ext4DirectoryIssue? duplicate = directory.Issues.FirstOrDefault(
+        Ext4DirectoryIssue? duplicate = directory.Issues().FirstOrDefault(
             static issue => issue.Code == Ext4DirectoryIssueCode.DuplicateDirectoryName);
         // A duplicate name rejects the directory whatever the read's own status was, so an
         // ambiguous lookup fails closed rather than picking one of the entries.
@@ -1318,7 +1318,7 @@ public static class Ext4PathResolver
                     Array.Empty<Ext4FilePayloadIssue>()));
         }
 
-        Ext4DirectoryIssue? budgetIssue = directory.Issues.FirstOrDefault(
+        Ext4DirectoryIssue? budgetIssue = directory.Issues().FirstOrDefault(
             static issue => IsDirectoryBudgetIssue(issue.Code));
         if (budgetIssue is not null)
         {
@@ -1352,7 +1352,7 @@ public static class Ext4PathResolver
 
         // Extent budget issues live on the extent map, which may be absent; a null map simply
         // skips this case.
-        Ext4ExtentMapIssue? extentBudgetIssue = directory.ExtentTreeResult.ExtentMap?.Issues.FirstOrDefault(
+        Ext4ExtentMapIssue? extentBudgetIssue = directory.ExtentTreeResult().ExtentMap?.Issues.FirstOrDefault(
             static issue => issue.Code is Ext4ExtentMapIssueCode.ExtentBudgetExceeded or
                 Ext4ExtentMapIssueCode.ExternalNodeBudgetExceeded);
         if (extentBudgetIssue is not null)
@@ -1382,11 +1382,11 @@ public static class Ext4PathResolver
         // Fallback: issues from the inode read, the directory parse, the extent map and the block
         // group's payload are all gathered. The source offset comes from FirstIssueOffset, and the
         // file offset from the first directory issue that has one.
-        Ext4MetadataIssue[] inodeIssues = directory.ExtentTreeResult.InodeReadResult.Issues.ToArray();
-        Ext4DirectoryIssue[] directoryIssues = directory.Issues.ToArray();
+        Ext4MetadataIssue[] inodeIssues = directory.ExtentTreeResult().InodeReadResult.Issues.ToArray();
+        Ext4DirectoryIssue[] directoryIssues = directory.Issues().ToArray();
         Ext4ExtentMapIssue[] extentIssues =
-            directory.ExtentTreeResult.ExtentMap?.Issues.ToArray() ?? Array.Empty<Ext4ExtentMapIssue>();
-        Ext4FilePayloadIssue[] payloadIssues = directory.Volume.BlockGroup.PayloadIssues.ToArray();
+            directory.ExtentTreeResult().ExtentMap?.Issues.ToArray() ?? Array.Empty<Ext4ExtentMapIssue>();
+        Ext4FilePayloadIssue[] payloadIssues = directory.Volume().BlockGroup.PayloadIssues.ToArray();
         long? sourceOffset = FirstIssueOffset(inodeIssues, directoryIssues, extentIssues, payloadIssues);
         ulong? fileOffset = directoryIssues.FirstOrDefault(
             static issue => issue.LogicalOffset is not null)?.LogicalOffset;
@@ -1426,8 +1426,8 @@ public static class Ext4PathResolver
             throw new InvalidOperationException("An external extent budget issue requires extent tree options.");
         // The block size comes from the inode context's descriptor, falling back to the descriptor
         // on the extent tree's inode read. It throws if neither exists.
-        int blockSize = (directory.Volume.InodeContext.Descriptor ??
-            directory.ExtentTreeResult.InodeReadResult.Volume ??
+        int blockSize = (directory.Volume().InodeContext.Descriptor ??
+            directory.ExtentTreeResult().InodeReadResult.Volume ??
             throw new InvalidOperationException("An external extent budget issue requires a volume descriptor.")).BlockSize;
         long nodesWithinByteBudget = treeOptions.MaximumExternalBytes / blockSize;
         return treeOptions.MaximumExternalNodes > nodesWithinByteBudget
@@ -1450,7 +1450,7 @@ public static class Ext4PathResolver
     /// </summary>
     private static long EntrySourceOffset(DirectoryReadResult directory, Ext4DirectoryEntry entry)
     {
-        Ext4ExtentMapResult extentMap = directory.ExtentTreeResult.ExtentMap ??
+        Ext4ExtentMapResult extentMap = directory.ExtentTreeResult().ExtentMap ??
             throw new InvalidOperationException("A successful directory read returned no extent map.");
         Ext4ExtentSegment segment = ExtentSegmentLookup.FindSegment(extentMap.Segments, entry.LogicalOffset) ??
             throw new InvalidOperationException("A selected directory entry lies outside every extent segment.");

@@ -355,32 +355,26 @@ public enum Ext4RecoveryMode
     Recovering,
 }
 
-public enum Ext4ReadContentPolicy
-{
-    LogicalContents,
-}
-
 public enum Ext4InodeReadStatus
 {
     Success,
 }
 
+/// <summary>What a file's extents are opened as; the payload is read lazily in every case.</summary>
 public enum ExtentPayloadKind
 {
     Directory2,
     SymbolicLink,
-}
-
-public enum DirectoryHashAlgorithm
-{
-    Unresolved,
-    Conflicting,
+    LogicalContents,
+    Lazy,
 }
 
 public enum DirectoryHashSignedness
 {
+    Unresolved,
     Signed,
     Unsigned,
+    Conflicting,
 }
 
 public enum Ext4DirectoryReadKind

@@ -899,25 +899,25 @@ public static class ExFatDeletedMediaScanner
                 foreach (var image in carvedImages)
                 {
                     // Dropped when a recovered or earlier carved item had the same SHA-256.
-                    if (!seenHashes.Add(image.GetArtifactSha256()))
+                    if (!seenHashes.Add(image.ArtifactSha256))
                     {
                         continue;
                     }
 
-                    var extension = CarvingHelpers.GetFileExtension(image.GetFormat());
-                    var itemPath = $"exfat-carved-0x{image.GetOffset():x}";
+                    var extension = CarvingHelpers.GetFileExtension(image.Format);
+                    var itemPath = $"exfat-carved-0x{image.Offset:x}";
                     var item = new FatMediaItem(
                         itemPath,
-                        $"ExFAT 未分配区文件 0x{image.GetOffset():x}.{extension}",
+                        $"ExFAT 未分配区文件 0x{image.Offset:x}.{extension}",
                         extension,
-                        image.GetLength(),
-                        image.GetArtifactSha256(),
+                        image.Length,
+                        image.ArtifactSha256,
                         FatMediaSourceKind.Carved,
                         true);
 
                     locations.Add(new FatMediaLocation(
                         item,
-                        new[] { new FatPhysicalSegment(image.GetOffset(), image.GetLength()) }));
+                        new[] { new FatPhysicalSegment(image.Offset, image.Length) }));
                 }
             }
             finally

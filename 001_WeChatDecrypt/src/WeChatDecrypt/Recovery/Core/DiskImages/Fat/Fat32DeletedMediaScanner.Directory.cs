@@ -81,6 +81,32 @@ public static partial class Fat32DeletedMediaScanner
         return text;
     }
 
+    // A deleted alias lost its first byte, so the long name is compared with it from the second
+    // character on: the base up to any "~N" tail, then the extension's first three characters.
+    // Characters an alias cannot hold become '_' in it and match anything.
+    private static bool ShortNameMatchesLongName(string longName, ReadOnlySpan<byte> shortEntry)
+    {
+        int dot = longName.LastIndexOf('.');
+        string stem = (dot > 0 ? longName.Substring(0, dot) : longName).Replace(" ", string.Empty).Replace(".", string.Empty).ToUpperInvariant();
+        string extension = (dot > 0 ? longName.Substring(dot + 1) : string.Empty).Replace(" ", string.Empty).ToUpperInvariant();
+        string aliasBase = Encoding.ASCII.GetString(shortEntry.Slice(0, 8)).TrimEnd();
+        string aliasExtension = Encoding.ASCII.GetString(shortEntry.Slice(8, 3)).TrimEnd();
+        int tilde = aliasBase.IndexOf('~');
+        string comparable = tilde >= 0 ? aliasBase.Substring(0, tilde) : aliasBase;
+        if (comparable.Length > stem.Length || aliasExtension.Length != Math.Min(3, extension.Length)) return false;
+        for (int index = 1; index < comparable.Length; index++)
+        {
+            if (comparable[index] != '_' && comparable[index] != stem[index]) return false;
+        }
+
+        for (int index = 0; index < aliasExtension.Length; index++)
+        {
+            if (aliasExtension[index] != '_' && aliasExtension[index] != extension[index]) return false;
+        }
+
+        return true;
+    }
+
     // Recompute the checksum for every plausible overwritten first byte of a
     // deleted 8.3 alias.
     private static bool IsValidDeletedShortNameChecksum(ReadOnlySpan<byte> shortEntry, byte checksum)

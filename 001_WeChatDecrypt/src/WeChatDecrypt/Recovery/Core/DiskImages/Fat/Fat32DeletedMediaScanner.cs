@@ -434,10 +434,10 @@ public static partial class Fat32DeletedMediaScanner
                 canContinue = false;
             foreach (MediaCarver.CarvedMedia media in carved)
             {
-                if (!seenHashes.Add(media.GetArtifactSha256())) continue;
-                string extension = CarvingHelpers.GetFileExtension(media.GetFormat());
-                FatMediaItem item = new($"recovered:carved:{media.GetOffset()}", $"recovered-carved/0x{media.GetOffset():x}.{extension}", extension, media.GetLength(), media.GetArtifactSha256(), FatMediaSourceKind.Carved, true);
-                matches.Add(new FatMediaLocation(item, new[] { new FatPhysicalSegment(media.GetOffset(), media.GetLength()) }));
+                if (!seenHashes.Add(media.ArtifactSha256)) continue;
+                string extension = CarvingHelpers.GetFileExtension(media.Format);
+                FatMediaItem item = new($"recovered:carved:{media.Offset}", $"recovered-carved/0x{media.Offset:x}.{extension}", extension, media.Length, media.ArtifactSha256, FatMediaSourceKind.Carved, true);
+                matches.Add(new FatMediaLocation(item, new[] { new FatPhysicalSegment(media.Offset, media.Length) }));
             }
         }
 

@@ -75,3 +75,6 @@ public enum NtfsMetadataRecordStatus
     Pending,
     Unreadable,
 }
+
+/// <summary>A run of free clusters in the volume bitmap.</summary>
+public readonly record struct NtfsFreeExtent(long StartLcn, long ClusterCount);
