@@ -11,6 +11,8 @@ using App.NtfsStreams;
 using Ext4Directories;
 using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
 
+using DirectoryReader = Ext4Directories.DirectoryReader;
+
 namespace Ext4Storage;
 
 /// <summary>

@@ -150,7 +150,7 @@ public partial class MainViewModel : ViewModelBase
                   && !IsBusy
                   && !IsIosPhoneDataLoading);
         ExportIosSmsCsvCommand = new AsyncRelayCommand(
-            ExportSmsCsvAsync,
+            IosPhoneDataExportSmsAsync,
             () => SelectedIosPhoneDataDomain == IosPhoneDataDomain.Sms
                   && SelectedAccount is { IsIosBackupAccount: true }
                   && !IsBusy
@@ -188,7 +188,7 @@ public partial class MainViewModel : ViewModelBase
         // Deleted-photo export needs both the Photos domain and the deleted-only filter. This
         // keeps it unavailable while the full photo list is on screen.
         ExportIosDeletedPhotosCommand = new AsyncRelayCommand(
-            ExportDeletedPhotosAsync,
+            IosPhoneDataExportPhotosAsync,
             () => SelectedIosPhoneDataDomain == IosPhoneDataDomain.Photos
                   && ShowOnlyDeletedIosPhotos
                   && SelectedAccount is { IsIosBackupAccount: true }
@@ -200,7 +200,7 @@ public partial class MainViewModel : ViewModelBase
             () => SelectedIosPhoneDataDomain == IosPhoneDataDomain.Photos
                   && !IsIosPhoneDataLoading
                   && iosPhotoVisibleCount < iosPhotoCatalogCards.Count);
-        PickIosBackupRootCommand = new AsyncRelayCommand(PickBackupRootAsync);
+        PickIosBackupRootCommand = new AsyncRelayCommand(PickIosBackupRootAsync);
     }
 
     private void SelectIosPhoneDataDomain(IosPhoneDataDomain domain)

@@ -1,0 +1,544 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using WeChatDecrypt.Desktop.Models;
+using WeChatDecrypt.Desktop.Services;
+using WeChatDecrypt.Desktop.Services.Interfaces;
+using WeChatDecrypt.Desktop.Views;
+using WeChatDecrypt.Recovery.Core.Models;
+
+namespace WeChatDecrypt.Desktop.ViewModels;
+
+/// <summary>
+/// The core piece of the main view model: construction, the services it holds, the shared state
+/// that the other pieces read and write, the shell's entry points and the session paging.
+/// </summary>
+public partial class MainViewModel : ViewModelBase
+{
+    private const int SessionPageSize = 50;
+
+    private readonly LicenseService licenseService;
+    private readonly AuthClient authClient;
+    private readonly DeliveryGate deliveryGate;
+    private readonly Dispatcher _dispatcher;
+    private readonly SemaphoreSlim operationGate = new(1, 1);
+    private readonly List<ICommand> trackedCommands = new();
+    private readonly string preferencesFilePath = Path.Combine(global::Records.DataPaths.GetDataDirectory(), "preferences.json");
+
+    private ISessionMonitorService? sessionMonitor;
+    private IOfflineDataStore? offlineDataStore;
+    private string? offlineStorePath;
+    private LogicalAccountReadStore? logicalReadStore;
+    private IUnifiedSearchStore? searchStore;
+
+    private WeChatAccountInfo? selectedAccount;
+    private WeChatAccountInfo? loadedAccount;
+    private WeChatAccountInfo? preferredAccount;
+    private AccountSourceChoice? selectedAccountSource;
+    private readonly ObservableCollection<WeChatAccountInfo> visibleAccountsStore = new();
+    private readonly Dictionary<string, string> accountNamesById = new(StringComparer.OrdinalIgnoreCase);
+    private int accountVersion;
+    private int accountGeneration;
+    private int accountSourceSwitchVersion;
+    private bool accountSwitchBusy;
+    private Task accountSwitchTask = Task.CompletedTask;
+    private bool focusOnlyCurrentAccount;
+    private bool isMergeReviewOpen;
+
+    private ObservableCollection<SessionInfo> allSessions = new();
+    private IReadOnlyList<SessionInfo> allSessions2 = Array.Empty<SessionInfo>();
+    private SessionInfo? selectedSession;
+    private SessionInfo? anchorSession;
+    private int currentPage = 1;
+    private int sessionLoadOffset;
+    private string sessionPageInput = "1";
+    private string messageHeader = string.Empty;
+    private bool isLoadingSessions;
+    private bool isSessionLoadSuppressed;
+    private bool isMessagesLoading;
+    private bool isSearchSourced;
+    private bool _isRefreshSuppressedAfterDeletion;
+    private long? _loadedBeforeMessageCursor;
+    private long? _loadedAfterMessageCursor;
+    private bool _hasMoreAfterMessages;
+    private DateTime? appliedChatDateStart;
+    private DateTime? appliedChatDateEnd;
+    private string? logicalCursor;
+    private int logicalPageIndex;
+    private long logicalTotalCount;
+
+    private CancellationTokenSource? importCancelSource;
+    private CancellationTokenSource? extractionCancelSource;
+    private CancellationTokenSource? oneClickCancelSource;
+    private CancellationTokenSource? recoveryCancellation;
+    private CancellationTokenSource? refreshCancellation;
+    private CancellationTokenSource? loadCancellation;
+    private CancellationTokenSource? operationCancellation;
+    private CancellationTokenSource? backgroundTaskCancellation;
+    private CancellationTokenSource? whisperDownloadCancellation;
+    private Task oneClickRecoveryTask = Task.CompletedTask;
+    private bool exportInProgress;
+
+    private string statusMessage = string.Empty;
+    private string diagnosticLog = string.Empty;
+    private bool showDiagnosticLog;
+    private bool isBusy;
+    private bool isImporting;
+    private bool isExtractingKeys;
+    private bool isSwitchingAccount;
+    private bool isOneClickRecovering;
+    private bool isExportingSessions;
+    private bool hasOfflineData;
+    private long totalCachedMessageCount;
+    private long recoveredEvidenceTotalCount;
+    private int exportProgressPercent;
+    private string exportProgressText = string.Empty;
+    private bool isDownloadingWhisperModel;
+    private int whisperDownloadProgressPercent;
+    private string whisperDownloadStatusText = string.Empty;
+    private string searchText = string.Empty;
+    private string globalSearchQuery = string.Empty;
+    private string activeNavKey = string.Empty;
+    private string activeMessageTypeFilter = string.Empty;
+    private bool isDeletedFriendsClueVisible;
+    private bool isArchivedDeletedEvidenceOpen;
+    private string archiveCoverageText = string.Empty;
+
+    /// <summary>
+    /// App passes no monitor: watching the running PC client starts only when an account asks for it.
+    /// </summary>
+    public MainViewModel(ISessionMonitorService? sessionMonitor)
+    {
+        this.sessionMonitor = sessionMonitor;
+        _dispatcher = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
+        licenseService = LicenseService.CreateDefault();
+        licenseService.Load();
+        authClient = AuthClient.CreateDefault();
+        deliveryGate = new DeliveryGate(licenseService, authClient);
+        DeletedFriendsClue = new DeletedFriendsClueViewModel(deliveryGate);
+        OpenLicenseActivationCommand = new RelayCommand(OpenLicenseActivation);
+        ToggleUiModeCommand = new RelayCommand(() => ShowDiagnosticLog = !ShowDiagnosticLog);
+        CancelAndroidWechatBackupCommand = new RelayCommand(() => importCancelSource?.Cancel(), () => importCancelSource is not null);
+        InitializeCommands();
+        InitializeCommands2();
+        BindPagingCommands();
+        LoadAppPreferences();
+    }
+
+    /// <summary>Raised after an activation changes what the licence or membership grants.</summary>
+    public event EventHandler? MembershipChanged;
+
+    public DeletedFriendsClueViewModel DeletedFriendsClue { get; }
+
+    public ICommand OpenLicenseActivationCommand { get; }
+
+    public ICommand ToggleUiModeCommand { get; }
+
+    public ICommand CancelAndroidWechatBackupCommand { get; }
+
+    public ICommand SessionFirstPageCommand { get; private set; } = null!;
+    public ICommand SessionPrevPageCommand { get; private set; } = null!;
+    public ICommand SessionNextPageCommand { get; private set; } = null!;
+    public ICommand SessionLastPageCommand { get; private set; } = null!;
+    public ICommand SessionGotoPageCommand { get; private set; } = null!;
+
+    /// <summary>Asks the window to confirm an export; MainWindow sets it to its dialog.</summary>
+    public Func<ExportChatDialogViewModel, bool>? ExportDialogFilter { get; set; }
+
+    public ObservableCollection<WeChatAccountInfo> Accounts { get; } = new();
+
+    public ObservableCollection<WeChatAccountInfo> ImportedAccounts { get; } = new();
+
+    public ObservableCollection<SessionInfo> Sessions { get; } = new();
+
+    public ObservableCollection<MessageInfo> Messages { get; } = new();
+
+    public Dictionary<string, DatabaseKeyInfo> Keys { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    public WeChatAccountInfo? SelectedAccount
+    {
+        get => selectedAccount;
+        set
+        {
+            if (ReferenceEquals(selectedAccount, value))
+            {
+                return;
+            }
+
+            selectedAccount = value;
+            accountVersion++;
+            accountGeneration++;
+            OnPropertyChanged();
+            if (value is not null && !isSessionLoadSuppressed)
+            {
+                _ = LoadAccountDataAsync(value);
+            }
+        }
+    }
+
+    public SessionInfo? SelectedSession
+    {
+        get => selectedSession;
+        set => SetProperty(ref selectedSession, value);
+    }
+
+    public string StatusMessage
+    {
+        get => statusMessage;
+        set => SetProperty(ref statusMessage, value ?? string.Empty);
+    }
+
+    public string DiagnosticLog
+    {
+        get => diagnosticLog;
+        set
+        {
+            if (SetProperty(ref diagnosticLog, value ?? string.Empty))
+            {
+                OnPropertyChanged(nameof(DiagnosticLogText));
+            }
+        }
+    }
+
+    public string DiagnosticLogText => diagnosticLog;
+
+    public bool ShowDiagnosticLog
+    {
+        get => showDiagnosticLog;
+        set => SetProperty(ref showDiagnosticLog, value);
+    }
+
+    public bool IsBusy
+    {
+        get => isBusy;
+        set
+        {
+            if (SetProperty(ref isBusy, value))
+            {
+                RaiseCommandStateChanged();
+            }
+        }
+    }
+
+    public bool IsImporting { get => isImporting; set => SetProperty(ref isImporting, value); }
+    public bool IsExtractingKeys { get => isExtractingKeys; set => SetProperty(ref isExtractingKeys, value); }
+    public bool IsSwitchingAccount { get => isSwitchingAccount; set => SetProperty(ref isSwitchingAccount, value); }
+    public bool IsOneClickRecovering { get => isOneClickRecovering; set => SetProperty(ref isOneClickRecovering, value); }
+    public bool IsExportingSessions { get => isExportingSessions; set => SetProperty(ref isExportingSessions, value); }
+    public bool HasOfflineData { get => hasOfflineData; set => SetProperty(ref hasOfflineData, value); }
+    public long TotalCachedMessageCount { get => totalCachedMessageCount; set => SetProperty(ref totalCachedMessageCount, value); }
+    public long RecoveredEvidenceTotalCount { get => recoveredEvidenceTotalCount; set => SetProperty(ref recoveredEvidenceTotalCount, value); }
+    public int ExportProgressPercent { get => exportProgressPercent; set => SetProperty(ref exportProgressPercent, value); }
+    public string ExportProgressText { get => exportProgressText; set => SetProperty(ref exportProgressText, value ?? string.Empty); }
+    public bool IsDownloadingWhisperModel { get => isDownloadingWhisperModel; set => SetProperty(ref isDownloadingWhisperModel, value); }
+    public int WhisperDownloadProgressPercent { get => whisperDownloadProgressPercent; set => SetProperty(ref whisperDownloadProgressPercent, value); }
+    public string WhisperDownloadStatusText { get => whisperDownloadStatusText; set => SetProperty(ref whisperDownloadStatusText, value ?? string.Empty); }
+    public string SearchText { get => searchText; set => SetProperty(ref searchText, value ?? string.Empty); }
+    public string GlobalSearchQuery { get => globalSearchQuery; set => SetProperty(ref globalSearchQuery, value ?? string.Empty); }
+    public string ActiveNavKey { get => activeNavKey; set => SetProperty(ref activeNavKey, value ?? string.Empty); }
+    public string ActiveMessageTypeFilter { get => activeMessageTypeFilter; set => SetProperty(ref activeMessageTypeFilter, value ?? string.Empty); }
+    public bool IsDeletedFriendsClueVisible { get => isDeletedFriendsClueVisible; set => SetProperty(ref isDeletedFriendsClueVisible, value); }
+    public bool IsArchivedDeletedEvidenceOpen { get => isArchivedDeletedEvidenceOpen; set => SetProperty(ref isArchivedDeletedEvidenceOpen, value); }
+    public string ArchiveCoverageText { get => archiveCoverageText; set => SetProperty(ref archiveCoverageText, value ?? string.Empty); }
+
+    public bool IsLogicalView => logicalReadStore is not null;
+
+    public bool IsSearchMode => !string.IsNullOrWhiteSpace(GlobalSearchQuery);
+
+    public bool IsChatDateRangeActive => appliedChatDateStart.HasValue || appliedChatDateEnd.HasValue;
+
+    public bool CanSwitchAccount => !IsBusy && !IsImporting && !IsExtractingKeys && !IsOneClickRecovering && !exportInProgress;
+
+    public string OfflineDataPath => offlineStorePath ?? string.Empty;
+
+    public int SessionPageCount => Math.Max(1, (allSessions2.Count + SessionPageSize - 1) / SessionPageSize);
+
+    public int CurrentSessionPage => currentPage;
+
+    public string SessionPageInput
+    {
+        get => sessionPageInput;
+        set => SetProperty(ref sessionPageInput, value ?? string.Empty);
+    }
+
+    /// <summary>Opens the WeChat workspace: lists the accounts that the registries know and selects one.</summary>
+    public async Task<bool> EnterWeChatWorkspaceAsync()
+    {
+        try
+        {
+            await ReloadAccountsAsync();
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            StatusMessage = ex.Message;
+            return false;
+        }
+    }
+
+    public void EnterGeneralDataWorkspace()
+    {
+        IsDeletedFriendsClueVisible = false;
+        IsExtendedContentVisible = true;
+    }
+
+    public void EnterQqWorkspace()
+    {
+        var qqAccounts = QqAccountRegistry.LoadAccounts(QqAccountRegistry.DefaultRegistryFilePath);
+        foreach (var account in qqAccounts.Where(account => !Accounts.Any(existing => string.Equals(existing.DataIsolationKey, account.DataIsolationKey, StringComparison.OrdinalIgnoreCase))))
+        {
+            Accounts.Add(account);
+        }
+
+        SelectedAccount = qqAccounts.FirstOrDefault() ?? SelectedAccount;
+    }
+
+    public void RefreshLicensePresentation()
+    {
+        OnPropertyChanged(nameof(LicenseStatusText));
+        OnPropertyChanged(nameof(IsLicenseActive));
+        OnPropertyChanged(nameof(IsPreviewRestricted));
+        OnPropertyChanged(nameof(IsAuthLoggedIn));
+        OnPropertyChanged(nameof(HasFullMembership));
+        DeletedFriendsClue.RefreshMembershipPresentation();
+    }
+
+    public void CancelOneClickRecovery()
+    {
+        oneClickCancelSource?.Cancel();
+        recoveryCancellation?.Cancel();
+    }
+
+    /// <summary>Selects the session of the given user, loading it into the visible page when it is not there.</summary>
+    public void NavigateToSession(string username)
+    {
+        var session = allSessions.FirstOrDefault(candidate => string.Equals(candidate.Username, username, StringComparison.OrdinalIgnoreCase));
+        if (session is null)
+        {
+            StatusMessage = username;
+            return;
+        }
+
+        IsDeletedFriendsClueVisible = false;
+        anchorSession = session;
+        if (!Sessions.Contains(session))
+        {
+            Sessions.Insert(0, session);
+        }
+
+        SelectedSession = session;
+    }
+
+    private void OpenLicenseActivation()
+    {
+        var window = new LicenseActivationWindow(LicenseMachineHash)
+        {
+            Owner = Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive)
+        };
+        if (window.ShowDialog() != true)
+        {
+            return;
+        }
+
+        var result = licenseService.Activate(window.EnteredCode);
+        StatusMessage = result.Message;
+        RefreshLicensePresentation();
+        if (result.Succeeded)
+        {
+            MembershipChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    private async Task ReloadAccountsAsync()
+    {
+        var accounts = await Task.Run(() => LoadAccounts()
+            .Concat(LoadIosBackupAccounts())
+            .Concat(AndroidAcquisitionAccountRegistry.Load(AndroidAcquisitionAccountRegistry.DefaultRegistryFilePath)
+                .Select(AndroidAcquisitionAccountRegistry.CreateAccountInfo))
+            .ToList());
+        var previous = SelectedAccount;
+        Accounts.Clear();
+        foreach (var account in accounts)
+        {
+            Accounts.Add(account);
+        }
+
+        UpdateAccountListState();
+        SelectedAccount = accounts.FirstOrDefault(account => previous is not null
+                              && string.Equals(account.DataIsolationKey, previous.DataIsolationKey, StringComparison.OrdinalIgnoreCase))
+                          ?? accounts.FirstOrDefault();
+    }
+
+    // ---- text and diagnostics ----
+
+    /// <summary>Text of a message key, with its arguments.</summary>
+    private static string t(string key, params object?[] args)
+    {
+        var format = Localization.UiStrings.Get(key);
+        return args.Length == 0 ? format : string.Format(CultureInfo.CurrentCulture, format, args);
+    }
+
+    private void AppendDiagnostic(string line)
+    {
+        DiagnosticLog += $"[{DateTime.Now:HH:mm:ss}] {line}{Environment.NewLine}";
+    }
+
+    private void E(string line) => AppendDiagnostic(line);
+
+    private static string GetEnabledText(bool enabled) => enabled ? "开" : "关";
+
+    private static string FormatByteSize(long bytes)
+    {
+        string[] units = ["B", "KB", "MB", "GB", "TB"];
+        double value = bytes;
+        var unit = 0;
+        while (value >= 1024 && unit < units.Length - 1)
+        {
+            value /= 1024;
+            unit++;
+        }
+
+        return unit == 0 ? $"{bytes} B" : $"{value:0.0} {units[unit]}";
+    }
+
+    private string AppendLicenseWatermark(string statusText) => licenseService.AppendStatusWatermark(statusText);
+
+    private static string AppendFailureReason(string line, string? reason) =>
+        string.IsNullOrWhiteSpace(reason) ? line : $"{line}: {reason}";
+
+    private static string JoinSortedItems(IEnumerable<string> items) =>
+        string.Join(", ", items.Where(item => !string.IsNullOrWhiteSpace(item)).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase));
+
+    // ---- commands ----
+
+    private T RegisterCommand<T>(T command) where T : ICommand
+    {
+        trackedCommands.Add(command);
+        return command;
+    }
+
+    private T TrackCommand<T>(T command) where T : ICommand => RegisterCommand(command);
+
+    private void RaiseCommandStateChanged()
+    {
+        foreach (var command in trackedCommands.OfType<RelayCommand>())
+        {
+            command.RaiseCanExecuteChanged();
+        }
+
+        CommandManager.InvalidateRequerySuggested();
+    }
+
+    private static void CancelAndDispose(CancellationTokenSource? cancellation)
+    {
+        if (cancellation is null)
+        {
+            return;
+        }
+
+        cancellation.Cancel();
+        cancellation.Dispose();
+    }
+
+    private static void CancelSource(CancellationTokenSource? cancellation) => cancellation?.Cancel();
+
+    // ---- generations ----
+
+    private bool IsSameLoadGeneration(WeChatAccountInfo? account, IOfflineDataStore? store, int generation) =>
+        generation == accountVersion
+        && ReferenceEquals(store, offlineDataStore)
+        && ReferenceEquals(account, SelectedAccount);
+
+    // ---- session paging ----
+
+    private void SetSessionSource(IReadOnlyList<SessionInfo> sessions)
+    {
+        allSessions2 = sessions;
+        currentPage = 1;
+        ReloadSessionPage();
+    }
+
+    private static int ClampPage(int page, int pageCount) => Math.Clamp(page, 1, Math.Max(1, pageCount));
+
+    private static IReadOnlyList<SessionInfo> GetSessionPage(IReadOnlyList<SessionInfo> sessions, int page, int pageSize, out int normalizedPage)
+    {
+        var pageCount = Math.Max(1, (sessions.Count + pageSize - 1) / pageSize);
+        normalizedPage = ClampPage(page, pageCount);
+        return sessions.Skip((normalizedPage - 1) * pageSize).Take(pageSize).ToList();
+    }
+
+    private bool IsActiveSession(SessionInfo session) => MatchesAnchorSession(session);
+
+    private bool MatchesAnchorSession(SessionInfo session) =>
+        anchorSession is not null && string.Equals(session.Username, anchorSession.Username, StringComparison.OrdinalIgnoreCase);
+
+    private void GoToFirstPage() => GoToSessionPage(1);
+
+    private void GoToPreviousPage() => GoToSessionPage(currentPage - 1);
+
+    private void GoToNextPage() => GoToSessionPage(currentPage + 1);
+
+    private void GoToLastPage() => GoToSessionPage(SessionPageCount);
+
+    private void JumpToSessionPage() => ApplySessionPageInput(SessionPageInput);
+
+    private bool CanGoToPreviousPage() => currentPage > 1;
+
+    private bool CanGoToPreviousPageCommand() => CanGoToPreviousPage() && !isLoadingSessions;
+
+    private bool CanGoToNextPage() => currentPage < SessionPageCount;
+
+    private bool CanGoToLastPage() => currentPage < SessionPageCount;
+
+    private void RaiseNavigationStateChanged()
+    {
+        OnPropertyChanged(nameof(CurrentSessionPage));
+        OnPropertyChanged(nameof(SessionPageCount));
+        SessionPageInput = currentPage.ToString(CultureInfo.InvariantCulture);
+    }
+
+    private void ResetSessionList()
+    {
+        allSessions = new ObservableCollection<SessionInfo>();
+        allSessions2 = Array.Empty<SessionInfo>();
+        anchorSession = null;
+        currentPage = 1;
+        sessionLoadOffset = 0;
+        Sessions.Clear();
+        Messages.Clear();
+        SelectedSession = null;
+        RaiseNavigationStateChanged();
+    }
+
+    private void ResetChatDateRange()
+    {
+        appliedChatDateStart = null;
+        appliedChatDateEnd = null;
+        OnPropertyChanged(nameof(IsChatDateRangeActive));
+    }
+
+    private void ResetGlobalSearch()
+    {
+        GlobalSearchQuery = string.Empty;
+        isSearchSourced = false;
+        OnPropertyChanged(nameof(IsSearchMode));
+    }
+
+    private void ResetLogicalView()
+    {
+        logicalReadStore = null;
+        logicalCursor = null;
+        logicalPageIndex = 0;
+        logicalTotalCount = 0;
+        OnPropertyChanged(nameof(IsLogicalView));
+    }
+}
