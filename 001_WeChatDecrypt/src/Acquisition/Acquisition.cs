@@ -150,7 +150,7 @@ internal sealed class DirectoryReadResult
         System.ArgumentNullException.ThrowIfNull(metrics, Resources.Messages.BIX());
         // Enum.IsDefined rejects out-of-range casted values, and the extent tree result must be
         // the very object that the session's BlockGroup().a() returns.
-        if (!System.Enum.IsDefined(status) || !ReferenceEquals(extentTreeResult, session.BlockGroup.a()))
+        if (!System.Enum.IsDefined(status) || !ReferenceEquals(extentTreeResult, session.BlockGroup.ExtentTreeResult))
             throw new System.ArgumentException(Resources.Messages.BkQ());
         // Copies the issues once, so later changes to the caller's sequence have no effect. The
         // first null issue, None code or issue for another inode throws, while duplicates are
@@ -172,12 +172,12 @@ internal sealed class DirectoryReadResult
 
         // If the tree succeeded but BlockGroup().A() did not, the status must repeat A(), with
         // exactly one issue and empty metrics.
-        if (resultSuccess && session.BlockGroup.A() != Ext4MetadataReadStatus.Success && (status != session.BlockGroup.A() || issues.Count != 1 || !IsEmpty(metrics)))
+        if (resultSuccess && session.BlockGroup.Status != Ext4MetadataReadStatus.Success && (status != session.BlockGroup.Status || issues.Count != 1 || !IsEmpty(metrics)))
             throw new System.ArgumentException(Resources.Messages.Bkr());
 
         // If both earlier steps succeeded but this read did not, only Pending or Rejected are
         // allowed, each with exactly one issue.
-        if (resultSuccess && session.BlockGroup.A() == Ext4MetadataReadStatus.Success && !dataDone && ((status != Ext4MetadataReadStatus.Pending && status != Ext4MetadataReadStatus.Rejected) || issues.Count != 1))
+        if (resultSuccess && session.BlockGroup.Status == Ext4MetadataReadStatus.Success && !dataDone && ((status != Ext4MetadataReadStatus.Pending && status != Ext4MetadataReadStatus.Rejected) || issues.Count != 1))
             throw new System.ArgumentException(Resources.Messages.BkS());
 
         if (dataDone)
@@ -186,7 +186,7 @@ internal sealed class DirectoryReadResult
             // A snapshot must be present exactly when ReadKind is i.A, and it must hold the
             // session's inode, bind to it, share this metrics object and report Generation as its
             // parent inode.
-            if (!resultSuccess || session.BlockGroup.A() != Ext4MetadataReadStatus.Success || issues.Count != 0 || parentObservation == null || !parentObservation.IsCurrentFor(session) || validatedEmpty != (snapshot != null) ||
+            if (!resultSuccess || session.BlockGroup.Status != Ext4MetadataReadStatus.Success || issues.Count != 0 || parentObservation == null || !parentObservation.IsCurrentFor(session) || validatedEmpty != (snapshot != null) ||
                 snapshot != null && (!snapshot.HasInode() || !ReferenceEquals(snapshot.GetHandle(), session.InodeContext) || !snapshot.BindHandle(session.InodeContext) || !ReferenceEquals(snapshot.GetReadMetrics(), metrics) || snapshot.GetParentInode() != parentObservation.Generation()))
                 throw new System.ArgumentException(Resources.Messages.Bks());
             // Otherwise the metrics must describe exactly one block: 1 block, 2 records, 0 entries
@@ -252,6 +252,6 @@ internal sealed class DirectoryReadResult
     /// candidate, which calls BindHandle again.
     /// </summary>
     internal bool Matches(DirectoryReadSession candidate, object candidateToken)
-    => ReferenceEquals(Volume(), candidate) && token == candidateToken && ReferenceEquals(ExtentTreeResult(), candidate.BlockGroup.a()) && (Snapshot == null || (ReferenceEquals(Snapshot.GetHandle(), candidate.InodeContext) && Snapshot.BindHandle(candidate.InodeContext))) && (ParentObservation == null || ParentObservation.Matches(candidate, candidateToken));
+    => ReferenceEquals(Volume(), candidate) && token == candidateToken && ReferenceEquals(ExtentTreeResult(), candidate.BlockGroup.ExtentTreeResult) && (Snapshot == null || (ReferenceEquals(Snapshot.GetHandle(), candidate.InodeContext) && Snapshot.BindHandle(candidate.InodeContext))) && (ParentObservation == null || ParentObservation.Matches(candidate, candidateToken));
 }
 }

@@ -35,7 +35,7 @@ internal static class DirectoryBlockReader
         InodeReadHandle handle,
         bool requireDotEntries,
         BlockSpan budget,
-        Ext4DirectoryReadKind context,
+        DirectoryEntryOrigin context,
         bool allowRootSelfParent,
         bool requireValidatedChecksum)
     {
@@ -45,7 +45,7 @@ internal static class DirectoryBlockReader
         // in its default state, and both inode and volume must be present. Otherwise the call
         // throws instead of returning a rejection.
         if (!handle.Matches(handle.GetInodeNumber(), handle.GetReadSession()) ||
-            handle.GetReadSession().GetState() != default ||
+            handle.GetReadSession().Status != default ||
             handle.Inode is null ||
             handle.Volume is null)
         {
@@ -1014,7 +1014,7 @@ internal static class DirectoryBlockReader
         bool hasDotDot,
         uint? dotDotInodeNumber,
         bool metadataChecksumValidated,
-        Ext4DirectoryReadKind context,
+        DirectoryEntryOrigin context,
         uint? referencedInodeNumber = null)
     {
         return DirectoryScanResult.Create(

@@ -38,7 +38,7 @@ internal sealed class DirectoryReader
             binding.RootInode,
             false,
             binding.ReadContext,
-            Ext4DirectoryReadKind.BlockMetadata,
+            DirectoryEntryOrigin.BlockMetadata,
             false,
             false);
         return DirectoryCursor.Create(this, binding, result, _owner);

@@ -78,7 +78,7 @@ internal static class DirectoryScanner
             bounds,
             DirectoryEntryOrigin.Primary,
             true,
-            root.ReadKind == Ext4RecoveryMode.Recovering
+            root.ReadKind == DirectoryReadKind.Entries
         );
         // Extent evidence is built only for a successful parse, from the parsed hash value and the
         // record length decoded from the little-endian 16-bit field at bytes 4 and 5 of the block,

@@ -6,6 +6,8 @@
  * live in a list guarded by a lock and are matched by reference identity of the image source;
  * nothing here removes or replaces them.
  */
+using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
+
 namespace Acquisition;
 
 internal sealed class MetadataReadCache

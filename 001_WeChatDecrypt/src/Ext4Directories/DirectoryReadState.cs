@@ -12,6 +12,7 @@ using Acquisition;
 using App.NtfsStreams;
 using Ext4Storage;
 using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
+using DirectoryScanResult = Acquisition.DirectoryScanResult;
 
 namespace Ext4Directories;
 

@@ -136,7 +136,7 @@ internal sealed class DirectoryReader : IExt4EntryScanner
         // ended with Complete status, and the inode and volume must be loaded, since the
         // constructor reads both.
         if (!rawReader.Matches(rawReader.GetInodeNumber(), rawReader.GetReadSession())
-            || rawReader.GetReadSession().GetStatus() != Ext4MetadataReadStatus.Complete
+            || rawReader.GetReadSession().Status != Ext4MetadataReadStatus.Complete
             || rawReader.Inode is null
             || rawReader.Volume is null)
         {
@@ -698,7 +698,7 @@ internal sealed class DirectoryReader : IExt4EntryScanner
         var sortedBlocks = _blockTypes.Keys.ToArray();
         Array.Sort(sortedBlocks);
         int blockIndex = 0;
-        foreach (var segment in GetVolume().GetReadSession().GetSnapshot().ExtentMap.Segments)
+        foreach (var segment in GetVolume().GetReadSession().ExtentTreeResult.ExtentMap.Segments)
         {
             ulong blockSize = checked((ulong)_blockSize);
             if (segment.FileOffset % blockSize != 0

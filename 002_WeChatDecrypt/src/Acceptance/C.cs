@@ -90,7 +90,7 @@ internal sealed record Section(Priority Root, IReadOnlyList<LabelPair> Items, Pa
     /// the value taken from Root, so sections with different labels or links can print alike.
     /// </summary>
     public override string ToString() =>
-        $"{Localization.UiStrings.aJk()}{Root.a().ToString(Localization.UiStrings.Dp())}";
+        $"{Localization.UiStrings.aJk()}{Root.SiteAccountId.ToString(Localization.UiStrings.Dp())}";
 }
 
 /// <summary>

@@ -11,7 +11,7 @@ internal sealed record ResolutionResult<T>(bool IsSuccess, T Value, ErrorInfo? E
 /// <summary>
 /// A failure code, with the HTTP status and retry delay when a server gave them.
 /// </summary>
-internal sealed record ErrorInfo(string Code, HttpStatusCode? StatusCode, TimeSpan? RetryAfter);
+internal sealed record ErrorInfo(string Code, HttpStatusCode? StatusCode = null, TimeSpan? RetryAfter = null);
 
 /// <summary>
 /// The account a session is bound to: the server's account id and the site account id.

@@ -17,7 +17,7 @@ internal enum ItemKind
 
 internal interface IAsyncLoader
 {
-    Task<bool> LoadAsync(LoadRequest request, CancellationToken cancellationToken);
+    Task<bool> LoadAsync(ExportPrompt request, CancellationToken cancellationToken);
 }
 
 internal delegate ExtractionViewModel WindowAttachHandler(ContentControl host);

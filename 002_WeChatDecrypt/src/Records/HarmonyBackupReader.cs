@@ -236,6 +236,15 @@ internal static class HarmonyBackupReader
         { throw new BackupRecoveryException(UiStrings.DatabasePackageCleanupFailed, null); }
     }
 
+    /// <summary>
+    /// Best-effort removal of a staging folder: a failure leaves the folder in place.
+    /// </summary>
+    internal static void TryDeleteDirectory(string directoryPath)
+    {
+        try { if (Directory.Exists(directoryPath)) Directory.Delete(directoryPath, recursive: true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
+
     private static PackageFile[] EnumerateModuleFiles(
         string source,
         IReadOnlyList<HarmonyNextBackupModuleInfo> modules,

@@ -14,6 +14,8 @@ using System;
 using Acquisition;
 using Ext4Directories;
 using Ext4Storage;
+using DirectoryReadSession = Ext4Directories.DirectoryReadSession;
+using DirectoryReader = Acquisition.DirectoryReader;
 
 /// <summary>
 /// Owner-bound link between a directory read session, its inode handle, read token and block span.

@@ -17,7 +17,7 @@ internal static class ExtentSegmentLookup
     {
         ArgumentNullException.ThrowIfNull(handle, Resources.Messages.BhS());
         Ext4VolumeDescriptor volume = handle.Volume ?? throw new ArgumentException(Resources.Messages.BiM(), Resources.Messages.BhS());
-        Ext4ExtentMapResult? extentMap = handle.GetReadSession().GetContext().ExtentMap;
+        Ext4ExtentMapResult? extentMap = handle.GetReadSession().ExtentTreeResult.ExtentMap;
         if (extentMap == null)
         {
             throw new ArgumentException(Resources.Messages.Bim(), Resources.Messages.BhS());

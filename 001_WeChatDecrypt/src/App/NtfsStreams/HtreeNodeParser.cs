@@ -55,7 +55,7 @@ internal sealed class HtreeNodeParser
             node.GetFlags() == 0 ||
             !ReferenceEquals(handle, node.GetContext().GetInodeHandle()) ||
             !handle.Matches(handle.GetInodeNumber(), handle.GetReadSession()) ||
-            (int)handle.GetReadSession().GetVolume() != 0 ||
+            (int)handle.GetReadSession().Status != 0 ||
             handle.Inode is null ||
             handle.Volume is null)
         {

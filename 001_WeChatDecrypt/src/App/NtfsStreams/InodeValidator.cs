@@ -35,7 +35,7 @@ internal static class InodeValidator
 
     internal static void ValidateInodeRead(Ext4InodeReadResult inodeResult)
     {
-        if (inodeResult.Status != Ext4InodeReadStatus.Success
+        if (inodeResult.Status != Ext4MetadataReadStatus.Success
             || inodeResult.AllocationState != Ext4InodeAllocationState.Allocated
             || inodeResult.Volume is null
             || inodeResult.Descriptor is null

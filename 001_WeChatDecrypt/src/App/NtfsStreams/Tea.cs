@@ -10,6 +10,7 @@ using System;
 using System.Buffers.Binary;
 
 using global::Acquisition;
+using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
 
 namespace App.NtfsStreams;
 

@@ -206,7 +206,7 @@ internal static class BackupDiscovery
             // back to the folder name.
             return string.IsNullOrWhiteSpace(manifest.ProductModel) ? manifest.DeviceModel : manifest.ProductModel;
         }
-        catch (Exception ex) when (IsRecoverable(ex) || global::Records.HarmonyBackupReader.a(ex))
+        catch (Exception ex) when (IsRecoverable(ex) || global::Records.HarmonyBackupReader.IsErrorCategory(ex))
         {
         }
         return null;

@@ -13,7 +13,13 @@ internal enum AccountKind
     Personal = 1,
     Business = 2,
     Guest = 3,
-    Service = 4
+    Service = 4,
+    Succeeded = 5,
+    Failed = 6,
+    NotOwned = 7,
+    Limited = 8,
+    Cancelled = 9,
+    Released = Succeeded
 }
 
 internal interface IAccountSource
@@ -72,13 +78,13 @@ internal interface IDeviceReader
 {
     ValueTask<ResolutionResult<FileIdentity>> ReadDeviceAsync(string path, CancellationToken cancellationToken);
     ValueTask<FetchResult> ReadStatusAsync(FileIdentity identity, CancellationToken cancellationToken);
-    ValueTask<WaitOutcome> ReadTimeoutAsync(TimeSpan timeout, CancellationToken cancellationToken);
+    ValueTask<SweepSummary> ReadTimeoutAsync(TimeSpan timeout, CancellationToken cancellationToken);
 }
 
 internal interface IRecordStore
 {
     void Remove(Guid id);
-    Task<ResolutionResult<MediaPayload>> LoadRecordAsync(Guid id, RecordLoadOptions options, CancellationToken cancellationToken);
+    Task<ResolutionResult<MediaPayload>> LoadRecordAsync(Guid id, MediaAssetContract options, CancellationToken cancellationToken);
 }
 
 internal interface IStateReader

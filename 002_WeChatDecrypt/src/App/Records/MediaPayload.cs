@@ -7,7 +7,7 @@ internal sealed record MediaPayload(
     ReadOnlyMemory<byte> Payload,
     int Width,
     int Height,
-    HttpAcceptanceEvidence? AcceptanceEvidence = null)
+    OriginAcceptance? AcceptanceEvidence = null)
 {
     /// <summary>
     /// Leaves out the payload bytes and acceptance evidence, showing only the type and size.

@@ -18,6 +18,12 @@ internal sealed class DeliveryGateAdapter : IAccountSource
     private readonly Func<DeliveryDecision, Task<AuthResult>> _consumeAsync;
     private readonly string? _deliveryModule;
 
+    internal DeliveryGateAdapter(DeliveryGate gate, string deliveryModule)
+        : this(RequireGate(gate).BeginAsync, gate.CompleteAsync, gate.AbortAsync)
+    {
+        _deliveryModule = deliveryModule;
+    }
+
     private DeliveryGateAdapter(
         Func<string, string?, Task<DeliveryDecision>> beginDeliveryAsync,
         Func<DeliveryDecision, Task<AuthResult>> beginPageAsync,
@@ -68,7 +74,7 @@ internal sealed class DeliveryGateAdapter : IAccountSource
                 return new ResolutionResult<LoginState>(true, new LoginState(true, null), null);
             }
 
-            string message = result?.Error switch
+            string message = result?.ErrorKind switch
             {
                 AuthErrorKind.Unauthorized => UiStrings.eG(),
                 AuthErrorKind.LocalPersistence => UiStrings.Q(),

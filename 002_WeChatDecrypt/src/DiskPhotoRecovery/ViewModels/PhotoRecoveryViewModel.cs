@@ -148,7 +148,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
             if (targetVolumeId is not null
                 && string.Equals(volume.VolumeId, targetVolumeId, StringComparison.OrdinalIgnoreCase))
             {
-                viewModel.SetSelected(true);
+                viewModel.IsSelected = true;
             }
 
             nextVolumes.Add(viewModel);
@@ -171,7 +171,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
         foreach (StorageVolumeRow row in volumes)
         {
             // Matching is case-insensitive, and every row that does not match is deselected.
-            row.SetSelected(string.Equals(row.VolumeId, volumeId, StringComparison.OrdinalIgnoreCase));
+            row.IsSelected = string.Equals(row.VolumeId, volumeId, StringComparison.OrdinalIgnoreCase);
         }
 
         // The path is set before the offset, and the status is written last. Both setters call
@@ -182,7 +182,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
         string status = NeedsElevation
             ? $"{UiStrings.VolumeSelectedPrefix}{volume.DisplayName}{UiStrings.Separator}{volume.FileSystemLabel}{UiStrings.VolumeSelectedNeedsElevationSuffix}"
             : $"{UiStrings.VolumeSelectedPrefix}{volume.DisplayName}{UiStrings.Separator}{volume.FileSystemLabel}{UiStrings.VolumeSelectedSuffix}";
-        SetStatusText(status);
+        StatusText = status;
     }
 
     public string SelectedDiskPath
@@ -570,7 +570,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
         }
         catch (ArgumentException exception) when (exception.ParamName == UiStrings.ExportDestinationParameter)
         {
-            SetStatusText(UiStrings.ExportDestinationInvalid);
+            StatusText = UiStrings.ExportDestinationInvalid;
         }
     }
 
@@ -581,7 +581,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
         string destination,
         CancellationToken cancellationToken)
     {
-        SetStatusText(UiStrings.ExportStarted);
+        StatusText = UiStrings.ExportStarted;
         var exportProgress = new Progress<int>(ReportExportProgress);
         IReadOnlyList<string> exported = await Task.Run(
             () => DiskPhotoRecoveryOrchestrator.ExportSelectedAsync(
@@ -601,14 +601,14 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
 
     private void ReportExportProgress(int percent)
     {
-        SetStatusText($"{UiStrings.ExportingPrefix}{percent}{UiStrings.PercentSuffix}");
+        StatusText = $"{UiStrings.ExportingPrefix}{percent}{UiStrings.PercentSuffix}";
     }
 
     private Task StartScanAsync()
     {
         if (!DiskPhotoRecoveryOrchestrator.TryParsePartitionOffset(PartitionOffset, out long startOffset))
         {
-            SetStatusText(UiStrings.ScanInvalidOffset);
+            StatusText = UiStrings.ScanInvalidOffset;
             return Task.CompletedTask;
         }
 
@@ -625,7 +625,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
 
     private async Task RunScanAsync(string devicePath, long startOffset, CancellationToken cancellationToken)
     {
-        SetStatusText(UiStrings.ScanStarted);
+        StatusText = UiStrings.ScanStarted;
         var scanProgress = new Progress<DiskScanProgress>(ReportScanProgress);
         try
         {
@@ -641,17 +641,17 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
         }
         catch (UnauthorizedAccessException)
         {
-            SetStatusText(UiStrings.RawDiskAccessDenied);
+            StatusText = UiStrings.RawDiskAccessDenied;
         }
         catch (PlatformNotSupportedException)
         {
-            SetStatusText(UiStrings.RawDiskUnsupported);
+            StatusText = UiStrings.RawDiskUnsupported;
         }
         catch (IOException exception) when (!cancellationToken.IsCancellationRequested)
         {
-            SetStatusText(IsRawVolumeSelected
+            StatusText = IsRawVolumeSelected
                 ? UiStrings.RawDiskReadFailed
-                : UiStrings.ScanFailedPrefix + exception.GetType().Name + "。");
+                : UiStrings.ScanFailedPrefix + exception.GetType().Name + "。";
         }
     }
 
@@ -671,7 +671,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
             0,
             100);
         ScanStatus = BuildScanProgressText(progress);
-        SetStatusText(UiStrings.ScanningPrefix + DescribeScanPhase(progress.Phase) + UiStrings.Ellipsis);
+        StatusText = UiStrings.ScanningPrefix + DescribeScanPhase(progress.Phase) + UiStrings.Ellipsis;
     }
 
     private void ApplyScanSession(DiskPhotoScanSession session)
@@ -695,7 +695,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
             : !session.IsComplete
                 ? $"{UiStrings.ScanPartialPrefix()}{candidates.Count}{UiStrings.ScanPartialSuffix}"
                 : $"{UiStrings.ScanCompletePrefix}{candidates.Count}{UiStrings.ScanCompleteSuffix}";
-        SetStatusText(status);
+        StatusText = status;
     }
 
     private static string DescribeScanPhase(string phase)
@@ -757,7 +757,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
         // Clearing the selected candidate cancels any running preview before the cache is emptied.
         SelectedCandidate = null;
         ClearPreviewCache();
-        SetStatusText(UiStrings.Blank);
+        StatusText = UiStrings.Blank;
         SetFileSystem(DiskPhotoFileSystemKind.Unknown);
         OnPropertyChanged(nameof(FilteredCandidates));
         OnPropertyChanged(nameof(HasNoFilteredCandidates));
@@ -902,7 +902,7 @@ internal sealed class PhotoRecoveryViewModel : GatedViewModelBase
             // items hidden by the current filters.
             foreach (DiskPhotoItemViewModel item in candidates)
             {
-                item.SetIsSelected(idSet.Contains(item.Candidate.Id));
+                item.IsSelected = idSet.Contains(item.Candidate.Id);
             }
         }
         finally

@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using WeChatDecrypt.Desktop.Services.Interfaces;
 using WeChatDecrypt.Desktop.Models;
-using WeChatDecrypt.Desktop.Utilities;
-using WeChatDecrypt.Recovery.Core.App;
 
 namespace WeChatDecrypt.Desktop.Services
 {

@@ -1,6 +1,4 @@
 using Microsoft.Data.Sqlite;
-using WeChatDecrypt.Desktop.Input;
-using WeChatDecrypt.Desktop.MessageRendering;
 using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services.Interfaces;
 

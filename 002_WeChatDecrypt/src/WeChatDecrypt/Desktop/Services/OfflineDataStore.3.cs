@@ -707,7 +707,7 @@ public partial class OfflineDataStore : IOfflineDataStore, IAssociatedMessageDat
                 // told from an empty or zero value.
                 list.Add(new IosNoteRecord
                 {
-                    NoteId = reader.IsDBNull(0) ? "" : reader.GetString(0),
+                    NoteId = reader.IsDBNull(0) ? 0 : reader.GetInt64(0),
                     Channel = reader.IsDBNull(1) ? "" : reader.GetString(1),
                     Text = reader.IsDBNull(2) ? "" : reader.GetString(2),
                     AttachmentFileId = reader.IsDBNull(3) ? "" : reader.GetString(3),
@@ -841,7 +841,7 @@ public partial class OfflineDataStore : IOfflineDataStore, IAssociatedMessageDat
                     StartTime = reader.IsDBNull(4) ? 0 : reader.GetInt64(4),
                     EndTime = reader.IsDBNull(5) ? 0 : reader.GetInt64(5),
                     Timezone = reader.IsDBNull(6) ? "" : reader.GetString(6),
-                    AllDay = reader.IsDBNull(7) ? 0 : reader.GetInt32(7),
+                    AllDay = !reader.IsDBNull(7) && reader.GetInt32(7) != 0,
                     Description = reader.IsDBNull(8) ? "" : reader.GetString(8),
                     CreateTime = reader.IsDBNull(9) ? 0 : reader.GetInt64(9),
                     FormatVersion = reader.IsDBNull(10) ? 0 : reader.GetInt32(10),
@@ -895,7 +895,7 @@ public partial class OfflineDataStore : IOfflineDataStore, IAssociatedMessageDat
             {
                 list.Add(new IosBookmarkRecord
                 {
-                    BookmarkId = reader.IsDBNull(0) ? "" : reader.GetString(0),
+                    BookmarkId = reader.IsDBNull(0) ? 0 : reader.GetInt64(0),
                     OwnerUser = reader.IsDBNull(1) ? "" : reader.GetString(1),
                     ContentType = reader.IsDBNull(2) ? 0 : reader.GetInt32(2),
                     SubTypeMask = reader.IsDBNull(3) ? 0 : reader.GetInt32(3),

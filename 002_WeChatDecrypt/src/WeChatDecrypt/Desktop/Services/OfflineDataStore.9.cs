@@ -7,10 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using WeChatDecrypt.Desktop.Models;
-using WeChatDecrypt.Desktop.Services.Hardlink;
 using WeChatDecrypt.Desktop.Services.Interfaces;
-using WeChatDecrypt.Desktop.Services.Media;
-using WeChatDecrypt.Desktop.Services.UnifiedMedia;
 
 namespace WeChatDecrypt.Desktop.Services;
 

@@ -14,7 +14,7 @@ namespace WeChatDecrypt.Desktop.Services
     /// </summary>
     public partial class OfflineDataStore
     {
-        public async Task<RecoveredEvidenceReplaceResult> ReplaceEvidenceSourcesAsync(
+        public async Task<RecoveredEvidenceReplaceResult> ReplaceRecoveredEvidenceAsync(
             IEnumerable<RecoveredEvidenceSourceBatch> batches,
             CancellationToken ct = default)
         {

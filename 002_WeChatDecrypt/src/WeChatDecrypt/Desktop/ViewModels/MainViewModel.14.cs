@@ -174,7 +174,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                         // replacing any root kept from an earlier load.
                         iosPhotoBackupRoot = iosPhotoBackupRootSuppressed
                             ? null
-                            : ResolveBackupRoot(account.DataIsolationKey, GetParentDirectory(account));
+                            : ResolveBackupRoot(account.DataIsolationKey, GetAccountParentDirectory(account));
                         // The cards are rebuilt only after both the records and the backup root
                         // have been updated for this load.
                         RebuildIosPhotoCards();

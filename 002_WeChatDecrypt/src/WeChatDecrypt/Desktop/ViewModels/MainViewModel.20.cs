@@ -31,7 +31,6 @@ public partial class MainViewModel : ViewModelBase
     private readonly DeliveryGate deliveryGate;
     private readonly Dispatcher _dispatcher;
     private readonly SemaphoreSlim operationGate = new(1, 1);
-    private readonly List<ICommand> trackedCommands = new();
     private readonly string preferencesFilePath = Path.Combine(global::Records.DataPaths.GetDataDirectory(), "preferences.json");
 
     private ISessionMonitorService? sessionMonitor;
@@ -67,8 +66,8 @@ public partial class MainViewModel : ViewModelBase
     private bool isMessagesLoading;
     private bool isSearchSourced;
     private bool _isRefreshSuppressedAfterDeletion;
-    private long? _loadedBeforeMessageCursor;
-    private long? _loadedAfterMessageCursor;
+    private OfflineDataStore.MessageFilterKind? _loadedBeforeMessageCursor;
+    private OfflineDataStore.MessageFilterKind? _loadedAfterMessageCursor;
     private bool _hasMoreAfterMessages;
     private DateTime? appliedChatDateStart;
     private DateTime? appliedChatDateEnd;
@@ -112,6 +111,77 @@ public partial class MainViewModel : ViewModelBase
     private bool isDeletedFriendsClueVisible;
     private bool isArchivedDeletedEvidenceOpen;
     private string archiveCoverageText = string.Empty;
+
+    // Extended content (favourites, Moments, general records).
+    private readonly List<ExtendedContentRecord> allRecords = new();
+    private readonly ObservableCollection<ExtendedContentRecord> extendedContentItems = new();
+    private readonly ObservableCollection<ExtendedContentDomainSummary> domainSummaries = new();
+    private readonly ObservableCollection<ExtendedContentDomainSummary> selectableDomainSummaries = new();
+    private readonly IReadOnlyList<ExtendedContentDomain> domainValues = Enum.GetValues<ExtendedContentDomain>();
+    private readonly Dictionary<string, ExtendedContentPaymentPresentation> paymentPresentationCache = new(StringComparer.Ordinal);
+    private bool extendedContentVisible;
+    private bool extendedContentLoading;
+    private string domainLabel = string.Empty;
+    private bool includeAllDomains;
+    private ExtendedContentDomain selectedDomain;
+    private string domainFilterText = string.Empty;
+    private string exportLabel = string.Empty;
+    private bool includeAllRecords;
+    private bool excludeFavoriteAndSns;
+    private long hiddenRecordCount;
+    private ExtendedContentRecord? selectedContentRecord;
+    private string? exportStatus;
+    private Dictionary<string, ExtendedContentPaymentPresentation> paymentCache => paymentPresentationCache;
+    private bool showAllRecords => includeAllRecords;
+    private ExtendedContentPaymentPresentation? selectedPaymentPresentation;
+    private ExtendedContentDetailPresentation? selectedDetailPresentation;
+    private IReadOnlyList<SnsLocalMediaItem> snsLocalMediaItems = Array.Empty<SnsLocalMediaItem>();
+    private string selectedWarningText = string.Empty;
+    private long selectedTotalCount;
+    private ICommand openSnsMediaCommand = null!;
+    private ICommand saveSnsMediaCommand = null!;
+    private ICommand openSnsThumbnailCommand = null!;
+    private ICommand saveSnsThumbnailCommand = null!;
+    private ICommand showExtendedContentCommand = null!;
+    private ICommand showChatContentCommand = null!;
+    private ICommand showFavoriteContentCommand = null!;
+    private ICommand showSnsContentCommand = null!;
+    private ICommand showOtherContentCommand = null!;
+    private ICommand refreshExtendedContentCommand = null!;
+    private ICommand exportExtendedContentJsonCommand = null!;
+    private ICommand exportExtendedContentCsvCommand = null!;
+
+    // iOS phone data.
+    private readonly List<IosPhotoRecord> iosPhotoRecords = new();
+    private readonly List<IosPhotoRecord> photoRecords = new();
+    private readonly List<IosPhotoCard> iosPhotoCatalogCards = new();
+    private readonly List<IosPhotoCard> photoCards = new();
+    private readonly List<IosPhotoCard> _deletedIosPhotoCardPool = new();
+    private readonly Dictionary<string, string?> iosBackupRootLookupCache = new(StringComparer.OrdinalIgnoreCase);
+    private string? iosPhotoCardSource;
+    private string? iosPhotoBackupRoot;
+    private bool iosPhotoBackupRootSuppressed;
+    private bool iosPhotoCatalogLoaded;
+    private bool isIosPhotoExportRunning;
+    private int iosPhotoVisibleCount;
+    private int _iosPhotosLoadedCount;
+    private int _deletedIosPhotosLoadedCount;
+    private long iosPhoneDataLoadVersion;
+    private bool iosPhoneDataRefreshPending;
+    private CancellationTokenSource? iosPhoneDataCancellation;
+    private CancellationTokenSource? iosPhoneDataLoadCancellation;
+    private CancellationTokenSource? iosSmsLoadCancellation;
+
+    // Hooks that tests and the acquisition windows set in place of dialogs.
+    private string androidWechatBackupImei = string.Empty;
+    
+    private Func<global::RecoveryWorkflow.RecoveryViewModel, bool?> accountFilter = null!;
+    private Func<global::Caching.ITransferSession> accountFactory = null!;
+    private Func<global::App.DiskPhotos.RecoveryViewModel2, bool?> recordFilter = null!;
+    private Func<string> statusTextProvider = null!;
+    private Func<PreflightViewModel, bool?> itemFilter = null!;
+    private Func<string> imeiTextProvider = null!;
+    private IReadOnlyDictionary<int, long> messageTypeCounts = new Dictionary<int, long>();
 
     /// <summary>
     /// App passes no monitor: watching the running PC client starts only when an account asks for it.
@@ -224,7 +294,7 @@ public partial class MainViewModel : ViewModelBase
         {
             if (SetProperty(ref isBusy, value))
             {
-                RaiseCommandStateChanged();
+                CommandManager.InvalidateRequerySuggested();
             }
         }
     }
@@ -297,6 +367,7 @@ public partial class MainViewModel : ViewModelBase
         foreach (var account in qqAccounts.Where(account => !Accounts.Any(existing => string.Equals(existing.DataIsolationKey, account.DataIsolationKey, StringComparison.OrdinalIgnoreCase))))
         {
             Accounts.Add(account);
+            AddVisibleAccount(account);
         }
 
         SelectedAccount = qqAccounts.FirstOrDefault() ?? SelectedAccount;
@@ -372,10 +443,19 @@ public partial class MainViewModel : ViewModelBase
             Accounts.Add(account);
         }
 
-        UpdateAccountListState();
-        SelectedAccount = accounts.FirstOrDefault(account => previous is not null
-                              && string.Equals(account.DataIsolationKey, previous.DataIsolationKey, StringComparison.OrdinalIgnoreCase))
-                          ?? accounts.FirstOrDefault();
+        preferredAccount = accounts.FirstOrDefault(account => previous is not null
+                               && string.Equals(account.DataIsolationKey, previous.DataIsolationKey, StringComparison.OrdinalIgnoreCase))
+                           ?? accounts.FirstOrDefault();
+        RefreshVisibleAccounts(applySelection: false);
+        SelectedAccount = preferredAccount is not null && VisibleAccounts.Contains(preferredAccount)
+            ? preferredAccount
+            : VisibleAccounts.FirstOrDefault();
+    }
+
+    private void UpdateAccountListState()
+    {
+        OnPropertyChanged(nameof(VisibleAccounts));
+        OnPropertyChanged(nameof(CanSwitchAccount));
     }
 
     // ---- text and diagnostics ----
@@ -420,23 +500,9 @@ public partial class MainViewModel : ViewModelBase
 
     // ---- commands ----
 
-    private T RegisterCommand<T>(T command) where T : ICommand
-    {
-        trackedCommands.Add(command);
-        return command;
-    }
+    private static T RegisterCommand<T>(T command) where T : ICommand => command;
 
-    private T TrackCommand<T>(T command) where T : ICommand => RegisterCommand(command);
-
-    private void RaiseCommandStateChanged()
-    {
-        foreach (var command in trackedCommands.OfType<RelayCommand>())
-        {
-            command.RaiseCanExecuteChanged();
-        }
-
-        CommandManager.InvalidateRequerySuggested();
-    }
+    private static T TrackCommand<T>(T command) where T : ICommand => command;
 
     private static void CancelAndDispose(CancellationTokenSource? cancellation)
     {
@@ -541,4 +607,206 @@ public partial class MainViewModel : ViewModelBase
         logicalTotalCount = 0;
         OnPropertyChanged(nameof(IsLogicalView));
     }
+
+    // ---- currency checks: a result is published only while every captured input still holds ----
+
+    private bool IsSessionCurrent(
+        WeChatAccountInfo account,
+        string dataPath,
+        int generation,
+        IOfflineDataStore? store,
+        ISessionMonitorService? monitor,
+        SessionInfo? session,
+        CancellationToken cancellationToken) =>
+        !cancellationToken.IsCancellationRequested
+        && generation == accountVersion
+        && ReferenceEquals(account, SelectedAccount)
+        && string.Equals(dataPath, account.DataIsolationKey, StringComparison.Ordinal)
+        && ReferenceEquals(store, offlineDataStore)
+        && ReferenceEquals(monitor, sessionMonitor)
+        && (session is null || ReferenceEquals(session, SelectedSession) || ReferenceEquals(session, anchorSession));
+
+    private bool IsCurrentContext(
+        WeChatAccountInfo account,
+        string isolationKey,
+        int version,
+        IExtendedContentDataStore store,
+        ExtendedContentDomain domain) =>
+        version == accountVersion
+        && ReferenceEquals(account, SelectedAccount)
+        && string.Equals(isolationKey, account.DataIsolationKey, StringComparison.Ordinal)
+        && ReferenceEquals(store, offlineDataStore)
+        && domain == SelectedExtendedContentDomain;
+
+    private bool IsRecoveryCurrent(
+        WeChatAccountInfo account,
+        IOfflineDataStore store,
+        int generation,
+        CancellationTokenSource cancellationSource) =>
+        !cancellationSource.IsCancellationRequested
+        && generation == accountVersion
+        && ReferenceEquals(account, SelectedAccount)
+        && ReferenceEquals(store, offlineDataStore);
+
+    // ---- cancellation of the account's background work ----
+
+    private void CancelArchiveScan() => CancelSource(extractionCancelSource);
+
+    private void CancelRecovery() => CancelSource(recoveryCancellation);
+
+    private void CancelCoverageCheck() => CancelSource(operationCancellation);
+
+    private void CancelRefreshToken() => CancelSource(refreshCancellation);
+
+    private void SetAcquisitionRunning(bool running)
+    {
+        IsImporting = running;
+        CommandManager.InvalidateRequerySuggested();
+    }
+
+    // ---- account paths ----
+
+    /// <summary>An acquisition account's data stands in its registered folder itself.</summary>
+    private static string GetAcquisitionDirectory(WeChatAccountInfo account) => account.DbDirectory;
+
+    /// <summary>The ids under which the account's own messages and avatars are stored.</summary>
+    internal static IEnumerable<string> EnumerateAccountPaths(WeChatAccountInfo account) =>
+        new[] { account.AccountId, account.WeChatId, account.ObfuscatedWeChatId }
+            .Where(id => !string.IsNullOrWhiteSpace(id))
+            .Distinct(StringComparer.OrdinalIgnoreCase);
+
+    private static bool LooksLikeWeChatAccountReference(string? name) =>
+        !string.IsNullOrWhiteSpace(name)
+        && (name.StartsWith("wxid_", StringComparison.OrdinalIgnoreCase)
+            || System.Text.RegularExpressions.Regex.IsMatch(name, "^[A-Za-z][-_A-Za-z0-9]{5,19}$"));
+
+    private IReadOnlyDictionary<string, string> BuildUsernameDisplayMap()
+    {
+        var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var session in allSessions)
+        {
+            if (!string.IsNullOrWhiteSpace(session.Username) && !string.IsNullOrWhiteSpace(session.DisplayName))
+            {
+                map[session.Username] = session.DisplayName;
+            }
+        }
+
+        return map;
+    }
+
+    // ---- dialogs ----
+
+    private static string? PromptSaveFilePath(string fileName, string filter)
+    {
+        var dialog = new SaveFileDialog { FileName = fileName, Filter = filter, AddExtension = true };
+        return dialog.ShowDialog() == true ? dialog.FileName : null;
+    }
+
+    private static string BrowseForFolder()
+    {
+        var dialog = new OpenFolderDialog();
+        return dialog.ShowDialog() == true ? dialog.FolderName : string.Empty;
+    }
+
+    // ---- property notifications ----
+
+    private void RaiseViewPropertiesChanged()
+    {
+        OnPropertyChanged(nameof(Messages));
+        OnPropertyChanged(nameof(SelectedSession));
+    }
+
+    private void RaiseCachedMessageProperties()
+    {
+        OnPropertyChanged(nameof(TotalCachedMessageCount));
+        OnPropertyChanged(nameof(HasOfflineData));
+        OnPropertyChanged(nameof(OfflineDataPath));
+    }
+
+    private void NotifySessionContentTotalsChanged()
+    {
+        OnPropertyChanged(nameof(TotalCachedMessageCount));
+        OnPropertyChanged(nameof(RecoveredEvidenceTotalCount));
+    }
+
+    private void UpdateCachedCountSummary() => RaiseCachedMessageProperties();
+
+    private void RefreshStatusProperties()
+    {
+        OnPropertyChanged(nameof(StatusMessage));
+        RaiseCachedMessageProperties();
+    }
+
+    private void OnAccountCountsChanged() => UpdateAccountListState();
+
+    private void RaiseIosContactsChanged() { OnPropertyChanged(nameof(IosContacts)); OnPropertyChanged(nameof(IosContactsCount)); }
+
+    private void RaiseIosCallsChanged() { OnPropertyChanged(nameof(IosCalls)); OnPropertyChanged(nameof(IosCallsCount)); }
+
+    private void RaiseIosSmsConversationsChanged() { OnPropertyChanged(nameof(IosSmsConversations)); OnPropertyChanged(nameof(IosSmsCount)); }
+
+    private void RaiseIosPhotosChanged()
+    {
+        OnPropertyChanged(nameof(IosPhotoCards));
+        OnPropertyChanged(nameof(IosPhotosCount));
+        OnPropertyChanged(nameof(IosDeletedPhotosCount));
+        OnPropertyChanged(nameof(IosPhotosRemainingCount));
+    }
+
+    private void RaiseIosNotesChanged() { OnPropertyChanged(nameof(IosNotes)); OnPropertyChanged(nameof(IosNotesCount)); }
+
+    private void RaiseIosVoiceMemosChanged() { OnPropertyChanged(nameof(IosVoiceMemos)); OnPropertyChanged(nameof(IosVoiceMemosCount)); }
+
+    private void RaiseIosCalendarEventsChanged() { OnPropertyChanged(nameof(IosCalendarEvents)); OnPropertyChanged(nameof(IosCalendarCount)); }
+
+    private void RaiseIosRemindersChanged() { OnPropertyChanged(nameof(IosReminders)); OnPropertyChanged(nameof(IosRemindersCount)); }
+
+    private void RaiseIosBookmarksChanged() { OnPropertyChanged(nameof(IosBookmarks)); OnPropertyChanged(nameof(IosBookmarksCount)); }
+
+    private void RaiseIosPhoneDataPropertiesChanged()
+    {
+        RaiseIosContactsChanged();
+        RaiseIosCallsChanged();
+        RaiseIosSmsConversationsChanged();
+        RaiseIosPhotosChanged();
+        RaiseIosNotesChanged();
+        RaiseIosVoiceMemosChanged();
+        RaiseIosCalendarEventsChanged();
+        RaiseIosRemindersChanged();
+        RaiseIosBookmarksChanged();
+        OnPropertyChanged(nameof(IosPhoneDataStatus));
+        OnPropertyChanged(nameof(IosPhoneDataCountsAvailable));
+    }
+
+    private void ClearSelectedAccountContent()
+    {
+        ResetSessionList();
+        HasOfflineData = false;
+        TotalCachedMessageCount = 0;
+        RaiseIosPhoneDataPropertiesChanged();
+    }
+
+    // ---- extended content pages ----
+
+    private void ShowExtendedContent() => ShowExtendedContentPage(ExtendedContentDomain.General, GetDomainDisplayName(ExtendedContentDomain.General), true, false);
+
+    private void ShowFavoriteContent() => ShowExtendedContentPage(ExtendedContentDomain.Favorite, GetDomainDisplayName(ExtendedContentDomain.Favorite), false, false);
+
+    private void ShowSnsContent() => ShowExtendedContentPage(ExtendedContentDomain.Sns, GetDomainDisplayName(ExtendedContentDomain.Sns), false, false);
+
+    private void ShowOtherExtendedContent() => ShowExtendedContentPage(ExtendedContentDomain.BizChat, GetDomainDisplayName(ExtendedContentDomain.BizChat), true, false);
+
+    private void ShowChatContent()
+    {
+        IsExtendedContentVisible = false;
+        IsIosPhoneDataVisible = false;
+        IsDeletedFriendsClueVisible = false;
+    }
+
+    /// <summary>Records of the auxiliary modules stay hidden until the technical records are shown.</summary>
+    private static bool IsVisibleByDefault(ExtendedContentRecord record) => !IsAuxiliaryDomain(record.Domain);
+
+    private bool CanExportExtendedContentJson() => extendedContentItems.Count > 0 && !IsExtendedContentLoading;
+
+    private bool CanExportExtendedContentCsv() => extendedContentItems.Count > 0 && !IsExtendedContentLoading;
 }

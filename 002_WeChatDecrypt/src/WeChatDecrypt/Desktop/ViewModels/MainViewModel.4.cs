@@ -138,19 +138,6 @@ public partial class MainViewModel : ViewModelBase
         }
     }
     /// <summary>
-    /// Overload that reports scan progress straight into StatusMessage. Progress&lt;T&gt; captures
-    /// the synchronization context that is current when it is constructed. When this runs on the UI
-    /// thread, each progress callback is therefore posted back to that thread, not run on the
-    /// scanning thread.
-    /// </summary>
-    private async Task<LsmDigestScanReport> ScanDigestAsync(
-        string backupPath,
-        OfflineDataStore dataStore)
-    {
-        var progress = new Progress<string>(message => StatusMessage = message);
-        return await ScanDigestAsync(backupPath, dataStore, progress);
-    }
-    /// <summary>
     /// Loads everything shown for one account in stages. After each await it checks that the
     /// account is still SelectedAccount; if not, it clears the selected content and returns,
     /// leaving the workspace to the newer load. IsBusy and the suppression flag are reset only by a

@@ -128,7 +128,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
 
             // The backup root is resolved from the account's isolation key and parent directory;
             // null shows guidance and ends before any picker opens.
-            var backupRoot = ResolveBackupRoot(account.DataIsolationKey, GetParentDirectory(account));
+            var backupRoot = ResolveBackupRoot(account.DataIsolationKey, GetAccountParentDirectory(account));
             if (backupRoot == null)
             {
                 ShowIosBackupRootGuidance = true;

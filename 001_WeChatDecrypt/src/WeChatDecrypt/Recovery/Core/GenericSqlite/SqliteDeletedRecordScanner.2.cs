@@ -396,7 +396,7 @@ public static class SqliteDeletedRecordScanner
                 {
                     // Reconstruction is tried only when the direct parse failed and the table has
                     // a template; results cut short by overflow are discarded.
-                    var reconstruction = FreeblockHeaderReconstructor.Reconstruct(page, block, header.UsableSize, template);
+                    var reconstruction = FreeblockHeaderReconstructor.Reconstruct(page, block, header.UsableSize, template, null);
                     if (reconstruction != null && !reconstruction.OverflowTruncated)
                     {
                         var parsedReconstructed = SqlitePageReader.ParseRecord(reconstruction.Payload);
@@ -420,7 +420,7 @@ public static class SqliteDeletedRecordScanner
         if (opts.IncludeUnallocated)
         {
             // 尾部间隙（cell pointer 数组之后、cell 内容区之前）
-            var gap = SqlitePageReader.GetUnallocatedGap(page, header);
+            var gap = SqlitePageReader.GetUnallocatedGap(page, header, page.Length - header.UsableSize);
             // The gap between the cell pointer array and the content area holds no cells, so it is
             // scanned with an empty exclusion list.
             if (gap.IsValid)
@@ -431,7 +431,7 @@ public static class SqliteDeletedRecordScanner
             }
 
             // 未分配区域，单次扫描，排除 cell / freeblock 范围
-            var reg = SqlitePageReader.GetUnallocatedRegion(page, header);
+            var reg = SqlitePageReader.GetUnallocatedRegion(page, header, page.Length - header.UsableSize);
             if (reg.IsValid)
             {
                 // Both unallocated scans report as Unallocated; if they reach the same bytes, the
@@ -671,15 +671,16 @@ public static class SqliteDeletedRecordScanner
             return false;
         }
 
-        // The placement fields are set on the object returned by Clone, and only that object
-        // enters the list.
-        var clone = source.Clone();
-        clone.SourcePath = sourcePath;
-        clone.TableName = tableName;
-        clone.Source = carveSource;
-        clone.PageNumber = pageNumber;
-        clone.OffsetInPage = offsetInPage;
-        clone.RowId = rowId;
+        // The placement fields are set on a copy, and only that copy enters the list.
+        var clone = source with
+        {
+            SourcePath = sourcePath,
+            TableName = tableName,
+            Source = carveSource,
+            PageNumber = pageNumber,
+            OffsetInPage = offsetInPage,
+            RowId = rowId,
+        };
         candidates.Add(clone);
         return true;
     }

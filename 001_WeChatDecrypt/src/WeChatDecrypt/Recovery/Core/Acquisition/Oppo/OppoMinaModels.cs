@@ -21,4 +21,4 @@ public sealed record OppoBackupItemDescriptor(
 /// <summary>A request whose only field is a value, sent as <c>{"value": …}</c>.</summary>
 public sealed record ValueRequest<T>(T Value);
 
-public sealed record OppoTransferProgress(long BytesTransferred, long TotalBytes);
+public sealed record OppoTransferProgress(long BytesReceived, long TotalBytes);

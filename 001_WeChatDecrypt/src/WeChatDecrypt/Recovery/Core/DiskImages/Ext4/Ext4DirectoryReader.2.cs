@@ -168,13 +168,13 @@ public static class Ext4DirectoryReader
         // and still current for this source, read session and inode; any mismatch throws instead
         // of attaching evidence to the wrong directory.
         if (pathOperation is not null
-            && (pathOperation.ReadKind != Ext4PathResult.Directory
+            && (pathOperation.ReadKind != DirectoryReadKind.Directory
                 || !ReferenceEquals(pathOperation.InodeContext, payload)
                 || !pathOperation.IsCurrentFor(
                     source,
                     payload.GetReadSession(),
                     payload.GetInodeNumber(),
-                    Ext4PathResult.Directory)))
+                    DirectoryReadKind.Directory)))
         {
             throw new ArgumentException(
                 "The supplied path operation does not exactly match the directory payload.",
@@ -295,21 +295,21 @@ public static class Ext4DirectoryReader
     /// </summary>
     internal static bool TryValidateInode(
         InodeReadHandle payload,
-        Ext4PathResult? pathResult,
+        DirectoryReadKind? pathResult,
         out Ext4MetadataReadStatus metadataStatus,
         out Ext4DirectoryIssue? issue)
     {
         ArgumentNullException.ThrowIfNull(payload);
-        // Undefined enum values are rejected, so an integer cast to Ext4PathResult cannot change
+        // Undefined enum values are rejected, so an integer cast to DirectoryReadKind cannot change
         // the root test below.
         if (pathResult.HasValue
-            && !Enum.IsDefined(typeof(Ext4PathResult), pathResult.Value))
+            && !Enum.IsDefined(typeof(DirectoryReadKind), pathResult.Value))
         {
             throw new ArgumentOutOfRangeException(nameof(pathResult));
         }
 
         // For the root directory, the case-fold and hash-algorithm checks below are skipped.
-        var isRoot = pathResult.GetValueOrDefault() == Ext4PathResult.Root;
+        var isRoot = pathResult.GetValueOrDefault() == DirectoryReadKind.Root;
         var extents = payload.GetReadSession().ExtentTreeResult;
         // An extent tree failure is returned with the tree's own status and no issue.
         if (extents.Status != Ext4MetadataReadStatus.Success)
@@ -607,9 +607,9 @@ public static class Ext4DirectoryReader
             {
                 // As in the linear scan, a Success parse status paired with an issue is reported
                 // as Rejected, and any other status is passed through.
-                var status = cursor.Descriptor().GetReadStatus() == Ext4MetadataReadStatus.Success
+                var status = cursor.Descriptor.GetReadStatus() == Ext4MetadataReadStatus.Success
                     ? Ext4MetadataReadStatus.Rejected
-                    : cursor.Descriptor().GetReadStatus();
+                    : cursor.Descriptor.GetReadStatus();
                 return Incomplete(
                     source,
                     cancellationToken,

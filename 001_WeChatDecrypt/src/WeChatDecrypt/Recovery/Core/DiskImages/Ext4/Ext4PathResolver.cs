@@ -1386,7 +1386,7 @@ public static class Ext4PathResolver
         Ext4DirectoryIssue[] directoryIssues = directory.Issues().ToArray();
         Ext4ExtentMapIssue[] extentIssues =
             directory.ExtentTreeResult().ExtentMap?.Issues.ToArray() ?? Array.Empty<Ext4ExtentMapIssue>();
-        Ext4FilePayloadIssue[] payloadIssues = directory.Volume().BlockGroup.PayloadIssues.ToArray();
+        Ext4FilePayloadIssue[] payloadIssues = directory.Volume().BlockGroup.Issues.ToArray();
         long? sourceOffset = FirstIssueOffset(inodeIssues, directoryIssues, extentIssues, payloadIssues);
         ulong? fileOffset = directoryIssues.FirstOrDefault(
             static issue => issue.LogicalOffset is not null)?.LogicalOffset;

@@ -328,6 +328,8 @@ public enum DirectoryReadKind
     ParentOnly,
     Entries = FullListing,
     RootBlock = ParentOnly,
+    Directory = FullListing,
+    Root = ParentOnly,
 }
 
 public enum PathParseStatus
@@ -348,16 +350,7 @@ public enum Ext4PathDiagnosticCode
 public enum DirectoryEntryOrigin
 {
     Primary,
-}
-
-public enum Ext4RecoveryMode
-{
-    Recovering,
-}
-
-public enum Ext4InodeReadStatus
-{
-    Success,
+    BlockMetadata,
 }
 
 /// <summary>What a file's extents are opened as; the payload is read lazily in every case.</summary>
@@ -375,11 +368,6 @@ public enum DirectoryHashSignedness
     Signed,
     Unsigned,
     Conflicting,
-}
-
-public enum Ext4DirectoryReadKind
-{
-    BlockMetadata,
 }
 
 public enum Ext4BlockLocationKind
