@@ -29,7 +29,7 @@ internal sealed class BlockEvidence
         // when the read status is Success. When it is given, a hash is required, Matches must
         // hold, and its FileOffset must fall inside the first block: with a block size of 4096,
         // offsets 0 to 4095 pass and 4096 throws.
-        if (!DirectoryScanner.IsSentinel(token) || !ReferenceEquals(scanResult.GetInode(), session.InodeContext) || scanResult.GetDirectoryOffset() != 0UL || !scanResult.GetIsIndexed() || (scanResult.GetReadStatus() == Ext4MetadataReadStatus.Success) != (parentEvidence != null) || (parentEvidence != null && (!scanResult.GetHashValue().HasValue || !parentEvidence.Matches(session.InodeContext, scanResult.GetHashValue()!.Value, parentEvidence.FileOffset()) || parentEvidence.FileOffset() < scanResult.GetDirectoryOffset() || parentEvidence.FileOffset() >= checked(scanResult.GetDirectoryOffset() + (ulong)session.InodeContext.kf_.BlockSize))))
+        if (!DirectoryScanner.IsSentinel(token) || !ReferenceEquals(scanResult.GetInode(), session.InodeContext) || scanResult.GetDirectoryOffset() != 0UL || !scanResult.GetIsIndexed() || (scanResult.GetReadStatus() == Ext4MetadataReadStatus.Success) != (parentEvidence != null) || (parentEvidence != null && (!scanResult.GetHashValue().HasValue || !parentEvidence.Matches(session.InodeContext, scanResult.GetHashValue()!.Value, parentEvidence.FileOffset()) || parentEvidence.FileOffset() < scanResult.GetDirectoryOffset() || parentEvidence.FileOffset() >= checked(scanResult.GetDirectoryOffset() + (ulong)session.InodeContext.Volume.BlockSize))))
             throw new System.ArgumentException(Resources.Messages.Bkn());
         this.session = session;
         this.token = token;
@@ -163,7 +163,7 @@ internal sealed class DirectoryReadResult
             issues.Add(issue);
         }
         var dataDone = status == Ext4MetadataReadStatus.Success;
-        var validatedEmpty = session.ReadKind == i.A;
+        var validatedEmpty = session.ReadKind == DirectoryReadKind.FullListing;
         var resultSuccess = extentTreeResult.Status == Ext4MetadataReadStatus.Success;
         // If the extent tree read failed, the status must repeat its status, with no issues and
         // empty metrics.
@@ -183,7 +183,7 @@ internal sealed class DirectoryReadResult
         if (dataDone)
         {
             // Success requires both earlier successes, no issues and a current parent observation.
-            // A snapshot must be present exactly when ReadKind is i.A, and it must hold the
+            // A snapshot must be present exactly when ReadKind is FullListing, and it must hold the
             // session's inode, bind to it, share this metrics object and report Generation as its
             // parent inode.
             if (!resultSuccess || session.BlockGroup.Status != Ext4MetadataReadStatus.Success || issues.Count != 0 || parentObservation == null || !parentObservation.IsCurrentFor(session) || validatedEmpty != (snapshot != null) ||
@@ -193,7 +193,7 @@ internal sealed class DirectoryReadResult
             // and 3 live name bytes. Checksum fields follow HasMetadataChecksum: with a 4096-byte
             // block and checksums, BytesRead must be 4096, ChecksummedBlocks 1 and the integrity
             // level ChecksumVerified.
-            if (!validatedEmpty && (metrics.BlocksRead != 1 || metrics.BytesRead != session.InodeContext.kf_.BlockSize || metrics.RecordsValidated != 2 || metrics.EntriesValidated != 0 || metrics.LiveNameBytes != 3 || metrics.ChecksummedBlocks != (session.InodeContext.kf_.HasMetadataChecksum ? 1 : 0) || metrics.IntegrityLevel != (session.InodeContext.kf_.HasMetadataChecksum ? Ext4MetadataIntegrityLevel.ChecksumVerified : Ext4MetadataIntegrityLevel.StructuralOnly)))
+            if (!validatedEmpty && (metrics.BlocksRead != 1 || metrics.BytesRead != session.InodeContext.Volume.BlockSize || metrics.RecordsValidated != 2 || metrics.EntriesValidated != 0 || metrics.LiveNameBytes != 3 || metrics.ChecksummedBlocks != (session.InodeContext.Volume.HasMetadataChecksum ? 1 : 0) || metrics.IntegrityLevel != (session.InodeContext.Volume.HasMetadataChecksum ? Ext4MetadataIntegrityLevel.ChecksumVerified : Ext4MetadataIntegrityLevel.StructuralOnly)))
                 throw new System.ArgumentException(Resources.Messages.Bks());
         }
         else if (snapshot != null || parentObservation != null || (resultSuccess && issues.Count != 1) || (!resultSuccess && issues.Count != 0))

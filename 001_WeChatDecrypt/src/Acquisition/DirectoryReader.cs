@@ -4,6 +4,7 @@
  */
 using System;
 using App.NtfsStreams;
+using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
 
 namespace Acquisition;
 
@@ -34,7 +35,7 @@ internal sealed class DirectoryReader
         // must not be zero.
         var result = DirectoryBlockReader.ParseBlock(
             block,
-            checked(binding.Inode.GetBlockIndex() * (ulong)binding.RootInode.Volume.BlockSize),
+            checked(binding.Inode.GetInode() * (ulong)binding.RootInode.Volume.BlockSize),
             binding.RootInode,
             false,
             binding.ReadContext,

@@ -105,8 +105,8 @@ internal sealed class DirectoryScanner2
         _nextLogicalOffset=checked(_nextLogicalOffset+(ulong)VolumeDescriptor.BlockSize);
         return null; 
     }
-    internal DirectoryReadResult EnumerateEntries()=>DirectoryReadResult.Create(this,false);
-    internal DirectoryReadResult EnumerateAll()=>DirectoryReadResult.Create(this,true);
+    internal Ext4Directories.DirectoryReadResult EnumerateEntries()=>Ext4Directories.DirectoryReadResult.Create(this,false);
+    internal Ext4Directories.DirectoryReadResult EnumerateAll()=>Ext4Directories.DirectoryReadResult.Create(this,true);
     /// <summary>
     /// Only negative limits are rejected; a zero limit gives a span field of zero that admits
     /// nothing.

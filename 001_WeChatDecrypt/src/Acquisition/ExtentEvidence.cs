@@ -91,7 +91,7 @@ internal sealed class ExtentEvidence
         // Only a physical-block segment with a known source offset yields evidence; any other
         // segment kind throws.
         if (segment.Kind !=
-            WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4BlockLocationKind
+            WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4ExtentSegmentKind
                 .PhysicalBlock ||
             !segment.SourceOffset.HasValue)
             throw new System.ArgumentException(
@@ -123,7 +123,7 @@ internal sealed class ExtentEvidence
         return segment is
                {
                    Kind: WeChatDecrypt.Recovery.Core.DiskImages.Ext4
-                       .Ext4BlockLocationKind.PhysicalBlock,
+                       .Ext4ExtentSegmentKind.Data,
                    SourceOffset: { } segmentSourceOffset
                } &&
                SourceOffset() == checked(segmentSourceOffset +

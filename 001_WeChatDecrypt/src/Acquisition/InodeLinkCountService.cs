@@ -507,11 +507,11 @@ internal sealed class Ext4PathReader
                 && (inodeValidator?.MatchesInode(inode) ?? false)
                 && ReferenceEquals(Volatile.Read(ref result), readResult)
                 && ReferenceEquals(readResult.Operation, reader)
-                && (readResult.Source is null || IsIssueFor(reader, readResult.Source)))
+                && (readResult.Source() is null || IsIssueFor(reader, readResult.Source())))
             {
-                if (readResult.ExtentTreeResult is not null)
+                if (readResult.ExtentTreeResult() is not null)
                 {
-                    return IsExtentTreeCurrent(reader, readResult.ExtentTreeResult);
+                    return IsExtentTreeCurrent(reader, readResult.ExtentTreeResult());
                 }
 
                 return extentTreeResult is null;

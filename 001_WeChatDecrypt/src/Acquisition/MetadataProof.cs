@@ -43,11 +43,11 @@ internal sealed class MetadataProof
             Resources.Messages.BKz());
         // Parent evidence must be present exactly when the scan status is Success, since the
         // comparison reads (Status == Success) != (parentEvidence != null). When present, it must
-        // match at Node().B() times the volume block size plus 12. With B() of 5 and a 4096-byte
+        // match at Node.GetInode() times the volume block size plus 12. With GetInode() of 5 and a 4096-byte
         // block, that is 20492.
         if (!parser.IsOwner(ownerToken) ||
             !object.ReferenceEquals(
-                scanResult.Node.a(),
+                scanResult.Node.GetVolume(),
                 session.InodeContext) ||
             !scanResult.IsOwnedBy(scanResult.Node) ||
             scanResult.Status ==
@@ -56,7 +56,7 @@ internal sealed class MetadataProof
             (parentEvidence != null) ||
             parentEvidence != null &&
             !HasMatchingEvidence(session, parentEvidence, scanResult.Inode,
-                checked(scanResult.Node.B() *
+                checked(scanResult.Node.GetInode() *
                         (ulong)session.InodeContext.Volume.BlockSize +
                         12UL)))
             throw new System.ArgumentException(
@@ -97,7 +97,7 @@ internal sealed class MetadataProof
                object.ReferenceEquals(this.MetadataRead(), session) &&
                this.parser.IsOwner(this.ownerToken) &&
                object.ReferenceEquals(
-                   this.Evidence().Node.a(),
+                   this.Evidence().Node.GetVolume(),
                    session.InodeContext) &&
                this.Evidence().IsOwnedBy(this.Evidence().Node) &&
                this.Evidence().Status ==
@@ -105,7 +105,7 @@ internal sealed class MetadataProof
                    .Ext4MetadataReadStatus.Success == (this.ParentEvidence != null) &&
                (this.ParentEvidence == null ||
                 HasMatchingEvidence(session, this.ParentEvidence, this.Evidence().Inode,
-                    checked(this.Evidence().Node.B() *
+                    checked(this.Evidence().Node.GetInode() *
                             (ulong)session.InodeContext.Volume.BlockSize +
                             12UL)));
     }

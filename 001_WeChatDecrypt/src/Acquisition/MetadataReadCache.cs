@@ -160,7 +160,7 @@ internal sealed class MetadataReadCache
                    .Ext4.Ext4MetadataReadStatus.Success && session.IsCurrentFor(imageSource,
                    session.BlockGroup, imageOffset, session.ReadKind) &&
                result.IsCurrentFor(session) && result.ParentObservation != null &&
-               result.ParentObservation.A(session);
+               result.ParentObservation.IsCurrentFor(session);
     }
 
     /// <summary>

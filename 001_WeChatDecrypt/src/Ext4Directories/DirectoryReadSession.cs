@@ -10,6 +10,8 @@ using App.NtfsStreams;
 using Ext4Storage;
 using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
 
+using BlockSpan = Acquisition.BlockSpan;
+
 namespace Ext4Directories;
 
 /// <summary>Session that feeds each directory block of one read state and commits the node reference.</summary>

@@ -987,7 +987,7 @@ internal sealed class DirectoryReader : IExt4EntryScanner
             kind,
             GetVolume().GetInodeNumber(),
             firstDigestedRawOffset,
-            EntryOrdinal: null);
+            SourceOffset: null);
     }
 
     private DirectoryReadToken? CycleForPlanning(uint physicalBlock)

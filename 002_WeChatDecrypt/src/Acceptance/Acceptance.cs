@@ -1,3 +1,5 @@
+using App.Records;
+
 namespace Acceptance;
 
 /// <summary>
@@ -5,7 +7,7 @@ namespace Acceptance;
 /// </summary>
 internal interface IReportFetcher
 {
-    Task<ResolutionResult<AcceptanceSteps.StepOutcome2>> FetchReport(AcceptanceSteps.StepDescriptor descriptor, CancellationToken cancellationToken);
+    Task<ResolutionResult<RecoveryReport>> FetchReport(RecoverySession descriptor, CancellationToken cancellationToken);
 }
 
 internal interface IPlanBuilder
@@ -13,7 +15,7 @@ internal interface IPlanBuilder
     /// <summary>
     /// The returned loader is IAsyncDisposable, so whoever keeps it must dispose it.
     /// </summary>
-    IAsyncReportLoader BuildPlan(AcceptanceSteps.StepDescriptor descriptor);
+    IAsyncReportLoader BuildPlan(RecoverySession descriptor);
 }
 
 internal interface IStepRunner
@@ -132,7 +134,7 @@ internal interface IBatchWriter : IAsyncDisposable
 
 internal interface IAsyncReportLoader : IAsyncDisposable
 {
-    Task<ResolutionResult<AcceptanceSteps.StepOutcome2>> FetchReport(AcceptanceSteps.StepDescriptor descriptor, CancellationToken cancellationToken);
+    Task<ResolutionResult<RecoveryReport>> FetchReport(RecoverySession descriptor, CancellationToken cancellationToken);
 }
 
 /// <summary>
@@ -140,14 +142,14 @@ internal interface IAsyncReportLoader : IAsyncDisposable
 /// </summary>
 internal interface IAlbumQuery
 {
-    Task<AcceptanceSteps.PageResult<AlbumItem>> GetItemsAsync(Priority priority, CancellationToken cancellationToken);
+    Task<PageLoadResult<AlbumItem>> GetItemsAsync(Priority priority, CancellationToken cancellationToken);
 
     /// <summary>
     /// Tracks are queried for one source album id at a time.
     /// </summary>
-    Task<AcceptanceSteps.PageResult<AlbumTrack>> GetAlbumTracksAsync(Priority priority, string sourceAlbumId, CancellationToken cancellationToken);
+    Task<PageLoadResult<AlbumTrack>> GetAlbumTracksAsync(Priority priority, string sourceAlbumId, CancellationToken cancellationToken);
 
-    Task<AcceptanceSteps.PageResult<Album>> GetAlbumPhotos(Priority priority, CancellationToken cancellationToken);
+    Task<PageLoadResult<Album>> GetAlbumPhotos(Priority priority, CancellationToken cancellationToken);
 }
 
 internal enum BatchKind

@@ -14,6 +14,7 @@ using System;
 using Acquisition;
 using Ext4Directories;
 using Ext4Storage;
+using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
 using DirectoryReadSession = Ext4Directories.DirectoryReadSession;
 using DirectoryReader = Acquisition.DirectoryReader;
 
@@ -215,7 +216,7 @@ internal sealed class DirectoryCursor
     /// </summary>
     private static void EnsureDataKind(Acquisition.DirectoryScanResult descriptor)
     {
-        if (descriptor.GetKind() != DirectoryScanKind.Data)
+        if (descriptor.GetKind() != DirectoryEntryOrigin.BlockMetadata)
         {
             throw new ArgumentException(
                 Resources.Messages.DirectoryCursorKindInvalid(),

@@ -13,8 +13,3 @@ public enum Ext4Outcome
     OkAlternate,
     Ok,
 }
-
-public enum DirectoryScanKind
-{
-    Data,
-}

@@ -12,6 +12,7 @@ using ComInterop;
 using Records;
 using WeChatDecrypt.Desktop.ViewModels;
 using WeChatDecrypt.Recovery.Core.Acquisition;
+using WeChatDecrypt.Recovery.Core.Acquisition.Preflight;
 using UiStrings = Localization.UiStrings;
 
 namespace App.DiskPhotos;
@@ -41,7 +42,7 @@ internal sealed class LanBackupViewModel : ViewModelBase, IDisposable
     /// </summary>
     internal LanBackupViewModel(string outputDirectory, IPAddress preferredAddress = null)
     {
-        probe = new DevicePreflightProbe(null, null);
+        probe = new DevicePreflightProbe(null);
         transfers = new ObservableCollection<LanUploadItemViewModel>();
         statusText = string.Empty;
         detailText = string.Empty;
@@ -123,7 +124,7 @@ internal sealed class LanBackupViewModel : ViewModelBase, IDisposable
     internal bool CanFinalize =>
         IsBusy
         && HasActiveTransfers
-        && (session?.IsIdle ?? false)
+        && (session?.IsIdle() ?? false)
         && transfers.All(item => item.IsCompleted);
 
     /// <summary>

@@ -60,7 +60,16 @@ internal enum SearchScope
     Groups = 3,
     Favorites = 4,
     Moments = 5,
-    Files = 6
+    Files = 6,
+    Complete = 7,
+    Partial = 8,
+    Limited = 9,
+    Empty = 10,
+    Denied = 11,
+    Unavailable = 12,
+    Failed = 13,
+    Rejected = 14,
+    Verified = 15
 }
 
 internal enum SyncMode
@@ -78,7 +87,7 @@ internal interface IDeviceReader
 {
     ValueTask<ResolutionResult<FileIdentity>> ReadDeviceAsync(string path, CancellationToken cancellationToken);
     ValueTask<FetchResult> ReadStatusAsync(FileIdentity identity, CancellationToken cancellationToken);
-    ValueTask<SweepSummary> ReadTimeoutAsync(TimeSpan timeout, CancellationToken cancellationToken);
+    ValueTask<RecoverySnapshot> ReadTimeoutAsync(TimeSpan timeout, CancellationToken cancellationToken);
 }
 
 internal interface IRecordStore

@@ -12,7 +12,7 @@ internal sealed record FetchResult(AccountKind Kind, int InspectedEntries, long 
 /// The counters of one sweep over stale profile folders; Truncated is set when the sweep stopped
 /// early.
 /// </summary>
-internal sealed record SweepSummary(int Scanned, int Deleted, int Limited, int Failed, bool Truncated);
+internal sealed record RecoverySnapshot(int Scanned, int Deleted, int Limited, int Failed, bool Truncated);
 
 /// <summary>
 /// One media asset to load: its address and the scope its cache key is bound to.

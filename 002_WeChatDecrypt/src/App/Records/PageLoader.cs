@@ -77,7 +77,7 @@ namespace App.Records
             }
             if (firstPage.GetScannedCount() == 0)
             {
-                return collector.Build(SearchScope.Empty, null, null, new ScanTrace("continuationGuard", requestContext.GetId(), policy, false, false, true, repeatPage.GetCursor()));
+                return collector.Build(SearchScope.Empty, null, null, new ScanTrace("continuationGuard", requestContext.SiteAccountId, policy, false, false, true, repeatPage.GetCursor()));
             }
             if (collector.Accept(firstPage, firstKeys) == AcceptResult.Full)
             {
@@ -103,7 +103,7 @@ namespace App.Records
                     return collector.Fail(tail.Failure);
                 }
                 return IsEmptyPage(tail.Page)
-                    ? collector.Build(SearchScope.Complete, null, null, new ScanTrace("continuationGuard", requestContext.GetId(), policy, false, false, true, tail.Page.GetCursor()))
+                    ? collector.Build(SearchScope.Complete, null, null, new ScanTrace("continuationGuard", requestContext.SiteAccountId, policy, false, false, true, tail.Page.GetCursor()))
                     : collector.Finish();
             }
 
@@ -171,7 +171,7 @@ namespace App.Records
                 return collector.Finish();
             }
 
-            RequestTag tag = new RequestTag("continuationGuard", requestContext.GetId(), policy, ProviderKind.Default);
+            RequestTag tag = new RequestTag("continuationGuard", requestContext.SiteAccountId, policy, ProviderKind.Default);
             AcceptResult accepted = collector.Accept(nextPage, nextKeys);
             if (accepted == AcceptResult.Full)
             {
@@ -209,7 +209,7 @@ namespace App.Records
                 // budget first gives Unavailable instead.
                 if (IsEmptyPage(currentPage))
                 {
-                    return collector.Build(SearchScope.Verified, null, tag, new ScanTrace("continuationGuard", requestContext.GetId(), policy, true, true, true, currentPage.GetCursor()));
+                    return collector.Build(SearchScope.Verified, null, tag, new ScanTrace("continuationGuard", requestContext.SiteAccountId, policy, true, true, true, currentPage.GetCursor()));
                 }
                 // After a short page, the following fetch must come back empty. Any further data
                 // means the page sizes cannot be relied on, so the result is Rejected.
@@ -371,15 +371,15 @@ namespace App.Records
                     // Exceptions while reading or copying the returned page are reported as
                     // failed.
                     ResolutionResult<ResultPage<T0>> response = await this.FetchPage(offset, this.Cancellation).ConfigureAwait(false);
-                    if (response == null || !response.IsSuccess())
+                    if (response == null || !response.IsSuccess)
                     {
-                        return PageResult<T0>.FromFailure(response?.GetError());
+                        return PageResult<T0>.FromFailure(response?.Error);
                     }
                     if (this.Cancellation.IsCancellationRequested)
                     {
                         return PageResult<T0>.FromFailure(new ErrorInfo("sns_recovery_canceled"));
                     }
-                    ResultPage<T0> page = response.GetValue();
+                    ResultPage<T0> page = response.Value;
                     if (page?.GetItems() == null)
                     {
                         return PageResult<T0>.FromFailure(new ErrorInfo("sns_recovery_failed"));

@@ -365,10 +365,10 @@ namespace Auth.Keys {
         /// timeout capped at 30 seconds. It stops early and sets Truncated on expiry, cancellation,
         /// the directory cap or a full registry.
         /// </summary>
-        public async ValueTask<SweepSummary> ReadTimeoutAsync(TimeSpan timeout, CancellationToken cancellationToken) {
+        public async ValueTask<RecoverySnapshot> ReadTimeoutAsync(TimeSpan timeout, CancellationToken cancellationToken) {
             // A zero or negative budget does nothing and reports the run as truncated.
             if (timeout <= TimeSpan.Zero)
-                return new SweepSummary(0, 0, 0, 0, true);
+                return new RecoverySnapshot(0, 0, 0, 0, true);
 
             TimeSpan limit = timeout > LockTimeout
                 ? LockTimeout
@@ -376,7 +376,7 @@ namespace Auth.Keys {
             long start = GetTimestamp(out bool timestampOk);
             // Clock failure: one failure, truncated, nothing scanned.
             if (!timestampOk)
-                return new SweepSummary(0, 0, 0, 1, true);
+                return new RecoverySnapshot(0, 0, 0, 1, true);
 
             LockHandle lockHandle = null;
             ScanCounters counters = new ScanCounters();
@@ -384,11 +384,11 @@ namespace Auth.Keys {
                 lockHandle = await AcquireLockAsync(start, limit, cancellationToken);
                 // Lock not obtained within the limit: nothing scanned, reported as truncated.
                 if (lockHandle == null)
-                    return new SweepSummary(0, 0, 0, 0, true);
+                    return new RecoverySnapshot(0, 0, 0, 0, true);
                 // An absent or unreadable registry counts one failure, since no folder can then be
                 // matched to an owner.
                 if (!TryReadManifest(lockHandle, out ProfileManifest manifest, out bool missing) | missing)
-                    return new SweepSummary(0, 0, 0, 1, false);
+                    return new RecoverySnapshot(0, 0, 0, 1, false);
 
                 // Full paths already handled, so the directory listing below skips folders that
                 // have rows. Case-insensitive to match PathEquals.
@@ -1940,7 +1940,7 @@ namespace Auth.Keys {
         }
 
         /// <summary>
-        /// ToSummary passes the counters in the same order as the SweepSummary values built
+        /// ToSummary passes the counters in the same order as the RecoverySnapshot values built
         /// directly in ReadTimeoutAsync.
         /// </summary>
         private sealed class ScanCounters {
@@ -1950,7 +1950,7 @@ namespace Auth.Keys {
             internal int Failed;
             internal bool Truncated;
 
-            internal SweepSummary ToSummary() => new SweepSummary(Scanned, Deleted, Limited, Failed, Truncated);
+            internal RecoverySnapshot ToSummary() => new RecoverySnapshot(Scanned, Deleted, Limited, Failed, Truncated);
         }
 
         private enum EntryState {

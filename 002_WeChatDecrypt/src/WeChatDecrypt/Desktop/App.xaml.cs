@@ -42,9 +42,9 @@ public partial class App : Application
 
 	private readonly global::Sources.f qzoneWindows=new global::Sources.f();
 
-	private global::l.D? recoveryStore;
+	private global::Auth.Keys.InstallationKeyStore? recoveryStore;
 
-	private global::C.g? keyInfoSource;
+	private global::App.Records.IDeviceReader? keyInfoSource;
 
 	private Task backgroundTask=Task.CompletedTask;
 
@@ -52,9 +52,9 @@ public partial class App : Application
 
 	private bool cleanupStarted;
 
-	private global::B.c? shellCoordinator;
+	private global::AdbBackup.QzonePhotoCoordinator? shellCoordinator;
 
-	private global::B.D? sessionManager;
+	private global::AdbBackup.RefreshGate? sessionManager;
 
 	private bool isCliMode;
 
@@ -66,9 +66,9 @@ public partial class App : Application
 
 	private IReadOnlyList<ModuleCardInfo> modules=ProductShell.Modules;
 
-	internal static Task<int?> ExecuteCliAsync(string[] args,Func<global::D.E,CancellationToken,Task<global::D.d>> handler,CancellationToken cancellationToken)
+	internal static Task<int?> ExecuteCliAsync(string[] args,Func<global::Caching.ProbeRequest,CancellationToken,Task<global::Caching.ProbeResult>> handler,CancellationToken cancellationToken)
 	{
-		return global::D.e.A(args,handler,cancellationToken);
+		return global::Caching.RuntimeProbe.RunCommandAsync(args,handler,cancellationToken);
 	}
 
 	protected override void OnStartup(StartupEventArgs e)
@@ -99,7 +99,7 @@ public partial class App : Application
 		bool decryptEnabled=IsDecryptCommandEnabled();
 		qzoneWindows.A(QzoneWindow_Closed);
 		OpenRecoveryStore();
-		shellCoordinator=new global::B.c(decryptEnabled,
+		shellCoordinator=new global::AdbBackup.QzonePhotoCoordinator(decryptEnabled,
 			OpenQzoneWindow,
 			OpenModule,
 			async(TimeSpan timeout,CancellationToken cancellationToken)=>
@@ -111,15 +111,15 @@ public partial class App : Application
 			TimeProvider.System);
 		// This must run before ShowModuleSelect, because the module select window is built from
 		// the list stored here.
-		modules=shellCoordinator.A();
-		backgroundTask=shellCoordinator.a();
+		modules=shellCoordinator.Modules;
+		backgroundTask=shellCoordinator.EnsureStarted();
 		_=ObserveClosureAsync(backgroundTask);
-		sessionManager=new global::B.D(()=>shutdownStarted,
+		sessionManager=new global::AdbBackup.RefreshGate(()=>shutdownStarted,
 			()=>MainViewModel.License.IsActive,
 			()=>MainViewModel.Auth.IsLoggedIn,
 			ModuleSelectWindow_AccountsChanging,
 			StopHeartbeatLoop,
-			shellCoordinator.A,
+			shellCoordinator.CloseWindow,
 			MainViewModel.Auth.Logout,
 			CloseAllModuleWindows,
 			ShowStartupWindow,
@@ -147,7 +147,7 @@ public partial class App : Application
 	private async Task RunAndExitAsync(string[] args)
 	{
 		// A null result from the CLI handler is reported as exit code 1.
-		int exitCode=(await ExecuteCliAsync(args,global::D.e.A,CancellationToken.None)).GetValueOrDefault(1);
+		int exitCode=(await ExecuteCliAsync(args,global::Caching.RuntimeProbe.RunProbeAsync,CancellationToken.None)).GetValueOrDefault(1);
 		Environment.ExitCode=exitCode;
 		Shutdown(exitCode);
 	}
@@ -163,7 +163,7 @@ public partial class App : Application
 			{
 				// This needs exactly five arguments and a non-blank second one. The last three
 				// must parse into a command that accepts the current process path.
-				if(args.Length!=5||string.IsNullOrWhiteSpace(args[1])||!global::C.z.A(args[2],args[3],args[4],out global::C.z command)||command is null||!command.b(Environment.ProcessPath))
+				if(args.Length!=5||string.IsNullOrWhiteSpace(args[1])||!global::App.DiskPhotos.BinaryIdentity.TryParse(args[2],args[3],args[4],out global::App.DiskPhotos.BinaryIdentity? command)||command is null||!command.Matches(Environment.ProcessPath))
 				{
 					return;
 				}
@@ -183,7 +183,7 @@ public partial class App : Application
 					}
 					OpenRecoveryStore();
 					if(recoveryStore==null||keyInfoSource==null)return;
-					global::Sources.A handler=new global::l.L(new global::e.k(Dispatcher,new global::B.M(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
+					global::Sources.A handler=new global::l.L(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
 					exitCode=await new global::Sources.e(recoveryStore,command).A(args[1],handler,CancellationToken.None);
 				}
 			}
@@ -238,7 +238,7 @@ public partial class App : Application
 	{
 		try
 		{
-			global::B.D? manager=sessionManager;
+			global::AdbBackup.RefreshGate? manager=sessionManager;
 			if(manager!=null)
 			{
 				bool isCurrent()=>MainViewModel.Auth.IsSessionTerminationCurrent(termination);
@@ -246,11 +246,11 @@ public partial class App : Application
 				{
 					// The handler checks that the termination is still current before acting. The
 					// isCurrent delegate lets the manager check again after its own awaits.
-					if(MainViewModel.Auth.IsSessionTerminationCurrent(termination))await manager.A(termination.Message,QzonePhotoWindowCloseReason.SessionTerminated,false,isCurrent);
+					if(MainViewModel.Auth.IsSessionTerminationCurrent(termination))await manager.RefreshAsync(termination.Message,QzonePhotoWindowCloseReason.SessionTerminated,false,isCurrent);
 				}
 				else await Dispatcher.InvokeAsync(()=>
 					{
-						if(MainViewModel.Auth.IsSessionTerminationCurrent(termination))return manager.A(
+						if(MainViewModel.Auth.IsSessionTerminationCurrent(termination))return manager.RefreshAsync(
 							termination.Message,
 							QzonePhotoWindowCloseReason.SessionTerminated,
 							false,
@@ -312,7 +312,7 @@ public partial class App : Application
 		{
 			if(sessionManager!=null)
 			{
-				await sessionManager.A(null,QzonePhotoWindowCloseReason.Logout,true,null);
+				await sessionManager.RefreshAsync(null,QzonePhotoWindowCloseReason.Logout,true,null);
 			}
 		}
 		catch
@@ -327,10 +327,10 @@ public partial class App : Application
 		(mainWindow?.DataContext as MainViewModel)?.CancelOneClickRecovery();
 		// Module windows are hidden, never closed, because each Closed handler shuts the whole app
 		// down.
-		douyinWindow?.A();
-		diskPhotoWindow?.A();
-		toolboxWindow?.A();
-		fileRepairWindow?.A();
+		douyinWindow?.StartRecoveryAsync();
+		diskPhotoWindow?.RunRecoveryAsync();
+		toolboxWindow?.LoadAsync();
+		fileRepairWindow?.RunRepairAsync();
 		douyinWindow?.Hide();
 		diskPhotoWindow?.Hide();
 		toolboxWindow?.Hide();
@@ -360,10 +360,10 @@ public partial class App : Application
 	{
 		MainViewModel.RefreshLicensePresentation();
 		moduleSelectWindow?.RefreshLicenseHeader();
-		(douyinWindow?.DataContext as global::e.p)?.C();
-		(diskPhotoWindow?.DataContext as global::e.p)?.C();
-		(toolboxWindow?.DataContext as global::e.w)?.d();
-		(fileRepairWindow?.DataContext as global::e.S)?.i();
+		(douyinWindow?.DataContext as global::App.DiskPhotos.GatedViewModelBase)?.NotifyStatusChanged();
+		(diskPhotoWindow?.DataContext as global::App.DiskPhotos.GatedViewModelBase)?.NotifyStatusChanged();
+		(toolboxWindow?.DataContext as global::App.DiskPhotos.MaintenanceViewModel)?.NotifyStatusChanged();
+		(fileRepairWindow?.DataContext as global::App.DiskPhotos.RecoveryViewModel)?.NotifyDetailsChanged();
 	}
 
 	private void ExpiredLicense_MembershipChanged(object? sender,EventArgs e)
@@ -435,13 +435,13 @@ public partial class App : Application
 			moduleSelectWindow?.ShowHint(string.Empty);
 		}
 		if(!EnsureCurrentWorkspace(selectedWorkspaceToken))return;
-		(shellCoordinator??throw new InvalidOperationException()).A(selectedModule);
+		(shellCoordinator??throw new InvalidOperationException()).HandleModule(selectedModule);
 	}
 
 	private void OpenQzoneWindow()
 	{
 		moduleSelectWindow?.Hide();
-		qzoneWindows.A(()=>new QzonePhotoRecoveryWindow(new global::B.M(CreateQzoneViewModel)));
+		qzoneWindows.A(()=>new QzonePhotoRecoveryWindow(new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel)));
 	}
 
 	private void OpenModule(ProductModule module)
@@ -450,7 +450,7 @@ public partial class App : Application
 		{
 			if(douyinWindow==null)
 			{
-				douyinWindow=new DouyinRecoveryWindow(new global::n.y(SharedDeliveryGate));
+				douyinWindow=new DouyinRecoveryWindow(new global::DiskPhotoRecovery.ViewModels.RecoveryViewModel(SharedDeliveryGate));
 				douyinWindow.ReturnHomeRequested+=ReturnHomeFromModule_Requested;
 				douyinWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
 			}
@@ -461,7 +461,7 @@ public partial class App : Application
 		{
 			if(diskPhotoWindow==null)
 			{
-				diskPhotoWindow=new DiskPhotoRecoveryWindow(new global::n.Y(SharedDeliveryGate));
+				diskPhotoWindow=new DiskPhotoRecoveryWindow(new global::DiskPhotoRecovery.ViewModels.PhotoRecoveryViewModel(SharedDeliveryGate));
 				diskPhotoWindow.ReturnHomeRequested+=ReturnHomeFromModule_Requested;
 				diskPhotoWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
 			}
@@ -472,7 +472,7 @@ public partial class App : Application
 		{
 			if(toolboxWindow==null)
 			{
-				toolboxWindow=new SystemToolboxWindow(new global::e.w(SharedDeliveryGate));
+				toolboxWindow=new SystemToolboxWindow(new global::App.DiskPhotos.MaintenanceViewModel(SharedDeliveryGate));
 				toolboxWindow.ReturnHomeRequested+=ReturnHomeFromModule_Requested;
 				toolboxWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
 			}
@@ -483,7 +483,7 @@ public partial class App : Application
 		{
 			if(fileRepairWindow==null)
 			{
-				fileRepairWindow=new FileRepairWindow(new global::e.S(SharedDeliveryGate));
+				fileRepairWindow=new FileRepairWindow(new global::App.DiskPhotos.RecoveryViewModel(SharedDeliveryGate));
 				fileRepairWindow.ReturnHomeRequested+=ReturnHomeFromModule_Requested;
 				fileRepairWindow.Closed+=(_,_)=>TerminateForSupersededAuth();
 			}
@@ -588,28 +588,28 @@ public partial class App : Application
 		return !restricted;
 	}
 
-	internal static ValueTask<global::C.G> GetKeyInfoAsync(global::C.g? source,TimeSpan timeout,CancellationToken cancellationToken)
+	internal static ValueTask<global::App.Records.SweepSummary> GetKeyInfoAsync(global::App.Records.IDeviceReader? source,TimeSpan timeout,CancellationToken cancellationToken)
 	{
 		// Without a source this returns an all-zero result at once and never waits.
-		if(source==null)return ValueTask.FromResult(new global::C.G(0,0,0,0,false));
+		if(source==null)return ValueTask.FromResult(new global::App.Records.SweepSummary(0,0,0,0,false));
 		// The timeout is capped at 30 seconds, so 45 s becomes 30 s while 10 s stays 10 s.
 		TimeSpan limitedTimeout=timeout>TimeSpan.FromSeconds(30)?TimeSpan.FromSeconds(30):timeout;
-		return source.A(limitedTimeout,cancellationToken);
+		return source.ReadTimeoutAsync(limitedTimeout,cancellationToken);
 	}
 
 	private void OpenRecoveryStore()
 	{
 		try
 		{
-			global::Sources.H<global::l.D> result=global::l.D.A(CacheKeyBuilder.C());
-			if(!result.a()||result.B()==null)
+			global::Acceptance.ResolutionResult<global::Auth.Keys.InstallationKeyStore> result=global::Auth.Keys.InstallationKeyStore.Open(CacheKeyBuilder.C());
+			if(!result.IsSuccess||result.Value==null)
 			{
 				// On failure the message is kept so that Qzone view models can report it later.
-				storeErrorMessage=result.b()?.a()??LocalizedStrings.p();
+				storeErrorMessage=result.Error?.Code??LocalizedStrings.p();
 				return;
 			}
-			recoveryStore=result.B()!;
-			keyInfoSource=new global::l.a(CacheKeyBuilder.c(),recoveryStore,new OwnedDirectoryTreeCleaner(),new global::M.M(),TimeProvider.System);
+			recoveryStore=result.Value!;
+			keyInfoSource=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.c(),recoveryStore,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
 		}
 		catch
 		{
@@ -622,26 +622,26 @@ public partial class App : Application
 		}
 	}
 
-	private global::e.U CreateQzoneViewModel(ContentControl host)
+	private global::App.DiskPhotos.ExtractionViewModel CreateQzoneViewModel(ContentControl host)
 	{
 		// Each Qzone view model opens a separate store instead of reusing recoveryStore.
-		global::Sources.H<global::l.D> result=global::l.D.A(CacheKeyBuilder.C());
-		if(!result.a()||result.B()==null)
+		global::Acceptance.ResolutionResult<global::Auth.Keys.InstallationKeyStore> result=global::Auth.Keys.InstallationKeyStore.Open(CacheKeyBuilder.C());
+		if(!result.IsSuccess||result.Value==null)
 		{
-			return CreateUnavailableViewModel(result.b()?.a()??storeErrorMessage??LocalizedStrings.Q());
+			return CreateUnavailableViewModel(result.Error?.Code??storeErrorMessage??LocalizedStrings.Q());
 		}
-		global::l.D store=result.B()!;
+		global::Auth.Keys.InstallationKeyStore store=result.Value!;
 		try
 		{
-			global::l.a keyInfo=new global::l.a(CacheKeyBuilder.c(),store,new OwnedDirectoryTreeCleaner(),new global::M.M(),TimeProvider.System);
+			global::Auth.Keys.ProfileOwnerStore keyInfo=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.c(),store,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
 			global::Sources.v sessionClock=new global::Sources.v(TimeProvider.System,null);
-			global::l.d cache=new global::l.d(new global::l.e(),sessionClock,global::C.k.A(),67108864);
+			global::Auth.Keys.ImageCache cache=new global::Auth.Keys.ImageCache(new global::Auth.Keys.ClientFactory(),sessionClock,global::App.Records.AlbumRequestBuilder.EligibleKeys,67108864);
 			global::l.cpx client=new global::l.cpx(host,keyInfo,new global::M.C(),new global::M.c(),TimeProvider.System);
-			SessionFactory sessionFactory=new SessionFactory(sessionClock,new global::l.c(new DeliveryGate(MainViewModel.License,MainViewModel.Auth),LocalizedStrings.q()),new global::l.x(CacheKeyBuilder.B(),store,TimeProvider.System),TimeProvider.System);
+			SessionFactory sessionFactory=new SessionFactory(sessionClock,new global::Auth.Keys.DeliveryGateAdapter(new DeliveryGate(MainViewModel.License,MainViewModel.Auth),LocalizedStrings.q()),new global::Auth.Keys.PhotoReportPublisher(CacheKeyBuilder.B(),store,TimeProvider.System),TimeProvider.System);
 			// From here on the holder owns the store. The catch below disposes the store only when
 			// construction fails before anything owns it.
 			StoreHolder storeHolder=new StoreHolder(store);
-			return global::e.U.A(client,NullRecoveryService.Instance,cache,NullRecoveryService.Instance,new global::e.v(),new global::e.W(),new global::e.V(Dispatcher),TimeProvider.System,sessionFactory,storeHolder);
+			return global::App.DiskPhotos.ExtractionViewModel.CreateForTesting(client,NullRecoveryService.Instance,cache,NullRecoveryService.Instance,new global::e.v(),new global::e.W(),new global::e.V(Dispatcher),TimeProvider.System,sessionFactory,storeHolder);
 		}
 		catch
 		{
@@ -650,9 +650,9 @@ public partial class App : Application
 		}
 	}
 
-	private global::e.U CreateUnavailableViewModel(string message)
+	private global::App.DiskPhotos.ExtractionViewModel CreateUnavailableViewModel(string message)
 	{
-		return new global::e.U(new UnavailableRecoveryClient(message),NullRecoveryService.Instance,NullRecoveryService.Instance,NullRecoveryService.Instance,new global::e.v(),new global::e.W(),new global::e.V(Dispatcher),TimeProvider.System);
+		return new global::App.DiskPhotos.ExtractionViewModel(new UnavailableRecoveryClient(message),NullRecoveryService.Instance,NullRecoveryService.Instance,NullRecoveryService.Instance,new global::e.v(),new global::e.W(),new global::e.V(Dispatcher),TimeProvider.System);
 	}
 
 	private void QzoneWindow_Closed(object? sender,EventArgs e)
@@ -682,12 +682,12 @@ public partial class App : Application
 	{
 		(mainWindow?.DataContext as MainViewModel)?.CancelOneClickRecovery();
 		await Task.WhenAll(
-			douyinWindow?.A()??Task.CompletedTask,
-			diskPhotoWindow?.A()??Task.CompletedTask,
-			toolboxWindow?.A()??Task.CompletedTask,
-			fileRepairWindow?.A()??Task.CompletedTask);
+			douyinWindow?.StartRecoveryAsync()??Task.CompletedTask,
+			diskPhotoWindow?.RunRecoveryAsync()??Task.CompletedTask,
+			toolboxWindow?.LoadAsync()??Task.CompletedTask,
+			fileRepairWindow?.RunRepairAsync()??Task.CompletedTask);
 		if(deliveryGate!=null)await deliveryGate.DisposeAsync();
-		if(shellCoordinator!=null)await shellCoordinator.a(QzonePhotoWindowCloseReason.Shutdown);
+		if(shellCoordinator!=null)await shellCoordinator.RequestClose(QzonePhotoWindowCloseReason.Shutdown);
 		await CleanupAsync();
 		Shutdown();
 	}
@@ -702,7 +702,7 @@ public partial class App : Application
 		await ObserveClosureAsync(backgroundTask).ConfigureAwait(false);
 		try
 		{
-			if(shellCoordinator!=null)await shellCoordinator.B().ConfigureAwait(false);
+			if(shellCoordinator!=null)await shellCoordinator.EnsureSynced().ConfigureAwait(false);
 			else await Task.Run(async()=>await GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),CancellationToken.None).ConfigureAwait(false)).ConfigureAwait(false);
 		}
 		catch
@@ -741,17 +741,17 @@ public partial class App : Application
 		base.OnExit(e);
 	}
 
-	private sealed class SessionFactory : global::B.N
+	private sealed class SessionFactory : global::AdbBackup.IWindowProvider
 	{
 		private readonly global::Sources.v sessionClock;
 
-		private readonly global::C.K deliveryClient;
+		private readonly global::App.Records.IAccountSource deliveryClient;
 
-		private readonly global::Sources.P sessionStore;
+		private readonly global::Acceptance.IEnvelopeSender sessionStore;
 
 		private readonly TimeProvider timeProvider;
 
-		internal SessionFactory(global::Sources.v sessionClock,global::C.K deliveryClient,global::Sources.P sessionStore,TimeProvider timeProvider)
+		internal SessionFactory(global::Sources.v sessionClock,global::App.Records.IAccountSource deliveryClient,global::Acceptance.IEnvelopeSender sessionStore,TimeProvider timeProvider)
 		{
 			this.sessionClock=sessionClock;
 			this.deliveryClient=deliveryClient;
@@ -759,9 +759,9 @@ public partial class App : Application
 			this.timeProvider=timeProvider;
 		}
 
-		public global::B.m A(global::Sources.X account)
+		public global::AdbBackup.ISessionHandle A(global::Acceptance.TokenSession account)
 		{
-			global::Sources.E session=new global::Sources.E(account,new global::M.b(),sessionClock,timeProvider);
+			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.b(),sessionClock,timeProvider);
 			global::C.S state=new global::C.S();
 			return new SessionScope(session,new global::l.m(session,state),new global::l.X(account,session,state,deliveryClient,sessionStore,timeProvider));
 		}
@@ -769,9 +769,9 @@ public partial class App : Application
 
 	private sealed class StoreHolder : global::B.n, IAsyncDisposable
 	{
-		private global::l.D? store;
+		private global::Auth.Keys.InstallationKeyStore? store;
 
-		internal StoreHolder(global::l.D store)
+		internal StoreHolder(global::Auth.Keys.InstallationKeyStore store)
 		{
 			// A null store throws at construction.
 			this.store=store??throw new ArgumentNullException(LocalizedStrings.agp());
@@ -786,24 +786,24 @@ public partial class App : Application
 		}
 	}
 
-	private sealed class SessionScope : global::B.m, IAsyncDisposable
+	private sealed class SessionScope : global::AdbBackup.ISessionHandle, IAsyncDisposable
 	{
-		private global::Sources.E? session;
+		private global::Acceptance.PhotoRequestClient? session;
 
-		private readonly global::Sources.d store;
+		private readonly global::Acceptance.IAlbumQuery store;
 
-		private readonly global::Sources.F policy;
+		private readonly global::Acceptance.IStepRunner policy;
 
-		internal SessionScope(global::Sources.E session,global::Sources.d store,global::Sources.F policy)
+		internal SessionScope(global::Acceptance.PhotoRequestClient session,global::Acceptance.IAlbumQuery store,global::Acceptance.IStepRunner policy)
 		{
 			this.session=session;
 			this.store=store;
 			this.policy=policy;
 		}
 
-		public global::Sources.d A => store;
+		public global::Acceptance.IAlbumQuery A => store;
 
-		public global::Sources.F a => policy;
+		public global::Acceptance.IStepRunner a => policy;
 
 		public ValueTask DisposeAsync()
 		{
@@ -824,14 +824,14 @@ public partial class App : Application
 			this.message=message;
 		}
 
-		public Task<global::C.d> A(string account,Guid sessionId,CancellationToken cancellationToken)
+		public Task<global::App.Records.FlaggedRecord> A(string account,Guid sessionId,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(new global::C.d(false,null,message));
+			return Task.FromResult(new global::App.Records.FlaggedRecord(false,null,message));
 		}
 
-		public Task<global::C.E> A(global::Sources.X account,CancellationToken cancellationToken)
+		public Task<global::App.Records.NullableFlaggedRecord> A(global::Acceptance.TokenSession account,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(new global::C.E(false,default(global::Sources.h?),LocalizedStrings.ajh()));
+			return Task.FromResult(new global::App.Records.NullableFlaggedRecord(false,default(global::Acceptance.Priority?),LocalizedStrings.ajh()));
 		}
 
 		public ValueTask A(CancellationToken cancellationToken)
@@ -849,7 +849,7 @@ public partial class App : Application
 	/// One shared instance answers every call with a failed result or an empty page and stores
 	/// nothing.
 	/// </summary>
-	private sealed class NullRecoveryService : global::Sources.d, global::C.l, global::Sources.F
+	private sealed class NullRecoveryService : global::Acceptance.IAlbumQuery, global::App.Records.IRecordStore, global::Acceptance.IStepRunner
 	{
 		private static readonly NullRecoveryService instance=new NullRecoveryService();
 
@@ -859,22 +859,22 @@ public partial class App : Application
 		{
 		}
 
-		public Task<global::Sources.H<global::C.L>> A(Guid sessionId,global::Sources.l request,CancellationToken cancellationToken)
+		public Task<global::Acceptance.ResolutionResult<global::App.Records.MediaPayload>> A(Guid sessionId,global::Sources.l request,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(new global::Sources.H<global::C.L>(false,null,new global::Sources.g(LocalizedStrings.aiH(),null,null)));
+			return Task.FromResult(new global::Acceptance.ResolutionResult<global::App.Records.MediaPayload>(false,null,new global::Acceptance.ErrorInfo(LocalizedStrings.aiH(),null,null)));
 		}
 
-		public Task<global::C.r<global::Sources.L>> A(global::Sources.h session,CancellationToken cancellationToken)
+		public Task<global::App.Records.PageLoadResult<global::Sources.L>> A(global::Acceptance.Priority session,CancellationToken cancellationToken)
 		{
 			return Task.FromResult(EmptyPage<global::Sources.L>());
 		}
 
-		public Task<global::C.r<global::Sources.M>> A(global::Sources.h session,string sourceAlbumId,CancellationToken cancellationToken)
+		public Task<global::App.Records.PageLoadResult<global::Sources.M>> A(global::Acceptance.Priority session,string sourceAlbumId,CancellationToken cancellationToken)
 		{
 			return Task.FromResult(EmptyPage<global::Sources.M>());
 		}
 
-		public Task<global::C.r<global::Sources.m>> a(global::Sources.h session,CancellationToken cancellationToken)
+		public Task<global::App.Records.PageLoadResult<global::Sources.m>> a(global::Acceptance.Priority session,CancellationToken cancellationToken)
 		{
 			return Task.FromResult(EmptyPage<global::Sources.m>());
 		}
@@ -884,9 +884,9 @@ public partial class App : Application
 			return Task.FromResult(new global::Sources.V(global::Sources.r.B,LocalizedStrings.aiH(),request.b().a(),null,false,global::Sources.S.A,Array.Empty<global::Sources.u>(),global::Sources.Q.A,null));
 		}
 
-		private static global::C.r<T> EmptyPage<T>()
+		private static global::App.Records.PageLoadResult<T> EmptyPage<T>()
 		{
-			return new global::C.r<T>(Array.Empty<T>(),global::C.Q.D,null,0,0,new global::Sources.g(LocalizedStrings.aiH(),null,null),null);
+			return new global::App.Records.PageLoadResult<T>(Array.Empty<T>(),global::App.Records.SearchScope.D,null,0,0,new global::Acceptance.ErrorInfo(LocalizedStrings.aiH(),null,null),null);
 		}
 	}
 }

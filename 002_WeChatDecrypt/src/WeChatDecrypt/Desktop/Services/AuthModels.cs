@@ -25,7 +25,8 @@ public enum ShellPage
     DouyinWorkspace,
     DiskPhotoWorkspace,
     SystemToolboxWorkspace,
-    FileRepairWorkspace
+    FileRepairWorkspace,
+    Activation
 }
 
 /// <summary>Authenticated enhanced-module identifiers.</summary>
@@ -71,5 +72,7 @@ public enum StartupResult
     /// <summary>Explicit no-network demo opening.</summary>
     Demo,
     /// <summary>User exited activation without binding product execution.</summary>
-    Cancelled
+    Cancelled,
+    /// <summary>The stored licence was already active, so no activation ran.</summary>
+    AlreadyActive
 }

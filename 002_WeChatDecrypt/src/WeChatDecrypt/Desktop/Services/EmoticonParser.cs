@@ -379,8 +379,7 @@ public sealed class EmoticonParser
             }
 
             // The clone keeps the record held in personalRows unchanged.
-            var enriched = row.PersonalRecord.Clone();
-            enriched.FavoriteOrder = order.Order;
+            var enriched = row.PersonalRecord with { FavoriteOrder = order.Order };
             result.AddPersonal(enriched);
             // Md5 is always 32 hex characters here, so the two-character prefix exists. Example:
             // md5 "ab12…" resolves to emoticon/personalemoticon/emoji/ab/ab12….

@@ -160,7 +160,7 @@ public sealed class LicenseService
 
         // A correctly signed code for another product id is rejected the same way as a bad
         // signature.
-        if (result != LicenseCodec.ValidationResult.Valid || payload is null
+        if (result != LicenseCodec.ValidationResult.Ok || payload is null
             || payload.ProductId != LicenseCodec.ProductId)
         {
             Status = LicenseStatus.NotActivated;

@@ -1,4 +1,4 @@
-using Recovery.Core.Models;
+using WeChatDecrypt.Recovery.Core.Models;
 
 namespace WeChatDecrypt.Desktop.Services;
 

@@ -341,7 +341,7 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore, IOfflineDat
         HashSet<string> usernames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (AvatarMediaRecord item in list)
         {
-            _ = usernames.Add(item.Identity);
+            _ = usernames.Add(item.Username);
         }
 
         // With no avatars the delete is skipped, but the save call and Commit still run.
@@ -364,7 +364,7 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore, IOfflineDat
         transaction.Commit();
         return new AvatarSaveResult
         {
-            Updated = num
+            UpdatedCount = checked((int)num)
         };
     }
 
@@ -391,7 +391,7 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore, IOfflineDat
         transaction.Commit();
         return new HardlinkMediaSaveResult
         {
-            Updated = num
+            UpdatedCount = checked((int)num)
         };
     }
 

@@ -271,7 +271,7 @@ public partial class OfflineDataStore
     /// <summary>
     /// Ordinals follow HardlinkMediaSelectSql.
     /// </summary>
-    private static HardlinkMediaRecord ReadHardlinkMediaRecord(SqliteDataReader reader) => new()
+    internal static HardlinkMediaRecord ReadHardlinkMediaRecord(SqliteDataReader reader) => new()
     {
         SourceTable = reader.GetString(0),
         SourceRowId = reader.GetInt64(1),
@@ -297,7 +297,7 @@ public partial class OfflineDataStore
         SourceDatabasePath = reader.IsDBNull(21) ? null : reader.GetString(21),
     };
 
-    private static void BindHardlinkMediaParameters(SqliteCommand command, HardlinkMediaRecord record)
+    internal static void BindHardlinkMediaParameters(SqliteCommand command, HardlinkMediaRecord record)
     {
         command.Parameters.AddWithValue("@SourceTable", record.SourceTable);
         command.Parameters.AddWithValue("@SourceRowId", record.SourceRowId);
@@ -649,6 +649,27 @@ public partial class OfflineDataStore
         }
         return names;
     }
+
+    /// <summary>
+    /// Marks the pending iOS message of this chat and create time as deleted; returns the rows
+    /// changed. The caller commits.
+    /// </summary>
+    private static async Task<long> DeleteMessageNoCommitAsync(SqliteConnection connection, SqliteTransaction transaction, MessageInfo message, CancellationToken cancellationToken)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "UPDATE tbIosPendingMessages SET deleted = 1, deleted_at = @now WHERE username = @u AND create_time = @t AND deleted = 0";
+        command.Parameters.AddWithValue("@now", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        command.Parameters.AddWithValue("@u", message.Username);
+        command.Parameters.AddWithValue("@t", message.CreateTime);
+        return await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    private static Task<int> ExecuteContentWriteAsync(SqliteCommand command, CancellationToken cancellationToken)
+        => command.ExecuteNonQueryAsync(cancellationToken);
+
+    private static Task<SqliteDataReader> ExecuteContentReaderAsync(SqliteCommand command, CancellationToken cancellationToken)
+        => command.ExecuteReaderAsync(cancellationToken);
 
     public sealed partial record QqMediaPathUpdate
     {

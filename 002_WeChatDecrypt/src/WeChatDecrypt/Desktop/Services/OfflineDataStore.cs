@@ -32,7 +32,7 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore,
         "\r\n\t\tCreateTime, ResourceId, FilePath, ThumbnailPath, ServerId," +
         "\r\n\t\tSourceDatabaseRole, SourceDatabasePath, SourceTable, SourceLocalId";
 
-    private const string HardlinkMediaSelectSql =
+    internal const string HardlinkMediaSelectSql =
         "\r\n\t\tSELECT SourceTable, SourceRowId, MediaKind, Md5Hash, Md5," +
         "\r\n\t\t       MediaType, FileName, LogicalFileSize, ModifyTime," +
         "\r\n\t\t       Dir1Id, Dir2Id, Dir1Name, Dir2Name, ProtobufField1," +

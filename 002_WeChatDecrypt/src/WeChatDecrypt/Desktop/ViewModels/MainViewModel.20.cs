@@ -198,6 +198,8 @@ public partial class MainViewModel : ViewModelBase
         OpenLicenseActivationCommand = new RelayCommand(OpenLicenseActivation);
         ToggleUiModeCommand = new RelayCommand(() => ShowDiagnosticLog = !ShowDiagnosticLog);
         CancelAndroidWechatBackupCommand = new RelayCommand(() => importCancelSource?.Cancel(), () => importCancelSource is not null);
+        OpenMediaFileCommand = new AsyncRelayCommand(OpenMediaFileAsync, HasMediaFile);
+        SaveMediaFileCommand = new AsyncRelayCommand(SaveMediaFileAsync, HasMediaFile);
         InitializeCommands();
         InitializeCommands2();
         BindPagingCommands();
@@ -214,6 +216,19 @@ public partial class MainViewModel : ViewModelBase
     public ICommand ToggleUiModeCommand { get; }
 
     public ICommand CancelAndroidWechatBackupCommand { get; }
+
+    /// <summary>Opens a message's media file with the program Windows assigns to it.</summary>
+    public ICommand OpenMediaFileCommand { get; }
+
+    /// <summary>Copies a message's media file to a place the user picks.</summary>
+    public ICommand SaveMediaFileCommand { get; }
+
+    /// <summary>The sources of the logical (merged) account view.</summary>
+    public ObservableCollection<AccountSourceChoice> ViewSources { get; } = new();
+
+    public string AccountCountLabel => VisibleAccounts.Count.ToString(CultureInfo.CurrentCulture);
+
+    public string AccountSelectorTitle => SelectedAccount?.DisplayName ?? string.Empty;
 
     public ICommand SessionFirstPageCommand { get; private set; } = null!;
     public ICommand SessionPrevPageCommand { get; private set; } = null!;
@@ -455,7 +470,87 @@ public partial class MainViewModel : ViewModelBase
     private void UpdateAccountListState()
     {
         OnPropertyChanged(nameof(VisibleAccounts));
+        OnPropertyChanged(nameof(AccountCountLabel));
+        OnPropertyChanged(nameof(AccountSelectorTitle));
         OnPropertyChanged(nameof(CanSwitchAccount));
+    }
+
+    /// <summary>Called after an account is added to the list by hand.</summary>
+    private void Bd() => UpdateAccountListState();
+
+    private static bool HasMediaFile(object? parameter) =>
+        parameter is MessageInfo { FilePath: { Length: > 0 } path } && File.Exists(path);
+
+    private Task OpenMediaFileAsync(object? parameter)
+    {
+        if (parameter is MessageInfo { FilePath: { Length: > 0 } path } && File.Exists(path))
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+        }
+
+        return Task.CompletedTask;
+    }
+
+    private async Task SaveMediaFileAsync(object? parameter)
+    {
+        if (parameter is not MessageInfo { FilePath: { Length: > 0 } path } || !File.Exists(path))
+        {
+            return;
+        }
+
+        var target = PromptSaveFilePath(Path.GetFileName(path), "*" + Path.GetExtension(path) + "|*" + Path.GetExtension(path));
+        if (target is null)
+        {
+            return;
+        }
+
+        await using var lease = await BeginDeliveryForModule(Path.GetFileName(path), target);
+        if (lease is null)
+        {
+            return;
+        }
+
+        await using (var source = File.OpenRead(path))
+        await using (var destination = File.Create(target))
+        {
+            await source.CopyToAsync(destination);
+        }
+
+        StatusMessage = AppendLicenseWatermark(target);
+        await RunDeliveryAsync(lease, () => true);
+    }
+
+    // ---- delivery: every export runs inside a lease of the account's module ----
+
+    /// <summary>A lease for the selected account's module, or null (with the refusal shown) when the gate refuses.</summary>
+    private async Task<DeliveryLease?> BeginDeliveryForModule(string title, string message)
+    {
+        var module = SelectedAccount?.IsQqAccount == true ? ProductShell.ModuleIds.Qq : ProductShell.ModuleIds.WeChat;
+        var lease = await deliveryGate.BeginLeaseAsync(DeliveryChannel.Export, module);
+        if (lease.Allowed)
+        {
+            return lease;
+        }
+
+        StatusMessage = $"{title}: {lease.DenyMessage ?? message}";
+        await lease.DisposeAsync();
+        return null;
+    }
+
+    /// <summary>Settles the lease once the output is written; a stale result aborts it instead.</summary>
+    private async Task RunDeliveryAsync(DeliveryLease lease, Func<bool> isCurrent)
+    {
+        if (!isCurrent())
+        {
+            await lease.AbortAsync();
+            return;
+        }
+
+        var completion = await lease.CompleteAsync();
+        if (!completion.Success)
+        {
+            AppendDiagnostic(completion.Message ?? string.Empty);
+        }
     }
 
     // ---- text and diagnostics ----

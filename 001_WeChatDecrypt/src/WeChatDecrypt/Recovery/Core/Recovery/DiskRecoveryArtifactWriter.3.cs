@@ -53,16 +53,16 @@ public static partial class DiskRecoveryArtifactWriter
                 source.Length,
                 RequiresStrictMatch(candidate),
                 cancellationToken).ConfigureAwait(false);
-            if (!verification.IsAccepted() ||
-                !string.Equals(verification.ContainerPath(), candidate.Format, StringComparison.OrdinalIgnoreCase) ||
-                verification.Integrity() != candidate.ContainerIntegrity ||
+            if (!verification.IsAccepted ||
+                !string.Equals(verification.ContainerPath, candidate.Format, StringComparison.OrdinalIgnoreCase) ||
+                verification.Integrity != candidate.ContainerIntegrity ||
                 Confidence(candidate) != candidate.Confidence)
             {
                 throw CreateIssue(
                     DiskRecoveryMaterializationIssueCode.VerificationFailed,
                     $"{Resources.Messages.CandidateChanged()}{candidate.OccurrenceKey}{Resources.Messages.VerificationContractSuffix()}" +
-                    $"Match={verification.IsAccepted()}, Format={verification.ContainerPath()}, " +
-                    $"Integrity={verification.Integrity()}.");
+                    $"Match={verification.IsAccepted}, Format={verification.ContainerPath}, " +
+                    $"Integrity={verification.Integrity}.");
             }
         }
         catch (OperationCanceledException)

@@ -140,3 +140,14 @@ public sealed record RecoveredRecord
 
     public bool IsDuplicateOfNormal { get; init; }
 }
+
+/// <summary>
+/// Whether a recovered byte range verified as the media it claims to be: the format it checked as,
+/// how completely its container was proven, the confidence given and, when refused, the reason.
+/// </summary>
+public sealed record DiskRecoveryResult(
+    bool IsAccepted,
+    string ContainerPath,
+    DiskContainerIntegrity Integrity,
+    ConfidenceLevel Confidence,
+    DiskRecoveryRejectionReason RejectionReason);

@@ -442,9 +442,9 @@ public static class NtfsDeletedMediaScanner
             cancellationToken).ConfigureAwait(false);
         // The rejection reason comes from the verification result itself, so media-format failures
         // are reported under the planner's own reasons.
-        if (!verification.IsAccepted())
+        if (!verification.IsAccepted)
         {
-            scanner.RecordMftRejection(verification.RejectionReason(), envelope, null);
+            scanner.RecordMftRejection(verification.RejectionReason, envelope, null);
             return null;
         }
 
@@ -480,13 +480,13 @@ public static class NtfsDeletedMediaScanner
             OriginalLength = length,
             Runs = physicalRuns,
             Method = DiskRecoveryMethod.NtfsDeletedFile,
-            Format = verification.ContainerPath(),
+            Format = verification.ContainerPath,
             Allocation = DiskAllocationEvidence.DeletedRunAllClustersFree,
-            ContainerIntegrity = verification.Integrity(),
+            ContainerIntegrity = verification.Integrity,
             OwnershipConfidence = DiskOwnershipConfidence.Unlinked,
             SourceTransform = DiskRecoverySourceTransform.None,
             Decode = DecodeStatus.NotApplicable,
-            Confidence = verification.Confidence(),
+            Confidence = verification.Confidence,
             ArtifactSha256 = hash
         };
         return candidate with { OccurrenceKey = CandidateFingerprint.ComputeFingerprint(candidate) };
@@ -506,11 +506,11 @@ public static class NtfsDeletedMediaScanner
         out DiskRecoveryRejectionReason rejectionReason)
     {
         var result = MediaRecoveryPlanner.RecoverMedia(bytes, length, canSniffContainer);
-        format = result.ContainerPath();
-        integrity = result.Integrity();
-        confidence = result.Confidence();
-        rejectionReason = result.RejectionReason();
-        return result.IsAccepted();
+        format = result.ContainerPath;
+        integrity = result.Integrity;
+        confidence = result.Confidence;
+        rejectionReason = result.RejectionReason;
+        return result.IsAccepted;
     }
 
     /// <summary>

@@ -113,6 +113,7 @@ public enum WalSlotScope
 public enum SqlCipherVolumeCarveStatus
 {
     Success,
+    Rejected,
 }
 
 public enum RollbackJournalRecordStatus

@@ -185,7 +185,7 @@ public static class Ext4DirectoryReader
         // extent tree failed, so the snapshot carries a null outcome.
         if (TryValidateInode(
             payload,
-            pathOperation?.ReadKind(),
+            pathOperation?.ReadKind,
             out var metadataStatus,
             out var metadataIssue))
         {

@@ -939,7 +939,7 @@ public sealed partial class Ext4PathResolveResult
         {
             var parsed = parse.Components[index];
             var component = components[index];
-            Ext4PathComponentResult.Require(component.Index == parsed.Index() &&
+            Ext4PathComponentResult.Require(component.Index == parsed.Index &&
                 component.InputByteOffset == parsed.Offset &&
                 component.Kind == parsed.Kind &&
                 component.NameBytes.SequenceEqual(parsed.Bytes),

@@ -396,7 +396,7 @@ public static class Ext4PathResolver
 
                 // A read that ran but did not succeed is handed to ClassifyDirectoryFailure, which
                 // chooses the status, component state and issue.
-                if (parentScan.Status != Ext4MetadataReadStatus.Success)
+                if (parentScan.Status() != Ext4MetadataReadStatus.Success)
                 {
                     ComponentOutcome parentOutcome = ClassifyDirectoryFailure(
                         parentScan,
@@ -454,7 +454,7 @@ public static class Ext4PathResolver
                     dotDotState,
                     true,
                     parentLineage.Inode.InodeNumber,
-                    dotDot.Generation,
+                    dotDot.Generation(),
                     Ext4DirectoryEntryFileType.Directory,
                     parentDirectory,
                     TestsIndexFlag(parentLineage.Inode),
@@ -544,7 +544,7 @@ public static class Ext4PathResolver
                     pathBudget);
             }
 
-            if (directory.Status != Ext4MetadataReadStatus.Success)
+            if (directory.Status() != Ext4MetadataReadStatus.Success)
             {
                 ComponentOutcome directoryOutcome = ClassifyDirectoryFailure(
                     directory,
@@ -667,7 +667,7 @@ public static class Ext4PathResolver
 
             // Entries pointing at reserved inode numbers, judged against the volume's first
             // non-reserved inode, are rejected before any inode read is spent on them.
-            if (volume.GetState().IsReserved(childInodeNumber, volume.FirstNonReservedInode))
+            if (volume.GetState().Matches(childInodeNumber, volume.FirstNonReservedInode))
             {
                 components[componentIndex] = Component(
                     component,
@@ -1016,7 +1016,7 @@ public static class Ext4PathResolver
                     cancellationToken).ConfigureAwait(false);
                 // The outcome must agree with its own operation before its status is trusted.
                 CheckOutcome(linkRead);
-                if (linkRead.Status == Ext4MetadataReadStatus.Success)
+                if (linkRead.Status() == Ext4MetadataReadStatus.Success)
                 {
                     components[componentIndex] = Component(
                         component,
@@ -1038,19 +1038,19 @@ public static class Ext4PathResolver
                         null,
                         diagnostics,
                         pathBudget,
-                        linkRead.Data,
+                        linkRead.Data(),
                         linkRead);
                 }
 
                 // A failed link read must carry an issue. Pending maps to SymbolicLinkPending and
                 // every other failure to SymbolicLinkRejected, while the call's status is the
                 // read's own.
-                Ext4PathIssue2 linkIssue = linkRead.Source ??
+                Ext4PathIssue2 linkIssue = linkRead.Source() ??
                     throw new InvalidOperationException("A non-success symlink read returned no issue.");
 
-                Ext4PathComponentState symlinkState = linkRead.Status == Ext4MetadataReadStatus.Pending
-                    ? Ext4PathComponentState.SymbolicLinkPending
-                    : Ext4PathComponentState.SymbolicLinkRejected;
+                Ext4PathComponentState symlinkState = linkRead.Status() == Ext4MetadataReadStatus.Pending
+                    ? Ext4PathComponentState.SymlinkTargetPending
+                    : Ext4PathComponentState.SymlinkTargetRejected;
                 components[componentIndex] = Component(
                     component,
                     childParent,
@@ -1064,7 +1064,7 @@ public static class Ext4PathResolver
                 return Complete(
                     source,
                     cancellationToken,
-                    linkRead.Status,
+                    linkRead.Status(),
                     parsed,
                     rootInode,
                     null,
@@ -1263,7 +1263,7 @@ public static class Ext4PathResolver
 
         // The remaining budget is captured before the read and returned with the result, so
         // failure classification sees the limits the read actually ran under.
-        Ext4DirectoryReadOptions remainingOptions = pathBudget.RemainingBudget;
+        Ext4DirectoryReadOptions remainingOptions = pathBudget.RemainingBudget();
         VerifyUnchanged(source, cancellationToken);
         DirectoryReadResult directory = await DirectoryReadSession.OpenAsync(
             source,
@@ -1276,7 +1276,7 @@ public static class Ext4PathResolver
         // Only successful listings are cached, so a cache hit never reaches
         // ClassifyDirectoryFailure. Its external extent case needs the Options that a hit does not
         // carry.
-        if (directory.Status == Ext4MetadataReadStatus.Success)
+        if (directory.Status() == Ext4MetadataReadStatus.Success)
         {
             cache.CacheMetadata(source, inodeNumber, readKind, directory);
         }
@@ -1392,11 +1392,11 @@ public static class Ext4PathResolver
             static issue => issue.LogicalOffset is not null)?.LogicalOffset;
         // The read's status is passed through. Pending gives a pending state, and every other
         // non-success status gives a rejected one.
-        Ext4PathComponentState state = directory.Status == Ext4MetadataReadStatus.Pending
+        Ext4PathComponentState state = directory.Status() == Ext4MetadataReadStatus.Pending
             ? Ext4PathComponentState.DirectoryPending
             : Ext4PathComponentState.DirectoryRejected;
         return new ComponentOutcome(
-            directory.Status,
+            directory.Status(),
             state,
             new Ext4PathIssue(
                 Ext4PathIssueCode.DirectoryReadFailed,
@@ -1426,7 +1426,7 @@ public static class Ext4PathResolver
             throw new InvalidOperationException("An external extent budget issue requires extent tree options.");
         // The block size comes from the inode context's descriptor, falling back to the descriptor
         // on the extent tree's inode read. It throws if neither exists.
-        int blockSize = (directory.Volume().InodeContext.Descriptor ??
+        int blockSize = (directory.Volume().InodeContext.Volume ??
             directory.ExtentTreeResult().InodeReadResult.Volume ??
             throw new InvalidOperationException("An external extent budget issue requires a volume descriptor.")).BlockSize;
         long nodesWithinByteBudget = treeOptions.MaximumExternalBytes / blockSize;
@@ -1478,7 +1478,7 @@ public static class Ext4PathResolver
         uint expectedParentInodeNumber,
         DirectoryObservation observation)
     {
-        if (observation.Generation == expectedParentInodeNumber)
+        if (observation.Generation() == expectedParentInodeNumber)
         {
             return;
         }
@@ -1487,13 +1487,13 @@ public static class Ext4PathResolver
             Ext4PathDiagnosticCode.DotDotParentMismatch,
             componentIndex,
             parentInodeNumber,
-            observation.Generation,
+            observation.Generation(),
             expectedParentInodeNumber,
-            observation.Generation,
+            observation.Generation(),
             Ext4DirectoryEntryFileType.Directory,
             null,
-            observation.BlockOffset,
-            observation.Size));
+            observation.BlockOffset(),
+            observation.Size()));
     }
 
     /// <summary>
@@ -1738,7 +1738,7 @@ public static class Ext4PathResolver
         IEnumerable<byte>? symbolicLinkTargetBytes = null,
         Ext4ReadOutcome? targetResult = null)
     {
-        if ((symbolicLinkTargetBytes is not null) != (targetResult?.Status == Ext4MetadataReadStatus.Success) ||
+        if ((symbolicLinkTargetBytes is not null) != (targetResult?.Status() == Ext4MetadataReadStatus.Success) ||
             (targetResult is not null && !targetResult.IsConsistentWith(targetResult.Operation)))
         {
             throw new InvalidOperationException("Symlink target evidence is inconsistent with its read outcome.");

@@ -22,19 +22,22 @@ public enum Ext4MetadataReadStatus
 public enum Ext4DirectoryIssueCode
 {
     None,
+    // The budget codes stand in one run, BlockBudgetExceeded through NameByteBudgetExceeded.
+    BlockBudgetExceeded,
+    ByteBudgetExceeded,
+    EntryBudgetExceeded,
+    RecordBudgetExceeded,
+    NameByteBudgetExceeded,
     MissingDirectoryChecksumTail,
     InvalidDirectoryChecksumTail,
     DirectoryChecksumMismatch,
     InvalidDirectoryRecordLength,
     InvalidDirectoryNameLength,
-    RecordBudgetExceeded,
-    NameByteBudgetExceeded,
     InvalidDotEntry,
     InvalidDotDotEntry,
     InvalidDirectoryFileType,
     InvalidReferencedInode,
     InvalidDirectoryName,
-    EntryBudgetExceeded,
     DirectoryMaximumBlocksExceeded,
     DirectoryBlockSizeExceeded,
     SparseDirectoryBlock,
@@ -48,8 +51,6 @@ public enum Ext4DirectoryIssueCode
     HtreeInvalidNodeBlock,
     HtreeInvalidNodeCountLimit,
     HtreeNodeChecksumMismatch,
-    BlockBudgetExceeded,
-    ByteBudgetExceeded,
     HtreeInvalidHashOrder,
     HtreeInvalidTailBlock,
     HtreeInvalidCasefoldTailBlock,
@@ -301,12 +302,13 @@ public enum Ext4FilePayloadIssueCode
 {
     None,
     Successful,
+    // SegmentReadPending through StreamDisposed are the codes that leave a payload pending.
+    SegmentReadPending,
     UnsupportedFileType,
     EncryptedPayload,
     CompressedPayload,
     VerityPayloadUnverified,
     ExtendedAttributeValueInode,
-    SegmentReadPending,
     StreamDisposed,
 }
 
@@ -370,11 +372,13 @@ public enum DirectoryHashSignedness
     Conflicting,
 }
 
-public enum Ext4BlockLocationKind
-{
-}
-
 public enum PayloadValidationMode
 {
     Strict,
+}
+
+internal static class ProtectedInodePolicy
+{
+    /// <summary>Inode 2 is the root directory of every ext4 volume.</summary>
+    internal const uint RootInodeNumber = 2;
 }
