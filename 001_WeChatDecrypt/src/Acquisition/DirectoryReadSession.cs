@@ -366,7 +366,7 @@ internal sealed class DirectoryReadSession
         // not depend on which parser ran.
         if ((inode.FlagsRaw & IndexedDirectoryFlag) != 0u)
         {
-            DirectoryReader directoryReader = DirectoryReader.Create(InodeContext, options);
+            Ext4Directories.DirectoryReader directoryReader = Ext4Directories.DirectoryReader.Create(InodeContext, options);
             DirectoryReadToken token = directoryReader.CreateRootRequest()
                 ?? throw new InvalidOperationException(Resources.Messages.MissingRootRequest());
             // The reader must accept the root request for the full block length before the htree
@@ -387,11 +387,11 @@ internal sealed class DirectoryReadSession
             BlockSpan limits = new BlockSpan(options.MaximumRecords, options.MaximumEntries, options.MaximumNameBytes);
             BlockEvidence scan = DirectoryScanner.ScanVerified(block, 0ul, InodeContext, true, limits, this);
             blockEvidence = scan;
-            status = scan.ExtentNode().Status;
+            status = scan.ExtentNode().GetReadStatus();
             issue = scan.ExtentNode().Issue;
-            crossChecked = scan.ExtentNode().CrossChecked;
-            entryCount = scan.ExtentNode().DecodedEntryCount;
-            bytesScanned = scan.ExtentNode().BytesScanned;
+            crossChecked = scan.ExtentNode().GetHasTail();
+            entryCount = scan.ExtentNode().GetEntries().Count;
+            bytesScanned = scan.ExtentNode().GetInnerOffset();
         }
 
         // Example: a cross-checked scan of 12 entries over 4096 bytes in a 4096-byte block gives

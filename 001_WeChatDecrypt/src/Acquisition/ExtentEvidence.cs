@@ -92,7 +92,7 @@ internal sealed class ExtentEvidence
         // segment kind throws.
         if (segment.Kind !=
             WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4ExtentSegmentKind
-                .PhysicalBlock ||
+                .Data ||
             !segment.SourceOffset.HasValue)
             throw new System.ArgumentException(
                 Resources.Messages.Bkm(),

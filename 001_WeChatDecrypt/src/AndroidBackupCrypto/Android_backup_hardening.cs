@@ -626,6 +626,8 @@ internal sealed class BudgetLedger
                 return budgetHost.MaximumTargetDirectories;
 
             case AndroidBackupBudgetDimension.SingleFileBytes:
+            case AndroidBackupBudgetDimension.EntryBytes:
+            case AndroidBackupBudgetDimension.ApkBytes:
                 return budgetHost.MaximumSingleFileBytes;
 
             case AndroidBackupBudgetDimension.TargetBytes:
@@ -635,13 +637,20 @@ internal sealed class BudgetLedger
                 return budgetHost.MaximumArchivePathBytes;
 
             case AndroidBackupBudgetDimension.ComponentBytes:
+            case AndroidBackupBudgetDimension.PathSegmentBytes:
                 return budgetHost.MaximumComponentBytes;
 
             case AndroidBackupBudgetDimension.PathDepth:
+            case AndroidBackupBudgetDimension.PathSegmentCount:
                 return budgetHost.MaximumPathDepth;
 
             case AndroidBackupBudgetDimension.PaxBytes:
+            case AndroidBackupBudgetDimension.PaxHeaderBytes:
                 return budgetHost.MaximumPaxBytes;
+
+            // A directory entry carries no payload.
+            case AndroidBackupBudgetDimension.DirectoryPayloadBytes:
+                return 0L;
 
             case AndroidBackupBudgetDimension.AndroidManifestBytes:
                 return budgetHost.MaximumAndroidManifestBytes;

@@ -215,6 +215,18 @@ internal static class HarmonyBackupReader
     };
 
     /// <summary>
+    /// The reason behind a failed encrypted recovery: a missing password, a wrong one, or else the
+    /// failure's own message.
+    /// </summary>
+    internal static string ClassifyFailure(Exception error)
+    {
+        string message = ToProductionMessage(error);
+        return message == UiStrings.EnterBackupPassword ? UiStrings.NeedsPasswordReason
+            : message == UiStrings.BackupPasswordIncorrectOrFormatUnsupported ? UiStrings.IncorrectPasswordReason
+            : message;
+    }
+
+    /// <summary>
     /// Only these types count as bad input. Others, including OperationCanceledException, propagate
     /// unchanged.
     /// </summary>

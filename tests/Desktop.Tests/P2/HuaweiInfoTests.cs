@@ -1,3 +1,4 @@
+using WeChatDecrypt.Recovery.Core.Acquisition.Huawei;
 using WeChatDecrypt.Recovery.Core.HuaweiBackup;
 using Xunit;
 
@@ -24,5 +25,19 @@ public sealed class HuaweiInfoTests
         Assert.Equal("/data/data/com.tencent.mm/MicroMsg/EnMicroMsg.db", Assert.Single(info.Files).Name);
         Assert.True(unencrypted.IsDirectPasswordMode);
         Assert.Throws<InvalidDataException>(() => HuaweiBackupDecryptor.ParseInfoXml(broken));
+    }
+
+    [Fact]
+    public void HiSuiteCodec_RoundTripsControlMessagesAndRefusesForeignXml()
+    {
+        var status = new HuaweiHiSuiteBackupStatus(HuaweiHiSuiteBackupState.Ready, [new HuaweiHiSuiteFileEntry("com.tencent.mm.tar", 4096)]);
+
+        var decoded = HuaweiHiSuiteXmlCodec.DecodeBackupStatus(HuaweiHiSuiteXmlCodec.EncodeBackupStatus(status));
+
+        Assert.Equal(HuaweiHiSuiteControlRequest.StartBackup, HuaweiHiSuiteXmlCodec.DecodeRequest(HuaweiHiSuiteXmlCodec.EncodeRequest(HuaweiHiSuiteControlRequest.StartBackup)));
+        Assert.Equal(new HuaweiHiSuiteDeviceProbe(true, false), HuaweiHiSuiteXmlCodec.DecodeDeviceProbe(HuaweiHiSuiteXmlCodec.EncodeDeviceProbe(new HuaweiHiSuiteDeviceProbe(true, false))));
+        Assert.Equal(HuaweiHiSuiteBackupState.Ready, decoded.State);
+        Assert.Equal(4096, Assert.Single(decoded.Files).ExpectedBytes);
+        Assert.Throws<HuaweiHiSuiteXmlException>(() => HuaweiHiSuiteXmlCodec.DecodeRequest("<!DOCTYPE x [<!ENTITY e 'a'>]><request action=\"probe-device\"/>"));
     }
 }

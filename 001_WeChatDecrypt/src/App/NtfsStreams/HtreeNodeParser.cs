@@ -53,7 +53,7 @@ internal sealed class HtreeNodeParser
         if (!node.MatchesContext(node.GetContext()) ||
             node.GetMode() != Ext4InodeKind.Secondary ||
             node.GetFlags() == 0 ||
-            !ReferenceEquals(handle, node.GetContext().GetInodeHandle()) ||
+            !ReferenceEquals(handle, node.GetContext().GetVolume()) ||
             !handle.Matches(handle.GetInodeNumber(), handle.GetReadSession()) ||
             (int)handle.GetReadSession().Status != 0 ||
             handle.Inode is null ||

@@ -71,7 +71,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         _discoverHuaweiBackups = discoverHuaweiBackups;
         // The sources are copied to an array once. An empty set is rejected because
         // GetSelectedSource indexes it directly.
-        _sources = (sourcesOverride ?? BackupCatalog.Providers()).ToArray();
+        _sources = (sourcesOverride ?? BackupCatalog.Providers).ToArray();
         if (_sources.Length == 0)
             throw new ArgumentException(UiStrings.AtLeastOneWeChatWorkflowIsRequired, nameof(sourcesOverride));
 
@@ -115,7 +115,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         {
             ResetResults();
             ClearPersonalData();
-            SetDetailText(GetSelectedSource().DisplayName + UiStrings.SourceSelectedSuffix);
+            SetDetailText(GetSelectedSource().Name + UiStrings.SourceSelectedSuffix);
             OnPropertyChanged(UiStrings.SelectedSourceProperty);
             OnPropertyChanged(UiStrings.SourceOptionsProperty);
             if (IsHuaweiBackupSource())
@@ -136,7 +136,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
     public BackupProvider GetSelectedSource() => _sources[_selectedSourceIndex];
 
     public bool IsHuaweiImportAvailable() => _importHuaweiWechatToMain is not null
-        && string.Equals(GetSelectedSource().Id, UiStrings.HuaweiSourceId, StringComparison.Ordinal);
+        && string.Equals(GetSelectedSource().Name, UiStrings.HuaweiSourceId, StringComparison.Ordinal);
 
     public IReadOnlyList<BackupCandidate> GetBackups() => _backupsView;
 
@@ -155,7 +155,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
     public bool HasDiscoveredBackups() => IsHuaweiBackupSource() && GetBackups().Count > 0;
 
     public bool IsHuaweiBackupSource() => _discoverHuaweiBackups is not null
-        && string.Equals(GetSelectedSource().Id, UiStrings.HuaweiSourceId, StringComparison.Ordinal);
+        && string.Equals(GetSelectedSource().Name, UiStrings.HuaweiSourceId, StringComparison.Ordinal);
 
     /// <remarks>
     /// 刷新华为备份列表；读取失败时按空列表处理。输入路径为空时自动选中首份备份。
@@ -313,15 +313,15 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         {
             // Only the Huawei source gets a trimmed path. Other sources receive the text exactly
             // as typed.
-            var input = GetSelectedSource().Id == UiStrings.HuaweiSourceId
+            var input = GetSelectedSource().Name == UiStrings.HuaweiSourceId
                 ? GetInputPath().Trim()
                 : GetInputPath();
             // Resuming on the captured context keeps the following property setters on the UI
             // thread.
-            var result = await GetSelectedSource().Scan(input).ConfigureAwait(true);
+            var result = await GetSelectedSource().RunDirectory(input).ConfigureAwait(true);
             ApplyResult(result, includeLog: false);
-            SetDetailText(result.Succeeded
-                ? UiStrings.ScanSucceededPrefix + GetSelectedSource().DisplayName + UiStrings.ScanSucceededSuffix
+            SetDetailText(result.IsRecognized
+                ? UiStrings.ScanSucceededPrefix + GetSelectedSource().Name + UiStrings.ScanSucceededSuffix
                 : UiStrings.ScanFoundNothing);
         }
         catch (ArgumentException ex)
@@ -364,13 +364,13 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
             // with regional settings.
             var outputDirectory = Path.Combine(
                 DataPaths.GetLogDirectory(),
-                GetSelectedSource().Id + UiStrings.OutputFolderSeparator
+                GetSelectedSource().Name + UiStrings.OutputFolderSeparator
                     + DateTime.Now.ToString(UiStrings.TimestampFormat(), CultureInfo.InvariantCulture));
             isHarmonyBackup = IsHarmonyBackupInput();
             // A Harmony password is passed exactly as typed, keeping its spaces. Other sources get
             // a trimmed one. A blank password reaches Extract as null.
             var password = isHarmonyBackup ? GetPassword() : GetPassword().Trim();
-            var result = await GetSelectedSource().Extract(
+            var result = await GetSelectedSource().RunFile(
                 isHarmonyBackup ? GetInputPath().Trim() : GetInputPath(),
                 string.IsNullOrWhiteSpace(password) ? null : password,
                 outputDirectory,
@@ -380,8 +380,8 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
             // For Harmony input the result log becomes the detail text and the log pane is
             // cleared.
             SetDetailText(isHarmonyBackup
-                ? result.LogText
-                : result.Summaries.Count > 0
+                ? result.Detail
+                : result.Artifacts.Count > 0
                     ? UiStrings.ExtractCompletedWithItems
                     : UiStrings.ExtractCompletedEmpty);
             if (isHarmonyBackup)
@@ -426,7 +426,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         {
             try
             {
-                encrypted = HarmonyBackupReader.Inspect(source).IsEncrypted;
+                encrypted = HarmonyBackupReader.InspectManifest(source).IsEncrypted;
             }
             catch (BackupRecoveryException)
             {
@@ -551,16 +551,16 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
 
     private void ApplyResult(BackupResult result, bool includeLog)
     {
-        SetStatusMessage(result.StatusText);
-        SetWarnings(result.Warnings);
+        SetStatusMessage(result.Summary);
+        SetWarnings(result.Evidence);
         SetItems(result.Items);
-        SetSummaries(result.Summaries);
+        SetSummaries(result.Artifacts);
         // Each error line gets the log prefix and lines are joined with the platform newline. No
         // errors gives an empty string.
         SetErrorText(string.Join(
             Environment.NewLine,
-            result.Errors.Select(line => UiStrings.LogLinePrefix + line)));
-        SetLogText(includeLog ? result.LogText : UiStrings.NoLogText);
+            result.Notes.Select(line => UiStrings.LogLinePrefix + line)));
+        SetLogText(includeLog ? result.Detail : UiStrings.NoLogText);
     }
 
     private void CancelOperation()
@@ -573,7 +573,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
     /// requery.
     /// </summary>
     public bool IsHarmonyBackupInput() =>
-        GetSelectedSource().Id == UiStrings.HuaweiSourceId
+        GetSelectedSource().Name == UiStrings.HuaweiSourceId
         && HarmonyNextBackupExtractor.IsHarmonyNextBackupDirectory(GetInputPath().Trim());
 
     public ICommand GetRecoverCommand() => _recoverCommand;
@@ -629,7 +629,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         {
             // Inspect may throw. The exception filter below handles its storage and recovery
             // errors.
-            if (HarmonyBackupReader.Inspect(source).IsEncrypted && string.IsNullOrWhiteSpace(password))
+            if (HarmonyBackupReader.InspectManifest(source).IsEncrypted && string.IsNullOrWhiteSpace(password))
             {
                 SetDetailText(UiStrings.HuaweiBackupPasswordRequired);
                 // Returning inside try still runs finally, which ends the busy state.
@@ -656,7 +656,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
             // cancelled run never stores its reports.
             cancellation.Token.ThrowIfCancellationRequested();
             // 取消或切换输入后，旧操作不得回写状态。
-            if (source != GetInputPath().Trim() || GetSelectedSource().Id != UiStrings.HuaweiSourceId)
+            if (source != GetInputPath().Trim() || GetSelectedSource().Name != UiStrings.HuaweiSourceId)
                 return;
 
             PersonalReport = report;
@@ -687,7 +687,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
             SetDetailText(UiStrings.OperationCancelled);
         }
         catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException
-            or BackupRecoveryException || HarmonyBackupReader.IsStorageException(ex))
+            or BackupRecoveryException || HarmonyBackupReader.IsErrorCategory(ex))
         {
             var reason = HarmonyBackupReader.ClassifyFailure(ex);
             SetDetailText(reason == UiStrings.NeedsPasswordReason
@@ -730,7 +730,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         {
             SetDetailText(UiStrings.ExportCancelled);
         }
-        catch (Exception ex) when (HarmonyBackupReader.IsStorageException(ex) || ex is BackupRecoveryException)
+        catch (Exception ex) when (HarmonyBackupReader.IsErrorCategory(ex) || ex is BackupRecoveryException)
         {
             SetDetailText(UiStrings.ExportFailed);
         }

@@ -221,7 +221,7 @@ internal static class BackupCatalog
         {
             try
             {
-                return RecoveryResult(HarmonyBackupReader.ReadManifest(root));
+                return RecoveryResult(HarmonyBackupReader.InspectManifest(root));
             }
             catch (BackupRecoveryException)
             {
@@ -286,7 +286,7 @@ internal static class BackupCatalog
             Evidence = new[]
             {
                 $"{UiStrings.DeviceLabel()}{model}{UiStrings.BackupVersionLabel()}{manifest.BackupVersion ?? UiStrings.Unknown()}{UiStrings.ManifestEncryptionLabel()}{(manifest.IsEncrypted ? UiStrings.Encrypted() : UiStrings.NotEncrypted())}{UiStrings.ModuleCountLabel()}{moduleNames.Count}{UiStrings.CountSuffix()}",
-                $"{UiStrings.WechatModuleLabel()}{FormatYesNo(moduleNames.Any(HarmonyBackupReader.IsWechatModule))}{UiStrings.ModuleGroup1Label()}{HasAny(UiStrings.ModuleKey1())}{UiStrings.ModuleGroup2Label()}{HasAny(UiStrings.ModuleKey2(), UiStrings.ModuleKey3())}{UiStrings.ModuleGroup3Label()}{HasAny(UiStrings.ModuleKey1(), UiStrings.ModuleKey2(), UiStrings.ModuleKey3())}",
+                $"{UiStrings.WechatModuleLabel()}{FormatYesNo(moduleNames.Any(HarmonyBackupReader.IsWechatModuleName))}{UiStrings.ModuleGroup1Label()}{HasAny(UiStrings.ModuleKey1())}{UiStrings.ModuleGroup2Label()}{HasAny(UiStrings.ModuleKey2(), UiStrings.ModuleKey3())}{UiStrings.ModuleGroup3Label()}{HasAny(UiStrings.ModuleKey1(), UiStrings.ModuleKey2(), UiStrings.ModuleKey3())}",
                 $"{UiStrings.ModuleGroup4Label()}{HasAny(UiStrings.ModuleKey4(), UiStrings.ModuleKey5())}{UiStrings.ModuleGroup5Label()}{HasAny(UiStrings.ModuleKey6(), UiStrings.ModuleKey7())}{UiStrings.ModuleGroup6Label()}{HasAny(UiStrings.ModuleKey8(), UiStrings.ModuleKey9(), UiStrings.ModuleKey10())}{UiStrings.ModuleGroup7Label()}{HasAny(UiStrings.ModuleKey11(), UiStrings.ModuleKey12(), UiStrings.ModuleKey13(), UiStrings.ModuleKey14(), UiStrings.ModuleKey15())}",
                 UiStrings.ManifestScopeNote()
             },
@@ -306,7 +306,7 @@ internal static class BackupCatalog
         };
         try
         {
-            HarmonyNextBackupManifest manifest = HarmonyBackupReader.ReadManifest(backupRoot);
+            HarmonyNextBackupManifest manifest = HarmonyBackupReader.InspectManifest(backupRoot);
             result = RecoveryResult(manifest);
             // Returns before any extraction or work directory is created. A missing key is
             // reported without touching the disk.
@@ -314,7 +314,7 @@ internal static class BackupCatalog
                 return result with { Detail = UiStrings.PasswordRequired() };
 
             HarmonyNextBackupModuleInfo[] modules = manifest.Modules
-                .Where(module => HarmonyBackupReader.IsWechatModule(module.ModuleName))
+                .Where(module => HarmonyBackupReader.IsWechatModuleName(module.ModuleName))
                 .ToArray();
             // A GUID suffix keeps each run's work directory distinct under the same output root.
             string workRoot = string.Concat(outputRoot, UiStrings.WorkFolderSeparator(), Guid.NewGuid().ToString(UiStrings.GuidFormat()));
@@ -373,7 +373,7 @@ internal static class BackupCatalog
                 // Runs on success, on BackupRecoveryException and on cancellation. The returned
                 // items carry shard names and counts, not paths into this directory, so nothing
                 // returned points at the deleted files.
-                HarmonyBackupReader.DeleteWorkDirectory(workRoot);
+                HarmonyBackupReader.CleanupFailedPackage(workRoot);
             }
         }
         catch (BackupRecoveryException exception)

@@ -588,10 +588,10 @@ public partial class App : Application
 		return !restricted;
 	}
 
-	internal static ValueTask<global::App.Records.SweepSummary> GetKeyInfoAsync(global::App.Records.IDeviceReader? source,TimeSpan timeout,CancellationToken cancellationToken)
+	internal static ValueTask<global::App.Records.RecoverySnapshot> GetKeyInfoAsync(global::App.Records.IDeviceReader? source,TimeSpan timeout,CancellationToken cancellationToken)
 	{
 		// Without a source this returns an all-zero result at once and never waits.
-		if(source==null)return ValueTask.FromResult(new global::App.Records.SweepSummary(0,0,0,0,false));
+		if(source==null)return ValueTask.FromResult(new global::App.Records.RecoverySnapshot(0,0,0,0,false));
 		// The timeout is capped at 30 seconds, so 45 s becomes 30 s while 10 s stays 10 s.
 		TimeSpan limitedTimeout=timeout>TimeSpan.FromSeconds(30)?TimeSpan.FromSeconds(30):timeout;
 		return source.ReadTimeoutAsync(limitedTimeout,cancellationToken);
@@ -759,7 +759,7 @@ public partial class App : Application
 			this.timeProvider=timeProvider;
 		}
 
-		public global::AdbBackup.ISessionHandle A(global::Acceptance.TokenSession account)
+		public global::AdbBackup.ISessionHandle GetWindow(global::Acceptance.TokenSession account)
 		{
 			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.b(),sessionClock,timeProvider);
 			global::C.S state=new global::C.S();
@@ -801,9 +801,9 @@ public partial class App : Application
 			this.policy=policy;
 		}
 
-		public global::Acceptance.IAlbumQuery A => store;
+		public global::Acceptance.IAlbumQuery GetSessionInfo() => store;
 
-		public global::Acceptance.IStepRunner a => policy;
+		public global::Acceptance.IStepRunner GetSessionState() => policy;
 
 		public ValueTask DisposeAsync()
 		{
@@ -855,38 +855,38 @@ public partial class App : Application
 
 		internal static NullRecoveryService Instance => instance;
 
-		public void A(Guid sessionId)
+		public void Remove(Guid sessionId)
 		{
 		}
 
-		public Task<global::Acceptance.ResolutionResult<global::App.Records.MediaPayload>> A(Guid sessionId,global::Sources.l request,CancellationToken cancellationToken)
+		public Task<global::Acceptance.ResolutionResult<global::App.Records.MediaPayload>> LoadRecordAsync(Guid sessionId,global::App.Records.MediaAssetContract request,CancellationToken cancellationToken)
 		{
 			return Task.FromResult(new global::Acceptance.ResolutionResult<global::App.Records.MediaPayload>(false,null,new global::Acceptance.ErrorInfo(LocalizedStrings.aiH(),null,null)));
 		}
 
-		public Task<global::App.Records.PageLoadResult<global::Sources.L>> A(global::Acceptance.Priority session,CancellationToken cancellationToken)
+		public Task<global::App.Records.PageLoadResult<AlbumItem>> GetItemsAsync(global::Acceptance.Priority session,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(EmptyPage<global::Sources.L>());
+			return Task.FromResult(EmptyPage<AlbumItem>());
 		}
 
-		public Task<global::App.Records.PageLoadResult<global::Sources.M>> A(global::Acceptance.Priority session,string sourceAlbumId,CancellationToken cancellationToken)
+		public Task<global::App.Records.PageLoadResult<AlbumTrack>> GetAlbumTracksAsync(global::Acceptance.Priority session,string sourceAlbumId,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(EmptyPage<global::Sources.M>());
+			return Task.FromResult(EmptyPage<AlbumTrack>());
 		}
 
-		public Task<global::App.Records.PageLoadResult<global::Sources.m>> a(global::Acceptance.Priority session,CancellationToken cancellationToken)
+		public Task<global::App.Records.PageLoadResult<Album>> GetAlbumPhotos(global::Acceptance.Priority session,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(EmptyPage<global::Sources.m>());
+			return Task.FromResult(EmptyPage<Album>());
 		}
 
-		public Task<global::Sources.V> A(global::Sources.U request,CancellationToken cancellationToken)
+		public Task<BatchRequest> RunStep(global::Acceptance.Section request,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(new global::Sources.V(global::Sources.r.B,LocalizedStrings.aiH(),request.b().a(),null,false,global::Sources.S.A,Array.Empty<global::Sources.u>(),global::Sources.Q.A,null));
+			return Task.FromResult(new global::Sources.V(global::Sources.r.B,LocalizedStrings.aiH(),request.Root.ServerAccountId,null,false,global::Sources.S.A,Array.Empty<global::Sources.u>(),global::Sources.Q.A,null));
 		}
 
 		private static global::App.Records.PageLoadResult<T> EmptyPage<T>()
 		{
-			return new global::App.Records.PageLoadResult<T>(Array.Empty<T>(),global::App.Records.SearchScope.D,null,0,0,new global::Acceptance.ErrorInfo(LocalizedStrings.aiH(),null,null),null);
+			return new global::App.Records.PageLoadResult<T>(Array.Empty<T>(),global::App.Records.SearchScope.Unavailable,null,0,0,new global::Acceptance.ErrorInfo(LocalizedStrings.aiH(),null,null),null);
 		}
 	}
 }

@@ -214,7 +214,7 @@ public static class AccountMergeArbitrator
         {
             blockers.Add(Localization.UiStrings.cS());
         }
-        if (options.AutoTier == AutomaticMergeTier.ChatsAndContacts)
+        if (options.AutoTier == MergeAutoTier.Inferred)
         {
             blockers.Add(Localization.UiStrings.cs());
         }

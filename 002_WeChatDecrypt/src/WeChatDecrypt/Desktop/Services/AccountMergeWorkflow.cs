@@ -262,7 +262,7 @@ public sealed partial class AccountMergeWorkflow
    DateTimeStyles.RoundtripKind,out var until)||until<=DateTimeOffset.UtcNow).ToArray()),
   snapshot.CorruptionRecoveredFrom!=null);
 
- public Task<LogicalMessageProjection> ReadSessionAsync(IEnumerable<MergeWorkflowSource> sources, string logicalId, string username, int maximumRows=150000, CancellationToken token=default) => ReadTrustedAsync(sources, logicalId,(account,caches) => LogicalMessageProjector.ReadSessionAsync(account,caches,username,maximumRows,token).GetAwaiter().GetResult(), token);
+ public Task<LogicalMessageProjection> ReadSessionAsync(IEnumerable<MergeWorkflowSource> sources, string logicalId, string username, int maximumRows=150000, CancellationToken token=default) => ReadAsync(sources, logicalId,(account,caches) => LogicalMessageProjector.ReadSessionAsync(account,caches,username,maximumRows,token).GetAwaiter().GetResult(), token);
 
- public Task<LogicalMessagePage> ReadPageAsync(IEnumerable<MergeWorkflowSource> sources, string logicalId, string username, int offset=0, int pageSize=50, string? expectedRevision=null, CancellationToken token=default) => ReadTrustedAsync(sources, logicalId,(account,caches)=>LogicalMessageProjector.ReadPage(account,caches,username,offset,pageSize,expectedRevision,600000,16777216,token,null),token);
+ public Task<LogicalMessagePage> ReadPageAsync(IEnumerable<MergeWorkflowSource> sources, string logicalId, string username, int offset=0, int pageSize=50, string? expectedRevision=null, CancellationToken token=default) => ReadAsync(sources, logicalId,(account,caches)=>LogicalMessageProjector.ReadPage(account,caches,username,offset,pageSize,expectedRevision,600000,16777216,token,null),token);
 }

@@ -130,7 +130,7 @@ public static class ExtendedContentDocumentFactory
             SearchText = Join(record.SourceTable, fields),
             SortTime = First(record, "CreateTime", "time", "StartTime", "LocalID"),
             PayloadJson = Json(record),
-            ParseStatus = record.MessageAssociation.Status == GeneralAssociationStatus.AssociationFailed || record.MessageAssociation.Status == GeneralAssociationStatus.UnsupportedSemantics ? ParsedWithWarningsStatus : ParsedStatus,
+            ParseStatus = record.MessageAssociation.Status == GeneralMessageAssociationState.AssociationFailed || record.MessageAssociation.Status == GeneralMessageAssociationState.UnsupportedSemantics ? ParsedWithWarningsStatus : ParsedStatus,
             FailureReason = record.MessageAssociation.FailureReason
         };
     }).ToArray();

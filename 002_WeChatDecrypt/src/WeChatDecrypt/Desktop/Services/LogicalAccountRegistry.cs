@@ -1406,4 +1406,30 @@ public static partial class LogicalAccountRegistry
         public List<MergeDecision>? Decisions { get; set; }
         public List<PendingPairEntry>? PendingPairs { get; set; }
     }
+    /// <summary>
+    /// Drops every item that matches and puts the replacement where the first match stood, or at
+    /// the end when nothing matched.
+    /// </summary>
+    private static IReadOnlyList<T> ReplaceMatching<T>(IReadOnlyList<T> items, T replacement, Func<T, bool> matches)
+    {
+        var result = new List<T>(items.Count + 1);
+        var placed = false;
+        foreach (var item in items)
+        {
+            if (!matches(item))
+            {
+                result.Add(item);
+            }
+            else if (!placed)
+            {
+                result.Add(replacement);
+                placed = true;
+            }
+        }
+        if (!placed)
+        {
+            result.Add(replacement);
+        }
+        return result.AsReadOnly();
+    }
 }

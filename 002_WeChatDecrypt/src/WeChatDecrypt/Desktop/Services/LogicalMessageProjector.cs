@@ -981,3 +981,13 @@ internal static LogicalMessagePage ReadPage(LogicalAccountEntry logical, IReadOn
         }
     }
 }
+
+/// <summary>
+/// Serialised as the key of a group of copies of one message.
+/// </summary>
+internal sealed record MessageGroupKey<TUsername, TServerId, TContent, TType>(TUsername Username, TServerId ServerId, TContent Content, TType MessageType);
+
+/// <summary>
+/// Serialised as the key of a message that stands in one source only.
+/// </summary>
+internal sealed record MessageKey<TSourceId, TMessageId>(TSourceId SourceId, TMessageId MessageId);

@@ -215,7 +215,7 @@ public static class DouyinSemanticParser
 
                 var (platform, accountKey) = layout.Value;
                 var ios = platform == DouyinPlatform.Ios;
-                var directoryKey = accountKey.Length == 0 ? Path.GetDirectoryName(preparation.SourcePath) : string.Empty;
+                var directoryKey = accountKey.Length == 0 ? Path.GetDirectoryName(preparation.SourcePath) ?? string.Empty : string.Empty;
 
                 var key = (platform, accountKey, directoryKey);
                 if (!accounts.TryGetValue(key, out var account))

@@ -28,6 +28,7 @@ public static class LicenseCodec
 
     /// <summary>桌面端产品标识。</summary>
     public const string ProductId = "WCDESKTOP";
+    public const string LicenseFileName = "license.dat";
 
     /// <summary>签名段长度（IEEE-P1363 定长 r||s）。</summary>
     private const int SignatureLength = 64;
