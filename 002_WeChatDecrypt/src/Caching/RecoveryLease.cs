@@ -446,8 +446,8 @@ namespace Caching
                 var guard = new SecureDirectory(
                     ancestors,
                     canonicalPath,
-                    identity.VolumeSerial,
-                    identity.FileId,
+                    identity.GetVolumeSerial(),
+                    identity.GetFileIndex(),
                     false);
                 // Ownership of the handles passes to the guard here. Without clearing the local,
                 // the finally block would close the handles the returned guard still relies on.
@@ -626,7 +626,7 @@ namespace Caching
         internal void VerifyIntact()
         {
             var identity = OpenedFile.GetIdentity(this.GetHandle());
-            if (!this.MatchesIdentity(identity.VolumeSerial, identity.FileId) ||
+            if (!this.MatchesIdentity(identity.GetVolumeSerial(), identity.GetFileIndex()) ||
                 !string.Equals(
                     OpenedFile.FinalPath(this.GetHandle()),
                     this.GetPath(),
@@ -705,8 +705,8 @@ namespace Caching
                 return new SecureDirectory(
                     new List<SafeFileHandle> { handle },
                     childPath,
-                    identity.VolumeSerial,
-                    identity.FileId,
+                    identity.GetVolumeSerial(),
+                    identity.GetFileIndex(),
                     deletable);
             }
             catch

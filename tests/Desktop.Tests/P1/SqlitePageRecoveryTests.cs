@@ -15,7 +15,7 @@ public sealed class SqlitePageRecoveryTests : IDisposable
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
-        try { File.Delete(path); } catch (IOException) { }
+        try { File.Delete(path); File.Delete(path + "-journal"); } catch (IOException) { }
     }
 
     [Fact]
@@ -56,6 +56,26 @@ public sealed class SqlitePageRecoveryTests : IDisposable
         Assert.True(record.IsValid, record.RejectReason);
         Assert.Contains("message number 3 with some text", record.Values);
         Assert.Contains(1700000003L, record.Values);
+    }
+
+    [Fact]
+    public void PersistJournalKeepsThePageBeforeTheDelete()
+    {
+        using (var connection = new SqliteConnection($"Data Source={path};Pooling=False"))
+        {
+            connection.Open();
+            Execute(connection, "PRAGMA page_size=4096; PRAGMA journal_mode=PERSIST;");
+            Execute(connection, "CREATE TABLE message(id INTEGER PRIMARY KEY, content TEXT)");
+            Execute(connection, "INSERT INTO message(content) VALUES ('kept row'), ('row that gets deleted')");
+            Execute(connection, "DELETE FROM message WHERE content = 'row that gets deleted'");
+        }
+
+        RollbackJournalScanReport report = SqliteRollbackJournalScanner.ScanPlaintext(path + "-journal");
+        Assert.True(report.HeaderZeroed);
+        RollbackJournalPageRecord page = Assert.Single(report.RecoveredRecords, record => record.PageNumber == 2);
+        SqlitePageHeader header = SqlitePageReader.ParsePageHeader(page.PlaintextPage, 2);
+        SqliteCell[] cells = SqlitePageReader.ReadCells(page.PlaintextPage, header);
+        Assert.Contains(cells, cell => SqlitePageReader.ParseRecord(cell.Payload).Values.Contains("row that gets deleted"));
     }
 
     [Fact]

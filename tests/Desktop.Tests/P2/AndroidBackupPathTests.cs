@@ -28,4 +28,17 @@ public sealed class AndroidBackupPathTests
         Assert.Equal(AndroidBackupIssueCode.UnsafeArchivePath, repeat.Issue.Code);
         Assert.Equal(AndroidBackupIssueCode.UnsafeArchivePath, escape.Issue.Code);
     }
+
+    [Fact]
+    public void PathSafety_RefusesTargetsOutsideTheRootAndForeignLeafNames()
+    {
+        using var folder = new P2TestFolder();
+
+        PathSafety.EnsurePathContained(folder.Root, folder.PathOf("apps/db"));
+        PathSafety.EnsureLeafNameMatches(folder.PathOf("data"), "data");
+
+        Assert.Throws<PathEscapeException>(() => PathSafety.EnsurePathContained(folder.Root, Path.Combine(folder.Root, "..", "outside")));
+        Assert.Throws<ArgumentException>(() => PathSafety.EnsurePathContained(folder.Root, "relative/path"));
+        Assert.Throws<ExtractionException>(() => PathSafety.EnsureLeafNameMatches(folder.PathOf("data"), "other"));
+    }
 }

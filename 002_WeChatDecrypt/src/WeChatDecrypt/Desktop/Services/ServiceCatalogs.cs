@@ -39,3 +39,13 @@ internal static class ReleasePublicKey
 public sealed class LicenseVerifyResponse
 {
 }
+
+/// <summary>
+/// MessageInfo.ParseStatus values of messages kept from an account snapshot before they could be
+/// decoded.
+/// </summary>
+internal static class AccountSnapshotMessageParseStatuses
+{
+    public const string Pending = "pending";
+    public const string Failed = "failed";
+}

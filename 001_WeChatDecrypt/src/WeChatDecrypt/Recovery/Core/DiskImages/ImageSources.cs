@@ -55,7 +55,7 @@ public sealed class FileImageSource : IRandomAccessImageSource
         this.path = path;
         this.byteReporter = byteReporter;
         Length = length;
-        Identity = new ImageSourceIdentity(path, length, LastWriteTime(path), sha256);
+        Identity = new ImageSourceIdentity(path, length, LastWriteTime(handle), sha256);
     }
 
     public long Length { get; }
@@ -84,7 +84,7 @@ public sealed class FileImageSource : IRandomAccessImageSource
         string fullPath;
         try
         {
-            fullPath = Path.GetFullPath(HandlePath(handle));
+            fullPath = HandlePath(handle);
         }
         catch
         {
@@ -127,7 +127,7 @@ public sealed class FileImageSource : IRandomAccessImageSource
     public void VerifyUnchanged()
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref disposed) != 0, this);
-        if (RandomAccess.GetLength(handle) != Length || LastWriteTime(path) != Identity.LastWriteTimeUtc)
+        if (RandomAccess.GetLength(handle) != Length || LastWriteTime(handle) != Identity.LastWriteTimeUtc)
             throw new ImageSourceChangedException(path);
     }
 
@@ -153,14 +153,25 @@ public sealed class FileImageSource : IRandomAccessImageSource
         return Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
     }
 
-    private static DateTimeOffset LastWriteTime(string path) => new(File.GetLastWriteTimeUtc(path), TimeSpan.Zero);
+    private static DateTimeOffset LastWriteTime(SafeFileHandle handle) => new(File.GetLastWriteTimeUtc(handle), TimeSpan.Zero);
 
     private static string HandlePath(SafeFileHandle handle)
     {
-        // /proc/self/fd names the file behind a handle on Linux; Windows handles carry no path.
-        string link = "/proc/self/fd/" + handle.DangerousGetHandle();
-        return File.ResolveLinkTarget(link, false)?.FullName ?? link;
+        if (OperatingSystem.IsWindows())
+        {
+            char[] buffer = new char[32768];
+            uint length = GetFinalPathNameByHandleW(handle, buffer, (uint)buffer.Length, 0);
+            string path = length == 0 || length >= buffer.Length ? string.Empty : new string(buffer, 0, (int)length);
+            return path.StartsWith(@"\\?\UNC\", StringComparison.Ordinal) ? @"\\" + path[8..]
+                : path.StartsWith(@"\\?\", StringComparison.Ordinal) ? path[4..] : path;
+        }
+
+        // /proc/self/fd names the file behind a handle on Linux.
+        return File.ResolveLinkTarget("/proc/self/fd/" + handle.DangerousGetHandle(), false)?.FullName ?? string.Empty;
     }
+
+    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+    private static extern uint GetFinalPathNameByHandleW(SafeFileHandle file, char[] path, uint pathLength, uint flags);
 }
 
 /// <summary>

@@ -118,6 +118,11 @@ public enum SqlCipherVolumeCarveStatus
 
 public enum RollbackJournalRecordStatus
 {
+    Authenticated,
+    PersistRecovered,
+    ChecksumMismatch,
+    BadPageNumber,
+    Truncated,
 }
 
 public enum DiskRecoveryFileCategory

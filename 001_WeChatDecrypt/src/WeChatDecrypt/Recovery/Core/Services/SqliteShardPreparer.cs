@@ -7,19 +7,9 @@
  */
 using System.Diagnostics;
 using System.Text;
+using WeChatDecrypt.Recovery.Core.GenericSqlite;
 
 namespace WeChatDecrypt.Recovery.Core.Services;
-
-public enum SqliteShardCryptoState
-{
-    Plaintext,
-    Decrypted,
-    NeedsKey,
-    PartialDecryption,
-    Unsupported,
-    Encrypted = Decrypted,
-    UnsupportedProfile = Unsupported,
-}
 
 public sealed record SqliteShardPreparation
 {
@@ -35,7 +25,7 @@ public sealed record SqliteShardPreparation
 
     public string? ReportPath { get; init; }
 
-    public bool HasPlaintext => PreparedPath is not null && State is SqliteShardCryptoState.Plaintext or SqliteShardCryptoState.Decrypted;
+    public bool HasPlaintext => PreparedPath is not null && State is SqliteShardCryptoState.Plaintext or SqliteShardCryptoState.Encrypted or SqliteShardCryptoState.Decrypted;
 }
 
 public static class SqliteShardPreparer
