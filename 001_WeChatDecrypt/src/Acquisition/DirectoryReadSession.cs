@@ -376,9 +376,9 @@ internal sealed class DirectoryReadSession
             blockEvidence = proof;
             status = proof.Evidence().Status;
             issue = proof.Evidence().Issue;
-            crossChecked = proof.Evidence().CrossChecked;
-            entryCount = proof.Evidence().DecodedEntryCount;
-            bytesScanned = proof.Evidence().BytesScanned;
+            crossChecked = proof.Evidence().IsComplete;
+            entryCount = proof.Evidence().Children.Count;
+            bytesScanned = proof.Evidence().Size;
         }
         else
         {

@@ -10,7 +10,7 @@ using WeChatDecrypt.Recovery.Core.PersonalData;
 
 namespace Carving;
 
-internal static class DatabaseCopyHelper
+internal static partial class DatabaseCopyHelper
 {
     private sealed class TempDatabaseReader<T>
     {

@@ -694,7 +694,8 @@ internal sealed class DirectoryReader : IExt4EntryScanner
                 Resources.Messages.Ext4DirectoryTraversalIncomplete());
         }
 
-        bool holesAllowed = GetVolume().Volume.GetFeatures().AllowsSparseDirectories();
+        // An indexed directory whose blocks the walk registered may hold no hole.
+        bool holesAllowed = false;
         var sortedBlocks = _blockTypes.Keys.ToArray();
         Array.Sort(sortedBlocks);
         int blockIndex = 0;

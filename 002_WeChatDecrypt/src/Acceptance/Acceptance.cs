@@ -129,7 +129,7 @@ internal enum StageKind
 /// </summary>
 internal interface IBatchWriter : IAsyncDisposable
 {
-    Task<ResolutionResult<HttpOutcome>> Write(Priority priority, BatchPayload payload, CancellationToken cancellationToken);
+    Task<ResolutionResult<HttpOutcome>> Write(Priority priority, QzoneCommandPlan payload, CancellationToken cancellationToken);
 }
 
 internal interface IAsyncReportLoader : IAsyncDisposable

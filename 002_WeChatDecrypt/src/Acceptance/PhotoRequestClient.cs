@@ -114,7 +114,7 @@ internal sealed partial class PhotoRequestClient : IAsyncDisposable
         probe.B().Dispose();
         try
         {
-            return await retryExecutor.A<ResolutionResult<HttpOutcome>>(retryable, token =>
+            return await retryExecutor.ExecuteAsync<ResolutionResult<HttpOutcome>>(retryable, token =>
             {
                 token.ThrowIfCancellationRequested();
                 ResolutionResult<ApiSession> session = tokenSession.Claim(host, force);

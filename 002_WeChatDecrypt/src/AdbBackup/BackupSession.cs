@@ -80,11 +80,11 @@ internal sealed class BackupSession
     internal ConnectionState2 State { get; private set; }
 
     /// <summary>
-    /// Once the state is B or b, this does nothing. A cleanup that failed is not retried here.
+    /// Once the state is Connected or Faulted, this does nothing. A cleanup that failed is not retried here.
     /// </summary>
     internal Exception? CollectFailures()
     {
-        if (State == ConnectionState2.B || State == ConnectionState2.b) return null;
+        if (State == ConnectionState2.Connected || State == ConnectionState2.Faulted) return null;
         var failures = new List<Exception>();
         // The stream is closed before rollback and deletion, so the staged files are not held open
         // while they are removed.
@@ -94,18 +94,18 @@ internal sealed class BackupSession
         if (mediaError != null) AddFailure(failures, mediaError);
         var stagingError = TryDeleteStaging();
         if (stagingError != null) AddFailure(failures, stagingError);
-        // A single error moves the state to b rather than B, but both states end further calls.
-        State = failures.Count == 0 ? ConnectionState2.B : ConnectionState2.b;
+        // A single error moves the state to Faulted rather than Connected, but both states end further calls.
+        State = failures.Count == 0 ? ConnectionState2.Connected : ConnectionState2.Faulted;
         return CombineFailures(failures);
     }
 
     /// <summary>
-    /// Sets the state to B first, so a later CollectFailures is a no-op and SetPendingCleanup or
+    /// Sets the state to Connected first, so a later CollectFailures is a no-op and SetPendingCleanup or
     /// MarkReusedSnapshot throw. Each step still runs if an earlier one fails.
     /// </summary>
     internal Exception? Complete()
     {
-        State = ConnectionState2.B;
+        State = ConnectionState2.Connected;
         var failures = new List<Exception>();
         var mediaError = Media?.Abort();
         if (mediaError != null) AddFailure(failures, mediaError);
@@ -125,7 +125,7 @@ internal sealed class BackupSession
     }
 
     /// <summary>
-    /// Throws unless the state is A, so an already finished session cannot be discarded this way.
+    /// Throws unless the state is Disconnected (the open state), so an already finished session cannot be discarded this way.
     /// </summary>
     internal Exception? DiscardSession()
     {
@@ -135,14 +135,14 @@ internal sealed class BackupSession
 
     internal void MarkReusedSnapshot()
     {
-        if (State != ConnectionState2.A) throw new InvalidOperationException(Localization.UiStrings.GK());
+        if (State != ConnectionState2.Disconnected) throw new InvalidOperationException(Localization.UiStrings.GK());
         ReusedExistingSnapshot = true;
         AddedMessageCount = 0;
     }
 
     internal void SetPendingCleanup(Action cleanup)
     {
-        if (State != ConnectionState2.A) throw new InvalidOperationException(Localization.UiStrings.Gk());
+        if (State != ConnectionState2.Disconnected) throw new InvalidOperationException(Localization.UiStrings.Gk());
         _pendingCleanup = cleanup;
     }
 

@@ -4,7 +4,7 @@ using UiStrings = global::Localization.UiStrings;
 
 namespace Caching;
 
-internal static class RuntimeProbe
+internal static partial class RuntimeProbe
 {
     private const string ProbeSwitch = "--qzone-webview-runtime-probe";
     private const string SuccessReason = "success";
@@ -81,10 +81,10 @@ internal static class RuntimeProbe
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var resolution = await reader.ReadDeviceAsync(directory, cancellationToken);
-                identity = resolution.IsSuccess() ? resolution.GetValue() : null;
+                identity = resolution.IsSuccess ? resolution.Value : null;
                 if (identity is null)
                 {
-                    reason = resolution.GetError()?.GetReason() ?? UiStrings.ProbeFailed();
+                    reason = resolution.Error?.Code ?? UiStrings.ProbeFailed();
                 }
                 else
                 {
@@ -111,7 +111,7 @@ internal static class RuntimeProbe
                             Content = hiddenComOwner
                         };
                         owner.Show();
-                        source = renderer.CreateView(hiddenComOwner);
+                        source = renderer.CreateSource(hiddenComOwner);
                         await source.ReadAsync(identity, cancellationToken);
                         loaded = true;
                         source.Connect(new System.Uri(UiStrings.BlankPage()));
@@ -153,7 +153,7 @@ internal static class RuntimeProbe
             }
             if (identity is not null)
             {
-                try { kind = (await reader.ReadStatusAsync(identity, System.Threading.CancellationToken.None)).GetKind(); }
+                try { kind = (await reader.ReadStatusAsync(identity, System.Threading.CancellationToken.None)).Kind; }
                 catch { kind = global::App.Records.AccountKind.Unknown; }
             }
         }

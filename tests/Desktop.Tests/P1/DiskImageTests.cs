@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using WeChatDecrypt.Recovery.Core.DiskImages;
 using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
+using WeChatDecrypt.Recovery.Core.Recovery;
 using Xunit;
 
 namespace Desktop.Tests.P1;
@@ -35,6 +36,23 @@ public sealed class DiskImageTests : IDisposable
         Assert.Equal((ulong)photo.Length, opened.Content!.Length);
         byte[] read = new byte[photo.Length];
         Assert.Equal(photo.Length, await opened.Content.ReadAtAsync(0, read));
+        Assert.Equal(photo, read);
+    }
+
+    [Fact]
+    public async Task Ext4DeletedJpegIsCarvedFromFreeBlocks()
+    {
+        (string image, _, _) = MakeExt4Image(photo: Fat32RecoveryTests.MinimalJpeg());
+        byte[] photo = Fat32RecoveryTests.MinimalJpeg();
+        Run("debugfs", $"-w -R \"rm /photo.jpg\" \"{image}\"");
+        await using FileImageSource source = await FileImageSource.OpenAsync(image);
+
+        Ext4MediaScanResult result = await Ext4MediaRecoveryScanner.ScanAsync(source);
+        Assert.True(result.IsComplete);
+        CandidateRecord carved = Assert.Single(result.Candidates, candidate => candidate.Item.SourceKind == DiskPhotoSourceKind.Ext4Carved);
+        Assert.Equal(photo.Length, carved.Item.SizeBytes);
+        byte[] read = new byte[photo.Length];
+        Assert.Equal(photo.Length, await source.ReadAtAsync(carved.Offset!.Value, read));
         Assert.Equal(photo, read);
     }
 
@@ -119,13 +137,16 @@ public sealed class DiskImageTests : IDisposable
     }
 
     /// <summary>An 8 MiB ext4 image holding one JPEG-like file; returns its inode number.</summary>
-    private (string Image, byte[] Photo, uint Inode) MakeExt4Image(string features = "")
+    private (string Image, byte[] Photo, uint Inode) MakeExt4Image(string features = "", byte[]? photo = null)
     {
         string content = Path.Combine(root, "content");
         Directory.CreateDirectory(content);
-        byte[] photo = new byte[20000];
-        new Random(7).NextBytes(photo);
-        photo[0] = 0xFF; photo[1] = 0xD8; photo[2] = 0xFF;
+        if (photo is null)
+        {
+            photo = new byte[20000];
+            new Random(7).NextBytes(photo);
+        }
+
         File.WriteAllBytes(Path.Combine(content, "photo.jpg"), photo);
         string image = Path.Combine(root, "ext4.img");
         Run("mke2fs", $"-q -F -t ext4 {features} -b 4096 -d \"{content}\" \"{image}\" 8M");

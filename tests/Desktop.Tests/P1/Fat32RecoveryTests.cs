@@ -102,7 +102,7 @@ public sealed class Fat32RecoveryTests : IDisposable
     private static int ClusterOffset(int cluster) => (ReservedSectors + FatSectors + cluster - 2) * SectorSize;
 
     /// <summary>A 1x1 grey baseline JPEG with padding in a comment segment.</summary>
-    private static byte[] MinimalJpeg()
+    internal static byte[] MinimalJpeg()
     {
         var jpeg = new List<byte> { 0xFF, 0xD8 };
         jpeg.AddRange(new byte[] { 0xFF, 0xDB, 0x00, 0x43, 0x00 });

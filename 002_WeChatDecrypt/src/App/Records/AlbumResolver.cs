@@ -9,7 +9,7 @@ using Localization;
 namespace App.Records;
 internal static class AlbumResolver
 {
-  internal static ResolutionResult<string> ResolveAlbumId(string albumName, ResolutionRequest request, ListResult<Album> before, ListResult<Album> after)
+  internal static ResolutionResult<string> ResolveAlbumId(string albumName, ResolutionRequest request, PageLoadResult<Album> before, PageLoadResult<Album> after)
   {
     if (request is not null && request.GetAlbumId() is not null)
     {
@@ -21,7 +21,7 @@ internal static class AlbumResolver
     {
       return Fail(UiStrings.AlbumNameInvalid());
     }
-    if (before is null || after is null || !before.IsSuccess() || !after.IsSuccess() || !HasMatchingTags(before.GetTag(), after.GetTag()))
+    if (before is null || after is null || before.Error is not null || after.Error is not null || !HasMatchingTags(before.Tag, after.Tag))
     {
       return Fail(UiStrings.AlbumNotResolved());
     }
@@ -70,7 +70,7 @@ internal static class AlbumResolver
   private static bool HasMatchingTags(RequestTag first, RequestTag second)
   {
     // Both listings must carry the same tag, verified and with policy 0.
-    return first is not null && second is not null && first.GetScope() == ProbeStatus.Verified && first.GetPolicy() == 0 && first == second;
+    return first is not null && second is not null && first.Scope == ProbeStatus.Verified && first.Policy == 0 && first == second;
   }
 
   private static bool TryIndexAlbums(IReadOnlyList<Album> albums, out Dictionary<string, string> byId, out string[] order)

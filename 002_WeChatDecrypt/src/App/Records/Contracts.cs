@@ -49,7 +49,8 @@ internal enum ProbeStatus
 {
     Unknown = 0,
     Available = 1,
-    Unavailable = 2
+    Unavailable = 2,
+    Verified = 3
 }
 
 internal enum SearchScope

@@ -214,7 +214,7 @@ namespace Auth.Keys
                 // Acceptance evidence is attached only when the cookie state shows no cookies were
                 // used. Otherwise the payload keeps the null evidence set by DecodeImage.
                 CookieState? evidence = fetched.Value.Evidence;
-                if (evidence is not null && evidence.IsUnused && !evidence.HasCookieHeader && evidence.GetCount() == 0)
+                if (evidence is not null && evidence.IsUnused() && !evidence.HasCookieHeader && evidence.GetCount() == 0)
                 {
                     MediaPayload accepted = decoded.Value with
                     {
@@ -308,7 +308,7 @@ namespace Auth.Keys
             // A private copy is checked and returned so the snapshot's buffer is never handed out.
             // Every failure path below zeroes this copy.
             byte[] copy = frozen.ToArray();
-            if (!TryRequireMediaType(snapshot.GetContentType(), out string mediaType))
+            if (!TryRequireMediaType(snapshot.ContentType, out string mediaType))
             {
                 CryptographicOperations.ZeroMemory(copy);
                 return Failure(UnsupportedImageError);

@@ -87,7 +87,7 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
             // derived. The scope is disposed, zeroing its cached digests, only after the write.
             using var aliases = new ReportTokenScope(
                 aliasScope,
-                context?.Id() ?? Guid.Empty);
+                context?.Id ?? Guid.Empty);
             var document = BuildDocument(context, result, aliases, clock.GetUtcNow());
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -247,9 +247,9 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
         // Rejects a null or incomplete batch. It also rejects a ModifiedAt earlier than CreatedAt,
         // undefined enum values, and name or tag strings that are not in ReasonCodes.
         if (context is null || result is null ||
-            context.Id() == Guid.Empty ||
-            !IsAttemptIdentity(context.Title()) ||
-            context.ModifiedAt() < context.CreatedAt() ||
+            context.Id == Guid.Empty ||
+            !IsAttemptIdentity(context.Title) ||
+            context.ModifiedAt < context.CreatedAt ||
             !Enum.IsDefined(result.GetConnection()) ||
             !Enum.IsDefined(result.GetTarget()) ||
             !Enum.IsDefined(result.GetMode()) ||
@@ -262,7 +262,7 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
 
         var reportToken = aliasScope.ComputeTag(
             AliasPurpose.Generation,
-            context.Title(),
+            context.Title,
             16);
         // The token becomes part of the "run-" directory name. Requiring lowercase hex keeps path
         // separators and other characters out of it.
@@ -297,37 +297,37 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
             var page = resultPages[pageIndex] ?? throw new InvalidDataException();
             // PageNumber and PageSize each lie in [0, 100), and each pair may appear only once in
             // the batch.
-            if (page.PageNumber() is < 0 or >= MaxReportTasks ||
-                page.PageSize() is < 0 or >= MaxReportTasks ||
-                !observedPairs.Add((page.PageNumber(), page.PageSize())) ||
-                !Enum.IsDefined(page.Layout()) ||
-                (page.Mode() is { } mode && !Enum.IsDefined(mode)))
+            if (page.PageNumber is < 0 or >= MaxReportTasks ||
+                page.PageSize is < 0 or >= MaxReportTasks ||
+                !observedPairs.Add((page.PageNumber, page.PageSize)) ||
+                !Enum.IsDefined(page.Layout) ||
+                (page.Mode is { } mode && !Enum.IsDefined(mode)))
             {
                 throw new InvalidDataException();
             }
 
-            ValidatePortableName(page.Title());
+            ValidatePortableName(page.Title);
             var assetAlias = aliases.DeriveToken(
                 AliasPurpose.AssetFile,
-                page.Title());
+                page.Title);
 
-            var resultCandidates = page.Tags() ?? throw new InvalidDataException();
+            var resultCandidates = page.Tags ?? throw new InvalidDataException();
             var candidateCount = resultCandidates.Count;
             // Each page needs 1 to 20 candidates, with non-negative Rows and Columns whose sum
             // fits. IsValidBoundaryPair then ties them to the layout; for example, Four with 5
             // candidates accepts Rows 2 and Columns 3.
             if (candidateCount < 1 ||
                 candidateCount > MaxObjectCandidatesPerAsset ||
-                page.Rows() < 0 ||
-                page.Columns() < 0 ||
-                page.Rows() > candidateCount ||
-                page.Columns() > candidateCount ||
-                page.Rows() + page.Columns() > candidateCount ||
+                page.Rows < 0 ||
+                page.Columns < 0 ||
+                page.Rows > candidateCount ||
+                page.Columns > candidateCount ||
+                page.Rows + page.Columns > candidateCount ||
                 !IsValidBoundaryPair(
-                    page.Layout(),
+                    page.Layout,
                     candidateCount,
-                    page.Rows(),
-                    page.Columns()))
+                    page.Rows,
+                    page.Columns))
             {
                 throw new InvalidDataException();
             }
@@ -343,7 +343,7 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
                 // A candidate may not repeat within a page. The (title, candidate) pair must also
                 // be unique across pages, so pages sharing a title cannot share candidates.
                 if (!seenCandidates.Add(candidateName) ||
-                    !observedNames.Add((page.Title(), candidateName)))
+                    !observedNames.Add((page.Title, candidateName)))
                 {
                     throw new InvalidDataException();
                 }
@@ -354,7 +354,7 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
                     candidateName);
             }
 
-            var outcomeByCandidate = page.Properties();
+            var outcomeByCandidate = page.Properties;
             if (outcomeByCandidate is null)
                 throw new InvalidDataException();
 
@@ -417,8 +417,8 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
             // The totals are capped at 100 across the whole batch. For example, five pages of 20
             // candidates reach the cap, and a sixth page is rejected.
             totalCandidates = checked(totalCandidates + candidateCount);
-            totalStart = checked(totalStart + page.Rows());
-            totalCount = checked(totalCount + page.Columns());
+            totalStart = checked(totalStart + page.Rows);
+            totalCount = checked(totalCount + page.Columns);
             if (totalCandidates > MaxReportAssets ||
                 totalStart > MaxReportAssets ||
                 totalCount > MaxReportAssets)
@@ -427,14 +427,14 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
             }
 
             photos[pageIndex] = new PhotoEntry(
-                page.PageNumber(),
-                page.PageSize(),
+                page.PageNumber,
+                page.PageSize,
                 assetAlias,
                 candidateCount,
-                page.Rows(),
-                page.Columns(),
-                page.Layout(),
-                page.Mode(),
+                page.Rows,
+                page.Columns,
+                page.Layout,
+                page.Mode,
                 candidateAliases,
                 reportedCandidates.ToArray());
         }
@@ -443,9 +443,9 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
         // attempt directory.
         return new PhotoReport(
             reportToken,
-            context.Id().ToString("N"),
-            context.CreatedAt().ToUniversalTime(),
-            context.ModifiedAt().ToUniversalTime(),
+            context.Id.ToString("N"),
+            context.CreatedAt.ToUniversalTime(),
+            context.ModifiedAt.ToUniversalTime(),
             now.ToUniversalTime(),
             result.GetConnection(),
             result.GetName(),

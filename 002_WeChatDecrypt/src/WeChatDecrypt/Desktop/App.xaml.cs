@@ -40,7 +40,7 @@ public partial class App : Application
 
 	private bool shutdownStarted;
 
-	private readonly global::Sources.f qzoneWindows=new global::Sources.f();
+	private readonly QzonePhotoWindowSet qzoneWindows=new QzonePhotoWindowSet();
 
 	private global::Auth.Keys.InstallationKeyStore? recoveryStore;
 
@@ -97,7 +97,7 @@ public partial class App : Application
 		}
 		TempFileManager.CleanupStaleFiles();
 		bool decryptEnabled=IsDecryptCommandEnabled();
-		qzoneWindows.A(QzoneWindow_Closed);
+		qzoneWindows.Closed+=QzoneWindow_Closed;
 		OpenRecoveryStore();
 		shellCoordinator=new global::AdbBackup.QzonePhotoCoordinator(decryptEnabled,
 			OpenQzoneWindow,
@@ -441,7 +441,7 @@ public partial class App : Application
 	private void OpenQzoneWindow()
 	{
 		moduleSelectWindow?.Hide();
-		qzoneWindows.A(()=>new QzonePhotoRecoveryWindow(new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel)));
+		qzoneWindows.Open(()=>new QzonePhotoRecoveryWindow(new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel)));
 	}
 
 	private void OpenModule(ProductModule module)
@@ -662,12 +662,12 @@ public partial class App : Application
 
 	private async Task ClosePhotoRecoveryWindowsAsync(QzonePhotoWindowCloseReason reason)
 	{
-		qzoneWindows.A(reason);
+		qzoneWindows.RequestCloseAll(reason);
 		try
 		{
 			// This waits up to 11 seconds for Qzone windows to close. A timeout is ignored so
 			// shutdown can still proceed, and ConfigureAwait(true) resumes on the dispatcher.
-			await qzoneWindows.a().WaitAsync(TimeSpan.FromSeconds(11)).ConfigureAwait(true);
+			await qzoneWindows.WhenAllClosed().WaitAsync(TimeSpan.FromSeconds(11)).ConfigureAwait(true);
 		}
 		catch (TimeoutException)
 		{
@@ -734,7 +734,7 @@ public partial class App : Application
 			return;
 		}
 		StopHeartbeatLoop();
-		qzoneWindows.a(QzoneWindow_Closed);
+		qzoneWindows.Closed-=QzoneWindow_Closed;
 		// Cleanup runs synchronously only if no earlier path has started it.
 		if(!cleanupStarted)CleanupAsync().GetAwaiter().GetResult();
 		TempFileManager.ForceCleanupAll();

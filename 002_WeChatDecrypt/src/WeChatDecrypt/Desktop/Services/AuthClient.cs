@@ -189,7 +189,7 @@ public sealed class AuthClient : IDisposable
     public static AuthClient CreateDefault()
     {
         var tokenPath = Path.Combine(DataPaths.GetDataDirectory(), "auth-session.bin");
-        return new AuthClient(ResolveBaseUrl(), new DpapiAuthTokenStore(tokenPath));
+        return new AuthClient(ResolveBaseUrl(), new DpapiAuthTokenStore(tokenPath), new RefusingAuthServer());
     }
 
     /// <summary>
@@ -758,7 +758,7 @@ public sealed class AuthClient : IDisposable
                     return AuthResult.Fail(AuthErrorKind.DeliveryBusy, MapErrorMessage(AuthErrorKind.DeliveryBusy));
                 }
 
-                var username = principal.GetToken();
+                var username = principal.Token;
                 PendingDeliveryRedeem? pending;
                 lock (_deliveryGate)
                 {
@@ -1007,7 +1007,7 @@ public sealed class AuthClient : IDisposable
                 // A payload naming a different user is refused entirely.
                 var username = GetOptionalString(payload, "username");
                 if (username != null &&
-                    !string.Equals(username, principal.GetToken(), StringComparison.OrdinalIgnoreCase))
+                    !string.Equals(username, principal.Token, StringComparison.OrdinalIgnoreCase))
                 {
                     return ReadMode.Two;
                 }
@@ -1298,8 +1298,8 @@ public sealed class AuthClient : IDisposable
     private bool IsIdentityCurrentLocked(TokenRecord principal)
     {
         return _session != null &&
-               _sessionGeneration == principal.GetExpiresAtUnix() &&
-               string.Equals(_session.Username, principal.GetToken(), StringComparison.OrdinalIgnoreCase);
+               _sessionGeneration == principal.ExpiresAtUnix &&
+               string.Equals(_session.Username, principal.Token, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -1317,7 +1317,7 @@ public sealed class AuthClient : IDisposable
             }
 
             accessTokenVersion = -1;
-            return principal.GetDetail();
+            return principal.Detail;
         }
     }
 
@@ -1325,7 +1325,7 @@ public sealed class AuthClient : IDisposable
     {
         get
         {
-            var username = CurrentIdentity()?.GetToken();
+            var username = CurrentIdentity()?.Token;
             if (username == null)
             {
                 return false;
@@ -1334,7 +1334,7 @@ public sealed class AuthClient : IDisposable
             lock (_attemptGate)
             {
                 return _deliveryAttempts.Values.Any(item =>
-                    string.Equals(item.GetTokenRecord().GetToken(), username, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(item.TokenRecord.Token, username, StringComparison.OrdinalIgnoreCase));
             }
         }
     }
@@ -1356,7 +1356,7 @@ public sealed class AuthClient : IDisposable
             {
                 if (_deliveryAttempts.ContainsKey(deliveryToken) ||
                     _deliveryAttempts.Values.Any(item =>
-                        string.Equals(item.GetTokenRecord().GetToken(), principal.GetToken(), StringComparison.OrdinalIgnoreCase)))
+                        string.Equals(item.TokenRecord.Token, principal.Token, StringComparison.OrdinalIgnoreCase)))
                 {
                     return false;
                 }
@@ -1379,9 +1379,9 @@ public sealed class AuthClient : IDisposable
         lock (_attemptGate)
         {
             if (_deliveryAttempts.TryGetValue(deliveryToken, out var registration) &&
-                registration.GetIdentifier() == entryId)
+                registration.Identifier == entryId)
             {
-                principal = registration.GetTokenRecord();
+                principal = registration.TokenRecord;
                 return true;
             }
 
@@ -1411,7 +1411,7 @@ public sealed class AuthClient : IDisposable
         lock (_attemptGate)
         {
             if (!_deliveryAttempts.TryGetValue(deliveryToken, out var registration) ||
-                registration.GetIdentifier() != entryId)
+                registration.Identifier != entryId)
             {
                 return false;
             }

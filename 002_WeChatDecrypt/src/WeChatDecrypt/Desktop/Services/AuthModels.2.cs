@@ -49,6 +49,11 @@ public sealed class AuthResult
     public bool ServerValidated { get; init; }
     public bool PreviewAvailable { get; init; }
     public bool FullAccess { get; init; }
+    public AuthErrorKind Error => ErrorKind;
+
+    public static AuthResult Ok() => new() { Success = true };
+
+    public static AuthResult Fail(AuthErrorKind errorKind, string? message) => new() { ErrorKind = errorKind, Message = message };
 }
 
 public enum UpdateCheckStatus { UpdateAvailable, UpToDate, Failed }
@@ -57,5 +62,7 @@ public enum DeliveryLeaseState
 {
     Active,
     Completed,
-    DurableRecoveryHandoff
+    DurableRecoveryHandoff,
+    Unknown,
+    Aborted
 }

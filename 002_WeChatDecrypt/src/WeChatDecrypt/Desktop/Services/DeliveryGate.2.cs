@@ -86,7 +86,7 @@ public sealed class DeliveryGate : IDeliveryService, IAsyncDisposable
             heartbeatGateAcquired = true;
 
             // Only one delivery per user may be active at a time.
-            if (_disposing || _auth.HasActiveDeliveryForCurrentUser())
+            if (_disposing || _auth.HasActiveDeliveryForCurrentUser)
                 return DeliveryDecision.Deny(Localization.UiStrings.IV());
 
             DeliveryDecision raw = await BeginRawAsync(action, moduleId);
@@ -104,7 +104,7 @@ public sealed class DeliveryGate : IDeliveryService, IAsyncDisposable
     {
         // Earlier unsettled deliveries are resumed before a new token is requested. If that fails,
         // only an active local licence lets the action go ahead.
-        if (_auth.HasPendingDeliveries())
+        if (_auth.HasPendingDeliveries)
         {
             var resumed = await _auth.ResumePendingDeliveriesAsync(null, null);
             if (!resumed.Success)
@@ -140,20 +140,20 @@ public sealed class DeliveryGate : IDeliveryService, IAsyncDisposable
             issued.GrantType,
             issued.CreditAction,
             action,
-            identity.GetToken(),
+            identity.Token,
             issued.ExpiresAtUtc);
 
         // The pending record is written before the token is submitted. A submitted token therefore
         // has a local record that the resume step at the top of BeginRawAsync can settle.
         var registration = _auth.RegisterPendingDelivery(
             issued.Token,
-            identity.GetToken(),
+            identity.Token,
             action,
             issued.ExpiresAtUtc ?? DateTimeOffset.UtcNow,
             Localization.UiStrings.Gp());
         // Any non-default value here denies with a local persistence error, after the issued token
         // is handed back.
-        if (registration.a() != default)
+        if (registration.Handle != default)
         {
             await ReleaseIssuedTokenAsync(issued.Token, identity);
             return DeliveryDecision.Deny(

@@ -58,10 +58,10 @@ namespace WeChatDecrypt.Desktop.Services
             // A null tier or error code becomes an empty string, so none of the four fields is
             // ever null.
             return new KefuClientContext(
-                appVersion: version,
-                platform: os,
-                membershipTier: membershipTier ?? string.Empty,
-                lastErrorCode: lastErrorCode ?? string.Empty);
+                version,
+                os,
+                membershipTier ?? string.Empty,
+                lastErrorCode ?? string.Empty);
         }
     }
 }

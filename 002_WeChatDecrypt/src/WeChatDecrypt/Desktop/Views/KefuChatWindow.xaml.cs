@@ -310,8 +310,8 @@ public partial class KefuChatWindow : Window
             return;
         }
 
-        var context = KefuService.BuildSanitizedContext(statusText, tester: null);
-        var chatUrl = KefuService.BuildChatUrl(launch, context, source: KefuBranding.DesktopSessionLogSource);
+        var context = KefuService.BuildSanitizedContext(statusText);
+        var chatUrl = KefuService.BuildChatUrl(launch, context);
         if (string.IsNullOrWhiteSpace(chatUrl))
         {
             ShowStatus(KefuBranding.PublicLinkUnavailableMessage, launch.KefuWechat, showTesterDownload: false);
@@ -346,7 +346,7 @@ public partial class KefuChatWindow : Window
 
             // Serializing to JSON yields a script literal with the text escaped, rather than raw
             // text joined into the script.
-            var message = JsonSerializer.Serialize(new global::StringPair<string, string>(
+            var message = JsonSerializer.Serialize(new global::Acceptance.LabelPair(
                 TechnicianPreflightEngine.SanitizeDiagnosticText(report.Diagnostic.DiagnosticCode),
                 TechnicianPreflightEngine.SanitizeDiagnosticText(report.Diagnostic.SixFieldText)));
 

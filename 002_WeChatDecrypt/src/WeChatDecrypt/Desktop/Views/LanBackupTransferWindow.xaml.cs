@@ -33,14 +33,14 @@ public partial class LanBackupTransferWindow : Window
         {
             _state.RefreshTransfers();
             // Complete sets DialogResult, so the window closes itself once finalising is allowed.
-            if (_state.CanFinalize())
+            if (_state.CanFinalize)
             {
                 Complete();
             }
         };
         Loaded += (_, _) =>
         {
-            _state.Start();
+            _state.StartCommand.Execute(null);
             _timer.Start();
         };
         // The window owns the state. Polling stops before the state is disposed.
@@ -64,9 +64,9 @@ public partial class LanBackupTransferWindow : Window
         {
             Title = UiText.Selection.BackupUpdated
         };
-        if (Directory.Exists(_state.OutputDirectory()))
+        if (Directory.Exists(_state.OutputDirectory))
         {
-            dialog.InitialDirectory = _state.OutputDirectory();
+            dialog.InitialDirectory = _state.OutputDirectory;
         }
         // 进度计时器在对话框期间停掉，避免模态消息循环里堆积 Tick。
         _timer.Stop();
@@ -93,7 +93,7 @@ public partial class LanBackupTransferWindow : Window
         // Clipboard.SetText throws ExternalException when another process holds the clipboard.
         try
         {
-            Clipboard.SetText(_state.SessionId());
+            Clipboard.SetText(_state.SessionId);
             _state.SetDetailText(UiText.Common.Copied);
         }
         catch (ExternalException)
@@ -109,7 +109,7 @@ public partial class LanBackupTransferWindow : Window
 
     private void Complete()
     {
-        var completedBackupPaths = _state.CompletedPaths();
+        var completedBackupPaths = _state.CompletedPaths;
         // With no completed paths the window stays open, so neither Done nor polling closes it
         // empty.
         if (completedBackupPaths.Count == 0)

@@ -7,6 +7,7 @@
  * failed and undecryptable shards along the way.
  */
 using System.Text;
+using WeChatDecrypt.Recovery.Core.GenericSqlite;
 using WeChatDecrypt.Recovery.Core.Services;
 
 namespace WeChatDecrypt.Recovery.Core.HarmonyWechat;

@@ -17,13 +17,19 @@ public enum MobileQqDatabaseKind
     PlaintextSqlite,
     LegacyQqMsgTableEncrypted,
     NtDbSqlcipher4,
-    Unknown
+    Unknown,
+    IosQqDb,
+    NtMsg,
+    AndroidLegacyUinDb,
+    AndroidSlowTable,
+    Other
 }
 
 public enum MobileQqRecordSource
 {
     Live,
-    Carved
+    Carved,
+    LiveSqliteRow = Live
 }
 
 public sealed record MobileQqDatabaseStatus

@@ -839,6 +839,34 @@ public sealed partial class Ext4PathResolveResult
     }
 
     /// <summary>
+    /// A budget stop is Pending and names the budget it ran out of. It comes either before any
+    /// component was processed, or in the last processed component, left pending on its directory,
+    /// its child inode or its symbolic-link target.
+    /// </summary>
+    private static bool ValidateBudgetFailure(
+        Ext4MetadataReadStatus status,
+        Ext4InodeRecord? previousInode,
+        Ext4PathComponentResult? component,
+        Ext4PathIssue issue,
+        int processedCount,
+        int componentCount,
+        bool requiresDirectory)
+    {
+        if (status != Ext4MetadataReadStatus.Pending
+            || issue.BudgetDimension is null or Ext4PathBudgetDimension.None
+            || processedCount > componentCount)
+        {
+            return false;
+        }
+
+        return component is null
+            ? processedCount == 0
+            : component.State is Ext4PathComponentState.DirectoryPending
+                or Ext4PathComponentState.ChildInodePending
+                or Ext4PathComponentState.SymlinkTargetPending;
+    }
+
+    /// <summary>
     /// Inline-directory pending is valid only with Pending status. It may be raised either on the
     /// root itself or on an authenticated inline-data directory component.
     /// </summary>

@@ -236,15 +236,15 @@ public enum Ext4ExtentMapIssueCode
 public enum Ext4MetadataIntegrityLevel
 {
     None,
-    ChecksumVerified,
     StructuralOnly,
-    CrossChecked,
-    Validated,
-    PartiallyVerified,
-    Unverified,
     MetadataChecksumVerified,
     MetadataChecksum,
     LegacyGroupChecksum,
+    Unverified = StructuralOnly,
+    PartiallyVerified = StructuralOnly,
+    ChecksumVerified = MetadataChecksumVerified,
+    CrossChecked = MetadataChecksumVerified,
+    Validated = MetadataChecksumVerified,
 }
 
 public enum Ext4InodeAllocationState

@@ -1,0 +1,61 @@
+using WeChatDecrypt.Desktop.Services;
+using Xunit;
+
+namespace Desktop.Tests.P5;
+
+/// <summary>
+/// The sign-in server stand-in refuses everything, and the offline licence check accepts nothing.
+/// </summary>
+public sealed class SignInAndLicenceTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("p5-auth-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, recursive: true);
+
+    private AuthClient CreateClient() => new(
+        "https://auth.example",
+        new DpapiAuthTokenStore(Path.Combine(folder, "auth-session.bin")),
+        new RefusingAuthServer(),
+        machineFingerprint: () => "0123456789abcdef");
+
+    [Fact]
+    public async Task Login_IsRefusedByTheSignInServer()
+    {
+        var result = await CreateClient().LoginAsync("user@example.com", "secret");
+
+        Assert.False(result.Success);
+        Assert.NotEqual(AuthErrorKind.None, result.ErrorKind);
+    }
+
+    [Fact]
+    public async Task Login_WithBlankCredentials_FailsBeforeAnyRequest()
+    {
+        var result = await CreateClient().LoginAsync("   ", "secret");
+
+        Assert.False(result.Success);
+        Assert.Equal(AuthErrorKind.InvalidCredentials, result.ErrorKind);
+    }
+
+    [Fact]
+    public async Task RestoreSession_WithNoStoredSession_IsRefused()
+    {
+        var result = await CreateClient().RestoreSessionAsync();
+
+        Assert.False(result.Success);
+    }
+
+    [Fact]
+    public void Licence_StoredOrEnteredCode_StaysNotActivated()
+    {
+        var licencePath = Path.Combine(folder, "license.dat");
+        File.WriteAllText(licencePath, "WCD1-AAAA-BBBB-CCCC");
+        var licence = new LicenseService(licencePath, ReleasePublicKey.Pem, () => "0123456789abcdef");
+
+        licence.Load();
+        var activation = licence.Activate("WCD1-AAAA-BBBB-CCCC");
+
+        Assert.Equal(LicenseStatus.NotActivated, licence.Status);
+        Assert.False(activation.Succeeded);
+        Assert.Equal(LicenseStatus.NotActivated, activation.Status);
+    }
+}
