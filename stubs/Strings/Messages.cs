@@ -683,6 +683,7 @@ public static class Messages
     public static string bgD() => nameof(bgD);
     public static string bgd() => nameof(bgd);
     public static string Bge() => nameof(Bge);
+    public static string bGE() => nameof(bGE);
     public static string bGe() => nameof(bGe);
     public static string bgE() => nameof(bgE);
     public static string bge() => nameof(bge);

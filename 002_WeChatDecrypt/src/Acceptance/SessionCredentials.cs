@@ -81,7 +81,7 @@ internal sealed class ApiSession : IDisposable
 /// <summary>
 /// Proof that a session holds a bound analysis key: the account pair and the key's id.
 /// </summary>
-internal sealed record CloudRelayWeChatKeyResult(string ServerAccountId, Guid SiteAccountId, Guid AnalysisKeyId);
+internal readonly record struct CloudRelayWeChatKeyResult(string ServerAccountId, Guid SiteAccountId, Guid AnalysisKeyId);
 
 internal static class PayloadTools
 {

@@ -83,7 +83,12 @@ internal enum SyncStage
     Scanning = 4,
     Downloading = 5,
     Completed = 6,
-    Failed = 7
+    Failed = 7,
+    Connected = 8,
+    Ready = 9,
+    Exporting = 10,
+    CompletedWithWarnings = 11,
+    Cancelled = 12
 }
 
 internal interface ISessionHandle : IAsyncDisposable

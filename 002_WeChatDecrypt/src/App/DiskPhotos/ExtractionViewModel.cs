@@ -52,11 +52,11 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
 
     private readonly HashSet<string> _selectedKeys = new HashSet<string>(StringComparer.Ordinal);
 
-    private IReadOnlyList<PhotoRecord> _photos = Array.Empty<PhotoRecord>();
+    private IReadOnlyList<AlbumTrack> _photos = Array.Empty<AlbumTrack>();
 
     private IReadOnlyList<PhotoItemViewModel> _items = Array.Empty<PhotoItemViewModel>();
 
-    private IReadOnlyList<CatalogEntry> _entries = Array.Empty<CatalogEntry>();
+    private IReadOnlyList<AlbumItem> _entries = Array.Empty<AlbumItem>();
 
     private IReadOnlyList<Album> _albums = Array.Empty<Album>();
 
@@ -84,7 +84,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
 
     private Priority? _device;
 
-    private DeviceFingerprint? _deviceFingerprint;
+    private CloudRelayWeChatKeyResult? _deviceFingerprint;
 
     private bool _isConfirmed;
 
@@ -286,7 +286,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
 
     public IReadOnlyList<PhotoItemViewModel> Items => _items;
 
-    public IReadOnlyList<CatalogEntry> Entries => _entries;
+    public IReadOnlyList<AlbumItem> Entries => _entries;
 
     public IReadOnlyList<Album> Albums => _albums;
 
@@ -654,32 +654,32 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
             // that fails halfway.
             ClearCachedResultsLocked();
         }
-        bool fingerprintStable = TryGetFingerprint(generation, device, out DeviceFingerprint fingerprint);
+        bool fingerprintStable = TryGetFingerprint(generation, device, out CloudRelayWeChatKeyResult fingerprint);
 
-        ScanResult<CatalogEntry> entries = await _albumQuery.GetItemsAsync(device, cancellationToken).ConfigureAwait(false);
+        PageLoadResult<AlbumItem> entries = await _albumQuery.GetItemsAsync(device, cancellationToken).ConfigureAwait(false);
         // The fingerprint is re-verified after each scan. A single mismatch keeps
         // fingerprintStable false for the rest of the load.
         fingerprintStable = fingerprintStable && FingerprintMatches(generation, device, fingerprint);
         cancellationToken.ThrowIfCancellationRequested();
-        if (IsSessionLost(entries.Error()))
+        if (IsSessionLost(entries.Error))
         {
             await ResetAsync(generation, device).ConfigureAwait(false);
             return;
         }
 
-        ScanResult<PhotoRecord> photos = await _albumQuery.GetAlbumTracksAsync(device, null, cancellationToken).ConfigureAwait(false);
+        PageLoadResult<AlbumTrack> photos = await _albumQuery.GetAlbumTracksAsync(device, null, cancellationToken).ConfigureAwait(false);
         fingerprintStable = fingerprintStable && FingerprintMatches(generation, device, fingerprint);
         cancellationToken.ThrowIfCancellationRequested();
-        if (IsSessionLost(photos.Error()))
+        if (IsSessionLost(photos.Error))
         {
             await ResetAsync(generation, device).ConfigureAwait(false);
             return;
         }
 
-        ScanResult<Album> albums = await _albumQuery.GetAlbumPhotos(device, cancellationToken).ConfigureAwait(false);
+        PageLoadResult<Album> albums = await _albumQuery.GetAlbumPhotos(device, cancellationToken).ConfigureAwait(false);
         fingerprintStable = fingerprintStable && FingerprintMatches(generation, device, fingerprint);
         cancellationToken.ThrowIfCancellationRequested();
-        if (IsSessionLost(albums.Error()))
+        if (IsSessionLost(albums.Error))
         {
             await ResetAsync(generation, device).ConfigureAwait(false);
             return;
@@ -687,7 +687,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
 
         // Confirmation is extended only when all three scans returned no error. A partial load
         // still shows its data but does not lengthen the confirmation window.
-        bool complete = entries.Error() == null && photos.Error() == null && albums.Error() == null;
+        bool complete = entries.Error == null && photos.Error == null && albums.Error == null;
         if (complete)
         {
             ExtendConfirmation(generation, device);
@@ -696,7 +696,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         {
             return;
         }
-        PhotoRecord[] allPhotos = photos.Items?.ToArray() ?? Array.Empty<PhotoRecord>();
+        AlbumTrack[] allPhotos = photos.Items?.ToArray() ?? Array.Empty<AlbumTrack>();
         HashSet<string> keys = allPhotos.Select(BuildKey).ToHashSet(StringComparer.Ordinal);
 
         await RunOnUiAsync(() =>
@@ -719,12 +719,12 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
                 BumpStateRevision();
             }
             _photos = allPhotos;
-            _entries = entries.Items?.ToArray() ?? Array.Empty<CatalogEntry>();
+            _entries = entries.Items?.ToArray() ?? Array.Empty<AlbumItem>();
             _albums = albums.Items?.ToArray() ?? Array.Empty<Album>();
-            _exportAllowed = photos.IsComplete();
+            _exportAllowed = photos.IsComplete;
             _emptyMessage = DescribeScan(photos);
-            _statusMessage = photos.Error() == null ? UiStrings.ScanReadyStatus() : UiStrings.ScanIncompleteStatus();
-            _stage = photos.Scope() == SearchScope.Failed ? SyncStage.Failed : SyncStage.Ready;
+            _statusMessage = photos.Error == null ? UiStrings.ScanReadyStatus() : UiStrings.ScanIncompleteStatus();
+            _stage = photos.Scope == SearchScope.Failed ? SyncStage.Failed : SyncStage.Ready;
             // Keeps the current page when it still exists. For example, with page 5 selected and
             // 230 photos loaded, PageCount is 3, so the index becomes 3.
             _pageIndex = Math.Clamp(_pageIndex, 1, PageCount);
@@ -750,7 +750,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
     /// </summary>
     private static bool IsSessionLost(ErrorInfo error)
     {
-        return string.Equals(error?.Code(), UiStrings.SessionLostCode(), StringComparison.Ordinal);
+        return string.Equals(error?.Code, UiStrings.SessionLostCode(), StringComparison.Ordinal);
     }
 
     /// <summary>
@@ -854,9 +854,9 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         _recordStore.Remove(exportId);
 
         // Page slice: page 3 skips 200 photos and takes up to 100. The last page may hold fewer.
-        PhotoRecord[] pagePhotos = _photos.Skip((PageIndexValue - 1) * PageSize).Take(PageSize).ToArray();
+        AlbumTrack[] pagePhotos = _photos.Skip((PageIndexValue - 1) * PageSize).Take(PageSize).ToArray();
         List<PhotoItemViewModel> items = new List<PhotoItemViewModel>(pagePhotos.Length);
-        foreach (PhotoRecord photo in pagePhotos)
+        foreach (AlbumTrack photo in pagePhotos)
         {
             PhotoItemViewModel item = new PhotoItemViewModel(photo);
             item.SetSelected(_selectedKeys.Contains(BuildKey(photo)));
@@ -894,24 +894,24 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
     /// Loads one thumbnail per item from the first media source of its photo. Photos without a
     /// source and failed loads are skipped without stopping the loop.
     /// </summary>
-    private async Task LoadItemsAsync(long generation, Guid exportId, IReadOnlyList<PhotoItemViewModel> items, IReadOnlyList<PhotoRecord> photos, CancellationToken cancellationToken)
+    private async Task LoadItemsAsync(long generation, Guid exportId, IReadOnlyList<PhotoItemViewModel> items, IReadOnlyList<AlbumTrack> photos, CancellationToken cancellationToken)
     {
         for (int i = 0; i < items.Count; i++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            MediaSource source = photos[i].Sources()?.FirstOrDefault();
+            MediaAssetContract source = photos[i].Sources()?.FirstOrDefault();
             if (source == null)
             {
                 continue;
             }
             ResolutionResult<MediaPayload> loaded = await _recordStore.LoadRecordAsync(exportId, source, cancellationToken).ConfigureAwait(false);
-            if (!loaded.Succeeded() || loaded.Value() == null)
+            if (!loaded.IsSuccess || loaded.Value == null)
             {
                 continue;
             }
-            byte[] bytes = loaded.Value().Payload.ToArray();
-            PayloadEvidence evidence = loaded.Value().AcceptanceEvidence;
-            bool fingerprintKnown = TryGetFingerprint(generation, out DeviceFingerprint fingerprint);
+            byte[] bytes = loaded.Value.Payload.ToArray();
+            OriginAcceptance evidence = loaded.Value.AcceptanceEvidence;
+            bool fingerprintKnown = TryGetFingerprint(generation, out CloudRelayWeChatKeyResult fingerprint);
             int index = i;
             try
             {
@@ -929,11 +929,11 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
                     // non-empty. It must also be tied to this export id, match the payload length,
                     // and name the same IDN host as the source location.
                     bool evidenceMatches = evidence != null
-                        && evidence.IsVerified()
-                        && evidence.Length() > 0
-                        && evidence.ExportId() == exportId
-                        && evidence.Length() == bytes.Length
-                        && string.Equals(evidence.Host(), source.Location().IdnHost, StringComparison.Ordinal);
+                        && evidence.IsVerified
+                        && evidence.Length > 0
+                        && evidence.ExportId == exportId
+                        && evidence.Length == bytes.Length
+                        && string.Equals(evidence.Host, source.Location.IdnHost, StringComparison.Ordinal);
                     if (evidenceMatches && fingerprintKnown && FingerprintMatches(generation, fingerprint))
                     {
                         lock (_stateSync)
@@ -1005,7 +1005,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
     {
         if (SourceKind == FlushKind.Zero)
         {
-            return !string.IsNullOrEmpty(Run) && Albums.Any(album => string.Equals(album.Id(), Run, StringComparison.Ordinal));
+            return !string.IsNullOrEmpty(Run) && Albums.Any(album => string.Equals(album.GetId(), Run, StringComparison.Ordinal));
         }
         return IsValidFilterText(FilterTextValue);
     }
@@ -1043,8 +1043,8 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         {
             // HasValidTarget has checked that a matching album exists. Single also throws if two
             // albums share the id.
-            Album album = Albums.Single(candidate => string.Equals(candidate.Id(), Run, StringComparison.Ordinal));
-            label = string.IsNullOrWhiteSpace(album.Title) ? UiStrings.UntitledAlbum() : album.Title;
+            Album album = Albums.Single(candidate => string.Equals(candidate.GetId(), Run, StringComparison.Ordinal));
+            label = string.IsNullOrWhiteSpace(album.Name) ? UiStrings.UntitledAlbum() : album.Name;
         }
         else
         {
@@ -1054,7 +1054,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         // marks the filter-text target.
         prompt = new ExportPrompt(
             selected.Length,
-            selected.Select(pair => pair.Value()).Distinct(StringComparer.Ordinal).Count(),
+            selected.Select(pair => pair.Value).Distinct(StringComparer.Ordinal).Count(),
             SourceKind,
             label,
             SourceKind == FlushKind.One);
@@ -1076,7 +1076,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         TokenSession session;
         lock (_stateSync)
         {
-            if (_disposed || _generation != generation || !_isConfirmed || !_device.HasValue || _device.Value != section.Root() || _session == null)
+            if (_disposed || _generation != generation || !_isConfirmed || !_device.HasValue || _device.Value != section.Root || _session == null)
             {
                 errorCode = UiStrings.StaleSessionCode();
                 return false;
@@ -1085,10 +1085,10 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         }
         // The claim only proves the session is usable. Its value is disposed at once and holds
         // nothing during the export.
-        ResolutionResult<ApiSession> claim = session.Claim(section.Root(), true);
-        if (!claim.Succeeded() || claim.Value() == null)
+        ResolutionResult<ApiSession> claim = session.Claim(section.Root, true);
+        if (!claim.IsSuccess || claim.Value == null)
         {
-            errorCode = claim.Error()?.Code() ?? UiStrings.StaleSessionCode();
+            errorCode = claim.Error?.Code ?? UiStrings.StaleSessionCode();
             lock (_stateSync)
             {
                 // A refused claim ends the confirmation, but only if the session has not been
@@ -1101,7 +1101,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
             }
             return false;
         }
-        claim.Value().Dispose();
+        claim.Value.Dispose();
         errorCode = string.Empty;
         return true;
     }
@@ -1453,7 +1453,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
             device = _device.Value;
             generation = _generation;
         }
-        if (!TryGetFingerprint(generation, device, out DeviceFingerprint fingerprint))
+        if (!TryGetFingerprint(generation, device, out CloudRelayWeChatKeyResult fingerprint))
         {
             return false;
         }
@@ -1512,7 +1512,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
             {
                 return false;
             }
-            if (_device.Value.Name() != ticket.Fingerprint().Name() || _device.Value.Id() != ticket.Fingerprint().Id())
+            if (_device.Value.ServerAccountId != ticket.Fingerprint().ServerAccountId || _device.Value.SiteAccountId != ticket.Fingerprint().SiteAccountId)
             {
                 return false;
             }
@@ -1523,8 +1523,8 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
             // The session is verified again while the lock is still held. The device must still
             // resolve to the ticket's fingerprint at the moment of committing, not only when the
             // ticket was issued.
-            ResolutionResult<DeviceFingerprint> verified = _session.Verify(_device.Value);
-            return verified.Succeeded() && verified.Value() == ticket.Fingerprint() && commit();
+            ResolutionResult<CloudRelayWeChatKeyResult> verified = _session.Verify(_device.Value);
+            return verified.IsSuccess && verified.Value == ticket.Fingerprint() && commit();
         }
     }
 
@@ -1549,14 +1549,14 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         return false;
     }
 
-    private bool TryGetFingerprint(long generation, out DeviceFingerprint fingerprint)
+    private bool TryGetFingerprint(long generation, out CloudRelayWeChatKeyResult fingerprint)
     {
         Priority device;
         lock (_stateSync)
         {
             if (!_device.HasValue)
             {
-                fingerprint = default(DeviceFingerprint);
+                fingerprint = default(CloudRelayWeChatKeyResult);
                 return false;
             }
             device = _device.Value;
@@ -1564,14 +1564,14 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         return TryGetFingerprint(generation, device, out fingerprint);
     }
 
-    private bool FingerprintMatches(long generation, DeviceFingerprint fingerprint)
+    private bool FingerprintMatches(long generation, CloudRelayWeChatKeyResult fingerprint)
     {
-        return TryGetFingerprint(generation, out DeviceFingerprint current) && current == fingerprint;
+        return TryGetFingerprint(generation, out CloudRelayWeChatKeyResult current) && current == fingerprint;
     }
 
-    private bool FingerprintMatches(long generation, Priority device, DeviceFingerprint fingerprint)
+    private bool FingerprintMatches(long generation, Priority device, CloudRelayWeChatKeyResult fingerprint)
     {
-        return TryGetFingerprint(generation, device, out DeviceFingerprint current) && current == fingerprint;
+        return TryGetFingerprint(generation, device, out CloudRelayWeChatKeyResult current) && current == fingerprint;
     }
 
     /// <summary>
@@ -1580,11 +1580,11 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
     /// result counts only if the generation, the session instance, the device and the stored
     /// fingerprint were all unchanged across the call.
     /// </summary>
-    private bool TryGetFingerprint(long generation, Priority device, out DeviceFingerprint fingerprint)
+    private bool TryGetFingerprint(long generation, Priority device, out CloudRelayWeChatKeyResult fingerprint)
     {
-        fingerprint = default(DeviceFingerprint);
+        fingerprint = default(CloudRelayWeChatKeyResult);
         TokenSession session;
-        DeviceFingerprint? expected;
+        CloudRelayWeChatKeyResult? expected;
         lock (_stateSync)
         {
             if (_disposed || _generation != generation || !_isConfirmed || _device != device || _session == null || !_deviceFingerprint.HasValue)
@@ -1594,12 +1594,12 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
             session = _session;
             expected = _deviceFingerprint;
         }
-        ResolutionResult<DeviceFingerprint> verified = session.Verify(device);
-        if (!verified.Succeeded())
+        ResolutionResult<CloudRelayWeChatKeyResult> verified = session.Verify(device);
+        if (!verified.IsSuccess)
         {
             return false;
         }
-        DeviceFingerprint current = verified.Value();
+        CloudRelayWeChatKeyResult current = verified.Value;
         if (current != expected.Value)
         {
             return false;
@@ -1682,8 +1682,8 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
     private void ResetContent()
     {
         DetachItems();
-        _photos = Array.Empty<PhotoRecord>();
-        _entries = Array.Empty<CatalogEntry>();
+        _photos = Array.Empty<AlbumTrack>();
+        _entries = Array.Empty<AlbumItem>();
         _albums = Array.Empty<Album>();
         _selectedKeys.Clear();
         _pageIndex = 1;
@@ -1725,7 +1725,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         OnPropertyChanged(nameof(CanGoPrevious));
     }
 
-    private static string BuildKey(PhotoRecord photo)
+    private static string BuildKey(AlbumTrack photo)
     {
         return BuildKey(photo.GroupId(), photo.ItemId());
     }
@@ -1743,23 +1743,23 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
     /// section or batch result passed in cannot alter it. The copied dictionaries compare keys
     /// ordinally.
     /// </summary>
-    private static ExportRecord CreateExportRecord(Section section, BatchRequest result, DeviceFingerprint fingerprint)
+    private static ExportRecord CreateExportRecord(Section section, BatchRequest result, CloudRelayWeChatKeyResult fingerprint)
     {
         Section sectionCopy = new Section(
-            section.Root(),
-            section.Items().Select(pair => new LabelPair(pair.Key(), pair.Value())).ToArray(),
-            new PageLink(section.Link().Page(), section.Link().Title(), section.Link().Url()));
+            section.Root,
+            section.Items.Select(pair => new LabelPair(pair.Key, pair.Value)).ToArray(),
+            new PageLink(section.Link.Page, section.Link.Title, section.Link.Url));
         PageLayout[] batches = result.Batches
             .Select(batch => new PageLayout(
-                batch.PageNumber(),
-                batch.PageSize(),
-                batch.Title(),
-                batch.Tags().ToArray(),
-                batch.Rows(),
-                batch.Columns(),
-                batch.Layout(),
-                batch.Mode(),
-                new Dictionary<string, RetryPolicy>(batch.Properties(), StringComparer.Ordinal)))
+                batch.PageNumber,
+                batch.PageSize,
+                batch.Title,
+                batch.Tags.ToArray(),
+                batch.Rows,
+                batch.Columns,
+                batch.Layout,
+                batch.Mode,
+                new Dictionary<string, RetryPolicy>(batch.Properties, StringComparer.Ordinal)))
             .ToArray();
         BatchRequest resultCopy = result with { Batches = batches };
         return new ExportRecord(sectionCopy, resultCopy, fingerprint);
@@ -1796,9 +1796,9 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         return count >= 1;
     }
 
-    private static string DescribeScan(ScanResult<PhotoRecord> result)
+    private static string DescribeScan(PageLoadResult<AlbumTrack> result)
     {
-        switch (result.Scope())
+        switch (result.Scope)
         {
             case SearchScope.Complete:
                 return UiStrings.ScanCompleteMessage();
@@ -1822,10 +1822,10 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
     {
         // Counts the batches with layout Three or Four and tallies each retry policy across all
         // batch properties.
-        int flaggedBatches = result.Batches.Count(batch => batch.Layout() is SinkKind.Three or SinkKind.Four);
-        int zeroCount = result.Batches.Sum(batch => batch.Properties().Values.Count(policy => policy == RetryPolicy.Zero));
-        int oneCount = result.Batches.Sum(batch => batch.Properties().Values.Count(policy => policy == RetryPolicy.One));
-        int twoCount = result.Batches.Sum(batch => batch.Properties().Values.Count(policy => policy == RetryPolicy.Two));
+        int flaggedBatches = result.Batches.Count(batch => batch.Layout is SinkKind.Three or SinkKind.Four);
+        int zeroCount = result.Batches.Sum(batch => batch.Properties.Values.Count(policy => policy == RetryPolicy.Zero));
+        int oneCount = result.Batches.Sum(batch => batch.Properties.Values.Count(policy => policy == RetryPolicy.One));
+        int twoCount = result.Batches.Sum(batch => batch.Properties.Values.Count(policy => policy == RetryPolicy.Two));
         return $"{UiStrings.BatchSummaryLead()}{flaggedBatches}{UiStrings.BatchSummaryFirstSeparator()}{zeroCount}{UiStrings.BatchSummarySecondSeparator()}{oneCount}{UiStrings.BatchSummaryThirdSeparator()}{twoCount}";
     }
 
@@ -1973,8 +1973,8 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
     private void ResetAfterDispose()
     {
         DetachItems();
-        _photos = Array.Empty<PhotoRecord>();
-        _entries = Array.Empty<CatalogEntry>();
+        _photos = Array.Empty<AlbumTrack>();
+        _entries = Array.Empty<AlbumItem>();
         _albums = Array.Empty<Album>();
         _selectedKeys.Clear();
         _device = null;
@@ -2131,13 +2131,13 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
             await SetStatusAsync(SyncStage.Failed, DescribeOpenError(opened.GetLabel()), EmptyMessageValue, generation, cancellationToken).ConfigureAwait(false);
             return;
         }
-        ResolutionResult<DeviceFingerprint> verified = session.Verify(opened.GetLevel().Value);
-        if (!verified.Succeeded())
+        ResolutionResult<CloudRelayWeChatKeyResult> verified = session.Verify(opened.GetLevel().Value);
+        if (!verified.IsSuccess)
         {
-            await SetStatusAsync(SyncStage.Failed, DescribeOpenError(verified.Error()?.Code()), EmptyMessageValue, generation, cancellationToken).ConfigureAwait(false);
+            await SetStatusAsync(SyncStage.Failed, DescribeOpenError(verified.Error?.Code), EmptyMessageValue, generation, cancellationToken).ConfigureAwait(false);
             return;
         }
-        DeviceFingerprint fingerprint = verified.Value();
+        CloudRelayWeChatKeyResult fingerprint = verified.Value;
         lock (_stateSync)
         {
             if (_disposed || _generation != generation)
@@ -2213,9 +2213,9 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         }
         // The fingerprint is taken before RunStep and checked again after it. The export record is
         // stored only if the device identity held for the whole run.
-        bool fingerprintKnown = TryGetFingerprint(generation, section.Root(), out DeviceFingerprint fingerprint);
+        bool fingerprintKnown = TryGetFingerprint(generation, section.Root, out CloudRelayWeChatKeyResult fingerprint);
         BatchRequest result = await _stepRunner.RunStep(section, cancellationToken).ConfigureAwait(false);
-        fingerprintKnown = fingerprintKnown && FingerprintMatches(generation, section.Root(), fingerprint);
+        fingerprintKnown = fingerprintKnown && FingerprintMatches(generation, section.Root, fingerprint);
         lock (_stateSync)
         {
             if (!_disposed && _generation == generation)
@@ -2228,7 +2228,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         // outcomes leave the deadline as it was.
         if (result.GetConnection() is ResultKind2.Zero or ResultKind2.One)
         {
-            ExtendConfirmation(generation, section.Root());
+            ExtendConfirmation(generation, section.Root);
         }
         await ApplyExportResultAsync(result, generation, cancellationToken).ConfigureAwait(false);
     }

@@ -49,11 +49,11 @@ public static class AndroidAcquisitionPresentation
     private static MessageInfo Build(RecoveredEvidenceRecord record, string root)
     {
         // A null RejectReason means the record counts as accepted.
-        var parseStatus = record.RejectReason ?? FileCatalogRecord.AcceptedStatus;
+        var parseStatus = record.RejectReason ?? AndroidAcquisitionImportService.Categories.Image;
         var absolutePath = Path.Combine(root, record.SourceFile);
-        var isAcceptedImage = parseStatus == FileCatalogRecord.AcceptedStatus &&
+        var isAcceptedImage = parseStatus == AndroidAcquisitionImportService.Categories.Image &&
                               FileTypeChecker.IsExistingSupportedFile(absolutePath);
-        var isAcceptedVoice = parseStatus == FileCatalogRecord.LowConfidenceStatus &&
+        var isAcceptedVoice = parseStatus == AndroidAcquisitionImportService.Categories.Voice &&
                               File.Exists(absolutePath);
         var createdAt = record.CreateTime.HasValue
             ? DateTimeOffset.FromUnixTimeSeconds(record.CreateTime.Value).LocalDateTime

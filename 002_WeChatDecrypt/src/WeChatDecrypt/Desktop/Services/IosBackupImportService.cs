@@ -47,8 +47,8 @@ public static class IosBackupImportService
 
         await dataStore.SaveContactsAsync(result.Contacts, cancellationToken);
         await dataStore.EnsureSessionsAsync(SessionsFromContacts(result), cancellationToken);
-        // prune: true replaces the previous cached messages with this import.
-        result.Cache = await dataStore.SaveMessagesWithResultAsync(result.Messages, prune: true, cancellationToken);
+        // updateMessageCounts: true refreshes the session counts after the save.
+        result.Cache = await dataStore.SaveMessagesWithResultAsync(result.Messages, updateMessageCounts: true, cancellationToken);
         return result;
     }
 

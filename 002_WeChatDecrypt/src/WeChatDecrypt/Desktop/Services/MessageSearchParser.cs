@@ -272,7 +272,7 @@ public sealed class MessageSearchParser
         // Conversation, table and local id are set before the range and database checks, so an
         // unresolved record still reports which conversation and table it would map to.
         record.ConversationUsername = username;
-        record.TargetTable = MessageTableName.ForUsername(username);
+        record.TargetTable = WeChatDecrypt.Recovery.Core.Services.WeChat3xImportTransformer.MessageTableNameFor(username);
         record.TargetLocalId = record.MessageLocalId;
 
         if (ranges is null)

@@ -168,13 +168,8 @@ internal static class DisplayTextSanitizer
 /// </summary>
 internal static class ContactRuntimeFilter
 {
-    private static readonly HashSet<string> BlockedIdentities = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "weixin", "filehelper", "fmessage", "floatbottle", "medianote", "notifymessage", "newsapp", "qmessage", "qqmail", "tmessage",
-    };
-
     public static bool IsBlockedIdentity(string username)
-        => BlockedIdentities.Contains(username) || username.StartsWith("@placeholder", StringComparison.OrdinalIgnoreCase);
+        => WellKnownSessionUsernames.Contains(username) || username.StartsWith("@placeholder", StringComparison.OrdinalIgnoreCase);
 }
 
 internal static class AdoNetUtility

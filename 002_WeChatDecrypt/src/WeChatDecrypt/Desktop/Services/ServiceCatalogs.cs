@@ -49,3 +49,166 @@ internal static class AccountSnapshotMessageParseStatuses
     public const string Pending = "pending";
     public const string Failed = "failed";
 }
+
+/// <summary>
+/// The part of the adb client that formats transfer sizes.
+/// </summary>
+internal static class AdbClient
+{
+    /// <summary>
+    /// Bytes in the largest unit that keeps the number at 1 or more: 1536 gives "1.5 KB".
+    /// </summary>
+    public static string FormatSize(long bytes)
+    {
+        string[] units = ["B", "KB", "MB", "GB", "TB"];
+        double value = bytes;
+        var unit = 0;
+        while (Math.Abs(value) >= 1024 && unit < units.Length - 1)
+        {
+            value /= 1024;
+            unit++;
+        }
+        return unit == 0
+            ? string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{bytes} B")
+            : string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{value:0.#} {units[unit]}");
+    }
+}
+
+/// <summary>
+/// Names of the per-process work folders under the runtime root.
+/// </summary>
+internal static class WorkDirectory
+{
+    public const string SessionPrefix = "session-";
+}
+
+/// <summary>
+/// System sessions that are not people: helpers, news and notification accounts.
+/// </summary>
+internal static class WellKnownSessionUsernames
+{
+    private static readonly HashSet<string> Usernames = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "weixin", "filehelper", "fmessage", "floatbottle", "medianote", "notifymessage", "newsapp", "qmessage", "qqmail", "tmessage",
+        "brandsessionholder", "brandservicesessionholder", "notification_messages", "opencustomerservicemsg",
+    };
+
+    public static bool Contains(string username) => Usernames.Contains(username);
+}
+
+/// <summary>
+/// Roles of the chat message databases: the live one and the older, split-off history files.
+/// </summary>
+internal static class MessageDatabaseRoles
+{
+    public const string Primary = "message";
+    public const string History = "message_history";
+}
+
+/// <summary>
+/// Texts and the database role of the hard-link media import.
+/// </summary>
+internal static class Wcf2McfText
+{
+    public const string HardlinkDecryptedDatabaseMissing = "硬链接数据库尚未解密，无法读取媒体索引";
+    public const string HardlinkAccountRootMissing = "缺少账号目录，无法解析硬链接媒体路径";
+}
+
+internal static class WcfDatabase
+{
+    public const string RoleHardlink = "hardlink";
+}
+
+/// <summary>
+/// The image keys to try, in order.
+/// </summary>
+public sealed class KeyMaterialSet
+{
+    private readonly ReadOnlyMemory<byte>[] keys;
+
+    public KeyMaterialSet(IEnumerable<byte[]> keys)
+        => this.keys = keys.Where(static key => key is { Length: > 0 }).Select(static key => new ReadOnlyMemory<byte>(key.ToArray())).ToArray();
+
+    public int KeyCount() => keys.Length;
+
+    public ReadOnlyMemory<byte> GetKey(int index) => keys[index];
+}
+
+/// <summary>
+/// Reads the image md5 out of a packed resource blob.
+/// </summary>
+internal static class PackedResourceDigest
+{
+    /// <summary>
+    /// The first run of exactly 32 ASCII hex digits in the blob, lowercased; null when there is
+    /// none.
+    /// </summary>
+    public static string? ExtractMd5(byte[] packed)
+    {
+        var run = 0;
+        for (var index = 0; index <= packed.Length; index++)
+        {
+            if (index < packed.Length && Uri.IsHexDigit((char)packed[index]))
+            {
+                run++;
+                continue;
+            }
+            if (run == 32)
+                return System.Text.Encoding.ASCII.GetString(packed, index - 32, 32).ToLowerInvariant();
+            run = 0;
+        }
+        return null;
+    }
+}
+
+/// <summary>
+/// File names of the chat images and videos in an iOS account folder (Img/&lt;user hash&gt;/):
+/// &lt;local id&gt;.pic_thum is the thumbnail, .pic_hd the full image and .pic the middle one.
+/// </summary>
+internal static class UserMediaPathResolver
+{
+    public const string ChatImageDirectory = "Img";
+    public const string ThumbnailSuffix = ".pic_thum";
+    public const string HdImageSuffix = ".pic_hd";
+    public const string MiddenHdImageSuffix = ".pic";
+    public const string JpgExtension = ".jpg";
+    public const string PngExtension = ".png";
+    public const string GifExtension = ".gif";
+    public const string BmpExtension = ".bmp";
+    public const string WebpExtension = ".webp";
+    public const string Mp4Extension = ".mp4";
+}
+
+/// <summary>
+/// MessageInfo.ParseStatus values of iOS messages whose content is zstd compressed.
+/// </summary>
+internal static class IosCompressionCodec
+{
+    public const string ParseStatus = "ok";
+    public const string MissingDictionaryForDeferred = "zstd_dictionary_missing_deferred";
+    public const string DataCorruptedDegraded = "zstd_data_corrupted_degraded";
+}
+
+/// <summary>
+/// The answer of SQLite's quick_check for a sound database.
+/// </summary>
+internal static class IosDatabaseQuickCheckStatus
+{
+    public const string Passed = "ok";
+}
+
+/// <summary>
+/// The iOS chat databases in an account's DB folder.
+/// </summary>
+internal static class IosSessionCatalog
+{
+    public const string SearchPattern = "message_*.sqlite";
+}
+
+/// <summary>
+/// Folder of the copied chat media under the offline cache directory.
+/// </summary>
+internal static class MediaCacheLayout
+{
+    public const string Root = "media";
+}

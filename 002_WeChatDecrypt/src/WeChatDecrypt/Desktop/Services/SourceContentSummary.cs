@@ -97,3 +97,12 @@ public sealed partial class SourceContentSummaryProvider
         return new SourceContentSummary(peers.ToList(), singleChatServerIds);
     }
 }
+
+public sealed partial class SourceContentSummaryProvider
+{
+    /// <summary>Every chat of the cached copy (the messages table of OfflineDataStore).</summary>
+    private const string PeerSql = "SELECT DISTINCT Username FROM messages";
+
+    /// <summary>The positive server ids of one chat.</summary>
+    private const string ServerIdSql = "SELECT ServerId FROM messages WHERE Username = $peer AND ServerId > 0";
+}

@@ -910,7 +910,7 @@ public static class AndroidLeappExtendedArtifactsParser
             200_000);
         // Ordinal sorting by relative path makes the choice of the first calendar and downloads
         // file repeatable from run to run.
-        files.Sort(static (a, b) => string.CompareOrdinal(a.RelativePath(), b.RelativePath()));
+        files.Sort(static (a, b) => string.CompareOrdinal(a.RelativePath, b.RelativePath));
         return BuildReport(candidate, files, failures, ct);
     }
 
@@ -927,37 +927,37 @@ public static class AndroidLeappExtendedArtifactsParser
         // Reapplies the same IsArtifact tests as the scan filter, so each file is assigned to a
         // category by the rule that let it through.
         var calendarFiles = files
-            .Where(static f => IsArtifact(f.RelativePath(), FileScanner.GetFileName(f.RelativePath()), Messages.beS(), Messages.zm()))
+            .Where(static f => IsArtifact(f.RelativePath, FileScanner.GetFileName(f.RelativePath), Messages.beS(), Messages.zm()))
             .ToArray();
         var downloadFiles = files
-            .Where(static f => IsArtifact(f.RelativePath(), FileScanner.GetFileName(f.RelativePath()), Messages.bes(), Messages.beT()))
+            .Where(static f => IsArtifact(f.RelativePath, FileScanner.GetFileName(f.RelativePath), Messages.bes(), Messages.beT()))
             .ToArray();
         var galleryFiles = files
-            .Where(static f => IsArtifact(f.RelativePath(), FileScanner.GetFileName(f.RelativePath()), Messages.bet(), Messages.beU())
-                || IsArtifact(f.RelativePath(), FileScanner.GetFileName(f.RelativePath()), Messages.beu(), Messages.beV()))
+            .Where(static f => IsArtifact(f.RelativePath, FileScanner.GetFileName(f.RelativePath), Messages.bet(), Messages.beU())
+                || IsArtifact(f.RelativePath, FileScanner.GetFileName(f.RelativePath), Messages.beu(), Messages.beV()))
             .ToArray();
         var browserFiles = files
-            .Where(static f => FileScanner.GetFileName(f.RelativePath()).Equals(Messages.Du(), StringComparison.OrdinalIgnoreCase))
+            .Where(static f => FileScanner.GetFileName(f.RelativePath).Equals(Messages.Du(), StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
         // With several candidates, only the first in sorted order is parsed. This line records how
         // many there were and which one was used.
         if (calendarFiles.Length > 1)
         {
-            failures.Add(Messages.yF() + calendarFiles.Length.ToString() + Messages.yf() + calendarFiles[0].RelativePath());
+            failures.Add(Messages.yF() + calendarFiles.Length.ToString() + Messages.yf() + calendarFiles[0].RelativePath);
         }
         if (downloadFiles.Length > 1)
         {
-            failures.Add(Messages.yF() + downloadFiles.Length.ToString() + Messages.yG() + downloadFiles[0].RelativePath());
+            failures.Add(Messages.yF() + downloadFiles.Length.ToString() + Messages.yG() + downloadFiles[0].RelativePath);
         }
 
         // With no candidate, the placeholder report has an empty path, the Messages.xz reason and
         // its own empty failures list.
         var calendar = calendarFiles.Length != 0
-            ? ParseCalendar(calendarFiles[0].FullPath(), ct)
+            ? ParseCalendar(calendarFiles[0].FullPath, ct)
             : EmptyCalendarReport(string.Empty, Messages.xz(), new List<string>());
         var downloads = downloadFiles.Length != 0
-            ? ParseDownloads(downloadFiles[0].FullPath(), ct)
+            ? ParseDownloads(downloadFiles[0].FullPath, ct)
             : EmptyDownloadsReport(string.Empty, Messages.xz(), new List<string>());
 
         var browserReports = new List<AndroidBrowserHistoryReport>();
@@ -965,8 +965,8 @@ public static class AndroidLeappExtendedArtifactsParser
         // explicit names stop ParseBrowserHistory from deriving them again.
         foreach (var file in browserFiles)
         {
-            var (browserName, packageName) = DeriveBrowserIdentity(file.RelativePath());
-            var report = ParseBrowserHistory(file.FullPath(), browserName, packageName, ct);
+            var (browserName, packageName) = DeriveBrowserIdentity(file.RelativePath);
+            var report = ParseBrowserHistory(file.FullPath, browserName, packageName, ct);
             // Failed browser reports are left out of the result, and only one line with their
             // reason, or Messages.jv when there is none, is kept in the scan failures.
             if (report.Succeeded)
@@ -975,12 +975,12 @@ public static class AndroidLeappExtendedArtifactsParser
             }
             else
             {
-                failures.Add(Messages.yg() + file.RelativePath() + Messages.cq() + (report.FailureReason ?? Messages.jv()));
+                failures.Add(Messages.yg() + file.RelativePath + Messages.cq() + (report.FailureReason ?? Messages.jv()));
             }
         }
 
         // All gallery reports are kept, failed ones included, unlike the browser reports.
-        var galleryReports = galleryFiles.Select(file => ParseGalleryTrash(file.FullPath(), ct)).ToList();
+        var galleryReports = galleryFiles.Select(file => ParseGalleryTrash(file.FullPath, ct)).ToList();
 
         // Missing-category lines are added after parsing, so they follow the duplicate and browser
         // lines in failures. No such line exists for browser history.
@@ -999,7 +999,7 @@ public static class AndroidLeappExtendedArtifactsParser
 
         // Lists every matched file, including ones whose parse failed or was skipped as a
         // duplicate.
-        var paths = files.Select(static f => f.FullPath()).ToArray();
+        var paths = files.Select(static f => f.FullPath).ToArray();
         return new AndroidLeappArtifactsReport(root, paths, calendar, downloads, browserReports, galleryReports, failures);
     }
 

@@ -123,7 +123,7 @@ public static partial class HarmonyPimRecoveryService
         IEnumerable<string> files, RecordMerger<PersonalSmsItem, (string, long, string)> live,
         ReportBuilder report, CancellationToken cancellationToken)
         => TryRecoverIfAny(files, Resources.Messages.zU(),
-            file => DatabaseCopyHelper.A<bool>(file, (connection, _) =>
+            file => DatabaseCopyHelper.WithDatabaseCopy<bool>(file, (connection, _) =>
             {
                 // A null result means this file has no usable SMS rows, so the callback returns
                 // false and the next file is tried.

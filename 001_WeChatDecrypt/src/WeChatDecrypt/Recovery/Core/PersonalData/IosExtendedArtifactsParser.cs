@@ -254,13 +254,13 @@ public static class IosExtendedArtifactsParser
 
         return new IosPhotosReport(
             DatabasePath: originalPath,
-            DatabaseTable: assetTable,
+            TableName: assetTable,
             Succeeded: true,
             FailureReason: null,
-            TotalAssetRecordCount: liveAssets.Count,
-            ActiveAssetCount: active,
-            TrashedAssetCount: trashed,
-            HiddenOrProtectedAssetCount: hidden,
+            TotalCount: liveAssets.Count,
+            ActiveCount: active,
+            RecentlyDeletedCount: trashed,
+            HiddenCount: hidden,
             Assets: totalAssets,
             Diagnostics: diagnostics);
     }
@@ -448,7 +448,7 @@ public static class IosExtendedArtifactsParser
         return new IosNotesReport(DatabasePath: originalPath,
             Succeeded: true,
             FailureReason: null,
-            TotalNoteRecordCount: liveRows.Count,
+            TotalCount: liveRows.Count,
             MarkedForDeletionCount: markedForDeletion,
             BodyDecodedCount: decoded,
             Notes: totalNotes,
@@ -546,14 +546,14 @@ public static class IosExtendedArtifactsParser
         var decoded = TryDecodeNoteBody(gzip, out var body);
         return new IosNoteItem(NoteId: id,
             Title: title,
-            Snippet: snippet,
+            Summary: snippet,
             ModifiedUnixSeconds: modified,
             MarkedForDeletion: marked,
             BodyDecoded: decoded,
             BodyText: decoded ? body : null,
-            BodyLocator: decoded ? WeChatIosBackupCodec.InferredBodyLocator : null,
-            IsDeletedRecord: isDeleted || marked,
-            Source: isDeleted ? source : marked ? WeChatIosBackupCodec.CoreDataFlagSource : null);
+            BodySource: decoded ? WeChatIosBackupCodec.InferredBodyLocator : null,
+            IsDeleted: isDeleted || marked,
+            RecoverySource: isDeleted ? source : marked ? WeChatIosBackupCodec.CoreDataFlagSource : null);
     }
 
     /// <summary>
@@ -942,9 +942,9 @@ public static class IosExtendedArtifactsParser
             Path: path,
             DurationSeconds: duration,
             RecordedUnixSeconds: date,
-            FileUnlinkUnixSeconds: disk,
-            IsDeletedRecord: isDeleted,
-            Source: isDeleted ? source : null);
+            EvictedUnixSeconds: disk,
+            IsDeleted: isDeleted,
+            RecoverySource: isDeleted ? source : null);
     }
 
     /// <summary>
@@ -1115,8 +1115,8 @@ public static class IosExtendedArtifactsParser
                         Title: null,
                         VisitCount: deletedItem.GetInt64(WeChatIosBackupCodec.SafariItemVisitCountColumn) ?? 0L,
                         VisitUnixSeconds: 0L,
-                        IsDeletedRecord: true,
-                        Source: "sqlite-deleted-record"));
+                        IsDeleted: true,
+                        RecoverySource: "sqlite-deleted-record"));
                 }
             }
 
@@ -1162,8 +1162,8 @@ public static class IosExtendedArtifactsParser
             Title: NormalizeOptional(visit.GetString(WeChatIosBackupCodec.SafariVisitTitleColumn)),
             VisitCount: parent.VisitCount,
             VisitUnixSeconds: AppleEpochToUnixSeconds(ReadDouble(visit, WeChatIosBackupCodec.SafariVisitTimeColumn) ?? 0),
-            IsDeletedRecord: isDeleted,
-            Source: isDeleted ? source : null);
+            IsDeleted: isDeleted,
+            RecoverySource: isDeleted ? source : null);
     }
 
     /// <summary>

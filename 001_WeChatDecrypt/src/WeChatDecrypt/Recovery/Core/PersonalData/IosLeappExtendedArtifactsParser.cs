@@ -1179,12 +1179,12 @@ public static class IosLeappExtendedArtifactsParser
         var preferred = new Dictionary<string, FileEntry>(StringComparer.OrdinalIgnoreCase);
         foreach (var candidate in candidates)
         {
-            var fileName = FileScanner.GetFileName(candidate.RelativePath());
-            if (IsReminderStore(candidate.RelativePath(), fileName))
+            var fileName = FileScanner.GetFileName(candidate.RelativePath);
+            if (IsReminderStore(candidate.RelativePath, fileName))
             {
-                if (!reminderStores.Contains(candidate.FullPath(), StringComparer.Ordinal))
+                if (!reminderStores.Contains(candidate.FullPath, StringComparer.Ordinal))
                 {
-                    reminderStores.Add(candidate.FullPath());
+                    reminderStores.Add(candidate.FullPath);
                 }
 
                 continue;
@@ -1207,7 +1207,7 @@ public static class IosLeappExtendedArtifactsParser
 
         foreach (var entry in preferred)
         {
-            matches[entry.Key] = entry.Value.FullPath();
+            matches[entry.Key] = entry.Value.FullPath;
         }
     }
 
@@ -1221,20 +1221,20 @@ public static class IosLeappExtendedArtifactsParser
     {
         DefaultLocations.TryGetValue(artifactName, out var expected);
         var candidatePreferred = expected != null
-            && candidate.RelativePath().Equals(expected, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            && candidate.RelativePath.Equals(expected, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
         var currentPreferred = expected != null
-            && current.RelativePath().Equals(expected, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            && current.RelativePath.Equals(expected, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
         if (candidatePreferred != currentPreferred)
         {
             return candidatePreferred > currentPreferred;
         }
 
-        if (candidate.RelativePath().Length != current.RelativePath().Length)
+        if (candidate.RelativePath.Length != current.RelativePath.Length)
         {
-            return candidate.RelativePath().Length < current.RelativePath().Length;
+            return candidate.RelativePath.Length < current.RelativePath.Length;
         }
 
-        return string.CompareOrdinal(candidate.RelativePath(), current.RelativePath()) < 0;
+        return string.CompareOrdinal(candidate.RelativePath, current.RelativePath) < 0;
     }
 
     /// <summary>

@@ -28,7 +28,7 @@ public static partial class DiskRecoveryArtifactWriter
     /// Re-opens the written file and checks it against the candidate in two stages: first the exact
     /// length and ordinal SHA-256, then a fresh MediaRecoveryPlanner pass over bytes 0 to Length.
     /// That pass must accept the file, report the same format (case-insensitive) and the same
-    /// integrity, and Confidence(candidate) must still equal the stored confidence. A failure in
+    /// integrity, and its confidence must still equal the stored confidence. A failure in
     /// the first stage raises HashMismatch and a failure in the second raises VerificationFailed.
     /// </summary>
     public static async ValueTask MaterializeAndVerifyAsync(
@@ -56,7 +56,7 @@ public static partial class DiskRecoveryArtifactWriter
             if (!verification.IsAccepted ||
                 !string.Equals(verification.ContainerPath, candidate.Format, StringComparison.OrdinalIgnoreCase) ||
                 verification.Integrity != candidate.ContainerIntegrity ||
-                Confidence(candidate) != candidate.Confidence)
+                verification.Confidence != candidate.Confidence)
             {
                 throw CreateIssue(
                     DiskRecoveryMaterializationIssueCode.VerificationFailed,
@@ -241,7 +241,7 @@ public static partial class DiskRecoveryArtifactWriter
                 record.IsDirectory ||
                 (record.Flags & ~1) != 0 ||
                 record.BaseFileReference != 0 ||
-                record.Attributes.Any(static attribute => attribute.IsRuntimeEncrypted) ||
+                record.Attributes.Any(static attribute => attribute.IsEncrypted) ||
                 candidate.MftLogicalOffset != checked((long)recordNumber * volume.Boot.FileRecordSize))
             {
                 throw new DiskRecoveryMaterializationException(
@@ -250,7 +250,7 @@ public static partial class DiskRecoveryArtifactWriter
             }
 
             NtfsAttributeMetadata[] data = record.Attributes
-                .Where(static attribute => attribute.TypeEnumeratorValue == NtfsConstants.AttrData)
+                .Where(static attribute => attribute.Type == DataAttributeType)
                 .ToArray();
             // Exactly one DATA attribute is allowed, and it must be unnamed, so alternate streams
             // or a split value cause a rejection instead of a guess.
@@ -342,7 +342,7 @@ public static partial class DiskRecoveryArtifactWriter
             // Each run is converted to a cluster offset and count, and all of a candidate's runs
             // are checked in a single call.
             bool allFree = await snapshot.AllocationMap.ContainsOnlyFreeRunsAsync(
-                candidate.Runs.Select(static run => new NtfsDataRun(run.ClusterOffset, run.ClusterCount)).ToArray(),
+                candidate.Runs.Select(static run => new NtfsDataRun(0, run.ClusterCount ?? 0, run.StartLcn, false)).ToArray(),
                 cancellationToken).ConfigureAwait(false);
             if (!allFree)
             {

@@ -109,7 +109,7 @@ public static partial class DiskRecoveryArtifactWriter
                     // change to the image stops the copy within one chunk.
                     source.VerifyUnchanged();
                     var chunkLength = checked((int)Math.Min(65536L, runLength - runOffset));
-                    await ReadExactlyAsync(source,
+                    await ReadExactAtAsync(source,
                         checked(currentRun.SourceOffset + runOffset),
                         buffer.AsMemory(0, chunkLength), cancellation).ConfigureAwait(false);
                     await WriteAsync(output, buffer.AsMemory(0, chunkLength),
@@ -237,10 +237,10 @@ public static partial class DiskRecoveryArtifactWriter
 
         internal async ValueTask WriteAsync()
         {
-            // An unallocated candidate has no runs to copy, so its whole content comes from
-            // GetArtifactBytesAsync with provenance. It is written in one call and reported as a
-            // single chunk.
-            if (Candidate.Allocation == DiskAllocationEvidence.None)
+            // A candidate resident in its deleted MFT record has no runs to copy, so its whole
+            // content comes from GetArtifactBytesAsync with provenance. It is written in one call
+            // and reported as a single chunk.
+            if (Candidate.Allocation == DiskAllocationEvidence.ResidentInDeletedMftRecord)
             {
                 if (Provenance is null)
                 {

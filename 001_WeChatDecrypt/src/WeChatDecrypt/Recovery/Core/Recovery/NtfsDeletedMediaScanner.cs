@@ -517,7 +517,7 @@ public static class NtfsDeletedMediaScanner
     /// Sniffing is only allowed when the name's extension matches Resources.Messages.HQ(), ignoring
     /// case. A missing name always disables it.
     /// </summary>
-    private static bool CanSniffContainer(string? fileName)
+    internal static bool CanSniffContainer(string? fileName)
     {
         return fileName is not null &&
             string.Equals(Path.GetExtension(fileName), Resources.Messages.HQ(), StringComparison.OrdinalIgnoreCase);

@@ -20,7 +20,7 @@ public sealed record DirectorySafetyCheckResult
 
 public sealed class ProtectedDirectoryGate
 {
-    public DirectorySafetyCheckResult Check(string targetPath, IEnumerable<string>? additionalProtectedRoots = null, bool resolveSymbolicLinks = true)
+    public DirectorySafetyCheckResult Check(string targetPath, IEnumerable<string>? additionalProtectedRoots = null, bool resolveSymbolicLinks = true, bool requireNew = false)
     {
         if (string.IsNullOrWhiteSpace(targetPath))
             return Deny("empty-target", "Target path is empty.", Resources.Messages.ev());
@@ -73,6 +73,8 @@ public sealed class ProtectedDirectoryGate
                     return Deny("protected-overlap", "Target path overlaps a protected runtime root.", normalizedPath);
                 }
             }
+        if (requireNew && Path.Exists(normalizedPath))
+            return Deny("target-exists", "Target path already exists.", normalizedPath);
         return new(true, "allowed", "Target path passed protected directory gate.", normalizedPath);
     }
     private static DirectorySafetyCheckResult? Classify(string path, string reportedPath, bool isUnixStyle)

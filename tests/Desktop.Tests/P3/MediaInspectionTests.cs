@@ -1,0 +1,90 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+using System.Text;
+using WeChatDecrypt.Recovery.Core.Media;
+using Xunit;
+
+namespace Desktop.Tests.P3;
+
+/// <summary>
+/// Job 57: a container is sniffed and its structure walked to prove its length; unknown, cut and
+/// trailing bytes are told apart.
+/// </summary>
+public sealed class MediaInspectionTests
+{
+    [Fact]
+    public void PngIsProvenToItsExactLength()
+    {
+        byte[] png = BuildPng();
+        byte[] withTrailer = [.. png, 1, 2, 3, 4];
+
+        MediaInspectionResult result = MediaContainerInspector.Inspect(withTrailer);
+
+        Assert.Equal(MediaInspectionStatus.Success, result.Status);
+        Assert.Equal(MediaContainerFormat.Png, result.Format);
+        Assert.Equal(png.Length, result.ExactLength);
+        Assert.Equal(".png", MediaContainerInspector.DetectExtension(png));
+    }
+
+    [Fact]
+    public void UnknownAndTruncatedDataAreNotAccepted()
+    {
+        MediaInspectionResult unknown = MediaContainerInspector.Inspect(Encoding.ASCII.GetBytes("not an image at all"));
+        Assert.Equal(MediaInspectionStatus.NotFound, unknown.Status);
+        Assert.Equal(MediaInspectionIssueCode.UnknownSignature, unknown.IssueCode);
+
+        byte[] png = BuildPng();
+        MediaInspectionResult cut = MediaContainerInspector.Inspect(png.AsSpan(0, png.Length - 10));
+        Assert.NotEqual(MediaInspectionStatus.Success, cut.Status);
+        Assert.Equal(MediaContainerFormat.Png, cut.Format);
+    }
+
+    [Fact]
+    public void XorKeysFindTheHiddenSignature()
+    {
+        byte[] png = BuildPng();
+        byte[] masked = png.Take(12).Select(value => (byte)(value ^ 0x5A)).ToArray();
+
+        var keys = MediaContainerInspector.FindXorKeys(masked);
+
+        Assert.Contains(keys, entry => entry.StreamIndex == 0x5A && entry.Format == MediaContainerFormat.Png);
+    }
+
+    private static byte[] BuildPng()
+    {
+        var output = new MemoryStream();
+        output.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+        byte[] header = new byte[13];
+        BinaryPrimitives.WriteUInt32BigEndian(header, 2);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(4), 2);
+        header[8] = 8;
+        header[9] = 2;
+        WriteChunk(output, "IHDR", header);
+        var pixels = new MemoryStream();
+        using (var zlib = new ZLibStream(pixels, CompressionLevel.Optimal, leaveOpen: true))
+        {
+            zlib.Write(new byte[2 * (1 + 2 * 3)]);
+        }
+        WriteChunk(output, "IDAT", pixels.ToArray());
+        WriteChunk(output, "IEND", []);
+        return output.ToArray();
+    }
+
+    private static void WriteChunk(Stream output, string type, byte[] data)
+    {
+        byte[] length = new byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(length, (uint)data.Length);
+        output.Write(length);
+        byte[] typed = [.. Encoding.ASCII.GetBytes(type), .. data];
+        output.Write(typed);
+        uint crc = 0xFFFFFFFF;
+        foreach (byte value in typed)
+        {
+            crc ^= value;
+            for (int bit = 0; bit < 8; bit++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+        }
+        byte[] crcBytes = new byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(crcBytes, ~crc);
+        output.Write(crcBytes);
+    }
+}

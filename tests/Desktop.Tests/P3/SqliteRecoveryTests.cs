@@ -1,0 +1,71 @@
+using Microsoft.Data.Sqlite;
+using WeChatDecrypt.Recovery.Core.GenericSqlite;
+using WeChatDecrypt.Recovery.Core.Services;
+using Xunit;
+
+namespace Desktop.Tests.P3;
+
+/// <summary>
+/// The shared path of jobs 97, 98, 129 and 131: a backup database is prepared (copied when it is
+/// plaintext, held back when it needs a key) and scanned for deleted records.
+/// </summary>
+public sealed class SqliteRecoveryTests : IDisposable
+{
+    private readonly string root = Path.Combine(Path.GetTempPath(), "p3-" + Guid.NewGuid().ToString("N"));
+
+    public SqliteRecoveryTests() => Directory.CreateDirectory(root);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task DeletedMessageIsRecoveredFromPreparedCopy()
+    {
+        string source = Path.Combine(root, "chat.db");
+        using (var connection = new SqliteConnection($"Data Source={source};Pooling=False"))
+        {
+            connection.Open();
+            Execute(connection, "PRAGMA secure_delete=OFF; PRAGMA journal_mode=DELETE; CREATE TABLE message(id INTEGER PRIMARY KEY, talker TEXT, content TEXT, created INTEGER)");
+            for (int index = 1; index <= 8; index++)
+            {
+                Execute(connection, $"INSERT INTO message(talker, content, created) VALUES ('friend{index}', 'message number {index} with some text', {1700000000 + index})");
+            }
+            Execute(connection, "DELETE FROM message WHERE id = 4");
+        }
+
+        SqliteShardPreparation prepared = await SqliteShardPreparer.PrepareAsync(source, Path.Combine(root, "prepared"), Path.Combine(root, "reports"), 1, null, CancellationToken.None);
+        Assert.True(prepared.HasPlaintext);
+        Assert.Equal(SqliteShardCryptoState.Plaintext, prepared.State);
+        Assert.NotEqual(source, prepared.PreparedPath);
+
+        SqliteDeletedRecordReport report = SqliteDeletedRecordScanner.Scan(prepared.PreparedPath!);
+
+        Assert.True(report.Succeeded, report.FailureReason);
+        Assert.Contains(report.Candidates, candidate => candidate.TableName == "message" && candidate.Values.Any(value => value.Text == "message number 4 with some text"));
+    }
+
+    [Fact]
+    public async Task NonSqliteFilesAreHeldBackOrRejected()
+    {
+        string opaque = Path.Combine(root, "opaque.db");
+        File.WriteAllBytes(opaque, Enumerable.Range(0, 4096).Select(value => (byte)(value * 7)).ToArray());
+
+        SqliteShardPreparation prepared = await SqliteShardPreparer.PrepareAsync(opaque, Path.Combine(root, "prepared"), Path.Combine(root, "reports"), 2, null, CancellationToken.None);
+        Assert.Equal(SqliteShardCryptoState.NeedsKey, prepared.State);
+        Assert.False(prepared.HasPlaintext);
+        Assert.False(SqliteShardPreparer.IsPlaintextSqlite(opaque));
+
+        Assert.False(SqliteDeletedRecordScanner.Scan(opaque).Succeeded);
+        Assert.False(SqliteDeletedRecordScanner.Scan(Path.Combine(root, "missing.db")).Succeeded);
+    }
+
+    private static void Execute(SqliteConnection connection, string sql)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
+    }
+}
