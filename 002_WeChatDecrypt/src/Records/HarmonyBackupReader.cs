@@ -95,7 +95,7 @@ internal static class HarmonyBackupReader
                 status?.Report(UiStrings.ReadingWechatData);
                 HarmonyAlitaAccountData account = HarmonyAlitaWechatReader.ReadAccount(
                     bestAccount,
-                    includeDeletedCandidates: true,
+                    includeDeletedCarve: true,
                     cancellationToken);
                 // Any unreadable shard fails the whole import instead of producing a partial
                 // history.
@@ -442,12 +442,12 @@ internal static class HarmonyBackupReader
                 .Select(a => new AvatarMediaRecord
                 {
                     Username = a.Username,
-                    FilePath = AvatarPath(recoveredDirectoryPath, a.Path, staging.GetFileSet()),
+                    FilePath = AvatarPath(recoveredDirectoryPath, a.Path, staging.GetFileSet),
                     SourceDatabaseRole = "decrypted-square",
                     SourceTable = "harmony-next-contact",
                 });
             _ = await dataStore.ReplaceAvatarsAsync(avatars, cancellationToken).ConfigureAwait(false);
-            _ = await dataStore.ReplaceChatroomMembersAsync(
+            _ = await ((WeChatDecrypt.Desktop.Services.Interfaces.IChatroomMemberDataStore)dataStore).ReplaceChatroomMembersAsync(
                 account.GroupMembers
                     .DistinctBy(m => (m.GroupUsername, m.MemberUsername))
                     .Select(m => new ChatroomMemberNameRecord
@@ -458,7 +458,7 @@ internal static class HarmonyBackupReader
                     }),
                 cancellationToken).ConfigureAwait(false);
             var messages = account.Messages.Select(message =>
-                ToDesktopMessage(message, recoveredDirectoryPath, staging.GetFileSet())).ToArray();
+                ToDesktopMessage(message, recoveredDirectoryPath, staging.GetFileSet)).ToArray();
             await dataStore.SaveMessagesAsync(messages, cancellationToken).ConfigureAwait(false);
             await ReplaceHarmonySnsAsync(
                 dataStore,

@@ -44,19 +44,27 @@ internal sealed class StagingArea
 
     internal string GetStagingPath { get; }
 
-    internal int GetFileCount => GetFileSet.CachedPathCount;
+    internal int GetFileCount() => GetFileSet.CachedPathCount();
 
-    internal long GetTotalBytes => GetFileSet.TotalBytes;
+    internal long GetTotalBytes() => GetFileSet.TotalBytes();
 
-    internal int GetEntryCount => GetFileSet.ExportCount;
+    internal int GetEntryCount() => GetFileSet.ExportCount();
 
-    internal int GetImportedCount { get; private set; }
+    private int importedCount;
 
-    internal int GetNotFoundCount { get; private set; }
+    internal int GetImportedCount() => importedCount;
 
-    internal int GetInvalidCount { get; private set; }
+    private int notFoundCount;
 
-    internal int GetErrorCount { get; private set; }
+    internal int GetNotFoundCount() => notFoundCount;
+
+    private int invalidCount;
+
+    internal int GetInvalidCount() => invalidCount;
+
+    private int errorCount;
+
+    internal int GetErrorCount() => errorCount;
 
     internal void Accumulate(MediaExporter mediaExporter)
     {
@@ -65,10 +73,10 @@ internal sealed class StagingArea
         {
             throw new InvalidOperationException(UiStrings.StagingEntriesAlreadyLoaded());
         }
-        GetImportedCount += mediaExporter.ExportedCount;
-        GetNotFoundCount += mediaExporter.MissingCount;
-        GetInvalidCount += mediaExporter.RejectedCount;
-        GetErrorCount += mediaExporter.UnavailableCount;
+        importedCount += mediaExporter.ExportedCount();
+        notFoundCount += mediaExporter.MissingCount();
+        invalidCount += mediaExporter.RejectedCount();
+        errorCount += mediaExporter.UnavailableCount();
     }
 
     internal void LoadEntries()
@@ -92,19 +100,19 @@ internal sealed class StagingArea
             {
                 if (status == "resolved")
                 {
-                    GetImportedCount++;
+                    importedCount++;
                 }
                 else if (status == "missing")
                 {
-                    GetNotFoundCount++;
+                    notFoundCount++;
                 }
                 else if (status == "inspectionFailed")
                 {
-                    GetErrorCount++;
+                    errorCount++;
                 }
                 else if (status == "containmentFailed")
                 {
-                    GetInvalidCount++;
+                    invalidCount++;
                 }
             }
         }
@@ -113,7 +121,7 @@ internal sealed class StagingArea
     internal void ValidateSource()
     {
         // The staging directory is verified and every stream is closed again afterwards.
-        VerifyDirectory(GetFileSet.StagingDirectory, false);
+        VerifyDirectory(GetFileSet.StagingDirectory(), false);
     }
 
     internal void Commit()
@@ -128,11 +136,11 @@ internal sealed class StagingArea
         {
             return;
         }
-        if (!MediaExporter.HasNoReparsePoints(outputRootPath) || !MediaExporter.HasNoReparsePoints(GetFileSet.StagingDirectory))
+        if (!MediaExporter.HasNoReparsePoints(outputRootPath) || !MediaExporter.HasNoReparsePoints(GetFileSet.StagingDirectory()))
         {
             throw new IOException(UiStrings.StagingPathUnsafe());
         }
-        Directory.Move(GetFileSet.StagingDirectory, GetStagingPath);
+        Directory.Move(GetFileSet.StagingDirectory(), GetStagingPath);
         // This is set before verification so that a failed verification still lets Rollback delete
         // the moved folder.
         committed = true;

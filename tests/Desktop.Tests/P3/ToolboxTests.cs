@@ -4,8 +4,8 @@ using Xunit;
 namespace Desktop.Tests.P3;
 
 /// <summary>
-/// Job 150: the shredder overwrites and removes the queued files, and refuses what it must not
-/// touch.
+/// Jobs 139–150: the data folder moves to another drive behind a link and rolls back;
+/// duplicates are found and cleaned; the shredder overwrites and removes the queued files, and refuses what it must not touch.
 /// </summary>
 public sealed class ToolboxTests : IDisposable
 {
@@ -35,5 +35,57 @@ public sealed class ToolboxTests : IDisposable
         Assert.Empty(Directory.GetFiles(Path.Combine(root, "inside")));
         Assert.True(File.Exists(outside));
         Assert.Equal(2, result.FailedPaths.Count);
+    }
+
+    [Fact]
+    public async Task DataFolderMovesBehindALinkAndRollsBack()
+    {
+        string source = Path.Combine(root, "xwechat_files");
+        string drive = Path.Combine(root, "drive");
+        Directory.CreateDirectory(Path.Combine(source, "account", "db_storage"));
+        Directory.CreateDirectory(drive);
+        File.WriteAllBytes(Path.Combine(source, "account", "db_storage", "message_0.db"), new byte[1234]);
+        var engine = new AppDataMigrationEngine();
+        AppDataFootprint footprint = (await engine.DetectInstalledAppFootprintsAsync([source])).Single() with { IsProcessRunning = false };
+        Assert.Equal(1234, footprint.TotalBytes);
+
+        Assert.False(engine.BuildMigrationPlan(footprint, Path.Combine(source, "inner"), _ => long.MaxValue).IsReady);
+        Assert.False(engine.BuildMigrationPlan(footprint, drive, _ => 10).IsReady);
+        MigrationPlan plan = engine.BuildMigrationPlan(footprint, drive, _ => long.MaxValue);
+        Assert.True(plan.IsReady, plan.BlockingReason);
+
+        MigrationExecutionResult result = await engine.ExecuteMigrationAsync(plan, null, null);
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.True(engine.IsReparseOrLink(source));
+        Assert.True(File.Exists(Path.Combine(source, "account", "db_storage", "message_0.db")));
+
+        await engine.RollbackMigrationAsync(result.SourcePath, result.TargetPath, result.BackupPath, null);
+        Assert.False(engine.IsReparseOrLink(source));
+        Assert.True(File.Exists(Path.Combine(source, "account", "db_storage", "message_0.db")));
+        Assert.False(Directory.Exists(result.TargetPath));
+    }
+
+    [Fact]
+    public async Task DuplicatesAreFoundAndCleanedButProtectedPathsAreBlocked()
+    {
+        string folder = Path.Combine(root, "inside");
+        byte[] content = Enumerable.Range(0, 5000).Select(value => (byte)value).ToArray();
+        File.WriteAllBytes(Path.Combine(folder, "a.jpg"), content);
+        File.WriteAllBytes(Path.Combine(folder, "b.jpg"), content);
+        File.WriteAllBytes(Path.Combine(folder, "c.jpg"), content.Reverse().ToArray());
+        var engine = new SystemCleanupEngine();
+
+        DuplicateFileGroup group = (await engine.FindDuplicateFilesAsync([folder], 1000)).Single();
+        Assert.Equal(Path.Combine(folder, "a.jpg"), group.KeepPath);
+        Assert.Equal([Path.Combine(folder, "b.jpg")], group.DuplicatePaths);
+        Assert.Equal("c.jpg", (await engine.ScanLargeFilesAsync(folder, 1000, 3)).Select(entry => entry.Name).Order().Last());
+
+        CleanupTargetItem[] items = [new(group.DuplicatePaths[0], 5000, DateTimeOffset.UtcNow, "duplicate"), new("/", 0, DateTimeOffset.UtcNow, "root")];
+        CleanupExecutionResult dry = await engine.ExecuteCleanupAsync(items, true, null);
+        Assert.Equal((0, 1, 5000L), (dry.DeletedItems, dry.WouldDeleteItems, dry.WouldReclaimBytes));
+        CleanupExecutionResult run = await engine.ExecuteCleanupAsync(items, false, null);
+        Assert.Equal(1, run.DeletedItems);
+        Assert.Equal(["/"], run.BlockedPaths);
+        Assert.False(File.Exists(group.DuplicatePaths[0]));
     }
 }

@@ -291,6 +291,17 @@ internal sealed class LanBackupViewModel : ViewModelBase, IDisposable
     {
         return ToggleTransferAsync((LanUploadItemViewModel)parameter);
     }
+
+    /// <summary>
+    /// Points later uploads at the chosen folder; the free-space text is probed again for it.
+    /// </summary>
+    internal Task ChangeOutputDirectoryAsync(string directory)
+    {
+        outputDirectory = directory;
+        OnPropertyChanged(nameof(OutputDirectory));
+        OnPropertyChanged(nameof(FreeSpaceText));
+        return Task.CompletedTask;
+    }
 }
 
 /// <summary>

@@ -5,6 +5,9 @@ namespace WeChatDecrypt.Desktop.Models;
 /// </summary>
 public sealed record SnsResourceRecord
 {
+    public const string ImageKind = "image";
+    public const string LocalBodyPendingDownloadStatus = "pendingDownload";
+
     public int Ordinal { get; init; }
 
     public string Kind { get; init; } = string.Empty;

@@ -137,13 +137,13 @@ public sealed class KeyMaterialSet
 /// <summary>
 /// Reads the image md5 out of a packed resource blob.
 /// </summary>
-internal static class PackedResourceDigest
+internal static class RestrictedByteReader
 {
     /// <summary>
     /// The first run of exactly 32 ASCII hex digits in the blob, lowercased; null when there is
     /// none.
     /// </summary>
-    public static string? ExtractMd5(byte[] packed)
+    public static string? FindFixedMd5Hex(byte[] packed)
     {
         var run = 0;
         for (var index = 0; index <= packed.Length; index++)
@@ -211,4 +211,46 @@ internal static class IosSessionCatalog
 internal static class MediaCacheLayout
 {
     public const string Root = "media";
+}
+
+/// <summary>
+/// Messages of the contact search import.
+/// </summary>
+internal static class ContactSearchLocalizedStrings
+{
+    public const string ContactSearchDatabaseUnavailable = "联系人搜索库不可用";
+    public const string ContactDatabaseUnavailable = "联系人库不可用";
+    public const string MissingShadowTable = "缺少影子表: ";
+    public const string MissingRequiredShadowColumnPrefix = "影子表缺少必需列";
+}
+
+internal static class SourceDatabaseRoles
+{
+    public const string ContactSearch = "contact_search";
+}
+
+/// <summary>
+/// Folder of the message resources (images, videos, files) in a PC account folder.
+/// </summary>
+internal static class WeChatDatabaseCatalog
+{
+    public static class MessageResourceDefinition
+    {
+        public const string DirectoryName = "msg";
+    }
+}
+
+/// <summary>
+/// Video and file folders under the message resources, and the read of the video rows of the
+/// resource database: chat username, create time and the packed resource blob.
+/// </summary>
+internal static class WeChatMessageResources
+{
+    public const string VideoDirectoryName = "video";
+    public const string FileDirectoryName = "file";
+    public const string Mp4Extension = ".mp4";
+
+    public const string VideoResourceRowsSql =
+        "SELECT n.user_name, r.message_create_time, r.packed_info FROM MessageResourceInfo r" +
+        " JOIN ChatName2Id n ON n.rowid = r.chat_id WHERE r.message_local_type = 43";
 }

@@ -285,7 +285,7 @@ public sealed class SnsParser
                             timelineByTid.Add(timeline.Tid, timeline);
                             break;
                         case TableKind.Interaction:
-                            if (!TryMapInteraction(row, timelineByTid, out SnsInteractionRecord? interaction, out string? interactionReason))
+                            if (!TryMapInteraction(row, definition.TableName, timelineByTid, out SnsInteractionRecord? interaction, out string? interactionReason))
                             {
                                 result.RecordRejection(definition.TableName, interactionReason ?? UiStrings.qC(), 1);
                                 continue;
@@ -588,6 +588,7 @@ public sealed class SnsParser
 
     private static bool TryMapInteraction(
         SnsRowValues values,
+        string sourceTable,
         IReadOnlyDictionary<long, SnsTimelineRecord> timelines,
         out SnsInteractionRecord? record,
         out string? rejectionReason)
@@ -690,6 +691,14 @@ public sealed class SnsParser
             Kind = kind,
             FeedId = feed,
             FeedIdUnsigned = FormatUInt64(feed),
+            CommentIdUnsigned = FormatUInt64(commentIdValue),
+            ReplyCommentIdUnsigned = string.Empty,
+            ParentIdUnsigned = string.Empty,
+            IsSentByAccount = null,
+            Warnings = [],
+            SourceDatabaseRole = Localization.SmsLiterals.TimelineDatabaseRole(),
+            SourceDatabasePath = Localization.SmsLiterals.DefaultSourceDatabasePath(),
+            SourceTable = sourceTable,
             FromUsername = from,
             FromNickname = clientId,
             ToUsername = values.GetText(UiStrings.aBN()),
@@ -1266,7 +1275,7 @@ public sealed class SnsParser
         }
     }
 
-    private static SnsBlobDescriptor CreateBlobDescriptor(string columnName, byte[] bytes, bool declaredAsText)
+    internal static SnsBlobDescriptor CreateBlobDescriptor(string columnName, byte[] bytes, bool declaredAsText)
     {
         // A 100-byte value keeps 64 bytes as 128 hex chars with PreviewTruncated true. An empty
         // value gives an empty preview and false.

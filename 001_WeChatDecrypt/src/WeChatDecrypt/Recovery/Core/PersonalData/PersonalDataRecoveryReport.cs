@@ -26,4 +26,5 @@ public sealed record PersonalDataRecoveryReport(
     public IReadOnlyList<PersonalSmsItem> Sms { get; } = Array.AsReadOnly(Sms.ToArray());
     public IReadOnlyList<PersonalCallItem> Calls { get; } = Array.AsReadOnly(Calls.ToArray());
     public IReadOnlyList<string> Notes { get; } = Array.AsReadOnly(Notes.ToArray());
+    public static string DeletedSmsRecoverySource => Resources.Messages.zX();
 }
