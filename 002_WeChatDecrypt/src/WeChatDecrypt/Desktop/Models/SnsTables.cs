@@ -21,6 +21,7 @@ public static class SnsTables
     public const string TopItem = "SnsTopItem_1";
     public const string UserTimelineBreakFlag = "SnsUserTimeLineBreakFlagV2";
     public const string HarmonyTimeline = "sns_info";
+    public const string Archive = "SnsArchive";
 
     /// <summary>
     /// Android, Harmony and advertisement timelines all count as timelines. Any other table name

@@ -47,12 +47,12 @@ public sealed class EmoticonParser
 
     private const string DatabaseFileName = "emoticon/emoticon.db";
     public const string PersonalTable = "kNonStoreEmoticonTable";
-    private const string FavoriteOrderTable = "kFavEmoticonOrderTable";
+    public const string FavoriteOrderTable = "kFavEmoticonOrderTable";
     private const string CustomOrderTable = "kCustomEmoticonOrderTable";
     private const string CaptionsTable = "kStoreEmoticonCaptionsTable";
     private const string FilesTable = "kStoreEmoticonFilesTable";
     private const string PackagesTable = "kStoreEmoticonPackageTable";
-    private const string PreferencesTable = "kExpressRecentUseEemoticonTable";
+    public const string PreferencesTable = "kExpressRecentUseEemoticonTable";
     /// <summary>
     /// AES block size in bytes, used to test that resource files hold whole blocks.
     /// </summary>

@@ -243,7 +243,7 @@ public static class ExtendedContentDocumentFactory
             // timeline or interaction tables.
             UnifiedSearchDomain? domain = record.Domain switch
             {
-                ExtendedContentDomain.Emoticon when record.SourceTable is EmoticonImportService.PersonalTable or EmoticonImportService.FavoriteOrderTable or EmoticonImportService.PackageTable or EmoticonImportService.PreferenceTable => UnifiedSearchDomain.Emoticon,
+                ExtendedContentDomain.Emoticon when (record.SourceTable is EmoticonParser.PersonalTable or EmoticonParser.FavoriteOrderTable or EmoticonParser.PreferencesTable || record.SourceTable == Localization.SmsLiterals.PackageTableName()) => UnifiedSearchDomain.Emoticon,
                 ExtendedContentDomain.General => UnifiedSearchDomain.General,
                 ExtendedContentDomain.Sns when SnsTables.IsTimeline(record.SourceTable) || SnsTables.IsInteraction(record.SourceTable) => UnifiedSearchDomain.Sns,
                 _ => null
