@@ -233,7 +233,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
             // marked selected.
             foreach (var item in appFootprints)
             {
-                item.SetIsSelected(ReferenceEquals(item, value));
+                item.IsSelected = ReferenceEquals(item, value);
             }
 
             OnPropertyChanged(nameof(SelectedFootprintLabel));
@@ -258,7 +258,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
 
     public string SelectedFootprintLabel => selectedFootprint is null
         ? UiStrings.SystemToolbox_SelectedFootprintTitle
-        : selectedFootprint.GetDisplayName() + UiStrings.SystemToolbox_Slash + selectedFootprint.GetSourcePath();
+        : selectedFootprint.DisplayName + UiStrings.SystemToolbox_Slash + selectedFootprint.SourcePath;
 
     #region Migration
 
@@ -331,7 +331,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
             // shown, and any other exception propagates to the caller.
             try
             {
-                migrationPlan = migrationEngine.BuildMigrationPlan(selectedFootprint.GetFootprint(), migrationTargetPath, null);
+                migrationPlan = migrationEngine.BuildMigrationPlan(selectedFootprint.Footprint, migrationTargetPath, null);
             }
             catch (Exception exception) when (exception is ArgumentException or IOException or UnauthorizedAccessException or NotSupportedException)
             {
@@ -557,14 +557,14 @@ internal sealed class MaintenanceViewModel : ViewModelBase
     /// Built fresh on each read, so it always reflects the current category check boxes.
     /// </summary>
     private IReadOnlyList<CleanupCategoryViewModel> SelectedCategories => cleanupCategories
-        .Where(category => category.GetIsSelected())
+        .Where(category => category.IsSelected)
         .ToList();
 
     /// <summary>
     /// A selected category with a non-default Tier makes the cleanup a paid action. See
     /// RunCleanupCoreAsync.
     /// </summary>
-    public bool HasCleanableCategories => SelectedCategories.Any(category => category.GetReport().Tier != default);
+    public bool HasCleanableCategories => SelectedCategories.Any(category => category.Report.Tier != default);
 
     private async Task ScanCleanupCategoriesAsync()
     {
@@ -579,7 +579,14 @@ internal sealed class MaintenanceViewModel : ViewModelBase
     {
         IsBusy = true;
         StatusMessage = UiStrings.SystemToolbox_ScanningCleanupItems;
-        var categories = await cleanupEngine.ScanCleanupCategoriesAsync(new CleanupScanOptions(), cancellationToken);
+        var categories = await cleanupEngine.ScanCleanupCategoriesAsync(new CleanupScanOptions
+        {
+            UserProfileRoot = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+            TempDirectories = [Path.GetTempPath()],
+            ChatCacheRootDirectories = new[] { "xwechat_files", "WeChat Files" }.Select(name => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), name)).ToList(),
+            DedupRootDirectories = [duplicateRoot],
+            LargeFileRootDirectories = [largeFileRoot]
+        }, cancellationToken);
         var items = new List<CleanupCategoryViewModel>(categories.Count);
         foreach (var category in categories)
         {
@@ -619,7 +626,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
                 return string.Empty;
             }
 
-            var selectedBytes = SelectedCategories.Sum(item => item.GetReport().ReclaimableBytes);
+            var selectedBytes = SelectedCategories.Sum(item => item.Report.ReclaimableBytes);
             return UiStrings.SystemToolbox_CleanableTotalPrefix + FormatBytes(selectedBytes) +
                    UiStrings.SystemToolbox_CleanableCategoriesSuffix +
                    (HasCleanableCategories ? UiStrings.SystemToolbox_CleanableTailAdvanced : UiStrings.SystemToolbox_CleanableTailSafe);
@@ -629,7 +636,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
     private async Task RunCleanupAsync()
     {
         // All items are flattened now, so the confirmation and the run use exactly the same list.
-        var items = SelectedCategories.SelectMany(category => category.GetReport().Items).ToList();
+        var items = SelectedCategories.SelectMany(category => category.Report.Items).ToList();
         if (items.Count == 0)
         {
             StatusMessage = UiStrings.SystemToolbox_CleanupNoCleanable;
@@ -854,11 +861,11 @@ internal sealed class MaintenanceViewModel : ViewModelBase
         // Only each group's DuplicatePaths are queued for deletion. Every item is given its
         // group's FileSizeBytes as its size.
         var selectedPaths = new List<CleanupTargetItem>();
-        foreach (var group in duplicateGroups.Where(group => group.GetIsSelected()))
+        foreach (var group in duplicateGroups.Where(group => group.IsSelected))
         {
-            foreach (var path in group.GetGroup().DuplicatePaths)
+            foreach (var path in group.Group.DuplicatePaths)
             {
-                selectedPaths.Add(new CleanupTargetItem(path, group.GetGroup().FileSizeBytes, DateTimeOffset.UtcNow, UiStrings.SystemToolbox_DuplicateCategory, false));
+                selectedPaths.Add(new CleanupTargetItem(path, group.Group.FileSizeBytes, DateTimeOffset.UtcNow, UiStrings.SystemToolbox_DuplicateCategory, false));
             }
         }
 
@@ -1052,7 +1059,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
 
     private async Task RelocateLargeFilesAsync()
     {
-        var selected = largeFiles.Where(item => item.GetIsSelected()).ToList();
+        var selected = largeFiles.Where(item => item.IsSelected).ToList();
         // The relocation target is the text in LargeFileSearchPath, after trimming.
         var targetRoot = largeFileRoot.Trim();
         if (selected.Count == 0 || targetRoot.Length == 0)
@@ -1090,12 +1097,12 @@ internal sealed class MaintenanceViewModel : ViewModelBase
                 // Uses long arithmetic. For 3 files this reports 33, 66 and 100, and each value is
                 // set before that file is moved.
                 ProgressValue = (int)((index + 1L) * 100L / selected.Count);
-                StatusMessage = UiStrings.SystemToolbox_RelocationProgressPrefix + entry.GetName();
+                StatusMessage = UiStrings.SystemToolbox_RelocationProgressPrefix + entry.Name;
 
-                await cleanupEngine.RelocateLargeFileAsync(entry.GetFullPath(), targetRoot, cancellationToken);
+                await cleanupEngine.RelocateLargeFileAsync(entry.FullPath, targetRoot, cancellationToken);
 
                 movedCount++;
-                movedBytes += entry.GetSizeBytes();
+                movedBytes += entry.SizeBytes;
             }
 
             StatusMessage = UiStrings.SystemToolbox_RelocationResultPrefix +
@@ -1216,7 +1223,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
             }
 
             if (File.Exists(fullPath) &&
-                !shredQueue.Any(item => string.Equals(item.GetPath(), fullPath, StringComparison.OrdinalIgnoreCase)))
+                !shredQueue.Any(item => string.Equals(item.Path, fullPath, StringComparison.OrdinalIgnoreCase)))
             {
                 shredQueue.Add(new FileSnapshot(fullPath));
                 added++;
@@ -1295,7 +1302,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
                 StatusMessage = UiStrings.SystemToolbox_ShredProgressPrefix + value.message;
             });
             // The queue is copied into a path list before shredding starts.
-            var result = await shredderEngine.ShredFilesAsync(shredQueue.Select(item => item.GetPath()).ToList(), passes, progress, null, cancellationToken);
+            var result = await shredderEngine.ShredFilesAsync(shredQueue.Select(item => item.Path).ToList(), passes, progress, null, cancellationToken);
             StatusMessage = UiStrings.SystemToolbox_ShredResultPrefix +
                             result.ShreddedFiles.ToString(UiStrings.Format_Count, CultureInfo.InvariantCulture) +
                             UiStrings.SystemToolbox_ListSeparator + FormatBytes(result.ShreddedBytes) +
@@ -1481,7 +1488,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
 
     private bool CanCleanupDuplicates()
     {
-        return IsIdle && DuplicateGroups.Any(group => group.GetIsSelected());
+        return IsIdle && DuplicateGroups.Any(group => group.IsSelected);
     }
 
     private bool CanScanLargeFiles()
@@ -1492,7 +1499,7 @@ internal sealed class MaintenanceViewModel : ViewModelBase
     private bool CanRelocateLargeFiles()
     {
         // Requires a non-blank target path and at least one selected file.
-        return IsIdle && LargeFileSearchPath.Trim().Length > 0 && LargeFiles.Any(item => item.GetIsSelected());
+        return IsIdle && LargeFileSearchPath.Trim().Length > 0 && LargeFiles.Any(item => item.IsSelected);
     }
 
     private bool CanShredFiles()

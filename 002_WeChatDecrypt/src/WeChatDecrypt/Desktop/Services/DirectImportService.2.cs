@@ -58,13 +58,29 @@ public partial class DirectImportService : IDisposable
         string DatabasePath,
         long LocalId);
 
-    private readonly partial record struct TableRef(
-        long CreateTime,
-        string Content,
-        int MessageType,
-        bool IsSender,
-        string SenderName)
+    private readonly partial struct TableRef
     {
+        private readonly long createTime;
+        private readonly string content;
+        private readonly int messageType;
+        private readonly bool isComplete;
+        private readonly string errorMessage;
+
+        public TableRef(long createTime, string content, int messageType, bool isSender, string senderName)
+        {
+            this.createTime = createTime;
+            this.content = content;
+            this.messageType = messageType;
+            isComplete = isSender;
+            errorMessage = senderName;
+        }
+
+        public long GetCreateTime() => createTime;
+        public string GetContent() => content;
+        public int GetMessageType() => messageType;
+        public bool GetIsSender() => isComplete;
+        public string GetSenderName() => errorMessage;
+
         /// <summary>
         /// Null content and sender name become empty strings, so two messages that differ only in
         /// null versus empty compare equal.
