@@ -113,6 +113,7 @@ namespace WeChatDecrypt.Recovery.Core.Diagnostics
     public sealed record TechnicianPreflightReport(DateTimeOffset GeneratedAt, DataDirectorySummary DataDirectories, DiskSpaceSummary DiskSpace, PhoneEnvironmentSummary Phone, SystemAndLocalBackupSummary SystemAndBackup, FeasibilityAssessment Feasibility, SanitizedDiagnosticSummary Diagnostic)
     {
         public string ClipboardText => TechnicianPreflightEngine.BuildDiagnosticSummaryText(this);
+        public string SummaryLine => $"{Feasibility.Title} {Feasibility.Description}";
     }
 
     public sealed class SystemTechnicianPreflightProbe : ITechnicianPreflightProbe
