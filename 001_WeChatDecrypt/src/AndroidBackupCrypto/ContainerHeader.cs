@@ -1,31 +1,62 @@
 /*
- * The first line of an adb backup ("ANDROID BACKUP"), read before the header fields that
- * AndroidBackupReader parses. ContainerHeader records the container kind and how many source
- * bytes the magic line took.
+ * The container line(s) before the header fields that AndroidBackupReader parses: either the adb
+ * magic line ("ANDROID BACKUP") alone, or a Xiaomi ALLBACKUP envelope of six lines (magic, format,
+ * payload length, compression, cipher, "-1") followed by that magic line. ContainerHeader records
+ * the container kind, the envelope format (0 for a bare adb stream) and how many source bytes the
+ * container lines took.
  */
 using WeChatDecrypt.Recovery.Core.Acquisition.AndroidBackup;
 
 namespace AndroidBackupCrypto;
 
-internal sealed record ContainerHeader(AndroidBackupContainerKind Kind, long HeaderBytes);
+internal sealed record ContainerHeader(AndroidBackupContainerKind Format, int Version, long Length);
 
 internal static class ContainerHeaderReader
 {
     private const string AndroidBackupMagic = "ANDROID BACKUP";
+    private const string XiaomiEnvelopeMagic = "ALLBACKUP";
+    private const int SupportedEnvelopeFormat = 2;
 
     internal static async ValueTask<ContainerHeader> ReadAsync(BackupStream reader, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(reader);
         var magic = await reader.ReadLineCore(AndroidBackupStage.AndroidHeader, cancellationToken).ConfigureAwait(false);
-        if (!string.Equals(magic, AndroidBackupMagic, StringComparison.Ordinal))
+        var kind = AndroidBackupContainerKind.AndroidBackup;
+        var version = 0;
+        if (string.Equals(magic, XiaomiEnvelopeMagic, StringComparison.Ordinal))
         {
-            throw new BudgetException(new AndroidBackupIssue(
-                AndroidBackupIssueCode.InvalidAndroidBackupHeader,
-                AndroidBackupStage.AndroidHeader));
+            var lines = new string[5];
+            for (var index = 0; index < lines.Length; index++)
+            {
+                lines[index] = await reader.ReadLineCore(AndroidBackupStage.MiuiEnvelope, cancellationToken).ConfigureAwait(false);
+            }
+
+            // Format, payload length, compression and cipher must be present and the last line "-1".
+            if (!int.TryParse(lines[0], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out version)
+                || Array.Exists(lines, static line => line.Length == 0) || lines[4] != "-1")
+            {
+                throw Failure(AndroidBackupIssueCode.InvalidMiuiEnvelope, AndroidBackupStage.MiuiEnvelope);
+            }
+
+            if (version != SupportedEnvelopeFormat)
+            {
+                throw Failure(AndroidBackupIssueCode.UnsupportedMiuiEnvelopeVersion, AndroidBackupStage.MiuiEnvelope);
+            }
+
+            kind = AndroidBackupContainerKind.XiaomiAllBackup;
+            magic = await reader.ReadLineCore(AndroidBackupStage.AndroidHeader, cancellationToken).ConfigureAwait(false);
         }
 
-        return new ContainerHeader(AndroidBackupContainerKind.AndroidBackup, reader.TotalBytesRead);
+        if (!string.Equals(magic, AndroidBackupMagic, StringComparison.Ordinal))
+        {
+            throw Failure(AndroidBackupIssueCode.InvalidAndroidBackupHeader, AndroidBackupStage.AndroidHeader);
+        }
+
+        return new ContainerHeader(kind, version, reader.TotalBytesRead);
     }
+
+    private static BudgetException Failure(AndroidBackupIssueCode code, AndroidBackupStage stage) =>
+        new(new AndroidBackupIssue(code, stage));
 }
 
 /// <summary>Whether a backup's key material is protected, and how.</summary>

@@ -110,7 +110,7 @@ internal sealed class TarEntryReader
                 return null;
             }
 
-            // One ParseCount unit is charged before parsing, so every header, valid or not, counts
+            // One ArchiveEntries unit is charged before parsing, so every header, valid or not, counts
             // against the limit.
             long sequenceIndex = NextSequenceIndex(AndroidBackupStage.Tar);
             TarHeader parsed = ParseHeader(header, HeaderKind.Standard, sequenceIndex, rejectSizedDirectory: true);
@@ -615,7 +615,7 @@ internal sealed class TarEntryReader
     private long NextSequenceIndex(AndroidBackupStage stage)
     {
         long next = checked(_readPosition + 1);
-        _budget.ChargeDimension(AndroidBackupBudgetDimension.ParseCount, 1, stage, null, next, null);
+        _budget.ChargeDimension(AndroidBackupBudgetDimension.ArchiveEntries, 1, stage, null, next, null);
         _readPosition = next;
         return next;
     }

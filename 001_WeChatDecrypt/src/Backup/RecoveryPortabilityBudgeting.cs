@@ -104,7 +104,19 @@ internal sealed record FileEntry(
     string Modified,
     string Accessed,
     string Changed,
-    string Target);
+    string Target)
+{
+    internal string GetPath() => Path;
+    internal string GetName() => Name;
+    internal string GetOwner() => Owner;
+    internal string GetGroup() => Group;
+    internal string GetMode() => Mode;
+    internal string GetCreated() => Created;
+    internal string GetModified() => Modified;
+    internal string GetAccessed() => Accessed;
+    internal string GetChanged() => Changed;
+    internal string GetTarget() => Target;
+}
 
 internal sealed record Snapshot(
     long Length,
@@ -133,4 +145,8 @@ internal sealed record SnapshotSummary(
 /// </summary>
 internal sealed record Outcome(
     bool Succeeded,
-    System.Exception Error);
+    System.Exception Error)
+{
+    internal bool GetSucceeded() => Succeeded;
+    internal System.Exception GetError() => Error;
+}

@@ -95,7 +95,7 @@ internal sealed class AttachmentResolver
     internal VersionedKey? FindLocation(MessageInfo message)
     {
         ArgumentNullException.ThrowIfNull(message);
-        if (!string.Equals(message.SourceDatabaseRole, WeChatMessageStoreScanner.AttachmentRole, StringComparison.Ordinal) ||
+        if (!string.Equals(message.SourceDatabaseRole, WeChatAndroidImportReader.SourceRole, StringComparison.Ordinal) ||
             message.Id <= 0 || !records.TryGetValue(message.Id, out var candidates))
         {
             return null;

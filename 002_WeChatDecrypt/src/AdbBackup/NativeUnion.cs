@@ -15,7 +15,7 @@ namespace AdbBackup
         internal NativeRecord Record;
 
         [UnscopedRef]
-        internal ref NativeData AsUStruct => ref this.Record.Body.UStructField;
+        internal ref VarType AsUStruct => ref this.Record.Body.UStructField;
 
         [UnscopedRef]
         internal ref ushort AsUShort1 => ref this.Record.Body.ShortFieldA;
@@ -108,16 +108,16 @@ namespace AdbBackup
         internal unsafe ref DispatchProxy* AsUPointer => ref this.Record.Body.Payload.UPointerField;
 
         [UnscopedRef]
-        internal unsafe ref ComRecordSet* AsVPointer => ref this.Record.Body.Payload.VPointerField;
+        internal unsafe ref global::App.Sta.ComStream* AsVPointer => ref this.Record.Body.Payload.VPointerField;
 
         [UnscopedRef]
-        internal unsafe ref ComFileSystem* AsZPointer => ref this.Record.Body.Payload.ZPointerField;
+        internal unsafe ref global::App.Sta.ComStorage* AsZPointer => ref this.Record.Body.Payload.ZPointerField;
 
         [UnscopedRef]
         internal unsafe ref DeviceIdentity* AsCPointer => ref this.Record.Body.Payload.CPointerField;
 
         [UnscopedRef]
-        internal unsafe ref ComVariableSizeStruct* AsIPointer => ref this.Record.Body.Payload.IPointerField;
+        internal unsafe ref global::Interop.Structs.TrailingArrayHeader* AsIPointer => ref this.Record.Body.Payload.IPointerField;
 
         [UnscopedRef]
         internal ref ResultBlock AsRStruct => ref this.Record.Body.Payload.RStructField;
@@ -240,7 +240,7 @@ namespace AdbBackup
         internal unsafe ref DispatchProxy** AsUPointerPointer => ref this.Record.Body.Payload.UPointerPointerField;
 
         [UnscopedRef]
-        internal unsafe ref ComVariableSizeStruct** AsIPointerPointer => ref this.Record.Body.Payload.IPointerPointerField;
+        internal unsafe ref global::Interop.Structs.TrailingArrayHeader** AsIPointerPointer => ref this.Record.Body.Payload.IPointerPointerField;
 
         [UnscopedRef]
         internal unsafe ref NativeUnion* AsRecordPointer => ref this.Record.Body.Payload.RecordPointerField;
@@ -259,7 +259,7 @@ namespace AdbBackup
             internal DecimalLayout QView;
 
             [UnscopedRef]
-            internal ref NativeData AsUStruct => ref this.Body.UStructField;
+            internal ref VarType AsUStruct => ref this.Body.UStructField;
 
             [UnscopedRef]
             internal ref ushort AsUShort1 => ref this.Body.ShortFieldA;
@@ -352,16 +352,16 @@ namespace AdbBackup
             internal unsafe ref DispatchProxy* AsUPointer => ref this.Body.Payload.UPointerField;
 
             [UnscopedRef]
-            internal unsafe ref ComRecordSet* AsVPointer => ref this.Body.Payload.VPointerField;
+            internal unsafe ref global::App.Sta.ComStream* AsVPointer => ref this.Body.Payload.VPointerField;
 
             [UnscopedRef]
-            internal unsafe ref ComFileSystem* AsZPointer => ref this.Body.Payload.ZPointerField;
+            internal unsafe ref global::App.Sta.ComStorage* AsZPointer => ref this.Body.Payload.ZPointerField;
 
             [UnscopedRef]
             internal unsafe ref DeviceIdentity* AsCPointer => ref this.Body.Payload.CPointerField;
 
             [UnscopedRef]
-            internal unsafe ref ComVariableSizeStruct* AsIPointer => ref this.Body.Payload.IPointerField;
+            internal unsafe ref global::Interop.Structs.TrailingArrayHeader* AsIPointer => ref this.Body.Payload.IPointerField;
 
             [UnscopedRef]
             internal ref ResultBlock AsRStruct => ref this.Body.Payload.RStructField;
@@ -484,7 +484,7 @@ namespace AdbBackup
             internal unsafe ref DispatchProxy** AsUPointerPointer => ref this.Body.Payload.UPointerPointerField;
 
             [UnscopedRef]
-            internal unsafe ref ComVariableSizeStruct** AsIPointerPointer => ref this.Body.Payload.IPointerPointerField;
+            internal unsafe ref global::Interop.Structs.TrailingArrayHeader** AsIPointerPointer => ref this.Body.Payload.IPointerPointerField;
 
             [UnscopedRef]
             internal unsafe ref NativeUnion* AsRecordPointer => ref this.Body.Payload.RecordPointerField;
@@ -492,7 +492,7 @@ namespace AdbBackup
             [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
             internal struct NativeRecordBody
             {
-                internal NativeData UStructField;
+                internal VarType UStructField;
 
                 internal ushort ShortFieldA;
 
@@ -584,16 +584,16 @@ namespace AdbBackup
                 internal unsafe ref DispatchProxy* AsUPointer => ref this.Payload.UPointerField;
 
                 [UnscopedRef]
-                internal unsafe ref ComRecordSet* AsVPointer => ref this.Payload.VPointerField;
+                internal unsafe ref global::App.Sta.ComStream* AsVPointer => ref this.Payload.VPointerField;
 
                 [UnscopedRef]
-                internal unsafe ref ComFileSystem* AsZPointer => ref this.Payload.ZPointerField;
+                internal unsafe ref global::App.Sta.ComStorage* AsZPointer => ref this.Payload.ZPointerField;
 
                 [UnscopedRef]
                 internal unsafe ref DeviceIdentity* AsCPointer => ref this.Payload.CPointerField;
 
                 [UnscopedRef]
-                internal unsafe ref ComVariableSizeStruct* AsIPointer => ref this.Payload.IPointerField;
+                internal unsafe ref global::Interop.Structs.TrailingArrayHeader* AsIPointer => ref this.Payload.IPointerField;
 
                 [UnscopedRef]
                 internal ref ResultBlock AsRStruct => ref this.Payload.RStructField;
@@ -716,7 +716,7 @@ namespace AdbBackup
                 internal unsafe ref DispatchProxy** AsUPointerPointer => ref this.Payload.UPointerPointerField;
 
                 [UnscopedRef]
-                internal unsafe ref ComVariableSizeStruct** AsIPointerPointer => ref this.Payload.IPointerPointerField;
+                internal unsafe ref global::Interop.Structs.TrailingArrayHeader** AsIPointerPointer => ref this.Payload.IPointerPointerField;
 
                 [UnscopedRef]
                 internal unsafe ref NativeUnion* AsRecordPointer => ref this.Payload.RecordPointerField;
@@ -807,16 +807,16 @@ namespace AdbBackup
                     internal unsafe DispatchProxy* UPointerField;
 
                     [FieldOffset(0)]
-                    internal unsafe ComRecordSet* VPointerField;
+                    internal unsafe global::App.Sta.ComStream* VPointerField;
 
                     [FieldOffset(0)]
-                    internal unsafe ComFileSystem* ZPointerField;
+                    internal unsafe global::App.Sta.ComStorage* ZPointerField;
 
                     [FieldOffset(0)]
                     internal unsafe DeviceIdentity* CPointerField;
 
                     [FieldOffset(0)]
-                    internal unsafe ComVariableSizeStruct* IPointerField;
+                    internal unsafe global::Interop.Structs.TrailingArrayHeader* IPointerField;
 
                     [FieldOffset(0)]
                     internal ResultBlock RStructField;
@@ -939,7 +939,7 @@ namespace AdbBackup
                     internal unsafe DispatchProxy** UPointerPointerField;
 
                     [FieldOffset(0)]
-                    internal unsafe ComVariableSizeStruct** IPointerPointerField;
+                    internal unsafe global::Interop.Structs.TrailingArrayHeader** IPointerPointerField;
 
                     [FieldOffset(0)]
                     internal unsafe NativeUnion* RecordPointerField;

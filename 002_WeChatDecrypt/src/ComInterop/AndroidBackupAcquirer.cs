@@ -54,8 +54,8 @@ internal sealed class AndroidBackupAcquirer
 
             // Only MainWechat and DoubleOpenWechat0 candidates count. Zero matches and more than
             // one match are both rejected, so extraction only ever runs on exactly one candidate.
-            BackupCandidate[] candidates = payloadSession.GetSources().Where(static item =>
-                item.Kind() is XiaomiBackupCandidateKind.MainWechat or XiaomiBackupCandidateKind.DoubleOpenWechat0).
+            BackupCandidate[] candidates = payloadSession.GetSources.Where(static item =>
+                item.Kind is XiaomiBackupCandidateKind.MainWechat or XiaomiBackupCandidateKind.DoubleOpenWechat0).
                 ToArray();
             if (candidates.Length == 0)
             {
@@ -202,7 +202,7 @@ internal sealed class AndroidBackupAcquirer
         try
         {
             prepareResult = await AndroidWechatBackupRecoveryService.PrepareFromSourceAsync(
-                candidate.Path(),
+                candidate.Path,
                 artifact,
                 imei,
                 accountId,
@@ -232,7 +232,7 @@ internal sealed class AndroidBackupAcquirer
             Localization.UiStrings.BdJ(),
             1L,
             1L,
-            TransferStage.A));
+            TransferStage.Completed));
         return new AndroidImportRequest(
             true,
             null,
@@ -260,11 +260,11 @@ internal sealed class AndroidBackupAcquirer
             ImageSourceIdentity identity = source.Identity;
             // The image is rejected if either length differs from the candidate's, if the identity
             // check fails, if it lies outside TransferWorkRoot, or if it lies under S1WorkRoot.
-            if (source.Length != candidate.Length() ||
-                identity.Length != candidate.Length() ||
+            if (source.Length != candidate.Length ||
+                identity.Length != candidate.Length ||
                 !string.Equals(
                     identity.Sha256,
-                    candidate.Path(),
+                    candidate.Path,
                     StringComparison.Ordinal) ||
                 !IsUnderDirectory(identity.AbsolutePath, session.TransferWorkRoot) ||
                 IsUnderDirectory(identity.AbsolutePath, session.S1WorkRoot))
@@ -464,14 +464,14 @@ internal sealed class AndroidBackupAcquirer
                 Localization.UiStrings.Bdk(),
                 value.SourceBytesRead,
                 totalBytes,
-                TransferStage.a));
+                TransferStage.Copying));
             if (value.DecodedArchiveBytes != 0L)
             {
                 target.Report(new FileRecordWithKind(
                     Localization.UiStrings.Bdk(),
                     value.DecodedArchiveBytes,
                     0L,
-                    TransferStage.a));
+                    TransferStage.Copying));
             }
 
             if (value.ArchiveEntries != 0)
@@ -480,7 +480,7 @@ internal sealed class AndroidBackupAcquirer
                     Localization.UiStrings.Bdk(),
                     value.ArchiveEntries,
                     0L,
-                    TransferStage.b));
+                    TransferStage.Listing));
             }
 
             if (value.TargetFiles != 0)
@@ -489,7 +489,7 @@ internal sealed class AndroidBackupAcquirer
                     Localization.UiStrings.Bdk(),
                     value.TargetFiles,
                     0L,
-                    TransferStage.B));
+                    TransferStage.Verifying));
             }
         }
     }

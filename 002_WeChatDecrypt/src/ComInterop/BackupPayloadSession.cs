@@ -8,9 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using WeChatDecrypt.Desktop.Services.AndroidNoRoot;
 using WeChatDecrypt.Recovery.Core.Acquisition.AndroidBackup;
-using WeChatDecrypt.Recovery.Core.DataSources;
 using WeChatDecrypt.Recovery.Core.DiskImages;
-using WeChatDecrypt.Recovery.Core.Sqlite;
 using PayloadCandidate = Caching.BackupCandidate;
 
 namespace ComInterop

@@ -7,7 +7,7 @@ namespace ComInterop {
 
 	[Guid("0000002F-0000-0000-C000-000000000046")]
 	[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
-	internal unsafe partial struct ChannelProxy : global::Interop.F
+	internal unsafe partial struct ChannelProxy : global::Interop.IComIid
 	{
 		private void** vtable;
 
@@ -38,9 +38,9 @@ namespace ComInterop {
 			}
 		}
 
-		internal void GetHandle(out SafeMemoryHandle result)
+		internal void GetHandle(out CoTaskMemHandle result)
 		{
-			result = new SafeMemoryHandle((nint)0, true);
+			result = new CoTaskMemHandle((nint)0, true);
 			BStrPointer value;
 			GetHandle(&value);
 			Marshal.InitHandle(result, (nint)value);
@@ -97,7 +97,7 @@ namespace ComInterop {
 			}
 		}
 
-		static ref readonly Guid global::Interop.F.A
+		static ref readonly Guid global::Interop.IComIid.Guid
 		{
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
 			get => ref Unsafe.AsRef(in ComInterfaceId);

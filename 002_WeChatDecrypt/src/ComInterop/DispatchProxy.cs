@@ -5,10 +5,11 @@ namespace ComInterop {
 	using System.Runtime.InteropServices;
 	using ComStructs;
 	using Interop;
+	using PointerBlock = System.Runtime.InteropServices.ComTypes.DISPPARAMS;
 
 	[Guid("00020400-0000-0000-C000-000000000046")]
 	[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
-	internal unsafe partial struct DispatchProxy : global::Interop.F
+	internal unsafe partial struct DispatchProxy : global::Interop.IComIid
 	{
 		private void** vtable;
 
@@ -42,7 +43,7 @@ namespace ComInterop {
 			}
 		}
 
-		static ref readonly Guid global::Interop.F.A
+		static ref readonly Guid global::Interop.IComIid.Guid
 		{
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
 			get => ref Unsafe.AsRef(in ComInterfaceId);

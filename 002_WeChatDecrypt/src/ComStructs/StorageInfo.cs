@@ -6,24 +6,24 @@ namespace ComStructs {
 	[StructLayout(LayoutKind.Sequential)]
 	[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
 	internal struct StorageInfo {
-		internal ComPointerUnion Header;
+		internal global::Interop.Structs.RefUnion Header;
 
 		internal StorageInfo.PayloadUnion Payload;
 
 		[UnscopedRef]
-		internal ref HandleWrapper AsHandle => ref this.Payload.Handle;
+		internal ref System.Runtime.InteropServices.ComTypes.IDLDESC AsHandle => ref this.Payload.Handle;
 
 		[UnscopedRef]
-		internal ref global::Interop.NativeItemRecord AsRecord => ref this.Payload.Record;
+		internal ref System.Runtime.InteropServices.ComTypes.PARAMDESC AsRecord => ref this.Payload.Record;
 
 		[StructLayout(LayoutKind.Explicit)]
 		[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
 		internal struct PayloadUnion {
 			[FieldOffset(0)]
-			internal HandleWrapper Handle;
+			internal System.Runtime.InteropServices.ComTypes.IDLDESC Handle;
 
 			[FieldOffset(0)]
-			internal global::Interop.NativeItemRecord Record;
+			internal System.Runtime.InteropServices.ComTypes.PARAMDESC Record;
 		}
 
 	}

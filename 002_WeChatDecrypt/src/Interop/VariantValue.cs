@@ -12,7 +12,7 @@ namespace Interop {
 		internal ValueUnion Payload;
 
 		[UnscopedRef]
-		internal ref NativeData AsUnion => ref this.Payload.Header.VarType;
+		internal ref VarType AsUnion => ref this.Payload.Header.VarType;
 
 		[UnscopedRef]
 		internal ref ushort AsUshortValue => ref this.Payload.Header.Reserved1;
@@ -66,7 +66,7 @@ namespace Interop {
 		internal unsafe ref global::ComInterop.DispatchProxy* AsDispatchPointer => ref this.Payload.Header.Content.DispatchValue;
 
 		[UnscopedRef]
-		internal unsafe ref global::ComStructs.ComVariableSizeStruct* AsArrayPointer => ref this.Payload.Header.Content.ArrayValue;
+		internal unsafe ref global::Interop.Structs.TrailingArrayHeader* AsArrayPointer => ref this.Payload.Header.Content.ArrayValue;
 
 		[UnscopedRef]
 		internal unsafe ref byte* AsBytePointer => ref this.Payload.Header.Content.ByteReference;
@@ -111,7 +111,7 @@ namespace Interop {
 		internal unsafe ref global::ComInterop.DispatchProxy** AsDispatchPointerRef => ref this.Payload.Header.Content.DispatchReference;
 
 		[UnscopedRef]
-		internal unsafe ref global::ComStructs.ComVariableSizeStruct** AsArrayPointerRef => ref this.Payload.Header.Content.ArrayReference;
+		internal unsafe ref global::Interop.Structs.TrailingArrayHeader** AsArrayPointerRef => ref this.Payload.Header.Content.ArrayReference;
 
 		[UnscopedRef]
 		internal unsafe ref VariantValue* AsVariantPointer => ref this.Payload.Header.Content.VariantReference;
@@ -178,7 +178,7 @@ namespace Interop {
 			internal DecimalLayout RawValue;
 
 			[UnscopedRef]
-			internal ref NativeData AsUnion => ref this.Header.VarType;
+			internal ref VarType AsUnion => ref this.Header.VarType;
 
 			[UnscopedRef]
 			internal ref ushort AsUshortValue => ref this.Header.Reserved1;
@@ -232,7 +232,7 @@ namespace Interop {
 			internal unsafe ref global::ComInterop.DispatchProxy* AsDispatchPointer => ref this.Header.Content.DispatchValue;
 
 			[UnscopedRef]
-			internal unsafe ref global::ComStructs.ComVariableSizeStruct* AsArrayPointer => ref this.Header.Content.ArrayValue;
+			internal unsafe ref global::Interop.Structs.TrailingArrayHeader* AsArrayPointer => ref this.Header.Content.ArrayValue;
 
 			[UnscopedRef]
 			internal unsafe ref byte* AsBytePointer => ref this.Header.Content.ByteReference;
@@ -277,7 +277,7 @@ namespace Interop {
 			internal unsafe ref global::ComInterop.DispatchProxy** AsDispatchPointerRef => ref this.Header.Content.DispatchReference;
 
 			[UnscopedRef]
-			internal unsafe ref global::ComStructs.ComVariableSizeStruct** AsArrayPointerRef => ref this.Header.Content.ArrayReference;
+			internal unsafe ref global::Interop.Structs.TrailingArrayHeader** AsArrayPointerRef => ref this.Header.Content.ArrayReference;
 
 			[UnscopedRef]
 			internal unsafe ref VariantValue* AsVariantPointer => ref this.Header.Content.VariantReference;
@@ -333,7 +333,7 @@ namespace Interop {
 			[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
 			internal struct VariantHeader
 			{
-				internal NativeData VarType;
+				internal VarType VarType;
 
 				internal ushort Reserved1;
 
@@ -386,7 +386,7 @@ namespace Interop {
 				internal unsafe ref global::ComInterop.DispatchProxy* AsDispatchPointer => ref this.Content.DispatchValue;
 
 				[UnscopedRef]
-				internal unsafe ref global::ComStructs.ComVariableSizeStruct* AsArrayPointer => ref this.Content.ArrayValue;
+				internal unsafe ref global::Interop.Structs.TrailingArrayHeader* AsArrayPointer => ref this.Content.ArrayValue;
 
 				[UnscopedRef]
 				internal unsafe ref byte* AsBytePointer => ref this.Content.ByteReference;
@@ -431,7 +431,7 @@ namespace Interop {
 				internal unsafe ref global::ComInterop.DispatchProxy** AsDispatchPointerRef => ref this.Content.DispatchReference;
 
 				[UnscopedRef]
-				internal unsafe ref global::ComStructs.ComVariableSizeStruct** AsArrayPointerRef => ref this.Content.ArrayReference;
+				internal unsafe ref global::Interop.Structs.TrailingArrayHeader** AsArrayPointerRef => ref this.Content.ArrayReference;
 
 				[UnscopedRef]
 				internal unsafe ref VariantValue* AsVariantPointer => ref this.Content.VariantReference;
@@ -531,7 +531,7 @@ namespace Interop {
 					internal unsafe global::ComInterop.DispatchProxy* DispatchValue;
 
 					[FieldOffset(0)]
-					internal unsafe global::ComStructs.ComVariableSizeStruct* ArrayValue;
+					internal unsafe global::Interop.Structs.TrailingArrayHeader* ArrayValue;
 
 					[FieldOffset(0)]
 					internal unsafe byte* ByteReference;
@@ -576,7 +576,7 @@ namespace Interop {
 					internal unsafe global::ComInterop.DispatchProxy** DispatchReference;
 
 					[FieldOffset(0)]
-					internal unsafe global::ComStructs.ComVariableSizeStruct** ArrayReference;
+					internal unsafe global::Interop.Structs.TrailingArrayHeader** ArrayReference;
 
 					[FieldOffset(0)]
 					internal unsafe VariantValue* VariantReference;

@@ -1,6 +1,6 @@
 using System;
 using Interop.Structs;
-using Win32Interop;
+using Interop;
 
 namespace App.Sta;
 

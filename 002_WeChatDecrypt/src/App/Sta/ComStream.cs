@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Interop.Structs;
-using Win32Interop;
+using Interop;
 
 namespace App.Sta;
 

@@ -1,6 +1,8 @@
 using System;
 using Interop.Structs;
-using Win32Interop;
+using Interop;
+using BindPtr = System.Runtime.InteropServices.ComTypes.BINDPTR;
+using DescKind = System.Runtime.InteropServices.ComTypes.DESCKIND;
 
 namespace App.Sta;
 
@@ -29,7 +31,7 @@ internal partial struct ComTypeComp : IComIid
         }
     }
 
-    internal unsafe void Bind(PWStr name, uint hashValue, ushort flags, out ComTypeInfo* typeInfo, out BindPtr bindPtr, out DescKind descKind)
+    internal unsafe void Bind(WideStringPointer name, uint hashValue, ushort flags, out ComTypeInfo* typeInfo, out BindPtr bindPtr, out DescKind descKind)
     {
         fixed (BindPtr* bindPtrPointer = &bindPtr)
         {

@@ -1,6 +1,10 @@
 using System;
 using Interop.Structs;
-using Win32Interop;
+using Interop;
+using ComInterop;
+using InvokeKind = System.Runtime.InteropServices.ComTypes.INVOKEKIND;
+using RefType = uint;
+using TypeAttr = System.Runtime.InteropServices.ComTypes.TYPEATTR;
 
 namespace App.Sta;
 
@@ -37,9 +41,9 @@ internal partial struct ComTypeInfo : IComIid
         }
     }
 
-    internal unsafe void GetIdsOfNames(int memberId, Span<BStr> names, out uint count)
+    internal unsafe void GetIdsOfNames(int memberId, Span<BStrPointer> names, out uint count)
     {
-        fixed (BStr* namesPtr = &names.GetPinnableReference())
+        fixed (BStrPointer* namesPtr = &names.GetPinnableReference())
         {
             GetIdsOfNames(memberId, namesPtr, (uint)names.Length, out count);
         }
@@ -53,9 +57,9 @@ internal partial struct ComTypeInfo : IComIid
         }
     }
 
-    internal unsafe void GetTypeLibSlice(ReadOnlySpan<PWStr> names, out int memberId)
+    internal unsafe void GetTypeLibSlice(ReadOnlySpan<WideStringPointer> names, out int memberId)
     {
-        fixed (PWStr* namesPtr = &names.GetPinnableReference())
+        fixed (WideStringPointer* namesPtr = &names.GetPinnableReference())
         {
             GetTypeLibSlice(namesPtr, (uint)names.Length, out memberId);
         }
@@ -66,9 +70,9 @@ internal partial struct ComTypeInfo : IComIid
         name = new CoTaskMemHandle(0, true);
         docString = new CoTaskMemHandle(0, true);
         helpFile = new CoTaskMemHandle(0, true);
-        BStr nameValue;
-        BStr docStringValue;
-        BStr helpFileValue;
+        BStrPointer nameValue;
+        BStrPointer docStringValue;
+        BStrPointer helpFileValue;
         ResolveHandles(memberId, &nameValue, &docStringValue, out helpContext, &helpFileValue);
         System.Runtime.InteropServices.Marshal.InitHandle(name, (System.IntPtr)nameValue);
         System.Runtime.InteropServices.Marshal.InitHandle(docString, (System.IntPtr)docStringValue);
@@ -84,8 +88,8 @@ internal partial struct ComTypeInfo : IComIid
     {
         dllName = new CoTaskMemHandle(0, true);
         entryName = new CoTaskMemHandle(0, true);
-        BStr dllNameValue;
-        BStr entryNameValue;
+        BStrPointer dllNameValue;
+        BStrPointer entryNameValue;
         ResolveTypeInfo(memberId, invokeKind, &dllNameValue, &entryNameValue, out ordinal);
         System.Runtime.InteropServices.Marshal.InitHandle(dllName, (System.IntPtr)dllNameValue);
         System.Runtime.InteropServices.Marshal.InitHandle(entryName, (System.IntPtr)entryNameValue);
@@ -125,7 +129,7 @@ internal partial struct ComTypeInfo : IComIid
     internal unsafe void GetTypeHandle(int memberId, out CoTaskMemHandle handle)
     {
         handle = new CoTaskMemHandle(0, true);
-        BStr handleValue;
+        BStrPointer handleValue;
         GetTypeHandle(memberId, &handleValue);
         System.Runtime.InteropServices.Marshal.InitHandle(handle, (System.IntPtr)handleValue);
     }

@@ -1,6 +1,8 @@
 using System;
 using Interop.Structs;
-using Win32Interop;
+using Interop;
+using LibAttr = System.Runtime.InteropServices.ComTypes.TYPELIBATTR;
+using TypeKind = System.Runtime.InteropServices.ComTypes.TYPEKIND;
 
 namespace App.Sta;
 
@@ -58,9 +60,9 @@ internal partial struct ComTypeLib : IComIid
         name = new CoTaskMemHandle(0, true);
         docString = new CoTaskMemHandle(0, true);
         helpFile = new CoTaskMemHandle(0, true);
-        BStr nameValue;
-        BStr docStringValue;
-        BStr helpFileValue;
+        BStrPointer nameValue;
+        BStrPointer docStringValue;
+        BStrPointer helpFileValue;
         ResolveLibHandles(index, &nameValue, &docStringValue, out helpContext, &helpFileValue);
         System.Runtime.InteropServices.Marshal.InitHandle(name, (System.IntPtr)nameValue);
         System.Runtime.InteropServices.Marshal.InitHandle(docString, (System.IntPtr)docStringValue);
@@ -72,17 +74,17 @@ internal partial struct ComTypeLib : IComIid
         ResolveLibHandles(index, null, null, out helpContext, null);
     }
 
-    internal unsafe void GetDocumentation(ref Span<char> nameBuffer, uint hashValue, out ComBool found)
+    internal unsafe void GetDocumentation(ref Span<char> nameBuffer, uint hashValue, out Win32Bool found)
     {
         if (nameBuffer != null && nameBuffer.LastIndexOf('\0') == -1)
         {
             throw new System.ArgumentException(LocalizedText.LocalizedStrings.ErrorMessage(), LocalizedText.LocalizedStrings.ParameterName());
         }
-        fixed (ComBool* foundPtr = &found)
+        fixed (Win32Bool* foundPtr = &found)
         {
             fixed (char* namePtr = &nameBuffer.GetPinnableReference())
             {
-                var name = (PWStr)namePtr;
+                var name = (WideStringPointer)namePtr;
                 GetDocumentation(name, hashValue, foundPtr);
                 nameBuffer = nameBuffer.Slice(0, name.GetLength());
             }
@@ -97,7 +99,7 @@ internal partial struct ComTypeLib : IComIid
         }
         fixed (char* namePtr = &nameBuffer.GetPinnableReference())
         {
-            var name = (PWStr)namePtr;
+            var name = (WideStringPointer)namePtr;
             GetTypeInfoOfName(name, hashValue, out typeInfo, out memberId, ref found);
             nameBuffer = nameBuffer.Slice(0, name.GetLength());
         }

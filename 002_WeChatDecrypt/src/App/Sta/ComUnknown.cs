@@ -1,7 +1,7 @@
 using System;
-using Win32Interop;
+using Interop;
 
-namespace App.Sta;
+namespace ComInterop;
 
 [System.Runtime.InteropServices.Guid("00000000-0000-0000-C000-000000000046")]
 [System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]

@@ -19,7 +19,7 @@ internal struct RefUnion
     }
 
     [UnscopedRef]
-    internal unsafe ref global::Win32Interop.ArrayDesc* VtblRef
+    internal unsafe ref global::Interop.BufferHeader* VtblRef
     {
         get
         {
@@ -44,7 +44,7 @@ internal struct RefUnion
 
     internal RefVariants variants;
 
-    internal global::Win32Interop.VarType pointer;
+    internal global::Interop.VarType pointer;
 
     [StructLayout(LayoutKind.Explicit)]
     [System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
@@ -54,7 +54,7 @@ internal struct RefUnion
         internal unsafe RefUnion* SelfPtr;
 
         [FieldOffset(0)]
-        internal unsafe global::Win32Interop.ArrayDesc* VtblPtr;
+        internal unsafe global::Interop.BufferHeader* VtblPtr;
 
         [FieldOffset(0)]
         internal uint count;

@@ -17,7 +17,7 @@ internal struct StatStorage
         lockingFlags = (uint)(int)value;
     }
 
-    internal global::Win32Interop.PWStr name;
+    internal global::Interop.WideStringPointer name;
 
     internal uint type;
 

@@ -25,7 +25,7 @@ internal struct TrailingArrayHeader
 
     internal ushort flags;
 
-    internal global::Win32Interop.FeatureFlags type;
+    internal global::Interop.FeatureFlags type;
 
     internal uint count;
 
@@ -33,5 +33,5 @@ internal struct TrailingArrayHeader
 
     internal unsafe void* data;
 
-    internal global::Win32Interop.FixedBuffer<ArrayElement> items;
+    internal global::Interop.FixedBuffer<ArrayElement> items;
 }

@@ -19,7 +19,7 @@ internal struct ValueUnion
     }
 
     [UnscopedRef]
-    internal unsafe ref global::Win32Interop.Variant* StreamRef
+    internal unsafe ref global::Interop.VariantValue* StreamRef
     {
         get
         {
@@ -32,15 +32,15 @@ internal struct ValueUnion
 
     internal int tag;
 
-    internal global::Win32Interop.PWStr reserved;
+    internal global::Interop.WideStringPointer reserved;
 
     internal ValuePayload payload;
 
-    internal ElemDesc info;
+    internal global::ComStructs.StorageInfo info;
 
-    internal VarFlags extra;
+    internal System.Runtime.InteropServices.ComTypes.VARFLAGS extra;
 
-    internal VarKind extra2;
+    internal System.Runtime.InteropServices.ComTypes.VARKIND extra2;
 
     [StructLayout(LayoutKind.Explicit)]
     [System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
@@ -50,6 +50,6 @@ internal struct ValueUnion
         internal uint count;
 
         [FieldOffset(0)]
-        internal unsafe global::Win32Interop.Variant* streamPtr;
+        internal unsafe global::Interop.VariantValue* streamPtr;
     }
 }

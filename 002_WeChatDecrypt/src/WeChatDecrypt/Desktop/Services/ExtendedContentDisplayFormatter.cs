@@ -6,7 +6,7 @@ namespace WeChatDecrypt.Desktop.Services;
 /// <summary>
 /// 扩展内容(收藏、朋友圈、支付等)详情共用的显示格式:显示名解析、时间、HTML 文本与收藏类型名。
 /// </summary>
-public static class ExtendedContentDisplayFormatter
+public static partial class ExtendedContentDisplayFormatter
 {
     private static readonly Regex LineBreakTag = new(@"<\s*(br|/p|/div)\s*/?\s*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex AnyTag = new(@"<[^>]+>", RegexOptions.Compiled);

@@ -59,7 +59,7 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore,
         return result;
     }
 
-    private async Task<MessageInfo?> LoadSearchMessageAsync(string chatName, UnifiedSearchResult request, bool retryOnEmpty, CancellationToken cancellationToken)
+    internal async Task<MessageInfo?> LoadSearchMessageAsync(string chatName, UnifiedSearchResult request, bool retryOnEmpty, CancellationToken cancellationToken)
     {
         if (request.TargetLocalId is null)
             return null;

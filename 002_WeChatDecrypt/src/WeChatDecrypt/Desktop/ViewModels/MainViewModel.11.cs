@@ -13,11 +13,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using WeChatDecrypt.Desktop.Models;
-using WeChatDecrypt.Recovery.Core.MessageArtifacts;
 using WeChatDecrypt.Recovery.Core.PersonalData;
 using WeChatDecrypt.Desktop.Services;
-using WeChatDecrypt.Desktop.Windows;
-using WeChatDecrypt.Desktop.WorkspaceUi;
 
 namespace WeChatDecrypt.Desktop.ViewModels;
 

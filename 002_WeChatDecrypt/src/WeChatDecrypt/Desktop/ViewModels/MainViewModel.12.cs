@@ -56,12 +56,13 @@ public partial class MainViewModel : ViewModelBase
 
             // The page is reversed before projection, so rows appear in the opposite order to the
             // store's page, and grouping runs on that reversed order.
-            var messages = page.Messages.Reverse().Select(ProjectMessage).ToList();
+            var projector = new LogicalMessagePage2 { ReadStore = store, Owner = this, Revision = generation, Session = session, Cancellation = cts };
+            var messages = page.Messages.Reverse().Select(projector.ProjectMessage).ToList();
             UpdateMessageGrouping(messages, session.IsGroup, null, null);
 
             // One presentation read covers every sender name on the page plus the session's own
             // username, which one-to-one chats use as the sender below.
-            var presentation = await store.ReadPresentationAsync(session, messages.SelectMany(GetSenderNames).Append(session.Username), cts.Token);
+            var presentation = await store.ReadPresentationAsync(session, messages.SelectMany(projector.GetSenderNames).Append(session.Username), cts.Token);
             if (logicalReadStore is null || generation != accountVersion) return;
 
             foreach (var msg in messages)
@@ -71,7 +72,7 @@ public partial class MainViewModel : ViewModelBase
                 var senderUsername = session.IsGroup ? msg.SenderName : session.Username;
                 // The first sender name with a known avatar wins; if none matches, the projected
                 // avatar path stays.
-                foreach (var avatarId in GetSenderNames(msg))
+                foreach (var avatarId in projector.GetSenderNames(msg))
                 {
                     if (presentation.Avatars.TryGetValue(avatarId, out var avatarPath))
                     {

@@ -45,10 +45,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 var file = CacheKeyBuilder.B(accountInfo.DataIsolationKey);
                 var destination = new OfflineDataStore(file);
 
-                var link = await Task.Run(() => QqMediaIndex.LinkInto(
-                    sourceRoot!,
-                    ntDataDirectory,
-                    destination.ConnectionString));
+                var link = await new QqMediaIndex().LinkStoreAsync(destination, ntDataDirectory, sourceRoot);
 
                 // The extra suffix is added only when at least one image was skipped for lacking
                 // an MD5.

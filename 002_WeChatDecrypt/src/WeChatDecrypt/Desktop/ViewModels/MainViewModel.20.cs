@@ -775,7 +775,7 @@ public partial class MainViewModel : ViewModelBase
         && (name.StartsWith("wxid_", StringComparison.OrdinalIgnoreCase)
             || System.Text.RegularExpressions.Regex.IsMatch(name, "^[A-Za-z][-_A-Za-z0-9]{5,19}$"));
 
-    private IReadOnlyDictionary<string, string> BuildUsernameDisplayMap()
+    private Dictionary<string, string> BuildUsernameDisplayMap()
     {
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var session in allSessions)

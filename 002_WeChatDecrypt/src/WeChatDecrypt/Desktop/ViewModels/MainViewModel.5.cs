@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services;
 using WeChatDecrypt.Desktop.Services.Interfaces;
-using WeChatDecrypt.Desktop.Utils;
 using WeChatDecrypt.Recovery.Core.Licensing;
 using WeChatDecrypt.Recovery.Core.Models;
 using WeChatDecrypt.Recovery.Core.PersonalData;

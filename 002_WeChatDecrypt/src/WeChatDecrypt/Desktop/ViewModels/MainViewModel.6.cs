@@ -92,27 +92,27 @@ public partial class MainViewModel : ViewModelBase
         /// returned is whatever the exporter returns. The four methods below follow the same
         /// pattern for their record types.
         /// </summary>
-        internal async System.Threading.Tasks.Task<long> ExportBookmarksCsvAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
+        internal async System.Threading.Tasks.Task<long> ExportBookmarksAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
         {
             return await WeChatDecrypt.Desktop.Services.IosPhoneDataCsvExport.ExportBookmarksAsync(exportPath, await dataStore.GetIosBookmarksAsync());
         }
 
-        internal async System.Threading.Tasks.Task<long> ExportCalendarEventsCsvAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
+        internal async System.Threading.Tasks.Task<long> ExportCalendarEventsAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
         {
             return await WeChatDecrypt.Desktop.Services.IosPhoneDataCsvExport.ExportCalendarEventsAsync(exportPath, await dataStore.GetIosCalendarEventsAsync());
         }
 
-        internal async System.Threading.Tasks.Task<long> ExportNotesCsvAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
+        internal async System.Threading.Tasks.Task<long> ExportNotesAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
         {
             return await WeChatDecrypt.Desktop.Services.IosPhoneDataCsvExport.ExportNotesAsync(exportPath, await dataStore.GetIosNotesAsync());
         }
 
-        internal async System.Threading.Tasks.Task<long> ExportRemindersCsvAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
+        internal async System.Threading.Tasks.Task<long> ExportRemindersAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
         {
-            return await WeChatDecrypt.Desktop.Services.IosPhoneDataCsvExport.ExportRemindersAsync(exportPath, await dataStore.GetIosRemindersAsync());
+            return await WeChatDecrypt.Desktop.Services.IosPhoneDataCsvExport.ExportRemindersAsync(exportPath, await dataStore.GetIosRemindersAsync(default));
         }
 
-        internal async System.Threading.Tasks.Task<long> ExportVoiceMemosCsvAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
+        internal async System.Threading.Tasks.Task<long> ExportVoiceMemosAsync(WeChatDecrypt.Desktop.Services.OfflineDataStore dataStore, string exportPath)
         {
             return await WeChatDecrypt.Desktop.Services.IosPhoneDataCsvExport.ExportVoiceMemosAsync(exportPath, await dataStore.GetIosVoiceMemosAsync());
         }

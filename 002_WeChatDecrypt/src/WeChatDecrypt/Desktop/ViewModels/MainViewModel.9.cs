@@ -161,7 +161,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 var destinationRoot = folderPicker.FolderName;
                 // Task.Run moves copying and hashing off the UI thread and unwraps the returned
                 // task, so result is the completed export result.
-                var result = await Task.Run(() => PhotoExportService.ExportAsync(destinationRoot, photos));
+                var result = await Task.Run(() => IosPhotoExportService.ExportAsync(backupRoot, photos, destinationRoot));
                 // A failed export returns here without delivery, though the finally block still
                 // clears the loading flag.
                 if (!result.ExportSucceeded)

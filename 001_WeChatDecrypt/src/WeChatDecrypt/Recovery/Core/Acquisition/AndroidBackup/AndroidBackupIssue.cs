@@ -107,7 +107,6 @@ public enum AndroidBackupBudgetDimension
     HeaderBytes,
     LeaseNameAttempts,
     ManifestJournalBytes,
-    ParseCount,
     PathDepth,
     PathIndexAllocatedBytes,
     PathIndexNodes,

@@ -98,8 +98,8 @@ public sealed class AndroidBackupOwnedOperationRoot : IAsyncDisposable
         // The token binds the base directory's values to the guard identity, to the hex SHA-256 of
         // the UTF-8 operation root and to the GUID, so it differs for every operation folder.
         _childIdentity = new ChildIdentityToken(
-            baseDirectory.A().a(),
-            baseDirectory.A().B(),
+            baseDirectory.GetIdentity().VolumeSerial,
+            baseDirectory.GetIdentity().FileId,
             WorkDirectoryGuardIdentity,
             Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(operationRoot))).ToLowerInvariant(),
             operationId);
@@ -150,47 +150,47 @@ public sealed class AndroidBackupOwnedOperationRoot : IAsyncDisposable
         {
             // A failure from here on is handled by the catch block, which releases any handle or
             // target that was already opened.
-            baseDirectory = await DirectoryHandle.a(normalizedBase, cancellationToken).ConfigureAwait(false);
-            archiveWriter = ArchiveWriter.A();
+            baseDirectory = await DirectoryHandle.OpenRootAsync(normalizedBase, cancellationToken).ConfigureAwait(false);
+            archiveWriter = ArchiveWriter.Create();
 
             string operationId = Guid.NewGuid().ToString("D");
             string operationDirectoryName = OperationDirectoryPrefix + operationId;
 
-            baseTarget = baseDirectory.A(
+            baseTarget = baseDirectory.OpenTarget(
                 new TreeMigrationPlan(null, null, null, null, null, null, default(long?), null, null));
-            string operationPath = baseTarget.B(operationDirectoryName);
+            string operationPath = baseTarget.GetChildPath(operationDirectoryName);
             // The check must succeed and report that the name does not exist yet, so a fresh GUID
             // that somehow collides with an existing entry stops creation instead of reusing that
             // entry.
-            if (!archiveWriter.A(operationPath, out bool exists) || exists)
+            if (!archiveWriter.TryCreateDirectory(operationPath, out bool exists) || exists)
             {
                 throw new IOException("原始操作根的已打开临时资格必须精确匹配父目录句柄。");
             }
 
             // The identity is taken through the base target before the folder is opened by path,
             // so the comparison below can show whether the path still leads to the same directory.
-            FileIdentity operationDirectoryIdentity = baseTarget.A(operationDirectoryName);
-            operationDirectory = await DirectoryHandle.A(operationPath, cancellationToken).ConfigureAwait(false);
+            FileIdentity operationDirectoryIdentity = baseTarget.GetChildIdentity(operationDirectoryName);
+            operationDirectory = await DirectoryHandle.OpenAsync(operationPath, cancellationToken).ConfigureAwait(false);
             // If the directory opened by path differs from the one recorded through the parent,
             // another directory has taken the name, and creation stops.
-            EnsureRootComponentIdentity(operationDirectoryIdentity, operationDirectory.A());
-            baseDirectory.A(operationDirectory);
-            archiveWriter.A(operationDirectory.a());
+            EnsureRootComponentIdentity(operationDirectoryIdentity, operationDirectory.GetIdentity());
+            baseDirectory.VerifyDescendant(operationDirectory);
+            archiveWriter.Verify(operationDirectory.GetPath());
 
-            operationTarget = operationDirectory.A(
+            operationTarget = operationDirectory.OpenTarget(
                 new TreeMigrationPlan(null, null, null, null, null, null, default(long?), null, null));
-            string transferWorkRoot = operationTarget.B(Messages.boc());
-            string s1WorkRoot = operationTarget.B(Messages.bBY());
+            string transferWorkRoot = operationTarget.GetChildPath(Messages.boc());
+            string s1WorkRoot = operationTarget.GetChildPath(Messages.bBY());
             // Both work folder names must pass the check and must not exist yet, so the operation
             // folder starts with neither of them.
-            if (!archiveWriter.A(transferWorkRoot, out exists) || exists
-                || !archiveWriter.A(s1WorkRoot, out exists) || exists)
+            if (!archiveWriter.TryCreateDirectory(transferWorkRoot, out exists) || exists
+                || !archiveWriter.TryCreateDirectory(s1WorkRoot, out exists) || exists)
             {
                 throw new IOException(Messages.boD());
             }
 
-            FileIdentity transferWorkIdentity = operationTarget.A(Messages.boc());
-            FileIdentity s1WorkIdentity = operationTarget.A(Messages.bBY());
+            FileIdentity transferWorkIdentity = operationTarget.GetChildIdentity(Messages.boc());
+            FileIdentity s1WorkIdentity = operationTarget.GetChildIdentity(Messages.bBY());
 
             // Once the constructor returns, the instance owns every handle and target passed to
             // it.
@@ -203,7 +203,7 @@ public sealed class AndroidBackupOwnedOperationRoot : IAsyncDisposable
                 operationDirectoryIdentity,
                 transferWorkIdentity,
                 s1WorkIdentity,
-                operationDirectory.a(),
+                operationDirectory.GetPath(),
                 transferWorkRoot,
                 s1WorkRoot,
                 operationId);
@@ -386,9 +386,9 @@ public sealed class AndroidBackupOwnedOperationRoot : IAsyncDisposable
         FileIdentity workDirectoryIdentity)
     {
         // A non-default result from the verifier for this child identity stops removal before
-        // anything is touched; past this point, the finally block always calls B with the same
+        // anything is touched; past this point, the finally block always calls Release with the same
         // identity, even after an early return or a failure.
-        if (_authorityVerifier.A(_childIdentity) != default)
+        if (_authorityVerifier.TryAcquire(_childIdentity) != default)
         {
             throw new IOException(Messages.bOy());
         }
@@ -406,51 +406,51 @@ public sealed class AndroidBackupOwnedOperationRoot : IAsyncDisposable
 
             BackupTarget operationTarget = _operationTarget
                 ?? throw new ObjectDisposedException(Messages.bOZ());
-            operationTarget.c();
-            operationTarget.A(CancellationToken.None);
+            operationTarget.EnsureDurable();
+            operationTarget.Verify(CancellationToken.None);
             // A work folder that is already gone counts as removed, so removal does nothing when
             // it is called for a folder that no longer exists.
-            if (!operationTarget.a(workDirectoryName))
+            if (!operationTarget.ChildExists(workDirectoryName))
             {
                 return;
             }
 
             // The folder is opened with the identity recorded at creation; if the two checks on
             // the archive fail, it is a different directory, and nothing inside it is removed.
-            await using (BackupArchive archive = BackupArchive.A(operationTarget, workDirectoryName, workDirectoryIdentity))
+            await using (BackupArchive archive = BackupArchive.Open(operationTarget, workDirectoryName, workDirectoryIdentity))
             {
-                if (!archive.B() || archive.b())
+                if (!archive.IsDirectory() || archive.IsReparsePoint())
                 {
                     throw new IOException(Messages.bOz());
                 }
 
-                _archiveWriter.A(archive.a());
-                await using (BackupTarget child = archive.A(_defaultPlan))
+                _archiveWriter.Verify(archive.Path);
+                await using (BackupTarget child = archive.OpenTarget(_defaultPlan))
                 {
-                    await _authorityVerifier.A(child, CancellationToken.None, _childIdentity).ConfigureAwait(false);
+                    await _authorityVerifier.RemoveTreeAsync(child, CancellationToken.None, _childIdentity).ConfigureAwait(false);
                 }
 
-                archive.D();
-                operationTarget.c();
-                _authorityVerifier.A(archive, _childIdentity);
+                archive.EnsureUnchanged();
+                operationTarget.EnsureDurable();
+                _authorityVerifier.Remove(archive, _childIdentity);
             }
 
             // The name must be gone once the archive has been disposed; if it is still present,
             // removal counts as failed and throws.
-            if (operationTarget.a(workDirectoryName))
+            if (operationTarget.ChildExists(workDirectoryName))
             {
                 throw new IOException(Messages.boA());
             }
         }
         finally
         {
-            _authorityVerifier.B(_childIdentity);
+            _authorityVerifier.Release(_childIdentity);
         }
     }
 
     private async Task RemoveOperationDirectoryAsync()
     {
-        if (_authorityVerifier.A(_childIdentity) != default)
+        if (_authorityVerifier.TryAcquire(_childIdentity) != default)
         {
             throw new IOException(Messages.bOy());
         }
@@ -459,44 +459,44 @@ public sealed class AndroidBackupOwnedOperationRoot : IAsyncDisposable
         {
             BackupTarget baseTarget = _baseTarget
                 ?? throw new ObjectDisposedException(Messages.bOZ());
-            baseTarget.c();
-            baseTarget.A(CancellationToken.None);
+            baseTarget.EnsureDurable();
+            baseTarget.Verify(CancellationToken.None);
             // The name comes from the last component of the operation root, which works only
             // because that root has no trailing separator; for "C:\work\x", for example, it is
             // "x".
             string operationDirectoryName = Path.GetFileName(OperationRoot);
-            if (!baseTarget.a(operationDirectoryName))
+            if (!baseTarget.ChildExists(operationDirectoryName))
             {
                 return;
             }
 
             // The same identity-checked sequence as for the work folders, but against the base
             // target and the identity recorded for the operation folder when it was created.
-            await using (BackupArchive archive = BackupArchive.A(baseTarget, operationDirectoryName, _operationDirectoryIdentity))
+            await using (BackupArchive archive = BackupArchive.Open(baseTarget, operationDirectoryName, _operationDirectoryIdentity))
             {
-                if (!archive.B() || archive.b())
+                if (!archive.IsDirectory() || archive.IsReparsePoint())
                 {
                     throw new IOException("操作根组件身份精确校验失败：组件已抢跑。");
                 }
 
-                await using (BackupTarget child = archive.A(_defaultPlan))
+                await using (BackupTarget child = archive.OpenTarget(_defaultPlan))
                 {
-                    await _authorityVerifier.A(child, CancellationToken.None, _childIdentity).ConfigureAwait(false);
+                    await _authorityVerifier.RemoveTreeAsync(child, CancellationToken.None, _childIdentity).ConfigureAwait(false);
                 }
 
-                archive.D();
-                baseTarget.c();
-                _authorityVerifier.A(archive, _childIdentity);
+                archive.EnsureUnchanged();
+                baseTarget.EnsureDurable();
+                _authorityVerifier.Remove(archive, _childIdentity);
             }
 
-            if (baseTarget.a(operationDirectoryName))
+            if (baseTarget.ChildExists(operationDirectoryName))
             {
                 throw new IOException(Messages.boa());
             }
         }
         finally
         {
-            _authorityVerifier.B(_childIdentity);
+            _authorityVerifier.Release(_childIdentity);
         }
     }
 
@@ -506,9 +506,9 @@ public sealed class AndroidBackupOwnedOperationRoot : IAsyncDisposable
     {
         // All three components must match, and only the third is compared without regard to case;
         // one mismatch means a different directory.
-        if (expected.a() != opened.a()
-            || expected.B() != opened.B()
-            || !string.Equals(expected.A(), opened.A(), StringComparison.OrdinalIgnoreCase))
+        if (expected.VolumeSerial != opened.VolumeSerial
+            || expected.FileId != opened.FileId
+            || !string.Equals(expected.Path, opened.Path, StringComparison.OrdinalIgnoreCase))
         {
             throw new IOException("操作根组件身份精确校验失败：组件已抢跑。");
         }

@@ -244,11 +244,11 @@ public static class XiaomiWechatBackupExtractor
         public bool Equals(CacheKey other) =>
             string.Equals(sourceHash, other.sourceHash, StringComparison.Ordinal) &&
             string.Equals(scopeKey, other.scopeKey, StringComparison.Ordinal) &&
-            workRootIdentity.FileVolumeIdentifier == other.workRootIdentity.FileVolumeIdentifier &&
-            workRootIdentity.FileId128 == other.workRootIdentity.FileId128 &&
+            workRootIdentity.VolumeSerial == other.workRootIdentity.VolumeSerial &&
+            workRootIdentity.FileId == other.workRootIdentity.FileId &&
             string.Equals(
-                workRootIdentity.WorkVolumeIdentifier,
-                other.workRootIdentity.WorkVolumeIdentifier,
+                workRootIdentity.Path,
+                other.workRootIdentity.Path,
                 StringComparison.OrdinalIgnoreCase);
 
         public override bool Equals(object? obj) =>
@@ -261,9 +261,9 @@ public static class XiaomiWechatBackupExtractor
         public override int GetHashCode() => HashCode.Combine(
             StringComparer.Ordinal.GetHashCode(sourceHash),
             StringComparer.Ordinal.GetHashCode(scopeKey),
-            workRootIdentity.FileVolumeIdentifier,
-            workRootIdentity.FileId128,
-            StringComparer.OrdinalIgnoreCase.GetHashCode(workRootIdentity.WorkVolumeIdentifier));
+            workRootIdentity.VolumeSerial,
+            workRootIdentity.FileId,
+            StringComparer.OrdinalIgnoreCase.GetHashCode(workRootIdentity.Path));
     }
 
     /// <summary>
@@ -336,8 +336,7 @@ public static class XiaomiWechatBackupExtractor
 
             // For example, if current shows 4096 bytes read and the new report says 1024, the copy
             // keeps 4096.
-            AndroidBackupProgress next = current.Copy();
-            next.SourceBytesRead = Math.Max(current.SourceBytesRead, sourceBytesRead);
+            AndroidBackupProgress next = current with { SourceBytesRead = Math.Max(current.SourceBytesRead, sourceBytesRead) };
             Report(next);
         }
 
@@ -534,7 +533,7 @@ public static class XiaomiWechatBackupExtractor
                 progress.ReportMetrics(session.Budget.Metrics);
                 // The workspace is created only after the header and key checks pass, so rejected
                 // backups leave no staging directory.
-                workspace = await AndroidBackupWorkspace.CreateAsync(
+                workspace = await AndroidBackupWorkspace.OpenAsync(
                     session,
                     dependencies,
                     cancellationToken).ConfigureAwait(false);
@@ -590,7 +589,7 @@ public static class XiaomiWechatBackupExtractor
                     // directory has no data to skip.
                     if (!entry.GetIsMaterialized())
                     {
-                        if (record.GetKind() == PayloadKind.File)
+                        if (record.Kind == PayloadKind.File)
                         {
                             await tarReader.SkipRemainingAsync(cancellationToken).ConfigureAwait(false);
                         }
@@ -599,7 +598,7 @@ public static class XiaomiWechatBackupExtractor
                     {
                         // At least one materialized entry marks the target as found.
                         targetFound = true;
-                        if (record.GetKind() == PayloadKind.Directory)
+                        if (record.Kind == PayloadKind.Directory)
                         {
                             await archive.StartWriteAsync(entry, cancellationToken).ConfigureAwait(false);
                         }
@@ -664,7 +663,7 @@ public static class XiaomiWechatBackupExtractor
                 workspace = null;
                 // Cancellation seen at this point is only recorded. The commit has already
                 // happened, so the run still succeeds.
-                if (committed.LeaveOpen || cancellationToken.IsCancellationRequested)
+                if (committed.LeaveOpen() || cancellationToken.IsCancellationRequested)
                 {
                     diagnostics.Record(new AndroidBackupDiagnostic(
                         AndroidBackupDiagnosticCode.CancellationObservedAfterCommit,
@@ -676,7 +675,7 @@ public static class XiaomiWechatBackupExtractor
                 source.VerifyUnchanged();
                 // The committed session's metrics are merged like any other report, so no field
                 // drops below an earlier value.
-                progress.ForwardMetrics(committed.Metrics);
+                progress.ForwardMetrics(committed.Metrics());
                 source.VerifyUnchanged();
                 // The lease takes the committed session. Clearing the local keeps any later
                 // cleanup from disposing what the caller now holds.

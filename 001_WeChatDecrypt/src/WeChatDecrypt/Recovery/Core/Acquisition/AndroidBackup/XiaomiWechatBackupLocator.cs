@@ -366,7 +366,7 @@ public static partial class XiaomiWechatBackupLocator
             }
 
             var kind = MapDescriptor(descriptor);
-            var candidate = new XiaomiWechatBackupCandidate(source.Path, kind, timestampDirectoryName, source.Length, source.DescriptorSha256);
+            var candidate = new XiaomiWechatBackupCandidate(source.Path, kind, timestampDirectoryName, source.Length, source.LastWriteTimeUtc);
             // These three formats are recognized but kept apart as pending. The first one decides
             // the issue code: an ALLBACKUP header whose format is not 2 gives the
             // feature-unsupported code, and the other two give the segment-descriptor code.
