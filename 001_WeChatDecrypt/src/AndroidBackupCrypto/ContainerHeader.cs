@@ -75,18 +75,19 @@ internal enum CompressionKind
 }
 
 /// <summary>
-/// How a password was turned into key bytes (UTF-8, the legacy one-byte form, or its low-8-bit
-/// fallback), and whether a device can produce a key checksum. None is the unset value.
+/// How a password was turned into key bytes: UTF-8, or the legacy one-byte form, which is the
+/// low-8-bit fallback that only version 1 sessions try. None is the unset value. The artifact
+/// manifest names the same three values Capable, Incapable and Unknown.
 /// </summary>
 internal enum ChecksumKind
 {
     None,
     Utf8,
     Legacy,
-    Low8Fallback,
-    Capable,
-    Incapable,
-    Unknown,
+    Low8Fallback = Legacy,
+    Capable = None,
+    Incapable = Utf8,
+    Unknown = Legacy,
 }
 
 /// <summary>Messages of the backup streams.</summary>

@@ -111,6 +111,31 @@ internal sealed class ArchiveFile : IAsyncDisposable
         return File.OpenHandle(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
     }
 
+    /// <summary>Opens a file inside an open directory for reading, shared with readers only; the file must lie in that directory's tree.</summary>
+    internal static SafeFileHandle OpenHandle(DirectoryHandle directory, string path)
+    {
+        directory.EnsureValid();
+        var fullPath = System.IO.Path.GetFullPath(path);
+        var prefix = System.IO.Path.TrimEndingDirectorySeparator(directory.GetPath()) + System.IO.Path.DirectorySeparatorChar;
+        if (!fullPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+        {
+            throw new IOException(path);
+        }
+
+        return File.OpenHandle(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+    }
+
+    /// <summary>Fails unless the entry is still there and is no reparse point.</summary>
+    internal static void Flush(string path)
+    {
+        using var handle = OpenEntry(path);
+        GetIdentity(handle, out var attributes);
+        if ((attributes & AttributeReparsePoint) != 0)
+        {
+            throw new IOException(path);
+        }
+    }
+
     internal static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
 
     internal static FileIdentity GetIdentity(SafeFileHandle handle) => GetIdentity(handle, out _);
@@ -177,8 +202,9 @@ internal sealed class ArchiveFile : IAsyncDisposable
     }
 
     /// <summary>
-    /// Takes the lock file inside staging for this caller alone. Another holder is reported through
-    /// the contention callback and gives null, as does a file on another volume than expected.
+    /// Takes the lock file inside staging for this caller alone; it is deleted when the handle closes.
+    /// Another holder is reported through the contention callback and gives null, as does a file on
+    /// another volume than expected.
     /// </summary>
     internal static SafeFileHandle? OpenLocked(DirectoryHandle directory, string path, FileIdentity expected, Action contention)
     {
@@ -186,7 +212,7 @@ internal sealed class ArchiveFile : IAsyncDisposable
         SafeFileHandle handle;
         try
         {
-            handle = File.OpenHandle(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            handle = File.OpenHandle(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, FileOptions.DeleteOnClose);
         }
         catch (IOException exception) when (exception.HResult is -2147024864 or -2147024735)
         {

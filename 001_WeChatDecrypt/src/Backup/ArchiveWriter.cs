@@ -66,6 +66,16 @@ internal sealed class ArchiveWriter : IDisposable
         }
     }
 
+    /// <summary>Fails once the handle has been closed.</summary>
+    internal void Verify(Microsoft.Win32.SafeHandles.SafeFileHandle handle)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (handle.IsClosed || handle.IsInvalid)
+        {
+            throw new IOException();
+        }
+    }
+
     public void Dispose()
     {
         disposed = true;

@@ -331,9 +331,9 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             // Space is reserved and the progress handle checked before the write, so a failure
             // here leaves the file untouched for this chunk.
             Owner.source.ReserveSpace(data.Length, AndroidBackupStage.Materialization);
-            Owner.source.Hooks.Checkpoint?.Invoke(SlotIndex.Slot04);
+            Owner.source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot04);
             Progress.EnsureValid();
-            await Owner.source.Hooks.Writer.WriteAsync(File, data, FileAccessMode.ReadShared, token).ConfigureAwait(continueOnCapturedContext: false);
+            await Owner.source.Hooks.Repository.WriteAsync(File, data, FileAccessMode.ReadShared, token).ConfigureAwait(continueOnCapturedContext: false);
             // The hash and Written are updated only after the write returns, so both always cover
             // exactly the bytes already written to File.
             Hash.AppendData(data.Span);
@@ -453,7 +453,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
         // BuildRecordBytes below. Checked arithmetic turns overflow into an OverflowException.
         int size = checked(layout.GetVersionMajor() + (disposed ? 0 : headerMagic.Length));
         ReportBudgetExceeded(size, entry.GetEntryOffset(), entry.GetDisplayPath());
-        source.Hooks.Checkpoint?.Invoke(SlotIndex.Slot12);
+        source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot12);
         byte[] record = BuildRecordBytes(entry, snapshot, layout, !disposed);
         await WriteAsync(record, token).ConfigureAwait(continueOnCapturedContext: false);
         // lastOffset moves only after the write succeeds, so a failed entry does not block a retry

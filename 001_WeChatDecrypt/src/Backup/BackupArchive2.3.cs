@@ -79,17 +79,17 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
         bool openThroughDirectory)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        directory.B();
+        directory.EnsureValid();
         string fullPath = relativePath.Length == 0
             ? root
             : Path.Combine(root, relativePath.Replace('/', Path.DirectorySeparatorChar));
-        source.G().A(fullPath);
-        ArchiveFile.B(fullPath);
+        source.Leases.Verify(fullPath);
+        ArchiveFile.Flush(fullPath);
 
         foreach (FileSystemInfo info in new DirectoryInfo(fullPath).EnumerateFileSystemInfos())
         {
             cancellationToken.ThrowIfCancellationRequested();
-            directory.B();
+            directory.EnsureValid();
 
             string name = info.Name;
             // Empty names and names containing a slash, backslash or colon are rejected, so a
@@ -127,46 +127,46 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             {
                 // Each nesting level holds its own open child handle, which is disposed when the
                 // recursion for that child returns.
-                await using (DirectoryHandle child = await DirectoryHandle.A(childFullPath, cancellationToken).ConfigureAwait(false))
+                await using (DirectoryHandle child = await DirectoryHandle.OpenAsync(childFullPath, cancellationToken).ConfigureAwait(false))
                 {
-                    directory.B();
-                    source.a(child.A());
-                    source.G().A(childFullPath);
-                    ArchiveFile.B(childFullPath);
+                    directory.EnsureValid();
+                    source.ValidateIdentity(child.GetIdentity());
+                    source.Leases.Verify(childFullPath);
+                    ArchiveFile.Flush(childFullPath);
                     reader.MarkDirectory(childRelative);
                     await WriteManifestAsync(root, child, childRelative, reader, cancellationToken, context, openThroughDirectory).ConfigureAwait(false);
-                    ArchiveFile.B(childFullPath);
-                    source.G().A(childFullPath);
-                    child.B();
+                    ArchiveFile.Flush(childFullPath);
+                    source.Leases.Verify(childFullPath);
+                    child.EnsureValid();
                 }
                 continue;
             }
 
             using SafeFileHandle handle = openThroughDirectory
-                ? ArchiveFile.A(directory, childFullPath)
-                : source.f().b().A(childFullPath, FileAccessMode.ReadShared);
+                ? ArchiveFile.OpenHandle(directory, childFullPath)
+                : source.Hooks.Repository.OpenHandle(childFullPath, FileAccessMode.ReadShared);
             // The handle is opened either through the directory handle or through source, as
             // openThroughDirectory chooses. The path its identity reports must equal
             // childFullPath, ignoring case, or the file is rejected.
-            FileIdentity identity = ArchiveFile.A(handle);
-            if (!string.Equals(identity.A(), childFullPath, StringComparison.OrdinalIgnoreCase))
+            FileIdentity identity = ArchiveFile.GetIdentity(handle);
+            if (!string.Equals(identity.Path, childFullPath, StringComparison.OrdinalIgnoreCase))
                 throw new ArchiveFormatException(Resources.Messages.bOh());
 
-            source.a(identity);
-            ArchiveFile.B(childFullPath);
+            source.ValidateIdentity(identity);
+            ArchiveFile.Flush(childFullPath);
             // The length is read once here, and the same value is both hashed over and recorded in
             // the reader with the digest.
             long length = RandomAccess.GetLength(handle);
             string digest = await ReadPathAsync(handle, length, cancellationToken).ConfigureAwait(false);
-            ArchiveFile.B(childFullPath);
-            source.G().A(handle);
+            ArchiveFile.Flush(childFullPath);
+            source.Leases.Verify(handle);
             reader.MarkFile(childRelative, length, digest);
             context.Bind(childRelative, identity);
         }
 
-        ArchiveFile.B(fullPath);
-        source.G().A(fullPath);
-        directory.B();
+        ArchiveFile.Flush(fullPath);
+        source.Leases.Verify(fullPath);
+        directory.EnsureValid();
     }
 
     /// <summary>
@@ -178,38 +178,38 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
     {
         await TryMaterializeAsync(entry, null, cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
-        source.g();
+        source.VerifyStaging();
 
-        await using DirectoryHandle directory = await DirectoryHandle.A(entry.Name(), cancellationToken).ConfigureAwait(false);
-        if (!SameSourceIdentity(entry.End(), directory.A()))
+        await using DirectoryHandle directory = await DirectoryHandle.OpenAsync(entry.Name, cancellationToken).ConfigureAwait(false);
+        if (!SameSourceIdentity(entry.End, directory.GetIdentity()))
             throw new ArchiveFormatException(Resources.Messages.bOI());
 
-        using SafeFileHandle handle = ArchiveFile.A(directory, entry.Path());
-        FileIdentity identity = ArchiveFile.A(handle);
-        if (!SameSourceIdentity(entry.Start(), identity) || RandomAccess.GetLength(handle) != entry.Size())
+        using SafeFileHandle handle = ArchiveFile.OpenHandle(directory, entry.Path);
+        FileIdentity identity = ArchiveFile.GetIdentity(handle);
+        if (!SameSourceIdentity(entry.Start, identity) || RandomAccess.GetLength(handle) != entry.Size)
             throw new ArchiveFormatException(Resources.Messages.bOi());
 
-        source.a(identity);
-        ArchiveFile.B(entry.Path());
-        source.G().A(handle);
-        string digest = await ReadPathAsync(handle, entry.Size(), cancellationToken).ConfigureAwait(false);
-        if (!string.Equals(digest, entry.Hash(), StringComparison.Ordinal))
+        source.ValidateIdentity(identity);
+        ArchiveFile.Flush(entry.Path);
+        source.Leases.Verify(handle);
+        string digest = await ReadPathAsync(handle, entry.Size, cancellationToken).ConfigureAwait(false);
+        if (!string.Equals(digest, entry.Hash, StringComparison.Ordinal))
             throw new ArchiveFormatException(Resources.Messages.bOJ());
 
-        using ManifestReader manifest = new ManifestReader(handle, entry.Size(), entry.Kind(), limits.A(), entry.Metrics(), entry.Offset(), entry.Name(), cancellationToken);
+        using ManifestReader manifest = new ManifestReader(handle, entry.Size, entry.Kind, limits.Limits, entry.Metrics, entry.Offset, entry.Name, cancellationToken);
         // Entries are yielded lazily, with cancellation checked before each one. The checks after
         // the loop run only when the caller enumerates to the end.
         while (manifest.TryReadEntry(out SnapshotSummary item))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            directory.B();
-            source.g();
+            directory.EnsureValid();
+            source.VerifyStaging();
             yield return item;
         }
 
-        ArchiveFile.B(entry.Path());
-        source.G().A(handle);
-        directory.B();
-        source.g();
+        ArchiveFile.Flush(entry.Path);
+        source.Leases.Verify(handle);
+        directory.EnsureValid();
+        source.VerifyStaging();
     }
 }

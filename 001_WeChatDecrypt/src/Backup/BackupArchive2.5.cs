@@ -51,7 +51,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                 // below.
                 measured.SetChangedTime(handler.Second.GetBytesWritten());
 
-                AndroidBackupMetrics metrics = limits.GetMetrics();
+                AndroidBackupMetrics metrics = limits.Metrics;
                 // The manifest is charged once only; a nonzero figure means an earlier call
                 // already charged it.
                 if (metrics.ArtifactManifestBytes != 0L)
@@ -73,20 +73,20 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                 }
                 // Both limits are checked before either Charge, so a rejected manifest leaves the
                 // budgets untouched.
-                limits.EnsureWithin(AndroidBackupBudgetDimension.ArtifactManifestBytes, archiveSize, AndroidBackupStage.Manifest, null, null, null);
-                limits.EnsureWithin(AndroidBackupBudgetDimension.TotalWrittenBytes, totalWritten, AndroidBackupStage.Manifest, null, null, null);
-                limits.Charge(AndroidBackupBudgetDimension.ArtifactManifestBytes, archiveSize, AndroidBackupStage.Manifest, null, null, null);
-                limits.Charge(AndroidBackupBudgetDimension.TotalWrittenBytes, archiveSize, AndroidBackupStage.Manifest, null, null, null);
-                source.RecordWrite(archiveSize, AndroidBackupStage.Manifest);
-                source.GetOptions().Checkpoint?.Invoke(SlotIndex.Slot13);
+                limits.RequireDimensionWithin(AndroidBackupBudgetDimension.ArtifactManifestBytes, archiveSize, AndroidBackupStage.Manifest, null, null, null);
+                limits.RequireDimensionWithin(AndroidBackupBudgetDimension.TotalWrittenBytes, totalWritten, AndroidBackupStage.Manifest, null, null, null);
+                limits.ChargeDimension(AndroidBackupBudgetDimension.ArtifactManifestBytes, archiveSize, AndroidBackupStage.Manifest, null, null, null);
+                limits.ChargeDimension(AndroidBackupBudgetDimension.TotalWrittenBytes, archiveSize, AndroidBackupStage.Manifest, null, null, null);
+                source.ReserveSpace(archiveSize, AndroidBackupStage.Manifest);
+                source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot13);
 
-                string manifestPath = source.ResolvePath(Resources.Messages.ManifestFileName());
+                string manifestPath = source.ResolveSafePath(Resources.Messages.ManifestFileName());
                 await using (var directory = await source.OpenDirectoryAsync(string.Empty, cancellationToken).ConfigureAwait(false))
                 {
-                    source.GetOptions().Checkpoint?.Invoke(SlotIndex.Slot03);
+                    source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot03);
                     directory.EnsureValid();
-                    stream = source.GetOptions().GetFileSystem().CreateFile(
-                        source.GetHandleRegistry(),
+                    stream = source.Hooks.Repository.OpenStream(
+                        source.Leases,
                         manifestPath,
                         FileAccessMode.WriteShared,
                         out var existed);
@@ -96,14 +96,14 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                     {
                         throw CreateStagingIssue();
                     }
-                    source.GetOptions().GetFileSystem().Acquire(stream, FileAccessMode.WriteShared);
-                    source.GetHandleRegistry().Register(stream);
+                    source.Hooks.Repository.CloseStream(stream, FileAccessMode.WriteShared);
+                    source.Leases.Verify(stream);
                     // This identity is captured at creation and compared after the flush and again
                     // after the reopen, to detect a replaced file.
                     var identity = ArchiveFile.GetIdentity(stream.SafeFileHandle);
-                    source.SetOutputIdentity(identity);
+                    source.ValidateIdentity(identity);
 
-                    handler.First = BackupWriter.Create(stream, source, source.GetOptions(), cancellationToken);
+                    handler.First = BackupWriter.Create(stream, source, source.Hooks, cancellationToken);
                     WriteHeader(handler.First, request);
                     handler.First.WriteAscii(Resources.Messages.ManifestPrefix());
                     handler.SecondCount = 0L;
@@ -112,7 +112,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                     var written = await ReadRecordAsync(manifest, false, handler.HandleSecond, cancellationToken)
                         .ConfigureAwait(false);
                     handler.First.WriteAscii(Resources.Messages.ManifestSuffix());
-                    WriteMetrics(handler.First, limits.GetMetrics());
+                    WriteMetrics(handler.First, limits.Metrics);
                     string digest = await handler.First.ComputeHashAsync().ConfigureAwait(false);
                     // The bytes written must equal the measured archiveSize exactly, and both
                     // counts must match the measuring pass. Otherwise the budget charged above
@@ -128,11 +128,11 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                     handler.First.Dispose();
                     handler.First = null;
 
-                    source.GetOptions().Checkpoint?.Invoke(SlotIndex.Slot05);
-                    await source.GetOptions().GetFileSystem()
+                    source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot05);
+                    await source.Hooks.Repository
                         .FlushAsync(stream, FileAccessMode.WriteShared, cancellationToken)
                         .ConfigureAwait(false);
-                    source.GetOptions().GetFileSystem().Release(stream, FileAccessMode.WriteShared);
+                    source.Hooks.Repository.Release(stream, FileAccessMode.WriteShared);
                     var flushedIdentity = ArchiveFile.GetIdentity(stream.SafeFileHandle);
                     if (!SameSourceIdentity(identity, flushedIdentity) || stream.Length != archiveSize)
                     {
@@ -144,7 +144,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                     var (reopenedIdentity, reopenedLength, reopenedDigest) = await OpenSourceAsync(
                         manifestPath,
                         source,
-                        source.GetOptions(),
+                        source.Hooks,
                         FileAccessMode.WriteShared,
                         cancellationToken).ConfigureAwait(false);
                     // After a close and reopen, the file must keep its identity and length, and
@@ -157,7 +157,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                         throw CreateStagingIssue();
                     }
 
-                    session = source.OpenSession(manifest.GetMetadata());
+                    session = source.AcquireLockHandle(manifest.Metadata);
                     finalizing = true;
                     var commit = new CommitResult(
                         request,
@@ -233,15 +233,15 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                     // The trailing headerMagic bytes are counted against the budget before they
                     // are written, and only when the object is not disposed.
                     ReportBudgetExceeded(headerMagic.Length, null, null);
-                    source.GetOptions().Checkpoint?.Invoke(SlotIndex.Slot12);
+                    source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot12);
                     await WriteAsync(headerMagic, cancellationToken).ConfigureAwait(false);
                 }
 
-                source.GetOptions().Checkpoint?.Invoke(SlotIndex.Slot05);
-                await source.GetOptions().GetFileSystem()
+                source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot05);
+                await source.Hooks.Repository
                     .FlushAsync(outputStream, FileAccessMode.Write, cancellationToken)
                     .ConfigureAwait(false);
-                source.GetOptions().GetFileSystem().Release(outputStream, FileAccessMode.Write);
+                source.Hooks.Repository.Release(outputStream, FileAccessMode.Write);
                 var identity = ArchiveFile.GetIdentity(outputStream.SafeFileHandle);
                 // Before sealing, the open handle must still match the recorded identity, and the
                 // on-disk length must equal bytesWritten.
@@ -259,9 +259,9 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                 hash = null;
 
                 var (finalIdentity, length, finalDigest) = await OpenSourceAsync(
-                    source.GetTarget().GetFullPath(),
+                    source.Paths.GetChanged(),
                     source,
-                    source.GetOptions(),
+                    source.Hooks,
                     FileAccessMode.Write,
                     cancellationToken).ConfigureAwait(false);
                 // The reopened file is checked again: the same identity, a length of bytesWritten,
@@ -276,7 +276,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                 var snapshot = new Snapshot(
                     lastOffset,
                     string.Empty,
-                    Path.GetFileName(source.GetTarget().GetFullPath()),
+                    Path.GetFileName(source.Paths.GetChanged()),
                     false,
                     length,
                     finalDigest,

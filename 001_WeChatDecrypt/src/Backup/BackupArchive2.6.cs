@@ -27,13 +27,13 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                 // Only entries of kind PayloadKind.Directory reach this path; file payloads use
                 // PayloadKind.File in WriteFromRecordAsync.
                 RequireEntryMode(request, PayloadKind.Directory);
-                DirectoryHandle directory = await this.source.A(request.MaterializedRelativePath, cancellationToken).ConfigureAwait(false);
+                DirectoryHandle directory = await this.source.OpenDirectoryAsync(request.MaterializedRelativePath, cancellationToken).ConfigureAwait(false);
                 await using (directory)
                 {
-                    this.source.g();
+                    this.source.VerifyStaging();
                     // Directory snapshots pass true, a zero length and a null hash where file
                     // snapshots pass false, the entry size and the committed hash.
-                    Snapshot snapshot = new(request.GetEntryOffset(), request.GetContentHash(), request.MaterializedRelativePath, true, 0L, null, directory.A());
+                    Snapshot snapshot = new(request.GetEntryOffset(), request.GetContentHash(), request.MaterializedRelativePath, true, 0L, null, directory.GetIdentity());
                     await this.ImportAsync(request, snapshot, cancellationToken).ConfigureAwait(false);
                     return snapshot;
                 }
@@ -102,31 +102,31 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                 RequireEntryMode(sink.Source, PayloadKind.File);
                 cancellationToken.ThrowIfCancellationRequested();
                 string sourcePath = sink.Source.MaterializedRelativePath;
-                // The entry's declared size is charged against the retained-bytes budget before
+                // The entry's declared size is charged against the total-written budget before
                 // any directory or file is opened.
-                this.limits.ChargeDimension(AndroidBackupBudgetDimension.RetainedBackupBytes, sink.Source.GetFileSize(), AndroidBackupStage.AcquireOrValidateEnvelope, null, sink.Source.GetEntryOffset(), sink.Source.GetDisplayPath());
-                this.source.A(sink.Source.GetFileSize(), AndroidBackupStage.Materialization);
+                this.limits.ChargeDimension(AndroidBackupBudgetDimension.TotalWrittenBytes, sink.Source.GetFileSize(), AndroidBackupStage.AcquireOrValidateEnvelope, null, sink.Source.GetEntryOffset(), sink.Source.GetDisplayPath());
+                this.source.ReserveSpace(sink.Source.GetFileSize(), AndroidBackupStage.Materialization);
                 // Slashes become the platform separator before GetDirectoryName. For example,
                 // "a/b/c.db" yields "a\b" on Windows, and a null result becomes an empty string.
                 string? directory = Path.GetDirectoryName(sourcePath.Replace('/', Path.DirectorySeparatorChar));
-                sink.Progress = await this.source.A(directory ?? string.Empty, cancellationToken).ConfigureAwait(false);
+                sink.Progress = await this.source.OpenDirectoryAsync(directory ?? string.Empty, cancellationToken).ConfigureAwait(false);
                 await using (sink.Progress)
                 {
-                    string tempPath = this.source.A(sourcePath);
-                    this.source.f().pk_?.Invoke(SlotIndex.Slot03);
-                    sink.Progress.B();
-                    sink.File = this.source.f().b().A(this.source.G(), tempPath, FileAccessMode.ReadShared, out bool blocked);
+                    string tempPath = this.source.ResolveSafePath(sourcePath);
+                    this.source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot03);
+                    sink.Progress.EnsureValid();
+                    sink.File = this.source.Hooks.Repository.OpenStream(this.source.Leases, tempPath, FileAccessMode.ReadShared, out bool blocked);
                     // A blocked open and a null file are handled the same way, as an entry issue.
                     if (blocked || sink.File is null)
                     {
                         throw CreateEntryIssue(sink.Source);
                     }
-                    this.source.f().b().A(sink.File, FileAccessMode.ReadShared);
-                    this.source.G().A(sink.File);
+                    this.source.Hooks.Repository.CloseStream(sink.File, FileAccessMode.ReadShared);
+                    this.source.Leases.Verify(sink.File);
                     // The identity captured right after opening is the reference for both later
                     // identity checks.
-                    FileIdentity sourceIdentity = ArchiveFile.A(sink.File.SafeFileHandle);
-                    this.source.a(sourceIdentity);
+                    FileIdentity sourceIdentity = ArchiveFile.GetIdentity(sink.File.SafeFileHandle);
+                    this.source.ValidateIdentity(sourceIdentity);
                     string hashHex;
                     using (sink.Hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
                     {
@@ -139,10 +139,10 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                         {
                             throw new IOException(Resources.Messages.bOP());
                         }
-                        this.source.f().pk_?.Invoke(SlotIndex.Slot05);
-                        await this.source.f().b().A(sink.File, FileAccessMode.ReadShared, cancellationToken).ConfigureAwait(false);
-                        this.source.f().b().a(sink.File, FileAccessMode.ReadShared);
-                        FileIdentity writtenIdentity = ArchiveFile.A(sink.File.SafeFileHandle);
+                        this.source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot05);
+                        await this.source.Hooks.Repository.FlushAsync(sink.File, FileAccessMode.ReadShared, cancellationToken).ConfigureAwait(false);
+                        this.source.Hooks.Repository.Release(sink.File, FileAccessMode.ReadShared);
+                        FileIdentity writtenIdentity = ArchiveFile.GetIdentity(sink.File.SafeFileHandle);
                         // After flushing, the same handle must still have the original identity
                         // and a length equal to the declared size.
                         if (!SameSourceIdentity(sourceIdentity, writtenIdentity) || sink.File.Length != sink.Source.GetFileSize())
@@ -157,10 +157,10 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                     // Clearing the reference stops the catch block from closing the file a second
                     // time.
                     sink.File = null;
-                    this.source.f().pk_?.Invoke(SlotIndex.Slot06);
-                    sink.Progress.B();
-                    this.source.g();
-                    (FileIdentity committedIdentity, long committedLength, string committedHash) = await OpenSourceAsync(tempPath, this.source, this.source.f(), FileAccessMode.ReadShared, cancellationToken).ConfigureAwait(false);
+                    this.source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot06);
+                    sink.Progress.EnsureValid();
+                    this.source.VerifyStaging();
+                    (FileIdentity committedIdentity, long committedLength, string committedHash) = await OpenSourceAsync(tempPath, this.source, this.source.Hooks, FileAccessMode.ReadShared, cancellationToken).ConfigureAwait(false);
                     // Identity, length and hash must all match; any mismatch rejects the entry
                     // before a snapshot is imported.
                     if (!SameSourceIdentity(sourceIdentity, committedIdentity) || committedLength != sink.Source.GetFileSize() || !string.Equals(hashHex, committedHash, StringComparison.Ordinal))

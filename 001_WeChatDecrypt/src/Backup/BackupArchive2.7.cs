@@ -33,33 +33,33 @@ namespace Backup
 			try
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				source.EnsureActive();
-				source.Options().Progress?.Invoke(SlotIndex.Slot32);
+				source.VerifyStaging();
+				source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot32);
 				await using DirectoryHandle directory = await DirectoryHandle.OpenAsync(destinationDir, cancellationToken).ConfigureAwait(false);
 				// The destination directory must belong to the same source whose identity the run
 				// is bound to.
-				if (!SameSourceIdentity(source.SourceIdentity(), directory.Identity()))
+				if (!SameSourceIdentity(source.ReadyIdentity, directory.GetIdentity()))
 				{
 					throw new ArchiveFormatException(Resources.Messages.bOp());
 				}
-				source.Writer().Track(destinationDir);
+				source.Leases.Verify(destinationDir);
 				ArchiveFile.Flush(destinationDir);
 				string targetPath = Path.Combine(destinationDir, Resources.Messages.BXl());
 				using SafeFileHandle handle = isResume
 					? ArchiveFile.OpenHandle(directory, targetPath)
-					: source.Options().FileIo().OpenHandle(targetPath, FileAccessMode.WriteShared);
+					: source.Hooks.Repository.OpenHandle(targetPath, FileAccessMode.WriteShared);
 				// Volume serial, file id, case-insensitive full path and exact length must all
 				// match the header, so a file that was replaced, moved or resized is rejected
 				// before hashing.
 				FileIdentity identity = ArchiveFile.GetIdentity(handle);
-				if (identity.VolumeSerial() != header.Identity().VolumeSerial()
-					|| identity.FileId() != header.Identity().FileId()
-					|| !string.Equals(identity.FullPath(), Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase)
+				if (identity.VolumeSerial != header.Identity().VolumeSerial
+					|| identity.FileId != header.Identity().FileId
+					|| !string.Equals(identity.Path, Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase)
 					|| RandomAccess.GetLength(handle) != header.Size())
 				{
 					throw new ArchiveFormatException(Resources.Messages.bOQ());
 				}
-				source.RegisterIdentity(identity);
+				source.ValidateIdentity(identity);
 				ArchiveFile.Flush(targetPath);
 				// Hashes exactly header.Size() bytes and compares ordinally, so the recorded hash
 				// must match in case as well.
@@ -73,7 +73,7 @@ namespace Backup
 				// hash, before the manifest pass.
 				reader.AddFile(Resources.Messages.BXl(), header.Size(), header.Hash());
 				reader.MarkFile(Resources.Messages.BXl(), header.Size(), header.Hash());
-				source.Writer().Track(handle);
+				source.Leases.Verify(handle);
 				// An explicit selection wins, and selectionArg is used only when selection is
 				// null.
 				CaptureContext context = selection ?? new CaptureContext(selectionArg);
@@ -84,15 +84,15 @@ namespace Backup
 				context.Validate();
 				ArchiveFile.Flush(targetPath);
 				ArchiveFile.Flush(destinationDir);
-				directory.Commit();
-				source.EnsureActive();
+				directory.Complete();
+				source.VerifyStaging();
 				return new CaptureResult(identity, context.GetResolvedId());
 			}
 			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				throw;
 			}
-			catch (BudgetException ex) when (ex.Issue().Code is AndroidBackupIssueCode.BudgetExceeded or AndroidBackupIssueCode.InsufficientFreeSpace)
+			catch (BudgetException ex) when (ex.Issue.Code is AndroidBackupIssueCode.BudgetExceeded or AndroidBackupIssueCode.InsufficientFreeSpace)
 			{
 				throw;
 			}
@@ -112,7 +112,7 @@ namespace Backup
 
 		internal async ValueTask<FileIdentity?> TryMaterializeAsync(BackupEntry entry, string name, CancellationToken cancellationToken)
 		{
-			source.Options().Progress?.Invoke(SlotIndex.Slot24);
+			source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot24);
 			return await ResolveMaterializedAsync(entry, name, cancellationToken).ConfigureAwait(false);
 		}
 
@@ -126,7 +126,7 @@ namespace Backup
 		internal async ValueTask<FileIdentity?> ResolveMaterializedAsync(BackupEntry entry, string name, CancellationToken cancellationToken)
 		{
 			CaptureResult captured = await CaptureAsync(entry, new CaptureContext(name), cancellationToken).ConfigureAwait(false);
-			return captured.GetSecond();
+			return captured.Second;
 		}
 
 		/// <summary>
@@ -136,11 +136,11 @@ namespace Backup
 		internal async ValueTask<CaptureResult> CaptureAsync(BackupEntry entry, CaptureContext selection, CancellationToken cancellationToken)
 		{
 			ArgumentNullException.ThrowIfNull(entry, Resources.Messages.BkP());
-			using CommitResult header = new CommitResult(entry.Kind(), entry.Path(), entry.Size(), entry.Hash(), entry.Start(), entry.Offset());
-			CaptureResult captured = await RunStageAsync(header, entry.Name(), AndroidBackupStage.PostCommit, cancellationToken, null, true, selection).ConfigureAwait(false);
+			using CommitResult header = new CommitResult(entry.Kind, entry.Path, entry.Size, entry.Hash, entry.Start, entry.Offset);
+			CaptureResult captured = await RunStageAsync(header, entry.Name, AndroidBackupStage.PostCommit, cancellationToken, null, true, selection).ConfigureAwait(false);
 			// After a successful stage, the source identity must still equal the entry's end
 			// identity, otherwise it is reported as a post-commit failure.
-			if (!SameSourceIdentity(entry.End(), source.SourceIdentity()))
+			if (!SameSourceIdentity(entry.End, source.ReadyIdentity))
 			{
 				throw CreateStageIssue(AndroidBackupStage.PostCommit);
 			}
@@ -149,9 +149,9 @@ namespace Backup
 
 		private async ValueTask CommitRowAsync(ChunkWriter row, CancellationToken cancellationToken)
 		{
-			// Checks the VerifiedFileBytes budget with row.GetModifiedTime(), the file size and a
+			// Checks the AndroidManifestBytes budget with row.GetModifiedTime(), the file size and a
 			// length-prefixed SHA-256 of the relative path.
-			limits.RequireDimensionWithin(AndroidBackupBudgetDimension.VerifiedFileBytes, row.GetModifiedTime(), AndroidBackupStage.TargetVerification, null, row.GetFileSize(), HashLengthPrefixedSha256(row.GetRelativePath()));
+			limits.RequireDimensionWithin(AndroidBackupBudgetDimension.AndroidManifestBytes, row.GetModifiedTime(), AndroidBackupStage.TargetVerification, null, row.GetFileSize(), HashLengthPrefixedSha256(row.GetRelativePath()));
 			// The whole file is read into one array, so values above int.MaxValue are rejected.
 			// For example, 3,000,000,000 fails here, which also keeps the checked cast below from
 			// overflowing.
@@ -159,10 +159,10 @@ namespace Backup
 			{
 				throw CreateRowIssue(AndroidBackupIssueCode.TargetManifestMismatch, row);
 			}
-			string path = source.ResolvePath(row.GetDomain());
-			using SafeFileHandle handle = source.Options().FileIo().OpenHandle(path, FileAccessMode.ReadShared);
+			string path = source.ResolveSafePath(row.GetDomain());
+			using SafeFileHandle handle = source.Hooks.Repository.OpenHandle(path, FileAccessMode.ReadShared);
 			FileIdentity identity = ArchiveFile.GetIdentity(handle);
-			source.RegisterIdentity(identity);
+			source.ValidateIdentity(identity);
 			long length = RandomAccess.GetLength(handle);
 			// The on-disk length must equal the row value exactly.
 			if (length != row.GetModifiedTime())
@@ -182,13 +182,13 @@ namespace Backup
 
 		private async ValueTask WriteAsync(ReadOnlyMemory<byte> bytes, CancellationToken cancellationToken)
 		{
-			source.Options().Progress?.Invoke(SlotIndex.Slot08);
-			source.EnsureActive();
+			source.Hooks.ProgressReporter?.Invoke(SlotIndex.Slot08);
+			source.VerifyStaging();
 			// Only the first call opens the output, then sets disposed to true so later calls skip
 			// straight to writing.
 			if (!disposed)
 			{
-				outputStream = source.Options().FileIo().OpenStream(source.Writer(), source.Request().TargetPath(), FileAccessMode.Write, out bool existed);
+				outputStream = source.Hooks.Repository.OpenStream(source.Leases, source.Paths.GetChanged(), FileAccessMode.Write, out bool existed);
 				// Exclusive create: if a file already exists or no stream comes back, nothing is
 				// overwritten.
 				if (existed || outputStream == null)
@@ -197,15 +197,15 @@ namespace Backup
 				}
 				// With FileStreamAccessor, CloseStream does nothing, so the stream stays writable
 				// after this call.
-				source.Options().FileIo().CloseStream(outputStream, FileAccessMode.Write);
-				source.Writer().Track(outputStream);
+				source.Hooks.Repository.CloseStream(outputStream, FileAccessMode.Write);
+				source.Leases.Verify(outputStream);
 				result = ArchiveFile.GetIdentity(outputStream.SafeFileHandle);
-				source.RegisterIdentity(result);
+				source.ValidateIdentity(result);
 				// The hash starts before the first write, so it covers every byte written.
 				hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 				disposed = true;
 			}
-			await source.Options().FileIo().WriteAsync(outputStream, bytes, FileAccessMode.Write, cancellationToken).ConfigureAwait(false);
+			await source.Hooks.Repository.WriteAsync(outputStream, bytes, FileAccessMode.Write, cancellationToken).ConfigureAwait(false);
 			hash.AppendData(bytes.Span);
 			// Checked addition throws rather than wrapping if the total overflows.
 			bytesWritten = checked(bytesWritten + bytes.Length);
@@ -215,6 +215,6 @@ namespace Backup
 		/// A producer pushes chunks into the given sink, for example WriteAsync, which matches its
 		/// signature.
 		/// </summary>
-		private delegate ValueTask ChunkSinkDelegate(Func<ReadOnlyMemory<byte>, CancellationToken, ValueTask> sink, CancellationToken cancellationToken);
+		internal delegate ValueTask ChunkSinkDelegate(Func<ReadOnlyMemory<byte>, CancellationToken, ValueTask> sink, CancellationToken cancellationToken);
 	}
 }

@@ -260,37 +260,36 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             reader.ExpectLiteral(Resources.Messages.BYo());
             reader.ExpectString(Resources.Messages.BXm());
             reader.ExpectLiteral(Resources.Messages.BYP());
-            // The manifest stores a SHA-256 hex digest of header.a() here, not the value itself.
-            reader.ExpectString(BackupArchive2.HashSha256Hex(header.a()));
+            // The manifest stores a SHA-256 hex digest of header.AcquisitionScopeKey here, not the value itself.
+            reader.ExpectString(BackupArchive2.HashSha256Hex(header.AcquisitionScopeKey));
             reader.ExpectLiteral(Resources.Messages.BYp());
-            reader.ExpectString(header.B().Sha256);
+            reader.ExpectString(header.Source.Sha256);
             reader.ExpectLiteral(Resources.Messages.BYQ());
-            reader.ExpectInteger(header.B().Length);
+            reader.ExpectInteger(header.Source.Length);
             reader.ExpectLiteral(Resources.Messages.BYq());
-            reader.ExpectInteger(header.B().LastWriteTimeUtc.UtcTicks);
+            reader.ExpectInteger(header.Source.LastWriteTimeUtc.UtcTicks);
             reader.ExpectLiteral(Resources.Messages.BYR());
             // Only the two known container kinds map to text; any other enum value is treated as a
             // program error rather than a format error.
-            reader.ExpectString(header.b() switch
+            reader.ExpectString(header.Format switch
             {
                 AndroidBackupContainerKind.AndroidBackup => Resources.Messages.BYr(),
                 AndroidBackupContainerKind.XiaomiAllBackup => Resources.Messages.BYS(),
                 _ => throw new InvalidOperationException(),
             });
             reader.ExpectLiteral(Resources.Messages.BYs());
-            reader.ExpectNullableInteger(header.C());
+            reader.ExpectNullableInteger(header.Version);
             reader.ExpectLiteral(Resources.Messages.BYT());
-            // Despite its name, WriteNullableString only reads and compares: null expects the null
-            // literal, anything else an exact string.
-            reader.WriteNullableString(header.pv_);
+            // The container header's length is stored as a plain integer.
+            reader.ExpectInteger(header.HeaderLength);
             reader.ExpectLiteral(Resources.Messages.BYt());
-            reader.ExpectInteger((long)header.D());
+            reader.ExpectInteger((long)header.CryptoVersion);
             reader.ExpectLiteral(Resources.Messages.BYU());
-            reader.ExpectString(header.d() == default ? Resources.Messages.ax() : Resources.Messages.BYu());
+            reader.ExpectString(header.Compression == default ? Resources.Messages.ax() : Resources.Messages.BYu());
             reader.ExpectLiteral(Resources.Messages.BYV());
-            reader.ExpectString(header.E() == default ? Resources.Messages.ax() : Resources.Messages.BYv());
+            reader.ExpectString(header.Encryption == default ? Resources.Messages.ax() : Resources.Messages.BYv());
             reader.ExpectLiteral(Resources.Messages.BYW());
-            reader.ExpectString(header.e() switch
+            reader.ExpectString(header.Checksum switch
             {
                 ChecksumKind.Capable => Resources.Messages.ax(),
                 ChecksumKind.Incapable => Resources.Messages.BYw(),
@@ -298,7 +297,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
                 _ => throw new InvalidOperationException(),
             });
             reader.ExpectLiteral(Resources.Messages.BYx());
-            reader.ExpectString(header.F() == default
+            reader.ExpectString(header.IntegrityLevel == default
                 ? Resources.Messages.BYY()
                 : Resources.Messages.BYy());
             reader.ExpectLiteral(Resources.Messages.BYZ());
@@ -308,10 +307,10 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             reader.ExpectLiteral(Resources.Messages.BYz());
             // Diagnostics are compared in list order, with enum names converted by ToSnakeCase, so
             // the same diagnostics in another order fail.
-            for (int i = 0; i < header.f().Count; i++)
+            for (int i = 0; i < header.Diagnostics.Count; i++)
             {
                 if (i != 0) reader.ExpectLiteral(Resources.Messages.wY());
-                AndroidBackupDiagnostic diagnostic = header.f()[i];
+                AndroidBackupDiagnostic diagnostic = header.Diagnostics[i];
                 reader.ExpectLiteral(Resources.Messages.ByA());
                 reader.ExpectString(BackupArchive2.ToSnakeCase(diagnostic.Code.ToString()));
                 reader.ExpectLiteral(Resources.Messages.Bya());
@@ -339,8 +338,8 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             if (fileCount != pathLimit || fileCount != checked((long)metrics.TargetFiles + metrics.TargetDirectories) || fileCount > metrics.ArchiveEntries ||
                 directoryCount != metrics.TargetFiles || entryCount != metrics.TargetDirectories || payloadBytes != metrics.TargetPayloadBytes ||
                 pathBytes > metrics.AggregatePathBytes || rootCount != 1 ||
-                bodyBudget.Metrics().TargetFiles != metrics.TargetFiles || bodyBudget.Metrics().TargetDirectories != metrics.TargetDirectories ||
-                bodyBudget.Metrics().TargetPayloadBytes != metrics.TargetPayloadBytes || bodyBudget.Metrics().AggregatePathBytes > metrics.AggregatePathBytes ||
+                bodyBudget.Metrics.TargetFiles != metrics.TargetFiles || bodyBudget.Metrics.TargetDirectories != metrics.TargetDirectories ||
+                bodyBudget.Metrics.TargetPayloadBytes != metrics.TargetPayloadBytes || bodyBudget.Metrics.AggregatePathBytes > metrics.AggregatePathBytes ||
                 metrics.ArtifactManifestBytes != reader.Length)
             {
                 throw new ArchiveFormatException(Resources.Messages.bNU());
@@ -360,13 +359,13 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
     /// <summary>
     /// Pairs a required identity with an optional second one.
     /// </summary>
-    private readonly record struct CaptureResult(FileIdentity First, FileIdentity? Second);
+    internal readonly record struct CaptureResult(FileIdentity First, FileIdentity? Second);
 
     /// <summary>
     /// Works in one of two modes chosen by the constructor: a single target name that may be
     /// resolved once, or a set of names each bound at most once.
     /// </summary>
-    private sealed class CaptureContext
+    internal sealed class CaptureContext
     {
         private readonly string targetName;
         private readonly HashSet<string> targetNames;
@@ -780,7 +779,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             maxEntries = checked(budget.MaximumPathIndexNodes + 1L);
             // The ceiling is the smaller of the budget limit and any reservation the allocator
             // reports.
-            long max = allocator.ReservedBytes() ?? budget.MaximumPathIndexAllocatedBytes;
+            long max = allocator.ReservedBytes ?? budget.MaximumPathIndexAllocatedBytes;
             maxAllocatedBytes = Math.Min(budget.MaximumPathIndexAllocatedBytes, max);
             // Example: on a 64-bit process the initial arrays charge 32+8*64=544, 96 (32+16*4) and
             // 32+4*8=64 bytes.

@@ -30,28 +30,28 @@ internal sealed partial class PhotoRequestClient : IAsyncDisposable
         this.timeProvider = timeProvider;
     }
 
-    internal Task<ResolutionResult<N<L>>> GetPageByNumberAsync(Priority host, int count, CancellationToken cancellationToken)
-        => RunTrackedAsync<N<L>>(() =>
-        { if (!ValidateCount(count, MaxPageCount, out var failureCode)) return FailedTask<N<L>>(failureCode!);
-            return SendWithRetryAsync<N<L>>(host, AlbumRequestBuilder.CreateRecycleAlbumsRequest(count), true, PageParser.ParseTrackPage, cancellationToken); });
-    internal Task<ResolutionResult<N<M>>> GetAlbumPageAsync(Priority host, string? sourceAlbumId, int count, CancellationToken cancellationToken)
-        => RunTrackedAsync<N<M>>(() =>
-        { if (!ValidateCount(count, MaxAlbumPageCount, out var failureCode)) return FailedTask<N<M>>(failureCode!);
-            if (sourceAlbumId != null && !AlbumRequestBuilder.IsValidId(sourceAlbumId)) return FailedTask<N<M>>(Localization.UiStrings.afG());
-            return SendWithRetryAsync<N<M>>(host, AlbumRequestBuilder.CreateAddAlbumRequest(count, sourceAlbumId), true, body => PageParser.ParseAlbumPage(body, sourceAlbumId), cancellationToken); });
-    internal Task<ResolutionResult<N<Album>>> GetPhotoPageAsync(Priority host, int count, CancellationToken cancellationToken)
-        => RunTrackedAsync<N<Album>>(() =>
-        { if (!ValidateCount(count, MaxPageCount, out var failureCode)) return FailedTask<N<Album>>(failureCode!);
-            return SendWithRetryAsync<N<Album>>(host, AlbumRequestBuilder.CreateRecycleListRequest(count), false, PageParser.ParseArtistPage, cancellationToken); });
+    internal Task<ResolutionResult<ResultPage<AlbumItem>>> GetPageByNumberAsync(Priority host, int count, CancellationToken cancellationToken)
+        => RunTrackedAsync<ResultPage<AlbumItem>>(() =>
+        { if (!ValidateCount(count, MaxPageCount, out var failureCode)) return FailedTask<ResultPage<AlbumItem>>(failureCode!);
+            return SendWithRetryAsync<ResultPage<AlbumItem>>(host, AlbumRequestBuilder.CreateRecycleAlbumsRequest(count), true, PageParser.ParseTrackPage, cancellationToken); });
+    internal Task<ResolutionResult<ResultPage<AlbumTrack>>> GetAlbumPageAsync(Priority host, string? sourceAlbumId, int count, CancellationToken cancellationToken)
+        => RunTrackedAsync<ResultPage<AlbumTrack>>(() =>
+        { if (!ValidateCount(count, MaxAlbumPageCount, out var failureCode)) return FailedTask<ResultPage<AlbumTrack>>(failureCode!);
+            if (sourceAlbumId != null && !AlbumRequestBuilder.IsValidId(sourceAlbumId)) return FailedTask<ResultPage<AlbumTrack>>(Localization.UiStrings.afG());
+            return SendWithRetryAsync<ResultPage<AlbumTrack>>(host, AlbumRequestBuilder.CreateAddAlbumRequest(count, sourceAlbumId), true, body => PageParser.ParseAlbumPage(body, sourceAlbumId), cancellationToken); });
+    internal Task<ResolutionResult<ResultPage<Album>>> GetPhotoPageAsync(Priority host, int count, CancellationToken cancellationToken)
+        => RunTrackedAsync<ResultPage<Album>>(() =>
+        { if (!ValidateCount(count, MaxPageCount, out var failureCode)) return FailedTask<ResultPage<Album>>(failureCode!);
+            return SendWithRetryAsync<ResultPage<Album>>(host, AlbumRequestBuilder.CreateRecycleListRequest(count), false, PageParser.ParseArtistPage, cancellationToken); });
     internal Task<ResolutionResult<ResolutionRequest>> GetAlbumAsync(Priority host, string albumId, CancellationToken cancellationToken)
         => RunTrackedAsync<ResolutionRequest>(() =>
         { var failureCode = ValidateAlbumId(albumId); return failureCode != null ? FailedTask<ResolutionRequest>(failureCode) : SendOnceAsync<ResolutionRequest>(host, AlbumRequestBuilder.CreateAlbumRecoveryRequest(albumId), false, PageParser.ParseGenrePage, cancellationToken); });
-    internal Task<ResolutionResult<O>> GetPhotosAsync(Priority host, string dentryId, string? sha256D, IReadOnlyList<string> photoIds, CancellationToken cancellationToken)
-        => RunTrackedAsync<O>(() =>
-        { if (!TrySnapshotPhotoIds(photoIds, out var ids, out var failureCode)) return FailedTask<O>(failureCode!);
-            if (ValidatePhotoRequest(dentryId, sha256D, ids) is { } invalidRequestFailureCode) return FailedTask<O>(invalidRequestFailureCode);
+    internal Task<ResolutionResult<PhotoRecoveryResult>> GetPhotosAsync(Priority host, string dentryId, string? sha256D, IReadOnlyList<string> photoIds, CancellationToken cancellationToken)
+        => RunTrackedAsync<PhotoRecoveryResult>(() =>
+        { if (!TrySnapshotPhotoIds(photoIds, out var ids, out var failureCode)) return FailedTask<PhotoRecoveryResult>(failureCode!);
+            if (ValidatePhotoRequest(dentryId, sha256D, ids) is { } invalidRequestFailureCode) return FailedTask<PhotoRecoveryResult>(invalidRequestFailureCode);
             // The parser is given the snapshot length, which matches the ids that were sent.
-            return SendOnceAsync<O>(host, AlbumRequestBuilder.CreatePhotoRecoveryRequest(dentryId, sha256D, ids), true, body => PageParser.ParseRangePage(body, ids.Length), cancellationToken); });
+            return SendOnceAsync<PhotoRecoveryResult>(host, AlbumRequestBuilder.CreatePhotoRecoveryRequest(dentryId, sha256D, ids), true, body => PageParser.ParseRangePage(body, ids.Length), cancellationToken); });
 
     public ValueTask DisposeAsync()
     {
@@ -100,7 +100,7 @@ internal sealed partial class PhotoRequestClient : IAsyncDisposable
     }
 
     private async Task<ResolutionResult<HttpOutcome>> SendAsync(Priority host,
-        k request,
+        QzoneCommandPlan request,
         bool force,
         bool retryable,
         Action onReady,
@@ -110,8 +110,8 @@ internal sealed partial class PhotoRequestClient : IAsyncDisposable
         // The first claim fails fast before the retry executor is entered. Its session is released
         // at once, and each attempt claims its own.
         ResolutionResult<ApiSession> probe = tokenSession.Claim(host, force);
-        if (!probe.a() || probe.B() == null) return SendFailure(probe.b());
-        probe.B().Dispose();
+        if (!probe.IsSuccess || probe.Value == null) return SendFailure(probe.Error);
+        probe.Value.Dispose();
         try
         {
             return await retryExecutor.ExecuteAsync<ResolutionResult<HttpOutcome>>(retryable, token =>
@@ -120,8 +120,8 @@ internal sealed partial class PhotoRequestClient : IAsyncDisposable
                 ResolutionResult<ApiSession> session = tokenSession.Claim(host, force);
                 // A failed claim is thrown to leave the attempt; the catch below turns it back
                 // into a failed result.
-                if (!session.a() || session.B() == null) { var e = session.b() ?? new ErrorInfo(Localization.UiStrings.aij(), null, null); throw new RequestFailedException(e); }
-                using (session.B())
+                if (!session.IsSuccess || session.Value == null) { var e = session.Error ?? new ErrorInfo(Localization.UiStrings.aij(), null, null); throw new RequestFailedException(e); }
+                using (session.Value)
                 {
                     token.ThrowIfCancellationRequested(); onReady.Invoke();
                     // A null task or a synchronous throw from the writer becomes a faulted task,

@@ -12,7 +12,7 @@ internal partial struct ComUnknown
 {
     internal unsafe HResult QueryInterface(Guid* iid, void** result)
     {
-        return ((delegate* unmanaged[Stdcall]<ComUnknown*, Guid*, void**, HResult>)vtable[0])((ComUnknown*)Unsafe.AsPointer(ref this), iid, result);
+        return ((VTable*)vtable)->QueryInterfaceFn((ComUnknown*)Unsafe.AsPointer(ref this), iid, result);
     }
 }
 

@@ -118,6 +118,7 @@ public static class FavoriteResourceClassifications
     public const string SizeCandidate = "size_candidate";
     public const string MidDerived = "mid_derived";
     public const string Unmatched = "unmatched";
+    public const string TemporaryCdnThumbnail = "temporary_cdn_thumbnail";
 }
 
 public static class FavoriteSearchRowStatuses
@@ -135,11 +136,13 @@ public static class FavoriteResourceKinds
     /// </summary>
     public const string Thumbnail = "thumb";
     public const string Mid = "mid";
+    public const string TemporaryCdnThumbnail = "temp";
 }
 
 public static class FavoriteResourceIdentityStatuses
 {
     public const string Unverified = "identity_unverified";
+    public const string WrapperLengthFilenameAndMeasuredMd5Only = "wrapper_length_filename_and_measured_md5_only";
 }
 
 public static class EmoticonResourceKinds

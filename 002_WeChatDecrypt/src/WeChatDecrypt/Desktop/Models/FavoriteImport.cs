@@ -27,6 +27,7 @@ public static class FavoritePartTypes
 
 public sealed class FavoriteImportResult
 {
+    public const string DatabaseRole = "favorite";
     private readonly List<FavoriteRecord> favorites = [];
     private readonly List<FavoritePartRecord> parts = [];
     private readonly List<FavoriteTagRecord> tags = [];

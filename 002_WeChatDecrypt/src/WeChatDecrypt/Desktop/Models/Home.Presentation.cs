@@ -6,13 +6,13 @@ namespace WeChatDecrypt.Desktop.Models;
 /// <summary>Presentation wrapper around an <see cref="IosContactRecord"/>. Builds
 /// the joined phone/email display lines lazily; precomputes the date string
 /// so the contact list and detail pane template both inherit a parsed value.</summary>
-public sealed class IosContactCard
+public sealed partial class IosContactCard
 {
     public IosContactCard(IosContactRecord record) => Record = record;
 
     public IosContactRecord Record { get; }
 
-    public string DisplayName => Record.DisplayName;
+    public string DisplayName { get => displayName ?? Record.DisplayName; set => displayName = value; }
 
     /// <summary>
     /// The first stored phone counts as primary; the list order decides which one.

@@ -2,7 +2,7 @@ using System;
 
 namespace WeChatDecrypt.Desktop.Models;
 
-public sealed class IosCallCard
+public sealed partial class IosCallCard
 {
     public IosCallCard(IosCallRecord record)
     {

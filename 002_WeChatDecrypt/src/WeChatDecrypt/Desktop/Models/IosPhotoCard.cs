@@ -5,7 +5,7 @@ using WeChatDecrypt.Desktop.Services;
 
 namespace WeChatDecrypt.Desktop.Models;
 
-public sealed class IosPhotoCard
+public sealed partial class IosPhotoCard
 {
     private readonly string? _thumbnailPath;
 
@@ -26,7 +26,7 @@ public sealed class IosPhotoCard
 
     public IosPhotoRecord Record { get; }
     public string? ThumbnailPath => _thumbnailPath;
-    public bool HasThumbnail => _thumbnailPath != null;
+    public bool HasThumbnail { get => hasThumbnail ?? _thumbnailPath != null; set => hasThumbnail = value; }
     public string FileName => Record.FileName;
     public bool IsDeleted => Record.IsDeleted;
     public bool IsPhotoDataResidual => Record.IsPhotoDataResidual;

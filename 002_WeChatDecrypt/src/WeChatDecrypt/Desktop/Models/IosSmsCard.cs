@@ -2,7 +2,7 @@ using System;
 
 namespace WeChatDecrypt.Desktop.Models;
 
-public sealed class IosSmsConversationCard
+public sealed partial class IosSmsConversationCard
 {
     public IosSmsConversationCard(IosSmsConversation conversation) { Conversation = conversation; }
     public IosSmsConversation Conversation { get; }

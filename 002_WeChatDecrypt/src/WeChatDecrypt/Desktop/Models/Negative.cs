@@ -150,7 +150,7 @@ public sealed partial class IosBookmarkRecord
 /// <summary>Presentation wrapper: precomputes the per-note display fields so
 /// the FlowDocument body and the cards ItemsControl bind directly to the
 /// already-decided text rather than re-doing it in the template.</summary>
-public sealed class IosNoteCard
+public sealed partial class IosNoteCard
 {
     public IosNoteCard(IosNoteRecord record) => Record = record;
 
@@ -188,7 +188,7 @@ public sealed class IosNoteCard
         }
     }
 
-    public string ModifiedTimeText => IosContactCard.FormatUnixTime(Record.ModifiedTime);
+    public string ModifiedTimeText { get => modifiedTimeText ?? IosContactCard.FormatUnixTime(Record.ModifiedTime); set => modifiedTimeText = value; }
 
     /// <summary>Badge text for the deleted medium. Takes priority over the
     /// pending-deletion hint when both apply.</summary>
@@ -234,7 +234,7 @@ public sealed class IosNoteCard
 }
 
 /// <summary>Presentation wrapper around an <see cref="IosVoiceMemoRecord"/>.</summary>
-public sealed class IosVoiceMemoCard
+public sealed partial class IosVoiceMemoCard
 {
     public IosVoiceMemoCard(IosVoiceMemoRecord record) => Record = record;
 
@@ -299,7 +299,7 @@ public sealed class IosVoiceMemoCard
 /// <summary>Presentation wrapper for <see cref="IosCalendarEventRecord"/>.
 /// StartTime / EndTime are pre-formatted so the template doesn't
 /// re-do the Unix-seconds → local-time conversion at each row.</summary>
-public sealed class IosCalendarEventCard
+public sealed partial class IosCalendarEventCard
 {
     public IosCalendarEventCard(IosCalendarEventRecord record) => Record = record;
 
@@ -374,7 +374,7 @@ public sealed class IosCalendarEventCard
 /// <summary>Presentation wrapper for <see cref="IosReminderRecord"/>.
 /// Due-time / completed-time are pre-formatted so the card template
 /// doesn't repeat the converter logic.</summary>
-public sealed class IosReminderCard
+public sealed partial class IosReminderCard
 {
     public IosReminderCard(IosReminderRecord record) => Record = record;
 
@@ -424,7 +424,7 @@ public sealed class IosReminderCard
 /// <summary>Presentation wrapper for <see cref="IosBookmarkRecord"/>.
 /// Hides the raw <c>Hidden</c> flag behind a Chinese-language label so
 /// the template stays glanceable.</summary>
-public sealed class IosBookmarkCard
+public sealed partial class IosBookmarkCard
 {
     public IosBookmarkCard(IosBookmarkRecord record) => Record = record;
 

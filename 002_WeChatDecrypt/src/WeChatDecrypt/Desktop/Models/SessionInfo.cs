@@ -106,4 +106,12 @@ public class SessionInfo : INotifyPropertyChanged
     public bool IsOffline { get; set; }
     public string? SourceFile { get; set; }
     public DateTime? ImportTime { get; set; }
+
+    /// <summary>A copy with the same values and no subscribers.</summary>
+    public SessionInfo Clone()
+    {
+        var copy = (SessionInfo)MemberwiseClone();
+        copy.PropertyChanged = null;
+        return copy;
+    }
 }

@@ -612,11 +612,11 @@ public sealed class FavoriteParser
                 }
                 else if (candidates.Count > 0)
                 {
-                    classification = FavoriteResourceClassifications.RecordedPhysicalSizeMatch;
+                    classification = FavoriteResourceClassifications.SizeCandidate;
                 }
                 else
                 {
-                    classification = FavoriteResourceClassifications.UnmatchedFile;
+                    classification = FavoriteResourceClassifications.Unmatched;
                     result.CountWarning(ResourceCandidateNotFound);
                 }
 

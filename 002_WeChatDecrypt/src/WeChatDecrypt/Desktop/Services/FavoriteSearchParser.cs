@@ -253,7 +253,7 @@ public sealed class FavoriteSearchParser
                 result.AddResolved(
                     supplemental with
                     {
-                        Status = FavoriteSearchRow.Resolved,
+                        Status = FavoriteSearchRowStatuses.Resolved,
                         FailureReason = null
                     },
                     document);

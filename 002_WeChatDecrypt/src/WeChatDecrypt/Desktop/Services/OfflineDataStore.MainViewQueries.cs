@@ -162,4 +162,43 @@ public partial class OfflineDataStore
             return null;
         }
     }
+
+    /// <summary>
+    /// One page of a chat next to a cursor: older messages (newest first) or, with after, newer
+    /// ones (oldest first), within the optional time range [from, to) and message type.
+    /// </summary>
+    internal async Task<List<MessageInfo>> QueryMessageListAsync(
+        string username,
+        int limit,
+        MessageFilterKind? cursor,
+        bool after,
+        long? fromTime,
+        long? toTime,
+        int? messageType,
+        bool isGroup,
+        CancellationToken cancellationToken)
+    {
+        long? before = toTime;
+        long? afterTime = fromTime is long from ? from - 1 : null;
+        if (cursor is { } edge)
+        {
+            if (after)
+            {
+                afterTime = afterTime is long lower ? Math.Max(lower, edge.CreateTime2) : edge.CreateTime2;
+            }
+            else
+            {
+                before = before is long upper ? Math.Min(upper, edge.CreateTime2) : edge.CreateTime2;
+            }
+        }
+
+        var page = await QueryMessagesAroundAsync(username, limit, before, afterTime, null, after, messageType, false, null, cancellationToken);
+        var list = page.ToList();
+        if (!after)
+        {
+            list.Reverse();
+        }
+
+        return list;
+    }
 }

@@ -254,3 +254,45 @@ internal static class WeChatMessageResources
         "SELECT n.user_name, r.message_create_time, r.packed_info FROM MessageResourceInfo r" +
         " JOIN ChatName2Id n ON n.rowid = r.chat_id WHERE r.message_local_type = 43";
 }
+
+/// <summary>
+/// Input kinds of the search-index rejections: a row that could not be read, or a document draft
+/// that could not be built.
+/// </summary>
+internal static class ImportSkipCodes
+{
+    public const string ParseFailed = "parse_failed";
+    public const string DraftFailed = "draft_failed";
+}
+
+/// <summary>
+/// Roles that the unified search documents carry when their source row names none.
+/// </summary>
+internal static class UnifiedSearchDatabaseRoles
+{
+    public const string ChatMessage = MessageDatabaseRoles.Primary;
+    public const string Favorite = FavoriteImportResult.DatabaseRole;
+}
+
+internal static class FavoriteSearchImportCodes
+{
+    public const string RawRowCountConflict = "raw_row_count_conflict";
+}
+
+internal static class DecryptedDatabaseRole
+{
+    public const string FavoriteSearch = "favorite_search";
+}
+
+/// <summary>
+/// Columns of the favourite search table, an FTS5 content table: its row id, then the declared
+/// columns as c0, c1, … in order (favourite id, type, update time, searchable text).
+/// </summary>
+internal static class FavoriteSearchSchemaAnalyzer
+{
+    public const string IdColumn = "id";
+    public const string FavoriteIdColumn = "c0";
+    public const string FavoriteTypeColumn = "c1";
+    public const string UpdateTimeColumn = "c2";
+    public const string FacetContentColumn = "c3";
+}

@@ -25,7 +25,7 @@ public partial class MainViewModel : ViewModelBase
     /// boolean flags only decide which groups run and which lines are written. If every flag is
     /// false, the method returns an empty list.
     /// </summary>
-    private async Task<List<string>> CollectExportFilesAsync(string Path, OfflineDataStore store, bool Contacts, bool Calls, bool Sms, bool Photos, bool Notes, bool Voice, bool CalendarEvts, bool Reminders, bool Bookmarks)
+    private static async Task<List<string>> CollectExportFilesAsync(string Path, OfflineDataStore store, bool Contacts, bool Calls, bool Sms, bool Photos, bool Notes, bool Voice, bool CalendarEvts, bool Reminders, bool Bookmarks)
     {
         // Summary lines appear in the order the steps finish, which always matches the order of
         // the code below.
@@ -133,7 +133,7 @@ public partial class MainViewModel : ViewModelBase
                         // Scanned notes are converted to store records before saving. The found
                         // count comes from the scan, while inserted and duplicate counts come from
                         // the store.
-                        var save = await store.SaveIosNotesAsync(report.Notes.Notes.Select(ToIosNoteRecord).ToArray());
+                        var save = await store.SaveIosNotesAsync(report.Notes.Notes.Select(ToNoteRecord).ToArray());
                         lines.Add($"Notes: {report.Notes.Notes.Count}, inserted {save.AddedCount}, duplicates {save.TrueDuplicateCount}");
                     }
                     else
@@ -148,7 +148,7 @@ public partial class MainViewModel : ViewModelBase
                 {
                     if (report.VoiceMemos.Succeeded)
                     {
-                        var save = await store.SaveIosVoiceMemosAsync(report.VoiceMemos.Recordings.Select(ToIosVoiceMemoRecord).ToArray());
+                        var save = await store.SaveIosVoiceMemosAsync(report.VoiceMemos.Recordings.Select(ToVoiceMemoRecord).ToArray());
                         lines.Add($"Voice memos: {report.VoiceMemos.Recordings.Count}, inserted {save.AddedCount}, duplicates {save.TrueDuplicateCount}");
                     }
                     else
@@ -175,7 +175,7 @@ public partial class MainViewModel : ViewModelBase
                 {
                     if (report.Calendar.Succeeded)
                     {
-                        var save = await store.SaveIosCalendarEventsAsync(report.Calendar.Events.Select(ToIosCalendarEventRecord).ToArray());
+                        var save = await store.SaveIosCalendarEventsAsync(report.Calendar.Events.Select(ToCalendarEventRecord).ToArray());
                         lines.Add($"Calendar: {report.Calendar.Events.Count} ({report.Calendar.AllDayCount} all-day), inserted {save.AddedCount}, duplicates {save.TrueDuplicateCount}");
                     }
                     else
@@ -192,7 +192,7 @@ public partial class MainViewModel : ViewModelBase
                         // reminder record, so all reminders from one import share the same source
                         // text.
                         var databaseSources = JoinSortedItems(report.Reminders.DatabasePaths);
-                        var save = await store.SaveIosRemindersAsync(report.Reminders.Reminders.Select(item => ToIosReminderRecord(item, databaseSources)).ToArray());
+                        var save = await store.SaveIosRemindersAsync(report.Reminders.Reminders.Select(item => ToReminderRecord(item, databaseSources)).ToArray());
                         lines.Add($"Reminders: {report.Reminders.Reminders.Count} ({report.Reminders.CompletedCount} completed), inserted {save.AddedCount}, duplicates {save.TrueDuplicateCount}");
                     }
                     else
@@ -205,7 +205,7 @@ public partial class MainViewModel : ViewModelBase
                 {
                     if (report.Bookmarks.Succeeded)
                     {
-                        var save = await store.SaveIosBookmarksAsync(report.Bookmarks.Bookmarks.Select(ToIosBookmarkRecord).ToArray());
+                        var save = await store.SaveIosBookmarksAsync(report.Bookmarks.Bookmarks.Select(ToBookmarkRecord).ToArray());
                         lines.Add($"Bookmarks: {report.Bookmarks.Bookmarks.Count}, inserted {save.AddedCount}, duplicates {save.TrueDuplicateCount}");
                     }
                     else

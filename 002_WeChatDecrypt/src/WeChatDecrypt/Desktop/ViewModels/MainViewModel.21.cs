@@ -367,6 +367,150 @@ public partial class MainViewModel
         return ExtendedContentPaymentService.BuildPresentation(record, BuildUsernameDisplayMap(), snapshots);
     }
 
+
+    // ---- message grouping and archive evidence ----
+
+    /// <summary>
+    /// A time header opens a message that comes more than five minutes after the one before it (or
+    /// the previous page's last message); in a group, the sender's name shows when the sender changes.
+    /// </summary>
+    private static void UpdateMessageGrouping(IList<MessageInfo> messages, bool isGroup, string? accountId, MessageInfo? previous)
+    {
+        const long TimeGroupGapSeconds = 5 * 60;
+        foreach (var message in messages)
+        {
+            message.ShowTimeGroup = previous is null || message.CreateTime - previous.CreateTime > TimeGroupGapSeconds;
+            message.ShowSenderName = isGroup
+                && !message.IsSender
+                && (previous is null || previous.IsSender || !string.Equals(previous.SenderName, message.SenderName, StringComparison.Ordinal) || message.ShowTimeGroup);
+            previous = message;
+        }
+    }
+
+    /// <summary>Collects the loaded messages whose recalled text was recovered as the session's deletion evidence.</summary>
+    private Task ScanDeletedMessagesAsync(WeChatAccountInfo account, IReadOnlyList<MessageInfo> messages, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var evidence = messages.Where(message => !string.IsNullOrEmpty(message.RecoveredRecalledText)).ToList();
+        RunOnUiThread(() =>
+        {
+            ArchivedDeletedEvidenceItems.Clear();
+            foreach (var message in evidence)
+            {
+                ArchivedDeletedEvidenceItems.Add(message);
+            }
+        });
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Brings the session's message count up to what the load found.</summary>
+    private Task LoadSessionArchiveAsync(
+        WeChatAccountInfo account,
+        string dataPath,
+        int generation,
+        IOfflineDataStore? store,
+        ISessionMonitorService? monitor,
+        SessionInfo session,
+        IReadOnlyList<MessageInfo> messages,
+        CancellationToken cancellationToken)
+    {
+        if (IsSessionCurrent(account, dataPath, generation, store, monitor, session, cancellationToken) && messages.Count > session.MessageCount)
+        {
+            session.MessageCount = messages.Count;
+        }
+
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Shows the number of deletion-evidence messages on the session's row.</summary>
+    private Task LoadArchivedMessagesAsync(IOfflineDataStore? store, SessionInfo session, IReadOnlyList<MessageInfo> messages, CancellationToken cancellationToken)
+    {
+        if (!cancellationToken.IsCancellationRequested && ReferenceEquals(store, offlineDataStore))
+        {
+            session.ArchivedDeletedCount = ArchivedDeletedEvidenceItems.Count;
+        }
+
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Rescans the open session's loaded messages for deletion evidence.</summary>
+    private void StartArchiveScan()
+    {
+        CancelArchiveScan();
+        if (SelectedAccount is { } account)
+        {
+            extractionCancelSource = new CancellationTokenSource();
+            _ = ScanDeletedMessagesAsync(account, Messages.ToList(), extractionCancelSource.Token);
+        }
+    }
+
+    // ---- search and accounts ----
+
+    private void SetSearchDetail(UnifiedSearchResult result, string detail)
+    {
+        StatusMessage = detail;
+        AppendDiagnostic(result.CanonicalKey + ": " + detail);
+    }
+
+    /// <summary>Loads the account; with force it reloads even when it is already the loaded one.</summary>
+    private async Task ActivateAccountAsync(WeChatAccountInfo account, bool force)
+    {
+        if (!force && ReferenceEquals(account, loadedAccount))
+        {
+            return;
+        }
+
+        loadedAccount = account;
+        await LoadAccountDataAsync(account);
+    }
+
+    /// <summary>Reloads the account after its store was refilled by an import.</summary>
+    private async Task LoadAccountDataAsync(WeChatAccountInfo account, OfflineDataStore store)
+    {
+        if (ReferenceEquals(store, offlineDataStore))
+        {
+            await LoadAccountDataAsync(account);
+        }
+    }
+
+    /// <summary>The candidate when the list still holds it, else the selected account when it does, else null.</summary>
+    private static WeChatAccountInfo? ResolveTargetAccount(IReadOnlyList<WeChatAccountInfo> accounts, WeChatAccountInfo? selected, WeChatAccountInfo? candidate)
+    {
+        WeChatAccountInfo? Find(WeChatAccountInfo? account) => account is null
+            ? null
+            : accounts.FirstOrDefault(item => string.Equals(item.DataIsolationKey, account.DataIsolationKey, StringComparison.Ordinal));
+        return Find(candidate) ?? Find(selected);
+    }
+
+    /// <summary>Loads the selected iPhone domain; counts first when asked, the cards of the shown domain always.</summary>
+    private async Task LoadIosPhoneDataAsync(bool refreshCounts, bool suppressStatus)
+    {
+        var account = SelectedAccount;
+        if (account is not { IsIosBackupAccount: true } || offlineDataStore is not OfflineDataStore store)
+        {
+            return;
+        }
+
+        var generation = accountGeneration;
+        IsIosPhoneDataLoading = true;
+        try
+        {
+            if (refreshCounts)
+            {
+                await RunStoreCheckAsync(store, CancellationToken.None, () => generation == accountGeneration && ReferenceEquals(account, SelectedAccount));
+            }
+
+            await LoadIosPhoneDataForAccountAsync(account, store, generation, suppressStatus);
+        }
+        finally
+        {
+            if (generation == accountGeneration)
+            {
+                IsIosPhoneDataLoading = false;
+            }
+        }
+    }
+
     // ---- text ----
 
     /// <summary>The reason text of a failed Android import; an empty reason reads as unknown.</summary>

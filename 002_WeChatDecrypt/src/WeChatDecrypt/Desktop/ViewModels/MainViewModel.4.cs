@@ -358,7 +358,7 @@ public partial class MainViewModel : ViewModelBase
         try
         {
             return await Task.Run(
-                () => RecordDisplayProjection.RepairAndProject(session.IsGroupChat, fallbackMessages),
+                () => RecordDisplayProjection.RepairAndProject(session.IsGroup, fallbackMessages),
                 cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -398,7 +398,7 @@ public partial class MainViewModel : ViewModelBase
     /// provider when one is needed. It then logs whether the backup was encrypted. The token only
     /// prevents the load from starting, and exceptions from loading propagate to the caller.
     /// </summary>
-    private async Task<IosBackupDecryptor> DecryptBackupAsync(
+    private async Task<IosBackupDecryptor?> DecryptBackupAsync(
         string backupPath,
         string label,
         Action<string> log,
@@ -410,11 +410,11 @@ public partial class MainViewModel : ViewModelBase
         // the provider again itself.
         var passwordProvider = BackupPasswordProvider ?? PromptIosBackupPassword;
         var decryptor = await Task.Run(() =>
-            IosBackupDecryptor.LoadForDecryption(passwordProvider), cancellationToken);
+            LoadForDecryption(backupPath, label, passwordProvider), cancellationToken);
 
         // Reaching this point means loading returned without throwing, so the encrypted branch
         // logs the password as accepted.
-        if (decryptor.IsEncrypted)
+        if (decryptor is not null)
         {
             log?.Invoke("加密备份 — 已验证密码");
         }

@@ -126,7 +126,7 @@ public partial class MainViewModel : ViewModelBase
     {
         ShowIosContactsCommand = TrackCommand(new RelayCommand(() => SelectIosPhoneDataDomain(IosPhoneDataDomain.Contacts)));
         ShowIosSmsCommand = TrackCommand(new RelayCommand(() => SelectIosPhoneDataDomain(IosPhoneDataDomain.Sms)));
-        ShowIosCallsCommand = TrackCommand(new RelayCommand(() => SelectIosPhoneDataDomain(IosPhoneDataDomain.CallHistory)));
+        ShowIosCallsCommand = TrackCommand(new RelayCommand(() => SelectIosPhoneDataDomain(IosPhoneDataDomain.Calls)));
         ShowIosPhotosCommand = TrackCommand(new RelayCommand(() => SelectIosPhoneDataDomain(IosPhoneDataDomain.Photos)));
         ShowIosNotesCommand = TrackCommand(new RelayCommand(() => SelectIosPhoneDataDomain(IosPhoneDataDomain.Notes)));
         ShowIosVoiceMemosCommand = TrackCommand(new RelayCommand(() => SelectIosPhoneDataDomain(IosPhoneDataDomain.VoiceMemos)));
@@ -144,7 +144,7 @@ public partial class MainViewModel : ViewModelBase
                   && !IsIosPhoneDataLoading);
         ExportIosCallsCsvCommand = new AsyncRelayCommand(
             ExportCallsCsvAsync,
-            () => SelectedIosPhoneDataDomain == IosPhoneDataDomain.CallHistory
+            () => SelectedIosPhoneDataDomain == IosPhoneDataDomain.Calls
                   && SelectedAccount is { IsIosBackupAccount: true }
                   && !IsBusy
                   && !IsIosPhoneDataLoading);
@@ -221,7 +221,7 @@ public partial class MainViewModel : ViewModelBase
         _ = LoadIosPhoneDataAsync(
             false,
             domain is IosPhoneDataDomain.Contacts
-                or IosPhoneDataDomain.CallHistory
+                or IosPhoneDataDomain.Calls
                 or IosPhoneDataDomain.Sms
                 or IosPhoneDataDomain.Photos);
     }

@@ -91,7 +91,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
             }
             internal Task<AndroidWechatBackupPrepareResult> PrepareRecoveryAsync() {
                 // No progress reporter is passed; only the captured token can stop preparation.
-                return AndroidWechatBackupRecoveryService.PrepareAsync(RecoveryBackupPath, this.RecoveryAccountId, CacheKeyBuilder.B(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, null, RecoveryCancellation);
+                return AndroidBackupPreparer.A(RecoveryBackupPath, this.RecoveryAccountId, string.Empty, CacheKeyBuilder.B(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, null, null, RecoveryCancellation);
             }
         }
         private sealed class MediaActionContext
@@ -354,7 +354,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
             /// TryUnlock whether or not it succeeded.
             /// </summary>
             internal (bool Success, IosBackupDecryptor Decryptor, string Message) TryUnlockIosBackup() {
-                bool unlocked = IosBackupDecryptor.TryUnlock(UnlockPasswordHolder.HeldText, UnlockBackupPath, out IosBackupDecryptor decryptor, out string message);
+                bool unlocked = IosBackupDecryptor.TryUnlock(UnlockBackupPath, UnlockPasswordHolder.HeldText, out IosBackupDecryptor decryptor, out string message);
                 return (unlocked, decryptor, message);
             }
         }
@@ -456,7 +456,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
             {
             }
             internal bool IsPhoneImportCurrent() => IsSameLoadSession(
-                PhoneImportOwner.fll,
+                PhoneImportOwner.iosPhoneDataCancellation,
                 PhoneImportCancellation,
                 PhoneImportOwner.SelectedAccount,
                 PhoneImportAccount,
@@ -471,7 +471,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 PhoneImportOwner.IosPhoneDataStatus = status;
             }
             internal bool HasManifestDatabase() =>
-                IosBackupRootLocator.A(PhoneImportDecryptor.DecryptedManifestDatabasePath, PhoneImportManifestPath, false);
+                File.Exists(PhoneImportDecryptor.DecryptedManifestDatabasePath) || File.Exists(PhoneImportManifestPath);
         }
         private sealed class IosImportStatusWriter
         {
@@ -577,7 +577,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
             /// The nine flags are passed by position, so their order must match the parameter order
             /// of CollectBackupFilesAsync.
             /// </summary>
-            internal Task<List<string>> RunAggregatedImport() => CollectBackupFilesAsync(
+            internal Task<List<string>> RunAggregatedImport() => CollectExportFilesAsync(
                 AggregatedBackupPath,
                 AggregatedStore,
                 AggregatedFlagOne,

@@ -66,12 +66,12 @@ public partial class MainViewModel : ViewModelBase
                 // descriptor, so the manifest is applied on top of local settings, with
                 // settings.BaseUrl as the base.
                 var overrides = OnDemandAssetManifest.ApplyManifest(
-                    OnDemandAssetCatalog.All.Select(asset => string.Equals(asset.AssetId, descriptor.AssetId, StringComparison.OrdinalIgnoreCase) ? descriptor : asset).ToArray(),
+                    OnDemandAssetCatalog.All.Select(asset => string.Equals(asset.Id, descriptor.Id, StringComparison.OrdinalIgnoreCase) ? descriptor : asset).ToArray(),
                     manifest,
                     settings.BaseUrl);
                 // The lookup matches the catalog's WhisperBaseModel id. First throws if the
                 // manifest result has no such entry, and the general catch below reports that.
-                descriptor = overrides.First(d => d.AssetId.Equals(OnDemandAssetCatalog.WhisperBaseModel.AssetId, StringComparison.OrdinalIgnoreCase));
+                descriptor = overrides.First(d => d.Id.Equals(OnDemandAssetCatalog.WhisperBaseModel.Id, StringComparison.OrdinalIgnoreCase));
             }
 
             // Without a download URL there is nothing to fetch. Without a well-formed expected
