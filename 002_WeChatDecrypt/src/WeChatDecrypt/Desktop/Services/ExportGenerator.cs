@@ -59,7 +59,7 @@ public static class ExportGenerator
                         CaseTitle = account.DisplayName,
                         AccountLabel = account.DisplayName,
                         SourcePlatform = account.AccountSource,
-                        ExportedAtUtc = DateTimeOffset.UtcNow
+                        ExportedAtUtc = DateTime.UtcNow
                     },
                     exportSessions,
                     recoveredEvidence ?? Array.Empty<RecoveredEvidenceRecord>());
@@ -168,7 +168,7 @@ public static class ExportGenerator
 
     /// <summary>
     /// Copies each message's local media file into the export's media folder and maps the message
-    /// to the copy's path relative to the folder that holds the index page.
+    /// to the copy; the pages link to it by a relative path.
     /// </summary>
     private static Dictionary<MessageInfo, string> CopyMedia(
         IReadOnlyList<MediaExportSession> sessions,
@@ -181,7 +181,6 @@ public static class ExportGenerator
             .SelectMany(static session => session.Messages)
             .Where(static message => !string.IsNullOrWhiteSpace(message.FilePath) && File.Exists(message.FilePath))
             .ToList();
-        string indexDirectory = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(mediaRoot))!)!;
         for (int index = 0; index < withMedia.Count; index++)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -189,7 +188,7 @@ public static class ExportGenerator
             Directory.CreateDirectory(mediaRoot);
             string target = Path.Combine(mediaRoot, index.ToString(CultureInfo.InvariantCulture) + "_" + Path.GetFileName(message.FilePath!));
             File.Copy(message.FilePath!, target, overwrite: true);
-            exported[message] = Path.GetRelativePath(indexDirectory, target).Replace('\\', '/');
+            exported[message] = target;
             progress?.Report(new ExportProgressInfo(StageCopyMedia, index + 1, withMedia.Count));
         }
 

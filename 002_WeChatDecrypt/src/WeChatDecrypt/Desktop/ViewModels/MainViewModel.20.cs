@@ -270,10 +270,17 @@ public partial class MainViewModel : ViewModelBase
         }
     }
 
+    /// <summary>Choosing another session loads its messages, unless the list is being rebuilt or the caller loads them itself.</summary>
     public SessionInfo? SelectedSession
     {
         get => selectedSession;
-        set => SetProperty(ref selectedSession, value);
+        set
+        {
+            if (SetProperty(ref selectedSession, value) && value is not null && !isLoadingSessions && !isSessionLoadSuppressed)
+            {
+                _ = LoadSessionMessagesAsync();
+            }
+        }
     }
 
     public string StatusMessage

@@ -164,10 +164,6 @@ public partial class MainViewModel
         {
             ApplySessionFilter();
         }
-        else if (e.PropertyName == nameof(SelectedSession) && SelectedSession is not null && !isLoadingSessions)
-        {
-            _ = LoadSessionMessagesAsync();
-        }
     }
 
     // ---- message filters and paging cursors ----
@@ -225,20 +221,36 @@ public partial class MainViewModel
 
     private Task RefreshIosPhoneDataAsync() => LoadIosPhoneDataAsync(true, true);
 
-    /// <summary>Shows the next page of photo cards and updates the paging bindings.</summary>
+    /// <summary>Announces the shown photo page and the load-more state after the page changed.</summary>
     private void UpdateIosPhotoPagingState()
     {
-        _iosPhotosLoadedCount = iosPhotoVisibleCount;
         RaiseIosPhotoCommandsChanged();
         RaiseIosPhotosChanged();
+        (LoadMoreIosPhotosCommand as RelayCommand)?.RaiseCanExecuteChanged();
     }
 
+    /// <summary>
+    /// Rebuilds the shown photo cards: from the store's photo records (through the deleted-only
+    /// filter) when the store holds photos, else from the paged-in cards of the raw-JSON pool.
+    /// </summary>
     private void RebuildIosPhotoCards()
     {
-        iosPhotoRecords.Clear();
-        iosPhotoRecords.AddRange(photoRecords);
-        iosPhotoCardSource = iosPhotoBackupRoot ?? string.Empty;
-        ApplyPhotoFilter();
+        if (photoRecords.Count > 0 || photoCards.Count == 0)
+        {
+            iosPhotoRecords.Clear();
+            iosPhotoRecords.AddRange(photoRecords);
+            iosPhotoCardSource = iosPhotoBackupRoot ?? string.Empty;
+            ApplyPhotoFilter();
+            return;
+        }
+
+        IosPhotoCards.Clear();
+        foreach (var card in photoCards.Take(_iosPhotosLoadedCount).Where(card => !ShowOnlyDeletedIosPhotos || card.IsDeletedPhoto))
+        {
+            IosPhotoCards.Add(card);
+        }
+
+        UpdateIosPhotoPagingState();
     }
 
     private static bool IsPhotoMissing(IosPhotoRecord record) => !record.IsFilePresent;

@@ -114,14 +114,12 @@ public enum AndroidBackupBudgetDimension
     PathSegmentCount,
     PaxBytes,
     PaxHeaderBytes,
-    RetainedBackupBytes,
     SingleFileBytes,
     SourceBytes,
     TargetBytes,
     TargetDirectories,
     TargetFiles,
     TotalWrittenBytes,
-    VerifiedFileBytes,
 }
 
 /// <summary>
