@@ -20,6 +20,9 @@ internal sealed class ArtifactHelper : IAsyncDisposable
         _s1CleanupLease = s1CleanupLease ?? throw new ArgumentNullException(nameof(s1CleanupLease));
     }
 
+    /// <summary>The folder the backup was extracted to; it stays until the helper is disposed.</summary>
+    internal string OutputPath() => _artifact.OutputPath();
+
     public ValueTask DisposeAsync()
     {
         lock (_gate)

@@ -10,7 +10,7 @@ namespace WeChatDecrypt.Desktop.Services;
 /// Shared steps of preparing a recovered WeChat backup: path containment, the per-account
 /// storage layout, the database check and the file names derived from identities.
 /// </summary>
-internal static class AndroidWechatBackupRecoveryService
+internal static partial class AndroidWechatBackupRecoveryService
 {
     private const string DatabaseFileName = "offline.db";
     private const string KeyInfoFileName = "key_info.json";

@@ -12,7 +12,7 @@ internal sealed class DecryptedImageExporter
     private readonly string sourcePath;
     private readonly long maxTotalBytes;
     private readonly CancellationToken cancellationToken;
-    private readonly IReadOnlySet<string> sourceFiles;
+    private readonly IReadOnlySet<string>? sourceFiles;
     private readonly Dictionary<string, string> exportedBySource = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<StagedFileEntry> entries = new();
     private bool finished;
@@ -24,14 +24,14 @@ internal sealed class DecryptedImageExporter
         long maxTotalBytes,
         CancellationToken cancellationToken,
         string cacheDirectory,
-        IReadOnlySet<string> sourceFiles)
+        IReadOnlySet<string>? sourceFiles)
     {
         this.sourcePath = Path.GetFullPath(sourcePath);
         WorkingDirectory = workingDirectory;
         CacheDirectory = cacheDirectory;
         // The files are written to a working folder first; the staging area moves it to its
         // final name on commit.
-        stagingDirectory = Path.Combine(workingDirectory, Path.GetFileName(stagingDirectory));
+        this.stagingDirectory = Path.Combine(workingDirectory, Path.GetFileName(stagingDirectory));
         this.maxTotalBytes = maxTotalBytes;
         this.cancellationToken = cancellationToken;
         this.sourceFiles = sourceFiles;
@@ -60,7 +60,7 @@ internal sealed class DecryptedImageExporter
     {
         string full = Path.GetFullPath(path);
         return full.StartsWith(sourcePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
-            && (sourceFiles.Contains(path) || sourceFiles.Contains(full));
+            && (sourceFiles is null || sourceFiles.Contains(path) || sourceFiles.Contains(full));
     }
 
     internal string ExportStream(string path, Stream source, string? relativeName)

@@ -5,7 +5,7 @@ namespace Records;
 /// <summary>
 /// Media export counters of one account root, and the reparse-point test the export paths share.
 /// </summary>
-internal sealed class MediaExporter
+internal sealed partial class MediaExporter
 {
     internal MediaExporter(string outputDirectory, DecryptedImageExporter? exporter)
     {

@@ -5,6 +5,7 @@ using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services.Interfaces;
 using WeChatDecrypt.Desktop.ViewModels;
 using WeChatDecrypt.Recovery.Core.Export;
+using WeChatDecrypt.Recovery.Core.Models;
 
 namespace WeChatDecrypt.Desktop.Services;
 

@@ -202,6 +202,7 @@ public partial class MainViewModel : ViewModelBase
         SaveMediaFileCommand = new AsyncRelayCommand(SaveMediaFileAsync, HasMediaFile);
         InitializeCommands();
         InitializeCommands2();
+        InitializeEntryCommands();
         BindPagingCommands();
         LoadAppPreferences();
     }

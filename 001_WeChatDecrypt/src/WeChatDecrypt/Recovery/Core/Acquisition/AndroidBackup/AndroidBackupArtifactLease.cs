@@ -27,6 +27,8 @@ public sealed class AndroidBackupArtifactLease : IAsyncDisposable
 
     public AndroidBackupArtifactSummary Summary { get; }
 
+    internal string OutputPath() => (session ?? throw new ObjectDisposedException(nameof(AndroidBackupArtifactLease))).OutputPath();
+
     public async ValueTask DisposeAsync()
     {
         var current = Interlocked.Exchange(ref session, null);
