@@ -66,7 +66,7 @@ public partial class MainViewModel
         var store = new OfflineDataStore(databasePath);
         offlineDataStore = store;
         offlineStorePath = databasePath;
-        searchStore = null;
+        searchStore = new UnifiedSearchStore(Path.Combine(Path.GetDirectoryName(databasePath)!, "unified-search.db"));
         var sessions = await store.GetOfflineSessionsAsync();
         return (GetAccountParentDirectory(account), new WorkspaceNavigation(sessions, store));
     }

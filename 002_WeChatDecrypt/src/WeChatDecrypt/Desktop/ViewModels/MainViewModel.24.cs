@@ -1,11 +1,14 @@
 using System.Windows.Input;
+using WeChatDecrypt.Desktop.Models;
+using WeChatDecrypt.Desktop.Services;
 
 namespace WeChatDecrypt.Desktop.ViewModels;
 
 /// <summary>
 /// The commands that start the workspace's entry methods which no command or window started:
 /// the chat export, removing an imported account, the two backup wizards, the speech-model
-/// download, the account merge review, re-importing an iPhone backup and opening a search hit.
+/// download, the account merge review, re-importing an iPhone backup, the global search and opening
+/// a search hit.
 /// </summary>
 public partial class MainViewModel
 {
@@ -18,6 +21,10 @@ public partial class MainViewModel
     public ICommand OpenAccountMergeReviewCommand { get; private set; } = null!;
     public ICommand ReimportIosBackupCommand { get; private set; } = null!;
     public ICommand OpenUnifiedSearchResultCommand { get; private set; } = null!;
+    public ICommand RunGlobalSearchCommand { get; private set; } = null!;
+
+    /// <summary>The hits of the last search across messages, favourites, contacts and Moments.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<UnifiedSearchResult> GlobalSearchResults { get; } = new();
 
     private void InitializeEntryCommands()
     {
@@ -32,5 +39,33 @@ public partial class MainViewModel
             () => ReimportIosBackupAsync(SelectedAccount!),
             () => SelectedAccount is { IsIosBackupAccount: true } && !IsImporting);
         OpenUnifiedSearchResultCommand = new AsyncRelayCommand(OpenUnifiedSearchResultAsync);
+        RunGlobalSearchCommand = new AsyncRelayCommand(RunGlobalSearchAsync, () => IsSearchMode && searchStore is not null);
+    }
+
+    /// <summary>Searches the account's search index for the query; the hits replace the last ones.</summary>
+    private async Task RunGlobalSearchAsync()
+    {
+        GlobalSearchResults.Clear();
+        var account = SelectedAccount;
+        var store = searchStore;
+        if (account is null || store is null || !IsSearchMode)
+        {
+            return;
+        }
+
+        var generation = accountVersion;
+        var hits = await store.SearchAsync(account.DataIsolationKey, GlobalSearchQuery);
+        if (generation != accountVersion || !ReferenceEquals(store, searchStore))
+        {
+            return;
+        }
+
+        foreach (var hit in hits)
+        {
+            GlobalSearchResults.Add(hit);
+        }
+
+        OnPropertyChanged(nameof(IsSearchMode));
+        StatusMessage = hits.Count.ToString(System.Globalization.CultureInfo.CurrentCulture);
     }
 }
