@@ -66,7 +66,7 @@ public partial class App : Application
 
 	private IReadOnlyList<ModuleCardInfo> modules=ProductShell.Modules;
 
-	internal static Task<int?> ExecuteCliAsync(string[] args,Func<global::Caching.ProbeRequest,CancellationToken,Task<global::Caching.ProbeResult>> handler,CancellationToken cancellationToken)
+	internal static Task<int?> ExecuteCliAsync(string[] args,Func<global::Caching.ProbeRequest,CancellationToken,Task<global::Caching.RuntimeProbe.ProbeResult>> handler,CancellationToken cancellationToken)
 	{
 		return global::Caching.RuntimeProbe.RunCommandAsync(args,handler,cancellationToken);
 	}
@@ -634,9 +634,9 @@ public partial class App : Application
 		try
 		{
 			global::Auth.Keys.ProfileOwnerStore keyInfo=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.c(),store,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
-			global::Sources.v sessionClock=new global::Sources.v(TimeProvider.System,null);
+			global::Acceptance.RetryExecutor sessionClock=new global::Acceptance.RetryExecutor(TimeProvider.System,null);
 			global::Auth.Keys.ImageCache cache=new global::Auth.Keys.ImageCache(new global::Auth.Keys.ClientFactory(),sessionClock,global::App.Records.AlbumRequestBuilder.EligibleKeys,67108864);
-			global::l.cpx client=new global::l.cpx(host,keyInfo,new global::M.C(),new global::M.c(),TimeProvider.System);
+			global::l.cpx client=new global::l.cpx(host,keyInfo,new global::App.Http.ContentControlViewFactory(),new global::App.Http.ProcessExitWaiter(),TimeProvider.System);
 			SessionFactory sessionFactory=new SessionFactory(sessionClock,new global::Auth.Keys.DeliveryGateAdapter(new DeliveryGate(MainViewModel.License,MainViewModel.Auth),LocalizedStrings.q()),new global::Auth.Keys.PhotoReportPublisher(CacheKeyBuilder.B(),store,TimeProvider.System),TimeProvider.System);
 			// From here on the holder owns the store. The catch below disposes the store only when
 			// construction fails before anything owns it.
@@ -743,7 +743,7 @@ public partial class App : Application
 
 	private sealed class SessionFactory : global::AdbBackup.IWindowProvider
 	{
-		private readonly global::Sources.v sessionClock;
+		private readonly global::Acceptance.RetryExecutor sessionClock;
 
 		private readonly global::App.Records.IAccountSource deliveryClient;
 
@@ -751,7 +751,7 @@ public partial class App : Application
 
 		private readonly TimeProvider timeProvider;
 
-		internal SessionFactory(global::Sources.v sessionClock,global::App.Records.IAccountSource deliveryClient,global::Acceptance.IEnvelopeSender sessionStore,TimeProvider timeProvider)
+		internal SessionFactory(global::Acceptance.RetryExecutor sessionClock,global::App.Records.IAccountSource deliveryClient,global::Acceptance.IEnvelopeSender sessionStore,TimeProvider timeProvider)
 		{
 			this.sessionClock=sessionClock;
 			this.deliveryClient=deliveryClient;
@@ -767,7 +767,7 @@ public partial class App : Application
 		}
 	}
 
-	private sealed class StoreHolder : global::B.n, IAsyncDisposable
+	private sealed class StoreHolder : global::App.DiskPhotos.IWindowLifetime, IAsyncDisposable
 	{
 		private global::Auth.Keys.InstallationKeyStore? store;
 
@@ -815,7 +815,7 @@ public partial class App : Application
 	/// <summary>
 	/// Every request fails, carrying the message given at construction.
 	/// </summary>
-	private sealed class UnavailableRecoveryClient : global::C.e, IAsyncDisposable
+	private sealed class UnavailableRecoveryClient : global::App.DiskPhotos.LoaderBase, IAsyncDisposable
 	{
 		private readonly string message;
 
@@ -824,22 +824,22 @@ public partial class App : Application
 			this.message=message;
 		}
 
-		public Task<global::App.Records.FlaggedRecord> A(string account,Guid sessionId,CancellationToken cancellationToken)
+		public override Task<global::App.Records.FlaggedRecord> ConnectAsync(string account,Guid sessionId,CancellationToken cancellationToken)
 		{
 			return Task.FromResult(new global::App.Records.FlaggedRecord(false,null,message));
 		}
 
-		public Task<global::App.Records.NullableFlaggedRecord> A(global::Acceptance.TokenSession account,CancellationToken cancellationToken)
+		public override Task<global::App.Records.NullableFlaggedRecord> OpenAsync(global::Acceptance.TokenSession account,CancellationToken cancellationToken)
 		{
 			return Task.FromResult(new global::App.Records.NullableFlaggedRecord(false,default(global::Acceptance.Priority?),LocalizedStrings.ajh()));
 		}
 
-		public ValueTask A(CancellationToken cancellationToken)
+		public override ValueTask DisconnectAsync(CancellationToken cancellationToken)
 		{
 			return ValueTask.CompletedTask;
 		}
 
-		public ValueTask DisposeAsync()
+		public override ValueTask DisposeAsync()
 		{
 			return ValueTask.CompletedTask;
 		}
@@ -864,22 +864,22 @@ public partial class App : Application
 			return Task.FromResult(new global::Acceptance.ResolutionResult<global::App.Records.MediaPayload>(false,null,new global::Acceptance.ErrorInfo(LocalizedStrings.aiH(),null,null)));
 		}
 
-		public Task<global::App.Records.PageLoadResult<AlbumItem>> GetItemsAsync(global::Acceptance.Priority session,CancellationToken cancellationToken)
+		public Task<global::App.Records.PageLoadResult<global::Acceptance.AlbumItem>> GetItemsAsync(global::Acceptance.Priority session,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(EmptyPage<AlbumItem>());
+			return Task.FromResult(EmptyPage<global::Acceptance.AlbumItem>());
 		}
 
-		public Task<global::App.Records.PageLoadResult<AlbumTrack>> GetAlbumTracksAsync(global::Acceptance.Priority session,string sourceAlbumId,CancellationToken cancellationToken)
+		public Task<global::App.Records.PageLoadResult<global::Acceptance.AlbumTrack>> GetAlbumTracksAsync(global::Acceptance.Priority session,string sourceAlbumId,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(EmptyPage<AlbumTrack>());
+			return Task.FromResult(EmptyPage<global::Acceptance.AlbumTrack>());
 		}
 
-		public Task<global::App.Records.PageLoadResult<Album>> GetAlbumPhotos(global::Acceptance.Priority session,CancellationToken cancellationToken)
+		public Task<global::App.Records.PageLoadResult<global::Acceptance.Album>> GetAlbumPhotos(global::Acceptance.Priority session,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(EmptyPage<Album>());
+			return Task.FromResult(EmptyPage<global::Acceptance.Album>());
 		}
 
-		public Task<BatchRequest> RunStep(global::Acceptance.Section request,CancellationToken cancellationToken)
+		public Task<global::Acceptance.BatchRequest> RunStep(global::Acceptance.Section request,CancellationToken cancellationToken)
 		{
 			return Task.FromResult(new global::Sources.V(global::Sources.r.B,LocalizedStrings.aiH(),request.Root.ServerAccountId,null,false,global::Sources.S.A,Array.Empty<global::Sources.u>(),global::Sources.Q.A,null));
 		}
