@@ -8,7 +8,8 @@ namespace Desktop.Tests.P3;
 
 /// <summary>
 /// Job 57: a container is sniffed and its structure walked to prove its length; unknown, cut and
-/// trailing bytes are told apart.
+/// trailing bytes are told apart; a wxgf hands on its HEVC key frame (decoding it through libde265
+/// stops at hidden text: the library's export names).
 /// </summary>
 public sealed class MediaInspectionTests
 {
@@ -48,6 +49,20 @@ public sealed class MediaInspectionTests
         var keys = MediaContainerInspector.FindXorKeys(masked);
 
         Assert.Contains(keys, entry => entry.StreamIndex == 0x5A && entry.Format == MediaContainerFormat.Png);
+    }
+
+    [Fact]
+    public void WxgfHandsOnItsFirstHevcKeyFrameAndRefusesABlockWithoutParameterSets()
+    {
+        byte[] keyFrame = [0, 0, 0, 1, 0x40, 0x01, 0x0C, 0, 0, 0, 1, 0x42, 0x01, 0x01, 0, 0, 0, 1, 0x44, 0x01, 0xC1, 0, 0, 0, 1, 0x26, 0x01, 0xAF, 0x55];
+        byte[] Wxgf(byte[] block) => [.. "wxgf"u8, 11, 0, 0, 0, 64, 0, 48, 0, 0, 0, (byte)block.Length, .. block];
+
+        WxgfPreviewFrame? frame = WxgfFrameExtractor.TryExtractFirstFrame(Wxgf(keyFrame));
+
+        Assert.NotNull(frame);
+        Assert.Equal((64, 48), (frame.Width, frame.Height));
+        Assert.Equal(keyFrame, frame.HevcAnnexB);
+        Assert.Null(WxgfFrameExtractor.TryExtractFirstFrame(Wxgf(keyFrame[7..])));
     }
 
     private static byte[] BuildPng()

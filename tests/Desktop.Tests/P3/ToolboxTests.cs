@@ -88,4 +88,47 @@ public sealed class ToolboxTests : IDisposable
         Assert.Equal(["/"], run.BlockedPaths);
         Assert.False(File.Exists(group.DuplicatePaths[0]));
     }
+    [Fact]
+    public async Task MigrationBackupIsRemovedOnlyWhenItIsTheOneTheMoveLeft()
+    {
+        string source = Path.Combine(root, "xwechat_files");
+        Directory.CreateDirectory(Path.Combine(source, "account"));
+        File.WriteAllBytes(Path.Combine(source, "account", "msg.db"), new byte[100]);
+        Directory.CreateDirectory(Path.Combine(root, "drive"));
+        var engine = new AppDataMigrationEngine();
+        AppDataFootprint footprint = (await engine.DetectInstalledAppFootprintsAsync([source])).Single() with { IsProcessRunning = false };
+        MigrationExecutionResult moved = await engine.ExecuteMigrationAsync(engine.BuildMigrationPlan(footprint, Path.Combine(root, "drive"), _ => long.MaxValue), null, null);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => engine.ConfirmAndCleanupBackupAsync(source, Path.Combine(root, "inside")));
+        await engine.ConfirmAndCleanupBackupAsync(source, moved.BackupPath);
+
+        Assert.False(Directory.Exists(moved.BackupPath));
+        Assert.True(Directory.Exists(Path.Combine(root, "inside")));
+        Assert.True(File.Exists(Path.Combine(source, "account", "msg.db")));
+    }
+
+    [Fact]
+    public async Task OldTempFilesAreListedAndALargeFileMovesBesideANameItMustNotOverwrite()
+    {
+        string temp = Path.Combine(root, "inside");
+        File.WriteAllBytes(Path.Combine(temp, "old.tmp"), new byte[10]);
+        File.SetLastWriteTimeUtc(Path.Combine(temp, "old.tmp"), DateTime.UtcNow.AddDays(-3));
+        File.WriteAllBytes(Path.Combine(temp, "new.tmp"), new byte[10]);
+        string target = Path.Combine(root, "drive");
+        Directory.CreateDirectory(target);
+        File.WriteAllText(Path.Combine(target, "old.tmp"), "kept");
+        var engine = new SystemCleanupEngine();
+
+        var reports = await engine.ScanCleanupCategoriesAsync(new CleanupScanOptions
+        {
+            UserProfileRoot = root, TempDirectories = [temp], ChatCacheRootDirectories = [], DedupRootDirectories = [], LargeFileRootDirectories = [],
+            IncludeCrashDumps = false, IncludeWindowsUpdateCache = false,
+        });
+        string moved = await engine.RelocateLargeFileAsync(Path.Combine(temp, "old.tmp"), target);
+
+        Assert.Equal([Path.Combine(temp, "old.tmp")], reports.Single(report => report.CategoryId == "temp").Items.Select(item => item.FullPath));
+        Assert.Equal(Path.Combine(target, "old (1).tmp"), moved);
+        Assert.Equal("kept", File.ReadAllText(Path.Combine(target, "old.tmp")));
+        Assert.False(File.Exists(Path.Combine(temp, "old.tmp")));
+    }
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using App.DiskPhotos;
 using WeChatDecrypt.Recovery.Core.Acquisition.Preflight;
 using Xunit;
@@ -5,7 +6,7 @@ using Xunit;
 namespace Desktop.Tests.P6;
 
 /// <summary>
-/// The connection preflight page (job 109) and the LAN receive folder change (job 113), through
+/// The connection preflight page (job 109) and the LAN receive with its folder change (job 113), through
 /// their view-models.
 /// </summary>
 public sealed class ConnectionPreflightTests : IDisposable
@@ -38,17 +39,24 @@ public sealed class ConnectionPreflightTests : IDisposable
     }
 
     [Fact]
-    public async Task LanReceiveFolder_FollowsTheChosenFolder()
+    public async Task LanReceive_OpensOnStartAndReopensOnTheChosenFolder()
     {
         var chosen = Directory.CreateDirectory(Path.Combine(root, "chosen")).FullName;
-        using var lan = new LanBackupViewModel(Path.Combine(root, "first"));
+        using var lan = new LanBackupViewModel(Directory.CreateDirectory(Path.Combine(root, "first")).FullName, IPAddress.Loopback);
         var changed = new List<string?>();
         lan.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        lan.Start();
+        var firstCode = lan.SessionId;
+        Assert.True(lan.HasSession && lan.IsBusy);
+        Assert.StartsWith("http://127.0.0.1:", firstCode);
 
         await lan.ChangeOutputDirectoryAsync(chosen);
 
         Assert.Equal(chosen, lan.OutputDirectory);
         Assert.StartsWith(chosen, lan.FreeSpaceText);
         Assert.Contains(nameof(LanBackupViewModel.FreeSpaceText), changed);
+        Assert.True(lan.HasSession);
+        Assert.NotEqual(firstCode, lan.SessionId);
     }
 }

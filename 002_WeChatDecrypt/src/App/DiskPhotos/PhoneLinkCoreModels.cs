@@ -293,13 +293,43 @@ internal sealed class LanBackupViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Points later uploads at the chosen folder; the free-space text is probed again for it.
+    /// Opens the receiver on the preferred address, else on the LAN address found, writing into the
+    /// output folder. With no LAN address nothing is opened and the session code stays empty.
+    /// </summary>
+    internal void Start()
+    {
+        IPAddress address = preferredAddress ?? LanBackupSession.FindLanAddress();
+        if (address == null)
+        {
+            return;
+        }
+
+        hasStarted = true;
+        session = new LanBackupSession(address, outputDirectory);
+        SetBusy(true);
+        OnPropertyChanged(nameof(HasSession));
+        OnPropertyChanged(nameof(SessionId));
+        OnPropertyChanged(nameof(SessionPathText));
+        OnPropertyChanged(nameof(IsIdle));
+    }
+
+    /// <summary>
+    /// Points later uploads at the chosen folder; the free-space text is probed again for it. An
+    /// open receiver writes into the folder it was opened on, so it is reopened on the new one.
     /// </summary>
     internal Task ChangeOutputDirectoryAsync(string directory)
     {
         outputDirectory = directory;
         OnPropertyChanged(nameof(OutputDirectory));
         OnPropertyChanged(nameof(FreeSpaceText));
+        if (session != null)
+        {
+            session.Dispose();
+            session = null;
+            transfers.Clear();
+            Start();
+        }
+
         return Task.CompletedTask;
     }
 }

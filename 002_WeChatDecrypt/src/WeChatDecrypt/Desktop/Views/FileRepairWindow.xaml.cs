@@ -27,6 +27,13 @@ public partial class FileRepairWindow : Window
         InitializeComponent();
         // 上下文绑定到 ViewModel，界面控件直接取属性值。
         DataContext = viewModel;
+        // The view model hands its list and commands out through methods, which bindings can't read.
+        FileList.ItemsSource = viewModel.GetFiles();
+        StartButton.Command = viewModel.GetStartCommand();
+        CancelButton.Command = viewModel.GetCancelCommand();
+        RemoveButton.Command = viewModel.GetRemoveCommand();
+        ClearButton.Command = viewModel.GetClearCommand();
+        OpenFolderButton.Command = viewModel.GetOpenFolderCommand();
     }
 
 

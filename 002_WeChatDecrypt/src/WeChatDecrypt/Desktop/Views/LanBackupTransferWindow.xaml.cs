@@ -40,7 +40,7 @@ public partial class LanBackupTransferWindow : Window
         };
         Loaded += (_, _) =>
         {
-            _state.StartCommand.Execute(null);
+            _state.Start();
             _timer.Start();
         };
         // The window owns the state. Polling stops before the state is disposed.

@@ -14,7 +14,25 @@ public partial class ThirdPartyBackupRecoveryWindow : Window
         _viewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
         InitializeComponent();
         DataContext = viewModel;
+        // The view model hands its lists and commands out through methods, which bindings can't read.
+        SourceBox.ItemsSource = viewModel.GetSources().Select(source => source.Name).ToList();
+        SourceBox.SelectedIndex = viewModel.GetSelectedSourceIndex();
+        BackupList.ItemsSource = viewModel.GetBackups();
+        BrowseButton.Command = viewModel.GetBrowseCommand();
+        RefreshButton.Command = viewModel.GetRefreshCommand();
+        ScanButton.Command = viewModel.GetScanCommand();
+        ExtractButton.Command = viewModel.GetExtractCommand();
+        DecryptButton.Command = viewModel.GetDecryptCommand();
+        RecoverButton.Command = viewModel.GetRecoverCommand();
+        ExportButton.Command = viewModel.GetExportCommand();
+        CancelButton.Command = viewModel.GetCancelCommand();
     }
+
+    private void SourceBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        => _viewModel.SelectSource(SourceBox.SelectedIndex);
+
+    private void PasswordInput_PasswordChanged(object sender, RoutedEventArgs e)
+        => _viewModel.SetPassword(PasswordInput.Password);
 
     /// <summary>
     /// While busy, closing is refused and a cancel is requested instead, so the user has to close
