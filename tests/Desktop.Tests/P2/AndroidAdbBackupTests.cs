@@ -59,6 +59,17 @@ public sealed class AndroidAdbBackupTests
         Assert.Empty(Directory.EnumerateFileSystemEntries(output));
     }
 
+    [Fact]
+    public async Task AdbBackup_CutShort_IsReportedAsTruncated()
+    {
+        using var folder = new P2TestFolder();
+        var backup = BuildBackup(null);
+
+        var cut = await Assert.ThrowsAsync<BudgetException>(() => ExtractAsync(folder, backup[..^600], null, Directory.CreateDirectory(folder.PathOf("out")).FullName));
+
+        Assert.Equal(AndroidBackupIssueCode.ArchiveTruncated, cut.Issue.Code);
+    }
+
     internal static async Task<(List<string> Files, ContainerHeader Header)> ExtractAsync(P2TestFolder folder, byte[] backup, string? password, string output)
     {
         var path = folder.PathOf(Guid.NewGuid().ToString("N") + ".ab");

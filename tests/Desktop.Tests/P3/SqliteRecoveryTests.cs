@@ -7,7 +7,8 @@ namespace Desktop.Tests.P3;
 
 /// <summary>
 /// The shared path of jobs 97, 98, 129 and 131: a backup database is prepared (copied when it is
-/// plaintext, held back when it needs a key) and scanned for deleted records.
+/// plaintext, held back when it needs a key, opened by the sqlcipher tool with the right key only)
+/// and scanned for deleted records.
 /// </summary>
 public sealed class SqliteRecoveryTests : IDisposable
 {
@@ -60,6 +61,33 @@ public sealed class SqliteRecoveryTests : IDisposable
 
         Assert.False(SqliteDeletedRecordScanner.Scan(opaque).Succeeded);
         Assert.False(SqliteDeletedRecordScanner.Scan(Path.Combine(root, "missing.db")).Succeeded);
+    }
+
+    [Fact]
+    public async Task EncryptedDatabaseOpensWithItsKeyOnlyThroughTheSqlcipherTool()
+    {
+        if (!File.Exists("/usr/bin/sqlcipher"))
+        {
+            return;
+        }
+
+        string source = Path.Combine(root, "secret.db");
+        using (var connection = new SqliteConnection($"Data Source={source};Pooling=False"))
+        {
+            connection.Open();
+            Execute(connection, "PRAGMA cipher='sqlcipher'; PRAGMA legacy=3; PRAGMA key='right'; CREATE TABLE message(content TEXT); INSERT INTO message VALUES ('hello')");
+        }
+
+        SqliteShardPreparation wrong = await SqliteShardPreparer.PrepareAsync(source, Path.Combine(root, "prepared"), Path.Combine(root, "reports"), 1, "wrong", CancellationToken.None);
+        SqliteShardPreparation right = await SqliteShardPreparer.PrepareAsync(source, Path.Combine(root, "prepared"), Path.Combine(root, "reports"), 2, "right", CancellationToken.None);
+
+        Assert.Equal((SqliteShardCryptoState.NeedsKey, false), (wrong.State, wrong.HasPlaintext));
+        Assert.Equal(SqliteShardCryptoState.Decrypted, right.State);
+        using var plain = new SqliteConnection($"Data Source={right.PreparedPath};Mode=ReadOnly;Pooling=False");
+        plain.Open();
+        using var command = plain.CreateCommand();
+        command.CommandText = "SELECT content FROM message";
+        Assert.Equal("hello", command.ExecuteScalar());
     }
 
     private static void Execute(SqliteConnection connection, string sql)

@@ -4,8 +4,10 @@ using Xunit;
 namespace Desktop.Tests.P3;
 
 /// <summary>
-/// Jobs 139–150: the data folder moves to another drive behind a link and rolls back;
-/// duplicates are found and cleaned; the shredder overwrites and removes the queued files, and refuses what it must not touch.
+/// Jobs 139–150: the data folder moves to another drive behind a link, rolls back or drops its
+/// backup; junk, duplicates and large files are found, cleaned or moved; deep release reports a
+/// command that cannot start; the shredder overwrites and removes the queued files, and refuses
+/// what it must not touch.
 /// </summary>
 public sealed class ToolboxTests : IDisposable
 {
@@ -130,5 +132,17 @@ public sealed class ToolboxTests : IDisposable
         Assert.Equal(Path.Combine(target, "old (1).tmp"), moved);
         Assert.Equal("kept", File.ReadAllText(Path.Combine(target, "old.tmp")));
         Assert.False(File.Exists(Path.Combine(temp, "old.tmp")));
+    }
+    [Fact]
+    public async Task DeepReleaseOffersTheChosenCommandsAndReportsOneThatCannotStart()
+    {
+        var specs = SystemCleanupEngine.BuildDeepReleaseCommandSpec(includeComponentStore: false, includeHibernation: true);
+        var missing = specs.Single() with { Executable = Path.Combine(root, "missing-tool") };
+
+        DeepReleaseCommandResult result = await new SystemCleanupEngine().ExecuteDeepReleaseAsync(missing);
+
+        Assert.Equal("hibernation-off", specs.Single().CommandId);
+        Assert.False(result.Executed);
+        Assert.NotNull(result.ErrorMessage);
     }
 }

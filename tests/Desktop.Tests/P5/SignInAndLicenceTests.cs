@@ -58,4 +58,25 @@ public sealed class SignInAndLicenceTests : IDisposable
         Assert.False(activation.Succeeded);
         Assert.Equal(LicenseStatus.NotActivated, activation.Status);
     }
+
+    [Fact]
+    public async Task DeliveryGate_StaysClosedWithoutLicenceOrSignIn()
+    {
+        var licence = new LicenseService(Path.Combine(folder, "license.dat"), ReleasePublicKey.Pem, () => "0123456789abcdef");
+        licence.Load();
+        var auth = CreateClient();
+        var gate = new DeliveryGate(licence, auth);
+
+        await using (var lease = await gate.BeginLeaseAsync(DeliveryGate.ActionExport))
+        {
+            Assert.False(lease.Allowed);
+            Assert.Equal(Localization.UiStrings.bfh(), lease.DenyMessage);
+        }
+
+        // Membership (job 7) is asked of the server, which refuses; the gate stays shut after a refused sign-in.
+        Assert.False((await auth.GetMembershipAsync()).Success);
+        await auth.LoginAsync("user@example.com", "secret");
+        Assert.False(gate.HasAnyMembership);
+        Assert.False((await gate.BeginLeaseAsync(DeliveryGate.ActionToolbox, "toolbox")).Allowed);
+    }
 }

@@ -19,8 +19,8 @@ internal static class QqMsgMediaReader
         using var conn = new SqliteConnection($"Data Source={plainDbPath};Mode=ReadOnly;Pooling=False");
         conn.Open();
         // Same tables and body columns that QqImportService reads.
-        ReadTable(conn, "NTMsgU64", "SELECT rowid,40020 FROM \"NTMsgU64\"", result);
-        ReadTable(conn, "Structured41280", "SELECT rowid,40033 FROM \"Structured41280\"", result);
+        ReadTable(conn, "NTMsgU64", "SELECT rowid,[40020] FROM \"NTMsgU64\"", result);
+        ReadTable(conn, "Structured41280", "SELECT rowid,[40033] FROM \"Structured41280\"", result);
         return result;
     }
 
