@@ -183,7 +183,7 @@ public partial class App : Application
 					}
 					OpenRecoveryStore();
 					if(recoveryStore==null||keyInfoSource==null)return;
-					global::Sources.A handler=new global::l.L(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
+					global::Acceptance.IReportFetcher handler=new global::l.L(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
 					exitCode=await new global::Sources.e(recoveryStore,command).A(args[1],handler,CancellationToken.None);
 				}
 			}
@@ -881,7 +881,7 @@ public partial class App : Application
 
 		public Task<global::Acceptance.BatchRequest> RunStep(global::Acceptance.Section request,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(new global::Sources.V(global::Sources.r.B,LocalizedStrings.aiH(),request.Root.ServerAccountId,null,false,global::Sources.S.A,Array.Empty<global::Sources.u>(),global::Sources.Q.A,null));
+			return Task.FromResult(new global::Acceptance.BatchRequest(global::Acceptance.ResultKind2.Two,LocalizedStrings.aiH(),request.Link.Page,request.Root.ServerAccountId,false,global::Acceptance.StageKind.Zero,Array.Empty<global::Acceptance.PageLayout>(),global::Acceptance.StepState.Zero,null));
 		}
 
 		private static global::App.Records.PageLoadResult<T> EmptyPage<T>()

@@ -205,7 +205,7 @@ public static class IosContactsCallsParser
 
                 // A row is dropped only when the display name equals this fixed literal and it has
                 // no phone, no e-mail and no note.
-                if (record.DisplayName == "（无姓名）" && record.Phones.Count == 0 && record.Emails.Count == 0 && record.Note.Length == 0)
+                if (record.DisplayName == "(未命名联系人)" && record.Phones.Count == 0 && record.Emails.Count == 0 && record.Note.Length == 0)
                 {
                     stats.Reject(EmptyContact);
                     continue;
