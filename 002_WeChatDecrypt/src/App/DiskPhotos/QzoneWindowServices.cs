@@ -18,7 +18,7 @@ namespace e
         public Task<string> RequestTokenAsync(CancellationToken cancellationToken) =>
             Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                IosBackupPasswordWindow dialog = new(string.Empty) { Owner = Application.Current.MainWindow };
+                IosBackupPasswordWindow dialog = new(string.Empty) { Owner = Application.Current.MainWindow, Title = "密码" };
                 return dialog.ShowDialog() == true ? dialog.EnteredPassword : string.Empty;
             }, DispatcherPriority.Normal, cancellationToken).Task;
     }
