@@ -176,14 +176,7 @@ internal static partial class AndroidWechatBackupRecoveryService
         finally
         {
             if (!committed)
-            {
-                try { SqliteConnection.ClearAllPools(); }
-                finally
-                {
-                    try { storageSession.ownershipLease.Dispose(); }
-                    finally { HarmonyBackupReader.CleanupFailedPackage(storageSession.selectedDirectory); }
-                }
-            }
+                HarmonyBackupReader.RollBackStaging(storageSession.ownershipLease, storageSession.selectedDirectory);
         }
     }
 

@@ -241,6 +241,21 @@ internal static class HarmonyBackupReader
             or OverflowException;
     }
 
+    /// <summary>
+    /// Undoes a staging layout whose session was never built: pooled handles are closed, the
+    /// ownership lease is released and the staging folder is deleted. The nested finally blocks
+    /// make the lease disposal and the directory deletion run even if an earlier step throws.
+    /// </summary>
+    internal static void RollBackStaging(FileStream ownershipLease, string selectedDirectory)
+    {
+        try { SqliteConnection.ClearAllPools(); }
+        finally
+        {
+            try { ownershipLease.Dispose(); }
+            finally { CleanupFailedPackage(selectedDirectory); }
+        }
+    }
+
     internal static void CleanupFailedPackage(string directoryPath)
     {
         try { if (Directory.Exists(directoryPath)) Directory.Delete(directoryPath, recursive: true); }
@@ -510,16 +525,7 @@ internal static class HarmonyBackupReader
         finally
         {
             if (!committed)
-            {
-                // The nested finally blocks make the lease disposal and the directory deletion run
-                // even if an earlier step throws.
-                try { SqliteConnection.ClearAllPools(); }
-                finally
-                {
-                    try { storageSession.ownershipLease.Dispose(); }
-                    finally { CleanupFailedPackage(storageSession.selectedDirectory); }
-                }
-            }
+                RollBackStaging(storageSession.ownershipLease, storageSession.selectedDirectory);
         }
     }
 
