@@ -1,4 +1,6 @@
+using App.DiskPhotos;
 using App.Records;
+using ComInterop;
 using Xunit;
 using UiStrings = Localization.UiStrings;
 
@@ -6,7 +8,7 @@ namespace Desktop.Tests.P4;
 
 /// <summary>
 /// Job 96, the third-party backup wizard's inspect step, through the WeChat provider of the
-/// program's own catalog on a small HarmonyOS-style backup folder.
+/// program's own catalog on a small HarmonyOS-style backup folder, and its Huawei source's commands.
 /// </summary>
 public sealed class BackupWizardTests : IDisposable
 {
@@ -38,5 +40,34 @@ public sealed class BackupWizardTests : IDisposable
         var other = await provider.RunDirectory(empty);
         Assert.False(other.IsRecognized);
         Assert.Empty(other.Items);
+    }
+
+    /// <summary>
+    /// Only the Huawei source (known by its id) refreshes the discovered backups and offers the import.
+    /// Choosing a source or a path raises WPF's CommandManager, so the source is handed in first and
+    /// the discovery returns no backup, which would set the path.
+    /// </summary>
+    [Fact]
+    public void HuaweiSource_EnablesRefreshAndImportAndRefreshReachesDiscovery()
+    {
+        var huawei = BackupCatalog.Providers.Single(candidate => candidate.Id == UiStrings.HuaweiSourceId);
+        var discoveries = 0;
+        var viewModel = new RecoveryViewModel2(
+            sourcesOverride: [huawei],
+            importHuaweiWechatToMain: (_, _, _, _) => Task.FromResult<AndroidImportRequest>(null!),
+            discoverHuaweiBackups: () => { discoveries++; return []; });
+
+        Assert.True(viewModel.IsHuaweiImportAvailable());
+        Assert.True(viewModel.GetRefreshCommand().CanExecute(null));
+        viewModel.GetRefreshCommand().Execute(null);
+        Assert.Equal(1, discoveries);
+        Assert.False(viewModel.HasDiscoveredBackups());
+
+        // The first source of the full catalog is WeChat: no refresh, no import.
+        var weChat = new RecoveryViewModel2(
+            importHuaweiWechatToMain: (_, _, _, _) => Task.FromResult<AndroidImportRequest>(null!),
+            discoverHuaweiBackups: () => []);
+        Assert.False(weChat.GetRefreshCommand().CanExecute(null));
+        Assert.False(weChat.IsHuaweiImportAvailable());
     }
 }

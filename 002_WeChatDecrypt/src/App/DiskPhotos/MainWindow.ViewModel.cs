@@ -136,7 +136,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
     public BackupProvider GetSelectedSource() => _sources[_selectedSourceIndex];
 
     public bool IsHuaweiImportAvailable() => _importHuaweiWechatToMain is not null
-        && string.Equals(GetSelectedSource().Name, UiStrings.HuaweiSourceId, StringComparison.Ordinal);
+        && string.Equals(GetSelectedSource().Id, UiStrings.HuaweiSourceId, StringComparison.Ordinal);
 
     public IReadOnlyList<BackupCandidate> GetBackups() => _backupsView;
 
@@ -155,7 +155,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
     public bool HasDiscoveredBackups() => IsHuaweiBackupSource() && GetBackups().Count > 0;
 
     public bool IsHuaweiBackupSource() => _discoverHuaweiBackups is not null
-        && string.Equals(GetSelectedSource().Name, UiStrings.HuaweiSourceId, StringComparison.Ordinal);
+        && string.Equals(GetSelectedSource().Id, UiStrings.HuaweiSourceId, StringComparison.Ordinal);
 
     /// <remarks>
     /// 刷新华为备份列表；读取失败时按空列表处理。输入路径为空时自动选中首份备份。
@@ -313,7 +313,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         {
             // Only the Huawei source gets a trimmed path. Other sources receive the text exactly
             // as typed.
-            var input = GetSelectedSource().Name == UiStrings.HuaweiSourceId
+            var input = GetSelectedSource().Id == UiStrings.HuaweiSourceId
                 ? GetInputPath().Trim()
                 : GetInputPath();
             // Resuming on the captured context keeps the following property setters on the UI
@@ -364,7 +364,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
             // with regional settings.
             var outputDirectory = Path.Combine(
                 DataPaths.GetLogDirectory(),
-                GetSelectedSource().Name + UiStrings.OutputFolderSeparator
+                GetSelectedSource().Id + UiStrings.OutputFolderSeparator
                     + DateTime.Now.ToString(UiStrings.TimestampFormat(), CultureInfo.InvariantCulture));
             isHarmonyBackup = IsHarmonyBackupInput();
             // A Harmony password is passed exactly as typed, keeping its spaces. Other sources get
@@ -573,7 +573,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
     /// requery.
     /// </summary>
     public bool IsHarmonyBackupInput() =>
-        GetSelectedSource().Name == UiStrings.HuaweiSourceId
+        GetSelectedSource().Id == UiStrings.HuaweiSourceId
         && HarmonyNextBackupExtractor.IsHarmonyNextBackupDirectory(GetInputPath().Trim());
 
     public ICommand GetRecoverCommand() => _recoverCommand;
@@ -656,7 +656,7 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
             // cancelled run never stores its reports.
             cancellation.Token.ThrowIfCancellationRequested();
             // 取消或切换输入后，旧操作不得回写状态。
-            if (source != GetInputPath().Trim() || GetSelectedSource().Name != UiStrings.HuaweiSourceId)
+            if (source != GetInputPath().Trim() || GetSelectedSource().Id != UiStrings.HuaweiSourceId)
                 return;
 
             PersonalReport = report;

@@ -205,6 +205,7 @@ internal static class BackupCatalog
     private static BackupProvider Huawei()
         => new()
         {
+            Id = UiStrings.HuaweiSourceId,
             Name = UiStrings.HuaweiName(),
             Compatibility = UiStrings.HuaweiCompatibility(),
             Usage = UiStrings.HuaweiUsage(),

@@ -6,6 +6,14 @@ namespace App.Records;
 /// </summary>
 internal sealed record BackupProvider
 {
+    private readonly string? _id;
+
+    /// <summary>
+    /// The key the wizard compares sources by and names its output folders after: the source's name
+    /// unless the provider sets one of its own.
+    /// </summary>
+    internal string Id { get => _id ?? Name; init => _id = value; }
+
     internal required string Name { get; init; }
 
     internal required string Compatibility { get; init; }

@@ -26,6 +26,25 @@ public partial class ThirdPartyBackupRecoveryWindow : Window
         RecoverButton.Command = viewModel.GetRecoverCommand();
         ExportButton.Command = viewModel.GetExportCommand();
         CancelButton.Command = viewModel.GetCancelCommand();
+        BrowseButton.Visibility = viewModel.HasFolderPicker() ? Visibility.Visible : Visibility.Collapsed;
+        viewModel.PropertyChanged += (_, _) => ShowState();
+        ShowState();
+    }
+
+    /// <summary>
+    /// Copies the view model's texts, lists and flags onto the window. Its property names are hidden
+    /// text, so this runs on any change.
+    /// </summary>
+    private void ShowState()
+    {
+        BackupList.Visibility = _viewModel.HasDiscoveredBackups() ? Visibility.Visible : Visibility.Collapsed;
+        ProgressIndicator.Visibility = _viewModel.GetHasProgress() ? Visibility.Visible : Visibility.Collapsed;
+        FinishedMark.IsChecked = _viewModel.GetIsFinished();
+        DetailText.Text = _viewModel.GetDetailText();
+        ExportFolderText.Text = _viewModel.GetExportFolder();
+        WarningList.ItemsSource = _viewModel.GetWarnings();
+        SummaryList.ItemsSource = _viewModel.GetSummaries();
+        LogText.Text = _viewModel.GetLogText();
     }
 
     private void SourceBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
