@@ -446,6 +446,46 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
             command.ExecuteNonQuery();
         }
 
+        // The search reads d.snippet, which the table above lacks: the column is added and left
+        // null, so a result's snippet falls back to its title. The triggers write, update and delete
+        // the documents_fts row paired with each document by rowid.
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "SELECT count(*) FROM pragma_table_info('unified_search_documents') WHERE name = 'snippet';";
+            if (Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture) == 0)
+            {
+                command.CommandText = "ALTER TABLE unified_search_documents ADD COLUMN snippet TEXT;";
+                command.ExecuteNonQuery();
+            }
+
+            command.CommandText = """
+                CREATE TRIGGER IF NOT EXISTS unified_search_documents_ai AFTER INSERT ON unified_search_documents
+                BEGIN
+                    INSERT INTO documents_fts(rowid, account_key, domain, canonical_key, sort_time,
+                        conversation_username, favorite_local_id, resolved_target_database_path,
+                        resolved_target_table, title, body, keywords, normalized_text)
+                    VALUES(new.id, new.account_key, new.domain, new.canonical_key, new.sort_time,
+                        new.conversation_username, new.favorite_local_id, new.resolved_target_database_path,
+                        new.resolved_target_table, new.title, new.body, new.keywords, new.normalized_text);
+                END;
+                CREATE TRIGGER IF NOT EXISTS unified_search_documents_au AFTER UPDATE ON unified_search_documents
+                BEGIN
+                    UPDATE documents_fts
+                    SET sort_time = new.sort_time, conversation_username = new.conversation_username,
+                        favorite_local_id = new.favorite_local_id,
+                        resolved_target_database_path = new.resolved_target_database_path,
+                        resolved_target_table = new.resolved_target_table, title = new.title, body = new.body,
+                        keywords = new.keywords, normalized_text = new.normalized_text
+                    WHERE rowid = old.id;
+                END;
+                CREATE TRIGGER IF NOT EXISTS unified_search_documents_ad AFTER DELETE ON unified_search_documents
+                BEGIN
+                    DELETE FROM documents_fts WHERE rowid = old.id;
+                END;
+                """;
+            command.ExecuteNonQuery();
+        }
+
         using var check = connection.CreateCommand();
         check.CommandText = "PRAGMA quick_check;";
         check.ExecuteNonQuery();
@@ -892,17 +932,30 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
         reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
 
     /// <summary>
-    /// The lowercased member name must be one of the values allowed by the domain CHECK constraint,
-    /// or inserts fail.
+    /// Message, Contact and Favorite are stored as 'chats', 'contacts' and 'favorites', the values
+    /// allowed by the domain CHECK constraint. Any other domain is stored as its lowercased member
+    /// name, which the constraint refuses, so its inserts fail.
     /// </summary>
-    private static string DomainToStorage(UnifiedSearchDomain domain) => domain.ToString().ToLowerInvariant();
+    private static string DomainToStorage(UnifiedSearchDomain domain) => domain switch
+    {
+        UnifiedSearchDomain.Message => "chats",
+        UnifiedSearchDomain.Contact => "contacts",
+        UnifiedSearchDomain.Favorite => "favorites",
+        _ => domain.ToString().ToLowerInvariant()
+    };
 
     /// <summary>
-    /// Parsing ignores case. IsDefined rejects numeric strings that parse to no member, so any
-    /// unknown stored value throws.
+    /// The three stored names map back to their domains. Other values parse ignoring case;
+    /// IsDefined rejects numeric strings that parse to no member, so any unknown stored value throws.
     /// </summary>
     private static UnifiedSearchDomain DomainFromStorage(string value)
     {
+        switch (value)
+        {
+            case "chats": return UnifiedSearchDomain.Message;
+            case "contacts": return UnifiedSearchDomain.Contact;
+            case "favorites": return UnifiedSearchDomain.Favorite;
+        }
         if (Enum.TryParse<UnifiedSearchDomain>(value, ignoreCase: true, out var domain)
             && Enum.IsDefined(domain))
             return domain;
