@@ -1,5 +1,7 @@
 using Microsoft.Data.Sqlite;
+using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services;
+using WeChatDecrypt.Recovery.Core.Qq;
 using Xunit;
 
 namespace Desktop.Tests.P5;
@@ -8,7 +10,7 @@ namespace Desktop.Tests.P5;
 /// Jobs 127 and 128: a decrypted QQ NT message database read by the import's dry run (the real run
 /// writes into the offline store, whose connection string is hidden text). The given message query
 /// names its columns as bare numbers, so it reads constants: the uid map is read, and a message row
-/// stops at its constant body.
+/// stops at its constant body. Media are linked from nt_data by MD5.
 /// </summary>
 public sealed class QqImportTests : IDisposable
 {
@@ -49,5 +51,20 @@ public sealed class QqImportTests : IDisposable
             command.ExecuteNonQuery();
         }
         await Assert.ThrowsAsync<InvalidCastException>(() => new QqImportService().ImportDecryptedDatabaseAsync(database, null!, "10001", dryRun: true));
+    }
+
+    [Fact]
+    public void LinkMessages_FindsMediaInNtDataByMd5_AndCountsTheMisses()
+    {
+        var md5 = new string('a', 32);
+        var photo = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "nt_data", "Ori")).FullName, md5 + ".jpg");
+        File.WriteAllBytes(photo, [0xFF, 0xD8]);
+        var linked = new MessageInfo();
+
+        var result = new QqMediaIndex().LinkMessages(
+            [(linked, new QqMediaInfo(md5, null, 0, null)), (new MessageInfo(), new QqMediaInfo(new string('b', 32), null, 0, null))],
+            Path.Combine(root, "nt_data"));
+
+        Assert.Equal((1, 1, photo), (result.ImagesLinked, result.NotFound, linked.FilePath));
     }
 }
