@@ -1,4 +1,6 @@
+using WeChatDecrypt.Desktop.Services;
 using WeChatDecrypt.Desktop.ViewModels;
+using WeChatDecrypt.Recovery.Core.Acquisition.Preflight;
 using WeChatDecrypt.Recovery.Core.Diagnostics;
 using Xunit;
 
@@ -52,5 +54,40 @@ public sealed class TechnicianPreflightTests
         Assert.True(page.DiskIsAttention);
         Assert.Equal(2, page.DiskVolumes.Count);
         Assert.StartsWith("WCD-", page.DiagnosticCode);
+    }
+
+    [Fact]
+    public void SystemProbe_CountsTheBackupsTheLocatorsFindAndTellsWhetherAdbRuns()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "p6-" + Guid.NewGuid().ToString("N"));
+        string backup = Directory.CreateDirectory(Path.Combine(root, "Backup", "00008030-000A")).FullName;
+        File.WriteAllBytes(Path.Combine(backup, "Manifest.db"), new byte[1000]);
+        File.WriteAllBytes(Path.Combine(backup, "Status.plist"), new byte[24]);
+        string registry = Path.Combine(root, "ios-backup-accounts.json");
+        string account = Path.Combine(root, "account");
+        IosBackupAccountRegistry.Register(registry, account, "account");
+        Assert.True(IosBackupAccountRegistry.SetBackupRoot(registry, account, backup));
+        try
+        {
+            var report = new TechnicianPreflightEngine(new SystemTechnicianPreflightProbe(() => TechnicianPreflightViewModel.LocalBackupFolders(registry))).Run();
+
+            Assert.Equal(1, report.SystemAndBackup.LocalBackupCount);
+            Assert.Equal(1024, report.SystemAndBackup.LocalBackupTotalBytes);
+            Assert.EndsWith(" 1 个文件 1.0 KB", report.Diagnostic.SixFieldText);
+
+            // Without adb the device check is blocked, which the adb line reports as needing action.
+            var adb = report.Phone.Lines[2];
+            bool adbFound = new DevicePreflightProbe().ProbeTool("adb").Found;
+            Assert.Equal(!adbFound, adb.Detail.Contains("ADB 不可用"));
+            if (!adbFound)
+            {
+                Assert.Equal(PreflightProbeState.Attention, adb.State);
+                Assert.Equal("需处理", report.Phone.AdbCode);
+            }
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using WeChatDecrypt.Desktop.Services;
 using WeChatDecrypt.Recovery.Core.Diagnostics;
 
 namespace WeChatDecrypt.Desktop.ViewModels;
@@ -29,7 +30,7 @@ public sealed class TechnicianPreflightViewModel : ViewModelBase
     /// </summary>
     public TechnicianPreflightViewModel()
         : this(
-            TechnicianPreflightEngine.RunDefault,
+            RunOnThisMachine,
             text => System.Windows.Clipboard.SetText(text),
             pickSavePath)
     {
@@ -48,6 +49,20 @@ public sealed class TechnicianPreflightViewModel : ViewModelBase
         _exportZipCommand = new AsyncRelayCommand(ExportZipAsync);
         _launchMainAppCommand = new RelayCommand(RequestLaunchMainApp);
     }
+
+    /// <summary>
+    /// The engine over this machine's probe, handed the backups that the program's locators find.
+    /// </summary>
+    internal static TechnicianPreflightReport RunOnThisMachine()
+        => new TechnicianPreflightEngine(new SystemTechnicianPreflightProbe(() => LocalBackupFolders(IosBackupAccountRegistry.DefaultRegistryFilePath))).Run();
+
+    /// <summary>
+    /// The HiSuite and Harmony backups of BackupDiscovery, and the iTunes or idevicebackup2 backup
+    /// root that IosBackupRootLocator finds for each iOS account in the registry.
+    /// </summary>
+    internal static IEnumerable<string> LocalBackupFolders(string registryFilePath)
+        => global::App.Records.BackupDiscovery.GetCandidateBackups().Select(backup => backup.GetRootPath()!)
+            .Concat(IosBackupAccountRegistry.Load(registryFilePath).Select(entry => IosBackupRootLocator.FindBackupRoot(entry.AccountRootDirectory, entry.BackupRootDirectory)).OfType<string>());
 
     public event EventHandler? LaunchMainAppRequested;
 

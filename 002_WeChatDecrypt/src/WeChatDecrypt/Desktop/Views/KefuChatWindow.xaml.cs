@@ -6,6 +6,7 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using WeChatDecrypt.Desktop.Services;
+using WeChatDecrypt.Desktop.ViewModels;
 using WeChatDecrypt.Recovery.Core.Diagnostics;
 using WeChatDecrypt.Recovery.Core.Packaging.OnDemandAssets;
 using WeChatDecrypt.Recovery.Core.Services;
@@ -151,7 +152,7 @@ public partial class KefuChatWindow : Window
             var zipPath = dialog.FileName;
             // Both the preflight run and the zip write happen off the UI thread. The chosen path
             // is captured before leaving it.
-            await Task.Run(() => TechnicianPreflightEngine.ExportSanitizedZip(TechnicianPreflightEngine.RunDefault(), zipPath));
+            await Task.Run(() => TechnicianPreflightEngine.ExportSanitizedZip(TechnicianPreflightViewModel.RunOnThisMachine(), zipPath));
             if (!_closing)
             {
                 InstallStatusText.Foreground = (Brush)FindResource("FileVerifiedRowBrush");
@@ -186,7 +187,7 @@ public partial class KefuChatWindow : Window
 
         try
         {
-            var report = await Task.Run(TechnicianPreflightEngine.RunDefault);
+            var report = await Task.Run(TechnicianPreflightViewModel.RunOnThisMachine);
             // The window may have closed during the run. The finally block still clears the busy
             // flag but leaves the controls alone.
             if (_closing)

@@ -2,12 +2,15 @@
  * The facts a preflight probe collects, the four summaries and the feasibility that the engine
  * builds from them, the sanitized diagnostic and the whole report, with the display texts that the
  * preflight window and the customer-service chat show. SystemTechnicianPreflightProbe collects the
- * facts of this machine: the OS, the fixed volumes, the chat apps' data folders and whether the
- * chat app runs; the phone links are left unprobed until a device check fills them.
+ * facts of this machine: the OS, the fixed volumes, the chat apps' data folders, whether the chat
+ * app runs, the local backup folders that the desktop's locators hand in, and the phone links as the
+ * device preflight classes see them (the MTP link has no probe and stays unknown).
  */
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using WeChatDecrypt.Recovery.Core.Acquisition.Preflight;
 
 namespace WeChatDecrypt.Recovery.Core.Diagnostics
 {
@@ -118,6 +121,14 @@ namespace WeChatDecrypt.Recovery.Core.Diagnostics
 
     public sealed class SystemTechnicianPreflightProbe : ITechnicianPreflightProbe
     {
+        private readonly Func<IEnumerable<string>>? _localBackupFolders;
+
+        /// <param name="localBackupFolders">The backup folders that the desktop's locators find; the core cannot reach them itself.</param>
+        public SystemTechnicianPreflightProbe(Func<IEnumerable<string>>? localBackupFolders = null)
+        {
+            _localBackupFolders = localBackupFolders;
+        }
+
         public TechnicianPreflightFacts Collect()
         {
             string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
@@ -135,7 +146,62 @@ namespace WeChatDecrypt.Recovery.Core.Diagnostics
                 .Select(drive => new DiskVolumeFact(drive.Name, drive.AvailableFreeSpace, string.Equals(drive.RootDirectory.FullName, systemRoot, StringComparison.OrdinalIgnoreCase)))
                 .ToArray();
             bool running = Process.GetProcessesByName("Weixin").Length > 0 || Process.GetProcessesByName("WeChat").Length > 0;
-            return new TechnicianPreflightFacts(data, volumes, new PhoneEnvironmentFacts(), new SystemEnvironmentFacts { OsVersion = RuntimeInformation.OSDescription, WeChatProcessRunning = running });
+            var backups = (_localBackupFolders?.Invoke() ?? Enumerable.Empty<string>()).Distinct(StringComparer.OrdinalIgnoreCase).Select(folder => new DirectoryInfo(folder)).ToList();
+            return new TechnicianPreflightFacts(data, volumes, CollectPhone(), new SystemEnvironmentFacts { OsVersion = RuntimeInformation.OSDescription, WeChatProcessRunning = running, LocalBackupCount = backups.Count, LocalBackupTotalBytes = backups.Sum(Size) });
+        }
+
+        /// <summary>
+        /// The adb line is the device preflight's Android device check and the Apple driver line its
+        /// Apple service check: a ready check is Ready, a blocked one Attention, and one that could
+        /// not tell (no phone attached, service state unread) Unknown. The conflict type names the
+        /// adb and hwtransport processes that the conflict detector finds besides the adb in use.
+        /// </summary>
+        private static PhoneEnvironmentFacts CollectPhone()
+        {
+            var probe = new DevicePreflightProbe();
+            var engine = new DevicePreflightEngine(probe);
+            var conflicts = AdbConflictDetector.ParseCompetingAdbProcesses(ListAdbProcesses(), probe.ProbeTool("adb").ResolvedPath);
+            var adb = engine.EvaluateAsync(DevicePreflightProfile.AndroidUsb, string.Empty, false).GetAwaiter().GetResult().Checks.First(check => check.Id == "Android 设备");
+            var apple = engine.EvaluateAsync(DevicePreflightProfile.IosDirect, string.Empty).GetAwaiter().GetResult().Checks.First(check => check.Id == "Apple 服务");
+            return new PhoneEnvironmentFacts
+            {
+                AppleDriverDetail = apple.Summary,
+                AppleDriverState = ToProbeState(apple.Status),
+                AdbDetail = adb.Summary,
+                AdbState = ToProbeState(adb.Status),
+                AdbConflictType = conflicts.HasConflict ? string.Join("、", conflicts.Competing.Select(process => process.ProcessName).Distinct(StringComparer.OrdinalIgnoreCase)) + " 冲突" : null,
+            };
+        }
+
+        private static PreflightProbeState ToProbeState(PreflightCheckStatus status) => status switch
+        {
+            PreflightCheckStatus.Ready => PreflightProbeState.Ready,
+            PreflightCheckStatus.Blocked => PreflightProbeState.Attention,
+            _ => PreflightProbeState.Unknown,
+        };
+
+        /// <summary>The running adb and hwtransport processes as a listing with name, PID and path columns.</summary>
+        private static string ListAdbProcesses()
+        {
+            var rows = new List<string> { "\"Image Name\",\"PID\",\"Image Path\"" };
+            foreach (var process in Process.GetProcessesByName("adb").Concat(Process.GetProcessesByName("hwtransport")))
+            {
+                using (process)
+                {
+                    string? path = null;
+                    try
+                    {
+                        path = process.MainModule?.FileName;
+                    }
+                    catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or NotSupportedException)
+                    {
+                    }
+
+                    rows.Add($"\"{process.ProcessName}.exe\",\"{process.Id.ToString(CultureInfo.InvariantCulture)}\",\"{path}\"");
+                }
+            }
+
+            return string.Join('\n', rows);
         }
 
         private static List<DirectoryInfo> Subfolders(string path)
