@@ -1,22 +1,49 @@
+using Records;
 using WeChatDecrypt.Desktop.Services;
 using Xunit;
 
 namespace Desktop.Tests.P5;
 
 /// <summary>
-/// The sign-in server stand-in refuses everything, and the offline licence check accepts nothing.
+/// The program's own AuthClient, pointed by WCD_AUTH_SERVER at the loopback sign-in stand-in, is refused
+/// everything; the offline licence check accepts nothing.
 /// </summary>
-public sealed class SignInAndLicenceTests : IDisposable
+public sealed class SignInAndLicenceTests : IAsyncLifetime
 {
     private readonly string folder = Directory.CreateTempSubdirectory("p5-auth-").FullName;
+    private readonly RefusingAuthServer server = new();
 
-    public void Dispose() => Directory.Delete(folder, recursive: true);
+    public Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable(AuthClient.BaseUrlEnvironmentVariable, server.BaseUrl);
+        return Task.CompletedTask;
+    }
 
-    private AuthClient CreateClient() => new(
-        "https://auth.example",
-        new DpapiAuthTokenStore(Path.Combine(folder, "auth-session.bin")),
-        new RefusingAuthServer(),
-        machineFingerprint: () => "0123456789abcdef");
+    public async Task DisposeAsync()
+    {
+        Environment.SetEnvironmentVariable(AuthClient.BaseUrlEnvironmentVariable, null);
+        await server.DisposeAsync();
+        Directory.Delete(folder, recursive: true);
+    }
+
+    private static AuthClient CreateClient() => AuthClient.CreateDefault();
+
+    /// <summary>A stored sign-in, as the DPAPI store holds one on Windows (here DPAPI can't, so its Load gives none).</summary>
+    private sealed class StoredSession : IAuthTokenStore
+    {
+        private AuthSession? session = new()
+        {
+            Username = "user@example.com",
+            AccessToken = "access",
+            AccessExpiresAtUtc = DateTimeOffset.UtcNow.AddHours(1),
+            RefreshToken = "refresh",
+            LastServerContactUtc = DateTimeOffset.UtcNow,
+        };
+
+        public AuthSession Load() => session!;
+        public void Save(AuthSession saved) => session = saved;
+        public void Clear() => session = null;
+    }
 
     [Fact]
     public async Task Login_IsRefusedByTheSignInServer()
@@ -24,7 +51,7 @@ public sealed class SignInAndLicenceTests : IDisposable
         var result = await CreateClient().LoginAsync("user@example.com", "secret");
 
         Assert.False(result.Success);
-        Assert.NotEqual(AuthErrorKind.None, result.ErrorKind);
+        Assert.Equal(AuthErrorKind.Server, result.ErrorKind);
     }
 
     [Fact]
@@ -37,11 +64,15 @@ public sealed class SignInAndLicenceTests : IDisposable
     }
 
     [Fact]
-    public async Task RestoreSession_WithNoStoredSession_IsRefused()
+    public async Task StoredSession_RestoreAndMembership_AreRefusedByTheServer()
     {
-        var result = await CreateClient().RestoreSessionAsync();
+        Assert.Equal(AuthErrorKind.Unauthorized, (await CreateClient().RestoreSessionAsync()).ErrorKind);
 
-        Assert.False(result.Success);
+        // Membership (job 7) and the session restore (job 5) are asked of the server, which refuses.
+        using var membership = new AuthClient(AuthClient.ResolveBaseUrl(), new StoredSession());
+        Assert.Equal(AuthErrorKind.Server, (await membership.GetMembershipAsync()).ErrorKind);
+        using var restore = new AuthClient(AuthClient.ResolveBaseUrl(), new StoredSession());
+        Assert.Equal(AuthErrorKind.Server, (await restore.RestoreSessionAsync()).ErrorKind);
     }
 
     [Fact]
@@ -73,8 +104,7 @@ public sealed class SignInAndLicenceTests : IDisposable
             Assert.Equal(Localization.UiStrings.bfh(), lease.DenyMessage);
         }
 
-        // Membership (job 7) is asked of the server, which refuses; the gate stays shut after a refused sign-in.
-        Assert.False((await auth.GetMembershipAsync()).Success);
+        // The gate stays shut after a refused sign-in.
         await auth.LoginAsync("user@example.com", "secret");
         Assert.False(gate.HasAnyMembership);
         Assert.False((await gate.BeginLeaseAsync(DeliveryGate.ActionToolbox, "toolbox")).Allowed);

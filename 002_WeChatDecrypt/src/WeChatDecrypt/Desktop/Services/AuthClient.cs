@@ -189,7 +189,7 @@ public sealed class AuthClient : IDisposable
     public static AuthClient CreateDefault()
     {
         var tokenPath = Path.Combine(DataPaths.GetDataDirectory(), "auth-session.bin");
-        return new AuthClient(ResolveBaseUrl(), new DpapiAuthTokenStore(tokenPath), new RefusingAuthServer());
+        return new AuthClient(ResolveBaseUrl(), new DpapiAuthTokenStore(tokenPath));
     }
 
     /// <summary>

@@ -24,16 +24,6 @@ internal static class GuiLaunchHelper
 }
 
 /// <summary>
-/// The licence verification key. The maker's public key is not part of this source, and none is
-/// made here: the empty key fails to import, so LicenseService reports every stored code as not
-/// activated.
-/// </summary>
-internal static class ReleasePublicKey
-{
-    public const string Pem = "";
-}
-
-/// <summary>
 /// The licence that the sign-in server confirmed with a sign-in answer.
 /// </summary>
 public sealed class LicenseVerifyResponse

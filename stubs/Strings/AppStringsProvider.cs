@@ -1,3 +1,5 @@
+// Stand-in for the program's hidden keyed text lookup MediaResolving.AppStringsProvider and its hidden fallback
+// texts StringFallbacks: no text table is shipped, so a lookup returns its fallback, which is its own name.
 namespace MediaResolving;
 
 /// <summary>
