@@ -5,15 +5,15 @@
  * package's bytes with its SHA-256 in the checksum header.
  */
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
+using WeChatDecrypt.Stubs;
 
 namespace WeChatDecrypt.Recovery.Core.Acquisition.Vivo;
 
 public sealed class VivoEasySharePhoneStandIn : IDisposable
 {
-    private readonly HttpListener listener = new();
+    private readonly LoopbackHttpHost host;
     private readonly string folder;
     private readonly VivoEasyShareEndpoints endpoints;
     private readonly VivoEasyShareDeviceInfo device;
@@ -23,68 +23,40 @@ public sealed class VivoEasySharePhoneStandIn : IDisposable
         this.folder = Path.GetFullPath(folder);
         this.endpoints = endpoints;
         this.device = device ?? new VivoEasyShareDeviceInfo("EasyShare stand-in", "2", true, true);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUri = new Uri($"http://127.0.0.1:{port}/");
-        listener.Prefixes.Add(BaseUri.AbsoluteUri);
-        listener.Start();
-        _ = Task.Run(ServeAsync);
+        host = new LoopbackHttpHost(AnswerAsync);
     }
 
-    public Uri BaseUri { get; }
+    public Uri BaseUri => host.BaseUri;
 
-    private async Task ServeAsync()
+    private async Task AnswerAsync(HttpListenerRequest request, HttpListenerResponse response)
     {
-        while (listener.IsListening)
+        var path = request.Url!.AbsolutePath.TrimStart('/');
+        byte[] body;
+        if (path == endpoints.DeviceInfoPath.TrimStart('/'))
         {
-            HttpListenerContext context;
-            try
-            {
-                context = await listener.GetContextAsync().ConfigureAwait(false);
-            }
-            catch (Exception) when (!listener.IsListening)
-            {
-                return;
-            }
-
-            using var response = context.Response;
-            var path = context.Request.Url!.AbsolutePath.TrimStart('/');
-            byte[] body;
-            if (path == endpoints.DeviceInfoPath.TrimStart('/'))
-            {
-                body = JsonSerializer.SerializeToUtf8Bytes(device, new JsonSerializerOptions(JsonSerializerDefaults.Web));
-            }
-            else if (path == endpoints.BackupTargetsPath.TrimStart('/'))
-            {
-                var targets = Directory.GetFiles(folder).Order(StringComparer.Ordinal)
-                    .Select(file => new VivoEasyShareBackupTarget(Path.GetFileName(file), Path.GetFileNameWithoutExtension(file)));
-                body = JsonSerializer.SerializeToUtf8Bytes(targets, new JsonSerializerOptions(JsonSerializerDefaults.Web));
-            }
-            else if (path.StartsWith(endpoints.DownloadPathPrefix.TrimStart('/'), StringComparison.Ordinal)
-                && File.Exists(Path.Combine(folder, Path.GetFileName(path))))
-            {
-                body = await File.ReadAllBytesAsync(Path.Combine(folder, Path.GetFileName(path))).ConfigureAwait(false);
-                response.Headers[endpoints.Sha256Header] = Convert.ToHexString(SHA256.HashData(body));
-            }
-            else
-            {
-                response.StatusCode = 404;
-                continue;
-            }
-
-            response.ContentLength64 = body.Length;
-            try
-            {
-                await response.OutputStream.WriteAsync(body).ConfigureAwait(false);
-            }
-            catch (HttpListenerException)
-            {
-                // The client went away.
-            }
+            body = JsonSerializer.SerializeToUtf8Bytes(device, new JsonSerializerOptions(JsonSerializerDefaults.Web));
         }
+        else if (path == endpoints.BackupTargetsPath.TrimStart('/'))
+        {
+            var targets = Directory.GetFiles(folder).Order(StringComparer.Ordinal)
+                .Select(file => new VivoEasyShareBackupTarget(Path.GetFileName(file), Path.GetFileNameWithoutExtension(file)));
+            body = JsonSerializer.SerializeToUtf8Bytes(targets, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        }
+        else if (path.StartsWith(endpoints.DownloadPathPrefix.TrimStart('/'), StringComparison.Ordinal)
+            && File.Exists(Path.Combine(folder, Path.GetFileName(path))))
+        {
+            body = await File.ReadAllBytesAsync(Path.Combine(folder, Path.GetFileName(path))).ConfigureAwait(false);
+            response.Headers[endpoints.Sha256Header] = Convert.ToHexString(SHA256.HashData(body));
+        }
+        else
+        {
+            response.StatusCode = 404;
+            return;
+        }
+
+        response.ContentLength64 = body.Length;
+        await response.OutputStream.WriteAsync(body).ConfigureAwait(false);
     }
 
-    public void Dispose() => listener.Close();
+    public void Dispose() => host.Dispose();
 }

@@ -8,21 +8,17 @@ namespace Desktop.Tests.P5;
 /// The program's own AuthClient, pointed by WCD_AUTH_SERVER at the loopback sign-in stand-in, is refused
 /// everything; the offline licence check accepts nothing.
 /// </summary>
-public sealed class SignInAndLicenceTests : IAsyncLifetime
+public sealed class SignInAndLicenceTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("p5-auth-").FullName;
     private readonly RefusingAuthServer server = new();
 
-    public Task InitializeAsync()
-    {
-        Environment.SetEnvironmentVariable(AuthClient.BaseUrlEnvironmentVariable, server.BaseUrl);
-        return Task.CompletedTask;
-    }
+    public SignInAndLicenceTests() => Environment.SetEnvironmentVariable(AuthClient.BaseUrlEnvironmentVariable, server.BaseUrl);
 
-    public async Task DisposeAsync()
+    public void Dispose()
     {
         Environment.SetEnvironmentVariable(AuthClient.BaseUrlEnvironmentVariable, null);
-        await server.DisposeAsync();
+        server.Dispose();
         Directory.Delete(folder, recursive: true);
     }
 
