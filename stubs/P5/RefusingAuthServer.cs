@@ -1,23 +1,26 @@
-// Stand-in for the licence and sign-in server (sign-in, refresh, heartbeat, membership and
-// delivery tokens). The real server cannot be had; this one refuses every request, always.
+/*
+ * STAND-IN for the licence and sign-in server (sign-in, refresh, heartbeat, membership and
+ * delivery tokens), which cannot be had here. It listens on loopback and answers every HTTP
+ * request with 403 Forbidden and a JSON error body, always; the program reaches it through its
+ * own AuthClient when WCD_AUTH_SERVER points at BaseUrl.
+ */
 using System.Net;
-using System.Net.Http;
 using System.Text;
+using WeChatDecrypt.Stubs;
 
 namespace WeChatDecrypt.Desktop.Services;
 
-/// <summary>
-/// Answers every request with 403 Forbidden and a JSON error body.
-/// </summary>
-public sealed class RefusingAuthServer : HttpMessageHandler
+public sealed class RefusingAuthServer : IDisposable
 {
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    private static readonly byte[] RefusalBody = Encoding.UTF8.GetBytes("{\"error\":\"forbidden\",\"message\":\"refused\"}");
+    private readonly LoopbackHttpHost host = new(static async (_, response) =>
     {
-        cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Forbidden)
-        {
-            RequestMessage = request,
-            Content = new StringContent("{\"error\":\"forbidden\",\"message\":\"refused\"}", Encoding.UTF8, "application/json"),
-        });
-    }
+        response.StatusCode = (int)HttpStatusCode.Forbidden;
+        response.ContentType = "application/json; charset=utf-8";
+        await response.OutputStream.WriteAsync(RefusalBody).ConfigureAwait(false);
+    });
+
+    public string BaseUrl => host.BaseUri.AbsoluteUri.TrimEnd('/');
+
+    public void Dispose() => host.Dispose();
 }
