@@ -30,6 +30,7 @@ public static class ExportGenerator
         string outputPath,
         MediaExportSession? mediaSession,
         IReadOnlyList<RecoveredEvidenceRecord> recoveredEvidence,
+        Func<MediaExportResult, MediaExportSession, CancellationToken, Task<Dictionary<MessageInfo, string>>> exportVoice,
         IProgress<ExportProgressInfo>? progress,
         CancellationToken cancellationToken)
     {
@@ -45,10 +46,21 @@ public static class ExportGenerator
                 WriteCsv(exportSessions, outputPath, progress, cancellationToken);
                 return outputPath;
             case ExportChatFormat.Html:
-                // Media goes along only when the dialog asked for it (a media session is handed in).
+                // Media goes along only when the dialog asked for it (a media session is handed in);
+                // voice messages are made playable by the view model's voice export.
+                var mediaRoot = ChatHtmlExportService.BuildMediaRootDirectory(outputPath);
                 var exportedMedia = mediaSession is null
                     ? null
-                    : CopyMedia(exportSessions, ChatHtmlExportService.BuildMediaRootDirectory(outputPath), progress, cancellationToken);
+                    : CopyMedia(exportSessions, mediaRoot, progress, cancellationToken);
+                if (exportedMedia is not null)
+                {
+                    var voiceResult = new MediaExportResult { MediaRootDirectory = mediaRoot };
+                    foreach (var session in exportSessions)
+                    {
+                        foreach (var (message, playablePath) in exportVoice(voiceResult, session, cancellationToken).GetAwaiter().GetResult())
+                            exportedMedia[message] = playablePath;
+                    }
+                }
                 var html = ChatHtmlExportService.ExportHtmlAsync(
                     exportSessions, outputPath, account.DisplayName, exportedMedia, progress, cancellationToken)
                     .GetAwaiter().GetResult();
@@ -168,8 +180,8 @@ public static class ExportGenerator
     }
 
     /// <summary>
-    /// Copies each message's local media file into the export's media folder and maps the message
-    /// to the copy; the pages link to it by a relative path.
+    /// Copies each message's local media file, voice aside, into the export's media folder and maps
+    /// the message to the copy; the pages link to it by a relative path.
     /// </summary>
     private static Dictionary<MessageInfo, string> CopyMedia(
         IReadOnlyList<MediaExportSession> sessions,
@@ -180,7 +192,7 @@ public static class ExportGenerator
         var exported = new Dictionary<MessageInfo, string>();
         var withMedia = sessions
             .SelectMany(static session => session.Messages)
-            .Where(static message => !string.IsNullOrWhiteSpace(message.FilePath) && File.Exists(message.FilePath))
+            .Where(static message => message.Kind != MessageKind.Voice && !string.IsNullOrWhiteSpace(message.FilePath) && File.Exists(message.FilePath))
             .ToList();
         for (int index = 0; index < withMedia.Count; index++)
         {

@@ -44,7 +44,6 @@ public partial class MainViewModel : ViewModelBase
     private WeChatAccountInfo? preferredAccount;
     private AccountSourceChoice? selectedAccountSource;
     private readonly ObservableCollection<WeChatAccountInfo> visibleAccountsStore = new();
-    private readonly Dictionary<string, string> accountNamesById = new(StringComparer.OrdinalIgnoreCase);
     private int accountVersion;
     private int accountGeneration;
     private int accountSourceSwitchVersion;
@@ -158,6 +157,9 @@ public partial class MainViewModel : ViewModelBase
     private readonly List<IosPhotoCard> photoCards = new();
     private readonly List<IosPhotoCard> _deletedIosPhotoCardPool = new();
     private readonly Dictionary<string, string?> iosBackupRootLookupCache = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The backup root chosen for an account: written into the same lookup cache that ResolveBackupRoot reads.</summary>
+    private Dictionary<string, string?> accountNamesById => iosBackupRootLookupCache;
     private string? iosPhotoCardSource;
     private string? iosPhotoBackupRoot;
     private bool iosPhotoBackupRootSuppressed;
@@ -595,11 +597,9 @@ public partial class MainViewModel : ViewModelBase
 
     private string AppendLicenseWatermark(string statusText) => licenseService.AppendStatusWatermark(statusText);
 
-    private static string AppendFailureReason(string line, string? reason) =>
-        string.IsNullOrWhiteSpace(reason) ? line : $"{line}: {reason}";
+    private static string AppendFailureReason(string line, string? reason) => FormatFailureMessage(line, reason);
 
-    private static string JoinSortedItems(IEnumerable<string> items) =>
-        string.Join(", ", items.Where(item => !string.IsNullOrWhiteSpace(item)).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase));
+    private static string JoinSortedItems(IReadOnlyList<string> items) => JoinSortedNames(items);
 
     // ---- commands ----
 
@@ -877,6 +877,7 @@ public partial class MainViewModel : ViewModelBase
         RaiseIosCalendarEventsChanged();
         RaiseIosRemindersChanged();
         RaiseIosBookmarksChanged();
+        NotifyIosPropertiesChanged();
         OnPropertyChanged(nameof(IosPhoneDataStatus));
         OnPropertyChanged(nameof(IosPhoneDataCountsAvailable));
     }

@@ -415,7 +415,7 @@ public partial class MainViewModel
         return Task.CompletedTask;
     }
 
-    /// <summary>Brings the session's message count up to what the load found.</summary>
+    /// <summary>Brings the session's message count up to what the load found, then puts the avatars and group names on the messages.</summary>
     private Task LoadSessionArchiveAsync(
         WeChatAccountInfo account,
         string dataPath,
@@ -431,7 +431,7 @@ public partial class MainViewModel
             session.MessageCount = messages.Count;
         }
 
-        return Task.CompletedTask;
+        return LoadNativeContactAvatarsAsync(account, dataPath, generation, store!, monitor!, session, cancellationToken, messages.ToList());
     }
 
     /// <summary>Shows the number of deletion-evidence messages on the session's row.</summary>
@@ -494,11 +494,15 @@ public partial class MainViewModel
         return Find(candidate) ?? Find(selected);
     }
 
-    /// <summary>Loads the selected iPhone domain; counts first when asked, the cards of the shown domain always.</summary>
+    /// <summary>
+    /// Loads the selected iPhone domain; counts first when asked, the cards of the shown domain always.
+    /// A count refresh starts even while another load runs or the view model is busy.
+    /// </summary>
     private async Task LoadIosPhoneDataAsync(bool refreshCounts, bool suppressStatus)
     {
         var account = SelectedAccount;
-        if (account is not { IsIosBackupAccount: true } || offlineDataStore is not OfflineDataStore store)
+        var store = offlineDataStore as OfflineDataStore;
+        if (!CanStartPhoneDataLoad(account is { IsIosBackupAccount: true } && store is not null, refreshCounts, IsIosPhoneDataLoading, IsBusy, isDisposed: false))
         {
             return;
         }
@@ -509,10 +513,10 @@ public partial class MainViewModel
         {
             if (refreshCounts)
             {
-                await RunStoreCheckAsync(store, CancellationToken.None, () => generation == accountGeneration && ReferenceEquals(account, SelectedAccount));
+                await RunStoreCheckAsync(store!, CancellationToken.None, () => generation == accountGeneration && ReferenceEquals(account, SelectedAccount));
             }
 
-            await LoadIosPhoneDataForAccountAsync(account, store, generation, suppressStatus);
+            await LoadIosPhoneDataForAccountAsync(account!, store!, generation, suppressStatus);
         }
         finally
         {

@@ -127,10 +127,11 @@ public partial class MainViewModel
         CancelSource(iosSmsLoadCancellation);
         var cancellation = new CancellationTokenSource();
         iosSmsLoadCancellation = cancellation;
+        var scope = new SmsExportScope { DataStore = store, Owner = this, Account = SelectedAccount!, Mode = accountVersion };
         try
         {
-            var messages = await store.GetIosSmsPageAsync(card.ChatRowId, cancellation.Token);
-            if (!ReferenceEquals(card, SelectedIosSmsConversation) || cancellation.IsCancellationRequested)
+            var messages = await scope.FetchSmsRecords(card.ChatRowId, cancellation.Token);
+            if (!ReferenceEquals(card, SelectedIosSmsConversation) || cancellation.IsCancellationRequested || !scope.IsMatch())
             {
                 return;
             }

@@ -161,7 +161,13 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 var destinationRoot = folderPicker.FolderName;
                 // Task.Run moves copying and hashing off the UI thread and unwraps the returned
                 // task, so result is the completed export result.
-                var result = await Task.Run(() => IosPhotoExportService.ExportAsync(backupRoot, photos, destinationRoot));
+                var photoExport = new PhotoExportContext
+                {
+                    Photos2 = photos,
+                    OutputDirectory = destinationRoot,
+                    ScanContext = new IosExportScope { Path = backupRoot, Owner = this, Account = account, DataStore = dataStore, Mode = generation }
+                };
+                var result = await Task.Run(photoExport.ExportPhotos);
                 // A failed export returns here without delivery, though the finally block still
                 // clears the loading flag.
                 if (!result.ExportSucceeded)
