@@ -192,7 +192,7 @@ public partial class MainViewModel : ViewModelBase
                         // reminder record, so all reminders from one import share the same source
                         // text.
                         var databaseSources = JoinSortedItems(report.Reminders.DatabasePaths);
-                        var save = await store.SaveIosRemindersAsync(report.Reminders.Reminders.Select(item => ToReminderRecord(item, databaseSources)).ToArray());
+                        var save = await store.SaveIosRemindersAsync(report.Reminders.Reminders.Select(new ReminderMapContext { ReminderOwnerId = databaseSources }.MapIosReminder).ToArray());
                         lines.Add($"Reminders: {report.Reminders.Reminders.Count} ({report.Reminders.CompletedCount} completed), inserted {save.AddedCount}, duplicates {save.TrueDuplicateCount}");
                     }
                     else

@@ -251,7 +251,12 @@ public partial class MainViewModel
             throw new OperationCanceledException();
         }
 
-        if (!IosBackupDecryptor.TryUnlock(backupPath, password, out var decryptor, out var reason) || decryptor is null)
+        var (unlocked, decryptor, reason) = new IosUnlockContext
+        {
+            UnlockBackupPath = backupPath,
+            UnlockPasswordHolder = new TextHolder { HeldText = password }
+        }.TryUnlockIosBackup();
+        if (!unlocked || decryptor is null)
         {
             throw new InvalidDataException(reason);
         }

@@ -36,7 +36,7 @@ public partial class MainViewModel
         CancelWhisperDownloadCommand = new RelayCommand(() => whisperDownloadCancellation?.Cancel(), () => IsDownloadingWhisperModel);
         OpenAccountMergeReviewCommand = new AsyncRelayCommand(OpenAccountMergeReviewAsync, () => CanSwitchAccount);
         ReimportIosBackupCommand = new AsyncRelayCommand(
-            () => ReimportIosBackupAsync(SelectedAccount!),
+            () => ImportIosBackupWithPhoneDataAsync(SelectedAccount!),
             () => SelectedAccount is { IsIosBackupAccount: true } && !IsImporting);
         OpenUnifiedSearchResultCommand = new AsyncRelayCommand(OpenUnifiedSearchResultAsync);
         RunGlobalSearchCommand = new AsyncRelayCommand(RunGlobalSearchAsync, () => IsSearchMode && searchStore is not null);
