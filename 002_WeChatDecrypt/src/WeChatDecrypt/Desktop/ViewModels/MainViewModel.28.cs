@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using WeChatDecrypt.Desktop.Services;
 using WeChatDecrypt.Recovery.Core.IosBackup;
 using WeChatDecrypt.Recovery.Core.Models;
@@ -14,10 +15,39 @@ namespace WeChatDecrypt.Desktop.ViewModels;
 /// The iPhone backup import behind ReimportIosBackupCommand: the phone's own data (contacts, calls,
 /// SMS, photos, notes, voice memos, calendar, reminders, bookmarks) is read from the account's
 /// backup root first, an encrypted backup being unlocked with its password, and the WeChat data is
-/// re-imported after it.
+/// re-imported after it. An iPhone backup's WeChat account folder is added to the workspace here too.
 /// </summary>
 public partial class MainViewModel
 {
+    private ICommand? addIosBackupAccountCommand;
+
+    public ICommand AddIosBackupAccountCommand =>
+        addIosBackupAccountCommand ??= new AsyncRelayCommand(AddIosBackupAccountAsync, () => !IsImporting);
+
+    /// <summary>
+    /// Registers the picked WeChat account folder of an iPhone backup with its detected owner and
+    /// selects it; its import is then the re-import command's.
+    /// </summary>
+    private async Task AddIosBackupAccountAsync()
+    {
+        var dialog = new Microsoft.Win32.OpenFolderDialog();
+        if (dialog.ShowDialog() != true)
+        {
+            return;
+        }
+
+        var picker = new FolderPickerContext { ProbeBackupPath = dialog.FolderName };
+        if (!IosBackupAccountRegistry.IsIosBackupAccountRoot(picker.ProbeBackupPath))
+        {
+            StatusMessage = "所选目录不是 iPhone 备份中的微信账号目录：" + picker.ProbeBackupPath;
+            return;
+        }
+
+        var detection = await Task.Run(picker.DetectIosOwner);
+        AppendDiagnostic(await Task.Run(picker.FindIosBackupRoot) ?? IosBackupRootLocator.BackupRootNeededGuidance);
+        SelectedAccount = RegisterIosBackupAccount(picker.ProbeBackupPath, detection).Account;
+    }
+
     private async Task ImportIosBackupWithPhoneDataAsync(WeChatAccountInfo account)
     {
         IsImporting = true;
@@ -35,7 +65,7 @@ public partial class MainViewModel
 
     /// <summary>
     /// Without a backup root, or when the password is not given or refused, only a status is
-    /// shown and the WeChat import still follows.
+    /// shown and the WeChat import still follows. A newer phone-data load cancels this import.
     /// </summary>
     private async Task ImportIosPhoneDataAsync(WeChatAccountInfo account)
     {
@@ -52,8 +82,9 @@ public partial class MainViewModel
         }
 
         var cancellation = new CancellationTokenSource();
-        CancelSource(iosPhoneDataCancellation);
+        var previousCancellation = iosPhoneDataCancellation;
         iosPhoneDataCancellation = cancellation;
+        CancelSource(previousCancellation);
         var phoneImport = new IosPhoneImportContext
         {
             PhoneImportOwner = this,
@@ -72,7 +103,7 @@ public partial class MainViewModel
             {
                 BackupSource = new IosBackupSource { RootDirectory = backupRoot },
                 OpenBackupPath = backupRoot,
-                OpenDecryptor = decryptor!
+                OpenDecryptor = decryptor
             }.OpenIosBackup();
             if (!opened.Success)
             {
@@ -132,7 +163,7 @@ public partial class MainViewModel
         {
             phoneImport.SetIosPhoneStatus("已取消 iPhone 备份解锁");
         }
-        catch (InvalidDataException ex)
+        catch (Exception ex)
         {
             phoneImport.SetIosPhoneStatus(ex.Message);
         }
