@@ -735,11 +735,15 @@ public partial class MainViewModel : ViewModelBase
         int version,
         IExtendedContentDataStore store,
         ExtendedContentDomain domain) =>
-        version == accountVersion
-        && ReferenceEquals(account, SelectedAccount)
-        && string.Equals(isolationKey, account.DataIsolationKey, StringComparison.Ordinal)
-        && ReferenceEquals(store, offlineDataStore)
-        && domain == SelectedExtendedContentDomain;
+        new AccountLoadContext
+        {
+            AccountOwnerViewModel = this,
+            AccountLoadInfo = account,
+            AccountBackupPath = isolationKey,
+            AccountPageIndex = version,
+            AccountDataStore = store,
+            AccountDomain = domain
+        }.LoadAccountContent();
 
     private bool IsRecoveryCurrent(
         WeChatAccountInfo account,

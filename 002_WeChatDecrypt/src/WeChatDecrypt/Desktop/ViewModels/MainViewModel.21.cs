@@ -509,7 +509,7 @@ public partial class MainViewModel
         {
             if (refreshCounts)
             {
-                await RunStoreCheckAsync(store, CancellationToken.None, () => generation == accountGeneration && ReferenceEquals(account, SelectedAccount));
+                await RunStoreCheckAsync(store, CancellationToken.None, new SelectionStateCheck { SelectionToken = generation, SelectionOwnerViewModel = this, SelectionAccount = account, SelectionStore = store }.IsSelectionCurrent);
             }
 
             await LoadIosPhoneDataForAccountAsync(account, store, generation, suppressStatus);

@@ -97,6 +97,7 @@ public partial class MainViewModel
         HasOfflineData = sessions.Count > 0;
         RefreshCategoryCounts();
         RaiseViewPropertiesChanged();
+        _ = LoadArchiveStatsAsync(sessions);
     }
 
     /// <summary>Starts the live monitor of a PC account in the background, when one is handed in.</summary>

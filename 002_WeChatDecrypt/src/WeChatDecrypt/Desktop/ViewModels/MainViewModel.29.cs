@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using MediaResolving;
+using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services;
 using WeChatDecrypt.Recovery.Core.Models;
 using LocalizedStrings = LocalizedText.LocalizedStrings;
@@ -97,5 +99,45 @@ public partial class MainViewModel
             workflow, view.Inventory, view.LogicalId, view.Sources[0].SourceId, view.Sources.Select(source => source.SourceId));
         OnPropertyChanged(nameof(IsLogicalView));
         await LoadLogicalAccountAsync();
+    }
+
+    /// <summary>Shows each session's archived deletion-evidence count and where the live archive begins.</summary>
+    private async Task LoadArchiveStatsAsync(IReadOnlyList<SessionInfo> sessions)
+    {
+        if (offlineDataStore is not OfflineDataStore store || SelectedAccount is not { } account)
+        {
+            return;
+        }
+
+        var check = new SelectionStateCheck { SelectionToken = accountGeneration, SelectionOwnerViewModel = this, SelectionAccount = account, SelectionStore = store };
+        var stats = new OfflineStatsContext { StatsDataStore = store };
+        try
+        {
+            var counts = await stats.LoadArchivedDeletedCounts();
+            if (!check.IsSelectionCurrentCheck())
+            {
+                return;
+            }
+
+            foreach (var session in sessions)
+            {
+                if (counts.TryGetValue(session.Username, out var count))
+                {
+                    session.ArchivedDeletedCount = (int)count;
+                }
+            }
+
+            var start = await stats.LoadLiveArchiveStartTime();
+            if (check.IsSelectionCurrentGuard())
+            {
+                ArchiveCoverageText = start is { } seconds
+                    ? DateTimeOffset.FromUnixTimeSeconds(seconds).LocalDateTime.ToString("yyyy-MM-dd HH:mm", CultureInfo.CurrentCulture)
+                    : string.Empty;
+            }
+        }
+        catch (Exception ex) when (ex is IOException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            AppendDiagnostic(ex.Message);
+        }
     }
 }
