@@ -49,4 +49,21 @@ public sealed class AccountMergeTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => workflow.DetectAsync([sources[0]]));
         await Assert.ThrowsAsync<ArgumentException>(() => workflow.ResolveAsync(sources, "pc", "pc", MergeUserChoice.Link));
     }
+
+    [Fact]
+    public async Task MergedViewReadIsRefusedWhenTheLinkedSourceSetChanged()
+    {
+        // Job 51: the merged view reads the logical account with the sources it expects, in the
+        // registry's member order; another primary or set fails before any cache is read.
+        MergeWorkflowSource[] sources = [Source("pc", MemberChannel.Pc4x), Source("ios", MemberChannel.IosBackup)];
+        var workflow = new AccountMergeWorkflow(Path.Combine(root, "logical.json"), Path.Combine(root, "accounts"));
+        await workflow.DetectAsync(sources);
+        var account = Assert.Single((await workflow.ResolveAsync(sources, "pc", "ios", MergeUserChoice.Link)).Snapshot.LogicalAccounts);
+        var members = account.Members.Select(member => member.SourceId).ToArray();
+
+        var otherPrimary = new LogicalAccountReadStore(workflow, sources, account.LogicalId, members[1], members);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => otherPrimary.LoadAsync());
+        var otherSet = new LogicalAccountReadStore(workflow, sources, account.LogicalId, members[0], [members[0]]);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => otherSet.LoadAsync());
+    }
 }
