@@ -8,7 +8,6 @@ using System.Windows.Input;
 using MediaResolving;
 using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services;
-using WeChatDecrypt.Recovery.Core.Models;
 using LocalizedStrings = LocalizedText.LocalizedStrings;
 
 namespace WeChatDecrypt.Desktop.ViewModels;
@@ -47,36 +46,43 @@ public partial class MainViewModel
             return;
         }
 
-        var inventory = AccountMergeSourceInventory.Create(
-            Accounts.ToArray(),
-            AndroidWechatBackupAccountRegistry.Load(AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath),
-            IosBackupAccountRegistry.Load(IosBackupAccountRegistry.DefaultRegistryFilePath),
-            item => global::Records.DataPaths.GetAccountFilesDirectory(item.DataIsolationKey));
-        var filter = new LogicalMemberFilter
+        AccountViewChoice? view;
+        try
         {
-            SourceChoices = new Dictionary<string, AccountSourceChoice>(StringComparer.Ordinal),
-            ExcludedAccounts = new HashSet<WeChatAccountInfo>()
-        };
-        foreach (var reviewSource in inventory.Sources)
-        {
-            if (Accounts.FirstOrDefault(new CachePathFilter { ReviewSource = reviewSource }.MatchesCachePath) is { } sourceAccount)
+            var inventory = AccountMergeSourceInventory.Create(
+                Accounts.ToArray(),
+                AndroidWechatBackupAccountRegistry.Load(AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath),
+                IosBackupAccountRegistry.Load(IosBackupAccountRegistry.DefaultRegistryFilePath),
+                item => global::Records.DataPaths.GetAccountFilesDirectory(item.DataIsolationKey));
+            var filter = new LogicalMemberFilter { SourceChoices = new Dictionary<string, AccountSourceChoice>(StringComparer.Ordinal) };
+            foreach (var reviewSource in inventory.Sources)
             {
-                filter.SourceChoices[reviewSource.Source.SourceId] = new AccountSourceChoice(reviewSource.Source.SourceId, sourceAccount);
+                if (Accounts.FirstOrDefault(new CachePathFilter { ReviewSource = reviewSource }.MatchesCachePath) is { } sourceAccount)
+                {
+                    filter.SourceChoices[reviewSource.Source.SourceId] = new AccountSourceChoice(reviewSource.Source.SourceId, sourceAccount);
+                }
             }
+
+            view = LogicalAccountRegistry.Read(LogicalAccountRegistry.DefaultRegistryFilePath).LogicalAccounts
+                .Where(filter.AllMembersHaveSource)
+                .Select(entry =>
+                {
+                    var sources = entry.Members.Select(filter.GetSourceChoice).ToList();
+                    return new AccountViewChoice(
+                        string.Join(" + ", sources.Select(source => source.DisplayName)),
+                        entry.LogicalId,
+                        sources,
+                        sources.Select(source => inventory.Sources.First(item => item.Source.SourceId == source.SourceId).Source).ToList());
+                })
+                .FirstOrDefault(new AccountSourceMatcher { KnownAccounts = new[] { account } }.HasMatchingSource);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException)
+        {
+            // A conflicting inventory or a registry that can't be read leaves the current view.
+            StatusMessage = ex.Message;
+            return;
         }
 
-        var view = LogicalAccountRegistry.Read(LogicalAccountRegistry.DefaultRegistryFilePath).LogicalAccounts
-            .Where(filter.AllMembersHaveSource)
-            .Select(entry =>
-            {
-                var sources = entry.Members.Select(filter.GetSourceChoice).ToList();
-                return new AccountViewChoice(
-                    string.Join(" + ", sources.Select(source => source.DisplayName)),
-                    entry.LogicalId,
-                    sources,
-                    sources.Select(source => inventory.Sources.First(item => item.Source.SourceId == source.SourceId).Source).ToList());
-            })
-            .FirstOrDefault(new AccountSourceMatcher { KnownAccounts = new[] { account } }.HasMatchingSource);
         if (view is null)
         {
             StatusMessage = App.CurrentLanguage == "zh" ? "当前账号不在任何已合并的账号中" : "The selected account is in no merged account";
