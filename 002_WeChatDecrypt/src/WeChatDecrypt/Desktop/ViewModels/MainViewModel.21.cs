@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services;
 using WeChatDecrypt.Desktop.Services.Interfaces;
@@ -125,7 +124,7 @@ public partial class MainViewModel
             }
         }
 
-        RunOnUiThread(Apply);
+        _ = RunOnDispatcherAsync(Apply);
     }
 
     private void OnSessionUpdated(object? sender, SessionInfo session)
@@ -142,27 +141,14 @@ public partial class MainViewModel
             ApplySessionFilter();
         }
 
-        RunOnUiThread(Apply);
-    }
-
-    private static void RunOnUiThread(Action action)
-    {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher is not null && !dispatcher.CheckAccess())
-        {
-            dispatcher.InvokeAsync(action);
-        }
-        else
-        {
-            action();
-        }
+        _ = RunOnDispatcherAsync(Apply);
     }
 
     private void OnSelfPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(SearchText))
         {
-            ApplySessionFilter();
+            RefreshDisplay();
         }
     }
 
@@ -404,7 +390,7 @@ public partial class MainViewModel
     {
         cancellationToken.ThrowIfCancellationRequested();
         var evidence = messages.Where(message => !string.IsNullOrEmpty(message.RecoveredRecalledText)).ToList();
-        RunOnUiThread(() =>
+        return RunOnDispatcherAsync(() =>
         {
             ArchivedDeletedEvidenceItems.Clear();
             foreach (var message in evidence)
@@ -412,7 +398,6 @@ public partial class MainViewModel
                 ArchivedDeletedEvidenceItems.Add(message);
             }
         });
-        return Task.CompletedTask;
     }
 
     /// <summary>Brings the session's message count up to what the load found, then puts the avatars and group names on the messages.</summary>

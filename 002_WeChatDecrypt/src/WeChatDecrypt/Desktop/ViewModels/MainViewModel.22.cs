@@ -100,7 +100,7 @@ public partial class MainViewModel
         _ = LoadArchiveStatsAsync(sessions);
     }
 
-    /// <summary>Starts the live monitor of a PC account in the background, when one is handed in.</summary>
+    /// <summary>Starts the live monitor of a PC account in the background, when one is handed in; the run started before is cancelled.</summary>
     private void TryStartBackgroundSessionEnrichment(WeChatAccountInfo account, IReadOnlyList<SessionInfo> sessions, bool historyReady)
     {
         if (sessionMonitor is null || !account.IsPcWeChatAccount)
@@ -112,6 +112,7 @@ public partial class MainViewModel
         sessionMonitor.SessionUpdated -= OnSessionUpdated;
         sessionMonitor.MessageReceived += OnMessageReceived;
         sessionMonitor.SessionUpdated += OnSessionUpdated;
+        CancelPendingWork2();
         backgroundTaskCancellation = new CancellationTokenSource();
         _ = sessionMonitor.StartAsync(backgroundTaskCancellation.Token);
     }
@@ -156,7 +157,7 @@ public partial class MainViewModel
             : null;
 
     /// <summary>Logs each digest segment the LSM scan reads.</summary>
-    private void OpenSessionPath(string path) => RunOnUiThread(() => AppendDiagnostic("[IOS-LSM] " + path));
+    private void OpenSessionPath(string path) => _ = RunOnDispatcherAsync(() => AppendDiagnostic("[IOS-LSM] " + path));
 
     // ---- speech model download and avatars ----
 
