@@ -42,13 +42,22 @@ public partial class ThirdPartyBackupRecoveryWindow : Window
         FinishedMark.IsChecked = _viewModel.GetIsFinished();
         DetailText.Text = _viewModel.GetDetailText();
         ExportFolderText.Text = _viewModel.GetExportFolder();
+        StatusText.Text = _viewModel.GetStatusMessage();
+        ErrorText.Text = _viewModel.GetErrorText();
+        // Written only when it differs, so a path being typed keeps its caret.
+        if (InputPathBox.Text != _viewModel.GetInputPath())
+            InputPathBox.Text = _viewModel.GetInputPath();
         WarningList.ItemsSource = _viewModel.GetWarnings();
         SummaryList.ItemsSource = _viewModel.GetSummaries();
+        ItemList.ItemsSource = _viewModel.GetItems();
         LogText.Text = _viewModel.GetLogText();
     }
 
     private void SourceBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         => _viewModel.SelectSource(SourceBox.SelectedIndex);
+
+    private void InputPathBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        => _viewModel.SetInputPath(InputPathBox.Text);
 
     private void PasswordInput_PasswordChanged(object sender, RoutedEventArgs e)
         => _viewModel.SetPassword(PasswordInput.Password);
