@@ -26,10 +26,10 @@ public sealed class IosPhotoLibraryTests : IDisposable
         command.ExecuteNonQuery();
     }
 
-    private void AddBackupFile(string fileId, string relativePath, byte[]? content)
+    private void AddBackupFile(string fileId, string relativePath, byte[]? content, string domain = "CameraRollDomain")
     {
-        Run(Path.Combine(backup, "Manifest.db"), "INSERT INTO Files VALUES (@id, 'CameraRollDomain', @path, 1)",
-            ("@id", fileId), ("@path", relativePath));
+        Run(Path.Combine(backup, "Manifest.db"), "INSERT INTO Files VALUES (@id, @domain, @path, 1)",
+            ("@id", fileId), ("@domain", domain), ("@path", relativePath));
         if (content is null)
             return;
         Directory.CreateDirectory(Path.Combine(backup, fileId[..2]));
@@ -64,6 +64,26 @@ public sealed class IosPhotoLibraryTests : IDisposable
         Assert.True(result.IsBalanced);
         Assert.Equal(700000000 + 978307200L, result.Records[0].DateCreatedTime);
         Assert.False(string.IsNullOrEmpty(result.Records[0].Sha256));
+    }
+
+    [Fact]
+    public async Task Parse_AddsPhotoDataResiduals_WhoseTokenNoDcimRecordCarries()
+    {
+        Run(Path.Combine(backup, "Manifest.db"), "CREATE TABLE Files (fileID TEXT, domain TEXT, relativePath TEXT, flags INTEGER)");
+        var library = Path.Combine(backup, "library.sqlite");
+        Run(library, "CREATE TABLE ZASSET (Z_PK INTEGER PRIMARY KEY, ZDIRECTORY TEXT, ZFILENAME TEXT);" +
+            "INSERT INTO ZASSET VALUES (1, 'DCIM/100APPLE', 'IMG_0001.JPG');");
+        AddBackupFile(new string('1', 40), "Media/PhotoData/Photos.sqlite", File.ReadAllBytes(library));
+        var jpeg = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0 };
+        AddBackupFile("ab" + new string('2', 38), "Documents/Photo Data/MacOS/Media/IMG_0001.jpg", jpeg, "AppDomain-com.tencent.xin");
+        AddBackupFile("cd" + new string('3', 38), "Documents/Photo Data/MacOS/Media/IMG_0005.jpg", jpeg, "AppDomain-com.tencent.xin");
+
+        var result = await IosPhotoLibraryParser.ParseAsync(backup);
+
+        var residual = Assert.Single(result.Records, record => record.IsPhotoDataResidual);
+        Assert.Equal(1, result.PhotoDataResidualCount);
+        Assert.Equal(("IMG_0005.jpg", "MediaHistory", 5L), (residual.FileName, residual.ResidualKind, residual.FileSize));
+        Assert.False(string.IsNullOrEmpty(residual.Sha256));
     }
 
     [Fact]

@@ -5,13 +5,15 @@ using Microsoft.Data.Sqlite;
 using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Core.Ios;
 using WeChatDecrypt.Recovery.Core.IosBackup;
+using WeChatDecrypt.Recovery.Core.PersonalData;
 
 namespace WeChatDecrypt.Desktop.Services;
 
 /// <summary>
 /// Reads Photos.sqlite of a backup (CameraRollDomain, Media/PhotoData/Photos.sqlite): one record a
 /// row of its asset table, each asset's file looked up in the backup's manifest, and the DCIM files
-/// that no asset names counted as orphans.
+/// that no asset names counted as orphans, then the messaging app's Photo Data files whose asset
+/// token no DCIM record carries, added as residual records.
 /// </summary>
 public static partial class IosPhotoLibraryParser
 {
@@ -56,7 +58,7 @@ public static partial class IosPhotoLibraryParser
             using (manifest)
             {
                 var libraryPath = ResolveManifestFile(root, manifest, PhotoLibraryRelativePath);
-                return ParseLibrary(root, manifest, libraryPath, hashFiles: true, cancellationToken);
+                return ParseLibrary(root, root, manifest, libraryPath, hashFiles: true, cancellationToken);
             }
         }, cancellationToken);
     }
@@ -64,7 +66,8 @@ public static partial class IosPhotoLibraryParser
     /// <summary>
     /// Parses the photo library of an encrypted backup: the library is decrypted into a temporary
     /// folder through the manifest; asset files are looked up but stay encrypted, so they are not
-    /// hashed.
+    /// hashed. The messaging app's Photo Data files are decrypted into that folder in the backup's
+    /// own layout, so the residual miner reads them there.
     /// </summary>
     public static Task<IosPhotoLibraryResult> ParseEncryptedAsync(
         string backupRootDirectory,
@@ -83,7 +86,31 @@ public static partial class IosPhotoLibraryParser
                 using var manifest = IosEncryptedBackupPhoneDataService.OpenManifestConnection(decryptor);
                 var libraryPath = IosEncryptedBackupPhoneDataService.ExtractDomainFiles(
                     root, manifest, decryptor, CameraRollDomain, PhotoLibraryRelativePath, tempDirectory, cancellationToken);
-                return ParseLibrary(root, manifest, libraryPath, hashFiles: false, cancellationToken);
+                using (var photoData = manifest.CreateCommand())
+                {
+                    photoData.CommandText = "SELECT fileID, file FROM Files WHERE domain IN (@group, @app) AND relativePath LIKE @folder";
+                    photoData.Parameters.AddWithValue("@group", "AppDomainGroup-group.com.tencent.xin");
+                    photoData.Parameters.AddWithValue("@app", "AppDomain-com.tencent.xin");
+                    photoData.Parameters.AddWithValue("@folder", "Documents/Photo Data/%MacOS/%");
+                    using var reader = photoData.ExecuteReader();
+                    while (reader.Read())
+                    {
+                        if (reader.IsDBNull(0) || reader.IsDBNull(1)
+                            || IosEncryptedBackupPhoneDataService.ResolveBackupFilePath(root, reader.GetString(0)) is not { } encryptedPath)
+                            continue;
+                        string fileId = reader.GetString(0);
+                        Directory.CreateDirectory(Path.Combine(tempDirectory, fileId[..2]));
+                        try
+                        {
+                            decryptor.DecryptFileWithSha256(encryptedPath, reader.GetFieldValue<byte[]>(1), Path.Combine(tempDirectory, fileId[..2], fileId), cancellationToken);
+                        }
+                        catch (Exception ex) when (ex is not OperationCanceledException)
+                        {
+                            // Like the miner's unreadable blobs, a file that does not decrypt is skipped.
+                        }
+                    }
+                }
+                return ParseLibrary(root, tempDirectory, manifest, libraryPath, hashFiles: false, cancellationToken);
             }
             finally
             {
@@ -94,6 +121,7 @@ public static partial class IosPhotoLibraryParser
 
     private static IosPhotoLibraryResult ParseLibrary(
         string root,
+        string residualRoot,
         SqliteConnection manifest,
         string? libraryPath,
         bool hashFiles,
@@ -202,6 +230,23 @@ public static partial class IosPhotoLibraryParser
                 else
                     result.DcimOrphanFileCount++;
             }
+        }
+
+        var dcimTokens = linkedDcim.Select(IosPhotoDataResidualMiner.GetAssetToken).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var residual in IosPhotoDataResidualMiner.MineAsync(residualRoot, manifest, dcimTokens, cancellationToken).GetAwaiter().GetResult())
+        {
+            result.PhotoDataResidualCount++;
+            result.AddRecord(new IosPhotoRecord
+            {
+                FileId = residual.FileId,
+                FileName = Path.GetFileName(residual.RelativePath),
+                RelativePath = residual.RelativePath,
+                IsPhotoDataResidual = true,
+                ResidualKind = residual.ResidualKind,
+                IsFilePresent = true,
+                FileSize = residual.FileSize,
+                Sha256 = residual.Sha256
+            });
         }
 
         return result;
