@@ -7,7 +7,7 @@ using Xunit;
 namespace Desktop.Tests.P5;
 
 /// <summary>
-/// Jobs 127 and 128: a decrypted QQ NT message database read by the import's dry run (the real run
+/// Jobs 125–128: the QQ account registry (one entry a number), and a decrypted QQ NT message database read by the import's dry run (the real run
 /// writes into the offline store, whose connection string is hidden text). The given message query
 /// names its columns as bare numbers, so it reads constants: the uid map is read, and a message row
 /// stops at its constant body. Media are linked from nt_data by MD5.
@@ -51,6 +51,18 @@ public sealed class QqImportTests : IDisposable
             command.ExecuteNonQuery();
         }
         await Assert.ThrowsAsync<InvalidCastException>(() => new QqImportService().ImportDecryptedDatabaseAsync(database, null!, "10001", dryRun: true));
+    }
+
+    [Fact]
+    public void Register_SameNumberTwice_IsListedOnceWithTheLaterFolder()
+    {
+        var registry = Path.Combine(root, "qq_accounts.json");
+        QqAccountRegistry.Register(registry, "10001", Path.Combine(root, "old", "nt_db"));
+        var registered = QqAccountRegistry.Register(registry, "10001", Path.Combine(root, "new", "nt_db"));
+
+        var listed = Assert.Single(QqAccountRegistry.LoadAccounts(registry));
+
+        Assert.Equal((registered.DataIsolationKey, Path.Combine(root, "new", "nt_db"), true), (listed.DataIsolationKey, listed.DbDirectory, listed.IsQqAccount));
     }
 
     [Fact]

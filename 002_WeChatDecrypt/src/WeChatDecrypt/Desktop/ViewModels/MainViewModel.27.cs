@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -28,6 +30,27 @@ public partial class MainViewModel
         linkQqMediaCommand ??= new AsyncRelayCommand(
             () => ImportAndroidAcquisitionToLogicalAccountAsync(SelectedAccount!),
             () => SelectedAccount is not null && !IsImporting);
+
+    private ICommand? importQqAccountCommand;
+
+    /// <summary>Registers a QQ NT database folder under the QQ number typed beside the button, and imports its decrypted message database.</summary>
+    public ICommand ImportQqAccountCommand =>
+        importQqAccountCommand ??= new AsyncRelayCommand(ImportQqAccountAsync, () => !IsImporting && !string.IsNullOrWhiteSpace(QqAccountNumber));
+
+    private string qqAccountNumber = string.Empty;
+
+    public string QqAccountNumber
+    {
+        get => qqAccountNumber;
+        set
+        {
+            if (qqAccountNumber != value)
+            {
+                qqAccountNumber = value;
+                OnPropertyChanged(nameof(QqAccountNumber));
+            }
+        }
+    }
 
     private async Task ImportAndroidWechatBackupAsync()
     {
@@ -69,6 +92,51 @@ public partial class MainViewModel
                 AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, request.GetPrepareResult()!.Session!.SourceFile, accountId);
             new AccountSelectionContext { OwnerViewModel = this, SelectedAccountInfo = AndroidWechatBackupAccountRegistry.CreateAccountInfo(entry) }.ApplySelectedAccount();
         }
+    }
+
+    /// <summary>
+    /// The picked folder is registered (QqAccountRegistry.Register), listed and selected as
+    /// EnterQqWorkspace does, and its decrypted message database is imported into the account's
+    /// offline store; the media link then runs on the selected account.
+    /// </summary>
+    private async Task ImportQqAccountAsync()
+    {
+        var folder = BrowseForFolder();
+        if (folder.Length == 0)
+        {
+            return;
+        }
+
+        var account = QqAccountRegistry.Register(QqAccountRegistry.DefaultRegistryFilePath, QqAccountNumber, folder);
+        var listed = Accounts.FirstOrDefault(existing => string.Equals(existing.DataIsolationKey, account.DataIsolationKey, StringComparison.OrdinalIgnoreCase));
+        if (listed is null)
+        {
+            Accounts.Add(account);
+            AddVisibleAccount(account);
+        }
+
+        SelectedAccount = listed ?? account;
+        IsImporting = true;
+        try
+        {
+            var storePath = MediaResolving.CacheKeyBuilder.B(account.DataIsolationKey);
+            Directory.CreateDirectory(Path.GetDirectoryName(storePath)!);
+            await new QqImportService().ImportDecryptedDatabaseAsync(
+                Path.Combine(folder, WeChatDecrypt.Recovery.Core.Qq.QqSourceSchema.DatabasePath),
+                new OfflineDataStore(storePath),
+                QqAccountNumber,
+                progress: new Progress<string>(message => StatusMessage = message));
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = ex.Message;
+        }
+        finally
+        {
+            IsImporting = false;
+        }
+
+        await RefreshDataAsync();
     }
 
     private async Task<AndroidImportRequest> PrepareAndroidWechatBackupAsync(string backupPath, string accountId, CancellationToken cancellationToken)
