@@ -266,6 +266,7 @@ public partial class MainViewModel : ViewModelBase
             accountVersion++;
             accountGeneration++;
             OnPropertyChanged();
+            OnPropertyChanged(nameof(ShowIosPhoneDataNav));
             if (value is not null && !isSessionLoadSuppressed)
             {
                 _ = LoadAccountDataAsync(value);
@@ -341,7 +342,7 @@ public partial class MainViewModel : ViewModelBase
     public string GlobalSearchQuery { get => globalSearchQuery; set => SetProperty(ref globalSearchQuery, value ?? string.Empty); }
     public string ActiveNavKey { get => activeNavKey; set => SetProperty(ref activeNavKey, value ?? string.Empty); }
     public string ActiveMessageTypeFilter { get => activeMessageTypeFilter; set => SetProperty(ref activeMessageTypeFilter, value ?? string.Empty); }
-    public bool IsDeletedFriendsClueVisible { get => isDeletedFriendsClueVisible; set => SetProperty(ref isDeletedFriendsClueVisible, value); }
+    public bool IsDeletedFriendsClueVisible { get => isDeletedFriendsClueVisible; set { if (SetProperty(ref isDeletedFriendsClueVisible, value)) OnPropertyChanged(nameof(ShowSessionWorkspace)); } }
     public bool IsArchivedDeletedEvidenceOpen { get => isArchivedDeletedEvidenceOpen; set => SetProperty(ref isArchivedDeletedEvidenceOpen, value); }
     public string ArchiveCoverageText { get => archiveCoverageText; set => SetProperty(ref archiveCoverageText, value ?? string.Empty); }
 
