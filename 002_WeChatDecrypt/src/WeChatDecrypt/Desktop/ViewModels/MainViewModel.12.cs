@@ -176,6 +176,7 @@ public partial class MainViewModel : ViewModelBase
             allSessions = new ObservableCollection<SessionInfo>(snapshot.Sessions);
             SetSessionSource(allSessions);
             RefreshCategoryCounts();
+            LoadDeletedFriendClues();
             ApplySessionFilter();
             HasOfflineData = snapshot.Sessions.Count > 0;
             messageTypeCounts = snapshot.TypeCounts;
@@ -200,6 +201,7 @@ public partial class MainViewModel : ViewModelBase
             if (ReferenceEquals(store, logicalReadStore))
             {
                 allSessions.Clear();
+                LoadDeletedFriendClues();
                 Messages.Clear();
                 ApplySessionFilter();
                 HasOfflineData = false;

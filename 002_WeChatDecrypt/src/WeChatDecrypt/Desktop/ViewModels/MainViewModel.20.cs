@@ -679,6 +679,7 @@ public partial class MainViewModel : ViewModelBase
     private void ResetSessionList()
     {
         allSessions = new ObservableCollection<SessionInfo>();
+        LoadDeletedFriendClues();
         allSessions2 = Array.Empty<SessionInfo>();
         anchorSession = null;
         currentPage = 1;

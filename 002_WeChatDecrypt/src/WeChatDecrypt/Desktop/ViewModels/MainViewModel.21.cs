@@ -74,6 +74,7 @@ public partial class MainViewModel
             allSessions = new ObservableCollection<SessionInfo>(sessions);
             HasOfflineData = store is not null && allSessions.Count > 0;
             RefreshCategoryCounts();
+            LoadDeletedFriendClues();
             ApplySessionFilter();
             if (keepPage)
             {
@@ -101,6 +102,9 @@ public partial class MainViewModel
     }
 
     private void RefreshCategoryCounts() => NotifySessionContentTotalsChanged();
+
+    /// <summary>The deleted-friends view analyses the clues built from the account's sessions (none once they are cleared).</summary>
+    private void LoadDeletedFriendClues() => DeletedFriendsClue.Load(allSessions.Select(DelegateCache.FilterPredicates.BuildDeletedFriendClue).ToList());
 
     private Task RefreshDataAsync() => LoadSessionsAsync(true);
 

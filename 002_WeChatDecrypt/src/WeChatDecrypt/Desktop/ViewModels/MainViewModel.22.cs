@@ -96,6 +96,7 @@ public partial class MainViewModel
     {
         HasOfflineData = sessions.Count > 0;
         RefreshCategoryCounts();
+        LoadDeletedFriendClues();
         RaiseViewPropertiesChanged();
         _ = LoadArchiveStatsAsync(sessions);
     }
