@@ -25,6 +25,29 @@ internal partial class QzonePhotoRecoveryWindow : Window, IQzonePhotoWindow
         InitializeComponent();
         _viewModel = attachHandler(ContentHost);
         DataContext = _viewModel;
+        // Albums and recycle-bin entries hold their names and ids in internal members, which a
+        // binding can't read: their lists are filled here whenever the view model replaces them.
+        _viewModel.PropertyChanged += OnViewModelPropertyChanged;
+        ShowAlbumsAndEntries();
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(ExtractionViewModel.Albums) or nameof(ExtractionViewModel.Entries))
+            ShowAlbumsAndEntries();
+    }
+
+    private void ShowAlbumsAndEntries()
+    {
+        AlbumList.ItemsSource = _viewModel.Albums.Select(album => album.Name).ToArray();
+        EntryList.ItemsSource = _viewModel.Entries.Select(entry => entry.GroupId() + " / " + entry.ItemId()).ToArray();
+    }
+
+    // The chosen album's id is the view model's album choice (Run).
+    private void AlbumList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (AlbumList.SelectedIndex >= 0 && AlbumList.SelectedIndex < _viewModel.Albums.Count)
+            _viewModel.Run = _viewModel.Albums[AlbumList.SelectedIndex].GetId();
     }
 
     internal QzonePhotoRecoveryWindow(
