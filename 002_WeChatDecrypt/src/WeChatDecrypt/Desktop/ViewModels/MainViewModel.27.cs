@@ -39,18 +39,7 @@ public partial class MainViewModel
 
     private string qqAccountNumber = string.Empty;
 
-    public string QqAccountNumber
-    {
-        get => qqAccountNumber;
-        set
-        {
-            if (qqAccountNumber != value)
-            {
-                qqAccountNumber = value;
-                OnPropertyChanged(nameof(QqAccountNumber));
-            }
-        }
-    }
+    public string QqAccountNumber { get => qqAccountNumber; set => SetProperty(ref qqAccountNumber, value ?? string.Empty); }
 
     private async Task ImportAndroidWechatBackupAsync()
     {
