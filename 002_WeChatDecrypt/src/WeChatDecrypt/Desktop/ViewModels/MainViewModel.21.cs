@@ -103,8 +103,8 @@ public partial class MainViewModel
 
     private void RefreshCategoryCounts() => NotifySessionContentTotalsChanged();
 
-    /// <summary>The deleted-friends view analyses the clues built from the account's sessions (none once they are cleared).</summary>
-    private void LoadDeletedFriendClues() => DeletedFriendsClue.Load(allSessions.Select(DelegateCache.FilterPredicates.BuildDeletedFriendClue).ToList());
+    /// <summary>The deleted-friends view analyses the clues built from the account's deleted-contact sessions (none once they are cleared).</summary>
+    private void LoadDeletedFriendClues() => DeletedFriendsClue.Load(allSessions.Where(session => session.IsDeletedContact).Select(DelegateCache.FilterPredicates.BuildDeletedFriendClue).ToList());
 
     private Task RefreshDataAsync() => LoadSessionsAsync(true);
 
