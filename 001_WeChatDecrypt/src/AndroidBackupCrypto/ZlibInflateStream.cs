@@ -161,7 +161,6 @@ internal sealed class ZlibInflateStream : Stream
                 // Reads only when the inflater has used up its input; a 0-byte read here means the
                 // inner stream ended before the zlib trailer.
                 var read = await inner.ReadAsync(input.AsMemory(), cancellationToken).ConfigureAwait(false);
-                cancellationToken.ThrowIfCancellationRequested();
                 if (read == 0)
                 {
                     // The inner call builds the exception and the outer call records it as the
@@ -170,6 +169,7 @@ internal sealed class ZlibInflateStream : Stream
                 }
 
                 inflater.SetInput(input, 0, read);
+                cancellationToken.ThrowIfCancellationRequested();
             }
 
             int inflatedBytes;
@@ -184,7 +184,6 @@ internal sealed class ZlibInflateStream : Stream
             }
 
             AddProcessedBytes();
-            cancellationToken.ThrowIfCancellationRequested();
             var finished = inflater.IsFinished;
             if (finished)
             {
@@ -197,7 +196,7 @@ internal sealed class ZlibInflateStream : Stream
 
                 // The current chunk may end exactly at the trailer, so one more byte is read from
                 // the inner stream to prove nothing follows.
-                await EnsureEndOfStreamAsync(cancellationToken).ConfigureAwait(false);
+                await EnsureEndOfStreamAsync(CancellationToken.None).ConfigureAwait(false);
             }
 
             var dictionaryNeeded = inflater.IsNeedingDictionary;
@@ -238,6 +237,7 @@ internal sealed class ZlibInflateStream : Stream
                 trailerVerified = true;
             }
 
+            cancellationToken.ThrowIfCancellationRequested();
             if (outputCount > 0)
             {
                 return ReadBufferedOutput(buffer, cancellationToken);

@@ -70,6 +70,38 @@ public sealed class AndroidAdbBackupTests
         Assert.Equal(AndroidBackupIssueCode.ArchiveTruncated, cut.Issue.Code);
     }
 
+    [Fact]
+    public async Task Inflate_ReadCancelledAfterInputArrived_ResumesWithoutLosingBytes()
+    {
+        using var folder = new P2TestFolder();
+        var plain = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Range(0, 4000).Select(i => $"line {i}\n")));
+        var compressed = new MemoryStream();
+        using (var zlib = new ZLibStream(compressed, CompressionLevel.Optimal, leaveOpen: true))
+        {
+            zlib.Write(plain);
+        }
+
+        using var cancel = new CancellationTokenSource();
+        var session = ExtractSession.Open(new AndroidBackupExtractOptions(folder.Root, "case-01"));
+        await using var payload = new ZlibInflateStream(new CancelAfterReadStream(compressed.ToArray(), cancel), session.Budget, true);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => payload.ReadAsync(new byte[4096], cancel.Token).AsTask());
+        var output = new MemoryStream();
+        await payload.CopyToAsync(output);
+        Assert.Equal(plain, output.ToArray());
+    }
+
+    /// <summary>Cancels the caller's token once compressed bytes have been handed out.</summary>
+    private sealed class CancelAfterReadStream(byte[] data, CancellationTokenSource cancel) : MemoryStream(data)
+    {
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            var read = await base.ReadAsync(buffer, cancellationToken);
+            cancel.Cancel();
+            return read;
+        }
+    }
+
     internal static async Task<(List<string> Files, ContainerHeader Header)> ExtractAsync(P2TestFolder folder, byte[] backup, string? password, string output)
     {
         var path = folder.PathOf(Guid.NewGuid().ToString("N") + ".ab");
