@@ -1143,10 +1143,15 @@ internal sealed class AndroidBackupWorkspace : IAsyncDisposable
             return;
         }
 
-        // Removal already happened in an earlier attempt that then failed its clean check; only
-        // that check is repeated.
+        // Removal already happened in an earlier attempt that then failed its existence or clean
+        // check; only those checks are repeated.
         if (_stagingRemoved)
         {
+            if (ArchiveFile.Exists(CurrentPath))
+            {
+                throw new IOException(Resources.Messages.StagingNotRemoved());
+            }
+
             if (verifyClean)
             {
                 VerifyClean();
