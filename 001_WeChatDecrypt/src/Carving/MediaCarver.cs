@@ -71,6 +71,7 @@ internal static class MediaCarver
                 var start = Math.Max(range.Start, 0);
                 var rangeEnd = Math.Min(range.End, image.Length);
                 var position = start;
+                var carvedThrough = start;
                 while (position < rangeEnd)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -92,7 +93,7 @@ internal static class MediaCarver
                     // Example: with position at 4,194,304 and start at 0, widenedStart is
                     // 4,194,293, so 11 earlier bytes are re-read. The overlap never reaches before
                     // the range start, so the first chunk has none.
-                    var widenedStart = Math.Max(start, position - MaximumMediaMagicLength);
+                    var widenedStart = Math.Max(carvedThrough, position - MaximumMediaMagicLength);
                     var widenedLength = checked((int)(position - widenedStart));
                     var length = checked(widenedLength + (int)requested);
                     await NtfsDeletedMediaScanner.ReadExactlyAsync(
@@ -183,16 +184,18 @@ internal static class MediaCarver
                         }
 
                         // Jumps the cursor to the byte after the carved container. If that lies
-                        // beyond this chunk, the chunk loop ends and scanning resumes at the next
-                        // chunk boundary.
+                        // beyond this chunk, the chunk loop ends and scanning resumes after the
+                        // carved container.
+                        carvedThrough = Math.Max(carvedThrough, checked(absolute + carvedLength));
                         var nextScanOffset = checked(absolute + carvedLength) - widenedStart;
                         index = nextScanOffset >= length
                             ? length
                             : checked((int)nextScanOffset);
                     }
 
-                    // Advances by fresh bytes only; the next read re-widens backwards from here.
-                    position = checked(position + requested);
+                    // Advances by fresh bytes, or past an accepted container that runs beyond
+                    // them; the next read re-widens backwards from here.
+                    position = Math.Max(checked(position + requested), carvedThrough);
                 }
             }
         }
