@@ -197,9 +197,9 @@ internal static partial class Mp4Repairer
         // context.Duration, which holds the movie timescale; in the example, 153600 × 1000 / 15360
         // = 10000. The media header gets the unscaled value.
         PatchDuration(context.Moov, Resources.Messages.lD(), ScaleDuration(duration, context.Timescale, context.Duration));
-        // Patching happens before RemoveExtraTracks, so the headers changed are those of the first
-        // track child in the tree.
-        var firstTrack = Find(context.Moov, Resources.Messages.ld());
+        // Patching happens before RemoveExtraTracks, so the headers changed are those of the track
+        // that holds the chosen sample table.
+        var firstTrack = context.Moov.Children?.FirstOrDefault(track => ReferenceEquals(FindDescendant(track, Resources.Messages.lv()), context.SampleTable));
         if (firstTrack is not null)
         {
             PatchDuration(firstTrack, Resources.Messages.lE(), ScaleDuration(duration, context.Timescale, context.Duration));
@@ -905,9 +905,9 @@ internal static partial class Mp4Repairer
             return TryBuildSampleMap(body, start, codec, nalLengthSize, out annexB, out dropped);
         }
 
-        // Large data that begins with a start code is rejected with a note and no records, which
-        // makes RepairFile report the file unrepairable.
-        if (StartsWithStartCode(source, start, end))
+        // Large data that begins with a start code and does not parse as length-prefixed is
+        // rejected with a note and no records, which makes RepairFile report the file unrepairable.
+        if (StartsWithStartCode(source, start, end) && !LooksLengthPrefixed(source, start, end, codec, nalLengthSize))
         {
             notes.Add(Resources.Messages.MK());
             return [];
@@ -928,13 +928,14 @@ internal static partial class Mp4Repairer
     }
 
     /// <summary>
-    /// Decides the format from the first bytes only. A buffer that begins with a start code is
-    /// Annex B; anything else is length-prefixed with nalLengthSize.
+    /// Decides the format from the first units only. A buffer that begins with a start code is
+    /// Annex B unless its first units also parse as length-prefixed; anything else is
+    /// length-prefixed with nalLengthSize.
     /// </summary>
     private static List<SampleRecord> TryBuildSampleMap(byte[] data, long dataOffset, string codec, int nalLengthSize, out bool annexB, out int dropped)
     {
         dropped = 0;
-        annexB = StartsWithStartCode(data);
+        annexB = StartsWithStartCode(data) && !LooksLengthPrefixed(new MemoryStream(data, false), 0, data.Length, codec, nalLengthSize);
         var records = new List<SampleRecord>();
         if (annexB)
             TryBuildAnnexBSampleMap(data, dataOffset, codec, records, ref dropped);
@@ -945,6 +946,24 @@ internal static partial class Mp4Repairer
 
     private static bool StartsWithStartCode(ReadOnlySpan<byte> data) =>
         data.StartsWith<byte>(new byte[] { 0, 0, 0, 1 }) || data.StartsWith<byte>(new byte[] { 0, 0, 1 });
+
+    /// <summary>
+    /// Reports whether the first unit, and the second when one follows, parse as length-prefixed
+    /// units with valid headers inside start..end.
+    /// </summary>
+    private static bool LooksLengthPrefixed(Stream stream, long start, long end, string codec, int nalLengthSize)
+    {
+        var unit = new byte[nalLengthSize + 1];
+        long position = start;
+        for (int i = 0; i < 2 && position < end; i++)
+        {
+            if (position + unit.Length > end || ReadFull(stream, position, unit) != unit.Length) return false;
+            long nalLength = ReadBig(unit.AsSpan(0, nalLengthSize));
+            if (nalLength <= 0 || position + nalLengthSize + nalLength > end || !IsValidNalHeader(codec, unit[nalLengthSize])) return false;
+            position += nalLengthSize + nalLength;
+        }
+        return true;
+    }
 
     /// <summary>
     /// Walks length-prefixed units from the start of the buffer. A position is rejected if its
@@ -1137,9 +1156,9 @@ internal static partial class Mp4Repairer
         if ((header & 0x80) != 0)
             return false; // forbidden_zero_bit
         int nalType = GetNalType(codec, header);
-        // For Mc() every type up to 31 passes. For other codecs only types 1 to 23 pass, so type 0
+        // For Mc() every type up to 40 passes. For other codecs only types 1 to 23 pass, so type 0
         // and types 24–31 are rejected.
-        return codec == Resources.Messages.Mc() ? nalType <= 31 : nalType is >= 1 and <= 23;
+        return codec == Resources.Messages.Mc() ? nalType <= 40 : nalType is >= 1 and <= 23;
     }
 
     /// <summary>
@@ -1566,7 +1585,9 @@ internal static partial class Mp4Repairer
 
         // With zero expected samples, verification checks only box order, cleanliness and payload
         // position, since the other tracks' tables stay as they were.
-        return VerifyOutput(outputPath, 0, payloadStart, out error);
+        if (VerifyOutput(outputPath, 0, payloadStart, out error)) return true;
+        FileHelper.DeleteIfExists(outputPath);
+        return false;
     }
 
     /// <summary>
