@@ -299,7 +299,9 @@ internal sealed class DirectoryReader : IExt4EntryScanner
         {
             SetTerminalIssue(
                 Ext4MetadataReadStatus.Rejected,
-                Ext4DirectoryIssueCode.HtreeInvalidLeafBlockPointer,
+                entry.Kind == Ext4InodeKind.Tertiary
+                    ? Ext4DirectoryIssueCode.HtreeInvalidLeafBlockPointer
+                    : Ext4DirectoryIssueCode.HtreeInvalidIndexBlockPointer,
                 checked(childBlock * (ulong)_blockSize));
             return null;
         }
