@@ -323,7 +323,16 @@ public sealed class HotspotSessionManager : IAsyncDisposable
 
             // Teardown audits and swallows bridge failures other than cancellation, so a reported
             // stop or removal error still ends in Stopped, with the message left in LastError.
-            await TeardownAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await TeardownAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                AppendAudit("hotspot.stop.cancelled", "热点停止已被取消。");
+                _state = HotspotSessionState.Failed;
+                throw;
+            }
 
             _state = HotspotSessionState.Stopped;
             _credentials = null;
