@@ -28,5 +28,11 @@ public sealed class LanUploadTests
         Assert.Equal(LanUploadState.VerifiedReady, done.State);
         Assert.Equal(content, File.ReadAllBytes(folder.PathOf("backup.zip")));
         Assert.Throws<ArgumentException>(() => manager.InitSession("../outside.zip", 10, 10));
+        for (var index = 0; index < 128; index++)
+        {
+            await manager.Cancel(manager.InitSession($"part{index}.zip", 10, 10).Transfer.UploadId);
+        }
+
+        Assert.Equal(LanUploadState.Receiving, manager.InitSession("next.zip", 10, 10).Transfer.State);
     }
 }

@@ -115,8 +115,9 @@ public sealed class LanChunkedUploadManager : IAsyncDisposable
                 throw new IOException(UserFacingStrings.LanTargetFileAlreadyExists);
             }
 
-            // The count includes every session still held in the table, whatever its state.
-            if (sessions.Count >= MaximumSessions)
+            // The count includes only active sessions; finished or cancelled ones stay for status
+            // lookups but do not occupy a slot.
+            if (sessions.Values.Count(session => session.IsActive) >= MaximumSessions)
             {
                 throw new InvalidOperationException(UserFacingStrings.LanConcurrentTransferCapacityReached);
             }
