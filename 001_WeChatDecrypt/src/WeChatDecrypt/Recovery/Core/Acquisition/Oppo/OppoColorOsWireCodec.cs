@@ -111,15 +111,20 @@ public sealed class OppoColorOsWireCodec
                 }
                 continue;
             }
-            // On a mismatch, the held-back prefix goes back into the payload, and the current byte
-            // is then tested as a new start of the end marker. With end marker "END" and input
-            // "ENX", "EN" enters the payload, then "X".
-            for (var index = 0; index < endMatched; index++)
+            // On a mismatch, the held-back bytes that can no longer begin the end marker go back
+            // into the payload, and the current byte extends the longest remaining partial match.
+            // With end marker "END" and input "ENX", "EN" enters the payload, then "X".
+            var shift = 1;
+            while (shift < endMatched &&
+                   !(endMarker.AsSpan(shift, endMatched - shift).SequenceEqual(endMarker.AsSpan(0, endMatched - shift)) &&
+                     next == endMarker[endMatched - shift]))
+                shift++;
+            for (var index = 0; index < shift && index < endMatched; index++)
                 payload.Add(endMarker[index]);
-            endMatched = 0;
-            if (next == endMarker[0])
+            endMatched = Math.Max(endMatched - shift, 0);
+            if (next == endMarker[endMatched])
             {
-                endMatched = 1;
+                endMatched++;
                 // Handles a one-byte end marker, which completes on this byte.
                 if (endMatched == endMarker.Length)
                 {
