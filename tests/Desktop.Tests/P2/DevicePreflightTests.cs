@@ -36,4 +36,16 @@ public sealed class DevicePreflightTests
         Assert.False(locked.CanProceed);
         Assert.True(new DevicePreflightProbe(folder.Root).ProbeOutputDirectory(string.Empty).RejectReason is not null);
     }
+
+    [Fact]
+    public void ConflictDetector_FindsAnotherAdbInAPlainTasklistTable()
+    {
+        const string listing = "Image Name                     PID Session Name        Session#    Mem Usage\n"
+            + "========================= ======== ================ =========== ============\n"
+            + "adb.exe                       4321 Console                    1     12,345 K\n";
+
+        var report = AdbConflictDetector.ParseCompetingAdbProcesses(listing);
+
+        Assert.Equal(4321, Assert.Single(report.Competing).ProcessId);
+    }
 }

@@ -197,11 +197,11 @@ public static class AdbConflictDetector
             // final check.
             int.TryParse(fields[processIdIndex].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out processId);
         }
-        else
+        if (processId <= 0)
         {
-            // With no PID column, the first token of 1 to 10 ASCII digits that parses to a
-            // positive int is used. In "adb.exe 1234 Console 1" that is 1234. Ten-digit values
-            // above int.MaxValue fail to parse and are skipped.
+            // With no PID column, or no positive PID in it, the first token of 1 to 10 ASCII
+            // digits that parses to a positive int is used. In "adb.exe 1234 Console 1" that is
+            // 1234. Ten-digit values above int.MaxValue fail to parse and are skipped.
             foreach (var token in fields)
             {
                 var cleaned = token.Trim();
@@ -247,13 +247,14 @@ public static class AdbConflictDetector
     // tasklist CSV emits each field wrapped in double quotes; some custom watch
     // implementations emit plain whitespace tables. Support both because the parser
     // is given the captured stdout directly.
-    // Lines without a comma are split on whitespace, otherwise on commas outside quotes.
+    // Lines without a comma outside a digit group are split on whitespace, otherwise on commas
+    // outside quotes.
     private static List<string> SplitCsvLine(string line)
     {
         var fields = new List<string>();
-        // Any comma anywhere in the line selects CSV parsing. The whitespace split with a null
+        // Any comma not flanked by two digits selects CSV parsing. The whitespace split with a null
         // separator splits on every Unicode whitespace character.
-        if (!line.Contains(','))
+        if (!HasFieldComma(line))
         {
             // Whitespace-delimited fallback. Each column is non-empty so an
             // empty-trim guard would be redundant.
@@ -300,6 +301,20 @@ public static class AdbConflictDetector
         // field. An unclosed quote keeps the rest of the line in one field.
         fields.Add(buffer.ToString().Trim());
         return fields;
+    }
+
+    private static bool HasFieldComma(string line)
+    {
+        for (var i = 0; i < line.Length; i++)
+        {
+            if (line[i] == ',' &&
+                !(i > 0 && i + 1 < line.Length && char.IsAsciiDigit(line[i - 1]) && char.IsAsciiDigit(line[i + 1])))
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
     private static string BuildAdoptiveAdvice(List<CompetingAdbProcess> processes)
