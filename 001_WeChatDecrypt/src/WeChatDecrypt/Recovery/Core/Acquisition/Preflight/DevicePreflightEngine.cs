@@ -314,7 +314,7 @@ public sealed class DevicePreflightEngine
                 PreflightCheckStatus.Blocked,
                 $"{probe.UnauthorizedCount} 台设备尚未授权 USB 调试；授权前不能继续读取。",
                 "按步骤授权 Android 设备后重新扫描",
-                AndroidNoDeviceSteps,
+                AndroidUnauthorizedSteps,
                 PreflightQuickFixKind.ShowUsbDebugSteps);
         }
 
@@ -584,9 +584,9 @@ public sealed class DevicePreflightEngine
     {
         return new[]
         {
-            "选择完整授权的原厂驱动安装包（例如 Apple 支持工具），本工具不会自动安装301；安装后请重启电脑。",
-            "完成后按屏幕提示点击重新扫描，确认诊断工具不再显示未连接。",
-            "Apple 官方说明见“获取与 iPhone、iPad 或 iPod touch 兼容的 Apple 支持工具”。",
+            "结束其他软件（如手机助手、模拟器或另一份 platform-tools）启动的 adb 进程，只保留本软件使用的 adb。",
+            "必要时重启 ADB 服务并保留默认 5037 端口，避免多个 ADB 守护进程争抢端口。",
+            "完成后点击重新扫描，确认不再报告 ADB 进程冲突。",
         };
     }
 
