@@ -84,9 +84,9 @@ public sealed partial class VivoEasyShareClient : IDisposable
 
         var normalizedBase = new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/");
         endpoints ??= new VivoEasyShareEndpoints(
-            "/v1/device/info",
-            "/v1/backup/targets",
-            "/v1/backups/",
+            "v1/device/info",
+            "v1/backup/targets",
+            "v1/backups/",
             "info-sha256");
         deviceInfoUri = ResolveSameOrigin(normalizedBase, endpoints.DeviceInfoPath);
         backupTargetsUri = ResolveSameOrigin(normalizedBase, endpoints.BackupTargetsPath);
