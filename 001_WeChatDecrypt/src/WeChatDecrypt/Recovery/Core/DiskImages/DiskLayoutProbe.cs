@@ -205,7 +205,7 @@ public static class DiskLayoutProbe
         // The protective entry must start at LBA 1, and the image must hold at least two sectors
         // and a whole number of sectors.
         if (protectiveEntry.StartLba != 1 || source.Length < logicalSectorSize * 2L || source.Length % logicalSectorSize != 0)
-            return ProbeOutcome.RejectedWithIssue(DiskLayoutIssueCode.InvalidGptLbaRange, PartitionTableOffset + 8, protectiveEntry.Index, true);
+            return ProbeOutcome.RejectedWithIssue(DiskLayoutIssueCode.InvalidGptLbaRange, PartitionTableOffset + 8, protectiveEntry.Index, protectiveEntry.StartLba != 1);
         // Last LBA of the image, where the alternate header must sit. Example: a 1 MiB image at
         // 512 bytes has 2048 sectors, so backup is 2047.
         var backup = checked((ulong)(source.Length / logicalSectorSize - 1L));
