@@ -370,7 +370,13 @@ public static class ExFatDeletedMediaScanner
                 return;
             }
 
-            var length = checked((long)ReadUInt64(file.AsSpan(24, 8)));
+            var rawLength = ReadUInt64(file.AsSpan(24, 8));
+            if (rawLength > long.MaxValue)
+            {
+                return;
+            }
+
+            var length = (long)rawLength;
             // Bit 0x02 of the stream flags means the clusters are consecutive and the FAT is not
             // consulted.
             var noFatChain = (file[1] & 0x02) != 0;
@@ -1056,8 +1062,8 @@ public static class ExFatDeletedMediaScanner
                         cancellationToken)
                     .ConfigureAwait(false))
                 {
-                    // A failed read also returns uint.MaxValue.
-                    return uint.MaxValue;
+                    // A failed read returns BadCluster, so ReadClusterChainAsync fails the chain.
+                    return BadCluster;
                 }
 
                 // The window starts at the requested entry, so any entry before it causes a
