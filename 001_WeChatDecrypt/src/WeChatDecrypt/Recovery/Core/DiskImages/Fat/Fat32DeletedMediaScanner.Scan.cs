@@ -112,8 +112,9 @@ public static partial class Fat32DeletedMediaScanner
                 uint entry = await ReadFatEntryAsync(cluster).ConfigureAwait(false);
                 // A free entry inside a chain means the chain is broken, so null is returned.
                 if (entry == 0) return null;
-                // A failed read gives uint.MaxValue, which passes the end-of-chain test, so the
-                // clusters gathered so far are returned.
+                // A failed read or an entry past the table end gives uint.MaxValue, so the chain
+                // is incomplete and null is returned.
+                if (entry == uint.MaxValue) return null;
                 if (entry >= BadClusterMarker) return entry >= EndOfChainMinimum ? result : null;
                 cluster = entry;
             }
