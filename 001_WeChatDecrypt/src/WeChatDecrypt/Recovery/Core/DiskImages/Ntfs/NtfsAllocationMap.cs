@@ -47,7 +47,7 @@ public sealed class NtfsAllocationMap {
 
     internal int BitmapBlockCount => _bitmapMappedReader.MaxCachedBlocks;
 
-    internal long BitmapLength => _bitmapMappedReader.TotalReads;
+    internal long BitmapLength => (_volumeClusterCount + 7L) / 8L;
 
     /// <summary>
     /// 返回指定逻辑簇的状态：卷外、坏簇、已分配或空闲。
