@@ -49,6 +49,28 @@ public sealed class SqliteRecoveryTests : IDisposable
     }
 
     [Fact]
+    public void PageBudgetCutIsReportedAndKeepsTheRecordsFound()
+    {
+        string source = Path.Combine(root, "budget.db");
+        using (var connection = new SqliteConnection($"Data Source={source};Pooling=False"))
+        {
+            connection.Open();
+            Execute(connection, "PRAGMA secure_delete=OFF; PRAGMA journal_mode=DELETE; CREATE TABLE message(id INTEGER PRIMARY KEY, talker TEXT, content TEXT, created INTEGER); CREATE TABLE later(id INTEGER PRIMARY KEY, note TEXT)");
+            for (int index = 1; index <= 8; index++)
+            {
+                Execute(connection, $"INSERT INTO message(talker, content, created) VALUES ('friend{index}', 'message number {index} with some text', {1700000000 + index})");
+            }
+            Execute(connection, "INSERT INTO later(note) VALUES ('kept'); DELETE FROM message WHERE id = 4");
+        }
+
+        SqliteDeletedRecordReport report = SqliteDeletedRecordScanner.Scan(source, new SqliteDeletedRecordOptions { MaxPages = 1, MaxRecords = 0 });
+
+        Assert.True(report.TruncatedByBudget);
+        Assert.Equal(1, report.PagesScanned);
+        Assert.Contains(report.Candidates, candidate => candidate.Values.Any(value => value.Text == "message number 4 with some text"));
+    }
+
+    [Fact]
     public async Task NonSqliteFilesAreHeldBackOrRejected()
     {
         string opaque = Path.Combine(root, "opaque.db");

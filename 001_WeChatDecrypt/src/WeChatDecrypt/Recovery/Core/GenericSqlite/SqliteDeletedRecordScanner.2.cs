@@ -196,6 +196,7 @@ public static class SqliteDeletedRecordScanner
                     // count, and freelist pages below draw on the same budget.
                     if (ReachedPageBudget(opts, pagesScanned))
                     {
+                        truncated = true;
                         break;
                     }
 
@@ -226,7 +227,7 @@ public static class SqliteDeletedRecordScanner
                 }
             }
 
-            // Once the record budget is hit, freelist pages are not scanned at all.
+            // Once the record or page budget is hit, freelist pages are not scanned at all.
             if (!truncated)
             {
                 // Freelist pages are visited in ascending page order, so the candidate order and
@@ -235,6 +236,7 @@ public static class SqliteDeletedRecordScanner
                 {
                     if (ReachedPageBudget(opts, pagesScanned))
                     {
+                        truncated = true;
                         break;
                     }
 
@@ -266,8 +268,8 @@ public static class SqliteDeletedRecordScanner
         }
 
         // Drops the overshoot past MaxRecords left by the per-page check, keeping the earliest
-        // candidates in scan order.
-        if (truncated && candidates.Count > opts.MaxRecords)
+        // candidates in scan order; a page budget cut with no record limit keeps them all.
+        if (truncated && opts.MaxRecords > 0 && candidates.Count > opts.MaxRecords)
         {
             candidates.RemoveRange(opts.MaxRecords, candidates.Count - opts.MaxRecords);
         }
