@@ -53,11 +53,12 @@ public static partial class HarmonyAlitaWechatReader
         Messages.BBz(),
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
     /// <summary>
-    /// Each match runs from a '&lt;' to the next '&gt;' with at most 20000 characters between them;
-    /// InspectSnsXml parses every match on its own and drops those that are not a complete element.
+    /// Each match is an opening tag with at most 20000 characters between its angle brackets,
+    /// followed by its text content and a closing tag; InspectSnsXml parses every match on its own
+    /// and drops those that are not a complete element.
     /// </summary>
     private static readonly Regex XmlFragmentPattern = new(
-        "(?s)<[^>]{1,20000}>",
+        "(?s)<[^/<>][^<>]{0,19999}>[^<]*</[^<>]*>",
         RegexOptions.Singleline | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
     /// <summary>
     /// Returns one account per access directory found under each user directory, including accounts
