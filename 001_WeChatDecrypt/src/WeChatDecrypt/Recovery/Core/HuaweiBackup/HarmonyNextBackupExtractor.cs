@@ -171,10 +171,12 @@ public static partial class HarmonyNextBackupExtractor
 
         JsonElement fileTypeInfo = PropertyOrRoot(metadata, Resources.Messages.aYP());
         // Modules with no folder on disk are dropped here, as are those that do not match
-        // options.ModuleNames.
+        // options.ModuleNames and encrypted folders that the manifest does not list, which have no
+        // key metadata.
         ModuleEntry[] segments = EnumerateSegmentCandidates(root, metadata,
                 BoolOrFlags(fileTypeInfo, Resources.Messages.aYp(), Resources.Messages.aYQ(), Resources.Messages.aYq()))
-            .Where(segment => segment.ModuleDirectory is not null && MatchesPattern(segment.Module.ModuleName, options.ModuleNames))
+            .Where(segment => segment.ModuleDirectory is not null && MatchesPattern(segment.Module.ModuleName, options.ModuleNames) &&
+                              !(segment.Module.IsEncrypted && segment.ManifestElement.ValueKind == JsonValueKind.Undefined))
             .ToArray();
 
         byte[]? moduleKey = null;
