@@ -34,6 +34,7 @@ public sealed class IosBackupPlannerTests
         Assert.False(IosBackupCommandPlanner.ParseWillEncryptOutput("false"));
         Assert.Null(IosBackupCommandPlanner.ParseWillEncryptOutput("ERROR: no device"));
         Assert.Equal("passcode-required", IosBackupCommandPlanner.DiagnoseBackupError("", "Backup Password Required", 1)!.Code);
+        Assert.Equal("keybag-unavailable", IosBackupCommandPlanner.DiagnoseBackupError("Receiving files\nBackup Failed.", "", 1)!.Code);
         Assert.Null(IosBackupCommandPlanner.DiagnoseBackupError("Backup Successful.", "", 0));
     }
 }

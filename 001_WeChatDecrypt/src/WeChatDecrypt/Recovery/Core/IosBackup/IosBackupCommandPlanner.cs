@@ -76,7 +76,7 @@ public static class IosBackupCommandPlanner
     // 从合并后的 stderr 与 stdout 里找出失败类型。
     private static readonly Regex BackupFailLineRegex = new(
         @"^\s*(?<kind>Backup Failed|Backup failed|Backup Password Required)[ \t]*\.?[ \t]*$|ERROR:\s*(?<kind>Could not start backup procedure\.|StartService failed!|Could not receive from mobilebackup2!)",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.CultureInvariant);
 
     public const string WillEncryptKey = "WillEncrypt";
 
