@@ -335,12 +335,14 @@ public static class IosBackupDomainExtractor
 
                 // The blob lives at backup/<first two chars of FileId>/<FileId>, e.g. "ab12…" is
                 // read from backup/ab/ab12…; an empty FileId resolves to the backup folder itself,
-                // which File.Exists rejects.
+                // which the check below rejects.
                 var backupBlobPath = Path.Combine(
                     backupDirectory,
                     row.FileId.Length >= 2 ? row.FileId.Substring(0, 2) : row.FileId,
                     row.FileId);
-                if (!File.Exists(backupBlobPath))
+                var backupRoot = Path.GetFullPath(backupDirectory)
+                    .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                if (!IsUnderRootPath(backupRoot, backupBlobPath) || !File.Exists(backupBlobPath))
                 {
                     result.Failures.Add(new IosDomainExtractFailure
                     {
