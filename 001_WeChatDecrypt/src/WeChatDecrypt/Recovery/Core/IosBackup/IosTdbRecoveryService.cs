@@ -368,7 +368,7 @@ public static class IosTdbRecoveryService {
         var tables = new List<string>();
         using (var command = connection.CreateCommand()) {
             command.CommandText =
-                "SELECT name FROM sqlite_master WHERE type='table' AND name LIKE 'chat[_0-9a-fA-F]%' ORDER BY name";
+                "SELECT name FROM sqlite_master WHERE type='table' AND name LIKE 'chat_%' ORDER BY name";
             using var reader = command.ExecuteReader();
             while (reader.Read()) {
                 if (reader.IsDBNull(0)) {
