@@ -28,6 +28,20 @@ public sealed class MediaInspectionTests
     }
 
     [Fact]
+    public void LosslessJpegIsProvenToItsExactLength()
+    {
+        // SOF3 (lossless) 1x1, one Huffman table, a scan with predictor 1 (Ss 1, Se 0), one data byte.
+        byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xC3, 0, 11, 8, 0, 1, 0, 1, 1, 1, 0x11, 0,
+            0xFF, 0xC4, 0, 20, 0, 1, .. new byte[15], 0,
+            0xFF, 0xDA, 0, 8, 1, 1, 0, 1, 0, 0, 0, 0xFF, 0xD9];
+
+        MediaInspectionResult result = MediaContainerInspector.Inspect(jpeg);
+
+        Assert.Equal(MediaInspectionStatus.Success, result.Status);
+        Assert.Equal(jpeg.Length, result.ExactLength);
+    }
+
+    [Fact]
     public void UnknownAndTruncatedDataAreNotAccepted()
     {
         MediaInspectionResult unknown = MediaContainerInspector.Inspect(Encoding.ASCII.GetBytes("not an image at all"));

@@ -229,9 +229,10 @@ public static partial class MediaContainerInspector
                     int spectralStart = segment[segmentLength - 3];
                     int spectralEnd = segment[segmentLength - 2];
                     int successiveApproximation = segment[segmentLength - 1];
-                    // Spectral selection must lie in 0–63 and be ordered, and each approximation
-                    // nibble must be at most 13. More than 4096 scans are rejected.
-                    if (spectralStart > spectralEnd || spectralEnd > 63 || successiveApproximation >> 4 > 13 || (successiveApproximation & 0x0f) > 13 || ++scanSegments > 4096)
+                    // Spectral selection must lie in 0–63 and, unless the frame is lossless, be
+                    // ordered, and each approximation nibble must be at most 13. More than 4096
+                    // scans are rejected.
+                    if ((requiresQuantization && spectralStart > spectralEnd) || spectralEnd > 63 || successiveApproximation >> 4 > 13 || (successiveApproximation & 0x0f) > 13 || ++scanSegments > 4096)
                     {
                         return CreateRejectedResult(MediaContainerFormat.Jpeg, MediaInspectionIssueCode.InvalidStructure);
                     }
