@@ -721,7 +721,7 @@ public static class IosExtendedArtifactsParser
 
             // Any remaining wire type, including the group types 3 and 4, stops the walk. The
             // declared length must also fit inside the data.
-            if (wireType != 2 || !TryReadInt32(data, ref position, out var length) || position + length > data.Length)
+            if (wireType != 2 || !TryReadInt32(data, ref position, out var length) || length > data.Length - position)
             {
                 break;
             }
@@ -1588,7 +1588,7 @@ public static class IosExtendedArtifactsParser
                 case 2:
                 {
                     if (!TryReadInt32(data, ref position, out var length)
-                        || position + length > data.Length)
+                        || length > data.Length - position)
                     {
                         return false;
                     }
