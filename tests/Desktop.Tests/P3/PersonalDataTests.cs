@@ -40,6 +40,7 @@ public sealed class PersonalDataTests : IDisposable
         Assert.Equal((PhoneNumberKind.ChinaMobile, "13812345678", "P C"), (mobile.Kind, mobile.NormalizedDigits, mobile.ProvinceOrCity));
         Assert.Equal((PhoneNumberKind.ChinaLandline, "010"), (landline.Kind, landline.AreaCode));
         Assert.Equal((PhoneNumberKind.InternationalGeographic, "+44"), (foreign.Kind, foreign.AreaCode));
+        Assert.Equal((PhoneNumberKind.ChinaMobile, PhoneNumberKind.ChinaMobile), (service.Resolve("8613812345678").Kind, service.Resolve("008613812345678").Kind));
         Assert.False(service.Resolve("138x1234").IsResolved);
     }
 

@@ -99,9 +99,10 @@ public sealed class PhoneNumberAttributionService
             return ResolveInternational(original, digits);
 
         if (digits.StartsWith("86", StringComparison.Ordinal))
-            return ResolveInternational(original, digits[2..]);
+            return ResolveChinaNational(original, digits[2..]);
 
-        // A leading prefix is removed only when what remains is a mobile number or starts with 0.
+        // A leading prefix is removed only when what remains is a mobile number or starts with 0,
+        // or when a leading 00 is followed by 86.
         // For example, "0013812345678" becomes "13812345678", while "01012345678" is kept whole
         // and later read as a landline with city code 010.
         var withoutTrunk = StripDomesticTrunkPrefix(digits);
@@ -342,7 +343,8 @@ public sealed class PhoneNumberAttributionService
 
     /// <summary>
     /// Tries each trunk prefix in array order and returns the first remainder that is a mobile
-    /// number or begins with 0. For example, "1213812345678" yields "13812345678". If no prefix
+    /// number or begins with 0, or that follows 00 and begins with 86. For example,
+    /// "1213812345678" yields "13812345678". If no prefix
     /// produces such a remainder, the input comes back unchanged.
     /// </summary>
     private static string StripDomesticTrunkPrefix(string digits)
@@ -354,7 +356,8 @@ public sealed class PhoneNumberAttributionService
             var remainder = digits[prefix.Length..];
             // The length check keeps an input that equals a prefix exactly from indexing an empty
             // remainder.
-            if (IsChinaMobile(remainder) || (remainder.Length > 0 && remainder[0] == '0'))
+            if (IsChinaMobile(remainder) || (remainder.Length > 0 && remainder[0] == '0') ||
+                (prefix == "00" && remainder.StartsWith("86", StringComparison.Ordinal)))
                 return remainder;
         }
 
@@ -579,7 +582,7 @@ public sealed class PhoneNumberAttributionService
 
     /// <summary>
     /// StripDomesticTrunkPrefix checks these in this order and removes one only when the rest is a
-    /// mobile number or starts with 0.
+    /// mobile number or starts with 0, or when 00 is followed by 86.
     /// </summary>
     private static readonly string[] TrunkPrefixes = { "00", "11", "12", "010" };
 
@@ -1064,8 +1067,8 @@ public sealed class PhoneNumberAttributionService
         Add("54", "幸运伊拉谷亚，阿根廷");
         Add("55", "里约热内卢，巴西");
         Add("56", "圣地亚哥，智利");
-        Add("57", "卡拉卡斯，委内瑞拉");
-        Add("58", "波哥大，哥伦比亚");
+        Add("57", "波哥大，哥伦比亚");
+        Add("58", "卡拉卡斯，委内瑞拉");
         Add("60", "吉隆坡，马来西亚");
         Add("61", "堪培拉，澳大利亚");
         Add("62", "雅加达，印度尼西亚");
