@@ -474,10 +474,11 @@ public static class MobileQqBackupRecoveryService
         // The rowid query fails on tables that have no rowid, such as SQLite WITHOUT ROWID tables,
         // so a plain SELECT * is tried next. If both fail, the table adds no rows and is not
         // registered for duplicate checks.
-        if (!TryReadRows(
+        var withRowId = TryReadRows(
             connection,
             "SELECT rowid, * FROM " + quoted + limitClause,
-            out var rows)
+            out var rows);
+        if (!withRowId
             && !TryReadRows(
                 connection,
                 "SELECT * FROM " + quoted + limitClause,
@@ -501,7 +502,9 @@ public static class MobileQqBackupRecoveryService
             // RecordSha256 is the lowercase hex SHA-256 of the UTF-8 fingerprint text, so equal
             // fingerprints always give equal hashes.
             var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fingerprint))).ToLowerInvariant();
-            fingerprints.Add(fingerprint);
+            fingerprints.Add(withRowId
+                ? RowFingerprint(new ResultRow(row.ColumnNames[1..], row.Values[1..]))
+                : fingerprint);
             liveMessages.Add(BuildLiveMessage(descriptor.Path, descriptor.Platform, tableName, row, hash));
             count++;
         }
