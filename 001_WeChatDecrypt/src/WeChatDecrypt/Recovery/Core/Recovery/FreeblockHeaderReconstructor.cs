@@ -541,9 +541,9 @@ public static class FreeblockHeaderReconstructor
             // The overlap test starts at the record header, so the cell prefix is not part of the
             // tested range.
             int cellEnd = cellHeaderOffset + cellBytesInPage;
-            foreach ((int claimedStart, int claimedEnd) in claimedRanges)
+            foreach ((int claimedStart, int claimedSize) in claimedRanges)
             {
-                if (claimedStart < cellEnd && cellHeaderOffset < claimedEnd)
+                if (claimedStart < cellEnd && cellHeaderOffset < claimedStart + claimedSize)
                 {
                     return null;
                 }
