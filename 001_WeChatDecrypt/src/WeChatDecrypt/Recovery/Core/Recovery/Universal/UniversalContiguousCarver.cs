@@ -176,7 +176,7 @@ public static class UniversalContiguousCarver
                     // Only the window's own size is counted, so bytes jumped over after a file are
                     // not added and processedBytes can end below totalBytes.
                     processedBytes += needed;
-                    cursor = Math.Max(cursor + needed, nextCursor);
+                    cursor = AlignUp(Math.Max(cursor + needed, nextCursor), alignment);
 
                     // Progress is reported at most about once per 4 MiB processed, plus once at
                     // the end of each range.
