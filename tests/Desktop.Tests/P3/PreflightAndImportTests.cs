@@ -77,4 +77,31 @@ INSERT INTO MSG VALUES (3, 13, 1, 1700000003, '123@chatroom', 'again', NULL, NUL
         Assert.Equal(2, summary.TalkerTables.Single(table => table.Talker == "123@chatroom").RowCount);
         Assert.Throws<ArgumentException>(() => WeChat3xImportTransformer.Transform([shard], null, " "));
     }
+
+    [Fact]
+    public void ThreeXMessageWithoutTextKeepsItsServerId()
+    {
+        string shard = Path.Combine(root, "MSG1.db");
+        using (var connection = new SqliteConnection($"Data Source={shard};Pooling=False"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+CREATE TABLE MSG(localId INTEGER, msgSvrId INTEGER, type INTEGER, createTime INTEGER, talker TEXT, strContent TEXT, strBizData BLOB, mediaStrBytes BLOB, compContent BLOB);
+INSERT INTO MSG VALUES (1, 21, 3, 1700000001, 'friend_b', NULL, NULL, NULL, NULL);
+""";
+            command.ExecuteNonQuery();
+        }
+
+        string output = Path.Combine(root, "out1.db");
+        var table = Assert.Single(WeChat3xImportTransformer.Transform([shard], null, output).TalkerTables);
+
+        using var result = new SqliteConnection($"Data Source={output};Mode=ReadOnly;Pooling=False");
+        result.Open();
+        using var query = result.CreateCommand();
+        query.CommandText = $"SELECT MsgSvrID, DisplayContent IS NULL FROM \"{table.TableName}\"";
+        using var reader = query.ExecuteReader();
+        Assert.True(reader.Read());
+        Assert.Equal((21L, 1L), (reader.GetInt64(0), reader.GetInt64(1)));
+    }
 }

@@ -143,7 +143,7 @@ FROM MSG
                 // grouped under the literal talker UNKNOWN.
                 var talker = reader.GetString(4);
                 var content = reader.IsDBNull(5) ? null : reader.GetString(5);
-                long? serverId = reader.IsDBNull(6) ? null : reader.GetInt64(6);
+                long? serverId = reader.IsDBNull(1) ? null : reader.GetInt64(1);
                 var bytesExtra = reader.IsDBNull(7) ? null : (byte[])reader[7];
                 var compContent = reader.IsDBNull(8) ? null : (byte[])reader[8];
 
@@ -260,7 +260,7 @@ VALUES
             talkerIdParam.Value = row.TalkerRowId;
             typeParam.Value = row.MessageType;
             createTimeParam.Value = row.CreateTime;
-            contentParam.Value = row.Content;
+            contentParam.Value = (object?)row.Content ?? DBNull.Value;
             // Null sender or server IDs are stored as SQL NULL instead of being dropped.
             senderIdParam.Value = (object?)row.SenderId ?? DBNull.Value;
             serverIdParam.Value = (object?)row.ServerId ?? DBNull.Value;
