@@ -94,7 +94,7 @@ public sealed class ProtectedDirectoryGate
                 return Deny("drive-root", "Target path is a drive root.", reportedPath);
             string firstSegment = segments[rootSegmentCount];
             foreach (var name in VirtualRootNames)
-                if (string.Equals(firstSegment, name, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(firstSegment, name, StringComparison.OrdinalIgnoreCase) && !(segments.Length == rootSegmentCount + 2 && string.Equals(firstSegment, "System Volume Information", StringComparison.OrdinalIgnoreCase)))
                     return Deny("virtual-root", "Target path is a virtual or third-party root.", reportedPath);
             if (OperatingSystem.IsWindows())
                 foreach (var folder in ProtectedSpecialFolders)
