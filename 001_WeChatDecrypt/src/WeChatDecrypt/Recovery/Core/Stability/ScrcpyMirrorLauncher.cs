@@ -92,7 +92,7 @@ public sealed class ScrcpyMirrorLauncher
         if (options.MaxSize is { } maxSize) {
             if (maxSize <= 0) {
                 throw new ArgumentRejectedException(
-                    "scrcpy-window-title-invalid",
+                    "scrcpy-max-size-invalid",
                     $"{nameof(options.MaxSize)} is empty or unavailable in characters."
                 );
             }
@@ -207,7 +207,7 @@ public sealed class ScrcpyMirrorLauncher
         private readonly string reasonCode;
 
         public ArgumentRejectedException(string reasonCode, string message)
-            :base(reasonCode, message)
+            :base(message)
             => this.reasonCode = reasonCode;
 
         internal string GetReasonCode() => this.reasonCode;
