@@ -120,7 +120,7 @@ public sealed class TaskWatchdog : IDisposable
                 WatchdogTerminationReason.ExternalCancellation => "task-cancelled",
                 WatchdogTerminationReason.IdleTimeout => "task-stalled",
                 WatchdogTerminationReason.HardTimeout => "task-hard-timeout",
-                _ => "scrcpy-started"
+                _ => null
             };
             return new(this.startedUtc, this.lastHeartbeatUtc, this.lastStage, this.heartbeatCount, this.terminationReason, reasonCode);
         }
