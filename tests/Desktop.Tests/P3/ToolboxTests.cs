@@ -88,6 +88,7 @@ public sealed class ToolboxTests : IDisposable
         CleanupExecutionResult run = await engine.ExecuteCleanupAsync(items, false, null);
         Assert.Equal(1, run.DeletedItems);
         Assert.Equal(["/"], run.BlockedPaths);
+        Assert.Equal([@"C:\Windows"], (await engine.ExecuteCleanupAsync([new(@"C:\Windows", 0, DateTimeOffset.UtcNow, "system")], true, null)).BlockedPaths);
         Assert.False(File.Exists(group.DuplicatePaths[0]));
     }
     [Fact]

@@ -41,7 +41,7 @@ public static class ToolboxPathGuard
             var drive = normalized.Length > 3 ? normalized[3..] : string.Empty;
             foreach (var protectedDriveRoot in SystemOnlyDrivePaths)
             {
-                if (string.Equals(drive, protectedDriveRoot, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(drive, protectedDriveRoot[3..], StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -135,7 +135,7 @@ public static class ToolboxPathGuard
         normalized = ExpandLeadingTilde(normalized);
         var isUnix = LooksLikeUnixRootedPath(normalized);
 
-        if (!isUnix)
+        if (!isUnix || OperatingSystem.IsWindows())
         {
             try
             {
@@ -219,7 +219,7 @@ public static class ToolboxPathGuard
         {
             foreach (var suffix in SystemOnlyDrivePaths)
             {
-                yield return $"{drive}:{suffix}";
+                yield return $"{drive}:{suffix[2..].Replace('\\', '/')}";
             }
         }
     }
