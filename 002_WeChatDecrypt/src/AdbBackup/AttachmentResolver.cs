@@ -31,15 +31,15 @@ internal sealed class AttachmentResolver
         var columnNames = await WeChatAndroidImportReader.LoadColumnNamesAsync(connection, "Msg", ct);
         // If any required column is missing, the index stays empty and FindLocation always returns
         // null.
-        if (new[] { "Attach", "AttachTable", "MediaTable", "ImageTable", "VoiceTable", "FileTable" }
+        if (new[] { "Attach", "AttachTable", "MediaTable", "ImageTable", "VoiceTable", "FileTable", "Media_Service_Resource_File_Size" }
             .Any(column => !columnNames.Contains(column)))
         {
             return index;
         }
 
-        // Without a Media column, the literal NULL makes column 6 DBNull, so every entry gets a
-        // null MediaServerId.
-        var mediaServiceColumn = columnNames.Contains("Media") ? "Media_Service_Resource" : "NULL";
+        // Without a Media_Service_Resource column, the literal NULL makes column 6 DBNull, so every
+        // entry gets a null MediaServerId.
+        var mediaServiceColumn = columnNames.Contains("Media_Service_Resource") ? "Media_Service_Resource" : "NULL";
         await using var command = connection.CreateCommand();
         command.CommandText = $"""
             SELECT Teng_MessageID, Session_Resource, Session_Resource_Type, Session_Resource_Size,
