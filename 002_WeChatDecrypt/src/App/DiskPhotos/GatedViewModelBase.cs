@@ -87,6 +87,7 @@ internal abstract class GatedViewModelBase : ViewModelBase
     private void NotifyRunStateChanged()
     {
         OnPropertyChanged(nameof(IsRunning));
+        OnPropertyChanged(nameof(IsIdle));
         OnPropertyChanged("CanStart");
         System.Windows.Input.CommandManager.InvalidateRequerySuggested();
     }
