@@ -721,14 +721,18 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
         SetOperation(cancellation, UiStrings.ExportingStatus());
         try
         {
-            // When ExportAsync throws InvalidOperationException or ArgumentException, neither
-            // handler below matches, and the exception leaves this method after finally runs.
+            // When ExportAsync throws InvalidOperationException or ArgumentException, its message
+            // is shown as the detail text.
             await ExportAsync(Path.Combine(dialog.FolderName, folderName), cancellation.Token);
             SetDetailText(UiStrings.ExportCompleted);
         }
         catch (OperationCanceledException)
         {
             SetDetailText(UiStrings.ExportCancelled);
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+        {
+            SetDetailText(ex.Message);
         }
         catch (Exception ex) when (HarmonyBackupReader.IsErrorCategory(ex) || ex is BackupRecoveryException)
         {
