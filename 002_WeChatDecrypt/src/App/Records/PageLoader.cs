@@ -418,7 +418,7 @@ namespace App.Records
                         return PageResult<T0>.FromFailure(new ErrorInfo("sns_recovery_failed"));
                     }
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (this.Cancellation.IsCancellationRequested)
                 {
                     return PageResult<T0>.FromFailure(new ErrorInfo("sns_recovery_canceled"));
                 }
