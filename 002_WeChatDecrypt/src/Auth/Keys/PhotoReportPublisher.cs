@@ -106,6 +106,10 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
         {
             outcome = Failure(QzonePhotoRecoveryReasonCode.Cancelled);
         }
+        catch (InvalidDataException)
+        {
+            outcome = Failure(QzonePhotoRecoveryReasonCode.InvalidInput);
+        }
         catch
         {
             outcome = Failure(QzonePhotoRecoveryReasonCode.WritePermission);
@@ -185,6 +189,8 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
             // The move publishes the report directory in one step, so the report file never shows
             // up half written at the visible path. Staging sits under attemptRoot, so source and
             // destination share a volume. The move fails if attemptDirectory already exists.
+            if (Directory.Exists(attemptDirectory))
+                return Failure(QzonePhotoRecoveryReasonCode.NameCollisionUnresolved);
             Directory.Move(stagingDirectory, attemptDirectory);
             // From here on the report is published. Clearing these paths keeps the finally block
             // from deleting anything.
