@@ -113,6 +113,7 @@ internal static class HarmonyBackupReader
                 // fails while the prepared session also reports failures, both are raised
                 // together.
                 try { CleanupFailedPackage(packageDirectory); }
+                catch (BackupRecoveryException) when (prepared is null) { }
                 catch (BackupRecoveryException cleanupError)
                 {
                     Exception? activeError = prepared?.CollectFailures();
