@@ -15,9 +15,10 @@ public class MessageDisplayConverter : IValueConverter
     {
         if (value is not MessageInfo message)
         {
-            // With no message, parameters ending in Visibility get Collapsed and every other
-            // parameter gets an empty string.
-            return parameter is string s && s.EndsWith("Visibility", StringComparison.Ordinal)
+            // With no message, parameters ending in Visibility or starting with Has get Collapsed
+            // and every other parameter gets an empty string.
+            return parameter is string s && (s.EndsWith("Visibility", StringComparison.Ordinal)
+                                             || s.StartsWith("Has", StringComparison.Ordinal))
                 ? Visibility.Collapsed
                 : string.Empty;
         }
