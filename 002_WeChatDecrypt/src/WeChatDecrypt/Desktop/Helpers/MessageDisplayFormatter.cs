@@ -105,7 +105,7 @@ public static class MessageDisplayFormatter
         // Both names are shown only when both are present and differ; otherwise poiname is
         // preferred over label.
         if (poiName.Length > 0 && label.Length > 0 && !string.Equals(poiName, label, StringComparison.Ordinal))
-            return $"[位置] {poiName}（{label}";
+            return $"[位置] {poiName}（{label}）";
 
         var displayLabel = poiName.Length > 0 ? poiName : label;
         return displayLabel.Length > 0 ? $"[位置] {displayLabel}" : "[位置]";
@@ -395,7 +395,7 @@ public static class MessageDisplayFormatter
             var root = TryParseXml(msg.Content);
             var videoMsg = GetFirstElementByLocalName(root, "videomsg");
             return long.TryParse((string?)videoMsg?.Attribute("playlength"), out var seconds) && seconds > 0
-                ? FormatFileSize(seconds)
+                ? $"{seconds}s"
                 : null;
         }
 
