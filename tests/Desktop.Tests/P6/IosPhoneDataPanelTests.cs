@@ -60,6 +60,14 @@ public sealed class IosPhoneDataPanelTests : IDisposable
         Assert.All(IosPhoneDataExportService.LoadIfPresent().LatestByDomain.Values, Assert.Null);
     }
 
+    [Fact]
+    public void VideoCardOfAnHourOrMoreShowsItsHours()
+    {
+        var video = new WeChatDecrypt.Desktop.Models.IosPhotoRecord { MediaType = "video", DurationSeconds = 3725.4 };
+
+        Assert.Equal("1:02:05", new WeChatDecrypt.Desktop.Models.IosPhotoCard(video, string.Empty).DurationText);
+    }
+
     private void Write(string name, string domain, string record, string payload, DateTime writtenUtc)
     {
         var path = Path.Combine(root, name);

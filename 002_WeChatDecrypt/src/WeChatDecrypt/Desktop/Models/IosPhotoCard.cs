@@ -70,11 +70,14 @@ public sealed partial class IosPhotoCard
     /// </summary>
     public string DimensionText => Record.Width <= 0 || Record.Height <= 0 ? string.Empty : Record.Width + " x " + Record.Height;
     /// <summary>
-    /// The duration is shown as minutes and seconds with the fraction dropped, so 95.4 seconds
-    /// gives 1:35. Non-video records and non-positive durations give an empty string.
+    /// The duration is shown as minutes and seconds, with hours in front from one hour on, and the
+    /// fraction dropped, so 95.4 seconds gives 1:35. Non-video records and non-positive durations
+    /// give an empty string.
     /// </summary>
     public string DurationText => IsVideo && Record.DurationSeconds > 0
-        ? TimeSpan.FromSeconds(Record.DurationSeconds).ToString(SharedStrings.Cs("性能页.App.aZpl", """m\:ss""", """m\:ss"""))
+        ? TimeSpan.FromSeconds(Record.DurationSeconds).ToString(Record.DurationSeconds >= 3600
+            ? SharedStrings.Cs("性能页.App.aZpA", """h\:mm\:ss""", """h\:mm\:ss""")
+            : SharedStrings.Cs("性能页.App.aZpl", """m\:ss""", """m\:ss"""))
         : string.Empty;
     public string TrashedDateText => Record.TrashedTime <= 0 ? string.Empty : DateTimeOffset.FromUnixTimeSeconds(Record.TrashedTime).ToLocalTime().ToString(SharedStrings.Cs("性能页.SmsDbView.IsjX", "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm"));
 }
