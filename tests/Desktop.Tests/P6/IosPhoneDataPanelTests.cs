@@ -68,6 +68,14 @@ public sealed class IosPhoneDataPanelTests : IDisposable
         Assert.Equal("1:02:05", new WeChatDecrypt.Desktop.Models.IosPhotoCard(video, string.Empty).DurationText);
     }
 
+    [Fact]
+    public void LiveNoteMarkedForDeletionIsBadgedAsPending_NotAsARecoveredDeletion()
+    {
+        var note = new WeChatDecrypt.Desktop.Models.IosNoteRecord { MarkedForDeletion = true, BodyDecoded = true };
+
+        Assert.Equal("待删除", new WeChatDecrypt.Desktop.Models.IosNoteCard(note).StatusBadge);
+    }
+
     private void Write(string name, string domain, string record, string payload, DateTime writtenUtc)
     {
         var path = Path.Combine(root, name);

@@ -203,7 +203,7 @@ public sealed partial class IosNoteCard
                     Record.RecoverySource, IosNoteRecovery.WalRecoverySource, StringComparison.Ordinal))
                 return "WAL 回收";
             if (Record.IsDeleted) return "已删除（回收痕迹）";
-            if (Record.MarkedForDeletion) return "WAL 回收";
+            if (Record.MarkedForDeletion) return "待删除";
             if (!Record.BodyDecoded) return "仅摘要";
             return "可用";
         }
