@@ -155,12 +155,12 @@ public sealed partial class AccountMergeWorkflow
   var existing=PendingEntry(working,assessment);
   if(assessment.Kind==MergePairKind.Pending)
   {
-  // Existing pending pairs keep their snooze state. New ones start at count 0 with a due time 30
-  // days out, so FromState does not report them until then.
+  // Existing pending pairs keep their snooze state. New ones start at count 0 and are due at once,
+  // so FromState reports them right away.
   var pending=new PendingPairEntry
   (assessment.SourceIdA,assessment.SourceIdB,assessment.IdentityDigestA,assessment.IdentityDigestB,
    assessment.Score.GetValueOrDefault(),assessment.Magnitude,assessment.PeerCountA,assessment.PeerCountB,assessment.BlockedBy,
-   existing?.SnoozedUntil??DateTimeOffset.UtcNow.AddDays(30).ToString("O",CultureInfo.InvariantCulture),
+   existing?.SnoozedUntil??now.ToString("O",CultureInfo.InvariantCulture),
    existing?.SnoozeCount??0);
   operations.Add(new RecordPendingPairOperation(pending));
   }
