@@ -25,7 +25,7 @@ public static class AndroidAcquisitionImportService
     /// lines are ignored.
     /// </summary>
     private static readonly Regex ReportMtimeLine = new(
-        @"mtime=\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2} \| epoch=(?<epoch>\d+)",
+        @"(?<path>/\S.*?)\s*\|\s*mtime=\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2} \| epoch=(?<epoch>\d+)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>The recovery method tag stored on imported evidence rows.</summary>
@@ -97,7 +97,7 @@ public static class AndroidAcquisitionImportService
                     Sha256 = sha256.ToLowerInvariant()
                 });
             }
-            catch (JsonException)
+            catch (System.Exception ex) when (ex is JsonException or System.InvalidOperationException)
             {
                 malformedCount++;
             }
@@ -139,7 +139,7 @@ public static class AndroidAcquisitionImportService
                 continue;
             }
 
-            if (line.StartsWith("[", System.StringComparison.Ordinal))
+            if (line.StartsWith("|", System.StringComparison.Ordinal))
             {
                 var parts = line.Trim('|').Split('|').Select(p => p.Trim()).ToArray();
                 if (parts.Length >= 2
