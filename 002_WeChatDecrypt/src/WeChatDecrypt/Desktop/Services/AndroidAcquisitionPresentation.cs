@@ -56,7 +56,7 @@ public static class AndroidAcquisitionPresentation
         var isAcceptedVoice = parseStatus == AndroidAcquisitionImportService.Categories.Voice &&
                               File.Exists(absolutePath);
         var createdAt = record.CreateTime.HasValue
-            ? DateTimeOffset.FromUnixTimeSeconds(record.CreateTime.Value).LocalDateTime
+            ? DateTimeOffset.FromUnixTimeSeconds(record.CreateTime.Value).UtcDateTime
                 .ToString("yyyy-MM-dd HH:mm:ss") + " UTC"
             : "无明确时间";
         var content =
