@@ -129,7 +129,7 @@ public static class AndroidWechatBackupAccountRegistry
     {
         string accountRoot = NormalizeDirectory(accountRootDirectory);
         using IDisposable registryLock = NamedLock.Acquire(registryFilePath, 30000);
-        IReadOnlyList<Entry> entries = Load(registryFilePath);
+        IReadOnlyList<Entry> entries = LoadSnapshot(registryFilePath);
         Entry? existing = entries.FirstOrDefault(entry =>
             string.Equals(NormalizeDirectory(entry.AccountRootDirectory), accountRoot, StringComparison.OrdinalIgnoreCase));
         // An existing root is returned unchanged even if the account id, source id or content
