@@ -304,7 +304,9 @@ public sealed class CanonicalSearchDocumentBuilder
         {
             result.AddInputIssue(
                 "message_search_source_unavailable:" +
-                (search.SourceError ?? "unknown"));
+                (string.IsNullOrWhiteSpace(search.SourceError)
+                    ? "unknown"
+                    : search.SourceError));
         }
     }
 
