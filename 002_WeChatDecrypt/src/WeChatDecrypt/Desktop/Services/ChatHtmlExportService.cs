@@ -182,6 +182,7 @@ public static class ChatHtmlExportService
                .Append(UiStrings.TitleClose())
                .Append(UiStrings.MetaViewportDevice())
                .Append(UiStrings.StyleOpen())
+               .Append(SessionCss)
                .Append(UiStrings.StyleClose())
                .Append(UiStrings.ChatRootOpen())
                .Append(HtmlEncode(session.DisplayName))
