@@ -268,7 +268,7 @@ public sealed class ContactSearchParser
         // Returning null rather than an empty dictionary lets member parsing tell an unusable
         // table apart from an empty one. Members are then flagged ChatroomAuxMissing instead of
         // ChatroomAuxUnavailable.
-        if (!ValidateTable(connection, ChatroomAuxiliaryTable, ["rowid", "room_id"], out var error))
+        if (!ValidateTable(connection, ChatroomAuxiliaryTable, ["room_id"], out var error))
         {
             result.AddWarning(error!, 1);
             return null;
@@ -972,6 +972,8 @@ public sealed class ContactSearchParser
         public string RemarkPinyinAbbreviation { get; init; } = string.Empty;
 
         public string DisplayName => FirstPresent(
+            Remark,
+            NickName,
             Alias,
             PinyinAbbreviation,
             Pinyin,
