@@ -167,7 +167,7 @@ public static class ForensicEvidenceExportBridge
             Classification = record.Classification ?? string.Empty,
             RecoveryMethod = record.RecoveryMethod ?? string.Empty,
             ConfidenceLevel = record.ConfidenceLevel ?? string.Empty,
-            TimestampUtc = record.CreateTime is > 0
+            TimestampUtc = record.CreateTime is > 0 && record.CreateTime.Value <= DateTimeOffset.MaxValue.ToUnixTimeSeconds()
                 ? DateTimeOffset.FromUnixTimeSeconds(record.CreateTime.Value).UtcDateTime
                 : null,
             Sender = string.IsNullOrWhiteSpace(record.SenderName) ? null : record.SenderName,
