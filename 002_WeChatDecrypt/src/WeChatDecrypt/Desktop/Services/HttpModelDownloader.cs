@@ -75,23 +75,42 @@ public sealed class HttpModelDownloader : IModelDownloader, IDisposable
             }
 
             await using var output = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.None, CopyBufferSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            byte[] buffer = new byte[CopyBufferSize];
-            long total = 0;
-            // The total may be null when the response gives no length.
-            progress?.Report(new AssetDownloadProgress(assetId, 0, response.ContentLength));
-            while (true)
+            try
             {
-                int read = await response.Content.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
-                if (read == 0) break;
-                total += read;
-                // Checked before writing, so the file never holds more than maxBytes even when the
-                // length header is absent or understated.
-                if (total > maxBytes) throw new InvalidOperationException($"Whisper 模型实际内容超过 {maxBytes} byte，已停止写入。");
-                await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
-                progress?.Report(new AssetDownloadProgress(assetId, total, response.ContentLength));
-            }
+                byte[] buffer = new byte[CopyBufferSize];
+                long total = 0;
+                // The total may be null when the response gives no length.
+                progress?.Report(new AssetDownloadProgress(assetId, 0, response.ContentLength));
+                while (true)
+                {
+                    int read = await response.Content.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
+                    if (read == 0) break;
+                    total += read;
+                    // Checked before writing, so the file never holds more than maxBytes even when the
+                    // length header is absent or understated.
+                    if (total > maxBytes) throw new InvalidOperationException($"Whisper 模型实际内容超过 {maxBytes} byte，已停止写入。");
+                    await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
+                    progress?.Report(new AssetDownloadProgress(assetId, total, response.ContentLength));
+                }
 
-            await output.FlushAsync(cancellationToken).ConfigureAwait(false);
+                await output.FlushAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                // An incomplete file must not remain at the destination path.
+                await output.DisposeAsync().ConfigureAwait(false);
+                try
+                {
+                    File.Delete(fullPath);
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+                throw;
+            }
         }
         finally
         {
