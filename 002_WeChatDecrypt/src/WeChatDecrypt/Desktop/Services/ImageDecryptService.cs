@@ -713,9 +713,12 @@ public class ImageDecryptService
         var nativeXwgfOutput = allowNativeWxgf || explicitXorKey && IsLegacyV2Header(data);
         var hasKeyId = ImageKeyId.TryParse(data, nativeXwgfOutput, out var keyId);
         var cachedIndex = -1;
+        var hasCachedIndex = hasKeyId && keyRing.TryGetKeyIndex(keyId, out cachedIndex);
+        if (!hasCachedIndex)
+            cachedIndex = -1;
         // A key id remembered as unmatched makes later files with the same first ciphertext block
         // fail at once, without trying any key. The cache lives only as long as this key ring.
-        if (hasKeyId && keyRing.TryGetKeyIndex(keyId, out cachedIndex) && KeyRing.IsInvalidIndex(cachedIndex))
+        if (hasCachedIndex && KeyRing.IsInvalidIndex(cachedIndex))
         {
             cancellationToken.ThrowIfCancellationRequested();
             diagnostics?.IncrementFailures();
