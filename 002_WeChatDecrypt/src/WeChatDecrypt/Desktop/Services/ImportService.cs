@@ -117,6 +117,7 @@ public class ImportService : IImportService
 
             var totalMessages = 0;
             var importedChats = 0;
+            var chatErrors = new List<string>();
 
             // 1. 导入联系人
             var contactsJsonPath = Path.Combine(exportDir, "contacts.json");
@@ -156,16 +157,24 @@ public class ImportService : IImportService
                 var username = fileName.Substring(underscoreIndex + 1);
                 var chatResult = await ImportChatAsync(txtPath, username, cancellationToken);
 
-                // Failed chats are left out of the counts and their errors are discarded, so the
-                // overall result still succeeds.
+                // Failed chats are left out of the counts and their errors are collected, so the
+                // overall result reports them.
                 if (chatResult.Success)
                 {
                     importedChats++;
                     totalMessages += chatResult.TotalMessages;
                 }
+                else
+                {
+                    chatErrors.Add(Path.GetFileName(txtPath) + ": " + chatResult.ErrorMessage);
+                }
             }
 
-            result.Success = true;
+            result.Success = chatErrors.Count == 0;
+            if (chatErrors.Count > 0)
+            {
+                result.ErrorMessage = string.Join(Environment.NewLine, chatErrors);
+            }
             result.ImportedChats = importedChats;
             result.TotalMessages = totalMessages;
             result.Duration = stopwatch.Elapsed;
