@@ -164,7 +164,7 @@ public sealed class IosBackupParser {
               var alias = GetString(reader, 2).Trim();
               result.AddContact(new ContactInfo {
                 Username = username,
-                Type = GetLong(reader, 1),
+                Type = GetLong(reader, 3),
                 Alias = alias.Length == 0 ? null : alias,
               });
               knownMessageUsernames.Add(username);
@@ -663,7 +663,7 @@ public sealed class IosBackupParser {
     using var command = connection.CreateCommand();
     // The underscore is escaped because it is a LIKE wildcard; unescaped, any "Chat" plus one
     // character would match. ORDER BY keeps table order stable.
-    command.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table' AND name LIKE 'Chat\\_%' ESCAPE '\\' ORDER BY name";
+    command.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table' AND (name LIKE 'Chat\\_%' ESCAPE '\\' OR name LIKE 'Hello\\_%' ESCAPE '\\') ORDER BY name";
     using var reader = command.ExecuteReader();
     while (reader.Read()) {
       result.Add(GetString(reader, 0));
