@@ -35,6 +35,23 @@ public sealed class IosPhotoExportTests : IDisposable
     }
 
     [Fact]
+    public async Task Export_TwoPhotosWithOneNameAndLength_CopiesBoth()
+    {
+        var backupRoot = Path.Combine(folder, "backup");
+        var records = new List<IosPhotoRecord>();
+        foreach (var (fileId, bytes) in new[] { ("ab34567890abcdef1234567890abcdef12345678", new byte[] { 1, 2, 3 }), ("cd34567890abcdef1234567890abcdef12345678", new byte[] { 4, 5, 6 }) })
+        {
+            await File.WriteAllBytesAsync(Path.Combine(Directory.CreateDirectory(Path.Combine(backupRoot, fileId[..2])).FullName, fileId), bytes);
+            records.Add(new IosPhotoRecord { FileId = fileId, FileName = "IMG_0001.JPG", RelativePath = "Media/DCIM/IMG_0001.JPG", IsFilePresent = true });
+        }
+
+        var result = await IosPhotoExportService.ExportAsync(backupRoot, records, Path.Combine(folder, "out"));
+
+        Assert.Equal((2L, 0L), (result.CopiedCount, result.SkippedExistingCount));
+        Assert.Equal([4, 5, 6], await File.ReadAllBytesAsync(Path.Combine(folder, "out", "IMG_0001.cd345678.JPG")));
+    }
+
+    [Fact]
     public async Task Export_WithMissingBackupRoot_ReportsTheReason()
     {
         var result = await IosPhotoExportService.ExportAsync(Path.Combine(folder, "absent"), Array.Empty<IosPhotoRecord>(), Path.Combine(folder, "out"));

@@ -12,6 +12,7 @@ public static class IosPhotoExportService
     public sealed class Result
     {
         private readonly List<string> failures = new();
+        private long failureCount;
 
         public string ErrorReason { get; internal set; }
         public long InputCount { get; internal set; }
@@ -32,11 +33,12 @@ public static class IosPhotoExportService
             && HashMismatchCount == 0
             && CopiedCount + SkippedExistingCount > 0;
 
-        public bool IsBalanced => InputCount == CopiedCount + SkippedExistingCount + SkippedMissingCount + failures.Count;
+        public bool IsBalanced => InputCount == CopiedCount + SkippedExistingCount + SkippedMissingCount + failureCount;
 
         internal void AddFailure(string message)
         {
             // Only the first 50 failure messages are kept.
+            failureCount++;
             if (failures.Count < 50) failures.Add(message);
         }
 
@@ -65,6 +67,7 @@ public static class IosPhotoExportService
         // Names are compared ignoring case, so "IMG_1.JPG" and "img_1.jpg" clash. Seeding with the
         // files already in the target keeps renamed copies from overwriting them.
         var reservedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var claimedThisRun = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var existingFile in Directory.EnumerateFiles(targetDirectory))
         {
             reservedNames.Add(Path.GetFileName(existingFile));
@@ -95,12 +98,14 @@ public static class IosPhotoExportService
             // unique name instead.
             if (reservedNames.Contains(outputName) || File.Exists(destination))
             {
-                if (File.Exists(destination)
+                if (!claimedThisRun.Contains(outputName)
+                    && File.Exists(destination)
                     && new FileInfo(destination).Length == new FileInfo(source).Length)
                 {
                     // Reserving the name stops later records with the same display name from
                     // reusing it.
                     reservedNames.Add(outputName);
+                    claimedThisRun.Add(outputName);
                     result.SkippedExistingCount++;
                     continue;
                 }
@@ -115,6 +120,7 @@ public static class IosPhotoExportService
                 // The name is reserved only after a copy succeeds, so a failed copy leaves it
                 // free.
                 reservedNames.Add(outputName);
+                claimedThisRun.Add(outputName);
 
                 result.CopiedCount++;
                 result.TotalBytesCopied += bytesCopied;
