@@ -8,7 +8,7 @@ namespace WeChatDecrypt.Desktop.Services;
 /// </summary>
 public static class IosSmsAttributedBodyText
 {
-    private const string TypedStreamSignature = "NS";
+    private const string TypedStreamSignature = "streamtyped";
 
     /// <summary>
     /// Invalid UTF-8 throws instead of being replaced, so non-text runs get rejected.
@@ -37,6 +37,7 @@ public static class IosSmsAttributedBodyText
         "NSParagraphStyle",
         "NSStrikethrough",
         "NSUnderline",
+        "$null", "$version", "$archiver", "$top", "$objects", "$class", "$classname", "$classes",
     };
 
     public static string? ExtractText(byte[]? blob)
