@@ -35,7 +35,7 @@ public static class LogicalMessageProjector
             COALESCE(message_content_raw, message_content, ''), compress_content,
             COALESCE(source_database_role, 'MicroMsg.db'),
             COALESCE(source_database_path, '微信解密文件'),
-            CASE WHEN table_name GLOB '[0-9a-f]32' THEN 'Chat_' || table_name ELSE table_name END,
+            CASE WHEN length(table_name) = 32 AND table_name NOT GLOB '*[^0-9a-f]*' THEN 'Chat_' || table_name ELSE table_name END,
             CAST(COALESCE(source_local_id, local_id) AS INTEGER),
             file_path, thumb_path, resource_id
         """;
