@@ -218,7 +218,7 @@ public static class MediaMessageLinkService
                     Detail = Localization.UiStrings.Bll() + kind + Localization.UiStrings.lL() + talker,
                     FillsPcGap = !imageValid,
                     FileSize = size,
-                    Md5Hash = kind
+                    Md5Hash = md5
                 };
                 AddIndex(byMd5, md5, entry);
                 // Only records with a positive size and a non-empty kind enter the size index, so
