@@ -640,7 +640,15 @@ public sealed class MessageSearchParser
             // absent, so records pointing to it resolve as TimestampDatabaseMissing.
             foreach (var target in targetDatabases)
             {
-                cancellationToken.ThrowIfCancellationRequested();
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    foreach (var opened in readers)
+                    {
+                        opened.Dispose();
+                    }
+
+                    cancellationToken.ThrowIfCancellationRequested();
+                }
                 try
                 {
                     var reader = SourceDatabase.OpenDatabase(target);
