@@ -43,7 +43,7 @@ namespace WeChatDecrypt.Desktop.Services
                     sesCmd.Parameters.AddWithValue("@displayName", string.IsNullOrWhiteSpace(session.DisplayName) ? writeUsername : session.DisplayName);
                     // The fallback is session.DisplayName as given, not the username fallback used
                     // for displayName, so it can still be blank.
-                    sesCmd.Parameters.AddWithValue("@nickName", string.IsNullOrWhiteSpace(session.NickName) ? session.DisplayName : session.NickName);
+                    sesCmd.Parameters.AddWithValue("@nickName", (object?)(string.IsNullOrWhiteSpace(session.NickName) ? session.DisplayName : session.NickName) ?? System.DBNull.Value);
                     sesCmd.Parameters.AddWithValue("@remark", (object?)session.Remark ?? System.DBNull.Value);
                     sesCmd.Parameters.AddWithValue("@alias", (object?)session.Alias ?? System.DBNull.Value);
                     sesCmd.Parameters.AddWithValue("@lastMessage", (object?)session.LastMessage ?? System.DBNull.Value);
