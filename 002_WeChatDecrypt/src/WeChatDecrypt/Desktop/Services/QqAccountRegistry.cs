@@ -35,7 +35,9 @@ public static class QqAccountRegistry
     {
         // The stored id carries the Core_Qq prefix, so one number always maps to one id.
         var accountId = Localization.UiStrings.Core_Qq + qqNumber;
-        var entries = LoadEntries(registryFilePath);
+        var entries = File.Exists(registryFilePath)
+            ? JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(registryFilePath)) ?? []
+            : new List<Entry>();
 
         // Matching is ordinal, so registering a number again replaces its DbDirectory instead of
         // adding a second entry.
