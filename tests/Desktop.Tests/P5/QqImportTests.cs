@@ -8,9 +8,8 @@ namespace Desktop.Tests.P5;
 
 /// <summary>
 /// Jobs 125–128: the QQ account registry (one entry a number), and a decrypted QQ NT message database read by the import's dry run (the real run
-/// writes into the offline store, whose connection string is hidden text). The given message query
-/// names its columns as bare numbers, so it reads constants: the uid map is read, and a message row
-/// stops at its constant body. Media are linked from nt_data by MD5.
+/// writes into the offline store, whose connection string is hidden text): the uid map and the
+/// message rows are read from their numbered columns. Media are linked from nt_data by MD5.
 /// </summary>
 public sealed class QqImportTests : IDisposable
 {
@@ -50,7 +49,8 @@ public sealed class QqImportTests : IDisposable
             command.CommandText = "INSERT INTO NTMsgU64 VALUES (11, 0, 0, 'u_onPeer', '', 1700000000, x'00', 0, 0);";
             command.ExecuteNonQuery();
         }
-        await Assert.ThrowsAsync<InvalidCastException>(() => new QqImportService().ImportDecryptedDatabaseAsync(database, null!, "10001", dryRun: true));
+        report = await new QqImportService().ImportDecryptedDatabaseAsync(database, null!, "10001", dryRun: true);
+        Assert.Equal((1L, 1, 1700000000L), (report.RowsRead, report.Sessions, report.MinCreateTime));
     }
 
     [Fact]

@@ -185,8 +185,8 @@ public sealed class QqImportService
         // Time and body sit at different positions in the two column lists (8 and 9 here, 6 and 7
         // otherwise); keep timeIndex and bodyIndex aligned with any change to these lists.
         cmd.CommandText = structured
-            ? "SELECT rowid,40001,40003,40010,40021,40050,40800,40090,40030,40033 FROM \"Structured41280\""
-            : "SELECT rowid,40001,40003,40010,40021,40050,40800,40020,40030,40033 FROM \"NTMsgU64\"";
+            ? "SELECT rowid,[40001],[40003],[40010],[40021],[40050],[40800],[40090],[40030],[40033] FROM \"Structured41280\""
+            : "SELECT rowid,[40001],[40003],[40010],[40021],[40050],[40800],[40020],[40030],[40033] FROM \"NTMsgU64\"";
 
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
