@@ -283,7 +283,7 @@ public sealed class QqMediaIndex
         // Only messages with both paths empty are kept, so a rerun skips messages already linked.
         return all
             .Where(m => string.Equals(m.SourceDatabaseRole, QqMediaIndexText.QqMediaDatabaseRole, StringComparison.Ordinal)
-                && m.MessageType is 3 or 43 or 47 or 49
+                && m.MessageType is 3 or 34 or 43 or 47 or 49
                 && string.IsNullOrWhiteSpace(m.FilePath) && string.IsNullOrWhiteSpace(m.ThumbnailPath))
             .ToList();
     }
