@@ -1221,9 +1221,12 @@ public sealed class SnsParser
         // Keeps only the first line. Trim removes the CR left behind when parts were joined with a
         // CRLF newline.
         string normalized = value.Split('\n', 2, StringSplitOptions.None)[0].Trim();
-        return normalized.Length <= maximumCodePointCount
+        int index = 0;
+        for (int count = 0; count < maximumCodePointCount && index < normalized.Length; count++)
+            index += char.IsSurrogatePair(normalized, index) ? 2 : 1;
+        return index >= normalized.Length
             ? normalized
-            : normalized[..maximumCodePointCount];
+            : normalized[..index];
     }
 
     /// <summary>
