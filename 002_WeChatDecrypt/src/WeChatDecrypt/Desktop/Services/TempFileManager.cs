@@ -14,7 +14,7 @@ public static class TempFileManager
     /// </summary>
     private static readonly Lazy<TempWorkspace> _session = new(static () =>
     {
-        return new TempWorkspace(Records.DataPaths.GetLogDirectory());
+        return new TempWorkspace(GetTempRoot());
     });
 
     public static string CreateTempFile(string prefix, string extension = ".db") => _session.Value.CreateTempFilePath(prefix, extension);
@@ -57,8 +57,11 @@ public static class TempFileManager
     // 清掉已退出进程留下的会话目录和一天前的散落文件
     public static void CleanupStaleFiles()
     {
-        CleanupDirectory(Records.DataPaths.GetLogDirectory(), IsProcessAlive, DateTime.UtcNow.AddDays(-1));
+        CleanupDirectory(GetTempRoot(), IsProcessAlive, DateTime.UtcNow.AddDays(-1));
     }
+
+    // 临时文件专用的根目录，与日志文件分开
+    private static string GetTempRoot() => Path.Combine(Records.DataPaths.GetLogDirectory(), "temp");
 
     internal static void CleanupDirectory(string root, Func<int, bool> isAlive, DateTime olderThan)
     {
