@@ -488,7 +488,9 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
 
         using var check = connection.CreateCommand();
         check.CommandText = "PRAGMA quick_check;";
-        check.ExecuteNonQuery();
+        var checkResult = Convert.ToString(check.ExecuteScalar(), CultureInfo.InvariantCulture);
+        if (!string.Equals(checkResult, "ok", StringComparison.Ordinal))
+            throw new InvalidDataException("Unified search database failed integrity check: " + checkResult);
     }
 
     private async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken)
