@@ -140,7 +140,7 @@ public sealed class UpdateService : IDisposable
             log?.Invoke($"发现新版本 {manifest.Version}（当前 {current}）。");
             return UpdateCheckResult.Available(manifest, current);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             return UpdateCheckResult.Failure(current, "请求已取消。");
         }
@@ -339,7 +339,7 @@ public sealed class UpdateService : IDisposable
         Directory.CreateDirectory(scriptDirectory);
         var scriptPath = Path.Combine(scriptDirectory, $"WCDupdate_apply_{processId}.ps1");
         var script = BuildApplyScript(exePath, downloadedExePath, processId);
-        File.WriteAllText(scriptPath, script, Encoding.Default);
+        File.WriteAllText(scriptPath, script, new UTF8Encoding(true));
 
         log?.Invoke("升级脚本已写入 " + scriptPath);
 
