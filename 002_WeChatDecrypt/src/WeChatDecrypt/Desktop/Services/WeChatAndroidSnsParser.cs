@@ -377,7 +377,7 @@ public static class WeChatAndroidSnsParser
         // Only type 1 (like) and type 2 (comment) are accepted.
         if (rawType is not 1 and not 2) throw Reject(AppText.SnsAndroidInteractionTypeUnsupported);
         // Both flag columns must be exactly 0 or 1; any other value rejects the row.
-        bool isUnread = !IsSentByAccount(row.GetIntegerColumns()["isUnread"]);
+        bool isUnread = IsSentByAccount(row.GetIntegerColumns()["isUnread"]);
         bool sourceMarkedSentByAccount = IsSentByAccount(row.GetIntegerColumns()["action"]);
         var action = ParseMessage(row.GetBlobColumns()["curActionBuf"], expectEmpty: true);
         if (ReadUInt64(action, 5, required: true) != (ulong)rawType) throw Reject(AppText.SnsAndroidActionBufferTypeMismatch);
