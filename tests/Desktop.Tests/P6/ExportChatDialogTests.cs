@@ -24,6 +24,14 @@ public sealed class ExportChatDialogTests
     }
 
     [Fact]
+    public void SummaryCountsTheSessionsBesidesTheFirst()
+    {
+        var dialog = new ExportChatDialogViewModel("张三", 3, 15, 0);
+
+        Assert.Contains("“张三”及另外 2 个会话，共 15 条消息", dialog.SummaryText);
+    }
+
+    [Fact]
     public void BlankTitleAndMissingEvidenceFallBack()
     {
         var dialog = new ExportChatDialogViewModel(" ", -4, -1, 0, "默认标题");

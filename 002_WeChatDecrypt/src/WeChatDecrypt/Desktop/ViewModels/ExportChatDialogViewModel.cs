@@ -42,7 +42,7 @@ public sealed class ExportChatDialogViewModel : ViewModelBase
 
     public bool HasRecoveredEvidence => RecoveredEvidenceCount > 0;
 
-    public string SummaryText => $"当前将导出会话“{FirstSessionName}”及另外 {SelectedSessionCount} 个会话，共 {TotalMessageCount:N0} 条消息。";
+    public string SummaryText => $"当前将导出会话“{FirstSessionName}”及另外 {Math.Max(SelectedSessionCount - 1, 0)} 个会话，共 {TotalMessageCount:N0} 条消息。";
 
     public string EvidenceSummaryText => $"其中已保留的恢复证据 {RecoveredEvidenceCount} 条，会优先沉淀为本地 SQLite 库和 JSON 证据链。";
 
