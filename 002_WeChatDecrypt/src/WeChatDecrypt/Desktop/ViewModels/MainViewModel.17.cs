@@ -35,11 +35,12 @@ namespace WeChatDecrypt.Desktop.ViewModels
 
                 // If several matching files exist, the one written most recently wins. The result
                 // can be null, which is why the log line falls back to a placeholder.
-                var sourceRoot = Directory.GetFiles(
+                var sourceRoot = Directory.GetDirectories(
                         Path.Combine(Path.GetTempPath(), LocalizedStrings.UJ()),
                         LocalizedStrings.bCL(),
                         SearchOption.AllDirectories)
-                    .Where(path => File.Exists(Path.Combine(path, LocalizedStrings.V1xmepkiAEbNl9IjnhF())))
+                    .Select(path => Path.Combine(path, LocalizedStrings.V1xmepkiAEbNl9IjnhF()))
+                    .Where(File.Exists)
                     .OrderByDescending(File.GetLastWriteTime)
                     .FirstOrDefault();
                 var file = CacheKeyBuilder.B(accountInfo.DataIsolationKey);
