@@ -3,7 +3,7 @@
  * turns import and scan results into status text and an appended diagnostic log. An account load
  * runs in stages and, after each await, checks that the same account is still selected, clearing
  * content and stopping if not. The shared _isRefreshSuppressedAfterDeletion flag gates most
- * stages: a load raises it on entry and clears it only while its account is still selected. The
+ * stages: a load clears it on entry and again at the end only while its account is still selected. The
  * raw-JSON refresh walks each export domain, fingerprints freshly built cards and swaps a bound
  * collection only when the fingerprint differs.
  */
@@ -146,9 +146,9 @@ public partial class MainViewModel : ViewModelBase
     /// </summary>
     private async Task LoadAccountDataAsync(WeChatAccountInfo account)
     {
-        // Stays raised for the whole load. RefreshAsync and every guarded block below test this
-        // flag, and only the finally block clears it.
-        _isRefreshSuppressedAfterDeletion = true;
+        // Cleared on entry so the guarded blocks below run. RefreshAsync and every guarded block
+        // below test this flag.
+        _isRefreshSuppressedAfterDeletion = false;
         // Yields so the caller resumes before any work starts. The selection is checked right
         // after, so when selections change quickly, the earlier loads exit here.
         await Task.Yield();
@@ -433,6 +433,10 @@ public partial class MainViewModel : ViewModelBase
     private string? PromptIosBackupPassword(string backupName)
     {
         if (BackupPasswordProvider != null) return BackupPasswordProvider(backupName);
+        // The window must be created on the UI thread, so calls from other threads are marshalled.
+        var uiDispatcher = Application.Current?.Dispatcher;
+        if (uiDispatcher != null && !uiDispatcher.CheckAccess())
+            return uiDispatcher.Invoke(() => PromptIosBackupPassword(backupName));
         // Application.Current or its MainWindow can be null, and then the dialog opens without an
         // owner.
         var owner = Application.Current?.MainWindow;
@@ -769,7 +773,7 @@ public partial class MainViewModel : ViewModelBase
                                     string fileName = Path.GetFileName(original);
                                     var card = new IosPhotoCard
                                     {
-                                        HasPhoto = false,
+                                        HasPhoto = true,
                                         PhotoFileName = string.IsNullOrWhiteSpace(fileName) ? $"IMG_{list.Count + 1:D4}.jpg" : fileName,
                                         KindText = IosPhoneDataJsonHelper.StringValue(asset, "kind"),
                                         AddedTimeText = IosPhoneDataJsonHelper.DateValue(asset, "addedDate"),
