@@ -65,7 +65,8 @@ namespace WeChatDecrypt.Desktop.ViewModels
             catch (Exception ex)
             {
                 // Failures from the query, the CSV export or delivery all end up here.
-                IosPhoneDataStatus = UiStrings.IosPhoneDataSmsFailed + ex.Message;
+                if (IsSameLoadGeneration(account, dataStore, generation))
+                    IosPhoneDataStatus = UiStrings.IosPhoneDataSmsFailed + ex.Message;
             }
         }
 
@@ -112,7 +113,8 @@ namespace WeChatDecrypt.Desktop.ViewModels
             {
                 // prefix puts the category name in the failure text, so the user can tell which
                 // export failed.
-                IosPhoneDataStatus = prefix + UiStrings.IosPhoneDataExportFailed + ex.Message;
+                if (IsSameLoadGeneration(account, dataStore, generation))
+                    IosPhoneDataStatus = prefix + UiStrings.IosPhoneDataExportFailed + ex.Message;
             }
         }
 
