@@ -131,10 +131,10 @@ public partial class KefuChatWindow : Window
 
         var dialog = new SaveFileDialog
         {
-            Title = "保存微痕恢复工具安装包",
-            FileName = $"微痕恢复工具_安装包_{DateTime.Now:yyyyMMdd}.exe",
-            DefaultExt = ".exe",
-            Filter = "Windows 可执行程序 (*.exe)|*.exe",
+            Title = "保存微痕恢复工具诊断包",
+            FileName = $"微痕恢复工具_诊断包_{DateTime.Now:yyyyMMdd}.zip",
+            DefaultExt = ".zip",
+            Filter = "ZIP 压缩包 (*.zip)|*.zip",
             AddExtension = true,
             OverwritePrompt = true,
         };
