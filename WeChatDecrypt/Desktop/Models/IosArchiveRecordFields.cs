@@ -1,6 +1,6 @@
 namespace WeChatDecrypt.Desktop.Models;
 
-// Columns of the WeChatArchive_* tables that OfflineDataStore.3.cs reads and writes, on the
+// Columns of the WeChatArchive_* tables that OfflineDataStore.IosArchive.cs reads and writes, on the
 // records that carry them.
 
 public sealed partial class IosBookmarkRecord
