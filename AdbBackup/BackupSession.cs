@@ -14,9 +14,9 @@ internal sealed class BackupSession
     private Action? _pendingCleanup;
 
     internal BackupSession(
-        string filePath,
-        string outputPath,
         string stagingDirectory,
+        string outputPath,
+        string keyInfoPath,
         string sourceFile,
         string accountId,
         string encryptionKey,
@@ -34,9 +34,9 @@ internal sealed class BackupSession
         StagingArea? media = null,
         OwnerIdentity? owner = null)
     {
-        FilePath = filePath;
-        OutputPath = outputPath;
         StagingDirectory = stagingDirectory;
+        OutputPath = outputPath;
+        KeyInfoPath = keyInfoPath;
         SourceFile = sourceFile;
         AccountId = accountId;
         EncryptionKey = encryptionKey;
@@ -61,9 +61,9 @@ internal sealed class BackupSession
     internal static BackupSession Create(string filePath, string outputPath, FileStream stream, Action? clearPoolsForTests = null, Action<string>? deleteStagingDirForTests = null)
         => new(filePath, outputPath, Path.Combine(Path.GetDirectoryName(filePath)!, Localization.UiStrings.GI()), filePath, Localization.UiStrings.Gi(), Localization.UiStrings.GJ(), 0, 0, false, null, new string('0', 64), Localization.UiStrings.Gj(), new string('0', 64), false, stream, clearPoolsForTests, deleteStagingDirForTests, null, null);
 
-    internal string FilePath { get; }
-    internal string OutputPath { get; }
     internal string StagingDirectory { get; }
+    internal string OutputPath { get; }
+    internal string KeyInfoPath { get; }
     internal StagingArea? Media { get; }
     internal OwnerIdentity? Owner { get; }
     internal string SourceFile { get; }
@@ -174,8 +174,8 @@ internal sealed class BackupSession
             if (_clearPoolsForTests != null) _clearPoolsForTests();
             else Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
 
-            if (_deleteStagingDirForTests != null) _deleteStagingDirForTests(FilePath);
-            else if (Directory.Exists(FilePath)) Directory.Delete(FilePath, true);
+            if (_deleteStagingDirForTests != null) _deleteStagingDirForTests(StagingDirectory);
+            else if (Directory.Exists(StagingDirectory)) Directory.Delete(StagingDirectory, true);
             return null;
         }
         catch (Exception ex) { return ex; }
@@ -188,8 +188,8 @@ internal sealed class BackupSession
 
         try
         {
-            if (_deleteStagingDirForTests != null) _deleteStagingDirForTests(FilePath);
-            else if (Directory.Exists(FilePath)) Directory.Delete(FilePath, true);
+            if (_deleteStagingDirForTests != null) _deleteStagingDirForTests(StagingDirectory);
+            else if (Directory.Exists(StagingDirectory)) Directory.Delete(StagingDirectory, true);
             return null;
         }
         catch (Exception ex) { return ex; }
