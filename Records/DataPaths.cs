@@ -106,7 +106,7 @@ internal static class DataPaths
 		return Path.Combine(GetDataDirectory(), Localization.UiStrings.hL());
 	}
 
-	public static string GetVideoDirectory()
+	public static string GetOfflineDatabasePath()
 	{
 		return Path.Combine(GetDataDirectory(), Localization.UiStrings.Gm());
 	}
@@ -143,7 +143,7 @@ internal static class DataPaths
 		return Path.Combine(GetDataDirectory(), Localization.UiStrings.DA(), fileName);
 	}
 
-	public static string GetAccountFilesDirectory(string account)
+	public static string GetAccountCacheDatabasePath(string account)
 	{
 		return Path.Combine(GetSanitizedAccountDirectory(account), Localization.UiStrings.Gm());
 	}

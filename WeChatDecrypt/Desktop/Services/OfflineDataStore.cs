@@ -291,7 +291,7 @@ public partial class OfflineDataStore : IAssociatedMessageDataStore,
     /// </summary>
     public OfflineDataStore(string? databasePath = null)
     {
-        this.databasePath = databasePath ?? DataPaths.GetVideoDirectory();
+        this.databasePath = databasePath ?? DataPaths.GetOfflineDatabasePath();
         // SQLite cannot create a file in a folder that does not exist, so the folder is created
         // first. CreateDirectory does nothing when the folder is already present. GetDirectoryName
         // returns null for a root path, so the data directory is used instead.

@@ -53,7 +53,7 @@ public partial class MainViewModel
                 Accounts.ToArray(),
                 AndroidWechatBackupAccountRegistry.Load(AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath),
                 IosBackupAccountRegistry.Load(IosBackupAccountRegistry.DefaultRegistryFilePath),
-                item => global::Records.DataPaths.GetAccountFilesDirectory(item.DataIsolationKey));
+                item => global::Records.DataPaths.GetAccountCacheDatabasePath(item.DataIsolationKey));
             var filter = new LogicalMemberFilter { SourceChoices = new Dictionary<string, AccountSourceChoice>(StringComparer.Ordinal) };
             foreach (var reviewSource in inventory.Sources)
             {

@@ -304,7 +304,7 @@ public partial class MainViewModel : ViewModelBase
             // Compares the account files directory built from the account's DataIsolationKey with
             // the review source's cache path, ignoring case; the strings must otherwise match
             // exactly, so a trailing separator on only one side makes them unequal.
-            return string.Equals(global::Records.DataPaths.GetAccountFilesDirectory(account.DataIsolationKey), ReviewSource.Source.CachePath, System.StringComparison.OrdinalIgnoreCase);
+            return string.Equals(global::Records.DataPaths.GetAccountCacheDatabasePath(account.DataIsolationKey), ReviewSource.Source.CachePath, System.StringComparison.OrdinalIgnoreCase);
         }
     }
 
