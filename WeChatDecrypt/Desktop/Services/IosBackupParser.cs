@@ -199,7 +199,7 @@ public sealed class IosBackupParser {
           return;
         }
 
-        var chatTables = GetChatTableNames(connection);
+        var chatTables = GetMessageTableNames(connection);
         using var decompressor = new ZstdDecompressor();
         foreach (var table in chatTables.Where(name => name.StartsWith(IosChatTablePrefix, StringComparison.Ordinal))) {
           ImportMessageTable(connection,
@@ -658,7 +658,7 @@ public sealed class IosBackupParser {
       && Convert.ToInt64(result, CultureInfo.InvariantCulture) > 0;
   }
 
-  private static List<string> GetChatTableNames(SqliteConnection connection) {
+  private static List<string> GetMessageTableNames(SqliteConnection connection) {
     var result = new List<string>();
     using var command = connection.CreateCommand();
     // The underscore is escaped because it is a LIKE wildcard; unescaped, any "Chat" plus one
