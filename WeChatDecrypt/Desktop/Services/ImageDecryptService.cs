@@ -710,8 +710,8 @@ public class ImageDecryptService
         // && binds tighter than ||, so native "wxgf" output is allowed when the caller allows it,
         // or when an explicit XOR key was given and the header is the legacy 1024-byte form. The
         // flag is also part of the key id, so cache entries made with and without it never mix.
-        var nativeXwgfOutput = allowNativeWxgf || explicitXorKey && IsLegacyV2Header(data);
-        var hasKeyId = ImageKeyId.TryParse(data, nativeXwgfOutput, out var keyId);
+        var nativeWxgfOutput = allowNativeWxgf || explicitXorKey && IsLegacyV2Header(data);
+        var hasKeyId = ImageKeyId.TryParse(data, nativeWxgfOutput, out var keyId);
         var cachedIndex = -1;
         var hasCachedIndex = hasKeyId && keyRing.TryGetKeyIndex(keyId, out cachedIndex);
         if (!hasCachedIndex)
@@ -774,7 +774,7 @@ public class ImageDecryptService
             diagnostics?.IncrementTally();
             // Cheap filter: only the first ciphertext block is decrypted before paying for the
             // full container.
-            if (!IsDecryptedAES128ECBPayloadValid(data, key, nativeXwgfOutput))
+            if (!IsDecryptedAES128ECBPayloadValid(data, key, nativeWxgfOutput))
                 return null;
 
             anyKeyMatched = true;
@@ -786,7 +786,7 @@ public class ImageDecryptService
 
             // Without native output a "wxgf" result counts as a miss, and the search moves on to
             // the next key.
-            if (!nativeXwgfOutput && decrypted.AsSpan().StartsWith("wxgf"u8))
+            if (!nativeWxgfOutput && decrypted.AsSpan().StartsWith("wxgf"u8))
             {
                 CryptographicOperations.ZeroMemory(decrypted);
                 return null;
@@ -881,7 +881,7 @@ public class ImageDecryptService
     private static bool IsDecryptedAES128ECBPayloadValid(
         ReadOnlySpan<byte> data,
         byte[] key,
-        bool nativeXwgfOutput)
+        bool nativeWxgfOutput)
     {
         // Needs the 15-byte header plus one full block.
         if (data.Length < 0x0F + 16)
@@ -914,7 +914,7 @@ public class ImageDecryptService
                    decrypted.StartsWith((ReadOnlySpan<byte>)[0x49, 0x49, 0x2A, 0x00]) ||
                    decrypted.StartsWith((ReadOnlySpan<byte>)[0x4D, 0x4D, 0x00, 0x2A]) ||
                    decrypted.StartsWith((ReadOnlySpan<byte>)[0x42, 0x4D]) ||
-                   (nativeXwgfOutput && decrypted.StartsWith((ReadOnlySpan<byte>)[0x77, 0x78, 0x67, 0x66])) ||
+                   (nativeWxgfOutput && decrypted.StartsWith((ReadOnlySpan<byte>)[0x77, 0x78, 0x67, 0x66])) ||
                    decrypted.StartsWith((ReadOnlySpan<byte>)[0x52, 0x49, 0x46, 0x46]) &&
                    decrypted.Slice(8, 4).SequenceEqual((ReadOnlySpan<byte>)[0x57, 0x45, 0x42, 0x50]);
         }
@@ -1527,18 +1527,18 @@ public class ImageDecryptService
     {
         private readonly ulong _prefix0;
         private readonly ulong _prefix1;
-        private readonly bool _nativeXwgfOutput;
+        private readonly bool _nativeWxgfOutput;
 
-        private ImageKeyId(ulong prefix0, ulong prefix1, bool nativeXwgfOutput)
+        private ImageKeyId(ulong prefix0, ulong prefix1, bool nativeWxgfOutput)
         {
             _prefix0 = prefix0;
             _prefix1 = prefix1;
-            _nativeXwgfOutput = nativeXwgfOutput;
+            _nativeWxgfOutput = nativeWxgfOutput;
         }
 
         public static bool TryParse(
             ReadOnlySpan<byte> data,
-            bool nativeXwgfOutput,
+            bool nativeWxgfOutput,
             out ImageKeyId keyId)
         {
             // Same minimum as the one-block check, so a file too short for an id also fails that
@@ -1555,20 +1555,20 @@ public class ImageDecryptService
             keyId = new ImageKeyId(
                 BinaryPrimitives.ReadUInt64LittleEndian(prefix),
                 BinaryPrimitives.ReadUInt64LittleEndian(prefix[8..]),
-                nativeXwgfOutput);
+                nativeWxgfOutput);
             return true;
         }
 
         public bool Equals(ImageKeyId other)
             => _prefix0 == other._prefix0 &&
                _prefix1 == other._prefix1 &&
-               _nativeXwgfOutput == other._nativeXwgfOutput;
+               _nativeWxgfOutput == other._nativeWxgfOutput;
 
         public override bool Equals(object? obj)
             => obj is ImageKeyId other && Equals(other);
 
         public override int GetHashCode()
-            => HashCode.Combine(_prefix0, _prefix1, _nativeXwgfOutput);
+            => HashCode.Combine(_prefix0, _prefix1, _nativeWxgfOutput);
     }
 
     private sealed class ByteArrayComparer : IEqualityComparer<byte[]>
