@@ -10,7 +10,7 @@ namespace Records
         /// Each counter is atomic on its own, but reading several in a row gives no consistent
         /// snapshot across them.
         /// </summary>
-        private long tally, ticks, retries, failures;
+        private long tally, keyMatches, cacheHits, failures;
 
         /// <summary>
         /// Set only in the constructor, so it is read without Interlocked.
@@ -45,14 +45,14 @@ namespace Records
             return Interlocked.Read(in this.tally);
         }
 
-        internal long ReadTicks()
+        internal long ReadKeyMatches()
         {
-            return Interlocked.Read(in this.ticks);
+            return Interlocked.Read(in this.keyMatches);
         }
 
-        internal long ReadRetries()
+        internal long ReadCacheHits()
         {
-            return Interlocked.Read(in this.retries);
+            return Interlocked.Read(in this.cacheHits);
         }
 
         internal long ReadFailures()
@@ -78,14 +78,14 @@ namespace Records
             Interlocked.Increment(ref this.tally);
         }
 
-        internal void IncrementTicks()
+        internal void IncrementKeyMatches()
         {
-            Interlocked.Increment(ref this.ticks);
+            Interlocked.Increment(ref this.keyMatches);
         }
 
-        internal void IncrementRetries()
+        internal void IncrementCacheHits()
         {
-            Interlocked.Increment(ref this.retries);
+            Interlocked.Increment(ref this.cacheHits);
         }
 
         internal void IncrementFailures()

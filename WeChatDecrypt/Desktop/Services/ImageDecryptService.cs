@@ -733,7 +733,7 @@ public class ImageDecryptService
             var cached = TryKey(cachedIndex);
             if (cached != null)
             {
-                diagnostics?.IncrementRetries();
+                diagnostics?.IncrementCacheHits();
                 return cached;
             }
         }
@@ -778,7 +778,7 @@ public class ImageDecryptService
                 return null;
 
             anyKeyMatched = true;
-            diagnostics?.IncrementTicks();
+            diagnostics?.IncrementKeyMatches();
             // V2 与 V1 容器布局相同，仅 AES 密钥不同
             var decrypted = DecryptV1(data, key, xorKey, explicitXorKey);
             if (decrypted == null)
