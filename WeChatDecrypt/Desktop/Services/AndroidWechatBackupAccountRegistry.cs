@@ -303,7 +303,7 @@ public static class AndroidWechatBackupAccountRegistry
             return FilterByIdentity(_snapshot, accountId, contentIdentity);
         }
 
-        internal Entry? FindByRoot2(string accountRootDirectory)
+        internal Entry? FindByRoot(string accountRootDirectory)
         {
             ThrowIfReleased();
             return Locate(_snapshot, accountRootDirectory);
