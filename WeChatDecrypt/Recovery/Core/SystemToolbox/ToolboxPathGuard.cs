@@ -133,9 +133,9 @@ public static class ToolboxPathGuard
 
         var normalized = path.Trim().Trim('"');
         normalized = ExpandLeadingTilde(normalized);
-        var isUnix = LooksLikeUnixRootedPath(normalized);
+        var isWindowsRooted = LooksLikeWindowsRootedPath(normalized);
 
-        if (!isUnix || OperatingSystem.IsWindows())
+        if (!isWindowsRooted || OperatingSystem.IsWindows())
         {
             try
             {
@@ -155,7 +155,7 @@ public static class ToolboxPathGuard
         normalized = normalized.Replace('\\', '/');
         normalized = CollapseRepeatedSeparators(normalized);
 
-        if (isUnix && normalized.Length >= 2 && normalized[1] == ':')
+        if (isWindowsRooted && normalized.Length >= 2 && normalized[1] == ':')
         {
             var driveLetter = char.ToUpperInvariant(normalized[0]);
             normalized = driveLetter + normalized[1..];
@@ -193,7 +193,7 @@ public static class ToolboxPathGuard
         return value;
     }
 
-    private static bool LooksLikeUnixRootedPath(string value)
+    private static bool LooksLikeWindowsRootedPath(string value)
     {
         if (value.Length >= 2 && value[1] == ':' && char.IsLetter(value[0]))
         {
@@ -250,7 +250,7 @@ public static class ToolboxPathGuard
 
     private static StringComparison ComparisonForAbsolutePath(string left, string right)
     {
-        var isWindowsLike = OperatingSystem.IsWindows() || LooksLikeUnixRootedPath(left) || LooksLikeUnixRootedPath(right);
+        var isWindowsLike = OperatingSystem.IsWindows() || LooksLikeWindowsRootedPath(left) || LooksLikeWindowsRootedPath(right);
         return isWindowsLike ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
     }
 
