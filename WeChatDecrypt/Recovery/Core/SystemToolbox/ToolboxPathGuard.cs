@@ -38,16 +38,16 @@ public static class ToolboxPathGuard
 
         if (IsWindowsDrivePath(normalized))
         {
-            var drive = normalized.Length > 3 ? normalized[3..] : string.Empty;
+            var pathAfterDrive = normalized.Length > 3 ? normalized[3..] : string.Empty;
             foreach (var protectedDriveRoot in SystemOnlyDrivePaths)
             {
-                if (string.Equals(drive, protectedDriveRoot[3..], StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(pathAfterDrive, protectedDriveRoot[3..], StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
             }
 
-            foreach (var protectedPath in EnumerateSystemOnlyDrives())
+            foreach (var protectedPath in EnumerateProtectedSystemPaths())
             {
                 if (IsSameOrAncestorPath(protectedPath, normalized))
                 {
@@ -213,7 +213,7 @@ public static class ToolboxPathGuard
         return value.Length == 2 && value[1] == ':' && char.IsLetter(value[0]);
     }
 
-    private static IEnumerable<string> EnumerateSystemOnlyDrives()
+    private static IEnumerable<string> EnumerateProtectedSystemPaths()
     {
         for (var drive = 'A'; drive <= 'Z'; drive++)
         {
