@@ -49,7 +49,7 @@ public static class ToolboxPathGuard
 
             foreach (var protectedPath in EnumerateProtectedSystemPaths())
             {
-                if (IsSameOrAncestorPath(protectedPath, normalized))
+                if (IsStrictDescendantOf(protectedPath, normalized))
                 {
                     return true;
                 }
@@ -64,7 +64,7 @@ public static class ToolboxPathGuard
                     return true;
                 }
 
-                if (IsSameOrAncestorPath(protectedPath, normalized))
+                if (IsStrictDescendantOf(protectedPath, normalized))
                 {
                     return true;
                 }
@@ -100,7 +100,7 @@ public static class ToolboxPathGuard
             return true;
         }
 
-        return IsSameOrAncestorPath(normalizedA, normalizedB) || IsSameOrAncestorPath(normalizedB, normalizedA);
+        return IsStrictDescendantOf(normalizedA, normalizedB) || IsStrictDescendantOf(normalizedB, normalizedA);
     }
 
     /// <summary>
@@ -229,23 +229,23 @@ public static class ToolboxPathGuard
         return string.Equals(candidate, child, ComparisonForAbsolutePath(candidate, child));
     }
 
-    private static bool IsSameOrAncestorPath(string parent, string child)
+    private static bool IsStrictDescendantOf(string path, string ancestor)
     {
-        if (child.Length == 0 || parent.Length == 0)
+        if (ancestor.Length == 0 || path.Length == 0)
         {
             return false;
         }
 
-        if (child == @"/")
+        if (ancestor == @"/")
         {
-            return parent.Length > 1;
+            return path.Length > 1;
         }
 
-        var parentPrefix = child + @"/";
-        var comparison = ComparisonForAbsolutePath(parent, child);
+        var ancestorPrefix = ancestor + @"/";
+        var comparison = ComparisonForAbsolutePath(path, ancestor);
 
-        return parent.Length > parentPrefix.Length
-            && parent.StartsWith(parentPrefix, comparison);
+        return path.Length > ancestorPrefix.Length
+            && path.StartsWith(ancestorPrefix, comparison);
     }
 
     private static StringComparison ComparisonForAbsolutePath(string left, string right)
