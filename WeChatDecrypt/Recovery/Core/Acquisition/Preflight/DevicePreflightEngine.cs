@@ -237,7 +237,7 @@ public sealed class DevicePreflightEngine
                 PreflightCheckStatus.Warning,
                 "ADB 进程冲突扫描未完成，无法确认是否存在其他 adb 守护进程。",
                 "扫描未完成时需人工复核",
-                NonConflictSteps(),
+                AdbConflictSteps(),
                 PreflightQuickFixKind.None);
         }
 
@@ -253,7 +253,7 @@ public sealed class DevicePreflightEngine
             PreflightCheckStatus.Warning,
             conflicts.Advice,
             "结束冲突进程后重新刷新",
-            NonConflictSteps(),
+            AdbConflictSteps(),
             PreflightQuickFixKind.None);
     }
 
@@ -580,7 +580,7 @@ public sealed class DevicePreflightEngine
         return Ready("输出目录", "磁盘空间", outputLabel + "可写（可用空间 " + availableText + "）");
     }
 
-    private static IReadOnlyList<string> NonConflictSteps()
+    private static IReadOnlyList<string> AdbConflictSteps()
     {
         return new[]
         {
