@@ -1,6 +1,6 @@
 /*
  * Turns captured process-listing text into a report of adb.exe or hwtransport.exe processes other
- * than the app's own adb. ParseCompetingAdbProcesses walks the text line by line. SplitCsvLine
+ * than the app's own adb. ParseCompetingAdbProcesses walks the text line by line. SplitTasklistLine
  * breaks each line into fields, TryReadHeaderMapping records column positions when a header row
  * appears, and TryParseProcessFields reads name, PID and path from those positions or, when a
  * column is unknown, by the shape of the fields. Column positions persist across lines, so a
@@ -65,7 +65,7 @@ public static class AdbConflictDetector
                 continue;
             }
 
-            var fields = SplitCsvLine(line);
+            var fields = SplitTasklistLine(line);
             if (fields.Count == 0)
             {
                 continue;
@@ -249,7 +249,7 @@ public static class AdbConflictDetector
     // is given the captured stdout directly.
     // Lines without a comma outside a digit group are split on whitespace, otherwise on commas
     // outside quotes.
-    private static List<string> SplitCsvLine(string line)
+    private static List<string> SplitTasklistLine(string line)
     {
         var fields = new List<string>();
         // Any comma not flanked by two digits selects CSV parsing. The whitespace split with a null
