@@ -377,8 +377,8 @@ public static class WeChatAndroidSnsParser
         // Only type 1 (like) and type 2 (comment) are accepted.
         if (rawType is not 1 and not 2) throw Reject(AppText.SnsAndroidInteractionTypeUnsupported);
         // Both flag columns must be exactly 0 or 1; any other value rejects the row.
-        bool isUnread = IsSentByAccount(row.GetIntegerColumns()["isUnread"]);
-        bool sourceMarkedSentByAccount = IsSentByAccount(row.GetIntegerColumns()["action"]);
+        bool isUnread = ReadFlag(row.GetIntegerColumns()["isUnread"]);
+        bool sourceMarkedSentByAccount = ReadFlag(row.GetIntegerColumns()["action"]);
         var action = ParseMessage(row.GetBlobColumns()["curActionBuf"], expectEmpty: true);
         if (ReadUInt64(action, 5, required: true) != (ulong)rawType) throw Reject(AppText.SnsAndroidActionBufferTypeMismatch);
         var fromUsername = Required(Text(action, 1));
@@ -526,7 +526,7 @@ public static class WeChatAndroidSnsParser
         return value;
     }
 
-    private static bool IsSentByAccount(long value) => value switch { 0 => false, 1 => true, _ => throw Reject(AppText.SnsAndroidInteractionIoDirectionInvalid) };
+    private static bool ReadFlag(long value) => value switch { 0 => false, 1 => true, _ => throw Reject(AppText.SnsAndroidInteractionIoDirectionInvalid) };
 
     /// <summary>
     /// The bits are reinterpreted, not range-checked. For example, -1 gives "18446744073709551615".
