@@ -555,7 +555,7 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
     private static async Task InsertAsync(SqliteConnection connection, SqliteTransaction transaction,
         string accountKey, DocumentRow document, long updatedAt, CancellationToken cancellationToken)
     {
-        await using (var command = InsertCommand(connection, transaction))
+        await using (var command = CreateWriteCommand(connection, transaction))
         {
             command.CommandText = """
                 INSERT INTO unified_search_documents(account_key, domain, canonical_key, source_database_role,
@@ -577,7 +577,7 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
         string accountKey, long documentId, DocumentRow document, long updatedAt,
         CancellationToken cancellationToken)
     {
-        await using (var command = InsertCommand(connection, transaction))
+        await using (var command = CreateWriteCommand(connection, transaction))
         {
             command.CommandText = """
                 UPDATE unified_search_documents
@@ -624,7 +624,7 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
     /// Microsoft.Data.Sqlite rejects a command that has no Transaction while its connection has an
     /// active one, so every write command is bound here.
     /// </summary>
-    private static SqliteCommand InsertCommand(SqliteConnection connection, SqliteTransaction transaction)
+    private static SqliteCommand CreateWriteCommand(SqliteConnection connection, SqliteTransaction transaction)
     {
         var command = connection.CreateCommand();
         command.Transaction = transaction;
