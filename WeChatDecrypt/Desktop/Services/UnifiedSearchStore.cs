@@ -81,11 +81,11 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
                 cancellationToken.ThrowIfCancellationRequested();
                 if (existing.TryGetValue(item.Key, out var existingValue))
                 {
-                    // ResolutionReason on a prepared row holds its SHA-256 fingerprint, and
+                    // DocumentFingerprint on a prepared row holds its SHA-256 fingerprint, and
                     // ContentHash holds the stored document_fingerprint. Equal hex strings mean
                     // every fingerprinted field matches, so the row is left untouched and
                     // updated_at keeps its old value.
-                    if (string.Equals(existingValue.ContentHash, item.Value.ResolutionReason,
+                    if (string.Equals(existingValue.ContentHash, item.Value.DocumentFingerprint,
                         StringComparison.Ordinal))
                     {
                         result.UnchangedCount++;
@@ -187,7 +187,7 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
                 cancellationToken.ThrowIfCancellationRequested();
                 if (existing.TryGetValue(item.Key, out var existingValue))
                 {
-                    if (string.Equals(existingValue.ContentHash, item.Value.ResolutionReason,
+                    if (string.Equals(existingValue.ContentHash, item.Value.DocumentFingerprint,
                         StringComparison.Ordinal))
                     {
                         result.UnchangedCount++;
@@ -652,10 +652,8 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
         command.Parameters.AddWithValue("$normalizedText", document.SearchText);
         command.Parameters.AddWithValue("$sortTime", document.SortTime);
         command.Parameters.AddWithValue("$isResolved", document.IsResolved ? 1 : 0);
-        // FailureReason is what lands in the resolution_reason column.
-        command.Parameters.AddWithValue("$resolutionReason", DbOrNull(document.FailureReason));
-        // The document_fingerprint column gets the fingerprint held in ResolutionReason.
-        command.Parameters.AddWithValue("$documentFingerprint", document.ResolutionReason);
+        command.Parameters.AddWithValue("$resolutionReason", DbOrNull(document.ResolutionReason));
+        command.Parameters.AddWithValue("$documentFingerprint", document.DocumentFingerprint);
         command.Parameters.AddWithValue("$updatedAt", updatedAt);
     }
 
@@ -697,8 +695,8 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
         prepared.TargetTable = Nullable(source.TargetTable);
         prepared.TargetLocalId = source.TargetLocalId;
         prepared.IsResolved = source.IsResolved;
-        prepared.FailureReason = Nullable(source.FailureReason);
-        prepared.ResolutionReason = ComputeFingerprint(prepared);
+        prepared.ResolutionReason = Nullable(source.FailureReason);
+        prepared.DocumentFingerprint = ComputeFingerprint(prepared);
         return prepared;
     }
 
@@ -727,7 +725,7 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
         AppendValue(builder, document.TargetTable);
         AppendValue(builder, document.TargetLocalId?.ToString(CultureInfo.InvariantCulture));
         AppendValue(builder, document.IsResolved ? "1" : "0");
-        AppendValue(builder, document.FailureReason);
+        AppendValue(builder, document.ResolutionReason);
         var data = Encoding.UTF8.GetBytes(builder.ToString());
         return Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
     }
@@ -973,8 +971,8 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
     private readonly record struct ExistingRow(long DocumentId, string ContentHash);
 
     /// <summary>
-    /// Holds a fully normalized document ready to bind. ResolutionReason carries the fingerprint,
-    /// not a reason text.
+    /// Holds a fully normalized document ready to bind. DocumentFingerprint carries the SHA-256
+    /// fingerprint of the other fields.
     /// </summary>
     private sealed class DocumentRow
     {
@@ -996,7 +994,7 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
         public string? TargetTable { get; set; }
         public long? TargetLocalId { get; set; }
         public bool IsResolved { get; set; }
-        public string? FailureReason { get; set; }
-        public string ResolutionReason { get; set; } = string.Empty;
+        public string? ResolutionReason { get; set; }
+        public string DocumentFingerprint { get; set; } = string.Empty;
     }
 }
