@@ -35,7 +35,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
 
                 // If several matching files exist, the one written most recently wins. The result
                 // can be null, which is why the log line falls back to a placeholder.
-                var sourceRoot = Directory.GetDirectories(
+                var msgDbPath = Directory.GetDirectories(
                         Path.Combine(Path.GetTempPath(), LocalizedStrings.UJ()),
                         LocalizedStrings.bCL(),
                         SearchOption.AllDirectories)
@@ -46,14 +46,14 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 var file = CacheKeyBuilder.B(accountInfo.DataIsolationKey);
                 var destination = new OfflineDataStore(file);
 
-                var link = await new QqMediaIndex().LinkStoreAsync(destination, ntDataDirectory, sourceRoot);
+                var link = await new QqMediaIndex().LinkStoreAsync(destination, ntDataDirectory, msgDbPath);
 
                 // The extra suffix is added only when at least one image was skipped for lacking
                 // an MD5.
                 StatusMessage = LocalizedStrings.bCl() + link.ImagesLinked + LocalizedStrings.bCM() + link.NotFound + LocalizedStrings.bCm() + link.SkippedNoMd5 + (link.SkippedNoMd5 > 0
                     ? LocalizedStrings.bCN()
                     : string.Empty);
-                E($"{LocalizedStrings.bCn()}{ntDataDirectory}{LocalizedStrings.bCO()}{sourceRoot ?? LocalizedStrings.adU()}{LocalizedStrings.eY()}{LocalizedStrings.bCo()}{link.ImagesLinked}{LocalizedStrings.bCP()}{link.NotFound}{LocalizedStrings.eY()}{LocalizedStrings.Bqe()}{link.SkippedNoMd5}{LocalizedStrings.Es()}");
+                E($"{LocalizedStrings.bCn()}{ntDataDirectory}{LocalizedStrings.bCO()}{msgDbPath ?? LocalizedStrings.adU()}{LocalizedStrings.eY()}{LocalizedStrings.bCo()}{link.ImagesLinked}{LocalizedStrings.bCP()}{link.NotFound}{LocalizedStrings.eY()}{LocalizedStrings.Bqe()}{link.SkippedNoMd5}{LocalizedStrings.Es()}");
                 // The refresh runs only after a successful link, so the new counts become visible.
                 await RefreshDataAsync();
             }
