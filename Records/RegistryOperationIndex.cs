@@ -38,7 +38,7 @@ internal sealed class RegistryOperationIndex
     internal void AddSourcePair(string sourceId, string cachePath)
         => _movedCachePaths.Add((sourceId, cachePath));
 
-    internal IReadOnlyDictionary<string, string> GetDigests(RegistryOperation operation)
+    internal IReadOnlyDictionary<string, string>? GetDigests(RegistryOperation operation)
     {
         ArgumentNullException.ThrowIfNull(operation);
         // Matches by reference, so pass an instance from GetOperations, not one given to Create.
