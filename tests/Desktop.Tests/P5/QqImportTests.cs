@@ -22,7 +22,7 @@ public sealed class QqImportTests : IDisposable
     }
 
     [Fact]
-    public async Task DryRun_ReadsUidMap_AndMessageRowsStopAtTheQuerysConstants()
+    public async Task DryRun_ReadsUidMap_AndMessageRows()
     {
         var database = Path.Combine(root, "nt_msg.db");
         using (var connection = new SqliteConnection($"Data Source={database};Pooling=False"))
