@@ -38,18 +38,18 @@ public static class ToolboxPathGuard
 
         if (IsWindowsDrivePath(normalized))
         {
-            var drive = normalized.Length > 3 ? normalized[3..] : string.Empty;
+            var pathAfterDrive = normalized.Length > 3 ? normalized[3..] : string.Empty;
             foreach (var protectedDriveRoot in SystemOnlyDrivePaths)
             {
-                if (string.Equals(drive, protectedDriveRoot[3..], StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(pathAfterDrive, protectedDriveRoot[3..], StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
             }
 
-            foreach (var protectedPath in EnumerateSystemOnlyDrives())
+            foreach (var protectedPath in EnumerateProtectedSystemPaths())
             {
-                if (IsSameOrAncestorPath(protectedPath, normalized))
+                if (IsStrictDescendantOf(protectedPath, normalized))
                 {
                     return true;
                 }
@@ -64,7 +64,7 @@ public static class ToolboxPathGuard
                     return true;
                 }
 
-                if (IsSameOrAncestorPath(protectedPath, normalized))
+                if (IsStrictDescendantOf(protectedPath, normalized))
                 {
                     return true;
                 }
@@ -100,7 +100,7 @@ public static class ToolboxPathGuard
             return true;
         }
 
-        return IsSameOrAncestorPath(normalizedA, normalizedB) || IsSameOrAncestorPath(normalizedB, normalizedA);
+        return IsStrictDescendantOf(normalizedA, normalizedB) || IsStrictDescendantOf(normalizedB, normalizedA);
     }
 
     /// <summary>
@@ -133,9 +133,9 @@ public static class ToolboxPathGuard
 
         var normalized = path.Trim().Trim('"');
         normalized = ExpandLeadingTilde(normalized);
-        var isUnix = LooksLikeUnixRootedPath(normalized);
+        var isWindowsRooted = LooksLikeWindowsRootedPath(normalized);
 
-        if (!isUnix || OperatingSystem.IsWindows())
+        if (!isWindowsRooted || OperatingSystem.IsWindows())
         {
             try
             {
@@ -155,7 +155,7 @@ public static class ToolboxPathGuard
         normalized = normalized.Replace('\\', '/');
         normalized = CollapseRepeatedSeparators(normalized);
 
-        if (isUnix && normalized.Length >= 2 && normalized[1] == ':')
+        if (isWindowsRooted && normalized.Length >= 2 && normalized[1] == ':')
         {
             var driveLetter = char.ToUpperInvariant(normalized[0]);
             normalized = driveLetter + normalized[1..];
@@ -193,7 +193,7 @@ public static class ToolboxPathGuard
         return value;
     }
 
-    private static bool LooksLikeUnixRootedPath(string value)
+    private static bool LooksLikeWindowsRootedPath(string value)
     {
         if (value.Length >= 2 && value[1] == ':' && char.IsLetter(value[0]))
         {
@@ -213,7 +213,7 @@ public static class ToolboxPathGuard
         return value.Length == 2 && value[1] == ':' && char.IsLetter(value[0]);
     }
 
-    private static IEnumerable<string> EnumerateSystemOnlyDrives()
+    private static IEnumerable<string> EnumerateProtectedSystemPaths()
     {
         for (var drive = 'A'; drive <= 'Z'; drive++)
         {
@@ -229,28 +229,28 @@ public static class ToolboxPathGuard
         return string.Equals(candidate, child, ComparisonForAbsolutePath(candidate, child));
     }
 
-    private static bool IsSameOrAncestorPath(string parent, string child)
+    private static bool IsStrictDescendantOf(string path, string ancestor)
     {
-        if (child.Length == 0 || parent.Length == 0)
+        if (ancestor.Length == 0 || path.Length == 0)
         {
             return false;
         }
 
-        if (child == @"/")
+        if (ancestor == @"/")
         {
-            return parent.Length > 1;
+            return path.Length > 1;
         }
 
-        var parentPrefix = child + @"/";
-        var comparison = ComparisonForAbsolutePath(parent, child);
+        var ancestorPrefix = ancestor + @"/";
+        var comparison = ComparisonForAbsolutePath(path, ancestor);
 
-        return parent.Length > parentPrefix.Length
-            && parent.StartsWith(parentPrefix, comparison);
+        return path.Length > ancestorPrefix.Length
+            && path.StartsWith(ancestorPrefix, comparison);
     }
 
     private static StringComparison ComparisonForAbsolutePath(string left, string right)
     {
-        var isWindowsLike = OperatingSystem.IsWindows() || LooksLikeUnixRootedPath(left) || LooksLikeUnixRootedPath(right);
+        var isWindowsLike = OperatingSystem.IsWindows() || LooksLikeWindowsRootedPath(left) || LooksLikeWindowsRootedPath(right);
         return isWindowsLike ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
     }
 
