@@ -46,7 +46,7 @@ public static class Ext4Checksum
 
     /// <summary>The metadata_csum group descriptor checksum: CRC32C over the group number and the
     /// descriptor with its checksum field read as zero, low 16 bits.</summary>
-    public static ushort ComputeChecksum16Seeded(uint seed, uint groupNumber, ReadOnlySpan<byte> descriptor)
+    public static ushort ComputeGroupDescriptorChecksum(uint seed, uint groupNumber, ReadOnlySpan<byte> descriptor)
     {
         Span<byte> number = stackalloc byte[4];
         BinaryPrimitives.WriteUInt32LittleEndian(number, groupNumber);
@@ -59,7 +59,7 @@ public static class Ext4Checksum
 
     /// <summary>The legacy gdt_csum group descriptor checksum: CRC16 over the volume UUID, the group
     /// number and the descriptor without its checksum field.</summary>
-    public static ushort ComputeInodeChecksum16(Ext4VolumeDescriptor volume, uint groupNumber, ReadOnlySpan<byte> descriptor)
+    public static ushort ComputeGroupDescriptorCrc16(Ext4VolumeDescriptor volume, uint groupNumber, ReadOnlySpan<byte> descriptor)
     {
         Span<byte> number = stackalloc byte[4];
         BinaryPrimitives.WriteUInt32LittleEndian(number, groupNumber);
@@ -71,7 +71,7 @@ public static class Ext4Checksum
 
     /// <summary>The inode checksum: CRC32C over the inode number, the generation and the inode with
     /// its checksum fields read as zero (the high half only when the extra area holds it).</summary>
-    public static uint ComputeSuperblockChecksum(uint seed, uint inodeNumber, ReadOnlySpan<byte> inode, bool checksumExtended)
+    public static uint ComputeInodeChecksum(uint seed, uint inodeNumber, ReadOnlySpan<byte> inode, bool checksumExtended)
     {
         uint generation = BinaryPrimitives.ReadUInt32LittleEndian(inode.Slice(InodeGenerationOffset, 4));
         byte[] copy = inode.ToArray();

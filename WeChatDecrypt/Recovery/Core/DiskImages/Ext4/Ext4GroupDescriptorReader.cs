@@ -163,8 +163,8 @@ public static class Ext4GroupDescriptorReader
         var hasChecksum = hasMetadataChecksum || hasLegacyChecksum;
         if (hasChecksum &&
             (hasMetadataChecksum
-                ? Ext4Checksum.ComputeChecksum16Seeded(volume.MetadataChecksumSeed, groupNumber, descriptorBytes)
-                : Ext4Checksum.ComputeInodeChecksum16(volume, groupNumber, descriptorBytes)) != storedChecksum)
+                ? Ext4Checksum.ComputeGroupDescriptorChecksum(volume.MetadataChecksumSeed, groupNumber, descriptorBytes)
+                : Ext4Checksum.ComputeGroupDescriptorCrc16(volume, groupNumber, descriptorBytes)) != storedChecksum)
         {
             return partition.Observe(ErrorResult(
                 volume,

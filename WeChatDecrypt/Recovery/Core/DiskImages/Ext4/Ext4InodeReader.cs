@@ -244,7 +244,7 @@ public static class Ext4InodeReader {
       // The checksum's upper half sits at 130..131, inside the extra area, so it counts only when
       // that area is at least 4 bytes; otherwise only the low 16 bits are compared.
       bool checksumExtended = extraSize >= 4;
-      uint computed = Ext4Checksum.ComputeSuperblockChecksum(
+      uint computed = Ext4Checksum.ComputeInodeChecksum(
           volume.MetadataChecksumSeed,
           inodeNumber,
           inode,
