@@ -158,8 +158,8 @@ internal static class BackupParser
                 // exact and ordinal.
                 if (name == Resources.Messages.yx()) displayName = ReplaceEscapes(property.GetDecodedValue()).Trim();
                 else if (name == Resources.Messages.ao()) organization = ImmutableSegment(property.GetDecodedValue());
-                else if (name == Resources.Messages.yY()) card.AddName(Localized(ReplaceEscapes(property.GetDecodedValue()), Resources.Messages.yZ()));
-                else if (name == Resources.Messages.yy()) card.AddAlias(Localized(ReplaceEscapes(property.GetDecodedValue()), Resources.Messages.yz()));
+                else if (name == Resources.Messages.yY()) card.AddPhone(Localized(ReplaceEscapes(property.GetDecodedValue()), Resources.Messages.yZ()));
+                else if (name == Resources.Messages.yy()) card.AddEmail(Localized(ReplaceEscapes(property.GetDecodedValue()), Resources.Messages.yz()));
             }
         }
         // An unclosed final card, or an input that contains no card at all, is treated as

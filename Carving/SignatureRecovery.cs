@@ -6,7 +6,7 @@
  * that pairs a shared column map with a value array. RecordLoader maps rows to KeyedRow items with
  * a source label, and RecordMerger seeds the caller's list with live items before adding recovered
  * ones that are neither known rowids nor duplicate keys. ContactItemBuilder gathers trimmed,
- * case-insensitively distinct names and aliases for one contact.
+ * case-insensitively distinct phones and emails for one contact.
  */
 using App.NtfsStreams;
 using Microsoft.Data.Sqlite;
@@ -392,39 +392,39 @@ namespace Carving
     }
 
     /// <summary>
-    /// Collects one contact's names and aliases before turning them into a PersonalContactItem; the
+    /// Collects one contact's phones and emails before turning them into a PersonalContactItem; the
     /// identifier can be replaced later.
     /// </summary>
     internal sealed class ContactItemBuilder(string identifier, bool isFriend, string? source = null)
     {
         private bool IsFriend = isFriend;
         private string? Source = source;
-        private readonly List<string> Names = [];
-        private readonly List<string> Aliases = [];
+        private readonly List<string> Phones = [];
+        private readonly List<string> Emails = [];
         private string Identifier = identifier;
 
         internal string GetIdentifier() => Identifier;
         internal void SetIdentifier(string value) => Identifier = value;
 
-        internal void AddName(string name) => AddDistinct(Names, name);
-        internal void AddAlias(string alias) => AddDistinct(Aliases, alias);
+        internal void AddPhone(string phone) => AddDistinct(Phones, phone);
+        internal void AddEmail(string email) => AddDistinct(Emails, email);
 
-        internal bool HasNames() => Names.Count != 0;
+        internal bool HasPhones() => Phones.Count != 0;
 
         /// <summary>
         /// Matches with the comparer of the given set, not the case-insensitive one used when
         /// adding.
         /// </summary>
-        internal bool HasNameIn(IReadOnlySet<string> allowedNames) => Names.Any(allowedNames.Contains);
+        internal bool HasPhoneIn(IReadOnlySet<string> knownPhones) => Phones.Any(knownPhones.Contains);
 
         /// <summary>
-        /// The first name added becomes the display name, or an empty string when there are none.
+        /// The first phone added becomes the primary phone, or an empty string when there are none.
         /// </summary>
         internal PersonalContactItem Build() => new(
             GetIdentifier(),
-            Names.FirstOrDefault() ?? string.Empty,
-            Names,
-            Aliases,
+            Phones.FirstOrDefault() ?? string.Empty,
+            Phones,
+            Emails,
             IsFriend,
             Source);
 

@@ -262,7 +262,7 @@ public static partial class HarmonyPimRecoveryService
         var phones = live.SelectMany(item => item.Phones).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var candidate in carved.Values)
         {
-            if (!candidate.HasNames() || candidate.HasNameIn(phones)) continue;
+            if (!candidate.HasPhones() || candidate.HasPhoneIn(phones)) continue;
             var built = candidate.Build();
             report.GetContacts().Add(built);
             phones.UnionWith(built.Phones);
@@ -286,13 +286,13 @@ public static partial class HarmonyPimRecoveryService
             // A blank primary value falls back to a second column, and carved rows are kept only
             // when the value passes the phone-number check.
             if (value.Length == 0) value = row.GetString(Resources.Messages.aAC()).Trim();
-            if (!carved || RecoveryUtilities.IsPhoneNumber(value)) builder.AddName(value);
+            if (!carved || RecoveryUtilities.IsPhoneNumber(value)) builder.AddPhone(value);
         }
         else if (isEmail || typeId == 1)
         {
             var value = row.GetString(Resources.Messages.aAb()).Trim();
             // Values without '@' are ignored.
-            if (value.Contains('@')) builder.AddAlias(value);
+            if (value.Contains('@')) builder.AddEmail(value);
         }
     }
 }

@@ -146,9 +146,9 @@ public static class MiuiPersonalDataProtobufParser
             : [];
         var contactBuilder = new ContactItemBuilder(Text(contactFields, 1), false, null);
         foreach (byte[] phone in ProtoFields(fields, 6))
-            contactBuilder.AddName(Text(ParseProtobuf(phone), 1));
+            contactBuilder.AddPhone(Text(ParseProtobuf(phone), 1));
         foreach (byte[] email in ProtoFields(fields, 7))
-            contactBuilder.AddAlias(Text(ParseProtobuf(email), 1));
+            contactBuilder.AddEmail(Text(ParseProtobuf(email), 1));
         var contact = contactBuilder.Build();
         // Keeps the contact only if it has a non-blank name, a phone or an email.
         if (!string.IsNullOrWhiteSpace(contact.Name) || contact.Phones.Count != 0 || contact.Emails.Count != 0)
