@@ -550,7 +550,7 @@ internal sealed class DirectoryReader : IExt4EntryScanner
                 var child = result.Children[index];
                 if (!child.IsOwnedBy(result.Node)
                     || child.Kind != childKind
-                    || !child.Layout.Covers(result.Node.GetRange()))
+                    || !child.Layout.IsWithin(result.Node.GetRange()))
                 {
                     throw new ArgumentException(
                         Resources.Messages.Ext4DirectoryChildEntryInvalid(),

@@ -51,7 +51,7 @@ internal readonly struct FileOffsetRange
     /// True when this range lies inside other. For example, a range from 5 to 10 exclusive lies
     /// inside 0 to 10 inclusive, while 5 to 10 inclusive does not lie inside 0 to 10 exclusive.
     /// </summary>
-    internal bool Covers(FileOffsetRange other) =>
+    internal bool IsWithin(FileOffsetRange other) =>
         Start >= other.Start &&
         (End < other.End || End == other.End && (!IsEndInclusive || other.IsEndInclusive));
 }

@@ -268,9 +268,9 @@ internal sealed class HtreeNodeParser
                 startingHashLowerBound,
                 endingHashExclusive,
                 rootIsUnbounded);
-            // Each derived range is tested with Covers against the node's own range; a failure
+            // Each derived range is tested with IsWithin against the node's own range; a failure
             // points at the entry's hash field.
-            if (!hashRange.Covers(node.GetRange()))
+            if (!hashRange.IsWithin(node.GetRange()))
             {
                 return Reject(
                     node,
