@@ -149,23 +149,23 @@ namespace Backup
 
 		private async ValueTask CommitRowAsync(ChunkWriter row, CancellationToken cancellationToken)
 		{
-			// Checks the AndroidManifestBytes budget with row.GetModifiedTime(), the file size and a
-			// length-prefixed SHA-256 of the relative path.
-			limits.RequireDimensionWithin(AndroidBackupBudgetDimension.AndroidManifestBytes, row.GetModifiedTime(), AndroidBackupStage.TargetVerification, null, row.GetFileSize(), HashLengthPrefixedSha256(row.GetRelativePath()));
+			// Checks the AndroidManifestBytes budget with row.GetLength(), the ordinal and a
+			// length-prefixed SHA-256 of the archive path.
+			limits.RequireDimensionWithin(AndroidBackupBudgetDimension.AndroidManifestBytes, row.GetLength(), AndroidBackupStage.TargetVerification, null, row.GetOrdinal(), HashLengthPrefixedSha256(row.GetArchivePath()));
 			// The whole file is read into one array, so values above int.MaxValue are rejected.
 			// For example, 3,000,000,000 fails here, which also keeps the checked cast below from
 			// overflowing.
-			if (row.GetModifiedTime() > int.MaxValue)
+			if (row.GetLength() > int.MaxValue)
 			{
 				throw CreateRowIssue(AndroidBackupIssueCode.TargetManifestMismatch, row);
 			}
-			string path = source.ResolveSafePath(row.GetDomain());
+			string path = source.ResolveSafePath(row.GetRelativePath());
 			using SafeFileHandle handle = source.Hooks.Repository.OpenHandle(path, FileAccessMode.ReadShared);
 			FileIdentity identity = ArchiveFile.GetIdentity(handle);
 			source.ValidateIdentity(identity);
 			long length = RandomAccess.GetLength(handle);
 			// The on-disk length must equal the row value exactly.
-			if (length != row.GetModifiedTime())
+			if (length != row.GetLength())
 			{
 				throw CreateRowIssue(AndroidBackupIssueCode.TargetManifestMismatch, row);
 			}

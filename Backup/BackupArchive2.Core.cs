@@ -156,8 +156,8 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             null, entry.GetEntryOffset(), null, null, null, HashLengthPrefixedSha256(entry.GetContentHash())));
 
     private static BudgetException CreateRowIssue(AndroidBackupIssueCode code, ChunkWriter? row) =>
-        new(new AndroidBackupIssue(code, AndroidBackupStage.TargetVerification, null, row?.GetFileSize(), null, null, null,
-            row is null ? null : HashLengthPrefixedSha256(row.GetRelativePath())));
+        new(new AndroidBackupIssue(code, AndroidBackupStage.TargetVerification, null, row?.GetOrdinal(), null, null, null,
+            row is null ? null : HashLengthPrefixedSha256(row.GetArchivePath())));
 
     /// <summary>Same volume, same file id and the same path, ignoring case.</summary>
     private static bool SameSourceIdentity(FileIdentity? expected, FileIdentity? actual) =>
@@ -302,10 +302,10 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
     /// <summary>A folder row carries no size or digest, a file row a SHA-256 digest; the relative path stays inside the tree.</summary>
     private static void ValidateRowTarget(ChunkWriter row)
     {
-        bool invalid = row.GetIsValid()
-            ? row.GetModifiedTime() != 0 || row.Sha256 is not null
-            : row.GetModifiedTime() < 0 || row.Sha256 is null || !IsSha256Hex(row.Sha256);
-        if (invalid || !IsSafeRelativePath(row.GetDomain()))
+        bool invalid = row.GetIsDirectory()
+            ? row.GetLength() != 0 || row.Sha256 is not null
+            : row.GetLength() < 0 || row.Sha256 is null || !IsSha256Hex(row.Sha256);
+        if (invalid || !IsSafeRelativePath(row.GetRelativePath()))
         {
             throw CreateStagingIssue();
         }
@@ -439,13 +439,13 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
     private static void WriteRow(BackupWriter writer, ChunkWriter row)
     {
         writer.WriteAscii(Resources.Messages.Byd());
-        writer.WriteInteger(row.GetFileSize());
+        writer.WriteInteger(row.GetOrdinal());
         writer.WriteAscii(Resources.Messages.ByE());
-        writer.WriteString(row.GetRelativePath());
+        writer.WriteString(row.GetArchivePath());
         writer.WriteAscii(Resources.Messages.Bye());
-        writer.WriteString(row.GetDomain());
+        writer.WriteString(row.GetRelativePath());
         writer.WriteAscii(Resources.Messages.ByF());
-        writer.WriteString(row.GetIsValid() ? Resources.Messages.eQ() : Resources.Messages.bA());
+        writer.WriteString(row.GetIsDirectory() ? Resources.Messages.eQ() : Resources.Messages.bA());
         writer.WriteAscii(Resources.Messages.Byf());
         writer.WriteString(row.EntryFlags == DecodeState.OwnerScopedEscapedWholeEntryTextFromUtf8RealpathPlusEvidenceSuffix
             ? Resources.Messages.Byg()
@@ -453,7 +453,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
         writer.WriteAscii(Resources.Messages.ByH());
         writer.WriteNullableString(row.KnownDomain);
         writer.WriteAscii(Resources.Messages.Byh());
-        writer.WriteInteger(row.GetModifiedTime());
+        writer.WriteInteger(row.GetLength());
         writer.WriteAscii(Resources.Messages.ByI());
         writer.WriteNullableString(row.Sha256);
         writer.WriteAscii(Resources.Messages.BYb());
@@ -610,15 +610,15 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
         long Length,
         string? Sha256)
     {
-        internal long GetFileSize() => Ordinal;
+        internal long GetOrdinal() => Ordinal;
 
-        internal string GetRelativePath() => ArchivePath;
+        internal string GetArchivePath() => ArchivePath;
 
-        internal string GetDomain() => RelativePath;
+        internal string GetRelativePath() => RelativePath;
 
-        internal bool GetIsValid() => IsDirectory;
+        internal bool GetIsDirectory() => IsDirectory;
 
-        internal long GetModifiedTime() => Length;
+        internal long GetLength() => Length;
     }
 
     /// <summary>
