@@ -21,8 +21,9 @@ internal sealed class Ext4PathReader
     private readonly ReaderState state;
     private readonly Ext4PathReader self;
     /// <summary>
-    /// Set only by SetCancellationToken and later used by ReadResult. cancellationTokenSet makes
-    /// the binding one-time, and both ReadSymlinkTargetAsync and ReadResult require it.
+    /// Set only by SetCancellationToken and later used by VerifyImageAndCreateTargetTooLongResult.
+    /// cancellationTokenSet makes the binding one-time, and both ReadSymlinkTargetAsync and
+    /// VerifyImageAndCreateTargetTooLongResult require it.
     /// </summary>
     private CancellationToken boundCancellationToken;
     private bool cancellationTokenSet;
@@ -230,10 +231,10 @@ internal sealed class Ext4PathReader
 
     /// <summary>
     /// Checks the image using the token bound by SetCancellationToken, then builds the too-long
-    /// result. Because that records both an issue and a result, ReadResult throws if either was
-    /// already recorded.
+    /// result. Because that records both an issue and a result, this throws if either was already
+    /// recorded.
     /// </summary>
-    internal Ext4ReadOutcome ReadResult()
+    internal Ext4ReadOutcome VerifyImageAndCreateTargetTooLongResult()
     {
         if (!cancellationTokenSet)
         {

@@ -188,11 +188,11 @@ internal static class SymlinkTargetReader
             return VerifyImageAndReturn(source, cancellationToken, RejectInvalidShape(context, symbolicLinkRecord));
         }
 
-        // A target larger than the remaining budget ends here with the context's ReadResult,
+        // A target larger than the remaining budget ends here with the context's too-long result,
         // before any extent is read.
         if (symbolicLinkRecord.Size > (ulong)remainingBudgetBytes)
         {
-            return context.ReadResult();
+            return context.VerifyImageAndCreateTargetTooLongResult();
         }
 
         if (!context.TryGetPathBudget(out Ext4PathBudgetDimension fileBudgetDimension))
