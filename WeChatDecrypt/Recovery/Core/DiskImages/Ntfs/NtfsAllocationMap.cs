@@ -43,9 +43,9 @@ public sealed class NtfsAllocationMap {
             maximumBytesPerReadOperation, maximumLeafCacheEntryCount);
     }
 
-    internal int BitmapBlockSize => _bitmapMappedReader.CachedBlockCount;
+    internal int CachedBlockCount => _bitmapMappedReader.CachedBlockCount;
 
-    internal int BitmapBlockCount => _bitmapMappedReader.MaxCachedBlocks;
+    internal int MaxCachedBlocks => _bitmapMappedReader.MaxCachedBlocks;
 
     internal long BitmapLength => (_volumeClusterCount + 7L) / 8L;
 
