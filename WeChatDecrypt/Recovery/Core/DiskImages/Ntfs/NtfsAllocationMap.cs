@@ -75,9 +75,9 @@ public sealed class NtfsAllocationMap {
             return NtfsClusterState.Bad;
         }
 
-        // IsClusterFreeAsync yields true when the cluster's bitmap bit is set, and that result is
+        // IsClusterAllocatedAsync yields true when the cluster's bitmap bit is set, and that result is
         // mapped to Allocated.
-        bool isAllocated = await IsClusterFreeAsync(lcn, cancellationToken).ConfigureAwait(false);
+        bool isAllocated = await IsClusterAllocatedAsync(lcn, cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
         return isAllocated
             ? NtfsClusterState.Allocated
@@ -214,7 +214,7 @@ public sealed class NtfsAllocationMap {
     /// Returns the cluster's bitmap bit; clusters outside the volume give false without touching
     /// the cache.
     /// </summary>
-    internal ValueTask<bool> IsClusterFreeAsync(long lcn, CancellationToken cancellationToken) {
+    internal ValueTask<bool> IsClusterAllocatedAsync(long lcn, CancellationToken cancellationToken) {
         if (lcn < 0L || lcn >= _volumeClusterCount) {
             return ValueTask.FromResult(false);
         }
