@@ -27,17 +27,17 @@ internal static class DirectoryScanner
 
     internal static DirectoryScanResult Scan(
         ReadOnlySpan<byte> block,
-        ulong inodeOffset,
+        ulong blockOffset,
         InodeReadHandle inode,
-        bool deleted,
+        bool requireDotEntries,
         BlockSpan bounds
     )
     {
         return DirectoryBlockReader.ParseBlock(
             block,
-            inodeOffset,
+            blockOffset,
             inode,
-            deleted,
+            requireDotEntries,
             bounds,
             DirectoryEntryOrigin.Primary,
             false,
@@ -47,14 +47,14 @@ internal static class DirectoryScanner
 
     /// <summary>
     /// The session must hold this exact inode handle by reference and report itself current for its
-    /// own image, group, inode number and read kind; the call must also use offset 0 with deleted
-    /// set. Any failed condition throws before parsing.
+    /// own image, group, inode number and read kind; the call must also use block offset 0 with
+    /// requireDotEntries set. Any failed condition throws before parsing.
     /// </summary>
     internal static BlockEvidence ScanVerified(
         ReadOnlySpan<byte> block,
-        ulong inodeOffset,
+        ulong blockOffset,
         InodeReadHandle inode,
-        bool deleted,
+        bool requireDotEntries,
         BlockSpan bounds,
         DirectoryReadSession root
     )
@@ -63,8 +63,8 @@ internal static class DirectoryScanner
         if (
             !object.ReferenceEquals(root.InodeContext, inode)
             || !root.IsCurrentFor(root.ImageSource, root.BlockGroup, root.InodeNumber, root.ReadKind)
-            || inodeOffset != 0UL
-            || !deleted
+            || blockOffset != 0UL
+            || !requireDotEntries
         )
         {
             throw new ArgumentException(string.Empty, nameof(root));
@@ -72,9 +72,9 @@ internal static class DirectoryScanner
         // The last argument is true only when the session's read kind is Recovering.
         DirectoryScanResult result = DirectoryBlockReader.ParseBlock(
             block,
-            inodeOffset,
+            blockOffset,
             inode,
-            deleted,
+            requireDotEntries,
             bounds,
             DirectoryEntryOrigin.Primary,
             true,
