@@ -63,7 +63,7 @@ public static partial class MediaContainerInspector
         }
 
         internal bool AtEnd => this.endOfStream || this.Position >= this.Limit;
-        internal bool IsLimitExceeded => this.endOfStream || this.Limit >= this.ContentLength;
+        internal bool CoversWholeContent => this.endOfStream || this.Limit >= this.ContentLength;
         internal ReadOnlyMemory<byte> CurrentBuffer => this.source is null ? this.memory[this.bufferPosition..this.bufferEnd] : this.buffer.AsMemory(this.bufferPosition, this.bufferEnd - this.bufferPosition);
 
         internal async ValueTask<bool> FillBufferAsync()
