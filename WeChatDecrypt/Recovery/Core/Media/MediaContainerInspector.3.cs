@@ -5,7 +5,7 @@
  * length. The GIF path reads the screen header and walks the block sequence until the trailer
  * byte. Both paths only move the cursor forward, so every length taken from cursor.Position
  * depends on the reads happening in order. A read or seek that cannot finish yields
- * SuccessForCursorLength, while a structural contradiction yields a rejected result with an issue
+ * EndOfDataResult, while a structural contradiction yields a rejected result with an issue
  * code.
  */
 using System.Buffers.Binary;
@@ -28,7 +28,7 @@ public static partial class MediaContainerInspector
         byte[] header = new byte[54];
         if (!await cursor.ReadIntoAsync(header.AsMemory(0, 18)))
         {
-            return SuccessForCursorLength(cursor, MediaContainerFormat.Bmp);
+            return EndOfDataResult(cursor, MediaContainerFormat.Bmp);
         }
 
         if (!header.AsSpan(0, 2).SequenceEqual("BM"u8))
@@ -81,7 +81,7 @@ public static partial class MediaContainerInspector
         {
             return declaredLength < headerReadCount
                 ? CreateRejectedResult(MediaContainerFormat.Bmp, MediaInspectionIssueCode.InvalidStructure)
-                : SuccessForCursorLength(cursor, MediaContainerFormat.Bmp);
+                : EndOfDataResult(cursor, MediaContainerFormat.Bmp);
         }
 
         uint dataOffset = BinaryPrimitives.ReadUInt32LittleEndian(
@@ -231,7 +231,7 @@ public static partial class MediaContainerInspector
         // 946 bytes.
         if (!await cursor.SeekAsync(declaredLength - cursor.Position))
         {
-            return SuccessForCursorLength(cursor, MediaContainerFormat.Bmp);
+            return EndOfDataResult(cursor, MediaContainerFormat.Bmp);
         }
         return CreateSuccessResult(MediaContainerFormat.Bmp, declaredLength);
     }
@@ -244,7 +244,7 @@ public static partial class MediaContainerInspector
         byte[] header = new byte[13];
         if (!await cursor.ReadIntoAsync(header))
         {
-            return SuccessForCursorLength(cursor, MediaContainerFormat.Gif);
+            return EndOfDataResult(cursor, MediaContainerFormat.Gif);
         }
         bool validVersion = header.AsSpan(0, 6).SequenceEqual("GIF87a"u8) ||
             header.AsSpan(0, 6).SequenceEqual("GIF89a"u8);
@@ -267,7 +267,7 @@ public static partial class MediaContainerInspector
                 3 * (1 << ((header[10] & 7) + 1));
             if (!await cursor.SeekAsync(globalTableSize))
             {
-                return SuccessForCursorLength(cursor, MediaContainerFormat.Gif);
+                return EndOfDataResult(cursor, MediaContainerFormat.Gif);
             }
         }
 
@@ -280,7 +280,7 @@ public static partial class MediaContainerInspector
             int blockType = await cursor.ReadByteAsync();
             if (blockType < 0)
             {
-                return SuccessForCursorLength(cursor, MediaContainerFormat.Gif);
+                return EndOfDataResult(cursor, MediaContainerFormat.Gif);
             }
             if (blockType == 0x3B)
             {
@@ -298,11 +298,11 @@ public static partial class MediaContainerInspector
             {
                 // For an extension introducer, the label byte is consumed and then
                 // ReadBoxHeaderAsync must report a known header. If either step fails, the outcome
-                // comes from SuccessForCursorLength.
+                // comes from EndOfDataResult.
                 if (await cursor.ReadByteAsync() < 0 ||
                     !(await ReadBoxHeaderAsync(cursor)).IsKnown)
                 {
-                    return SuccessForCursorLength(cursor, MediaContainerFormat.Gif);
+                    return EndOfDataResult(cursor, MediaContainerFormat.Gif);
                 }
                 continue;
             }
@@ -317,7 +317,7 @@ public static partial class MediaContainerInspector
             byte[] descriptor = new byte[9];
             if (!await cursor.ReadIntoAsync(descriptor))
             {
-                return SuccessForCursorLength(cursor, MediaContainerFormat.Gif);
+                return EndOfDataResult(cursor, MediaContainerFormat.Gif);
             }
             ushort imageLeft = BinaryPrimitives.ReadUInt16LittleEndian(
                 descriptor.AsSpan(0, 2));
@@ -352,7 +352,7 @@ public static partial class MediaContainerInspector
             if (hasLocalColorTable &&
                 !await cursor.SeekAsync(localTableSize))
             {
-                return SuccessForCursorLength(cursor, MediaContainerFormat.Gif);
+                return EndOfDataResult(cursor, MediaContainerFormat.Gif);
             }
             int minimumCodeSize = await cursor.ReadByteAsync();
             // A negative value means no byte could be read, which is handled like other incomplete
@@ -360,7 +360,7 @@ public static partial class MediaContainerInspector
             if (minimumCodeSize is < 2 or > 8)
             {
                 return minimumCodeSize < 0
-                    ? SuccessForCursorLength(
+                    ? EndOfDataResult(
                         cursor,
                         MediaContainerFormat.Gif)
                     : CreateRejectedResult(
@@ -370,7 +370,7 @@ public static partial class MediaContainerInspector
             BoxHeader imageData = await ReadBoxHeaderAsync(cursor);
             if (!imageData.IsKnown)
             {
-                return SuccessForCursorLength(cursor, MediaContainerFormat.Gif);
+                return EndOfDataResult(cursor, MediaContainerFormat.Gif);
             }
             // An image whose data header reports size zero is treated as having no image data.
             if (imageData.Size == 0)

@@ -26,7 +26,7 @@ public static partial class MediaContainerInspector
         int second = await reader.ReadByteAsync();
         if (first < 0 || second < 0)
         {
-            return SuccessForCursorLength(reader, MediaContainerFormat.Jpeg);
+            return EndOfDataResult(reader, MediaContainerFormat.Jpeg);
         }
 
         if (first != 0xff || second != 0xd8)
@@ -62,7 +62,7 @@ public static partial class MediaContainerInspector
                 int marker = await ReadEncodedIntAsync(reader, inScan);
                 if (marker == -1)
                 {
-                    return SuccessForCursorLength(reader, MediaContainerFormat.Jpeg);
+                    return EndOfDataResult(reader, MediaContainerFormat.Jpeg);
                 }
 
                 // Because of short-circuiting, the visit counter advances only for real markers,
@@ -114,7 +114,7 @@ public static partial class MediaContainerInspector
                 int length2 = await reader.ReadByteAsync();
                 if (length1 < 0 || length2 < 0)
                 {
-                    return SuccessForCursorLength(reader, MediaContainerFormat.Jpeg);
+                    return EndOfDataResult(reader, MediaContainerFormat.Jpeg);
                 }
 
                 int segmentLength = (length1 << 8) | length2;
@@ -142,12 +142,12 @@ public static partial class MediaContainerInspector
                 {
                     if (!await reader.ReadIntoAsync(segment.AsMemory(2, segmentLength - 2)))
                     {
-                        return SuccessForCursorLength(reader, MediaContainerFormat.Jpeg);
+                        return EndOfDataResult(reader, MediaContainerFormat.Jpeg);
                     }
                 }
                 else if (!await reader.SeekAsync(segmentLength - 2L))
                 {
-                    return SuccessForCursorLength(reader, MediaContainerFormat.Jpeg);
+                    return EndOfDataResult(reader, MediaContainerFormat.Jpeg);
                 }
 
                 // Any parsed segment leaves scan data, and a DNL sets this again below.

@@ -27,10 +27,10 @@ public static partial class MediaContainerInspector
     {
         var signature = new byte[8];
         // A false return from ReadIntoAsync means the bounded window ran out first; this and every
-        // later short read ends in SuccessForCursorLength rather than a rejection.
+        // later short read ends in EndOfDataResult rather than a rejection.
         if (!await reader.ReadIntoAsync(signature))
         {
-            return SuccessForCursorLength(reader, MediaContainerFormat.Png);
+            return EndOfDataResult(reader, MediaContainerFormat.Png);
         }
 
         if (!System.MemoryExtensions.SequenceEqual(signature.AsSpan(), new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }))
@@ -64,7 +64,7 @@ public static partial class MediaContainerInspector
 
             if (!await reader.ReadIntoAsync(chunkHeader))
             {
-                return SuccessForCursorLength(reader, MediaContainerFormat.Png);
+                return EndOfDataResult(reader, MediaContainerFormat.Png);
             }
 
             var chunkLength = BinaryPrimitives.ReadUInt32BigEndian(chunkHeader.AsSpan(0, 4));
@@ -104,7 +104,7 @@ public static partial class MediaContainerInspector
                 {
                     return chunkLength != 13
                         ? CreateRejectedResult(MediaContainerFormat.Png, MediaInspectionIssueCode.InvalidStructure)
-                        : SuccessForCursorLength(reader, MediaContainerFormat.Png);
+                        : EndOfDataResult(reader, MediaContainerFormat.Png);
                 }
 
                 crcState = Crc32.Update(crcState, headerBytes, reader.Token);
@@ -118,7 +118,7 @@ public static partial class MediaContainerInspector
                 {
                     if (!await reader.FillBufferAsync())
                     {
-                        return SuccessForCursorLength(reader, MediaContainerFormat.Png);
+                        return EndOfDataResult(reader, MediaContainerFormat.Png);
                     }
 
                     var chunk = reader.CurrentBuffer;
@@ -142,7 +142,7 @@ public static partial class MediaContainerInspector
 
             if (!await reader.ReadIntoAsync(crcBytes))
             {
-                return SuccessForCursorLength(reader, MediaContainerFormat.Png);
+                return EndOfDataResult(reader, MediaContainerFormat.Png);
             }
 
             var expectedCrc = BinaryPrimitives.ReadUInt32BigEndian(crcBytes);

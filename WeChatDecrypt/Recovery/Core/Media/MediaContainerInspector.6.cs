@@ -3,7 +3,7 @@
  * and holds helpers that measure GIF sub-block chains, locate JPEG markers, and read an exact byte
  * range from an image source for format probing. The WebP walk reads a 12-byte header, fixes the
  * RIFF end, then moves chunk by chunk through one MediaStreamReader, whose Position is the shared
- * cursor every check compares against. Running out of data partway returns SuccessForCursorLength
+ * cursor every check compares against. Running out of data partway returns EndOfDataResult
  * instead of a rejection. Structural conflicts return CreateRejectedResult with an issue code.
  */
 using System;
@@ -24,9 +24,9 @@ public static partial class MediaContainerInspector
         byte[] header = new byte[12];
         if (!await reader.ReadIntoAsync(header))
         {
-            // A source too short for the header is reported through SuccessForCursorLength, not
+            // A source too short for the header is reported through EndOfDataResult, not
             // rejected.
-            return SuccessForCursorLength(reader, MediaContainerFormat.WebP);
+            return EndOfDataResult(reader, MediaContainerFormat.WebP);
         }
 
         if (!header.AsSpan(0, 4).SequenceEqual("RIFF"u8) ||
@@ -83,7 +83,7 @@ public static partial class MediaContainerInspector
                 !await reader.ReadIntoAsync(chunkHeader))
             {
                 return reader.Position < riffEnd && reader.AtEnd
-                    ? SuccessForCursorLength(reader, MediaContainerFormat.WebP)
+                    ? EndOfDataResult(reader, MediaContainerFormat.WebP)
                     : CreateRejectedResult(
                         MediaContainerFormat.WebP,
                         MediaInspectionIssueCode.InvalidStructure);
@@ -119,7 +119,7 @@ public static partial class MediaContainerInspector
                 BoxDescriptor lossy = await ReadBoxAsync(reader, chunkLength);
                 if (lossy == BoxDescriptor.Truncated)
                 {
-                    return SuccessForCursorLength(reader, MediaContainerFormat.WebP);
+                    return EndOfDataResult(reader, MediaContainerFormat.WebP);
                 }
                 if (lossy != BoxDescriptor.Valid)
                 {
@@ -134,7 +134,7 @@ public static partial class MediaContainerInspector
                 BoxDescriptor lossless = await ReadBoxDataAsync(reader, chunkLength);
                 if (lossless == BoxDescriptor.Truncated)
                 {
-                    return SuccessForCursorLength(reader, MediaContainerFormat.WebP);
+                    return EndOfDataResult(reader, MediaContainerFormat.WebP);
                 }
                 if (lossless != BoxDescriptor.Valid)
                 {
@@ -156,7 +156,7 @@ public static partial class MediaContainerInspector
                 }
                 if (!await reader.ReadIntoAsync(vp8X))
                 {
-                    return SuccessForCursorLength(reader, MediaContainerFormat.WebP);
+                    return EndOfDataResult(reader, MediaContainerFormat.WebP);
                 }
                 if (!IsPlausibleHeaderBlock(vp8X))
                 {
@@ -182,7 +182,7 @@ public static partial class MediaContainerInspector
                 }
                 if (!await reader.SeekAsync(chunkLength))
                 {
-                    return SuccessForCursorLength(reader, MediaContainerFormat.WebP);
+                    return EndOfDataResult(reader, MediaContainerFormat.WebP);
                 }
                 if (isAnimated)
                 {
@@ -204,7 +204,7 @@ public static partial class MediaContainerInspector
                 if (frame.Container != BoxDescriptor.Valid)
                 {
                     return frame.Container == BoxDescriptor.Truncated
-                        ? SuccessForCursorLength(reader, MediaContainerFormat.WebP)
+                        ? EndOfDataResult(reader, MediaContainerFormat.WebP)
                         : CreateRejectedResult(
                             MediaContainerFormat.WebP,
                             MediaInspectionIssueCode.InvalidStructure);
@@ -216,7 +216,7 @@ public static partial class MediaContainerInspector
             {
                 if (!await reader.SeekAsync(chunkLength))
                 {
-                    return SuccessForCursorLength(reader, MediaContainerFormat.WebP);
+                    return EndOfDataResult(reader, MediaContainerFormat.WebP);
                 }
             }
 
@@ -232,7 +232,7 @@ public static partial class MediaContainerInspector
             // This skips the pad byte that follows an odd-length payload.
             if ((chunkLength & 1u) != 0u && !await reader.SeekAsync(1))
             {
-                return SuccessForCursorLength(reader, MediaContainerFormat.WebP);
+                return EndOfDataResult(reader, MediaContainerFormat.WebP);
             }
         }
 
