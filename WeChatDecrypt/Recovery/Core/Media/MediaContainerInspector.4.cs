@@ -59,7 +59,7 @@ public static partial class MediaContainerInspector
                 // inScan tells the reader it is inside entropy-coded data after a scan header. A
                 // result of -1 ends with the cursor-length result, -2 is rejected, and anything
                 // else is the marker code.
-                int marker = await ReadEncodedIntAsync(reader, inScan);
+                int marker = await ReadJpegMarkerAsync(reader, inScan);
                 if (marker == -1)
                 {
                     return EndOfDataResult(reader, MediaContainerFormat.Jpeg);

@@ -285,7 +285,7 @@ public static partial class MediaContainerInspector
     /// be 0xFF or it returns -2. Repeated 0xFF fill bytes are skipped, so FF FF D9 yields 0xD9. A
     /// 0x00 after 0xFF also gives -2.
     /// </summary>
-    private static async ValueTask<int> ReadEncodedIntAsync(MediaStreamReader reader, bool isInScan)
+    private static async ValueTask<int> ReadJpegMarkerAsync(MediaStreamReader reader, bool isInScan)
     {
         if (!isInScan)
         {
