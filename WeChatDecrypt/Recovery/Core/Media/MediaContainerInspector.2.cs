@@ -185,6 +185,6 @@ public static partial class MediaContainerInspector
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
-    private readonly record struct BoxHeader(bool IsKnown, long Size);
+    private readonly record struct DataSubBlockChain(bool IsTerminated, long PayloadLength);
     private readonly record struct ChunkHeaderResult(BoxDescriptor Container);
 }

@@ -297,10 +297,10 @@ public static partial class MediaContainerInspector
             if (blockType == 0x21)
             {
                 // For an extension introducer, the label byte is consumed and then
-                // ReadBoxHeaderAsync must report a known header. If either step fails, the outcome
-                // comes from EndOfDataResult.
+                // SkipDataSubBlocksAsync must reach the chain's terminator. If either step fails,
+                // the outcome comes from EndOfDataResult.
                 if (await cursor.ReadByteAsync() < 0 ||
-                    !(await ReadBoxHeaderAsync(cursor)).IsKnown)
+                    !(await SkipDataSubBlocksAsync(cursor)).IsTerminated)
                 {
                     return EndOfDataResult(cursor, MediaContainerFormat.Gif);
                 }
@@ -367,13 +367,13 @@ public static partial class MediaContainerInspector
                         MediaContainerFormat.Gif,
                         MediaInspectionIssueCode.InvalidStructure);
             }
-            BoxHeader imageData = await ReadBoxHeaderAsync(cursor);
-            if (!imageData.IsKnown)
+            DataSubBlockChain imageData = await SkipDataSubBlocksAsync(cursor);
+            if (!imageData.IsTerminated)
             {
                 return EndOfDataResult(cursor, MediaContainerFormat.Gif);
             }
-            // An image whose data header reports size zero is treated as having no image data.
-            if (imageData.Size == 0)
+            // An image whose data sub-blocks hold no bytes is treated as having no image data.
+            if (imageData.PayloadLength == 0)
             {
                 return CreateRejectedResult(
                     MediaContainerFormat.Gif,

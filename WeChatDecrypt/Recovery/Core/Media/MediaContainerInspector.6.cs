@@ -256,7 +256,7 @@ public static partial class MediaContainerInspector
     /// summed payload length. For example, 03 a b c 02 d e 00 gives (true, 5). End of data returns
     /// false with the total so far.
     /// </summary>
-    private static async ValueTask<BoxHeader> ReadBoxHeaderAsync(MediaStreamReader reader)
+    private static async ValueTask<DataSubBlockChain> SkipDataSubBlocksAsync(MediaStreamReader reader)
     {
         long total = 0;
         while (true)
@@ -265,17 +265,17 @@ public static partial class MediaContainerInspector
             int blockLength = await reader.ReadByteAsync();
             if (blockLength < 0)
             {
-                return new BoxHeader(false, total);
+                return new DataSubBlockChain(false, total);
             }
             if (blockLength == 0)
             {
-                return new BoxHeader(true, total);
+                return new DataSubBlockChain(true, total);
             }
             // A checked sum throws OverflowException instead of wrapping.
             total = checked(total + blockLength);
             if (!await reader.SeekAsync(blockLength))
             {
-                return new BoxHeader(false, total);
+                return new DataSubBlockChain(false, total);
             }
         }
     }
