@@ -991,8 +991,8 @@ internal static partial class Mp4Repairer
                 Offset = dataOffset + offset,
                 Size = checked((int)(nalLengthSize + nalLength)),
                 NalType = nalType,
-                IsKeyFrame = IsVclNalType(codec, nalType),
-                IsValid = IsIdrNalType(codec, nalType),
+                IsVcl = IsVclNalType(codec, nalType),
+                IsSync = IsIdrNalType(codec, nalType),
                 IsNonVcl = IsParameterSetNalType(codec, nalType)
             });
             // Jumps to the byte after the unit. Checked arithmetic throws instead of wrapping on
@@ -1044,8 +1044,8 @@ internal static partial class Mp4Repairer
                 Offset = dataOffset + headerOffset,
                 Size = length,
                 NalType = nalType,
-                IsKeyFrame = IsVclNalType(codec, nalType),
-                IsValid = IsIdrNalType(codec, nalType),
+                IsVcl = IsVclNalType(codec, nalType),
+                IsSync = IsIdrNalType(codec, nalType),
                 IsNonVcl = IsParameterSetNalType(codec, nalType)
             });
             offset = nextStart < 0 ? data.Length : nextStart;
@@ -1113,8 +1113,8 @@ internal static partial class Mp4Repairer
                 Offset = position,
                 Size = checked((int)(nalLengthSize + nalLength)),
                 NalType = nalType,
-                IsKeyFrame = IsVclNalType(codec, nalType),
-                IsValid = IsIdrNalType(codec, nalType),
+                IsVcl = IsVclNalType(codec, nalType),
+                IsSync = IsIdrNalType(codec, nalType),
                 IsNonVcl = IsParameterSetNalType(codec, nalType)
             });
             position = headerPosition + nalLength;
@@ -1162,26 +1162,26 @@ internal static partial class Mp4Repairer
     }
 
     /// <summary>
-    /// A record's IsKeyFrame comes from this test: types 1–5, or any type up to 31 for Mc().
+    /// A record's IsVcl comes from this test: types 1–5, or any type up to 31 for Mc().
     /// </summary>
     private static bool IsVclNalType(string codec, int nalType) => codec == Resources.Messages.Mc() ? nalType <= 31 : nalType is >= 1 and <= 5;
 
     /// <summary>
-    /// A record's IsValid comes from this test. It later decides which runs enter the sync table.
+    /// A record's IsSync comes from this test. It later decides which runs enter the sync table.
     /// </summary>
     private static bool IsIdrNalType(string codec, int nalType) => codec == Resources.Messages.Mc() ? nalType is >= 16 and <= 23 : nalType == 5;
 
     /// <summary>
     /// Records of these types set IsNonVcl. Such a record starts a new run once the current run
-    /// already holds an IsKeyFrame record.
+    /// already holds an IsVcl record.
     /// </summary>
     private static bool IsParameterSetNalType(string codec, int nalType) => codec == Resources.Messages.Mc() ? nalType is >= 32 and <= 35 or 39 : nalType is >= 6 and <= 9;
 
     /// <summary>
     /// Merges consecutive records into runs that become output samples. A run closes once it holds
-    /// an IsKeyFrame record and the next record is itself IsKeyFrame, is IsNonVcl, or (for
+    /// an IsVcl record and the next record is itself IsVcl, is IsNonVcl, or (for
     /// length-prefixed data) does not start where the previous record ended. Records before the
-    /// first IsKeyFrame record join the run that follows, and a trailing run without one is
+    /// first IsVcl record join the run that follows, and a trailing run without one is
     /// discarded.
     /// </summary>
     private static List<SampleRun> GroupSamples(List<SampleRecord> samples, int nalLengthSize, bool annexB)
@@ -1194,9 +1194,9 @@ internal static partial class Mp4Repairer
             // Gaps matter only for length-prefixed data, because those runs are later copied as
             // one contiguous byte range. Annex B runs keep each unit's location instead.
             bool gap = !annexB && current is not null && previous is not null && sample.Offset != previous.Offset + previous.Size;
-            if (current is not null && current.HasKeyFrame && (sample.IsKeyFrame || sample.IsNonVcl || gap))
+            if (current is not null && current.HasVcl && (sample.IsVcl || sample.IsNonVcl || gap))
             {
-                if (current.HasKeyFrame) runs.Add(current);
+                if (current.HasVcl) runs.Add(current);
                 current = null;
             }
             current ??= new SampleRun { KeepsSampleList = annexB, NalLengthSize = nalLengthSize };
@@ -1217,12 +1217,12 @@ internal static partial class Mp4Repairer
                 current.TotalBytes += sample.Size;
                 current.Length += sample.Size;
             }
-            current.HasKeyFrame = current.HasKeyFrame || sample.IsKeyFrame;
-            // HasValidSample marks the runs that will be listed in the sync table.
-            current.HasValidSample = current.HasValidSample || sample.IsValid;
+            current.HasVcl = current.HasVcl || sample.IsVcl;
+            // HasSync marks the runs that will be listed in the sync table.
+            current.HasSync = current.HasSync || sample.IsSync;
             previous = sample;
         }
-        if (current is not null && current.HasKeyFrame) runs.Add(current);
+        if (current is not null && current.HasVcl) runs.Add(current);
         return runs;
     }
 
@@ -1302,7 +1302,7 @@ internal static partial class Mp4Repairer
         var syncSamples = new List<int>();
         for (int i = 0; i < runs.Count; i++)
         {
-            if (runs[i].HasValidSample) syncSamples.Add(i + 1);
+            if (runs[i].HasSync) syncSamples.Add(i + 1);
         }
         if (syncSamples.Count > 0 && syncSamples.Count < runs.Count)
             section.Add(BuildStss(syncSamples));
@@ -1826,8 +1826,8 @@ internal static partial class Mp4Repairer
         internal required long Offset { get; init; }
         internal required int Size { get; init; }
         internal required int NalType { get; init; }
-        internal required bool IsKeyFrame { get; init; }
-        internal required bool IsValid { get; init; }
+        internal required bool IsVcl { get; init; }
+        internal required bool IsSync { get; init; }
         internal required bool IsNonVcl { get; init; }
     }
 
@@ -1841,8 +1841,8 @@ internal static partial class Mp4Repairer
         internal long StartOffset { get; set; }
         internal int TotalBytes { get; set; }
         internal int Length { get; set; }
-        internal bool HasValidSample { get; set; }
-        internal bool HasKeyFrame { get; set; }
+        internal bool HasSync { get; set; }
+        internal bool HasVcl { get; set; }
         internal bool KeepsSampleList { get; init; }
         internal int NalLengthSize { get; init; } = 4;
         internal List<(long Offset, int Size)> SampleLocations { get; } = [];
