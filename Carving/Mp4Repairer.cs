@@ -193,16 +193,16 @@ internal static partial class Mp4Repairer
         // Duration is in media timescale units. For example, 300 runs at a delta of 512 give
         // 153600, which is ten seconds at a media timescale of 15360.
         var duration = (long)runs.Count * context.SampleDelta;
-        // The movie and track headers get the value rescaled from the media timescale to
-        // context.Duration, which holds the movie timescale; in the example, 153600 × 1000 / 15360
-        // = 10000. The media header gets the unscaled value.
-        PatchDuration(context.Moov, Resources.Messages.lD(), ScaleDuration(duration, context.Timescale, context.Duration));
+        // The movie and track headers get the value rescaled from the media timescale to the movie
+        // timescale; in the example, 153600 × 1000 / 15360 = 10000. The media header gets the
+        // unscaled value.
+        PatchDuration(context.Moov, Resources.Messages.lD(), ScaleDuration(duration, context.Timescale, context.MovieTimescale));
         // Patching happens before RemoveExtraTracks, so the headers changed are those of the track
         // that holds the chosen sample table.
         var firstTrack = context.Moov.Children?.FirstOrDefault(track => ReferenceEquals(FindDescendant(track, Resources.Messages.lv()), context.SampleTable));
         if (firstTrack is not null)
         {
-            PatchDuration(firstTrack, Resources.Messages.lE(), ScaleDuration(duration, context.Timescale, context.Duration));
+            PatchDuration(firstTrack, Resources.Messages.lE(), ScaleDuration(duration, context.Timescale, context.MovieTimescale));
             var media = Find(firstTrack, Resources.Messages.le());
             if (media is not null)
                 PatchDuration(media, Resources.Messages.lF(), duration);
@@ -495,9 +495,8 @@ internal static partial class Mp4Repairer
     /// <summary>
     /// Parses the movie box into a tree and picks the first track that meets two conditions: its
     /// handler subtype (handler payload bytes 8–11) is lu(), and it has both the lv() table box and
-    /// that box's lW() description child. It then gathers the media timescale, the movie timescale
-    /// (stored in the Duration field), an average sample delta, and the codec and length-prefix
-    /// size from the description.
+    /// that box's lW() description child. It then gathers the media timescale, the movie timescale,
+    /// an average sample delta, and the codec and length-prefix size from the description.
     /// </summary>
     private static bool TryParseMoov(byte[] moovBytes, out RepairContext? context, out string? reason)
     {
@@ -552,7 +551,7 @@ internal static partial class Mp4Repairer
             Codec = codec,
             NalLengthSize = nalLengthSize,
             Timescale = mediaTimescale,
-            Duration = movieTimescale,
+            MovieTimescale = movieTimescale,
             SampleDelta = sampleDelta
         };
         return true;
@@ -1849,9 +1848,8 @@ internal static partial class Mp4Repairer
     }
 
     /// <summary>
-    /// Holds the tree and parameters the rebuild works from. Duration holds the movie timescale,
-    /// not a duration, and is the target timescale for ScaleDuration; Timescale is the media
-    /// timescale.
+    /// Holds the tree and parameters the rebuild works from. MovieTimescale is the target timescale
+    /// for ScaleDuration; Timescale is the media timescale.
     /// </summary>
     private sealed class RepairContext
     {
@@ -1861,7 +1859,7 @@ internal static partial class Mp4Repairer
         internal required string Codec { get; init; }
         internal required int NalLengthSize { get; init; }
         internal required int Timescale { get; init; }
-        internal required int Duration { get; init; }
+        internal required int MovieTimescale { get; init; }
         internal required int SampleDelta { get; init; }
     }
 }
