@@ -199,11 +199,11 @@ internal static partial class Mp4Repairer
         PatchDuration(context.Moov, Resources.Messages.lD(), ScaleDuration(duration, context.Timescale, context.MovieTimescale));
         // Patching happens before RemoveExtraTracks, so the headers changed are those of the track
         // that holds the chosen sample table.
-        var firstTrack = context.Moov.Children?.FirstOrDefault(track => ReferenceEquals(FindDescendant(track, Resources.Messages.lv()), context.SampleTable));
-        if (firstTrack is not null)
+        var sampleTableTrack = context.Moov.Children?.FirstOrDefault(track => ReferenceEquals(FindDescendant(track, Resources.Messages.lv()), context.SampleTable));
+        if (sampleTableTrack is not null)
         {
-            PatchDuration(firstTrack, Resources.Messages.lE(), ScaleDuration(duration, context.Timescale, context.MovieTimescale));
-            var media = Find(firstTrack, Resources.Messages.le());
+            PatchDuration(sampleTableTrack, Resources.Messages.lE(), ScaleDuration(duration, context.Timescale, context.MovieTimescale));
+            var media = Find(sampleTableTrack, Resources.Messages.le());
             if (media is not null)
                 PatchDuration(media, Resources.Messages.lF(), duration);
         }
