@@ -109,12 +109,12 @@ public static class IosTdbRecoveryService {
             var messages = new List<IosTdbMessageRecord>();
             var chatTables = new List<string>();
             var tableColumns = new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase);
-            // seenIds starts as the caller's known (table, localId) pairs and is passed to
-            // RecoverLive as its known set, while carvedIds is passed as its seenIds set, so every
-            // emitted live id lands in carvedIds and carved candidates are later rejected when
+            // knownIds starts as the caller's known (table, localId) pairs and is passed to
+            // RecoverLive as its known set, and seenIds as its seenIds set, so every
+            // emitted live id lands in seenIds and carved candidates are later rejected when
             // found in either set.
-            var seenIds = new HashSet<(string, long)>(knownMessages ?? Array.Empty<(string, long)>());
-            var carvedIds = new HashSet<(string, long)>();
+            var knownIds = new HashSet<(string, long)>(knownMessages ?? Array.Empty<(string, long)>());
+            var seenIds = new HashSet<(string, long)>();
             // Used only for carved records that have no local id.
             var seenHashes = new HashSet<string>(StringComparer.Ordinal);
             var liveCount = 0;
@@ -154,7 +154,7 @@ public static class IosTdbRecoveryService {
                     // Per-table counts come back through out parameters, which an iterator cannot
                     // have, so RecoverLive returns a filled list and the totals are final once it
                     // returns.
-                    foreach (var record in RecoverLive(connection, tableName, sourcePath, columns, seenIds, carvedIds, out tableSkipped, out tableDuplicates)) {
+                    foreach (var record in RecoverLive(connection, tableName, sourcePath, columns, knownIds, seenIds, out tableSkipped, out tableDuplicates)) {
                         messages.Add(record);
                         liveCount++;
                     }
@@ -194,18 +194,18 @@ public static class IosTdbRecoveryService {
                     continue;
                 }
 
-                // Example: a live row in chat_X with localId 42 put (chat_X, 42) into carvedIds,
+                // Example: a live row in chat_X with localId 42 put (chat_X, 42) into seenIds,
                 // so a carved copy of 42 counts as a duplicate; an id in the caller's known set
                 // also counts as a duplicate here, not as skipped-known.
                 if (record.LocalId is { } localId) {
-                    if (seenIds.Contains((record.TableName, localId)) || carvedIds.Contains((record.TableName, localId))) {
+                    if (knownIds.Contains((record.TableName, localId)) || seenIds.Contains((record.TableName, localId))) {
                         duplicates++;
                         continue;
                     }
 
                     // Recording the id makes any later carved copy of the same row a duplicate.
-                    carvedIds.Add((record.TableName, localId));
-                    if (!seenIds.Add((record.TableName, localId))) {
+                    seenIds.Add((record.TableName, localId));
+                    if (!knownIds.Add((record.TableName, localId))) {
                         duplicates++;
                         continue;
                     }
@@ -299,7 +299,7 @@ public static class IosTdbRecoveryService {
                     skippedKnown++;
                     continue;
                 }
-                // The set passed here is the caller's carvedIds, so a surviving id blocks a
+                // The set passed here is the caller's seenIds, so a surviving id blocks a
                 // repeated live row and later marks carved copies as duplicates.
                 if (!seenIds.Add((tableName, id))) {
                     duplicates++;
