@@ -721,7 +721,7 @@ public static class IosExtendedArtifactsParser
 
             // Any remaining wire type, including the group types 3 and 4, stops the walk. The
             // declared length must also fit inside the data.
-            if (wireType != 2 || !TryReadInt32(data, ref position, out var length) || length > data.Length - position)
+            if (wireType != 2 || !TryReadVarint32(data, ref position, out var length) || length > data.Length - position)
             {
                 break;
             }
@@ -1587,7 +1587,7 @@ public static class IosExtendedArtifactsParser
                     break;
                 case 2:
                 {
-                    if (!TryReadInt32(data, ref position, out var length)
+                    if (!TryReadVarint32(data, ref position, out var length)
                         || length > data.Length - position)
                     {
                         return false;
@@ -1638,7 +1638,7 @@ public static class IosExtendedArtifactsParser
     /// Lengths above int.MaxValue are rejected, so the cast never yields a negative length. A
     /// varint equal to 2^31 fails.
     /// </summary>
-    private static bool TryReadInt32(byte[] buffer, ref int position, out int value)
+    private static bool TryReadVarint32(byte[] buffer, ref int position, out int value)
     {
         value = 0;
         if (!TryReadVarUInt(buffer, ref position, out var raw) || raw > int.MaxValue)
