@@ -105,7 +105,7 @@ public static partial class HarmonyNextBackupExtractor
         string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(backupRoot));
         using JsonDocument manifest = ParseManifest(root);
         JsonElement metadata = manifest.RootElement;
-        JsonElement fileTypeInfo = PropertyOrRoot(metadata, Resources.Messages.aYP());
+        JsonElement fileTypeInfo = PropertyOrUndefined(metadata, Resources.Messages.aYP());
         // The backup counts as encrypted when the file-type info has its encrypted flag set, or
         // carries a non-empty value for any of the three key-material properties.
         bool hasEncryptedModule = BoolOrFlags(fileTypeInfo,
@@ -169,7 +169,7 @@ public static partial class HarmonyNextBackupExtractor
         if (!IsHarmonyNextBackupManifest(metadata))
             throw new InvalidDataException("The selected path is not a HarmonyNext backup.");
 
-        JsonElement fileTypeInfo = PropertyOrRoot(metadata, Resources.Messages.aYP());
+        JsonElement fileTypeInfo = PropertyOrUndefined(metadata, Resources.Messages.aYP());
         // Modules with no folder on disk are dropped here, as are those that do not match
         // options.ModuleNames and encrypted folders that the manifest does not list, which have no
         // key metadata.
@@ -254,7 +254,7 @@ public static partial class HarmonyNextBackupExtractor
 
         var candidates = new List<ModuleEntry>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        JsonElement segments = PropertyOrRoot(metadata, Resources.Messages.aYx());
+        JsonElement segments = PropertyOrUndefined(metadata, Resources.Messages.aYx());
         if (segments.ValueKind == JsonValueKind.Array)
             foreach (JsonElement segment in segments.EnumerateArray())
             {
@@ -267,7 +267,7 @@ public static partial class HarmonyNextBackupExtractor
                 // root; if neither exists, its directory stays null and extraction later filters
                 // it out.
                 if (directory is null && IsUsableDirectory(Path.Combine(root, name))) directory = Path.Combine(root, name);
-                JsonElement encryptedValue = PropertyOrRoot(segment, Resources.Messages.aYy());
+                JsonElement encryptedValue = PropertyOrUndefined(segment, Resources.Messages.aYy());
                 // An explicit JSON boolean decides; otherwise the module is treated as encrypted
                 // when the backup is, or when it carries a non-empty value for either key
                 // property.
@@ -330,13 +330,13 @@ public static partial class HarmonyNextBackupExtractor
     /// </summary>
     private static string? StringOrFirstMatching(JsonElement primary, JsonElement secondary, params string[] names)
     {
-        JsonElement[] containers = [primary, secondary, PropertyOrRoot(primary, Resources.Messages.ayB()),
-            PropertyOrRoot(primary, Resources.Messages.ayb()), PropertyOrRoot(primary, Resources.Messages.ayC()),
-            PropertyOrRoot(primary, Resources.Messages.ayc())];
+        JsonElement[] containers = [primary, secondary, PropertyOrUndefined(primary, Resources.Messages.ayB()),
+            PropertyOrUndefined(primary, Resources.Messages.ayb()), PropertyOrUndefined(primary, Resources.Messages.ayC()),
+            PropertyOrUndefined(primary, Resources.Messages.ayc())];
         foreach (JsonElement container in containers)
             foreach (string name in names)
             {
-                var property = PropertyOrRoot(container, name);
+                var property = PropertyOrUndefined(container, name);
                 if (property.ValueKind is JsonValueKind.String or JsonValueKind.Number)
                     return property.ToString();
             }
@@ -346,7 +346,7 @@ public static partial class HarmonyNextBackupExtractor
     {
         // Accepts a JSON integer that fits in a long, or a string holding one, e.g. 123 or "123";
         // 1.5, "12a" or a missing property give null.
-        var property = PropertyOrRoot(element, propertyName);
+        var property = PropertyOrUndefined(element, propertyName);
         if (property.ValueKind == JsonValueKind.Number && property.TryGetInt64(out long value)) return value;
         return property.ValueKind == JsonValueKind.String && long.TryParse(property.GetString(), NumberStyles.Integer,
             CultureInfo.InvariantCulture, out value) ? value : null;
@@ -356,14 +356,14 @@ public static partial class HarmonyNextBackupExtractor
     /// property holds a non-empty string; a string "true" for the flag does not count.
     /// </summary>
     private static bool BoolOrFlags(JsonElement element, params string[] keys)
-        => PropertyOrRoot(element, Resources.Messages.aYy()).ValueKind == JsonValueKind.True ||
+        => PropertyOrUndefined(element, Resources.Messages.aYy()).ValueKind == JsonValueKind.True ||
            keys.Any(name => StringProperty(element, name).Length != 0);
     /// <summary>
     /// The shape test is loose: a module array or a file-type object at the top level is enough.
     /// </summary>
     private static bool IsHarmonyNextBackupManifest(JsonElement element)
-        => PropertyOrRoot(element, Resources.Messages.aYx()).ValueKind == JsonValueKind.Array ||
-           PropertyOrRoot(element, Resources.Messages.aYP()).ValueKind == JsonValueKind.Object;
+        => PropertyOrUndefined(element, Resources.Messages.aYx()).ValueKind == JsonValueKind.Array ||
+           PropertyOrUndefined(element, Resources.Messages.aYP()).ValueKind == JsonValueKind.Object;
 
     private static JsonDocument ParseManifest(string root)
     {
@@ -543,10 +543,10 @@ public static partial class HarmonyNextBackupExtractor
         // The list is either a bare array or an object that holds the array.
         if (plaintextList.ValueKind == JsonValueKind.Object)
         {
-            var slices = PropertyOrRoot(plaintextList, Resources.Messages.Ho());
+            var slices = PropertyOrUndefined(plaintextList, Resources.Messages.Ho());
             // When the object has no array under the first name, the second property is tried; a
             // non-array there ends processing quietly below.
-            plaintextList = slices.ValueKind == JsonValueKind.Array ? slices : PropertyOrRoot(plaintextList, Resources.Messages.aYX());
+            plaintextList = slices.ValueKind == JsonValueKind.Array ? slices : PropertyOrUndefined(plaintextList, Resources.Messages.aYX());
         }
         if (plaintextList.ValueKind != JsonValueKind.Array) return;
         foreach (JsonElement slice in plaintextList.EnumerateArray())
@@ -557,7 +557,7 @@ public static partial class HarmonyNextBackupExtractor
             string name = StringProperty(slice, Resources.Messages.ayH());
             if (name.Length == 0) name = StringProperty(slice, Resources.Messages.HA());
             if (partNames.Contains(name)) continue;
-            var header = PropertyOrRoot(slice, Resources.Messages.ayh());
+            var header = PropertyOrUndefined(slice, Resources.Messages.ayh());
             string officialPath = StringProperty(header, Resources.Messages.FZ());
             if (officialPath.Length == 0) officialPath = StringProperty(slice, Resources.Messages.FZ());
             // A listed file that is missing, is a reparse point or is badly named is counted as
@@ -920,7 +920,7 @@ public static partial class HarmonyNextBackupExtractor
     /// non-object or an absent property gives an undefined element rather than the input element,
     /// so chained lookups stay undefined.
     /// </summary>
-    private static JsonElement PropertyOrRoot(JsonElement element, string propertyName)
+    private static JsonElement PropertyOrUndefined(JsonElement element, string propertyName)
     {
         if (element.ValueKind != JsonValueKind.Object) return default;
         if (element.TryGetProperty(propertyName, out var value)) return value;
@@ -931,7 +931,7 @@ public static partial class HarmonyNextBackupExtractor
 
     private static string StringProperty(JsonElement element, string propertyName)
     {
-        var value = PropertyOrRoot(element, propertyName);
+        var value = PropertyOrUndefined(element, propertyName);
         // Any non-string value, including numbers and null, reads as empty.
         return value.ValueKind == JsonValueKind.String ? value.GetString() ?? string.Empty : string.Empty;
     }
