@@ -192,16 +192,16 @@ public static partial class HarmonyNextBackupExtractor
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 byte[]? contentKey = null;
-                byte[] wrappedContentKey = [];
+                byte[] moduleIv = [];
                 try
                 {
                     if (segment.Module.IsEncrypted)
                     {
                         // The value read here is passed on as the IV for every payload of the
                         // module, so it must be a 12- or 16-byte GCM IV.
-                        wrappedContentKey = Base64Value(segment.ManifestElement, Resources.Messages.aYv());
+                        moduleIv = Base64Value(segment.ManifestElement, Resources.Messages.aYv());
                         byte[] salt = Base64Value(segment.ManifestElement, Resources.Messages.aYW());
-                        if (wrappedContentKey.Length is not 12 and not 16 || salt.Length == 0)
+                        if (moduleIv.Length is not 12 and not 16 || salt.Length == 0)
                             throw new InvalidDataException("Encrypted module metadata is incomplete.");
                         // Each module key is PBKDF2 over the master key with the module's own
                         // salt, 10,000 iterations and 32 bytes, so different salts give different
@@ -213,7 +213,7 @@ public static partial class HarmonyNextBackupExtractor
                     int before = writer.FileCount;
                     if (progress is not null)
                         progress.Report(segment.Module.ModuleName);
-                    ExtractSegmentInto(segment.ModuleDirectory!, segment.Module.ModuleName, contentKey, wrappedContentKey,
+                    ExtractSegmentInto(segment.ModuleDirectory!, segment.Module.ModuleName, contentKey, moduleIv,
                         writer, options, cancellationToken);
                     if (writer.FileCount > before)
                         exportedModules.Add(segment.Module.ModuleName);
@@ -499,7 +499,7 @@ public static partial class HarmonyNextBackupExtractor
     }
 
     private static void ExtractSegmentInto(string segmentDirectory, string moduleName, byte[]? contentKey,
-        byte[] wrappedContentKey, ExtractionWriter extractor, HarmonyNextExtractionOptions options,
+        byte[] moduleIv, ExtractionWriter extractor, HarmonyNextExtractionOptions options,
         CancellationToken cancellationToken)
     {
         // Holds the names of parts already unpacked, so the list below does not write them a
@@ -513,7 +513,7 @@ public static partial class HarmonyNextBackupExtractor
                      .OrderBy(TarPartNumber)
                      .ThenBy(file => file, StringComparer.Ordinal))
         {
-            byte[] data = ReadSegmentPayload(file, contentKey, wrappedContentKey, options.MaxPartBytes, cancellationToken);
+            byte[] data = ReadSegmentPayload(file, contentKey, moduleIv, options.MaxPartBytes, cancellationToken);
             try
             {
                 using (var payload = new MemoryStream(data, writable: false))
@@ -537,7 +537,7 @@ public static partial class HarmonyNextBackupExtractor
         // The module's list entry file is optional; without it, only the tar parts are extracted.
         string listEntry = Path.Combine(segmentDirectory, Resources.Messages.ayg());
         if (!IsRegularFile(listEntry)) return;
-        using JsonDocument listDocument = ParseListEntry(listEntry, contentKey, wrappedContentKey,
+        using JsonDocument listDocument = ParseListEntry(listEntry, contentKey, moduleIv,
             Math.Min(DefaultManifestMaxBytes, options.MaxPartBytes), cancellationToken);
         JsonElement plaintextList = listDocument.RootElement;
         // The list is either a bare array or an object that holds the array.
@@ -570,7 +570,7 @@ public static partial class HarmonyNextBackupExtractor
             string? target = extractor.ResolveSafePath(moduleName, officialPath);
             // A rejected path was already counted as skipped by the resolver.
             if (target is null) continue;
-            byte[] data = ReadSegmentPayload(Path.Combine(segmentDirectory, name), contentKey, wrappedContentKey,
+            byte[] data = ReadSegmentPayload(Path.Combine(segmentDirectory, name), contentKey, moduleIv,
                 options.MaxPartBytes, cancellationToken);
             // Each listed file is decrypted whole in memory and written at its decrypted length.
             try { using var stream = new MemoryStream(data, writable: false); extractor.WriteFile(target, stream, stream.Length); }
