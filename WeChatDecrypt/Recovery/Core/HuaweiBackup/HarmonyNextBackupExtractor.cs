@@ -3,7 +3,7 @@
  * extracts each selected module below a destination folder. Each module's archive parts and each
  * file named in its list entry are read whole into memory and decrypted with AES-GCM keys derived
  * through PBKDF2. ExtractModules drives the run: it derives one master key from the password,
- * derives a per-module key from that, and hands each module folder to ExtractSegmentInto, which
+ * derives a per-module key from that, and hands each module folder to ExtractModuleInto, which
  * unpacks plain or gzip-wrapped tar parts itself. One ExtractionWriter is shared by all modules,
  * so the file and byte limits and the reported counts span the whole run. Keys and decrypted
  * buffers are zeroed after use.
@@ -112,8 +112,8 @@ public static partial class HarmonyNextBackupExtractor
             Resources.Messages.aYp(),
             Resources.Messages.aYQ(),
             Resources.Messages.aYq());
-        HarmonyNextBackupModuleInfo[] modules = EnumerateSegmentCandidates(root, metadata, hasEncryptedModule)
-            .Select(segment => segment.Module)
+        HarmonyNextBackupModuleInfo[] modules = EnumerateModuleCandidates(root, metadata, hasEncryptedModule)
+            .Select(moduleEntry => moduleEntry.Module)
             .ToArray();
         // The encrypted flag is also set when any single module is marked encrypted, even if the
         // backup-level fields are empty.
@@ -173,10 +173,10 @@ public static partial class HarmonyNextBackupExtractor
         // Modules with no folder on disk are dropped here, as are those that do not match
         // options.ModuleNames and encrypted folders that the manifest does not list, which have no
         // key metadata.
-        ModuleEntry[] segments = EnumerateSegmentCandidates(root, metadata,
+        ModuleEntry[] moduleEntries = EnumerateModuleCandidates(root, metadata,
                 BoolOrFlags(fileTypeInfo, Resources.Messages.aYp(), Resources.Messages.aYQ(), Resources.Messages.aYq()))
-            .Where(segment => segment.ModuleDirectory is not null && MatchesPattern(segment.Module.ModuleName, options.ModuleNames) &&
-                              !(segment.Module.IsEncrypted && segment.ManifestElement.ValueKind == JsonValueKind.Undefined))
+            .Where(moduleEntry => moduleEntry.ModuleDirectory is not null && MatchesPattern(moduleEntry.Module.ModuleName, options.ModuleNames) &&
+                                  !(moduleEntry.Module.IsEncrypted && moduleEntry.ManifestElement.ValueKind == JsonValueKind.Undefined))
             .ToArray();
 
         byte[]? moduleKey = null;
@@ -184,23 +184,23 @@ public static partial class HarmonyNextBackupExtractor
         {
             // The password is used only when at least one selected module is encrypted; an
             // unencrypted selection never reads the key fields.
-            if (segments.Any(segment => segment.Module.IsEncrypted))
+            if (moduleEntries.Any(moduleEntry => moduleEntry.Module.IsEncrypted))
                 moduleKey = DeriveMasterKey(fileTypeInfo, password);
             var exportedModules = new List<string>();
             var writer = new ExtractionWriter(destination, options, cancellationToken);
-            foreach (ModuleEntry segment in segments)
+            foreach (ModuleEntry moduleEntry in moduleEntries)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 byte[]? contentKey = null;
                 byte[] moduleIv = [];
                 try
                 {
-                    if (segment.Module.IsEncrypted)
+                    if (moduleEntry.Module.IsEncrypted)
                     {
                         // The value read here is passed on as the IV for every payload of the
                         // module, so it must be a 12- or 16-byte GCM IV.
-                        moduleIv = Base64Value(segment.ManifestElement, Resources.Messages.aYv());
-                        byte[] salt = Base64Value(segment.ManifestElement, Resources.Messages.aYW());
+                        moduleIv = Base64Value(moduleEntry.ManifestElement, Resources.Messages.aYv());
+                        byte[] salt = Base64Value(moduleEntry.ManifestElement, Resources.Messages.aYW());
                         if (moduleIv.Length is not 12 and not 16 || salt.Length == 0)
                             throw new InvalidDataException("Encrypted module metadata is incomplete.");
                         // Each module key is PBKDF2 over the master key with the module's own
@@ -212,11 +212,11 @@ public static partial class HarmonyNextBackupExtractor
                     // because all were skipped or filtered, out of the exported list.
                     int before = writer.FileCount;
                     if (progress is not null)
-                        progress.Report(segment.Module.ModuleName);
-                    ExtractSegmentInto(segment.ModuleDirectory!, segment.Module.ModuleName, contentKey, moduleIv,
+                        progress.Report(moduleEntry.Module.ModuleName);
+                    ExtractModuleInto(moduleEntry.ModuleDirectory!, moduleEntry.Module.ModuleName, contentKey, moduleIv,
                         writer, options, cancellationToken);
                     if (writer.FileCount > before)
-                        exportedModules.Add(segment.Module.ModuleName);
+                        exportedModules.Add(moduleEntry.Module.ModuleName);
                 }
                 finally
                 {
@@ -239,7 +239,7 @@ public static partial class HarmonyNextBackupExtractor
     /// array order, then any module folders found on disk that the array did not name. Names are
     /// compared ignoring case throughout.
     /// </summary>
-    private static List<ModuleEntry> EnumerateSegmentCandidates(string root, JsonElement metadata, bool hasEncryptedModule)
+    private static List<ModuleEntry> EnumerateModuleCandidates(string root, JsonElement metadata, bool hasEncryptedModule)
     {
         var builder = new DirectoryIndex
         {
@@ -254,11 +254,11 @@ public static partial class HarmonyNextBackupExtractor
 
         var candidates = new List<ModuleEntry>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        JsonElement segments = PropertyOrUndefined(metadata, Resources.Messages.aYx());
-        if (segments.ValueKind == JsonValueKind.Array)
-            foreach (JsonElement segment in segments.EnumerateArray())
+        JsonElement moduleArray = PropertyOrUndefined(metadata, Resources.Messages.aYx());
+        if (moduleArray.ValueKind == JsonValueKind.Array)
+            foreach (JsonElement moduleElement in moduleArray.EnumerateArray())
             {
-                string name = StringProperty(segment, Resources.Messages.aYY());
+                string name = StringProperty(moduleElement, Resources.Messages.aYY());
                 // Names that fail the file-name rules are dropped, and so are repeated names,
                 // ignoring case; the first entry for a name wins.
                 if (!IsValidFileName(name) || !seen.Add(name)) continue;
@@ -267,7 +267,7 @@ public static partial class HarmonyNextBackupExtractor
                 // root; if neither exists, its directory stays null and extraction later filters
                 // it out.
                 if (directory is null && IsUsableDirectory(Path.Combine(root, name))) directory = Path.Combine(root, name);
-                JsonElement encryptedValue = PropertyOrUndefined(segment, Resources.Messages.aYy());
+                JsonElement encryptedValue = PropertyOrUndefined(moduleElement, Resources.Messages.aYy());
                 // An explicit JSON boolean decides; otherwise the module is treated as encrypted
                 // when the backup is, or when it carries a non-empty value for either key
                 // property.
@@ -275,18 +275,18 @@ public static partial class HarmonyNextBackupExtractor
                 {
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
-                    _ => hasEncryptedModule || BoolOrFlags(segment, Resources.Messages.aYv(), Resources.Messages.aYW())
+                    _ => hasEncryptedModule || BoolOrFlags(moduleElement, Resources.Messages.aYv(), Resources.Messages.aYW())
                 };
                 // The first of four property names that holds an integer, as a number or a numeric
                 // string, supplies the size.
-                long? encryptedSize = LongProperty(segment, Resources.Messages.aYZ())
-                    ?? LongProperty(segment, Resources.Messages.aYz())
-                    ?? LongProperty(segment, Resources.Messages.ayA())
-                    ?? LongProperty(segment, Resources.Messages.aya());
+                long? encryptedSize = LongProperty(moduleElement, Resources.Messages.aYZ())
+                    ?? LongProperty(moduleElement, Resources.Messages.aYz())
+                    ?? LongProperty(moduleElement, Resources.Messages.ayA())
+                    ?? LongProperty(moduleElement, Resources.Messages.aya());
                 candidates.Add(new(
                     new(name, RelativeMetadataPath(root, directory, name), encrypted, encryptedSize),
                     directory,
-                    segment));
+                    moduleElement));
             }
 
         // Module directories that the manifest does not list are added as well.
@@ -498,7 +498,7 @@ public static partial class HarmonyNextBackupExtractor
         return plaintext ?? throw new CryptographicException(Resources.Messages.ayf());
     }
 
-    private static void ExtractSegmentInto(string segmentDirectory, string moduleName, byte[]? contentKey,
+    private static void ExtractModuleInto(string moduleDirectory, string moduleName, byte[]? contentKey,
         byte[] moduleIv, ExtractionWriter extractor, HarmonyNextExtractionOptions options,
         CancellationToken cancellationToken)
     {
@@ -508,7 +508,7 @@ public static partial class HarmonyNextBackupExtractor
         // Parts are taken in numeric order of their part number, with ties and unnumbered names in
         // ordinal order; each part is unpacked on its own, so a file in a later part overwrites
         // one with the same path from an earlier part.
-        foreach (string file in Directory.EnumerateFiles(segmentDirectory, Resources.Messages.ayG(), ReparsePointSkippingEnumerationOptions)
+        foreach (string file in Directory.EnumerateFiles(moduleDirectory, Resources.Messages.ayG(), ReparsePointSkippingEnumerationOptions)
                      .Where(IsRegularFile)
                      .OrderBy(TarPartNumber)
                      .ThenBy(file => file, StringComparer.Ordinal))
@@ -535,7 +535,7 @@ public static partial class HarmonyNextBackupExtractor
         }
 
         // The module's list entry file is optional; without it, only the tar parts are extracted.
-        string listEntry = Path.Combine(segmentDirectory, Resources.Messages.ayg());
+        string listEntry = Path.Combine(moduleDirectory, Resources.Messages.ayg());
         if (!IsRegularFile(listEntry)) return;
         using JsonDocument listDocument = ParseListEntry(listEntry, contentKey, moduleIv,
             Math.Min(DefaultManifestMaxBytes, options.MaxPartBytes), cancellationToken);
@@ -562,7 +562,7 @@ public static partial class HarmonyNextBackupExtractor
             if (officialPath.Length == 0) officialPath = StringProperty(slice, Resources.Messages.FZ());
             // A listed file that is missing, is a reparse point or is badly named is counted as
             // skipped, not raised as an error.
-            if (!IsValidFileName(name) || !IsRegularFile(Path.Combine(segmentDirectory, name)))
+            if (!IsValidFileName(name) || !IsRegularFile(Path.Combine(moduleDirectory, name)))
             {
                 extractor.SkipEntry();
                 continue;
@@ -570,7 +570,7 @@ public static partial class HarmonyNextBackupExtractor
             string? target = extractor.ResolveSafePath(moduleName, officialPath);
             // A rejected path was already counted as skipped by the resolver.
             if (target is null) continue;
-            byte[] data = ReadSegmentPayload(Path.Combine(segmentDirectory, name), contentKey, moduleIv,
+            byte[] data = ReadSegmentPayload(Path.Combine(moduleDirectory, name), contentKey, moduleIv,
                 options.MaxPartBytes, cancellationToken);
             // Each listed file is decrypted whole in memory and written at its decrypted length.
             try { using var stream = new MemoryStream(data, writable: false); extractor.WriteFile(target, stream, stream.Length); }
