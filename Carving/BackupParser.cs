@@ -121,7 +121,7 @@ internal static class BackupParser
 
     /// <summary>
     /// Reads cards delimited by begin and end markers, keeping display name and organization
-    /// outside the builder because either may serve as the card identifier.
+    /// outside the builder because either may serve as the card name.
     /// </summary>
     private static void Contacts(IEnumerable<string> lines, ReportBuilder result)
     {
@@ -142,9 +142,9 @@ internal static class BackupParser
             else if (Is(physical, Resources.Messages.yw()))
             {
                 if (card == null) throw new InvalidDataException(Resources.Messages.yX());
-                // The identifier prefers the display name and falls back to the organization, e.g.
+                // The name prefers the display name and falls back to the organization, e.g.
                 // display name "" and organization "X" gives "X".
-                card.SetIdentifier(displayName.Length > 0 ? displayName : organization);
+                card.SetName(displayName.Length > 0 ? displayName : organization);
                 PersonalContactItem item = card.Build();
                 // Cards with no name, phone or email are counted but not reported.
                 if (item.Name.Length != 0 || item.Phones.Count != 0 || item.Emails.Count != 0) result.GetContacts().Add(item);

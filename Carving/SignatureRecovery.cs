@@ -393,18 +393,18 @@ namespace Carving
 
     /// <summary>
     /// Collects one contact's phones and emails before turning them into a PersonalContactItem; the
-    /// identifier can be replaced later.
+    /// name can be replaced later.
     /// </summary>
-    internal sealed class ContactItemBuilder(string identifier, bool isFriend, string? source = null)
+    internal sealed class ContactItemBuilder(string name, bool isDeleted, string? source = null)
     {
-        private bool IsFriend = isFriend;
+        private bool IsDeleted = isDeleted;
         private string? Source = source;
         private readonly List<string> Phones = [];
         private readonly List<string> Emails = [];
-        private string Identifier = identifier;
+        private string Name = name;
 
-        internal string GetIdentifier() => Identifier;
-        internal void SetIdentifier(string value) => Identifier = value;
+        internal string GetName() => Name;
+        internal void SetName(string value) => Name = value;
 
         internal void AddPhone(string phone) => AddDistinct(Phones, phone);
         internal void AddEmail(string email) => AddDistinct(Emails, email);
@@ -421,11 +421,11 @@ namespace Carving
         /// The first phone added becomes the primary phone, or an empty string when there are none.
         /// </summary>
         internal PersonalContactItem Build() => new(
-            GetIdentifier(),
+            GetName(),
             Phones.FirstOrDefault() ?? string.Empty,
             Phones,
             Emails,
-            IsFriend,
+            IsDeleted,
             Source);
 
         /// <summary>
