@@ -2,7 +2,7 @@
  * Turns SQLite table rows, both live rows and records recovered from deleted space, into typed
  * items and merges them into one list. TableReader learns a table's columns and, where the rowid
  * column sits at ordinal 0, its root page. It then yields live rows through SelectRows, and
- * deleted ones from a SqliteDeletedRecordReport plus freeblock records. Each row travels as a Row2
+ * deleted ones from a SqliteDeletedRecordReport plus freeblock records. Each row travels as a TableRow
  * that pairs a shared column map with a value array. RecordLoader maps rows to KeyedRow items with
  * a source label, and RecordMerger seeds the caller's list with live items before adding recovered
  * ones that are neither known rowids nor duplicate keys. ContactItemBuilder gathers trimmed,
@@ -17,7 +17,7 @@ using WeChatDecrypt.Recovery.Core.PersonalData;
 namespace Carving
 {
     /// <summary>
-    /// Built once per table; the column map it fills is shared by every Row2 it produces, so values
+    /// Built once per table; the column map it fills is shared by every TableRow it produces, so values
     /// are found by ordinal.
     /// </summary>
     internal sealed class TableReader
@@ -89,7 +89,7 @@ namespace Carving
         /// Reads every live row, wraps its values with the shared column map and passes it to map;
         /// results are buffered in a list, and cancellation is checked once per row.
         /// </summary>
-        internal List<T> SelectRows<T>(SqliteConnection connection, Func<Row2, T> map, CancellationToken cancellationToken)
+        internal List<T> SelectRows<T>(SqliteConnection connection, Func<TableRow, T> map, CancellationToken cancellationToken)
         {
             List<T> rows = [];
             using SqliteCommand cmd = connection.CreateCommand();
@@ -100,11 +100,11 @@ namespace Carving
             while (reader.Read())
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // A fresh array per row is needed because each Row2 keeps the array it is given
+                // A fresh array per row is needed because each TableRow keeps the array it is given
                 // rather than copying it.
                 object[] values = new object[reader.FieldCount];
                 reader.GetValues(values);
-                rows.Add(map(new Row2(Columns, values)));
+                rows.Add(map(new TableRow(Columns, values)));
             }
 
             return rows;
@@ -114,7 +114,7 @@ namespace Carving
         /// Lazily yields recovered rows: first the report's candidates that fit this table, then
         /// records from freeblocks under the table's root page. Nothing runs until enumerated.
         /// </summary>
-        internal IEnumerable<Row2> EnumerateDeletedRecords(string databasePath, SqliteDeletedRecordReport report, CancellationToken cancellationToken)
+        internal IEnumerable<TableRow> EnumerateDeletedRecords(string databasePath, SqliteDeletedRecordReport report, CancellationToken cancellationToken)
         {
             foreach (SqliteDeletedRecordCandidate candidate in report.Candidates)
             {
@@ -135,7 +135,7 @@ namespace Carving
                 if (RowidOrdinal >= 0 && values[RowidOrdinal] is null)
                     values[RowidOrdinal] = candidate.RowId;
 
-                yield return new Row2(Columns, values);
+                yield return new TableRow(Columns, values);
             }
 
             // The freeblock pass needs a known root page and a report that succeeded, whose page
@@ -143,7 +143,7 @@ namespace Carving
             if (TableRootPage is 0 || !report.Succeeded)
                 yield break;
             foreach (object?[] values in FreeblockRecords.EnumerateFreeblockRecords(databasePath, TableRootPage, Columns.Count, report.PageSize, cancellationToken))
-                yield return new Row2(Columns, values);
+                yield return new TableRow(Columns, values);
         }
     }
 
@@ -151,12 +151,12 @@ namespace Carving
     /// Pairs a column map with one row's values; lookups by name go through the map to an index
     /// into the array.
     /// </summary>
-    internal readonly struct Row2 : IEquatable<Row2>
+    internal readonly struct TableRow : IEquatable<TableRow>
     {
         private readonly IReadOnlyDictionary<string, int> columnIndexes;
         private readonly object?[] values;
 
-        public Row2(IReadOnlyDictionary<string, int> columnIndexes, object?[] Values)
+        public TableRow(IReadOnlyDictionary<string, int> columnIndexes, object?[] Values)
         {
             this.columnIndexes = columnIndexes;
             values = Values;
@@ -218,9 +218,9 @@ namespace Carving
             return true;
         }
 
-        public static bool operator !=(Row2 left, Row2 right) => !(left == right);
+        public static bool operator !=(TableRow left, TableRow right) => !(left == right);
 
-        public static bool operator ==(Row2 left, Row2 right) => left.Equals(right);
+        public static bool operator ==(TableRow left, TableRow right) => left.Equals(right);
 
         /// <summary>
         /// Dictionary and array go through the default comparer, which compares them by reference,
@@ -228,9 +228,9 @@ namespace Carving
         /// </summary>
         public override int GetHashCode() => (EqualityComparer<IReadOnlyDictionary<string, int>>.Default.GetHashCode(columnIndexes) * -1521134295) + EqualityComparer<object?[]>.Default.GetHashCode(values);
 
-        public override bool Equals(object? obj) => obj is Row2 other && Equals(other);
+        public override bool Equals(object? obj) => obj is TableRow other && Equals(other);
 
-        public bool Equals(Row2 other) => EqualityComparer<IReadOnlyDictionary<string, int>>.Default.Equals(columnIndexes, other.columnIndexes) && EqualityComparer<object?[]>.Default.Equals(values, other.values);
+        public bool Equals(TableRow other) => EqualityComparer<IReadOnlyDictionary<string, int>>.Default.Equals(columnIndexes, other.columnIndexes) && EqualityComparer<object?[]>.Default.Equals(values, other.values);
 
         public void Deconstruct(out IReadOnlyDictionary<string, int> columnIndexes, out object?[] Values)
         {
@@ -353,14 +353,14 @@ namespace Carving
         }
     }
 
-    internal sealed partial class RecordLoader<T0, T1>(string tableName, string[] requiredColumns, Func<Row2, string, KeyedRow<T0>?> map, Func<T0, T1> toKey, string[]? alternativeColumns = null)
+    internal sealed partial class RecordLoader<T0, T1>(string tableName, string[] requiredColumns, Func<TableRow, string, KeyedRow<T0>?> map, Func<T0, T1> toKey, string[]? alternativeColumns = null)
     {
         /// <summary>
         /// Map receives a row and a source label and returns null for rows it rejects.
         /// </summary>
         private string TableName = tableName;
         private string[] RequiredColumns = requiredColumns;
-        private Func<Row2, string, KeyedRow<T0>?> Map = map;
+        private Func<TableRow, string, KeyedRow<T0>?> Map = map;
         private Func<T0, T1> ToKey = toKey;
         private string[]? AlternativeColumns = alternativeColumns;
 
@@ -388,7 +388,7 @@ namespace Carving
         /// Uses the same Map as live rows, with the carved source name as label, so carved items
         /// can be told apart by their source.
         /// </summary>
-        private KeyedRow<T0>? MapCarvedRow(Row2 row) => Map(row, Resources.Messages.CarvedSourceName());
+        private KeyedRow<T0>? MapCarvedRow(TableRow row) => Map(row, Resources.Messages.CarvedSourceName());
     }
 
     /// <summary>

@@ -407,7 +407,7 @@ public static partial class HarmonyAlitaWechatReader
     /// Positional order is Uin, Username, Nickname, Mobile, Alias, Email, AvatarUrl; each field
     /// takes the first non-empty value among its listed columns.
     /// </summary>
-    private static OwnerCandidate ReadOwnerCandidate(Row2 row) => new(
+    private static OwnerCandidate ReadOwnerCandidate(TableRow row) => new(
         Text(row,
             Messages.BBw(),
             Messages.bhW(),
@@ -676,7 +676,7 @@ public static partial class HarmonyAlitaWechatReader
     /// A column whose value is the empty string counts as absent and the next column is tried; null
     /// when every listed column is empty.
     /// </summary>
-    private static string? Text(Row2 row, params string[] columns)
+    private static string? Text(TableRow row, params string[] columns)
     {
         foreach (var column in columns)
         {
@@ -692,7 +692,7 @@ public static partial class HarmonyAlitaWechatReader
     /// Null when the column is missing or its value is not a byte array, for example when it was
     /// stored as text.
     /// </summary>
-    private static byte[]? ColumnBytes(Row2 row, string column) =>
+    private static byte[]? ColumnBytes(TableRow row, string column) =>
         row.GetColumnIndexes().TryGetValue(column, out var index) ? row.Values[index] as byte[] : null;
 
 
@@ -700,7 +700,7 @@ public static partial class HarmonyAlitaWechatReader
     /// Returns no rows unless the table has every required column, so a schema variant without them
     /// just yields nothing.
     /// </summary>
-    private static List<Row2> ReadRows(
+    private static List<TableRow> ReadRows(
     SqliteConnection connection,
     string table,
     CancellationToken cancellationToken,
@@ -715,7 +715,7 @@ public static partial class HarmonyAlitaWechatReader
     /// <summary>
     /// Rows are read only when at least one of the listed identity columns exists.
     /// </summary>
-    private static List<Row2> ReadIdentityRows(
+    private static List<TableRow> ReadIdentityRows(
         SqliteConnection connection,
         string table,
         CancellationToken cancellationToken)
@@ -1020,14 +1020,14 @@ public static partial class HarmonyAlitaWechatReader
             if (!columns.ContainsKey(Messages.BBN()) || !columns.ContainsKey(Messages.BBn()))
                 continue;
 
-            // One array is reused for every row; each Row2 is used and the message built before
+            // One array is reused for every row; each TableRow is used and the message built before
             // the next GetValues overwrites it.
             var values = new object[reader.FieldCount];
             while (reader.Read())
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 reader.GetValues(values);
-                var row = new Row2(columns, values);
+                var row = new TableRow(columns, values);
                 var serverId = row.GetInt64(Messages.BBO());
                 var type = row.GetInt64(Messages.axb());
                 // Content is taken as text, or as a blob decoded with strict UTF-8, or as an empty

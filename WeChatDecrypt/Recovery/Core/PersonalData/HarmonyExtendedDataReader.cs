@@ -123,7 +123,7 @@ public static partial class HarmonyExtendedDataReader
     }
 
     private static List<T> ReadFromTable<T>(SqliteConnection db, string table, string idColumn,
-        Func<Row2, T> read, CancellationToken cancellationToken)
+        Func<TableRow, T> read, CancellationToken cancellationToken)
     {
         var reader = new TableReader(db, table);
         // When the id column check fails, an empty list is returned and no rows are selected.
@@ -134,11 +134,11 @@ public static partial class HarmonyExtendedDataReader
     /// <summary>
     /// A null value becomes 0, so a row without an id still yields a record.
     /// </summary>
-    private static long Id(Row2 x, string c = "_id") => x.GetInt64(c) ?? 0;
+    private static long Id(TableRow x, string c = "_id") => x.GetInt64(c) ?? 0;
     /// <summary>
     /// Both null and 0 read as false, and any other integer reads as true.
     /// </summary>
-    private static bool Bool(Row2 x, string c) => x.GetInt64(c) is not (null or 0);
+    private static bool Bool(TableRow x, string c) => x.GetInt64(c) is not (null or 0);
 
     private sealed partial class BackupScanState
     {

@@ -133,7 +133,7 @@ public static partial class HarmonyPimRecoveryService
                 return true;
             }, cancellationToken), report, cancellationToken);
 
-    private static KeyedRow<PersonalSmsItem>? MapSms(Row2 row, string? source)
+    private static KeyedRow<PersonalSmsItem>? MapSms(TableRow row, string? source)
     {
         // A row without a type value is skipped entirely.
         var type = row.GetInt64(Resources.Messages.zu());
@@ -156,7 +156,7 @@ public static partial class HarmonyPimRecoveryService
             new PersonalSmsItem(address, body, ms, type == 0 ? 1 : 2, source != null, source));
     }
 
-    private static KeyedRow<PersonalCallItem>? MapCall(Row2 row, string? source)
+    private static KeyedRow<PersonalCallItem>? MapCall(TableRow row, string? source)
     {
         var number = row.GetString(Resources.Messages.zx());
         var name = row.GetString(Resources.Messages.sP());
@@ -271,7 +271,7 @@ public static partial class HarmonyPimRecoveryService
     }
 
     private static void ApplyContactData(
-        ContactItemBuilder builder, Row2 row, IReadOnlyDictionary<long, string> mimeTypeNames, bool carved)
+        ContactItemBuilder builder, TableRow row, IReadOnlyDictionary<long, string> mimeTypeNames, bool carved)
     {
         var typeId = row.GetInt64(Resources.Messages.aAA()).GetValueOrDefault();
         mimeTypeNames.TryGetValue(typeId, out var mimeType);

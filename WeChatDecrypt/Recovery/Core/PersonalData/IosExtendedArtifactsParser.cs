@@ -176,10 +176,10 @@ public static class IosExtendedArtifactsParser
                 diagnostics);
         }
 
-        List<Row2> liveAssets;
+        List<TableRow> liveAssets;
         try
         {
-            // The identity projection returns each Row2 unchanged. Every live row is materialised
+            // The identity projection returns each TableRow unchanged. Every live row is materialised
             // before parsing, so liveAssets.Count is the live record count reported below.
             liveAssets = assets.SelectRows(connection, static row => row, ct);
         }
@@ -265,7 +265,7 @@ public static class IosExtendedArtifactsParser
             Diagnostics: diagnostics);
     }
 
-    private static IosPhotoAssetItem ParsePhotoAsset(Row2 row, bool isDeleted, string? source)
+    private static IosPhotoAssetItem ParsePhotoAsset(TableRow row, bool isDeleted, string? source)
     {
         var id = row.GetInt64(WeChatIosBackupCodec.PhotosAssetIdColumn) ?? 0L;
         var filename = row.GetString(WeChatIosBackupCodec.PhotosFilenameColumn);
@@ -511,7 +511,7 @@ public static class IosExtendedArtifactsParser
     /// Failing that, it comes from an inline legacy column holding raw bytes. A live row with the
     /// deletion flag set is also reported as a deleted record, with the flag source.
     /// </summary>
-    private static IosNoteItem ParseNote(Row2 row,
+    private static IosNoteItem ParseNote(TableRow row,
         IReadOnlyDictionary<long, byte[]> auxiliaryBlobs,
         bool isDeleted,
         string? source)
@@ -925,7 +925,7 @@ public static class IosExtendedArtifactsParser
     /// A blank path becomes null and a missing duration becomes 0. The unlink date is null when it
     /// is missing or out of range.
     /// </summary>
-    private static IosVoiceMemoItem ParseVoiceMemo(Row2 row, bool isDeleted, string? source)
+    private static IosVoiceMemoItem ParseVoiceMemo(TableRow row, bool isDeleted, string? source)
     {
         var id = row.GetInt64(WeChatIosBackupCodec.VoiceMemosRecordingIdColumn) ?? 0L;
         var label = FirstNonEmpty(
@@ -1148,7 +1148,7 @@ public static class IosExtendedArtifactsParser
     /// When the parent item is missing, TryGetValue leaves the default tuple, so the URL becomes an
     /// empty string and the visit count 0.
     /// </summary>
-    private static IosSafariVisitItem ParseSafariVisit(Row2 visit,
+    private static IosSafariVisitItem ParseSafariVisit(TableRow visit,
         IReadOnlyDictionary<long, (string Url, long VisitCount)> items,
         bool isDeleted,
         string? source)
@@ -1531,7 +1531,7 @@ public static class IosExtendedArtifactsParser
     /// Accepts a real, an integer or invariant-culture numeric text, so "700000000.5" gives
     /// 700000000.5. A missing column, an index past the values, a null or a blob gives null.
     /// </summary>
-    private static double? ReadDouble(Row2 row, string column)
+    private static double? ReadDouble(TableRow row, string column)
     {
         if (!row.GetColumnIndexes().TryGetValue(column, out var index) || index >= row.Values.Length)
         {
