@@ -77,14 +77,14 @@ internal sealed class BackupSession
     internal string SourceId { get; }
     internal string PageKey { get; }
     internal bool ReusedExistingSnapshot { get; private set; }
-    internal ConnectionState2 State { get; private set; }
+    internal BackupSessionState State { get; private set; }
 
     /// <summary>
     /// Once the state is Connected or Faulted, this does nothing. A cleanup that failed is not retried here.
     /// </summary>
     internal Exception? CollectFailures()
     {
-        if (State == ConnectionState2.Connected || State == ConnectionState2.Faulted) return null;
+        if (State == BackupSessionState.Connected || State == BackupSessionState.Faulted) return null;
         var failures = new List<Exception>();
         // The stream is closed before rollback and deletion, so the staged files are not held open
         // while they are removed.
@@ -95,7 +95,7 @@ internal sealed class BackupSession
         var stagingError = TryDeleteStaging();
         if (stagingError != null) AddFailure(failures, stagingError);
         // A single error moves the state to Faulted rather than Connected, but both states end further calls.
-        State = failures.Count == 0 ? ConnectionState2.Connected : ConnectionState2.Faulted;
+        State = failures.Count == 0 ? BackupSessionState.Connected : BackupSessionState.Faulted;
         return CombineFailures(failures);
     }
 
@@ -105,7 +105,7 @@ internal sealed class BackupSession
     /// </summary>
     internal Exception? Complete()
     {
-        State = ConnectionState2.Connected;
+        State = BackupSessionState.Connected;
         var failures = new List<Exception>();
         var mediaError = Media?.Abort();
         if (mediaError != null) AddFailure(failures, mediaError);
@@ -135,14 +135,14 @@ internal sealed class BackupSession
 
     internal void MarkReusedSnapshot()
     {
-        if (State != ConnectionState2.Disconnected) throw new InvalidOperationException(Localization.UiStrings.GK());
+        if (State != BackupSessionState.Disconnected) throw new InvalidOperationException(Localization.UiStrings.GK());
         ReusedExistingSnapshot = true;
         AddedMessageCount = 0;
     }
 
     internal void SetPendingCleanup(Action cleanup)
     {
-        if (State != ConnectionState2.Disconnected) throw new InvalidOperationException(Localization.UiStrings.Gk());
+        if (State != BackupSessionState.Disconnected) throw new InvalidOperationException(Localization.UiStrings.Gk());
         _pendingCleanup = cleanup;
     }
 

@@ -27,7 +27,7 @@ internal interface IWindowProvider
     ISessionHandle GetWindow(Acceptance.TokenSession session);
 }
 
-internal enum ConnectionState2
+internal enum BackupSessionState
 {
     /// <summary>
     /// Disconnected is 0, the default state.
