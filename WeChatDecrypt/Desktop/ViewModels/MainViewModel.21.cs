@@ -34,10 +34,10 @@ public partial class MainViewModel
     /// <summary>Singleton of the delegate holder whose methods the LINQ queries and exports take.</summary>
     private static class DelegateCache
     {
-        internal static readonly DelegateCache2 FilterPredicates = new();
+        internal static readonly DelegateMethods FilterPredicates = new();
     }
 
-    private sealed partial class DelegateCache2
+    private sealed partial class DelegateMethods
     {
         internal string NormalizeName(string name) => (name ?? string.Empty).Trim();
 

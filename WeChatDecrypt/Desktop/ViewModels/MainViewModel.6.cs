@@ -18,7 +18,7 @@ namespace WeChatDecrypt.Desktop.ViewModels;
 
 public partial class MainViewModel : ViewModelBase
 {
-    private sealed partial class DelegateCache2
+    private sealed partial class DelegateMethods
     {
         /// <summary>
         /// Username, display name and message count are copied unchanged; only the alias and the
