@@ -24,7 +24,7 @@ internal sealed class DirectoryReadResult : IExt4InodeView
     private readonly Ext4DirectoryReadMetrics _metrics;
 
     private DirectoryReadResult(
-        DirectoryScanner2 scan,
+        DirectoryScanAccumulator scan,
         bool requireDotEntries)
     {
         ArgumentNullException.ThrowIfNull(scan);
@@ -76,7 +76,7 @@ internal sealed class DirectoryReadResult : IExt4InodeView
     }
 
     internal static DirectoryReadResult Create(
-        DirectoryScanner2 scan,
+        DirectoryScanAccumulator scan,
         bool requireDotEntries)
     {
         return new DirectoryReadResult(scan, requireDotEntries);

@@ -420,7 +420,7 @@ public static class Ext4DirectoryReader
 
     /// <summary>
     /// Linear scan: reads the directory one block at a time in logical order into a single reused
-    /// buffer and feeds each parsed block to the DirectoryScanner2 accumulator. It returns either
+    /// buffer and feeds each parsed block to the DirectoryScanAccumulator. It returns either
     /// all entries, or the entries gathered so far together with the first issue.
     /// </summary>
     private static async ValueTask<DirectoryReadSnapshot> ReadResolvedAsync(
@@ -436,7 +436,7 @@ public static class Ext4DirectoryReader
             "A resolved directory payload must retain its prepared logical fragment map.");
         var volume = payload.Volume;
         var inode = payload.Inode;
-        var scanner = new DirectoryScanner2(payload, options);
+        var scanner = new DirectoryScanAccumulator(payload, options);
         var rentedBlock = new byte[volume.BlockSize];
         BlockEvidence? evidence = null;
         // Loop progress comes from the scanner's counters; blockOffset is both the read position

@@ -12,7 +12,7 @@ using Ext4Directories;
 using Ext4Storage;
 using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
 namespace Acquisition;
-internal sealed class DirectoryScanner2
+internal sealed class DirectoryScanAccumulator
 {
     /// <summary>
     /// _activeBudget is set by CreateBudget and cleared partway through AcceptBlock, and it gates
@@ -32,7 +32,7 @@ internal sealed class DirectoryScanner2
     private readonly IReadOnlyList<Ext4DirectoryEntry> _readOnlyEntries;
     private readonly List<Ext4DirectoryEntry> _entries = new();
     private readonly HashSet<ByteSequenceKey> _visibleNameKeys = new();
-    internal DirectoryScanner2(InodeReadHandle handle,Ext4DirectoryReadOptions options)
+    internal DirectoryScanAccumulator(InodeReadHandle handle,Ext4DirectoryReadOptions options)
     {
         ArgumentNullException.ThrowIfNull(handle);ArgumentNullException.ThrowIfNull(options);
         // The handle must agree with its own inode number and session, that session must have
