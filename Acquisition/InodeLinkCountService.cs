@@ -54,7 +54,7 @@ internal sealed class Ext4PathReader
         Ext4VolumeDescriptor volumeDescriptor,
         Ext4InodeRecord inode,
         int limit,
-        Ext4PathResolver2 resolver)
+        Ext4PathBudget resolver)
     {
         // Null arguments and a negative limit are rejected before any state exists. A limit of
         // zero is accepted.
@@ -81,7 +81,7 @@ internal sealed class Ext4PathReader
         Ext4VolumeDescriptor volumeDescriptor,
         Ext4InodeRecord inode,
         int limit,
-        Ext4PathResolver2 resolver) =>
+        Ext4PathBudget resolver) =>
         state.IsActiveFor(this, imageSource, volumeDescriptor, inode, limit, resolver);
 
     /// <summary>
@@ -300,7 +300,7 @@ internal sealed class Ext4PathReader
         private readonly Ext4VolumeDescriptor volume;
         private readonly Ext4InodeRecord inode;
         private readonly int limit;
-        private readonly Ext4PathResolver2 resolver;
+        private readonly Ext4PathBudget resolver;
         private Ext4PathReader? owner;
         private Ext4PathIssue2? issue;
         private Ext4ReadOutcome? result;
@@ -321,7 +321,7 @@ internal sealed class Ext4PathReader
             Ext4VolumeDescriptor volume,
             Ext4InodeRecord inode,
             int limit,
-            Ext4PathResolver2 resolver,
+            Ext4PathBudget resolver,
             FactoryToken factoryToken)
         {
             this.source = source;
@@ -362,7 +362,7 @@ internal sealed class Ext4PathReader
             Ext4VolumeDescriptor actualVolume,
             Ext4InodeRecord actualInode,
             int actualLimit,
-            Ext4PathResolver2 actualResolver) =>
+            Ext4PathBudget actualResolver) =>
             createdByFactory
             && reader.IsOriginal
             && ReferenceEquals(owner, reader)

@@ -63,7 +63,7 @@ internal static class SymlinkTargetReader
         Ext4VolumeDescriptor volume,
         Ext4InodeRecord symbolicLinkRecord,
         int remainingBudgetBytes,
-        Ext4PathResolver2 options,
+        Ext4PathBudget options,
         CancellationToken cancellationToken)
     {
         ThrowIfCancelled(cancellationToken);

@@ -2,7 +2,7 @@
  * Walks a parsed path one component at a time from inode 2, keeping a stack of entered directories
  * so that ".." returns to the directory the walk came from rather than trusting the on-disk entry.
  * Every inode read, and every directory read that misses the per-call MetadataReadCache, must
- * first be admitted by the Ext4PathResolver2 budget. Each read is bracketed by the source's
+ * first be admitted by the Ext4PathBudget. Each read is bracketed by the source's
  * VerifyUnchanged check. Every exit goes through Complete, which packages the status, the
  * per-component records, at most one issue and the collected diagnostics. Disagreements that do
  * not block the walk, such as a ".." or entry-type mismatch, become diagnostics rather than
@@ -70,7 +70,7 @@ public static class Ext4PathResolver
             : 0;
         // One budget object lives for the whole call. Every read and every processed component
         // below is charged to it, and Complete snapshots its metrics into the result.
-        Ext4PathResolver2 pathBudget = new(
+        Ext4PathBudget pathBudget = new(
             resolveOptions,
             parsed.Bytes.Count,
             parsedAtBudget);
@@ -1243,7 +1243,7 @@ public static class Ext4PathResolver
         uint inodeNumber,
         DirectoryReadKind readKind,
         MetadataReadCache cache,
-        Ext4PathResolver2 pathBudget,
+        Ext4PathBudget pathBudget,
         CancellationToken cancellationToken)
     {
         DirectoryReadResult? cached = await cache.ReadMetadataAsync(
@@ -1734,7 +1734,7 @@ public static class Ext4PathResolver
         Ext4InodeRecord? lastAuthenticated,
         Ext4PathIssue? issue,
         IReadOnlyList<Ext4PathDiagnostic> diagnostics,
-        Ext4PathResolver2 pathBudget,
+        Ext4PathBudget pathBudget,
         IEnumerable<byte>? symbolicLinkTargetBytes = null,
         Ext4ReadOutcome? targetResult = null)
     {

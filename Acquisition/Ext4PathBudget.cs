@@ -15,7 +15,7 @@ namespace Acquisition;
 /// Holds mutable counters with no locking, so one instance serves one lookup at a time. Totals only
 /// grow; the two pending counts rise on reservation and fall on completion.
 /// </summary>
-internal sealed class Ext4PathResolver2
+internal sealed class Ext4PathBudget
 {
     /// <summary>
     /// Directory limits, built in the constructor around this.treeOptions so that both fields
@@ -135,7 +135,7 @@ internal sealed class Ext4PathResolver2
     /// Argument checks run in order: options, then the two input sizes, then each limit. A negative
     /// value throws ArgumentOutOfRangeException before any field is set.
     /// </summary>
-    internal Ext4PathResolver2(
+    internal Ext4PathBudget(
         WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4PathResolveOptions
             options, int pathBytes, int componentCount)
     {
