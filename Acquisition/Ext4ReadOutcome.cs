@@ -15,7 +15,7 @@ internal sealed class Ext4ReadOutcome
 {
     private readonly Ext4PathReader operation;
     private readonly WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4MetadataReadStatus status;
-    private readonly Ext4PathIssue2 issue;
+    private readonly Ext4PathReadIssue issue;
     private readonly System.Collections.Generic.IReadOnlyList<byte>
         data;
 
@@ -29,7 +29,7 @@ internal sealed class Ext4ReadOutcome
         Ext4PathReader operation,
         WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4MetadataReadStatus
             status,
-        Ext4PathIssue2? rejection,
+        Ext4PathReadIssue? rejection,
         byte[]? bytes,
         int bytesRead,
         WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4ExtentTreeReadResult?
@@ -104,7 +104,7 @@ internal sealed class Ext4ReadOutcome
     /// <summary>
     /// Rejection reason for an invalid or unverified read.
     /// </summary>
-    internal Ext4PathIssue2? Source() => this.issue;
+    internal Ext4PathReadIssue? Source() => this.issue;
 
     /// <summary>
     /// Local defensive copy of the verified bytes, null for failures.

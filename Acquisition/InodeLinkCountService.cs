@@ -165,7 +165,7 @@ internal sealed class Ext4PathReader
     /// as this reader's only issue. A second call throws in SetIssue, even if the first issue never
     /// reached a result. Missing evidence lists become empty arrays.
     /// </summary>
-    internal Ext4PathIssue2 CreateIssue(
+    internal Ext4PathReadIssue CreateIssue(
         Ext4PathIssueCode code,
         long? offset,
         ulong? byteCount = null,
@@ -174,7 +174,7 @@ internal sealed class Ext4PathReader
         IEnumerable<Ext4ExtentMapIssue>? extentMapIssues = null,
         IEnumerable<Ext4FilePayloadIssue>? filePayloadIssues = null)
     {
-        Ext4PathIssue2 issue = new(
+        Ext4PathReadIssue issue = new(
             this,
             code,
             offset,
@@ -213,7 +213,7 @@ internal sealed class Ext4PathReader
     /// </summary>
     internal Ext4ReadOutcome CreateResult(
         Ext4MetadataReadStatus status,
-        Ext4PathIssue2 issue,
+        Ext4PathReadIssue issue,
         int dataLength,
         Ext4ExtentTreeReadResult? extentTreeReadResult)
     {
@@ -248,7 +248,7 @@ internal sealed class Ext4PathReader
         // checked makes an overflow of SourceOffset + 4 throw OverflowException instead of
         // wrapping to a negative offset.
         long? offset = checked(state.Inode.SourceOffset + 4L);
-        // Ext4PathIssue2 requires a budget dimension for BudgetExceeded, so the symlink-target
+        // Ext4PathReadIssue requires a budget dimension for BudgetExceeded, so the symlink-target
         // dimension is always supplied here.
         Ext4PathBudgetDimension? budget = Ext4PathBudgetDimension.SymlinkTargetBytes;
         return CreateResult(
@@ -272,7 +272,7 @@ internal sealed class Ext4PathReader
             null);
     }
 
-    internal bool IsIssueCurrent(Ext4PathIssue2 issue) => state.IsIssueFor(this, issue);
+    internal bool IsIssueCurrent(Ext4PathReadIssue issue) => state.IsIssueFor(this, issue);
 
     internal bool IsResultCurrent(Ext4ReadOutcome result) => state.IsResultFor(this, result);
 
@@ -302,7 +302,7 @@ internal sealed class Ext4PathReader
         private readonly int limit;
         private readonly Ext4PathBudget resolver;
         private Ext4PathReader? owner;
-        private Ext4PathIssue2? issue;
+        private Ext4PathReadIssue? issue;
         private Ext4ReadOutcome? result;
         private FilePayloadDecision? inodeValidator;
         private FileReadOutcome? extentTreeRead;
@@ -459,7 +459,7 @@ internal sealed class Ext4PathReader
         /// Accepts only an issue whose owner shares this state's SyncRoot, which means this state's
         /// reader built it. The first issue accepted is the one kept.
         /// </summary>
-        internal void SetIssue(Ext4PathIssue2 pathIssue)
+        internal void SetIssue(Ext4PathReadIssue pathIssue)
         {
             if (!ReferenceEquals(pathIssue.Owner.SyncRoot, syncRoot)
                 || !pathIssue.Owner.IsOriginal
@@ -488,7 +488,7 @@ internal sealed class Ext4PathReader
         /// stored a decision that still matches the inode. Volatile.Read pairs with the
         /// CompareExchange in SetIssue.
         /// </summary>
-        internal bool IsIssueFor(Ext4PathReader reader, Ext4PathIssue2 pathIssue) =>
+        internal bool IsIssueFor(Ext4PathReader reader, Ext4PathReadIssue pathIssue) =>
             IsActiveFor(reader, source, volume, inode, limit, resolver)
             && inodeValidator is not null
             && inodeValidator.MatchesInode(inode)
@@ -522,7 +522,7 @@ internal sealed class Ext4PathReader
     }
 }
 /// <summary>Ensures a path issue has exactly the evidence shape that its code allows.</summary>
-internal sealed class Ext4PathIssue2
+internal sealed class Ext4PathReadIssue
 {
     private const Ext4PathIssueCode SymlinkTargetReadFailed =
         Ext4PathIssueCode.SymlinkTargetReadFailed;
@@ -534,7 +534,7 @@ internal sealed class Ext4PathIssue2
     /// Rejects an undefined or default code or budget dimension, takes a snapshot of the evidence,
     /// and then checks the whole combination in ValidateShape.
     /// </summary>
-    internal Ext4PathIssue2(
+    internal Ext4PathReadIssue(
         Ext4PathReader owner,
         Ext4PathIssueCode code,
         long? offset,

@@ -1045,7 +1045,7 @@ public static class Ext4PathResolver
                 // A failed link read must carry an issue. Pending maps to SymbolicLinkPending and
                 // every other failure to SymbolicLinkRejected, while the call's status is the
                 // read's own.
-                Ext4PathIssue2 linkIssue = linkRead.Source() ??
+                Ext4PathReadIssue linkIssue = linkRead.Source() ??
                     throw new InvalidOperationException("A non-success symlink read returned no issue.");
 
                 Ext4PathComponentState symlinkState = linkRead.Status() == Ext4MetadataReadStatus.Pending
@@ -1580,7 +1580,7 @@ public static class Ext4PathResolver
     /// directory issues, and the ownership check must pass first.
     /// </summary>
     private static Ext4PathIssue SymlinkIssue(
-        Ext4PathIssue2 issue,
+        Ext4PathReadIssue issue,
         int componentIndex,
         uint inodeNumber,
         uint childInodeNumber)
