@@ -56,7 +56,7 @@ public partial class MainViewModel : ViewModelBase
 
             // The page is reversed before projection, so rows appear in the opposite order to the
             // store's page, and grouping runs on that reversed order.
-            var projector = new LogicalMessagePage2 { ReadStore = store, Owner = this, Revision = generation, Session = session, Cancellation = cts };
+            var projector = new LogicalMessagePageProjector { ReadStore = store, Owner = this, Revision = generation, Session = session, Cancellation = cts };
             var messages = page.Messages.Reverse().Select(projector.ProjectMessage).ToList();
             UpdateMessageGrouping(messages, session.IsGroup, null, null);
 

@@ -4,7 +4,7 @@
  * BuildDeletedFriendClue turns a session into a deleted-friend clue input, and the Export*CsvAsync
  * methods read iOS records from an OfflineDataStore and pass them to IosPhoneDataCsvExport.
  * Several context classes store the owner, account, data store and mode seen when work began, and
- * ask the owner's IsSameLoadGeneration whether those still hold. LogicalMessagePage2 checks that a
+ * ask the owner's IsSameLoadGeneration whether those still hold. LogicalMessagePageProjector checks that a
  * message page still matches the owner's state and turns merged logical messages into read-only
  * MessageInfo objects labelled with their source accounts. The remaining classes compare source
  * ids, usernames, cache paths and account membership.
@@ -327,7 +327,7 @@ public partial class MainViewModel : ViewModelBase
         }
     }
 
-    private sealed class LogicalMessagePage2
+    private sealed class LogicalMessagePageProjector
     {
         public WeChatDecrypt.Desktop.Services.LogicalAccountReadStore ReadStore;
         public MainViewModel Owner;
