@@ -16,7 +16,7 @@ namespace App.DiskPhotos;
 /// <remarks>
 /// 备份扫描、微信数据导入与鸿蒙个人数据恢复的视图模型。
 /// </remarks>
-internal sealed class RecoveryViewModel2 : ViewModelBase
+internal sealed class ThirdPartyBackupRecoveryViewModel : ViewModelBase
 {
     private readonly Func<string?>? _selectBackupPath;
     private readonly BackupProvider[] _sources;
@@ -53,14 +53,14 @@ internal sealed class RecoveryViewModel2 : ViewModelBase
     private string _exportFolder = string.Empty;
 
     /// <summary>
-    /// 初始化 RecoveryViewModel2 的新实例。
+    /// 初始化 ThirdPartyBackupRecoveryViewModel 的新实例。
     /// </summary>
     /// <param name="selectBackupPath">选择备份路径回调。</param>
     /// <param name="sourcesOverride">备份来源覆盖，仅供测试使用。</param>
     /// <param name="importHuaweiWechatToMain">华为备份微信数据导入回调。</param>
     /// <param name="discoverHuaweiBackups">发现华为备份列表回调。</param>
     /// <exception cref="ArgumentException">当备份来源为空时抛出。</exception>
-    internal RecoveryViewModel2(Func<string?>? selectBackupPath = null,
+    internal ThirdPartyBackupRecoveryViewModel(Func<string?>? selectBackupPath = null,
         IEnumerable<BackupProvider>? sourcesOverride = null,
         Func<string, string, IProgress<string>?, CancellationToken,
             Task<AndroidImportRequest>>? importHuaweiWechatToMain = null,

@@ -179,7 +179,7 @@ public partial class MainViewModel : ViewModelBase
     
     private Func<global::RecoveryWorkflow.RecoveryViewModel, bool?> accountFilter = null!;
     private Func<global::Caching.ITransferSession> accountFactory = null!;
-    private Func<global::App.DiskPhotos.RecoveryViewModel2, bool?> recordFilter = null!;
+    private Func<global::App.DiskPhotos.ThirdPartyBackupRecoveryViewModel, bool?> recordFilter = null!;
     private Func<string> statusTextProvider = null!;
     private Func<PreflightViewModel, bool?> itemFilter = null!;
     private Func<string> imeiTextProvider = null!;

@@ -7,9 +7,9 @@ namespace WeChatDecrypt.Desktop.Views;
 
 public partial class ThirdPartyBackupRecoveryWindow : Window
 {
-    private readonly RecoveryViewModel2 _viewModel;
+    private readonly ThirdPartyBackupRecoveryViewModel _viewModel;
 
-    internal ThirdPartyBackupRecoveryWindow(RecoveryViewModel2 viewModel)
+    internal ThirdPartyBackupRecoveryWindow(ThirdPartyBackupRecoveryViewModel viewModel)
     {
         _viewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
         InitializeComponent();

@@ -52,7 +52,7 @@ public sealed class BackupWizardTests : IDisposable
     {
         var huawei = BackupCatalog.Providers.Single(candidate => candidate.Id == UiStrings.HuaweiSourceId);
         var discoveries = 0;
-        var viewModel = new RecoveryViewModel2(
+        var viewModel = new ThirdPartyBackupRecoveryViewModel(
             sourcesOverride: [huawei],
             importHuaweiWechatToMain: (_, _, _, _) => Task.FromResult<AndroidImportRequest>(null!),
             discoverHuaweiBackups: () => { discoveries++; return []; });
@@ -64,7 +64,7 @@ public sealed class BackupWizardTests : IDisposable
         Assert.False(viewModel.HasDiscoveredBackups());
 
         // The first source of the full catalog is WeChat: no refresh, no import.
-        var weChat = new RecoveryViewModel2(
+        var weChat = new ThirdPartyBackupRecoveryViewModel(
             importHuaweiWechatToMain: (_, _, _, _) => Task.FromResult<AndroidImportRequest>(null!),
             discoverHuaweiBackups: () => []);
         Assert.False(weChat.GetRefreshCommand().CanExecute(null));
