@@ -194,7 +194,7 @@ internal enum SinkKind
     Five = 5
 }
 
-internal enum ResultKind2
+internal enum ExportResultKind
 {
     Zero = 0,
     One = 1,

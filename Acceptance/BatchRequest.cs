@@ -7,7 +7,7 @@ namespace Acceptance;
 /// </summary>
 internal sealed record BatchRequest
 {
-    private readonly ResultKind2 connection;
+    private readonly ExportResultKind connection;
     private readonly string? name;
     private readonly FlushKind target;
     private readonly string? label;
@@ -17,7 +17,7 @@ internal sealed record BatchRequest
     private readonly string? tag;
 
     internal BatchRequest(
-        ResultKind2 connection,
+        ExportResultKind connection,
         string? name,
         FlushKind target,
         string? label,
@@ -40,7 +40,7 @@ internal sealed record BatchRequest
 
     internal IReadOnlyList<PageLayout> Batches { get; init; }
 
-    internal ResultKind2 GetConnection() => connection;
+    internal ExportResultKind GetConnection() => connection;
 
     internal string? GetName() => name;
 

@@ -192,12 +192,12 @@ namespace l
             FlushKind target = section.Link.Page;
             if (section.Items.Count == 0 || section.Items.Any(pair => !state.WasListed(pair.Key, pair.Value)))
             {
-                return Result(ResultKind2.Two, QzonePhotoRecoveryReasonCode.InvalidInput, target, null);
+                return Result(ExportResultKind.Two, QzonePhotoRecoveryReasonCode.InvalidInput, target, null);
             }
             ResolutionResult<DeliveryLease2> lease = await deliveryClient.GetAccounts().ConfigureAwait(false);
             if (!lease.IsSuccess || lease.Value == null)
             {
-                return Result(ResultKind2.Two, null, target, null);
+                return Result(ExportResultKind.Two, null, target, null);
             }
             int requested = 0, recovered = 0;
             string? albumId = target == FlushKind.Zero ? section.Link.Title : null;
@@ -211,7 +211,7 @@ namespace l
                 }
                 if (albumId == null)
                 {
-                    return Result(ResultKind2.Two, QzonePhotoRecoveryReasonCode.Unknown, target, null);
+                    return Result(ExportResultKind.Two, QzonePhotoRecoveryReasonCode.Unknown, target, null);
                 }
                 foreach (IGrouping<string, LabelPair> group in section.Items.GroupBy(pair => pair.Value, StringComparer.Ordinal))
                 {
@@ -228,9 +228,9 @@ namespace l
             {
                 reason = QzonePhotoRecoveryReasonCode.Cancelled;
             }
-            ResultKind2 connection = reason == QzonePhotoRecoveryReasonCode.Cancelled ? ResultKind2.Three
-                : recovered == 0 ? ResultKind2.Two
-                : recovered < requested ? ResultKind2.One : ResultKind2.Zero;
+            ExportResultKind connection = reason == QzonePhotoRecoveryReasonCode.Cancelled ? ExportResultKind.Three
+                : recovered == 0 ? ExportResultKind.Two
+                : recovered < requested ? ExportResultKind.One : ExportResultKind.Zero;
             if (recovered > 0)
             {
                 await deliveryClient.GetAccountsFor(lease.Value).ConfigureAwait(false);
@@ -239,11 +239,11 @@ namespace l
             DateTimeOffset now = timeProvider.GetUtcNow();
             ResolutionResult<string> published = await sessionStore.Send(new DocumentVersion(Guid.NewGuid(), section.Root.ServerAccountId, now, now), result, CancellationToken.None).ConfigureAwait(false);
             // A step that ran but left no report completes with a warning.
-            return published.IsSuccess || connection != ResultKind2.Zero ? result : Result(ResultKind2.Four, published.Error?.Code, target, albumId);
+            return published.IsSuccess || connection != ExportResultKind.Zero ? result : Result(ExportResultKind.Four, published.Error?.Code, target, albumId);
         }
 
-        private static BatchRequest Result(ResultKind2 connection, string? reason, FlushKind target, string? albumId) =>
-            new(connection, reason, target, albumId, connection is ResultKind2.Zero or ResultKind2.One or ResultKind2.Four, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
+        private static BatchRequest Result(ExportResultKind connection, string? reason, FlushKind target, string? albumId) =>
+            new(connection, reason, target, albumId, connection is ExportResultKind.Zero or ExportResultKind.One or ExportResultKind.Four, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
     }
 }
 

@@ -1115,14 +1115,14 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         SyncStage stage;
         switch (result.GetConnection())
         {
-            case ResultKind2.Zero:
+            case ExportResultKind.Zero:
                 stage = SyncStage.Completed;
                 break;
-            case ResultKind2.One:
-            case ResultKind2.Four:
+            case ExportResultKind.One:
+            case ExportResultKind.Four:
                 stage = SyncStage.CompletedWithWarnings;
                 break;
-            case ResultKind2.Three:
+            case ExportResultKind.Three:
                 stage = SyncStage.Cancelled;
                 break;
             default:
@@ -1132,16 +1132,16 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         string status;
         switch (result.GetConnection())
         {
-            case ResultKind2.Zero:
+            case ExportResultKind.Zero:
                 status = UiStrings.ExportCompletedStatus();
                 break;
-            case ResultKind2.One:
+            case ExportResultKind.One:
                 status = UiStrings.ExportPartialStatus();
                 break;
-            case ResultKind2.Four:
+            case ExportResultKind.Four:
                 status = UiStrings.ExportWarningStatus();
                 break;
-            case ResultKind2.Three:
+            case ExportResultKind.Three:
                 status = UiStrings.ExportCancelledStatus();
                 break;
             default:
@@ -2226,7 +2226,7 @@ internal sealed class ExtractionViewModel : ViewModelBase, IAsyncDisposable
         }
         // Only the completed and partially completed result kinds extend the confirmation. Other
         // outcomes leave the deadline as it was.
-        if (result.GetConnection() is ResultKind2.Zero or ResultKind2.One)
+        if (result.GetConnection() is ExportResultKind.Zero or ExportResultKind.One)
         {
             ExtendConfirmation(generation, section.Root);
         }

@@ -728,7 +728,7 @@ internal sealed class PhotoReportPublisher : IEnvelopeSender
         DateTimeOffset WindowStart,
         DateTimeOffset WindowEnd,
         DateTimeOffset GeneratedAt,
-        ResultKind2 Outcome,
+        ExportResultKind Outcome,
         string? ReasonCode,
         FlushKind DeliveryMode,
         string? DestinationAlias,

@@ -881,7 +881,7 @@ public partial class App : Application
 
 		public Task<global::Acceptance.BatchRequest> RunStep(global::Acceptance.Section request,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(new global::Acceptance.BatchRequest(global::Acceptance.ResultKind2.Two,LocalizedStrings.aiH(),request.Link.Page,request.Root.ServerAccountId,false,global::Acceptance.StageKind.Zero,Array.Empty<global::Acceptance.PageLayout>(),global::Acceptance.StepState.Zero,null));
+			return Task.FromResult(new global::Acceptance.BatchRequest(global::Acceptance.ExportResultKind.Two,LocalizedStrings.aiH(),request.Link.Page,request.Root.ServerAccountId,false,global::Acceptance.StageKind.Zero,Array.Empty<global::Acceptance.PageLayout>(),global::Acceptance.StepState.Zero,null));
 		}
 
 		private static global::App.Records.PageLoadResult<T> EmptyPage<T>()

@@ -88,7 +88,7 @@ public sealed class CommandLineModeTests
         {
             var publisher = new Auth.Keys.PhotoReportPublisher(MediaResolving.CacheKeyBuilder.B(), key, TimeProvider.System);
             DateTimeOffset now = DateTimeOffset.UtcNow;
-            var step = new BatchRequest(ResultKind2.Zero, null, FlushKind.Zero, "album-1", true, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
+            var step = new BatchRequest(ExportResultKind.Zero, null, FlushKind.Zero, "album-1", true, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
             Assert.True((await publisher.Send(new DocumentVersion(Guid.NewGuid(), run, now, now), step, CancellationToken.None)).IsSuccess);
 
             var verb = new C.T(key, ThisBinary());
@@ -137,14 +137,14 @@ public sealed class CommandLineModeTests
 
         // A photo the album query never listed is refused without asking the gate.
         BatchRequest unlisted = await runner.RunStep(section, CancellationToken.None);
-        Assert.Equal(ResultKind2.Two, unlisted.GetConnection());
+        Assert.Equal(ExportResultKind.Two, unlisted.GetConnection());
         Assert.Equal(Auth.Keys.QzonePhotoRecoveryReasonCode.InvalidInput, unlisted.GetName());
         Assert.Equal(0, gate.Asked);
 
         // Once listed, the closed delivery gate stops the step: nothing restored, no report.
         state.Remember([new AlbumTrack("p1", "a1", [])]);
         BatchRequest refused = await runner.RunStep(section, CancellationToken.None);
-        Assert.Equal(ResultKind2.Two, refused.GetConnection());
+        Assert.Equal(ExportResultKind.Two, refused.GetConnection());
         Assert.False(refused.GetIsEnabled());
         Assert.Equal(1, gate.Asked);
         Assert.Equal(0, gate.Reports);
