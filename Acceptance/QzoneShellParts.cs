@@ -14,11 +14,11 @@ namespace C
     /// key for the run named by the argument (the account number the reports are titled with). Exit
     /// code 0 when one is found, 1 otherwise.
     /// </summary>
-    internal sealed class T
+    internal sealed class QzoneReadBackVerb
     {
         private readonly IPathResolver store;
 
-        internal T(IPathResolver store, App.DiskPhotos.BinaryIdentity command)
+        internal QzoneReadBackVerb(IPathResolver store, App.DiskPhotos.BinaryIdentity command)
         {
             this.store = store ?? throw new ArgumentNullException(nameof(store));
             ArgumentNullException.ThrowIfNull(command);

@@ -171,7 +171,7 @@ public partial class App : Application
 				{
 					OpenRecoveryStore();
 					if(recoveryStore==null)return;
-					exitCode=await new global::C.T(recoveryStore,command).A(args[1],CancellationToken.None);
+					exitCode=await new global::C.QzoneReadBackVerb(recoveryStore,command).A(args[1],CancellationToken.None);
 				}
 				else
 				{

@@ -91,11 +91,11 @@ public sealed class CommandLineModeTests
             var step = new BatchRequest(ExportResultKind.Zero, null, FlushKind.Zero, "album-1", true, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
             Assert.True((await publisher.Send(new DocumentVersion(Guid.NewGuid(), run, now, now), step, CancellationToken.None)).IsSuccess);
 
-            var verb = new C.T(key, ThisBinary());
+            var verb = new C.QzoneReadBackVerb(key, ThisBinary());
             Assert.Equal(0, await verb.A(run, CancellationToken.None));
             // Another run, or the same run under another installation's key, has no report.
             Assert.Equal(1, await verb.A(run + "0", CancellationToken.None));
-            Assert.Equal(1, await new C.T(new MemoryKey(), ThisBinary()).A(run, CancellationToken.None));
+            Assert.Equal(1, await new C.QzoneReadBackVerb(new MemoryKey(), ThisBinary()).A(run, CancellationToken.None));
         }
         finally
         {
