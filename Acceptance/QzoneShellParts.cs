@@ -47,7 +47,7 @@ namespace C
     /// What the album query and the step runner of one session share: the photos the query has
     /// listed, so that only listed photos are restored.
     /// </summary>
-    internal sealed class S
+    internal sealed class ListedPhotos
     {
         private readonly HashSet<(string Item, string Group)> listed = new();
 
@@ -129,9 +129,9 @@ namespace l
     {
         private const int MaxPages = 2000, MaxItems = 100_000;
         private readonly PhotoRequestClient client;
-        private readonly C.S state;
+        private readonly C.ListedPhotos state;
 
-        internal m(PhotoRequestClient client, C.S state)
+        internal m(PhotoRequestClient client, C.ListedPhotos state)
         {
             this.client = client ?? throw new ArgumentNullException(nameof(client));
             this.state = state ?? throw new ArgumentNullException(nameof(state));
@@ -172,12 +172,12 @@ namespace l
     {
         private const int PhotosPerRequest = 20;
         private readonly PhotoRequestClient client;
-        private readonly C.S state;
+        private readonly C.ListedPhotos state;
         private readonly IAccountSource deliveryClient;
         private readonly IEnvelopeSender sessionStore;
         private readonly TimeProvider timeProvider;
 
-        internal X(TokenSession account, PhotoRequestClient client, C.S state, IAccountSource deliveryClient, IEnvelopeSender sessionStore, TimeProvider timeProvider)
+        internal X(TokenSession account, PhotoRequestClient client, C.ListedPhotos state, IAccountSource deliveryClient, IEnvelopeSender sessionStore, TimeProvider timeProvider)
         {
             ArgumentNullException.ThrowIfNull(account);
             this.client = client ?? throw new ArgumentNullException(nameof(client));

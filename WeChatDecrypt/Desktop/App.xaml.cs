@@ -762,7 +762,7 @@ public partial class App : Application
 		public global::AdbBackup.ISessionHandle GetWindow(global::Acceptance.TokenSession account)
 		{
 			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.b(),sessionClock,timeProvider);
-			global::C.S state=new global::C.S();
+			global::C.ListedPhotos state=new global::C.ListedPhotos();
 			return new SessionScope(session,new global::l.m(session,state),new global::l.X(account,session,state,deliveryClient,sessionStore,timeProvider));
 		}
 	}

@@ -130,7 +130,7 @@ public sealed class CommandLineModeTests
         var account = new Priority("10001", Guid.NewGuid());
         using TokenSession session = TokenSession.Create(new CookieLease(account.ServerAccountId, new CookieHolder("t", new CookieContainer(), "h")), account.SiteAccountId, TimeProvider.System);
         await using var client = new PhotoRequestClient(session, new M.b(), new RetryExecutor(TimeProvider.System, null), TimeProvider.System);
-        var state = new C.S();
+        var state = new C.ListedPhotos();
         var gate = new Gate();
         var runner = new l.X(session, client, state, gate, gate, TimeProvider.System);
         var section = new Section(account, [new LabelPair("p1", "a1")], new PageLink(FlushKind.Zero, "a2", null!));
