@@ -73,9 +73,9 @@ namespace Sources
     /// prints the path of the report it hands back. Exit code 0 on a report, 1 without one, 2 for
     /// an argument that is not a request id.
     /// </summary>
-    internal sealed class e
+    internal sealed class QzoneWindowVerb
     {
-        internal e(IPathResolver store, App.DiskPhotos.BinaryIdentity command)
+        internal QzoneWindowVerb(IPathResolver store, App.DiskPhotos.BinaryIdentity command)
         {
             ArgumentNullException.ThrowIfNull(store);
             ArgumentNullException.ThrowIfNull(command);

@@ -108,7 +108,7 @@ public sealed class CommandLineModeTests
     [Fact]
     public async Task WindowVerb_AnswersWithTheWindowsReportAndRefusesABadRequest()
     {
-        var verb = new Sources.e(new MemoryKey(), ThisBinary());
+        var verb = new Sources.QzoneWindowVerb(new MemoryKey(), ThisBinary());
         Guid request = Guid.NewGuid();
         var window = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("report.json"), null));
         Assert.Equal(0, await verb.A(request.ToString(), new l.L(window), CancellationToken.None));
