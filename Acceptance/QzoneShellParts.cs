@@ -106,11 +106,11 @@ namespace l
     /// Fetches a report through a launcher that the plan builder makes for the request, and
     /// disposes the launcher afterwards.
     /// </summary>
-    internal sealed class L : IReportFetcher
+    internal sealed class LauncherReportFetcher : IReportFetcher
     {
         private readonly IPlanBuilder planBuilder;
 
-        internal L(IPlanBuilder planBuilder)
+        internal LauncherReportFetcher(IPlanBuilder planBuilder)
         {
             this.planBuilder = planBuilder ?? throw new ArgumentNullException(nameof(planBuilder));
         }

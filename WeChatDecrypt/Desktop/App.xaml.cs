@@ -183,7 +183,7 @@ public partial class App : Application
 					}
 					OpenRecoveryStore();
 					if(recoveryStore==null||keyInfoSource==null)return;
-					global::Acceptance.IReportFetcher handler=new global::l.L(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
+					global::Acceptance.IReportFetcher handler=new global::l.LauncherReportFetcher(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
 					exitCode=await new global::Sources.QzoneWindowVerb(recoveryStore,command).A(args[1],handler,CancellationToken.None);
 				}
 			}

@@ -111,16 +111,16 @@ public sealed class CommandLineModeTests
         var verb = new Sources.QzoneWindowVerb(new MemoryKey(), ThisBinary());
         Guid request = Guid.NewGuid();
         var window = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("report.json"), null));
-        Assert.Equal(0, await verb.A(request.ToString(), new l.L(window), CancellationToken.None));
+        Assert.Equal(0, await verb.A(request.ToString(), new l.LauncherReportFetcher(window), CancellationToken.None));
         Assert.Equal(request, window.Asked!.RequestId);
         Assert.True(window.Disposed);
 
         var closed = new OneLoader(new ResolutionResult<RecoveryReport>(false, null!, new ErrorInfo("closed")));
-        Assert.Equal(1, await verb.A(request.ToString(), new l.L(closed), CancellationToken.None));
+        Assert.Equal(1, await verb.A(request.ToString(), new l.LauncherReportFetcher(closed), CancellationToken.None));
         Assert.True(closed.Disposed);
 
         var untouched = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("x"), null));
-        Assert.Equal(2, await verb.A("not-a-request", new l.L(untouched), CancellationToken.None));
+        Assert.Equal(2, await verb.A("not-a-request", new l.LauncherReportFetcher(untouched), CancellationToken.None));
         Assert.Null(untouched.Asked);
     }
 
