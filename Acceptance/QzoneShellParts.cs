@@ -125,13 +125,13 @@ namespace l
     /// <summary>
     /// The recycle bin of one signed-in session, read page by page through its request client.
     /// </summary>
-    internal sealed class m : IAlbumQuery
+    internal sealed class RecycleBinQuery : IAlbumQuery
     {
         private const int MaxPages = 2000, MaxItems = 100_000;
         private readonly PhotoRequestClient client;
         private readonly C.ListedPhotos state;
 
-        internal m(PhotoRequestClient client, C.ListedPhotos state)
+        internal RecycleBinQuery(PhotoRequestClient client, C.ListedPhotos state)
         {
             this.client = client ?? throw new ArgumentNullException(nameof(client));
             this.state = state ?? throw new ArgumentNullException(nameof(state));
