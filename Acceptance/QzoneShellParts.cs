@@ -168,7 +168,7 @@ namespace l
     /// by name), behind the delivery gate, and publishes the report of the step under the account's
     /// run.
     /// </summary>
-    internal sealed class X : IStepRunner
+    internal sealed class PhotoRestoreStepRunner : IStepRunner
     {
         private const int PhotosPerRequest = 20;
         private readonly PhotoRequestClient client;
@@ -177,7 +177,7 @@ namespace l
         private readonly IEnvelopeSender sessionStore;
         private readonly TimeProvider timeProvider;
 
-        internal X(TokenSession account, PhotoRequestClient client, C.ListedPhotos state, IAccountSource deliveryClient, IEnvelopeSender sessionStore, TimeProvider timeProvider)
+        internal PhotoRestoreStepRunner(TokenSession account, PhotoRequestClient client, C.ListedPhotos state, IAccountSource deliveryClient, IEnvelopeSender sessionStore, TimeProvider timeProvider)
         {
             ArgumentNullException.ThrowIfNull(account);
             this.client = client ?? throw new ArgumentNullException(nameof(client));

@@ -763,7 +763,7 @@ public partial class App : Application
 		{
 			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.b(),sessionClock,timeProvider);
 			global::C.ListedPhotos state=new global::C.ListedPhotos();
-			return new SessionScope(session,new global::l.RecycleBinQuery(session,state),new global::l.X(account,session,state,deliveryClient,sessionStore,timeProvider));
+			return new SessionScope(session,new global::l.RecycleBinQuery(session,state),new global::l.PhotoRestoreStepRunner(account,session,state,deliveryClient,sessionStore,timeProvider));
 		}
 	}
 

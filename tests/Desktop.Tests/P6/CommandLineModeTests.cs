@@ -132,7 +132,7 @@ public sealed class CommandLineModeTests
         await using var client = new PhotoRequestClient(session, new M.b(), new RetryExecutor(TimeProvider.System, null), TimeProvider.System);
         var state = new C.ListedPhotos();
         var gate = new Gate();
-        var runner = new l.X(session, client, state, gate, gate, TimeProvider.System);
+        var runner = new l.PhotoRestoreStepRunner(session, client, state, gate, gate, TimeProvider.System);
         var section = new Section(account, [new LabelPair("p1", "a1")], new PageLink(FlushKind.Zero, "a2", null!));
 
         // A photo the album query never listed is refused without asking the gate.
