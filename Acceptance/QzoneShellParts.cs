@@ -253,7 +253,7 @@ namespace M
     /// Makes the request writer of one session: each QZone request goes out over HTTP with the
     /// session's cookies, its session-filled parameters taken from the claimed session.
     /// </summary>
-    internal sealed class b : IWriterFactory
+    internal sealed class HttpWriterFactory : IWriterFactory
     {
         public IBatchWriter CreateWriter(TokenSession session) => new Writer(session);
 

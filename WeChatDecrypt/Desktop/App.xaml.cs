@@ -761,7 +761,7 @@ public partial class App : Application
 
 		public global::AdbBackup.ISessionHandle GetWindow(global::Acceptance.TokenSession account)
 		{
-			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.b(),sessionClock,timeProvider);
+			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.HttpWriterFactory(),sessionClock,timeProvider);
 			global::C.ListedPhotos state=new global::C.ListedPhotos();
 			return new SessionScope(session,new global::l.RecycleBinQuery(session,state),new global::l.PhotoRestoreStepRunner(account,session,state,deliveryClient,sessionStore,timeProvider));
 		}
