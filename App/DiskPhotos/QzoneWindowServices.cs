@@ -13,7 +13,7 @@ namespace e
     /// Asks the user for the password in the program's password dialog; a cancelled dialog gives
     /// an empty string.
     /// </summary>
-    internal sealed class v : ITokenRequester
+    internal sealed class PasswordDialogRequester : ITokenRequester
     {
         public Task<string> RequestTokenAsync(CancellationToken cancellationToken) =>
             Application.Current.Dispatcher.InvokeAsync(() =>
