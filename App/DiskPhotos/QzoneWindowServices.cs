@@ -26,7 +26,7 @@ namespace e
     /// <summary>
     /// Shows the export about to run (target, item and album counts) and lets the user confirm it.
     /// </summary>
-    internal sealed class W : IAsyncLoader
+    internal sealed class ExportConfirmationLoader : IAsyncLoader
     {
         public Task<bool> LoadAsync(ExportPrompt request, CancellationToken cancellationToken) =>
             Application.Current.Dispatcher.InvokeAsync(() =>
