@@ -38,11 +38,11 @@ namespace e
     /// <summary>
     /// Runs view-model updates on the window's dispatcher.
     /// </summary>
-    internal sealed class V : IActionRunner
+    internal sealed class DispatcherActionRunner : IActionRunner
     {
         private readonly Dispatcher dispatcher;
 
-        internal V(Dispatcher dispatcher) => this.dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
+        internal DispatcherActionRunner(Dispatcher dispatcher) => this.dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
 
         public Task RunAsync(Action action, CancellationToken cancellationToken) =>
             dispatcher.InvokeAsync(action, DispatcherPriority.Normal, cancellationToken).Task;
