@@ -7,7 +7,7 @@ using Auth.Keys;
 // The QZone pieces that App.xaml.cs builds under its own names: the two command verbs, the report
 // fetcher they hand to, and the per-session album query, step runner and request writer.
 
-namespace C
+namespace Acceptance
 {
     /// <summary>
     /// The read-back verb: prints the path of the newest report published under this installation's
@@ -129,9 +129,9 @@ namespace l
     {
         private const int MaxPages = 2000, MaxItems = 100_000;
         private readonly PhotoRequestClient client;
-        private readonly C.ListedPhotos state;
+        private readonly ListedPhotos state;
 
-        internal RecycleBinQuery(PhotoRequestClient client, C.ListedPhotos state)
+        internal RecycleBinQuery(PhotoRequestClient client, ListedPhotos state)
         {
             this.client = client ?? throw new ArgumentNullException(nameof(client));
             this.state = state ?? throw new ArgumentNullException(nameof(state));
@@ -172,12 +172,12 @@ namespace l
     {
         private const int PhotosPerRequest = 20;
         private readonly PhotoRequestClient client;
-        private readonly C.ListedPhotos state;
+        private readonly ListedPhotos state;
         private readonly IAccountSource deliveryClient;
         private readonly IEnvelopeSender sessionStore;
         private readonly TimeProvider timeProvider;
 
-        internal PhotoRestoreStepRunner(TokenSession account, PhotoRequestClient client, C.ListedPhotos state, IAccountSource deliveryClient, IEnvelopeSender sessionStore, TimeProvider timeProvider)
+        internal PhotoRestoreStepRunner(TokenSession account, PhotoRequestClient client, ListedPhotos state, IAccountSource deliveryClient, IEnvelopeSender sessionStore, TimeProvider timeProvider)
         {
             ArgumentNullException.ThrowIfNull(account);
             this.client = client ?? throw new ArgumentNullException(nameof(client));

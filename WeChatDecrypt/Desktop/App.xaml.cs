@@ -171,7 +171,7 @@ public partial class App : Application
 				{
 					OpenRecoveryStore();
 					if(recoveryStore==null)return;
-					exitCode=await new global::C.QzoneReadBackVerb(recoveryStore,command).A(args[1],CancellationToken.None);
+					exitCode=await new global::Acceptance.QzoneReadBackVerb(recoveryStore,command).A(args[1],CancellationToken.None);
 				}
 				else
 				{
@@ -762,7 +762,7 @@ public partial class App : Application
 		public global::AdbBackup.ISessionHandle GetWindow(global::Acceptance.TokenSession account)
 		{
 			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.HttpWriterFactory(),sessionClock,timeProvider);
-			global::C.ListedPhotos state=new global::C.ListedPhotos();
+			global::Acceptance.ListedPhotos state=new global::Acceptance.ListedPhotos();
 			return new SessionScope(session,new global::l.RecycleBinQuery(session,state),new global::l.PhotoRestoreStepRunner(account,session,state,deliveryClient,sessionStore,timeProvider));
 		}
 	}

@@ -91,11 +91,11 @@ public sealed class CommandLineModeTests
             var step = new BatchRequest(ExportResultKind.Zero, null, FlushKind.Zero, "album-1", true, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
             Assert.True((await publisher.Send(new DocumentVersion(Guid.NewGuid(), run, now, now), step, CancellationToken.None)).IsSuccess);
 
-            var verb = new C.QzoneReadBackVerb(key, ThisBinary());
+            var verb = new QzoneReadBackVerb(key, ThisBinary());
             Assert.Equal(0, await verb.A(run, CancellationToken.None));
             // Another run, or the same run under another installation's key, has no report.
             Assert.Equal(1, await verb.A(run + "0", CancellationToken.None));
-            Assert.Equal(1, await new C.QzoneReadBackVerb(new MemoryKey(), ThisBinary()).A(run, CancellationToken.None));
+            Assert.Equal(1, await new QzoneReadBackVerb(new MemoryKey(), ThisBinary()).A(run, CancellationToken.None));
         }
         finally
         {
@@ -130,7 +130,7 @@ public sealed class CommandLineModeTests
         var account = new Priority("10001", Guid.NewGuid());
         using TokenSession session = TokenSession.Create(new CookieLease(account.ServerAccountId, new CookieHolder("t", new CookieContainer(), "h")), account.SiteAccountId, TimeProvider.System);
         await using var client = new PhotoRequestClient(session, new M.HttpWriterFactory(), new RetryExecutor(TimeProvider.System, null), TimeProvider.System);
-        var state = new C.ListedPhotos();
+        var state = new ListedPhotos();
         var gate = new Gate();
         var runner = new l.PhotoRestoreStepRunner(session, client, state, gate, gate, TimeProvider.System);
         var section = new Section(account, [new LabelPair("p1", "a1")], new PageLink(FlushKind.Zero, "a2", null!));
