@@ -100,7 +100,7 @@ namespace Sources
     }
 }
 
-namespace l
+namespace Acceptance
 {
     /// <summary>
     /// Fetches a report through a launcher that the plan builder makes for the request, and

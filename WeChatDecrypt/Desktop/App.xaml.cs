@@ -183,7 +183,7 @@ public partial class App : Application
 					}
 					OpenRecoveryStore();
 					if(recoveryStore==null||keyInfoSource==null)return;
-					global::Acceptance.IReportFetcher handler=new global::l.LauncherReportFetcher(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
+					global::Acceptance.IReportFetcher handler=new global::Acceptance.LauncherReportFetcher(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
 					exitCode=await new global::Sources.QzoneWindowVerb(recoveryStore,command).A(args[1],handler,CancellationToken.None);
 				}
 			}
@@ -636,7 +636,7 @@ public partial class App : Application
 			global::Auth.Keys.ProfileOwnerStore keyInfo=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.c(),store,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
 			global::Acceptance.RetryExecutor sessionClock=new global::Acceptance.RetryExecutor(TimeProvider.System,null);
 			global::Auth.Keys.ImageCache cache=new global::Auth.Keys.ImageCache(new global::Auth.Keys.ClientFactory(),sessionClock,global::App.Records.AlbumRequestBuilder.EligibleKeys,67108864);
-			global::l.cpx client=new global::l.cpx(host,keyInfo,new global::App.Http.ContentControlViewFactory(),new global::App.Http.ProcessExitWaiter(),TimeProvider.System);
+			global::Acceptance.cpx client=new global::Acceptance.cpx(host,keyInfo,new global::App.Http.ContentControlViewFactory(),new global::App.Http.ProcessExitWaiter(),TimeProvider.System);
 			SessionFactory sessionFactory=new SessionFactory(sessionClock,new global::Auth.Keys.DeliveryGateAdapter(new DeliveryGate(MainViewModel.License,MainViewModel.Auth),LocalizedStrings.q()),new global::Auth.Keys.PhotoReportPublisher(CacheKeyBuilder.B(),store,TimeProvider.System),TimeProvider.System);
 			// From here on the holder owns the store. The catch below disposes the store only when
 			// construction fails before anything owns it.
@@ -763,7 +763,7 @@ public partial class App : Application
 		{
 			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.HttpWriterFactory(),sessionClock,timeProvider);
 			global::Acceptance.ListedPhotos state=new global::Acceptance.ListedPhotos();
-			return new SessionScope(session,new global::l.RecycleBinQuery(session,state),new global::l.PhotoRestoreStepRunner(account,session,state,deliveryClient,sessionStore,timeProvider));
+			return new SessionScope(session,new global::Acceptance.RecycleBinQuery(session,state),new global::Acceptance.PhotoRestoreStepRunner(account,session,state,deliveryClient,sessionStore,timeProvider));
 		}
 	}
 

@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using Acceptance;
 using App.Records;
 
-namespace l;
+namespace Acceptance;
 
 internal sealed class cpx : App.DiskPhotos.LoaderBase
 {

@@ -111,16 +111,16 @@ public sealed class CommandLineModeTests
         var verb = new Sources.QzoneWindowVerb(new MemoryKey(), ThisBinary());
         Guid request = Guid.NewGuid();
         var window = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("report.json"), null));
-        Assert.Equal(0, await verb.A(request.ToString(), new l.LauncherReportFetcher(window), CancellationToken.None));
+        Assert.Equal(0, await verb.A(request.ToString(), new LauncherReportFetcher(window), CancellationToken.None));
         Assert.Equal(request, window.Asked!.RequestId);
         Assert.True(window.Disposed);
 
         var closed = new OneLoader(new ResolutionResult<RecoveryReport>(false, null!, new ErrorInfo("closed")));
-        Assert.Equal(1, await verb.A(request.ToString(), new l.LauncherReportFetcher(closed), CancellationToken.None));
+        Assert.Equal(1, await verb.A(request.ToString(), new LauncherReportFetcher(closed), CancellationToken.None));
         Assert.True(closed.Disposed);
 
         var untouched = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("x"), null));
-        Assert.Equal(2, await verb.A("not-a-request", new l.LauncherReportFetcher(untouched), CancellationToken.None));
+        Assert.Equal(2, await verb.A("not-a-request", new LauncherReportFetcher(untouched), CancellationToken.None));
         Assert.Null(untouched.Asked);
     }
 
@@ -132,7 +132,7 @@ public sealed class CommandLineModeTests
         await using var client = new PhotoRequestClient(session, new M.HttpWriterFactory(), new RetryExecutor(TimeProvider.System, null), TimeProvider.System);
         var state = new ListedPhotos();
         var gate = new Gate();
-        var runner = new l.PhotoRestoreStepRunner(session, client, state, gate, gate, TimeProvider.System);
+        var runner = new PhotoRestoreStepRunner(session, client, state, gate, gate, TimeProvider.System);
         var section = new Section(account, [new LabelPair("p1", "a1")], new PageLink(FlushKind.Zero, "a2", null!));
 
         // A photo the album query never listed is refused without asking the gate.
