@@ -4,7 +4,7 @@ using Acceptance;
 using App.Records;
 using Auth.Keys;
 
-// The QZone pieces that App.xaml.cs builds under its own names: the two command verbs, the report
+// The QZone pieces that App.xaml.cs builds: the two command verbs, the report
 // fetcher they hand to, and the per-session album query, step runner and request writer.
 
 namespace Acceptance
@@ -247,7 +247,7 @@ namespace Acceptance
     }
 }
 
-namespace M
+namespace Acceptance
 {
     /// <summary>
     /// Makes the request writer of one session: each QZone request goes out over HTTP with the

@@ -761,7 +761,7 @@ public partial class App : Application
 
 		public global::AdbBackup.ISessionHandle GetWindow(global::Acceptance.TokenSession account)
 		{
-			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.HttpWriterFactory(),sessionClock,timeProvider);
+			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::Acceptance.HttpWriterFactory(),sessionClock,timeProvider);
 			global::Acceptance.ListedPhotos state=new global::Acceptance.ListedPhotos();
 			return new SessionScope(session,new global::Acceptance.RecycleBinQuery(session,state),new global::Acceptance.PhotoRestoreStepRunner(account,session,state,deliveryClient,sessionStore,timeProvider));
 		}

@@ -129,7 +129,7 @@ public sealed class CommandLineModeTests
     {
         var account = new Priority("10001", Guid.NewGuid());
         using TokenSession session = TokenSession.Create(new CookieLease(account.ServerAccountId, new CookieHolder("t", new CookieContainer(), "h")), account.SiteAccountId, TimeProvider.System);
-        await using var client = new PhotoRequestClient(session, new M.HttpWriterFactory(), new RetryExecutor(TimeProvider.System, null), TimeProvider.System);
+        await using var client = new PhotoRequestClient(session, new HttpWriterFactory(), new RetryExecutor(TimeProvider.System, null), TimeProvider.System);
         var state = new ListedPhotos();
         var gate = new Gate();
         var runner = new PhotoRestoreStepRunner(session, client, state, gate, gate, TimeProvider.System);
