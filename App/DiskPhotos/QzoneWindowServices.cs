@@ -1,13 +1,12 @@
 using System.Windows;
 using System.Windows.Threading;
 using AdbBackup;
-using App.DiskPhotos;
 using WeChatDecrypt.Desktop.Views;
 
-// The user-facing services that App.xaml.cs hands to the QZone view model under its own names:
+// The user-facing services that App.xaml.cs hands to the QZone view model:
 // the password prompt, the export confirmation and the UI-thread runner.
 
-namespace e
+namespace App.DiskPhotos
 {
     /// <summary>
     /// Asks the user for the password in the program's password dialog; a cancelled dialog gives

@@ -641,7 +641,7 @@ public partial class App : Application
 			// From here on the holder owns the store. The catch below disposes the store only when
 			// construction fails before anything owns it.
 			StoreHolder storeHolder=new StoreHolder(store);
-			return global::App.DiskPhotos.ExtractionViewModel.CreateForTesting(client,NullRecoveryService.Instance,cache,NullRecoveryService.Instance,new global::e.PasswordDialogRequester(),new global::e.ExportConfirmationLoader(),new global::e.DispatcherActionRunner(Dispatcher),TimeProvider.System,sessionFactory,storeHolder);
+			return global::App.DiskPhotos.ExtractionViewModel.CreateForTesting(client,NullRecoveryService.Instance,cache,NullRecoveryService.Instance,new global::App.DiskPhotos.PasswordDialogRequester(),new global::App.DiskPhotos.ExportConfirmationLoader(),new global::App.DiskPhotos.DispatcherActionRunner(Dispatcher),TimeProvider.System,sessionFactory,storeHolder);
 		}
 		catch
 		{
@@ -652,7 +652,7 @@ public partial class App : Application
 
 	private global::App.DiskPhotos.ExtractionViewModel CreateUnavailableViewModel(string message)
 	{
-		return new global::App.DiskPhotos.ExtractionViewModel(new UnavailableRecoveryClient(message),NullRecoveryService.Instance,NullRecoveryService.Instance,NullRecoveryService.Instance,new global::e.PasswordDialogRequester(),new global::e.ExportConfirmationLoader(),new global::e.DispatcherActionRunner(Dispatcher),TimeProvider.System);
+		return new global::App.DiskPhotos.ExtractionViewModel(new UnavailableRecoveryClient(message),NullRecoveryService.Instance,NullRecoveryService.Instance,NullRecoveryService.Instance,new global::App.DiskPhotos.PasswordDialogRequester(),new global::App.DiskPhotos.ExportConfirmationLoader(),new global::App.DiskPhotos.DispatcherActionRunner(Dispatcher),TimeProvider.System);
 	}
 
 	private void QzoneWindow_Closed(object? sender,EventArgs e)
