@@ -177,10 +177,10 @@ internal sealed class AndroidBackupAcquirer
                 false);
         }
 
-        f.ArtifactHelper artifact;
+        ArtifactHelper artifact;
         try
         {
-            artifact = new f.ArtifactHelper(lease, session.AcquireS1CleanupLease());
+            artifact = new ArtifactHelper(lease, session.AcquireS1CleanupLease());
             // Ownership has moved into the helper, so lease is cleared. If construction throws,
             // lease is still set and is disposed directly in the catch.
             lease = null;
@@ -309,10 +309,10 @@ internal sealed class AndroidBackupAcquirer
         AndroidBackupSession session,
         List<Exception> errors)
     {
-        f.ArtifactHelper artifact;
+        ArtifactHelper artifact;
         try
         {
-            artifact = new f.ArtifactHelper(
+            artifact = new ArtifactHelper(
                 lease,
                 session.AcquireS1CleanupLease());
         }

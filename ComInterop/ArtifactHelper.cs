@@ -1,6 +1,6 @@
 using WeChatDecrypt.Recovery.Core.Acquisition.AndroidBackup;
 
-namespace f;
+namespace ComInterop;
 
 /// <summary>
 /// An extracted Android backup artifact together with the S1 cleanup lease of the operation that made

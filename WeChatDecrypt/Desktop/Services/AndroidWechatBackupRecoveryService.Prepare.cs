@@ -28,7 +28,7 @@ internal static partial class AndroidWechatBackupRecoveryService
     /// </summary>
     internal static async Task<AndroidWechatBackupPrepareResult> PrepareFromSourceAsync(
         string sourcePath,
-        global::f.ArtifactHelper? artifact,
+        global::ComInterop.ArtifactHelper? artifact,
         string? imei,
         string accountId,
         string workingDirectory,
