@@ -4,21 +4,21 @@ using Acceptance;
 using App.Records;
 using Auth.Keys;
 
-// The QZone pieces that App.xaml.cs builds under its own names: the two command verbs, the report
+// The QZone pieces that App.xaml.cs builds: the two command verbs, the report
 // fetcher they hand to, and the per-session album query, step runner and request writer.
 
-namespace C
+namespace Acceptance
 {
     /// <summary>
     /// The read-back verb: prints the path of the newest report published under this installation's
     /// key for the run named by the argument (the account number the reports are titled with). Exit
     /// code 0 when one is found, 1 otherwise.
     /// </summary>
-    internal sealed class T
+    internal sealed class QzoneReadBackVerb
     {
         private readonly IPathResolver store;
 
-        internal T(IPathResolver store, App.DiskPhotos.BinaryIdentity command)
+        internal QzoneReadBackVerb(IPathResolver store, App.DiskPhotos.BinaryIdentity command)
         {
             this.store = store ?? throw new ArgumentNullException(nameof(store));
             ArgumentNullException.ThrowIfNull(command);
@@ -47,7 +47,7 @@ namespace C
     /// What the album query and the step runner of one session share: the photos the query has
     /// listed, so that only listed photos are restored.
     /// </summary>
-    internal sealed class S
+    internal sealed class ListedPhotos
     {
         private readonly HashSet<(string Item, string Group)> listed = new();
 
@@ -73,9 +73,9 @@ namespace Sources
     /// prints the path of the report it hands back. Exit code 0 on a report, 1 without one, 2 for
     /// an argument that is not a request id.
     /// </summary>
-    internal sealed class e
+    internal sealed class QzoneWindowVerb
     {
-        internal e(IPathResolver store, App.DiskPhotos.BinaryIdentity command)
+        internal QzoneWindowVerb(IPathResolver store, App.DiskPhotos.BinaryIdentity command)
         {
             ArgumentNullException.ThrowIfNull(store);
             ArgumentNullException.ThrowIfNull(command);
@@ -100,17 +100,17 @@ namespace Sources
     }
 }
 
-namespace l
+namespace Acceptance
 {
     /// <summary>
     /// Fetches a report through a launcher that the plan builder makes for the request, and
     /// disposes the launcher afterwards.
     /// </summary>
-    internal sealed class L : IReportFetcher
+    internal sealed class LauncherReportFetcher : IReportFetcher
     {
         private readonly IPlanBuilder planBuilder;
 
-        internal L(IPlanBuilder planBuilder)
+        internal LauncherReportFetcher(IPlanBuilder planBuilder)
         {
             this.planBuilder = planBuilder ?? throw new ArgumentNullException(nameof(planBuilder));
         }
@@ -125,13 +125,13 @@ namespace l
     /// <summary>
     /// The recycle bin of one signed-in session, read page by page through its request client.
     /// </summary>
-    internal sealed class m : IAlbumQuery
+    internal sealed class RecycleBinQuery : IAlbumQuery
     {
         private const int MaxPages = 2000, MaxItems = 100_000;
         private readonly PhotoRequestClient client;
-        private readonly C.S state;
+        private readonly ListedPhotos state;
 
-        internal m(PhotoRequestClient client, C.S state)
+        internal RecycleBinQuery(PhotoRequestClient client, ListedPhotos state)
         {
             this.client = client ?? throw new ArgumentNullException(nameof(client));
             this.state = state ?? throw new ArgumentNullException(nameof(state));
@@ -168,16 +168,16 @@ namespace l
     /// by name), behind the delivery gate, and publishes the report of the step under the account's
     /// run.
     /// </summary>
-    internal sealed class X : IStepRunner
+    internal sealed class PhotoRestoreStepRunner : IStepRunner
     {
         private const int PhotosPerRequest = 20;
         private readonly PhotoRequestClient client;
-        private readonly C.S state;
+        private readonly ListedPhotos state;
         private readonly IAccountSource deliveryClient;
         private readonly IEnvelopeSender sessionStore;
         private readonly TimeProvider timeProvider;
 
-        internal X(TokenSession account, PhotoRequestClient client, C.S state, IAccountSource deliveryClient, IEnvelopeSender sessionStore, TimeProvider timeProvider)
+        internal PhotoRestoreStepRunner(TokenSession account, PhotoRequestClient client, ListedPhotos state, IAccountSource deliveryClient, IEnvelopeSender sessionStore, TimeProvider timeProvider)
         {
             ArgumentNullException.ThrowIfNull(account);
             this.client = client ?? throw new ArgumentNullException(nameof(client));
@@ -192,12 +192,12 @@ namespace l
             FlushKind target = section.Link.Page;
             if (section.Items.Count == 0 || section.Items.Any(pair => !state.WasListed(pair.Key, pair.Value)))
             {
-                return Result(ResultKind2.Two, QzonePhotoRecoveryReasonCode.InvalidInput, target, null);
+                return Result(ExportResultKind.Two, QzonePhotoRecoveryReasonCode.InvalidInput, target, null);
             }
             ResolutionResult<DeliveryLease2> lease = await deliveryClient.GetAccounts().ConfigureAwait(false);
             if (!lease.IsSuccess || lease.Value == null)
             {
-                return Result(ResultKind2.Two, null, target, null);
+                return Result(ExportResultKind.Two, null, target, null);
             }
             int requested = 0, recovered = 0;
             string? albumId = target == FlushKind.Zero ? section.Link.Title : null;
@@ -211,7 +211,7 @@ namespace l
                 }
                 if (albumId == null)
                 {
-                    return Result(ResultKind2.Two, QzonePhotoRecoveryReasonCode.Unknown, target, null);
+                    return Result(ExportResultKind.Two, QzonePhotoRecoveryReasonCode.Unknown, target, null);
                 }
                 foreach (IGrouping<string, LabelPair> group in section.Items.GroupBy(pair => pair.Value, StringComparer.Ordinal))
                 {
@@ -228,9 +228,9 @@ namespace l
             {
                 reason = QzonePhotoRecoveryReasonCode.Cancelled;
             }
-            ResultKind2 connection = reason == QzonePhotoRecoveryReasonCode.Cancelled ? ResultKind2.Three
-                : recovered == 0 ? ResultKind2.Two
-                : recovered < requested ? ResultKind2.One : ResultKind2.Zero;
+            ExportResultKind connection = reason == QzonePhotoRecoveryReasonCode.Cancelled ? ExportResultKind.Three
+                : recovered == 0 ? ExportResultKind.Two
+                : recovered < requested ? ExportResultKind.One : ExportResultKind.Zero;
             if (recovered > 0)
             {
                 await deliveryClient.GetAccountsFor(lease.Value).ConfigureAwait(false);
@@ -239,21 +239,21 @@ namespace l
             DateTimeOffset now = timeProvider.GetUtcNow();
             ResolutionResult<string> published = await sessionStore.Send(new DocumentVersion(Guid.NewGuid(), section.Root.ServerAccountId, now, now), result, CancellationToken.None).ConfigureAwait(false);
             // A step that ran but left no report completes with a warning.
-            return published.IsSuccess || connection != ResultKind2.Zero ? result : Result(ResultKind2.Four, published.Error?.Code, target, albumId);
+            return published.IsSuccess || connection != ExportResultKind.Zero ? result : Result(ExportResultKind.Four, published.Error?.Code, target, albumId);
         }
 
-        private static BatchRequest Result(ResultKind2 connection, string? reason, FlushKind target, string? albumId) =>
-            new(connection, reason, target, albumId, connection is ResultKind2.Zero or ResultKind2.One or ResultKind2.Four, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
+        private static BatchRequest Result(ExportResultKind connection, string? reason, FlushKind target, string? albumId) =>
+            new(connection, reason, target, albumId, connection is ExportResultKind.Zero or ExportResultKind.One or ExportResultKind.Four, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
     }
 }
 
-namespace M
+namespace Acceptance
 {
     /// <summary>
     /// Makes the request writer of one session: each QZone request goes out over HTTP with the
     /// session's cookies, its session-filled parameters taken from the claimed session.
     /// </summary>
-    internal sealed class b : IWriterFactory
+    internal sealed class HttpWriterFactory : IWriterFactory
     {
         public IBatchWriter CreateWriter(TokenSession session) => new Writer(session);
 

@@ -1,19 +1,18 @@
 using System.Windows;
 using System.Windows.Threading;
 using AdbBackup;
-using App.DiskPhotos;
 using WeChatDecrypt.Desktop.Views;
 
-// The user-facing services that App.xaml.cs hands to the QZone view model under its own names:
+// The user-facing services that App.xaml.cs hands to the QZone view model:
 // the password prompt, the export confirmation and the UI-thread runner.
 
-namespace e
+namespace App.DiskPhotos
 {
     /// <summary>
     /// Asks the user for the password in the program's password dialog; a cancelled dialog gives
     /// an empty string.
     /// </summary>
-    internal sealed class v : ITokenRequester
+    internal sealed class PasswordDialogRequester : ITokenRequester
     {
         public Task<string> RequestTokenAsync(CancellationToken cancellationToken) =>
             Application.Current.Dispatcher.InvokeAsync(() =>
@@ -26,7 +25,7 @@ namespace e
     /// <summary>
     /// Shows the export about to run (target, item and album counts) and lets the user confirm it.
     /// </summary>
-    internal sealed class W : IAsyncLoader
+    internal sealed class ExportConfirmationLoader : IAsyncLoader
     {
         public Task<bool> LoadAsync(ExportPrompt request, CancellationToken cancellationToken) =>
             Application.Current.Dispatcher.InvokeAsync(() =>
@@ -38,11 +37,11 @@ namespace e
     /// <summary>
     /// Runs view-model updates on the window's dispatcher.
     /// </summary>
-    internal sealed class V : IActionRunner
+    internal sealed class DispatcherActionRunner : IActionRunner
     {
         private readonly Dispatcher dispatcher;
 
-        internal V(Dispatcher dispatcher) => this.dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
+        internal DispatcherActionRunner(Dispatcher dispatcher) => this.dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
 
         public Task RunAsync(Action action, CancellationToken cancellationToken) =>
             dispatcher.InvokeAsync(action, DispatcherPriority.Normal, cancellationToken).Task;

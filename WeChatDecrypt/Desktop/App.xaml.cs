@@ -171,7 +171,7 @@ public partial class App : Application
 				{
 					OpenRecoveryStore();
 					if(recoveryStore==null)return;
-					exitCode=await new global::C.T(recoveryStore,command).A(args[1],CancellationToken.None);
+					exitCode=await new global::Acceptance.QzoneReadBackVerb(recoveryStore,command).A(args[1],CancellationToken.None);
 				}
 				else
 				{
@@ -183,8 +183,8 @@ public partial class App : Application
 					}
 					OpenRecoveryStore();
 					if(recoveryStore==null||keyInfoSource==null)return;
-					global::Acceptance.IReportFetcher handler=new global::l.L(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
-					exitCode=await new global::Sources.e(recoveryStore,command).A(args[1],handler,CancellationToken.None);
+					global::Acceptance.IReportFetcher handler=new global::Acceptance.LauncherReportFetcher(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
+					exitCode=await new global::Sources.QzoneWindowVerb(recoveryStore,command).A(args[1],handler,CancellationToken.None);
 				}
 			}
 			catch
@@ -636,12 +636,12 @@ public partial class App : Application
 			global::Auth.Keys.ProfileOwnerStore keyInfo=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.c(),store,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
 			global::Acceptance.RetryExecutor sessionClock=new global::Acceptance.RetryExecutor(TimeProvider.System,null);
 			global::Auth.Keys.ImageCache cache=new global::Auth.Keys.ImageCache(new global::Auth.Keys.ClientFactory(),sessionClock,global::App.Records.AlbumRequestBuilder.EligibleKeys,67108864);
-			global::l.cpx client=new global::l.cpx(host,keyInfo,new global::App.Http.ContentControlViewFactory(),new global::App.Http.ProcessExitWaiter(),TimeProvider.System);
+			global::Acceptance.cpx client=new global::Acceptance.cpx(host,keyInfo,new global::App.Http.ContentControlViewFactory(),new global::App.Http.ProcessExitWaiter(),TimeProvider.System);
 			SessionFactory sessionFactory=new SessionFactory(sessionClock,new global::Auth.Keys.DeliveryGateAdapter(new DeliveryGate(MainViewModel.License,MainViewModel.Auth),LocalizedStrings.q()),new global::Auth.Keys.PhotoReportPublisher(CacheKeyBuilder.B(),store,TimeProvider.System),TimeProvider.System);
 			// From here on the holder owns the store. The catch below disposes the store only when
 			// construction fails before anything owns it.
 			StoreHolder storeHolder=new StoreHolder(store);
-			return global::App.DiskPhotos.ExtractionViewModel.CreateForTesting(client,NullRecoveryService.Instance,cache,NullRecoveryService.Instance,new global::e.v(),new global::e.W(),new global::e.V(Dispatcher),TimeProvider.System,sessionFactory,storeHolder);
+			return global::App.DiskPhotos.ExtractionViewModel.CreateForTesting(client,NullRecoveryService.Instance,cache,NullRecoveryService.Instance,new global::App.DiskPhotos.PasswordDialogRequester(),new global::App.DiskPhotos.ExportConfirmationLoader(),new global::App.DiskPhotos.DispatcherActionRunner(Dispatcher),TimeProvider.System,sessionFactory,storeHolder);
 		}
 		catch
 		{
@@ -652,7 +652,7 @@ public partial class App : Application
 
 	private global::App.DiskPhotos.ExtractionViewModel CreateUnavailableViewModel(string message)
 	{
-		return new global::App.DiskPhotos.ExtractionViewModel(new UnavailableRecoveryClient(message),NullRecoveryService.Instance,NullRecoveryService.Instance,NullRecoveryService.Instance,new global::e.v(),new global::e.W(),new global::e.V(Dispatcher),TimeProvider.System);
+		return new global::App.DiskPhotos.ExtractionViewModel(new UnavailableRecoveryClient(message),NullRecoveryService.Instance,NullRecoveryService.Instance,NullRecoveryService.Instance,new global::App.DiskPhotos.PasswordDialogRequester(),new global::App.DiskPhotos.ExportConfirmationLoader(),new global::App.DiskPhotos.DispatcherActionRunner(Dispatcher),TimeProvider.System);
 	}
 
 	private void QzoneWindow_Closed(object? sender,EventArgs e)
@@ -761,9 +761,9 @@ public partial class App : Application
 
 		public global::AdbBackup.ISessionHandle GetWindow(global::Acceptance.TokenSession account)
 		{
-			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::M.b(),sessionClock,timeProvider);
-			global::C.S state=new global::C.S();
-			return new SessionScope(session,new global::l.m(session,state),new global::l.X(account,session,state,deliveryClient,sessionStore,timeProvider));
+			global::Acceptance.PhotoRequestClient session=new global::Acceptance.PhotoRequestClient(account,new global::Acceptance.HttpWriterFactory(),sessionClock,timeProvider);
+			global::Acceptance.ListedPhotos state=new global::Acceptance.ListedPhotos();
+			return new SessionScope(session,new global::Acceptance.RecycleBinQuery(session,state),new global::Acceptance.PhotoRestoreStepRunner(account,session,state,deliveryClient,sessionStore,timeProvider));
 		}
 	}
 
@@ -881,7 +881,7 @@ public partial class App : Application
 
 		public Task<global::Acceptance.BatchRequest> RunStep(global::Acceptance.Section request,CancellationToken cancellationToken)
 		{
-			return Task.FromResult(new global::Acceptance.BatchRequest(global::Acceptance.ResultKind2.Two,LocalizedStrings.aiH(),request.Link.Page,request.Root.ServerAccountId,false,global::Acceptance.StageKind.Zero,Array.Empty<global::Acceptance.PageLayout>(),global::Acceptance.StepState.Zero,null));
+			return Task.FromResult(new global::Acceptance.BatchRequest(global::Acceptance.ExportResultKind.Two,LocalizedStrings.aiH(),request.Link.Page,request.Root.ServerAccountId,false,global::Acceptance.StageKind.Zero,Array.Empty<global::Acceptance.PageLayout>(),global::Acceptance.StepState.Zero,null));
 		}
 
 		private static global::App.Records.PageLoadResult<T> EmptyPage<T>()

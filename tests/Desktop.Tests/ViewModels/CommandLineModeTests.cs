@@ -88,14 +88,14 @@ public sealed class CommandLineModeTests
         {
             var publisher = new Auth.Keys.PhotoReportPublisher(MediaResolving.CacheKeyBuilder.B(), key, TimeProvider.System);
             DateTimeOffset now = DateTimeOffset.UtcNow;
-            var step = new BatchRequest(ResultKind2.Zero, null, FlushKind.Zero, "album-1", true, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
+            var step = new BatchRequest(ExportResultKind.Zero, null, FlushKind.Zero, "album-1", true, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
             Assert.True((await publisher.Send(new DocumentVersion(Guid.NewGuid(), run, now, now), step, CancellationToken.None)).IsSuccess);
 
-            var verb = new C.T(key, ThisBinary());
+            var verb = new QzoneReadBackVerb(key, ThisBinary());
             Assert.Equal(0, await verb.A(run, CancellationToken.None));
             // Another run, or the same run under another installation's key, has no report.
             Assert.Equal(1, await verb.A(run + "0", CancellationToken.None));
-            Assert.Equal(1, await new C.T(new MemoryKey(), ThisBinary()).A(run, CancellationToken.None));
+            Assert.Equal(1, await new QzoneReadBackVerb(new MemoryKey(), ThisBinary()).A(run, CancellationToken.None));
         }
         finally
         {
@@ -108,19 +108,19 @@ public sealed class CommandLineModeTests
     [Fact]
     public async Task WindowVerb_AnswersWithTheWindowsReportAndRefusesABadRequest()
     {
-        var verb = new Sources.e(new MemoryKey(), ThisBinary());
+        var verb = new Sources.QzoneWindowVerb(new MemoryKey(), ThisBinary());
         Guid request = Guid.NewGuid();
         var window = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("report.json"), null));
-        Assert.Equal(0, await verb.A(request.ToString(), new l.L(window), CancellationToken.None));
+        Assert.Equal(0, await verb.A(request.ToString(), new LauncherReportFetcher(window), CancellationToken.None));
         Assert.Equal(request, window.Asked!.RequestId);
         Assert.True(window.Disposed);
 
         var closed = new OneLoader(new ResolutionResult<RecoveryReport>(false, null!, new ErrorInfo("closed")));
-        Assert.Equal(1, await verb.A(request.ToString(), new l.L(closed), CancellationToken.None));
+        Assert.Equal(1, await verb.A(request.ToString(), new LauncherReportFetcher(closed), CancellationToken.None));
         Assert.True(closed.Disposed);
 
         var untouched = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("x"), null));
-        Assert.Equal(2, await verb.A("not-a-request", new l.L(untouched), CancellationToken.None));
+        Assert.Equal(2, await verb.A("not-a-request", new LauncherReportFetcher(untouched), CancellationToken.None));
         Assert.Null(untouched.Asked);
     }
 
@@ -129,22 +129,22 @@ public sealed class CommandLineModeTests
     {
         var account = new Priority("10001", Guid.NewGuid());
         using TokenSession session = TokenSession.Create(new CookieLease(account.ServerAccountId, new CookieHolder("t", new CookieContainer(), "h")), account.SiteAccountId, TimeProvider.System);
-        await using var client = new PhotoRequestClient(session, new M.b(), new RetryExecutor(TimeProvider.System, null), TimeProvider.System);
-        var state = new C.S();
+        await using var client = new PhotoRequestClient(session, new HttpWriterFactory(), new RetryExecutor(TimeProvider.System, null), TimeProvider.System);
+        var state = new ListedPhotos();
         var gate = new Gate();
-        var runner = new l.X(session, client, state, gate, gate, TimeProvider.System);
+        var runner = new PhotoRestoreStepRunner(session, client, state, gate, gate, TimeProvider.System);
         var section = new Section(account, [new LabelPair("p1", "a1")], new PageLink(FlushKind.Zero, "a2", null!));
 
         // A photo the album query never listed is refused without asking the gate.
         BatchRequest unlisted = await runner.RunStep(section, CancellationToken.None);
-        Assert.Equal(ResultKind2.Two, unlisted.GetConnection());
+        Assert.Equal(ExportResultKind.Two, unlisted.GetConnection());
         Assert.Equal(Auth.Keys.QzonePhotoRecoveryReasonCode.InvalidInput, unlisted.GetName());
         Assert.Equal(0, gate.Asked);
 
         // Once listed, the closed delivery gate stops the step: nothing restored, no report.
         state.Remember([new AlbumTrack("p1", "a1", [])]);
         BatchRequest refused = await runner.RunStep(section, CancellationToken.None);
-        Assert.Equal(ResultKind2.Two, refused.GetConnection());
+        Assert.Equal(ExportResultKind.Two, refused.GetConnection());
         Assert.False(refused.GetIsEnabled());
         Assert.Equal(1, gate.Asked);
         Assert.Equal(0, gate.Reports);
