@@ -36,7 +36,7 @@ internal static class AudioConverter
         // The token is not passed to Task.Run, so the task always starts. A cancel after this
         // point is seen only inside ConvertToWav and ends the task as an
         // OperationCanceledException.
-        return Task.Run((Action)delegate
+        return Task.Run(delegate
         {
             AudioConverter.ConvertToWav(sourcePath, targetPath, cancellationToken);
         }, CancellationToken.None);

@@ -88,7 +88,7 @@ internal static class DirectoryScanner
                 ? ExtentEvidence.Create(
                     inode,
                     result.GetHashValue().Value,
-                    (ulong)DirectoryBlockReader.DecodeRecordLength(
+                    DirectoryBlockReader.DecodeRecordLength(
                         BinaryPrimitives.ReadUInt16LittleEndian(block.Slice(4, 2)),
                         inode.Volume.BlockSize
                     )

@@ -140,7 +140,7 @@ internal sealed class Ext4PathBudget
             options, int pathBytes, int componentCount)
     {
         System.ArgumentNullException.ThrowIfNull(
-            (object)options,
+            options,
             Resources.Messages.Cg());
         if (pathBytes < 0)
             throw new System.ArgumentOutOfRangeException(
@@ -162,17 +162,13 @@ internal sealed class Ext4PathBudget
                                            new WeChatDecrypt.Recovery
                                                .Core.DiskImages.Ext4
                                                .Ext4DirectoryReadOptions(
-                                               (WeChatDecrypt.Recovery
-                                                   .Core.DiskImages.Ext4
-                                                   .Ext4ExtentTreeReadOptions
-                                                   )
                                                null, 4096, 67108864L,
                                                262144, 262144,
                                                33554432L);
         // Fallback arguments follow the order probe options, external nodes, external bytes,
         // extents, as in the rebuild below.
         WeChatDecrypt.Recovery.Core.DiskImages.Ext4
-            .Ext4ExtentTreeReadOptions treeBudget = directoryBudget.TreeOptions ?? new WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4ExtentTreeReadOptions((WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4ProbeOptions)null, 4096, 67108864L, 262144);
+            .Ext4ExtentTreeReadOptions treeBudget = directoryBudget.TreeOptions ?? new WeChatDecrypt.Recovery.Core.DiskImages.Ext4.Ext4ExtentTreeReadOptions(null, 4096, 67108864L, 262144);
         // Limits are checked on the resolved budgets, so a negative field in a caller-supplied
         // budget throws here.
         this.EnsureNonNegative(directoryBudget.MaximumBlocks, Resources.Messages.BIc());
@@ -333,7 +329,7 @@ internal sealed class Ext4PathBudget
     internal void CompleteDirectoryRead(DirectoryReadResult result)
     {
         System.ArgumentNullException.ThrowIfNull(
-            (object)result,
+            result,
             Resources.Messages.BKz());
         this.ValidateDirectoryResult(result);
         // ValidateDirectoryResult has already confirmed this is the same tree object the session's
@@ -398,7 +394,7 @@ internal sealed class Ext4PathBudget
             .Ext4ExtentTreeReadResult treeResult)
     {
         System.ArgumentNullException.ThrowIfNull(
-            (object)treeResult,
+            treeResult,
             Resources.Messages.BKz());
         this.ValidateTreeResult(treeResult);
         if (this.pendingInodeReads == 0)

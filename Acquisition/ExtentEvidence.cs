@@ -67,7 +67,7 @@ internal sealed class ExtentEvidence
         global::Ext4Storage.InodeReadHandle handle, uint blockSize, ulong fileOffset)
     {
         System.ArgumentNullException.ThrowIfNull(
-            (object)handle,
+            handle,
             Resources.Messages.BhS());
         if (!handle.Matches(handle.GetInodeNumber(), handle.GetReadSession()) ||
             handle.GetReadSession()

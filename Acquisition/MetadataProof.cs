@@ -31,15 +31,15 @@ internal sealed class MetadataProof
         ExtentEvidence parentEvidence)
     {
         System.ArgumentNullException.ThrowIfNull(
-            (object)session,
+            session,
             Resources.Messages.BhS());
         System.ArgumentNullException.ThrowIfNull(
-            (object)parser,
+            parser,
             Resources.Messages.BiS());
         System.ArgumentNullException.ThrowIfNull(ownerToken,
             Resources.Messages.BiR());
         System.ArgumentNullException.ThrowIfNull(
-            (object)scanResult,
+            scanResult,
             Resources.Messages.BKz());
         // Parent evidence must be present exactly when the scan status is Success, since the
         // comparison reads (Status == Success) != (parentEvidence != null). When present, it must

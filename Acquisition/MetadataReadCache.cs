@@ -27,7 +27,7 @@ internal sealed class MetadataReadCache
     {
         cancellationToken.ThrowIfCancellationRequested();
         System.ArgumentNullException.ThrowIfNull(
-            (object)imageSource,
+            imageSource,
             Resources.Messages.Km());
         if (imageOffset == 0U)
             throw new System.ArgumentOutOfRangeException(
@@ -77,7 +77,7 @@ internal sealed class MetadataReadCache
         uint imageOffset, DirectoryReadKind policy, DirectoryReadResult result)
     {
         System.ArgumentNullException.ThrowIfNull(
-            (object)imageSource,
+            imageSource,
             Resources.Messages.Km());
         if (imageOffset == 0U)
             throw new System.ArgumentOutOfRangeException(
@@ -86,7 +86,7 @@ internal sealed class MetadataReadCache
             throw new System.ArgumentOutOfRangeException(
                 Resources.Messages.BIb());
         System.ArgumentNullException.ThrowIfNull(
-            (object)result,
+            result,
             Resources.Messages.BKz());
         DirectoryReadSession session = result.Volume();
         if (session.ReadKind != policy ||

@@ -283,7 +283,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             // The container header's length is stored as a plain integer.
             reader.ExpectInteger(header.HeaderLength);
             reader.ExpectLiteral(Resources.Messages.BYt());
-            reader.ExpectInteger((long)header.CryptoVersion);
+            reader.ExpectInteger(header.CryptoVersion);
             reader.ExpectLiteral(Resources.Messages.BYU());
             reader.ExpectString(header.Compression == default ? Resources.Messages.ax() : Resources.Messages.BYu());
             reader.ExpectLiteral(Resources.Messages.BYV());
@@ -814,7 +814,7 @@ internal sealed partial class BackupArchive2 : IAsyncDisposable
             {
                 depth++;
                 if (depth > budget.MaximumPathDepth) throw new ArchiveFormatException(Resources.Messages.bnh());
-                this.InsertNode(path[..i], isDirectory: true, isFile: false, 0, (string)null);
+                this.InsertNode(path[..i], isDirectory: true, isFile: false, 0, null);
             }
             this.InsertNode(path, isDirectory, isFile: true, size, sha256);
         }

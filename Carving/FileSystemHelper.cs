@@ -67,7 +67,7 @@ namespace Carving
 			{
 				// The first check reads the attribute flag. If reading it throws, control falls
 				// through to the LinkTarget check instead of returning.
-				if (((global::System.IO.File.GetAttributes(path)) & global::System.IO.FileAttributes.ReparsePoint) != (global::System.IO.FileAttributes)0)
+				if (((global::System.IO.File.GetAttributes(path)) & global::System.IO.FileAttributes.ReparsePoint) != 0)
 				{
 					return true;
 				}
@@ -272,7 +272,7 @@ namespace Carving
 					// The read-only attribute is cleared first, because File.Delete fails on
 					// read-only files.
 					global::System.IO.FileAttributes attributes = global::System.IO.File.GetAttributes(entry);
-					if ((attributes & global::System.IO.FileAttributes.ReadOnly) != (global::System.IO.FileAttributes)0)
+					if ((attributes & global::System.IO.FileAttributes.ReadOnly) != 0)
 					{
 						global::System.IO.File.SetAttributes(entry, attributes & ~global::System.IO.FileAttributes.ReadOnly);
 					}

@@ -282,7 +282,7 @@ internal static class MediaCarver
                     // A chunk is the smallest of the configured chunk size, the rest of the
                     // segment and the remaining budget.
                     var chunkLength = Math.Min(
-                        Math.Min((long)state.Options.ScanChunkBytes, segmentEnd - position),
+                        Math.Min(state.Options.ScanChunkBytes, segmentEnd - position),
                         remainingScanBudget);
                     var readOffset = Math.Max(carvedThrough, position - MaximumMediaMagicLength);
                     var widenedLength = checked((int)(position - readOffset));

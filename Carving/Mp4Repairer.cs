@@ -681,7 +681,7 @@ internal static partial class Mp4Repairer
         // The entry count must be nonzero and fit the payload at eight bytes per entry.
         if (entryCount == 0 || box.Payload.Length < 8 + (long)entryCount * 8) return false;
         long totalCount = 0, totalDuration = 0;
-        for (int i = 0; i < (long)entryCount; i++)
+        for (int i = 0; i < entryCount; i++)
         {
             int entry = 8 + i * 8;
             uint count = BinaryPrimitives.ReadUInt32BigEndian(box.Payload.AsSpan(entry, 4));
@@ -827,7 +827,7 @@ internal static partial class Mp4Repairer
         if (box is null || box.Payload.Length < 8) return false;
         uint entryCount = BinaryPrimitives.ReadUInt32BigEndian(box.Payload.AsSpan(4, 4));
         if (entryCount == 0 || box.Payload.Length < 8 + (long)entryCount * 12) return false;
-        for (int i = 0; i < (long)entryCount; i++)
+        for (int i = 0; i < entryCount; i++)
         {
             int entry = 8 + i * 12;
             uint firstChunk = BinaryPrimitives.ReadUInt32BigEndian(box.Payload.AsSpan(entry, 4));
@@ -868,7 +868,7 @@ internal static partial class Mp4Repairer
             uint entryCount = BinaryPrimitives.ReadUInt32BigEndian(stco.Payload.AsSpan(4, 4));
             if (entryCount == 0 || stco.Payload.Length < 8 + (long)entryCount * 4) return false;
             offsets = new long[(int)entryCount];
-            for (int i = 0; i < (long)entryCount; i++) offsets[i] = BinaryPrimitives.ReadUInt32BigEndian(stco.Payload.AsSpan(8 + i * 4, 4));
+            for (int i = 0; i < entryCount; i++) offsets[i] = BinaryPrimitives.ReadUInt32BigEndian(stco.Payload.AsSpan(8 + i * 4, 4));
             return true;
         }
         var co64 = Find(sampleTable, Resources.Messages.MJ());
@@ -877,7 +877,7 @@ internal static partial class Mp4Repairer
             uint entryCount = BinaryPrimitives.ReadUInt32BigEndian(co64.Payload.AsSpan(4, 4));
             if (entryCount == 0 || co64.Payload.Length < 8 + (long)entryCount * 8) return false;
             offsets = new long[(int)entryCount];
-            for (int i = 0; i < (long)entryCount; i++)
+            for (int i = 0; i < entryCount; i++)
             {
                 var value = BinaryPrimitives.ReadUInt64BigEndian(co64.Payload.AsSpan(8 + i * 8, 8));
                 if (value > long.MaxValue) return false;
@@ -1623,7 +1623,7 @@ internal static partial class Mp4Repairer
         if (box.Payload.Length < 8) { error = Resources.Messages.Mt(); return false; }
         uint entryCount = BinaryPrimitives.ReadUInt32BigEndian(box.Payload.AsSpan(4, 4));
         if (box.Payload.Length < 8 + (long)entryCount * 4) { error = Resources.Messages.MU(); return false; }
-        for (int i = 0; i < (long)entryCount; i++)
+        for (int i = 0; i < entryCount; i++)
         {
             long shifted = BinaryPrimitives.ReadUInt32BigEndian(box.Payload.AsSpan(8 + i * 4, 4)) + delta;
             if (shifted < 0 || shifted > 0xFFFFFFFFL) { error = Resources.Messages.Mu(); return false; }
@@ -1641,7 +1641,7 @@ internal static partial class Mp4Repairer
         if (box.Payload.Length < 8) { error = Resources.Messages.MV(); return false; }
         uint entryCount = BinaryPrimitives.ReadUInt32BigEndian(box.Payload.AsSpan(4, 4));
         if (box.Payload.Length < 8 + (long)entryCount * 8) { error = Resources.Messages.Mv(); return false; }
-        for (int i = 0; i < (long)entryCount; i++)
+        for (int i = 0; i < entryCount; i++)
         {
             ulong value = BinaryPrimitives.ReadUInt64BigEndian(box.Payload.AsSpan(8 + i * 8, 8));
             if (value > long.MaxValue) { error = Resources.Messages.MW(); return false; }

@@ -114,7 +114,7 @@ internal sealed class DiskRecoveryState
             DiskRecoveryRejectionChannel.Mft,
             reason,
             sourceOffset,
-            (long)record.RecordNumber,
+            record.RecordNumber,
             detail));
     }
 

@@ -129,7 +129,7 @@ namespace Carving
                 // Integer values take precedence; otherwise the text, which may be null, is used.
                 object?[] values = candidate.Values.Select(static value => value.Integer is { } integer
                     ? (object?)integer
-                    : (object?)value.Text).ToArray();
+                    : value.Text).ToArray();
                 // A rowid alias column stored as null in the record is filled from the candidate's
                 // rowid, so recovered rows carry an id like live ones.
                 if (RowidOrdinal >= 0 && values[RowidOrdinal] is null)
@@ -212,9 +212,9 @@ namespace Carving
         private bool PrintMembers(StringBuilder builder)
         {
             builder.Append(Resources.Messages.PrintMemberValues());
-            builder.Append((object)GetColumnIndexes());
+            builder.Append(GetColumnIndexes());
             builder.Append(Resources.Messages.PrintMemberComma());
-            builder.Append((object)Values);
+            builder.Append(Values);
             return true;
         }
 
@@ -276,7 +276,7 @@ namespace Carving
             builder.Append(Resources.Messages.PrintMemberRowId());
             builder.Append(GetRowId().ToString());
             builder.Append(Resources.Messages.PrintMemberItem());
-            builder.Append((object?)Value);
+            builder.Append(Value);
             return true;
         }
 

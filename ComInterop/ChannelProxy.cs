@@ -40,7 +40,7 @@ namespace ComInterop {
 
 		internal void GetHandle(out CoTaskMemHandle result)
 		{
-			result = new CoTaskMemHandle((nint)0, true);
+			result = new CoTaskMemHandle(0, true);
 			BStrPointer value;
 			GetHandle(&value);
 			Marshal.InitHandle(result, (nint)value);
@@ -106,6 +106,6 @@ namespace ComInterop {
 		/// <summary>
 		/// The IID of this interface: <c>0000002f-0000-0000-C000-000000000046</c>.
 		/// </summary>
-		internal static readonly Guid ComInterfaceId = new Guid(47, (ushort)0, (ushort)0, 192, 0, 0, 0, 0, 0, 0, 70);
+		internal static readonly Guid ComInterfaceId = new Guid(47, 0, (ushort)0, 192, 0, 0, 0, 0, 0, 0, 70);
 	}
 }

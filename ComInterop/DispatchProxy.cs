@@ -52,7 +52,7 @@ namespace ComInterop {
 		/// <summary>
 		/// The IID of this interface: <c>00020400-0000-0000-C000-000000000046</c>.
 		/// </summary>
-		internal static readonly Guid ComInterfaceId = new Guid(132096, (ushort)0, (ushort)0, 192, 0, 0, 0, 0, 0, 0, 70);
+		internal static readonly Guid ComInterfaceId = new Guid(132096, 0, (ushort)0, 192, 0, 0, 0, 0, 0, 0, 70);
 
 		internal void InvokeDispatch(int dispatchId, in Guid riid, uint localeId, MenuFlags flags, in PointerBlock pDispParams, out VariantValue result, out ClassDescriptor exceptionInfo, out uint argumentError)
 		{

@@ -46,7 +46,7 @@ internal sealed partial class LanBackupSession : IDisposable
 
         // 64L * 1024^3 = 68,719,476,736 bytes. Long arithmetic avoids int overflow.
         _uploadManager = new LanChunkedUploadManager(uploadDirectory,
-            64L * 1024L * 1024L * 1024L, (Func<string, long>?)null);
+            64L * 1024L * 1024L * 1024L, null);
         _sessionToken = LanBackupTransferProtocol.GenerateSessionToken();
         _html = Encoding.UTF8.GetBytes(
             LanBackupTransferProtocol.RenderMobileUploadHtml(GetSessionToken(), uploadDirectory));
@@ -520,7 +520,7 @@ internal sealed partial class LanBackupSession : IDisposable
 
     private static Task WriteJsonAsync(NetworkStream stream, int status, string message,
         CancellationToken cancellationToken) =>
-        WriteJsonAsync(stream, status, (object)new ValueEnvelope<string>(message), cancellationToken);
+        WriteJsonAsync(stream, status, new ValueEnvelope<string>(message), cancellationToken);
 
     private static Task WriteJsonAsync(NetworkStream stream, int status, object payload,
         CancellationToken cancellationToken) =>

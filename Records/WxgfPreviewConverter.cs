@@ -308,7 +308,7 @@ internal static class WxgfPreviewConverter
         BitmapFrame bitmapFrame = decoder.Frames[0];
         // A frame may be up to one pixel larger than expected in each direction, so 100x75 accepts
         // 100–101 by 75–76. The pixel cap of 4194304 equals 2048x2048.
-        if (bitmapFrame.PixelWidth < width || bitmapFrame.PixelWidth > width + 1 || bitmapFrame.PixelHeight < height || bitmapFrame.PixelHeight > height + 1 || (long)bitmapFrame.PixelWidth * (long)bitmapFrame.PixelHeight > 4194304)
+        if (bitmapFrame.PixelWidth < width || bitmapFrame.PixelWidth > width + 1 || bitmapFrame.PixelHeight < height || bitmapFrame.PixelHeight > height + 1 || bitmapFrame.PixelWidth * (long)bitmapFrame.PixelHeight > 4194304)
         {
             return null;
         }

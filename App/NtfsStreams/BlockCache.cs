@@ -110,7 +110,7 @@ internal sealed class BlockCache
             var offset = checked(blockIndex * _blockSize);
             // The final block is trimmed to the bytes left: with _length 10000, block 2 starts at
             // 8192 and holds 1808 bytes.
-            var length = checked((int)Math.Min((long)_blockSize, _length - offset));
+            var length = checked((int)Math.Min(_blockSize, _length - offset));
             var buffer = new byte[length];
             await _stream.ReadAsync(offset, buffer, token).ConfigureAwait(false);
             // Checked before inserting, so a read cancelled here leaves nothing cached.

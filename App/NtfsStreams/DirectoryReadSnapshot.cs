@@ -22,7 +22,7 @@ using WeChatDecrypt.Recovery.Core.DiskImages.Ext4;
 
 internal sealed class DirectoryReadSnapshot {
     internal DirectoryReadSnapshot(InodeReadHandle operation, DirectoryReadOutcome extentTreeReadResult, IExt4InodeView payload) {
-        ArgumentNullException.ThrowIfNull((object)operation, "operation");
+        ArgumentNullException.ThrowIfNull(operation, "operation");
         // Matches is given values taken from the handle itself. It can therefore fail only on
         // state it compares beyond these two arguments.
         if (!operation.Matches(operation.GetInodeNumber(), operation.GetReadSession()))

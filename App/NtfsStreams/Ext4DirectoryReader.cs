@@ -43,7 +43,7 @@ internal sealed class DirectoryBlockRead
         // The byte offset must be exactly the block index times the volume block size; for
         // example, index 3 with 4096-byte blocks gives 12288. The multiplication is checked, so an
         // overflow throws OverflowException before any of the validity checks run.
-        long expectedOffset = checked((long)readBlockIndex * (long)reader.GetVolume().Volume.BlockSize);
+        long expectedOffset = checked(readBlockIndex * (long)reader.GetVolume().Volume.BlockSize);
         IExt4EntryScanner scanner = reader;
         // Status must be Pending or Rejected. Depth may not exceed the block index. Each count is
         // capped, inclusively, by the reader's options. The issue must name the handle's inode.
@@ -106,7 +106,7 @@ internal sealed class DirectoryBlockRead
             throw new ArgumentException(Resources.Messages.BlockReadArgumentsInvalid());
         }
 
-        long expectedOffset = checked((long)readBlockIndex * (long)reader.GetVolume().Volume.BlockSize);
+        long expectedOffset = checked(readBlockIndex * (long)reader.GetVolume().Volume.BlockSize);
         IExt4EntryScanner scanner = reader;
         // The limits are inclusive, so a block index equal to MaximumBlocks passes. TryScanRange
         // is consulted only after every cheaper comparison has passed.

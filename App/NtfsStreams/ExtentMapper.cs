@@ -145,7 +145,7 @@ internal sealed class ExtentMapper
             else
             {
                 segmentKind = Ext4ExtentSegmentKind.Unwritten;
-                logicalBlocks = (ulong)(rawLength - 0x8000U);
+                logicalBlocks = rawLength - 0x8000U;
             }
 
             ulong logicalStart = rawLogicalBlock;
@@ -231,7 +231,7 @@ internal sealed class ExtentMapper
             // mapper is not marked completed.
             if (volumeRelativeEnd > volume.VolumeLength
                 || volumeRelativeEnd > (ulong)volume.PartitionLength
-                || partitionRelativeEnd > (ulong)long.MaxValue)
+                || partitionRelativeEnd > long.MaxValue)
             {
                 throw InodeValidator.CreateInvalidArgument();
             }

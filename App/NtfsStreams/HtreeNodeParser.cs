@@ -55,7 +55,7 @@ internal sealed class HtreeNodeParser
             node.GetFlags() == 0 ||
             !ReferenceEquals(handle, node.GetContext().GetVolume()) ||
             !handle.Matches(handle.GetInodeNumber(), handle.GetReadSession()) ||
-            (int)handle.GetReadSession().Status != 0 ||
+            handle.GetReadSession().Status != 0 ||
             handle.Inode is null ||
             handle.Volume is null)
         {

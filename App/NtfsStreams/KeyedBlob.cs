@@ -49,7 +49,7 @@ namespace App.NtfsStreams
 
             // The array is appended as an object, so the text shows its type name rather than its
             // bytes.
-            builder.Append((object)GetPayload());
+            builder.Append(GetPayload());
 
             return true;
         }

@@ -117,7 +117,7 @@ internal static class DigestCalculator
         {
             // 0xC3 counts as 195 when unsigned but as -61 when signed, so the same name can hash
             // differently under each setting.
-            int character = unsignedChars ? (int)value : (sbyte)value;
+            int character = unsignedChars ? value : (sbyte)value;
             uint scaled = (uint)(character * 0x6D22F5);
             uint mixed = (current ^ scaled) + previous;
 
@@ -145,7 +145,7 @@ internal static class DigestCalculator
 
         for (int position = 0; position < count; position++)
         {
-            int character = unsignedChars ? (int)data[position] : (sbyte)data[position];
+            int character = unsignedChars ? data[position] : (sbyte)data[position];
             // Bytes enter at the low end and move up, so a full word of a, b, c, d is a<<24 |
             // b<<16 | c<<8 | d when unsigned, with the starting padding shifted out entirely. In
             // signed mode a negative byte borrows from the bytes above it.

@@ -57,7 +57,7 @@ namespace App.Records
             stringBuilder.Append(IsEnabled().ToString());
             stringBuilder.Append(global::Localization.UiStrings.aFY());
             // Appending as object writes nothing for a null target or label.
-            stringBuilder.Append((object)GetTarget());
+            stringBuilder.Append(GetTarget());
             stringBuilder.Append(global::Localization.UiStrings.cB());
             stringBuilder.Append((object)GetLabel());
             return true;

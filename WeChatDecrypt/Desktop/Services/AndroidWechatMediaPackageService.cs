@@ -95,7 +95,7 @@ public static class AndroidWechatMediaPackageService
                     cancellationToken.ThrowIfCancellationRequested();
                     await WeChatAndroidImportReader.ImportCore(
                         databaseFile,
-                        (IOfflineDataStore)temporaryStore,
+                        temporaryStore,
                         diagnostics,
                         cancellationToken).ConfigureAwait(false);
                 }

@@ -508,7 +508,7 @@ public sealed class AuthClient : IDisposable
     /// resolve back to this overload.
     /// </summary>
     public Task<DeliveryTokenResult> AcquireDeliveryTokenAsync(string action) =>
-        AcquireDeliveryTokenAsync(action, (string?)null);
+        AcquireDeliveryTokenAsync(action, null);
 
     public async Task<DeliveryTokenResult> AcquireDeliveryTokenAsync(
         string action,

@@ -35,7 +35,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
         private sealed partial class BackupPrepareCapture
         {
             internal Task<AndroidWechatBackupPrepareResult> PrepareBackupAsync() {
-                return AndroidBackupPreparer.A(BackupPath, this.AccountId, this.DeviceKey, CacheKeyBuilder.B(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, PrepareProgress, (IProgress<AndroidWechatBackupProgress>)null, PrepareCancellation);
+                return AndroidBackupPreparer.A(BackupPath, this.AccountId, this.DeviceKey, CacheKeyBuilder.B(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, PrepareProgress, null, PrepareCancellation);
             }
         }
         private sealed class AccountSelectionContext

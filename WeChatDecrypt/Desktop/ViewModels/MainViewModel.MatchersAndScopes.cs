@@ -341,7 +341,7 @@ public partial class MainViewModel : ViewModelBase
             // The page stays current only while the owner still uses the same read store instance,
             // the account version is unchanged, the same session object is selected and the token
             // is not cancelled; any change makes this false.
-            return (object)ReadStore == (object)Owner.logicalReadStore && Revision == Owner.accountVersion && (object)Session == (object)Owner.SelectedSession && !Cancellation.IsCancellationRequested;
+            return ReadStore == Owner.logicalReadStore && Revision == Owner.accountVersion && Session == Owner.SelectedSession && !Cancellation.IsCancellationRequested;
         }
 
         internal WeChatDecrypt.Desktop.Models.MessageInfo ProjectMessage(WeChatDecrypt.Desktop.Services.ProjectedLogicalMessage projected)

@@ -291,7 +291,7 @@ public static class DiskLayoutProbe
             // Unique partition GUIDs must be nonzero and must not repeat among used entries.
             if (unique == Guid.Empty || !nonzeroGuids.Add(unique)) return ProbeOutcome.RejectedWithIssue(DiskLayoutIssueCode.InvalidGptIdentifier, (long)entryArrayOffset + offset + 16, index, true);
             // Each used entry must lie inside the usable LBA range, with inclusive bounds.
-            if (first > last || first < firstUsableLba || last > lastUsableLba) return ProbeOutcome.RejectedWithIssue(DiskLayoutIssueCode.InvalidGptLbaRange, (long)entryArrayOffset + (long)index * entrySize + 32, index, true);
+            if (first > last || first < firstUsableLba || last > lastUsableLba) return ProbeOutcome.RejectedWithIssue(DiskLayoutIssueCode.InvalidGptLbaRange, (long)entryArrayOffset + index * entrySize + 32, index, true);
             entries.Add(new GptPartitionEntry(index, new Guid(entryBytes.AsSpan(offset, 16)), unique, first, last));
         }
         cancellationToken.ThrowIfCancellationRequested();

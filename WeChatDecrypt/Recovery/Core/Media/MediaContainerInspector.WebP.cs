@@ -39,7 +39,7 @@ public static partial class MediaContainerInspector
 
         // The RIFF size counts bytes after the first 8, so the end is size + 8. For example, a
         // size of 1000 gives riffEnd 1008. A uint plus 8 always fits in a long.
-        long riffEnd = unchecked((long)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4))) + 8L;
+        long riffEnd = unchecked(BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4))) + 8L;
         // Twenty bytes is the 12-byte header plus one 8-byte chunk header, the smallest layout
         // that can hold a chunk.
         if (riffEnd < 20)

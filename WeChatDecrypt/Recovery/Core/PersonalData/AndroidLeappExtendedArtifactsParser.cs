@@ -456,7 +456,7 @@ public static class AndroidLeappExtendedArtifactsParser
                         var lastVisit = ReadInt64(reader, 4);
                         var lastVisitUnixSeconds = lastVisit.HasValue
                             ? NullIfZero(WebKitMicrosToUnixSeconds(lastVisit.Value))
-                            : (long?)null;
+                            : null;
                         // Ordinal 3 defaults to 0 when NULL, so a missing count reads as zero, not
                         // absent.
                         items.Add(new AndroidBrowserHistoryItem(

@@ -118,7 +118,7 @@ public static class DiskPhotoRecoveryOrchestrator
         // look only at the start of the device.
         var partitions = await UniversalPartitionProbe.ProbeAsync(
             source,
-            partitionOffset <= 0 ? null : (long?)partitionOffset,
+            partitionOffset <= 0 ? null : partitionOffset,
             ct).ConfigureAwait(false);
         // No recognised partition still produces a session, with kind Unknown, no items,
         // IsComplete false and the empty partition list, rather than an exception.

@@ -242,7 +242,7 @@ public static partial class DiskRecoveryArtifactWriter
                 (record.Flags & ~1) != 0 ||
                 record.BaseFileReference != 0 ||
                 record.Attributes.Any(static attribute => attribute.IsEncrypted) ||
-                candidate.MftLogicalOffset != checked((long)recordNumber * volume.Boot.FileRecordSize))
+                candidate.MftLogicalOffset != checked(recordNumber * volume.Boot.FileRecordSize))
             {
                 throw new DiskRecoveryMaterializationException(
                     DiskRecoveryMaterializationIssueCode.CandidateChanged,

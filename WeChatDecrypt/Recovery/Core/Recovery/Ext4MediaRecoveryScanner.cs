@@ -462,7 +462,7 @@ public static class Ext4MediaRecoveryScanner
             long position = ToByteOffset(startBlock);
             while (position < runEnd)
             {
-                int length = (int)Math.Min((long)buffer.Length, runEnd - position);
+                int length = (int)Math.Min(buffer.Length, runEnd - position);
                 await ReadExactAsync(source, position, buffer.AsMemory(0, length), ct).ConfigureAwait(false);
 
                 for (int relative = 0; relative < length; relative += volume.BlockSize)
@@ -609,7 +609,7 @@ public static class Ext4MediaRecoveryScanner
         for (long doneBytes = 0; doneBytes < length;)
         {
             ct.ThrowIfCancellationRequested();
-            int chunkLength = (int)Math.Min((long)buffer.Length, length - doneBytes);
+            int chunkLength = (int)Math.Min(buffer.Length, length - doneBytes);
             int read = await readAt(doneBytes, buffer.AsMemory(0, chunkLength), ct).ConfigureAwait(false);
             // A read of zero bytes, or of more than requested, throws IOException, so a truncated
             // source never yields a hash of partial data.

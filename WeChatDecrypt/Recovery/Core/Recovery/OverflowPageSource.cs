@@ -84,7 +84,7 @@ public sealed class OverflowPageSource : IDisposable
         var page = new byte[PageSize];
         // Page n starts at (n-1)*4096, so page 3 is read from offset 8192; the long cast keeps the
         // product from overflowing int.
-        fallbackStream.Seek((pageNumber - 1) * (long)PageSize, SeekOrigin.Begin);
+        fallbackStream.Seek((pageNumber - 1) * PageSize, SeekOrigin.Begin);
         var total = 0;
         // Read may return fewer bytes than asked, so it loops until the page is full or the stream
         // ends.

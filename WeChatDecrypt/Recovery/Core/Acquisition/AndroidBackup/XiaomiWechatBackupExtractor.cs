@@ -66,7 +66,7 @@ public static class XiaomiWechatBackupExtractor
         TreeMigrationPlan? dependencies,
         CancellationToken cancellationToken)
     {
-        ExtractSession session = ExtractSession.Open(options, (BudgetLedger?)null);
+        ExtractSession session = ExtractSession.Open(options, null);
         ArgumentException.ThrowIfNullOrWhiteSpace(sourcePath, nameof(sourcePath));
         cancellationToken.ThrowIfCancellationRequested();
         // Created before the file is opened so that its ByteReporter can be given to the image
@@ -147,7 +147,7 @@ public static class XiaomiWechatBackupExtractor
         TreeMigrationPlan? dependencies,
         CancellationToken cancellationToken)
     {
-        ExtractSession session = ExtractSession.Open(options, (BudgetLedger?)null);
+        ExtractSession session = ExtractSession.Open(options, null);
         ArgumentNullException.ThrowIfNull(source, nameof(source));
         cancellationToken.ThrowIfCancellationRequested();
         long sourceLength = source.Length;
@@ -491,7 +491,7 @@ public static class XiaomiWechatBackupExtractor
                 source.VerifyUnchanged();
                 // Passing null progress leaves reporting to the explicit ReportMetrics calls that
                 // follow each stage.
-                backupStream = new BackupStream(source, session, (IProgress<AndroidBackupProgress>?)null);
+                backupStream = new BackupStream(source, session, null);
                 ContainerHeader header = await ContainerHeaderReader.ReadAsync(
                     backupStream,
                     cancellationToken).ConfigureAwait(false);

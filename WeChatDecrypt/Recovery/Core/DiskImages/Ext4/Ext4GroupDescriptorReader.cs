@@ -343,7 +343,7 @@ public static class Ext4GroupDescriptorReader
             // FirstDataBlock 1 with 8192 blocks per group puts group 2 at block 16385.
             groupFirst = checked(
                 volume.FirstDataBlock +
-                ((ulong)groupNumber * (ulong)volume.BlocksPerGroup));
+                (groupNumber * (ulong)volume.BlocksPerGroup));
             if (groupFirst >= volume.BlocksCount)
             {
                 issue = Issue(Ext4MetadataIssueCode.InvalidGroupDescriptor, location, groupNumber);
@@ -353,7 +353,7 @@ public static class Ext4GroupDescriptorReader
             // The last group is clipped to the blocks that remain, so free-block counts are
             // checked against the real size of a short final group.
             groupBlockCount = Math.Min(
-                (ulong)volume.BlocksPerGroup,
+                volume.BlocksPerGroup,
                 volume.BlocksCount - groupFirst);
             groupEnd = checked(groupFirst + groupBlockCount);
             // The inode table length rounds up to whole blocks: 8192 inodes of 256 bytes is
@@ -540,7 +540,7 @@ public static class Ext4GroupDescriptorReader
         var descriptorBlocks = CeilDiv(volume.GroupCount, descriptorsPerBlock);
         var hasMetaBlockGroups = (volume.FeatureIncompat & MetaBlockGroupsFeature) != 0;
         var normalDescriptorBlocks = hasMetaBlockGroups
-            ? Math.Min(descriptorBlocks, (ulong)volume.FirstMetaBlockGroup)
+            ? Math.Min(descriptorBlocks, volume.FirstMetaBlockGroup)
             : descriptorBlocks;
         var group0Block = checked(
             (volume.BlockSize == 1024 ? 1UL : 0) +
@@ -768,7 +768,7 @@ public static class Ext4GroupDescriptorReader
     private static long ReportOffset(Ext4VolumeDescriptor volume, ulong offset)
     {
         var partitionOffset = checked((ulong)volume.PartitionOffset);
-        return offset <= (ulong)long.MaxValue - partitionOffset
+        return offset <= long.MaxValue - partitionOffset
             ? (long)(partitionOffset + offset)
             : ReportOffset(volume.SuperblockOffset, 32);
     }

@@ -179,7 +179,7 @@ public static class Ext4InodeReader {
       ulong tableOffset = checked(
           descriptor.InodeTableFirstBlock * (ulong)volume.BlockSize);
       ulong offsetInTable = checked(
-          (ulong)inodeInGroup * (ulong)volume.InodeSize);
+          inodeInGroup * (ulong)volume.InodeSize);
       inodeOffset = rawSource.ToAbsoluteOffset(
           checked(tableOffset + offsetInTable),
           (ulong)volume.InodeSize);

@@ -617,7 +617,7 @@ public static class ExFatDeletedMediaScanner
 
                 // Each cluster contributes up to a full cluster and the last one takes the rest:
                 // 10000 bytes over 4096-byte clusters gives 4096, 4096 and 1808.
-                var size = Math.Min((long)clusterBytes, remaining);
+                var size = Math.Min(clusterBytes, remaining);
                 segments.Add(new FatPhysicalSegment(geometry.ClusterToOffset(cluster), size));
                 remaining -= size;
             }

@@ -164,7 +164,7 @@ public static class FatVolumeProbe
             // The claimed volume size must fit in the bytes from the offset to the image end; the
             // issue points at the 32-bit total field even when the 16-bit one supplied the count.
             long partitionBytes = checked(
-                partitionSectors * (long)bytesPerSector);
+                partitionSectors * bytesPerSector);
             if (partitionBytes > partitionLength)
             {
                 return FatVolumeProbeResult.CreateRejected(
@@ -195,7 +195,7 @@ public static class FatVolumeProbe
             }
 
             long fatLengthBytes = checked(
-                fatSectors32 * (long)bytesPerSector);
+                fatSectors32 * bytesPerSector);
             // Each entry takes four bytes and the table also holds entries 0 and 1, so the example
             // above needs (123,046 + 2) × 4 = 492,192 bytes, well inside 7,800 × 512 = 3,993,600.
             long requiredFatBytes = checked((clusterCount + 2L) * 4);

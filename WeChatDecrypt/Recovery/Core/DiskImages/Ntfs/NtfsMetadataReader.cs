@@ -743,7 +743,7 @@ public static class NtfsMetadataReader
         uint recordNumber,
         CancellationToken cancellationToken)
     {
-        var offset = checked((long)recordNumber * bootSector.FileRecordSize);
+        var offset = checked(recordNumber * bootSector.FileRecordSize);
         var buffer = new byte[bootSector.FileRecordSize];
         var segments = mftStream.MapSegments(offset, buffer.Length);
         await mftStream.ReadAsync(offset, buffer, cancellationToken)

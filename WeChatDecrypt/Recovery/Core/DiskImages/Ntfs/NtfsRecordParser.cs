@@ -141,7 +141,7 @@ public static class NtfsRecordParser
                 byte flagsValue = attribute[22];
                 // For a resident attribute, the word at 12 must be zero, byte 22 may set only bit
                 // 0, and byte 23 must be zero.
-                if (metadataFlags != 0 || (flagsValue & ~(byte)0x01) != 0 || attribute[23] != 0) return NtfsFileRecordParseResult.Rejected(NtfsMetadataIssueCode.InvalidStreamMetadata, position + 12);
+                if (metadataFlags != 0 || (flagsValue & ~0x01) != 0 || attribute[23] != 0) return NtfsFileRecordParseResult.Rejected(NtfsMetadataIssueCode.InvalidStreamMetadata, position + 12);
                 uint dataLength32 = BinaryPrimitives.ReadUInt32LittleEndian(attribute.Slice(16, 4)); int valueOffset = BinaryPrimitives.ReadUInt16LittleEndian(attribute.Slice(20, 2));
                 if (dataLength32 > int.MaxValue) return NtfsFileRecordParseResult.Rejected(NtfsMetadataIssueCode.AttributeOutOfBounds, position + 16);
                 int dataLength = (int)dataLength32;
@@ -197,7 +197,7 @@ public static class NtfsRecordParser
                 // the zero terminator; its failure offset is made record-relative below.
                 NtfsDataRunParseResult rr = RunlistDecoder.DecodeRunlist(attribute.Slice(runsOffset), lowestVcn, highestVcn, totalClusters, cancellationToken);
                 if (!rr.IsSuccess) return NtfsFileRecordParseResult.Rejected(rr.IssueCode, checked(position + runsOffset + rr.IssueOffset));
-                metadata = new NtfsAttributeMetadata(attributeType, name, instance, metadataFlags, true, compressionUnit, 0, (byte[]?)null, allocatedForRuns, dataForRuns, validForRuns, totalForRuns, lowestVcn, highestVcn, rr.DataRuns)
+                metadata = new NtfsAttributeMetadata(attributeType, name, instance, metadataFlags, true, compressionUnit, 0, null, allocatedForRuns, dataForRuns, validForRuns, totalForRuns, lowestVcn, highestVcn, rr.DataRuns)
                 { AttributeOffsetInRecord = position, ResidentValueOffsetInRecord = null };
                 // A non-resident attribute list is not content-checked here, but it still makes
                 // the segment Pending.

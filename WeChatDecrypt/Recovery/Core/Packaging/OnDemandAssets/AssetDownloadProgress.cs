@@ -12,7 +12,7 @@ public sealed record AssetDownloadProgress(string AssetId, long BytesReceived, l
 		{
 			if (TotalBytes is long value && value > 0)
 			{
-				double num = (double)BytesReceived / (double)value;
+				double num = BytesReceived / (double)value;
 				// Clamped to 0..1, so 150 of 100 bytes gives 1.0.
 				return (num > 1.0) ? 1.0 : ((num < 0.0) ? 0.0 : num);
 			}
