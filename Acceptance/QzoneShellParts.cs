@@ -24,7 +24,7 @@ namespace Acceptance
             ArgumentNullException.ThrowIfNull(command);
         }
 
-        internal Task<int> A(string run, CancellationToken cancellationToken)
+        internal Task<int> RunAsync(string run, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             // The run folder is named as PhotoReportPublisher names it: the generation tag of the
@@ -81,7 +81,7 @@ namespace Sources
             ArgumentNullException.ThrowIfNull(command);
         }
 
-        internal async Task<int> A(string request, IReportFetcher handler, CancellationToken cancellationToken)
+        internal async Task<int> RunAsync(string request, IReportFetcher handler, CancellationToken cancellationToken)
         {
             if (!Guid.TryParse(request, out Guid requestId))
             {

@@ -171,7 +171,7 @@ public partial class App : Application
 				{
 					OpenRecoveryStore();
 					if(recoveryStore==null)return;
-					exitCode=await new global::Acceptance.QzoneReadBackVerb(recoveryStore,command).A(args[1],CancellationToken.None);
+					exitCode=await new global::Acceptance.QzoneReadBackVerb(recoveryStore,command).RunAsync(args[1],CancellationToken.None);
 				}
 				else
 				{
@@ -184,7 +184,7 @@ public partial class App : Application
 					OpenRecoveryStore();
 					if(recoveryStore==null||keyInfoSource==null)return;
 					global::Acceptance.IReportFetcher handler=new global::Acceptance.LauncherReportFetcher(new global::App.DiskPhotos.QzonePhotoWindowFactory(Dispatcher,new global::AdbBackup.WindowAttachHandler(CreateQzoneViewModel),recoveryStore,command,cancellationToken=>GetKeyInfoAsync(keyInfoSource,TimeSpan.FromSeconds(30),cancellationToken).AsTask()));
-					exitCode=await new global::Sources.QzoneWindowVerb(recoveryStore,command).A(args[1],handler,CancellationToken.None);
+					exitCode=await new global::Sources.QzoneWindowVerb(recoveryStore,command).RunAsync(args[1],handler,CancellationToken.None);
 				}
 			}
 			catch

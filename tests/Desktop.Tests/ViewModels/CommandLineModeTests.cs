@@ -92,10 +92,10 @@ public sealed class CommandLineModeTests
             Assert.True((await publisher.Send(new DocumentVersion(Guid.NewGuid(), run, now, now), step, CancellationToken.None)).IsSuccess);
 
             var verb = new QzoneReadBackVerb(key, ThisBinary());
-            Assert.Equal(0, await verb.A(run, CancellationToken.None));
+            Assert.Equal(0, await verb.RunAsync(run, CancellationToken.None));
             // Another run, or the same run under another installation's key, has no report.
-            Assert.Equal(1, await verb.A(run + "0", CancellationToken.None));
-            Assert.Equal(1, await new QzoneReadBackVerb(new MemoryKey(), ThisBinary()).A(run, CancellationToken.None));
+            Assert.Equal(1, await verb.RunAsync(run + "0", CancellationToken.None));
+            Assert.Equal(1, await new QzoneReadBackVerb(new MemoryKey(), ThisBinary()).RunAsync(run, CancellationToken.None));
         }
         finally
         {
@@ -111,16 +111,16 @@ public sealed class CommandLineModeTests
         var verb = new Sources.QzoneWindowVerb(new MemoryKey(), ThisBinary());
         Guid request = Guid.NewGuid();
         var window = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("report.json"), null));
-        Assert.Equal(0, await verb.A(request.ToString(), new LauncherReportFetcher(window), CancellationToken.None));
+        Assert.Equal(0, await verb.RunAsync(request.ToString(), new LauncherReportFetcher(window), CancellationToken.None));
         Assert.Equal(request, window.Asked!.RequestId);
         Assert.True(window.Disposed);
 
         var closed = new OneLoader(new ResolutionResult<RecoveryReport>(false, null!, new ErrorInfo("closed")));
-        Assert.Equal(1, await verb.A(request.ToString(), new LauncherReportFetcher(closed), CancellationToken.None));
+        Assert.Equal(1, await verb.RunAsync(request.ToString(), new LauncherReportFetcher(closed), CancellationToken.None));
         Assert.True(closed.Disposed);
 
         var untouched = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("x"), null));
-        Assert.Equal(2, await verb.A("not-a-request", new LauncherReportFetcher(untouched), CancellationToken.None));
+        Assert.Equal(2, await verb.RunAsync("not-a-request", new LauncherReportFetcher(untouched), CancellationToken.None));
         Assert.Null(untouched.Asked);
     }
 
