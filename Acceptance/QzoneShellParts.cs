@@ -29,7 +29,7 @@ namespace Acceptance
             cancellationToken.ThrowIfCancellationRequested();
             // The run folder is named as PhotoReportPublisher names it: the generation tag of the
             // run's title.
-            string attempts = Path.Combine(MediaResolving.CacheKeyBuilder.B(), QzonePhotoReportContract.RootDirectoryName,
+            string attempts = Path.Combine(MediaResolving.CacheKeyBuilder.DataDirectory(), QzonePhotoReportContract.RootDirectoryName,
                 "run-" + store.ComputeTag(AliasPurpose.Generation, run, 16), QzonePhotoReportContract.AttemptDirectoryName);
             FileInfo? newest = Directory.Exists(attempts)
                 ? new DirectoryInfo(attempts).EnumerateFiles(QzonePhotoReportContract.ReportFileName, SearchOption.AllDirectories).MaxBy(file => file.LastWriteTimeUtc)

@@ -9,17 +9,17 @@ namespace MediaResolving;
 public static class CacheKeyBuilder
 {
     /// <summary>The data root.</summary>
-    public static string B() => DataPaths.GetDataDirectory();
+    public static string DataDirectory() => DataPaths.GetDataDirectory();
 
     /// <summary>The offline database file of one account.</summary>
-    public static string B(string dataIsolationKey) =>
+    public static string AccountDatabasePath(string dataIsolationKey) =>
         Path.Combine(DataPaths.GetAccountDatabaseDirectory(dataIsolationKey), Localization.UiStrings.Gm());
 
     /// <summary>The installation key file.</summary>
-    public static string C() => Path.Combine(DataPaths.GetDataDirectory(), "installation.key");
+    public static string InstallationKeyPath() => Path.Combine(DataPaths.GetDataDirectory(), "installation.key");
 
     /// <summary>The registry of the profile folders that this installation owns.</summary>
-    public static string c() => Path.Combine(DataPaths.GetDataDirectory(), Localization.UiStrings.RegistryFileName());
+    public static string ProfileOwnerRegistryPath() => Path.Combine(DataPaths.GetDataDirectory(), Localization.UiStrings.RegistryFileName());
 
     /// <summary>The program's folder under %LOCALAPPDATA%.</summary>
     public static string AppDataLocalAppName() => Path.Combine(Localization.UiStrings.hF(), Localization.UiStrings.hf());

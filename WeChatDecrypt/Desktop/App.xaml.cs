@@ -601,7 +601,7 @@ public partial class App : Application
 	{
 		try
 		{
-			global::Acceptance.ResolutionResult<global::Auth.Keys.InstallationKeyStore> result=global::Auth.Keys.InstallationKeyStore.Open(CacheKeyBuilder.C());
+			global::Acceptance.ResolutionResult<global::Auth.Keys.InstallationKeyStore> result=global::Auth.Keys.InstallationKeyStore.Open(CacheKeyBuilder.InstallationKeyPath());
 			if(!result.IsSuccess||result.Value==null)
 			{
 				// On failure the message is kept so that Qzone view models can report it later.
@@ -609,7 +609,7 @@ public partial class App : Application
 				return;
 			}
 			recoveryStore=result.Value!;
-			keyInfoSource=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.c(),recoveryStore,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
+			keyInfoSource=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.ProfileOwnerRegistryPath(),recoveryStore,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
 		}
 		catch
 		{
@@ -625,7 +625,7 @@ public partial class App : Application
 	private global::App.DiskPhotos.ExtractionViewModel CreateQzoneViewModel(ContentControl host)
 	{
 		// Each Qzone view model opens a separate store instead of reusing recoveryStore.
-		global::Acceptance.ResolutionResult<global::Auth.Keys.InstallationKeyStore> result=global::Auth.Keys.InstallationKeyStore.Open(CacheKeyBuilder.C());
+		global::Acceptance.ResolutionResult<global::Auth.Keys.InstallationKeyStore> result=global::Auth.Keys.InstallationKeyStore.Open(CacheKeyBuilder.InstallationKeyPath());
 		if(!result.IsSuccess||result.Value==null)
 		{
 			return CreateUnavailableViewModel(result.Error?.Code??storeErrorMessage??LocalizedStrings.Q());
@@ -633,11 +633,11 @@ public partial class App : Application
 		global::Auth.Keys.InstallationKeyStore store=result.Value!;
 		try
 		{
-			global::Auth.Keys.ProfileOwnerStore keyInfo=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.c(),store,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
+			global::Auth.Keys.ProfileOwnerStore keyInfo=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.ProfileOwnerRegistryPath(),store,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
 			global::Acceptance.RetryExecutor sessionClock=new global::Acceptance.RetryExecutor(TimeProvider.System,null);
 			global::Auth.Keys.ImageCache cache=new global::Auth.Keys.ImageCache(new global::Auth.Keys.ClientFactory(),sessionClock,global::App.Records.AlbumRequestBuilder.EligibleKeys,67108864);
 			global::Acceptance.cpx client=new global::Acceptance.cpx(host,keyInfo,new global::App.Http.ContentControlViewFactory(),new global::App.Http.ProcessExitWaiter(),TimeProvider.System);
-			SessionFactory sessionFactory=new SessionFactory(sessionClock,new global::Auth.Keys.DeliveryGateAdapter(new DeliveryGate(MainViewModel.License,MainViewModel.Auth),LocalizedStrings.q()),new global::Auth.Keys.PhotoReportPublisher(CacheKeyBuilder.B(),store,TimeProvider.System),TimeProvider.System);
+			SessionFactory sessionFactory=new SessionFactory(sessionClock,new global::Auth.Keys.DeliveryGateAdapter(new DeliveryGate(MainViewModel.License,MainViewModel.Auth),LocalizedStrings.q()),new global::Auth.Keys.PhotoReportPublisher(CacheKeyBuilder.DataDirectory(),store,TimeProvider.System),TimeProvider.System);
 			// From here on the holder owns the store. The catch below disposes the store only when
 			// construction fails before anything owns it.
 			StoreHolder storeHolder=new StoreHolder(store);

@@ -61,7 +61,7 @@ public partial class MainViewModel
     /// <summary>Opens the account's offline store (its file under the account's data folder) and reads its sessions.</summary>
     private async Task<(string AccountRoot, WorkspaceNavigation Navigation)> ResolveWorkspaceReadModelAsync(WeChatAccountInfo account)
     {
-        var databasePath = MediaResolving.CacheKeyBuilder.B(account.DataIsolationKey);
+        var databasePath = MediaResolving.CacheKeyBuilder.AccountDatabasePath(account.DataIsolationKey);
         Directory.CreateDirectory(Path.GetDirectoryName(databasePath)!);
         var store = new OfflineDataStore(databasePath);
         offlineDataStore = store;

@@ -108,7 +108,7 @@ public partial class MainViewModel
         IsImporting = true;
         try
         {
-            var storePath = MediaResolving.CacheKeyBuilder.B(account.DataIsolationKey);
+            var storePath = MediaResolving.CacheKeyBuilder.AccountDatabasePath(account.DataIsolationKey);
             Directory.CreateDirectory(Path.GetDirectoryName(storePath)!);
             await new QqImportService().ImportDecryptedDatabaseAsync(
                 Path.Combine(folder, WeChatDecrypt.Recovery.Core.Qq.QqSourceSchema.DatabasePath),

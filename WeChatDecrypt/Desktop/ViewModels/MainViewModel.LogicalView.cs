@@ -99,7 +99,7 @@ public partial class MainViewModel
         OnPropertyChanged(nameof(SelectedAccountSource));
         var workflow = new AccountMergeWorkflow(
             LogicalAccountRegistry.DefaultRegistryFilePath,
-            Path.Combine(CacheKeyBuilder.B(), LocalizedStrings.DA()),
+            Path.Combine(CacheKeyBuilder.DataDirectory(), LocalizedStrings.DA()),
             null);
         logicalReadStore = new LogicalAccountReadStore(
             workflow, view.Inventory, view.LogicalId, view.Sources[0].SourceId, view.Sources.Select(source => source.SourceId));

@@ -43,7 +43,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                     .Where(File.Exists)
                     .OrderByDescending(File.GetLastWriteTime)
                     .FirstOrDefault();
-                var file = CacheKeyBuilder.B(accountInfo.DataIsolationKey);
+                var file = CacheKeyBuilder.AccountDatabasePath(accountInfo.DataIsolationKey);
                 var destination = new OfflineDataStore(file);
 
                 var link = await new QqMediaIndex().LinkStoreAsync(destination, ntDataDirectory, msgDbPath);
@@ -167,7 +167,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                         account => account.AccountId);
                     var workflow = new AccountMergeWorkflow(
                         LogicalAccountRegistry.DefaultRegistryFilePath,
-                        Path.Combine(CacheKeyBuilder.B(), LocalizedStrings.DA()),
+                        Path.Combine(CacheKeyBuilder.DataDirectory(), LocalizedStrings.DA()),
                         null);
                     using var reviewViewModel = new AccountMergeReviewViewModel(inventory, workflow);
                     var reviewWindow = new AccountMergeReviewWindow(reviewViewModel);

@@ -83,10 +83,10 @@ public sealed class CommandLineModeTests
     {
         MemoryKey key = new();
         string run = Random.Shared.NextInt64(1, long.MaxValue).ToString();
-        string runFolder = Path.Combine(MediaResolving.CacheKeyBuilder.B(), Auth.Keys.QzonePhotoReportContract.RootDirectoryName, "run-" + key.ComputeTag(Auth.Keys.AliasPurpose.Generation, run, 16));
+        string runFolder = Path.Combine(MediaResolving.CacheKeyBuilder.DataDirectory(), Auth.Keys.QzonePhotoReportContract.RootDirectoryName, "run-" + key.ComputeTag(Auth.Keys.AliasPurpose.Generation, run, 16));
         try
         {
-            var publisher = new Auth.Keys.PhotoReportPublisher(MediaResolving.CacheKeyBuilder.B(), key, TimeProvider.System);
+            var publisher = new Auth.Keys.PhotoReportPublisher(MediaResolving.CacheKeyBuilder.DataDirectory(), key, TimeProvider.System);
             DateTimeOffset now = DateTimeOffset.UtcNow;
             var step = new BatchRequest(ExportResultKind.Zero, null, FlushKind.Zero, "album-1", true, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
             Assert.True((await publisher.Send(new DocumentVersion(Guid.NewGuid(), run, now, now), step, CancellationToken.None)).IsSuccess);
