@@ -76,7 +76,7 @@ public static class TempFileManager
             }
             foreach (DirectoryInfo session in dir.EnumerateDirectories())
             {
-                If(() =>
+                RunIgnoringIoFailures(() =>
                 {
                     // Only folders in the session name format whose owning process has ended are
                     // removed. Live sessions, including this one, are kept.
@@ -88,7 +88,7 @@ public static class TempFileManager
             }
             foreach (FileInfo temp in dir.EnumerateFiles())
             {
-                If(() =>
+                RunIgnoringIoFailures(() =>
                 {
                     if ((temp.Attributes & FileAttributes.ReparsePoint) == 0 && temp.LastWriteTimeUtc < olderThan)
                     {
@@ -157,7 +157,7 @@ public static class TempFileManager
     /// <summary>
     /// Failures are caught per entry, so one undeletable entry does not end the loop.
     /// </summary>
-    private static void If(Action callback)
+    private static void RunIgnoringIoFailures(Action callback)
     {
         try { callback(); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
@@ -197,7 +197,7 @@ public static class TempFileManager
         internal int DeleteDirectoryAndCount()
         {
             int fileCount = 0;
-            TempFileManager.If(() =>
+            TempFileManager.RunIgnoringIoFailures(() =>
             {
                 DirectoryInfo dir = new(_directory);
                 if (!dir.Exists || (dir.Attributes & FileAttributes.ReparsePoint) != 0)
