@@ -9,7 +9,7 @@ namespace WeChatDecrypt.Desktop.ViewModels;
 /// </summary>
 internal static class AndroidBackupPreparer
 {
-    public static async Task<AndroidWechatBackupPrepareResult> A(
+    public static async Task<AndroidWechatBackupPrepareResult> PrepareAsync(
         string backupPath,
         string accountId,
         string deviceKey,

@@ -35,7 +35,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
         private sealed partial class BackupPrepareCapture
         {
             internal Task<AndroidWechatBackupPrepareResult> PrepareBackupAsync() {
-                return AndroidBackupPreparer.A(BackupPath, this.AccountId, this.DeviceKey, CacheKeyBuilder.DataDirectory(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, PrepareProgress, null, PrepareCancellation);
+                return AndroidBackupPreparer.PrepareAsync(BackupPath, this.AccountId, this.DeviceKey, CacheKeyBuilder.DataDirectory(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, PrepareProgress, null, PrepareCancellation);
             }
         }
         private sealed class AccountSelectionContext
@@ -91,7 +91,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
             }
             internal Task<AndroidWechatBackupPrepareResult> PrepareRecoveryAsync() {
                 // No progress reporter is passed; only the captured token can stop preparation.
-                return AndroidBackupPreparer.A(RecoveryBackupPath, this.RecoveryAccountId, string.Empty, CacheKeyBuilder.DataDirectory(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, null, null, RecoveryCancellation);
+                return AndroidBackupPreparer.PrepareAsync(RecoveryBackupPath, this.RecoveryAccountId, string.Empty, CacheKeyBuilder.DataDirectory(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, null, null, RecoveryCancellation);
             }
         }
         private sealed class MediaActionContext

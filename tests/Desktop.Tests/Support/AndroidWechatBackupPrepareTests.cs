@@ -59,7 +59,7 @@ public sealed class AndroidWechatBackupPrepareTests : IDisposable
         string work = Path.Combine(root, "work");
 
         var stages = new Stages();
-        Exception stopped = await Record.ExceptionAsync(() => AndroidBackupPreparer.A(
+        Exception stopped = await Record.ExceptionAsync(() => AndroidBackupPreparer.PrepareAsync(
             backup, Uin, Imei, work, string.Empty, null, stages, CancellationToken.None));
         // The key opened the database; the run then ends where the offline store needs its hidden text.
         Assert.Contains(UiStrings.ReadingWechatData, stages.Seen);
@@ -67,7 +67,7 @@ public sealed class AndroidWechatBackupPrepareTests : IDisposable
             && wrongKey.GetErrorText() == UiStrings.BackupPasswordIncorrectOrFormatUnsupported);
 
         var wrongStages = new Stages();
-        var error = await Assert.ThrowsAsync<BackupRecoveryException>(() => AndroidBackupPreparer.A(
+        var error = await Assert.ThrowsAsync<BackupRecoveryException>(() => AndroidBackupPreparer.PrepareAsync(
             backup, Uin, "359881234567891", work, string.Empty, null, wrongStages, CancellationToken.None));
         Assert.Equal(UiStrings.BackupPasswordIncorrectOrFormatUnsupported, error.GetErrorText());
         Assert.DoesNotContain(UiStrings.ReadingWechatData, wrongStages.Seen);
