@@ -72,7 +72,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 OwnerViewModel.OnPropertyChanged(nameof(OwnerViewModel.SelectedAccount));
                 OwnerViewModel.OnPropertyChanged(nameof(OwnerViewModel.AccountCountLabel));
                 OwnerViewModel.OnPropertyChanged(nameof(OwnerViewModel.AccountSelectorTitle));
-                OwnerViewModel.Bd();
+                OwnerViewModel.UpdateAccountListState();
             }
             /// <summary>
             /// Ordinal, case-sensitive comparison. Two accounts whose keys are both null also

@@ -486,9 +486,6 @@ public partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanSwitchAccount));
     }
 
-    /// <summary>Called after an account is added to the list by hand.</summary>
-    private void Bd() => UpdateAccountListState();
-
     private static bool HasMediaFile(object? parameter) =>
         parameter is MessageInfo { FilePath: { Length: > 0 } path } && File.Exists(path);
 
