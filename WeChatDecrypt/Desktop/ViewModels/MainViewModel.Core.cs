@@ -575,8 +575,6 @@ public partial class MainViewModel : ViewModelBase
         DiagnosticLog += $"[{DateTime.Now:HH:mm:ss}] {line}{Environment.NewLine}";
     }
 
-    private void E(string line) => AppendDiagnostic(line);
-
     private static string GetEnabledText(bool enabled) => enabled ? "开" : "关";
 
     private static string FormatByteSize(long bytes)

@@ -20,7 +20,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
         {
             IsImporting = true;
             StatusMessage = LocalizedStrings.bCi();
-            E(LocalizedStrings.bCJ());
+            AppendDiagnostic(LocalizedStrings.bCJ());
 
             try
             {
@@ -29,7 +29,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 if (ntDataDirectory == null)
                 {
                     StatusMessage = LocalizedStrings.bCj();
-                    E(LocalizedStrings.bCK() + accountInfo.DbDirectory + LocalizedStrings.bCk());
+                    AppendDiagnostic(LocalizedStrings.bCK() + accountInfo.DbDirectory + LocalizedStrings.bCk());
                     return;
                 }
 
@@ -53,14 +53,14 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 StatusMessage = LocalizedStrings.bCl() + link.ImagesLinked + LocalizedStrings.bCM() + link.NotFound + LocalizedStrings.bCm() + link.SkippedNoMd5 + (link.SkippedNoMd5 > 0
                     ? LocalizedStrings.bCN()
                     : string.Empty);
-                E($"{LocalizedStrings.bCn()}{ntDataDirectory}{LocalizedStrings.bCO()}{msgDbPath ?? LocalizedStrings.adU()}{LocalizedStrings.eY()}{LocalizedStrings.bCo()}{link.ImagesLinked}{LocalizedStrings.bCP()}{link.NotFound}{LocalizedStrings.eY()}{LocalizedStrings.Bqe()}{link.SkippedNoMd5}{LocalizedStrings.Es()}");
+                AppendDiagnostic($"{LocalizedStrings.bCn()}{ntDataDirectory}{LocalizedStrings.bCO()}{msgDbPath ?? LocalizedStrings.adU()}{LocalizedStrings.eY()}{LocalizedStrings.bCo()}{link.ImagesLinked}{LocalizedStrings.bCP()}{link.NotFound}{LocalizedStrings.eY()}{LocalizedStrings.Bqe()}{link.SkippedNoMd5}{LocalizedStrings.Es()}");
                 // The refresh runs only after a successful link, so the new counts become visible.
                 await RefreshDataAsync();
             }
             catch (Exception ex)
             {
                 StatusMessage = LocalizedStrings.bCp() + ex.Message;
-                E(LocalizedStrings.bCQ() + ex.Message + LocalizedStrings.Es() + ex.StackTrace + LocalizedStrings.Es());
+                AppendDiagnostic(LocalizedStrings.bCQ() + ex.Message + LocalizedStrings.Es() + ex.StackTrace + LocalizedStrings.Es());
             }
             finally
             {
@@ -113,7 +113,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
             }
             catch (Exception ex)
             {
-                E(LocalizedStrings.bCq() + ex.Message + LocalizedStrings.Es());
+                AppendDiagnostic(LocalizedStrings.bCq() + ex.Message + LocalizedStrings.Es());
             }
         }
 
@@ -180,7 +180,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 {
                     StatusMessage = LocalizedStrings.bCr();
                     // Only the exception type name is logged here, not its message.
-                    E(LocalizedStrings.bCS() + ex.GetType().Name + LocalizedStrings.Es());
+                    AppendDiagnostic(LocalizedStrings.bCS() + ex.GetType().Name + LocalizedStrings.Es());
                 }
             }
             finally
