@@ -564,7 +564,7 @@ public partial class MainViewModel : ViewModelBase
     // ---- text and diagnostics ----
 
     /// <summary>Text of a message key, with its arguments.</summary>
-    private static string t(string key, params object?[] args)
+    private static string Localize(string key, params object?[] args)
     {
         var format = Localization.UiStrings.Get(key);
         return args.Length == 0 ? format : string.Format(CultureInfo.CurrentCulture, format, args);

@@ -247,19 +247,19 @@ public partial class MainViewModel
 
     private Task ExportContactsCsvAsync() =>
         IosPhoneDataExportCsvAsync(
-            t("ContactsExportFilePrefix"),
-            t("CsvFileFilter"),
+            Localize("ContactsExportFilePrefix"),
+            Localize("CsvFileFilter"),
             async (store, path) => await IosPhoneDataCsvExport.ExportContactsAsync(path, await store.GetIosContactsAsync()),
-            t("ContactsExportItemLabel"),
-            t("ContactsExportDoneStatus"));
+            Localize("ContactsExportItemLabel"),
+            Localize("ContactsExportDoneStatus"));
 
     private Task ExportCallsCsvAsync() =>
         IosPhoneDataExportCsvAsync(
-            t("CallsExportFilePrefix"),
-            t("CsvFileFilter"),
+            Localize("CallsExportFilePrefix"),
+            Localize("CsvFileFilter"),
             async (store, path) => await IosPhoneDataCsvExport.ExportCallsAsync(path, await store.GetIosCallsAsync()),
-            t("CallsExportItemLabel"),
-            t("CallsExportDoneStatus"));
+            Localize("CallsExportItemLabel"),
+            Localize("CallsExportDoneStatus"));
 
     /// <summary>The category exports: the title names the save dialog, the empty status ends a store with nothing to write.</summary>
     private async Task ExportRecordsAsync(
