@@ -370,7 +370,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
             /// Runs with CancellationToken.None, so opening cannot be cancelled.
             /// </summary>
             internal BackupOpenResult OpenIosBackup() => IosBackupOpener.A(
-                BackupSource.B(),
+                BackupSource.RootDirectory,
                 OpenBackupPath,
                 CancellationToken.None,
                 OpenDecryptor);

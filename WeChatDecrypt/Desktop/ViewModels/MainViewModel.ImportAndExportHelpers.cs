@@ -282,9 +282,6 @@ public partial class MainViewModel
 internal sealed class IosBackupSource
 {
     public string RootDirectory { get; init; } = string.Empty;
-
-    /// <summary>The folder to open.</summary>
-    public string B() => RootDirectory;
 }
 
 /// <summary>The manifest database an opened backup is read through.</summary>
