@@ -369,7 +369,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
             /// <summary>
             /// Runs with CancellationToken.None, so opening cannot be cancelled.
             /// </summary>
-            internal BackupOpenResult OpenIosBackup() => IosBackupOpener.A(
+            internal BackupOpenResult OpenIosBackup() => IosBackupOpener.Open(
                 BackupSource.RootDirectory,
                 OpenBackupPath,
                 CancellationToken.None,

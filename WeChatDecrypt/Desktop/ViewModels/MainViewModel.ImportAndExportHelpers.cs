@@ -290,7 +290,7 @@ internal sealed record BackupOpenResult(bool Success, string ManifestDatabasePat
 /// <summary>Opens an iPhone backup: through the decrypted manifest copy when a decryptor unlocked it, else its own Manifest.db.</summary>
 internal static class IosBackupOpener
 {
-    public static BackupOpenResult A(string sourceRoot, string backupPath, CancellationToken cancellationToken, IosBackupDecryptor? decryptor)
+    public static BackupOpenResult Open(string sourceRoot, string backupPath, CancellationToken cancellationToken, IosBackupDecryptor? decryptor)
     {
         cancellationToken.ThrowIfCancellationRequested();
         var root = string.IsNullOrWhiteSpace(backupPath) ? sourceRoot : backupPath;
