@@ -337,7 +337,7 @@ internal static class BackupParser
             if (address.Length == 0) return;
             // An unparsable duration leaves 0, and negative values are clamped to 0 below.
             _ = long.TryParse(element.GetAttribute(Resources.Messages.yq()), NumberStyles.Integer, CultureInfo.InvariantCulture, out long durationSeconds);
-            result.GetCalls().Add(new PersonalCallItem(address, element.GetAttribute(Resources.Messages.HA(), Resources.Messages.ZF())?.Trim(), timestampMilliseconds, Math.Max(0L, durationSeconds), AndroidPersonalDataRecoveryService.A(type), false, Resources.Messages.Zf()));
+            result.GetCalls().Add(new PersonalCallItem(address, element.GetAttribute(Resources.Messages.HA(), Resources.Messages.ZF())?.Trim(), timestampMilliseconds, Math.Max(0L, durationSeconds), AndroidPersonalDataRecoveryService.MapCallType(type), false, Resources.Messages.Zf()));
         }
         else
         {

@@ -1,5 +1,5 @@
 /*
- * Android personal-data helpers shared by the backup parsers: A maps an Android call-log type
+ * Android personal-data helpers shared by the backup parsers: MapCallType maps an Android call-log type
  * (CallLog.Calls: 1 incoming, 2 outgoing, 3 missed, 4 voicemail, 5 rejected, 6 blocked, 7
  * answered elsewhere) to the program's call type (1 incoming, 2 outgoing, 3 missed, 4 rejected;
  * 0 unknown).
@@ -8,7 +8,7 @@ namespace WeChatDecrypt.Recovery.Core.PersonalData;
 
 internal static class AndroidPersonalDataRecoveryService
 {
-    internal static int A(int androidCallType) => androidCallType switch
+    internal static int MapCallType(int androidCallType) => androidCallType switch
     {
         1 or 7 => 1,
         2 => 2,
