@@ -503,7 +503,7 @@ public static class FreeblockHeaderReconstructor
             {
                 // The rebuilt resident bytes, the full payload length and the first overflow page
                 // number are handed to the chain assembler.
-                var originalCell = SqliteCell.A(
+                var originalCell = SqliteCell.Success(
                     cellHeaderOffset,
                     0L,
                     fullPayload,

@@ -1,7 +1,7 @@
 /*
  * The values SqlitePageReader returns: a b-tree page header, one cell, a parsed record, the
  * freeblock chain, a freeblock and an unallocated byte range. Each is either valid or carries the
- * reason it was rejected; A(reason) builds the rejected form, the other A overloads the valid one.
+ * reason it was rejected; Rejected(reason) builds the rejected form, Success the valid one.
  */
 using System;
 using System.Collections.Generic;
@@ -44,9 +44,9 @@ public readonly struct SqlitePageHeader
     /// <summary>The cell pointer array starts right after the b-tree header.</summary>
     public int CellPointerArrayOffset => HeaderOffset + HeaderSize;
 
-    internal static SqlitePageHeader A(string reason) => new(reason, default, 0, 0, 0, 0, 0, 0, 0, 0, 0);
+    internal static SqlitePageHeader Rejected(string reason) => new(reason, default, 0, 0, 0, 0, 0, 0, 0, 0, 0);
 
-    internal static SqlitePageHeader A(SqlitePageType pageType, int pageNumber, int headerOffset, int headerSize, int firstFreeblock,
+    internal static SqlitePageHeader Success(SqlitePageType pageType, int pageNumber, int headerOffset, int headerSize, int firstFreeblock,
         int cellCount, int cellContentStart, int fragmentedBytes, uint rightMostPointer, int usableSize) =>
         new(null, pageType, pageNumber, headerOffset, headerSize, firstFreeblock, cellCount, cellContentStart, fragmentedBytes, rightMostPointer, usableSize);
 }
@@ -81,9 +81,9 @@ public readonly struct SqliteCell
     /// <summary>The left child page of an interior cell; 0 on leaf pages.</summary>
     public uint ChildPage { get; }
 
-    internal static SqliteCell A(int offset, string reason) => new(reason, offset, 0, 0, Array.Empty<byte>(), false, 0, 0);
+    internal static SqliteCell Rejected(int offset, string reason) => new(reason, offset, 0, 0, Array.Empty<byte>(), false, 0, 0);
 
-    internal static SqliteCell A(int offset, long rowId, long payloadLength, byte[] payload, bool hasOverflow, uint overflowPage, uint childPage) =>
+    internal static SqliteCell Success(int offset, long rowId, long payloadLength, byte[] payload, bool hasOverflow, uint overflowPage, uint childPage) =>
         new(null, offset, rowId, payloadLength, payload, hasOverflow, overflowPage, childPage);
 }
 
@@ -105,9 +105,9 @@ public readonly struct SqliteRecordParseResult
     /// <summary>Header and value bytes read; bytes after the last value are not counted.</summary>
     public int BytesConsumed { get; }
 
-    internal static SqliteRecordParseResult A(string reason) => new(reason, Array.Empty<object?>(), 0);
+    internal static SqliteRecordParseResult Rejected(string reason) => new(reason, Array.Empty<object?>(), 0);
 
-    internal static SqliteRecordParseResult A(object?[] values, int bytesConsumed) => new(null, values, bytesConsumed);
+    internal static SqliteRecordParseResult Success(object?[] values, int bytesConsumed) => new(null, values, bytesConsumed);
 }
 
 /// <summary>A freeblock: its offset in the page, its total size with the 4-byte header, and the next offset.</summary>
@@ -126,9 +126,9 @@ public readonly struct SqliteFreeblockScan
     public string? StopReason { get; }
     public SqliteFreeblock[] Blocks { get; }
 
-    internal static SqliteFreeblockScan A(string reason, SqliteFreeblock[] blocks) => new(reason, blocks);
+    internal static SqliteFreeblockScan Rejected(string reason, SqliteFreeblock[] blocks) => new(reason, blocks);
 
-    internal static SqliteFreeblockScan A(SqliteFreeblock[] blocks) => new(null, blocks);
+    internal static SqliteFreeblockScan Success(SqliteFreeblock[] blocks) => new(null, blocks);
 }
 
 /// <summary>A byte range of a page that holds no live cell.</summary>
@@ -146,7 +146,7 @@ public readonly struct SqliteUnallocatedRegion
     public int Start { get; }
     public int Length { get; }
 
-    internal static SqliteUnallocatedRegion A(string reason) => new(reason, 0, 0);
+    internal static SqliteUnallocatedRegion Rejected(string reason) => new(reason, 0, 0);
 
-    internal static SqliteUnallocatedRegion A(int start, int length) => new(null, start, length);
+    internal static SqliteUnallocatedRegion Success(int start, int length) => new(null, start, length);
 }

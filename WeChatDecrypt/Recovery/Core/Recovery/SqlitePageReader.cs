@@ -56,15 +56,15 @@ public static class SqlitePageReader
         // Page numbers are 1-based, so zero or a negative number is rejected before any byte is
         // read.
         if (pageNumber < 1)
-            return SqlitePageHeader.A(Messages.qn());
+            return SqlitePageHeader.Rejected(Messages.qn());
 
         if (page.Length < XPageSizeMin || page.Length > XPageSizeMax)
-            return SqlitePageHeader.A(Messages.qO() + page.Length + Messages.qo() + XPageSizeMin + Messages.aM() + XPageSizeMax + Messages.hg());
+            return SqlitePageHeader.Rejected(Messages.qO() + page.Length + Messages.qo() + XPageSizeMin + Messages.aM() + XPageSizeMax + Messages.hg());
 
         // The reserved area must leave at least one content byte, so it must be less than the page
         // length.
         if (reservedBytes < 0 || reservedBytes >= page.Length)
-            return SqlitePageHeader.A(Messages.qP() + reservedBytes);
+            return SqlitePageHeader.Rejected(Messages.qP() + reservedBytes);
 
         int content = page.Length - reservedBytes;
         // On page 1 the b-tree header starts after the 100-byte database header; on every other
@@ -73,14 +73,14 @@ public static class SqlitePageReader
         // Eight bytes is the smallest (leaf) page header, so a shorter content area cannot hold
         // any b-tree header.
         if (content < header + 8)
-            return SqlitePageHeader.A(Messages.qp());
+            return SqlitePageHeader.Rejected(Messages.qp());
 
         // These are the four b-tree type bytes of the SQLite format: 0x02 interior index, 0x05
         // interior table, 0x0A leaf index and 0x0D leaf table. Any other byte, such as one on an
         // overflow or freelist page, is rejected.
         byte type = page[header];
         if (type is not 0x02 and not 0x05 and not 0x0A and not 0x0D)
-            return SqlitePageHeader.A(Messages.qQ() + type.ToString(Messages.pd()));
+            return SqlitePageHeader.Rejected(Messages.qQ() + type.ToString(Messages.pd()));
 
         SqlitePageType kind = (SqlitePageType)type;
         bool isInterior = kind is SqlitePageType.InteriorIndex or SqlitePageType.InteriorTable;
@@ -103,14 +103,14 @@ public static class SqlitePageReader
         // A stored 0, which means 65536, passes this check only on a 65536-byte page with no
         // reserved bytes, because content can never be larger than that.
         if (contentStart < header + size || contentStart > content)
-            return SqlitePageHeader.A(Messages.qq() + contentStart + Messages.qR() + content + Messages.hg());
+            return SqlitePageHeader.Rejected(Messages.qq() + contentStart + Messages.qR() + content + Messages.hg());
 
         // Example: page 2, leaf, 10 cells gives a pointer array that ends at 0 + 8 + 20 = 28, so
         // the cell content area must start at offset 28 or later.
         if (header + size + 2 * cellCount > contentStart)
-            return SqlitePageHeader.A(Messages.qr() + cellCount + Messages.qS());
+            return SqlitePageHeader.Rejected(Messages.qr() + cellCount + Messages.qS());
 
-        return SqlitePageHeader.A(
+        return SqlitePageHeader.Success(
             kind,
             pageNumber,
             header,
@@ -138,11 +138,11 @@ public static class SqlitePageReader
         int reservedBytes)
     {
         if (!header.IsValid)
-            return SqliteCell.A(-1, Messages.pc() + header.RejectReason);
+            return SqliteCell.Rejected(-1, Messages.pc() + header.RejectReason);
 
         // The index must address one of the CellCount two-byte slots in the pointer array.
         if (index < 0 || index >= header.CellCount)
-            return SqliteCell.A(-1, Messages.qs() + index + Messages.qT() + header.CellCount + Messages.qt());
+            return SqliteCell.Rejected(-1, Messages.qs() + index + Messages.qT() + header.CellCount + Messages.qt());
 
         int usable = page.Length - reservedBytes;
         int cellPointer = BinaryPrimitives.ReadUInt16BigEndian(
@@ -153,7 +153,7 @@ public static class SqlitePageReader
         // A pointer below the end of the array would land inside the header or the pointer array,
         // and one at or past usable would land in the reserved tail.
         if (cellPointer < pointerArrayEnd || cellPointer >= usable)
-            return SqliteCell.A(cellPointer, Messages.qU() + cellPointer + Messages.qR() + usable + Messages.hg());
+            return SqliteCell.Rejected(cellPointer, Messages.qU() + cellPointer + Messages.qR() + usable + Messages.hg());
 
         // ParsePageHeader admits only four page types, so the default arm can only be an interior
         // index page, which has a left-child pointer.
@@ -194,7 +194,7 @@ public static class SqlitePageReader
         int reservedBytes = 0)
     {
         if (!header.IsValid)
-            return SqliteFreeblockScan.A(Messages.pc() + header.RejectReason, Array.Empty<SqliteFreeblock>());
+            return SqliteFreeblockScan.Rejected(Messages.pc() + header.RejectReason, Array.Empty<SqliteFreeblock>());
 
         int usable = page.Length - reservedBytes;
         int pointerArrayEnd = header.CellPointerArrayOffset + 2 * header.CellCount;
@@ -209,25 +209,25 @@ public static class SqlitePageReader
             // An offset seen before means the chain loops; the blocks collected up to that point
             // are still returned with the reason.
             if (!visited.Add(offset))
-                return SqliteFreeblockScan.A(Messages.qu() + offset + Messages.hg(), found.ToArray());
+                return SqliteFreeblockScan.Rejected(Messages.qu() + offset + Messages.hg(), found.ToArray());
 
             // The 4-byte block header (next offset and size) must lie after the pointer array and
             // fully inside the content area.
             if (offset < pointerArrayEnd || offset + 4 > usable)
-                return SqliteFreeblockScan.A(Messages.qV() + offset, found.ToArray());
+                return SqliteFreeblockScan.Rejected(Messages.qV() + offset, found.ToArray());
 
             int next = BinaryPrimitives.ReadUInt16BigEndian(page.Slice(offset, 2));
             int size = BinaryPrimitives.ReadUInt16BigEndian(page.Slice(offset + 2, 2));
             // A size below 4 could not even hold the block header, and a size that runs past
             // usable would reach into the reserved tail.
             if (size < 4 || offset + size > usable)
-                return SqliteFreeblockScan.A(Messages.qv() + size + Messages.qW() + offset + Messages.hg(), found.ToArray());
+                return SqliteFreeblockScan.Rejected(Messages.qv() + size + Messages.qW() + offset + Messages.hg(), found.ToArray());
 
             found.Add(new SqliteFreeblock(offset, size, next));
             offset = next;
         }
 
-        return SqliteFreeblockScan.A(found.ToArray());
+        return SqliteFreeblockScan.Success(found.ToArray());
     }
 
     /// <summary>
@@ -240,7 +240,7 @@ public static class SqlitePageReader
         int reservedBytes)
     {
         if (!header.IsValid)
-            return SqliteUnallocatedRegion.A(Messages.pc() + header.RejectReason);
+            return SqliteUnallocatedRegion.Rejected(Messages.pc() + header.RejectReason);
 
         // This holds the length of the region, not a page size: usable bytes minus the offset
         // where the content area starts.
@@ -248,9 +248,9 @@ public static class SqlitePageReader
         // ParsePageHeader already kept CellContentStart within its own content limit, so this is
         // negative only when a larger reservedBytes is passed here than was used for the header.
         if (usable < 0)
-            return SqliteUnallocatedRegion.A(Messages.qw());
+            return SqliteUnallocatedRegion.Rejected(Messages.qw());
 
-        return SqliteUnallocatedRegion.A(header.CellContentStart, usable);
+        return SqliteUnallocatedRegion.Success(header.CellContentStart, usable);
     }
 
     /// <summary>
@@ -264,15 +264,15 @@ public static class SqlitePageReader
         int reservedBytes)
     {
         if (!header.IsValid)
-            return SqliteUnallocatedRegion.A(Messages.pc() + header.RejectReason);
+            return SqliteUnallocatedRegion.Rejected(Messages.pc() + header.RejectReason);
 
         int gapStart = header.CellPointerArrayOffset + 2 * header.CellCount;
         // The gap is empty when the pointer array ends exactly where the content area starts.
         int gapLength = header.CellContentStart - gapStart;
         if (gapLength < 0)
-            return SqliteUnallocatedRegion.A(Messages.qX());
+            return SqliteUnallocatedRegion.Rejected(Messages.qX());
 
-        return SqliteUnallocatedRegion.A(gapStart, gapLength);
+        return SqliteUnallocatedRegion.Success(gapStart, gapLength);
     }
 
     /// <summary>
@@ -427,17 +427,17 @@ public static class SqlitePageReader
     public static SqliteRecordParseResult ParseRecord(ReadOnlySpan<byte> payload)
     {
         if (payload.IsEmpty)
-            return SqliteRecordParseResult.A(Messages.pq());
+            return SqliteRecordParseResult.Rejected(Messages.pq());
 
         // 头部大小本身也是一个 varint，承载头部整体长度。
         if (!ReadVarint(payload, 0, out long headerSize, out int headerVarintSize))
-            return SqliteRecordParseResult.A(Messages.pR());
+            return SqliteRecordParseResult.Rejected(Messages.pR());
         // The header size covers its own varint, so it cannot be smaller than that varint's byte
         // count.
         if (headerSize < headerVarintSize)
-            return SqliteRecordParseResult.A(Messages.Rd() + headerSize + Messages.RE());
+            return SqliteRecordParseResult.Rejected(Messages.Rd() + headerSize + Messages.RE());
         if (headerSize > payload.Length)
-            return SqliteRecordParseResult.A(Messages.pr() + headerSize + Messages.pi() + Messages.Re() + payload.Length + Messages.hg());
+            return SqliteRecordParseResult.Rejected(Messages.pr() + headerSize + Messages.pi() + Messages.Re() + payload.Length + Messages.hg());
 
         var types = new List<long>();
         int pos = headerVarintSize;
@@ -446,10 +446,10 @@ public static class SqlitePageReader
             // Each serial-type varint must end inside the header; otherwise it would be reading
             // into the value bytes.
             if (!ReadVarint(payload, pos, out long type, out int t) || pos + t > headerSize)
-                return SqliteRecordParseResult.A(Messages.ps() + pos + Messages.hg());
+                return SqliteRecordParseResult.Rejected(Messages.ps() + pos + Messages.hg());
             // 10 / 11 为 SQLite 保留的 serial type，不会出现在普通表 record 里
             if (type == 10 || type == 11)
-                return SqliteRecordParseResult.A(Messages.pT() + type);
+                return SqliteRecordParseResult.Rejected(Messages.pT() + type);
             types.Add(type);
             pos += t;
         }
@@ -464,13 +464,13 @@ public static class SqlitePageReader
             // Example: payload 03 01 0F 2A 41 has header size 3 and types 1 and 15. It yields 42
             // and the 1-byte text "A", which stops dataPos at 5.
             if (length < 0 || dataPos + length > payload.Length)
-                return SqliteRecordParseResult.A(Messages.RF() + i + Messages.Rf() + t + Messages.jr() + Messages.RG() + length + Messages.Rg() + (payload.Length - dataPos) + Messages.hg());
+                return SqliteRecordParseResult.Rejected(Messages.RF() + i + Messages.Rf() + t + Messages.jr() + Messages.RG() + length + Messages.Rg() + (payload.Length - dataPos) + Messages.hg());
             values[i] = ReadValue(payload, dataPos, (int)length, t);
             dataPos += (int)length;
         }
 
         // dataPos marks the end of the last value; any bytes after it are not inspected.
-        return SqliteRecordParseResult.A(values, dataPos);
+        return SqliteRecordParseResult.Success(values, dataPos);
     }
 
     /// <summary>
@@ -520,14 +520,14 @@ public static class SqlitePageReader
     {
         // 4B leftChild + varint rowid
         if (offset + 4 > usable)
-            return SqliteCell.A(offset, Messages.Rh());
+            return SqliteCell.Rejected(offset, Messages.Rh());
 
         uint leftChild = BinaryPrimitives.ReadUInt32BigEndian(page.Slice(offset, 4));
         // The rowid varint must end inside the usable area as well as inside the span.
         if (!ReadVarint(page, offset + 4, out long rowId, out int rowIdSize) || offset + 4 + rowIdSize > usable)
-            return SqliteCell.A(offset, Messages.RI());
+            return SqliteCell.Rejected(offset, Messages.RI());
 
-        return SqliteCell.A(offset, rowId, 0, Array.Empty<byte>(), false, 0, leftChild);
+        return SqliteCell.Success(offset, rowId, 0, Array.Empty<byte>(), false, 0, leftChild);
     }
 
     private static SqliteCell ReadLeafTableCell(ReadOnlySpan<byte> page, int offset, int usable)
@@ -535,7 +535,7 @@ public static class SqlitePageReader
         // varint payloadLength + varint rowId + payload
         if (!ReadVarint(page, offset, out long payloadLength, out int payloadLengthSize)
             || !ReadVarint(page, offset + payloadLengthSize, out long rowId, out int rowIdSize))
-            return SqliteCell.A(offset, Messages.RH());
+            return SqliteCell.Rejected(offset, Messages.RH());
 
         // The local payload starts right after the two varints, counted from the start of the
         // cell.
@@ -557,13 +557,13 @@ public static class SqlitePageReader
         if (hasLeftChild)
         {
             if (offset + 4 > usable)
-                return SqliteCell.A(offset, Messages.Ri());
+                return SqliteCell.Rejected(offset, Messages.Ri());
             leftChild = BinaryPrimitives.ReadUInt32BigEndian(page.Slice(offset, 4));
             leftChildSize = 4;
         }
 
         if (!ReadVarint(page, offset + leftChildSize, out long payloadLength, out int payloadLengthSize))
-            return SqliteCell.A(offset, Messages.RJ());
+            return SqliteCell.Rejected(offset, Messages.RJ());
 
         // For usable 4096, index cells have X = 4084 × 64 / 255 − 23 = 1025 − 23 = 1002 and M =
         // 489. Index cells therefore spill at a lower length than table leaves.
@@ -584,7 +584,7 @@ public static class SqlitePageReader
         // the same fields plus the left child read above.
         return !parsed.IsValid
             ? parsed
-            : SqliteCell.A(parsed.Offset, parsed.RowId, parsed.PayloadLength, parsed.Payload, parsed.HasOverflow, parsed.OverflowPage, leftChild);
+            : SqliteCell.Success(parsed.Offset, parsed.RowId, parsed.PayloadLength, parsed.Payload, parsed.HasOverflow, parsed.OverflowPage, leftChild);
     }
 
     /// <summary>
@@ -603,7 +603,7 @@ public static class SqlitePageReader
     {
         // A varint with its top bit set decodes to a negative long, which cannot be a length.
         if (payloadLength < 0)
-            return SqliteCell.A(offset, Messages.Rj());
+            return SqliteCell.Rejected(offset, Messages.Rj());
 
         long localSize;
         bool hasOverflow;
@@ -628,7 +628,7 @@ public static class SqlitePageReader
         // compared with usable.
         long endOfCell = (long)offset + localDataOffset + localSize + (hasOverflow ? 4 : 0);
         if (endOfCell > usable)
-            return SqliteCell.A(offset, Messages.RK() + endOfCell + Messages.Rk() + usable + Messages.hg());
+            return SqliteCell.Rejected(offset, Messages.RK() + endOfCell + Messages.Rk() + usable + Messages.hg());
 
         // The local bytes are copied, so the cell does not keep a reference into the page span.
         byte[] copy = data.Slice(offset + localDataOffset, (int)localSize).ToArray();
@@ -636,7 +636,7 @@ public static class SqlitePageReader
             ? BinaryPrimitives.ReadUInt32BigEndian(data.Slice(offset + localDataOffset + (int)localSize, 4))
             : 0;
 
-        return SqliteCell.A(offset, rowId, payloadLength, copy, hasOverflow, overflow, 0);
+        return SqliteCell.Success(offset, rowId, payloadLength, copy, hasOverflow, overflow, 0);
     }
 
     /// <summary>
