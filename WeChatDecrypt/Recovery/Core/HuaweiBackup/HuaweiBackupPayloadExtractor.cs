@@ -1104,7 +1104,7 @@ public static class HuaweiBackupPayloadExtractor
     private static void ValidateTarArchive(FileStream stream, int maximumEntries, CancellationToken cancellationToken)
     {
         var reader = new TarStreamReader(stream, maximumEntries, cancellationToken);
-        TarEntry2? entry;
+        TarHeader? entry;
         do
         {
             entry = reader.ReadNextEntry();
@@ -1434,7 +1434,7 @@ public static class HuaweiBackupPayloadExtractor
     /// One parsed header: Name after any long-name override, the type byte, the data size, and
     /// DataOffset, the archive offset where the data starts.
     /// </summary>
-    private readonly record struct TarEntry2(
+    private readonly record struct TarHeader(
         string Name,
         byte TypeFlag,
         long Size,
@@ -1453,7 +1453,7 @@ public static class HuaweiBackupPayloadExtractor
         private int entryCount;
         private bool started;
 
-        internal TarEntry2? ReadNextEntry()
+        internal TarHeader? ReadNextEntry()
         {
             if (!started)
             {
@@ -1567,7 +1567,7 @@ public static class HuaweiBackupPayloadExtractor
 
             var name = pendingLongName ?? ReadHeaderName(header);
             pendingLongName = null;
-            var entry = new TarEntry2(name, typeFlag, size, position);
+            var entry = new TarHeader(name, typeFlag, size, position);
             position += paddedSize;
             return entry;
         }
