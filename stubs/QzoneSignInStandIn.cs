@@ -9,9 +9,9 @@ using App.Records;
 
 namespace Acceptance;
 
-internal sealed class cpx : App.DiskPhotos.LoaderBase
+internal sealed class QzoneSignInClient : App.DiskPhotos.LoaderBase
 {
-    internal cpx(ContentControl host, IDeviceReader profiles, Caching.IContentRenderer renderer, Caching.ITransferChecker browserExit, TimeProvider timeProvider)
+    internal QzoneSignInClient(ContentControl host, IDeviceReader profiles, Caching.IContentRenderer renderer, Caching.ITransferChecker browserExit, TimeProvider timeProvider)
     {
     }
 

@@ -636,7 +636,7 @@ public partial class App : Application
 			global::Auth.Keys.ProfileOwnerStore keyInfo=new global::Auth.Keys.ProfileOwnerStore(CacheKeyBuilder.ProfileOwnerRegistryPath(),store,new OwnedDirectoryTreeCleaner(),new global::App.Http.DiskWriteProbe(),TimeProvider.System);
 			global::Acceptance.RetryExecutor sessionClock=new global::Acceptance.RetryExecutor(TimeProvider.System,null);
 			global::Auth.Keys.ImageCache cache=new global::Auth.Keys.ImageCache(new global::Auth.Keys.ClientFactory(),sessionClock,global::App.Records.AlbumRequestBuilder.EligibleKeys,67108864);
-			global::Acceptance.cpx client=new global::Acceptance.cpx(host,keyInfo,new global::App.Http.ContentControlViewFactory(),new global::App.Http.ProcessExitWaiter(),TimeProvider.System);
+			global::Acceptance.QzoneSignInClient client=new global::Acceptance.QzoneSignInClient(host,keyInfo,new global::App.Http.ContentControlViewFactory(),new global::App.Http.ProcessExitWaiter(),TimeProvider.System);
 			SessionFactory sessionFactory=new SessionFactory(sessionClock,new global::Auth.Keys.DeliveryGateAdapter(new DeliveryGate(MainViewModel.License,MainViewModel.Auth),LocalizedStrings.q()),new global::Auth.Keys.PhotoReportPublisher(CacheKeyBuilder.DataDirectory(),store,TimeProvider.System),TimeProvider.System);
 			// From here on the holder owns the store. The catch below disposes the store only when
 			// construction fails before anything owns it.
