@@ -131,7 +131,7 @@ internal static class BackupParser
         int cards = 0;
         foreach (string physical in lines)
         {
-            if (Is(physical, Resources.Messages.yV()))
+            if (IsMarkerLine(physical, Resources.Messages.yV()))
             {
                 // A begin marker while a card is still open means the cards are nested or
                 // unterminated.
@@ -139,7 +139,7 @@ internal static class BackupParser
                 card = new ContactItemBuilder(Resources.Messages.ev(), false, Resources.Messages.yW());
                 displayName = organization = Resources.Messages.ev();
             }
-            else if (Is(physical, Resources.Messages.yw()))
+            else if (IsMarkerLine(physical, Resources.Messages.yw()))
             {
                 if (card == null) throw new InvalidDataException(Resources.Messages.yX());
                 // The name prefers the display name and falls back to the organization, e.g.
@@ -211,12 +211,12 @@ internal static class BackupParser
         int messages = 0;
         foreach (string physical in lines)
         {
-            if (Is(physical, Resources.Messages.ZB()))
+            if (IsMarkerLine(physical, Resources.Messages.ZB()))
             {
                 if (current != null) throw new InvalidDataException(Resources.Messages.Zb());
                 current = new SmsRecordBuilder();
             }
-            else if (Is(physical, Resources.Messages.ZC()))
+            else if (IsMarkerLine(physical, Resources.Messages.ZC()))
             {
                 // An end marker is valid only when an outer record exists and its inner record has
                 // been closed.
@@ -370,7 +370,7 @@ internal static class BackupParser
     /// <summary>
     /// Marker lines match after trimming, regardless of case.
     /// </summary>
-    private static bool Is(string value, string expected) => value.Trim().Equals(expected, StringComparison.OrdinalIgnoreCase);
+    private static bool IsMarkerLine(string value, string expected) => value.Trim().Equals(expected, StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Strips the prefix case-insensitively, otherwise leaves the value unchanged.
     /// </summary>
@@ -453,13 +453,13 @@ internal static class BackupParser
 
         internal void ProcessLine(string line)
         {
-            if (Is(line, Resources.Messages.bfd()))
+            if (IsMarkerLine(line, Resources.Messages.bfd()))
             {
                 if (IsRecordOpen) throw new InvalidDataException(Resources.Messages.bfE());
                 IsRecordOpen = true;
                 return;
             }
-            if (Is(line, Resources.Messages.bfe()))
+            if (IsMarkerLine(line, Resources.Messages.bfe()))
             {
                 if (!IsRecordOpen) throw new InvalidDataException(Resources.Messages.bfF());
                 IsRecordOpen = false;
