@@ -24,12 +24,12 @@ namespace Acceptance
             ArgumentNullException.ThrowIfNull(command);
         }
 
-        internal Task<int> A(string run, CancellationToken cancellationToken)
+        internal Task<int> RunAsync(string run, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             // The run folder is named as PhotoReportPublisher names it: the generation tag of the
             // run's title.
-            string attempts = Path.Combine(MediaResolving.CacheKeyBuilder.B(), QzonePhotoReportContract.RootDirectoryName,
+            string attempts = Path.Combine(MediaResolving.CacheKeyBuilder.DataDirectory(), QzonePhotoReportContract.RootDirectoryName,
                 "run-" + store.ComputeTag(AliasPurpose.Generation, run, 16), QzonePhotoReportContract.AttemptDirectoryName);
             FileInfo? newest = Directory.Exists(attempts)
                 ? new DirectoryInfo(attempts).EnumerateFiles(QzonePhotoReportContract.ReportFileName, SearchOption.AllDirectories).MaxBy(file => file.LastWriteTimeUtc)
@@ -81,7 +81,7 @@ namespace Sources
             ArgumentNullException.ThrowIfNull(command);
         }
 
-        internal async Task<int> A(string request, IReportFetcher handler, CancellationToken cancellationToken)
+        internal async Task<int> RunAsync(string request, IReportFetcher handler, CancellationToken cancellationToken)
         {
             if (!Guid.TryParse(request, out Guid requestId))
             {

@@ -35,7 +35,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
         private sealed partial class BackupPrepareCapture
         {
             internal Task<AndroidWechatBackupPrepareResult> PrepareBackupAsync() {
-                return AndroidBackupPreparer.A(BackupPath, this.AccountId, this.DeviceKey, CacheKeyBuilder.B(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, PrepareProgress, null, PrepareCancellation);
+                return AndroidBackupPreparer.PrepareAsync(BackupPath, this.AccountId, this.DeviceKey, CacheKeyBuilder.DataDirectory(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, PrepareProgress, null, PrepareCancellation);
             }
         }
         private sealed class AccountSelectionContext
@@ -72,7 +72,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
                 OwnerViewModel.OnPropertyChanged(nameof(OwnerViewModel.SelectedAccount));
                 OwnerViewModel.OnPropertyChanged(nameof(OwnerViewModel.AccountCountLabel));
                 OwnerViewModel.OnPropertyChanged(nameof(OwnerViewModel.AccountSelectorTitle));
-                OwnerViewModel.Bd();
+                OwnerViewModel.UpdateAccountListState();
             }
             /// <summary>
             /// Ordinal, case-sensitive comparison. Two accounts whose keys are both null also
@@ -91,7 +91,7 @@ namespace WeChatDecrypt.Desktop.ViewModels
             }
             internal Task<AndroidWechatBackupPrepareResult> PrepareRecoveryAsync() {
                 // No progress reporter is passed; only the captured token can stop preparation.
-                return AndroidBackupPreparer.A(RecoveryBackupPath, this.RecoveryAccountId, string.Empty, CacheKeyBuilder.B(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, null, null, RecoveryCancellation);
+                return AndroidBackupPreparer.PrepareAsync(RecoveryBackupPath, this.RecoveryAccountId, string.Empty, CacheKeyBuilder.DataDirectory(), AndroidWechatBackupAccountRegistry.DefaultRegistryFilePath, null, null, RecoveryCancellation);
             }
         }
         private sealed class MediaActionContext
@@ -369,8 +369,8 @@ namespace WeChatDecrypt.Desktop.ViewModels
             /// <summary>
             /// Runs with CancellationToken.None, so opening cannot be cancelled.
             /// </summary>
-            internal BackupOpenResult OpenIosBackup() => IosBackupOpener.A(
-                BackupSource.B(),
+            internal BackupOpenResult OpenIosBackup() => IosBackupOpener.Open(
+                BackupSource.RootDirectory,
                 OpenBackupPath,
                 CancellationToken.None,
                 OpenDecryptor);

@@ -486,9 +486,6 @@ public partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanSwitchAccount));
     }
 
-    /// <summary>Called after an account is added to the list by hand.</summary>
-    private void Bd() => UpdateAccountListState();
-
     private static bool HasMediaFile(object? parameter) =>
         parameter is MessageInfo { FilePath: { Length: > 0 } path } && File.Exists(path);
 
@@ -567,7 +564,7 @@ public partial class MainViewModel : ViewModelBase
     // ---- text and diagnostics ----
 
     /// <summary>Text of a message key, with its arguments.</summary>
-    private static string t(string key, params object?[] args)
+    private static string Localize(string key, params object?[] args)
     {
         var format = Localization.UiStrings.Get(key);
         return args.Length == 0 ? format : string.Format(CultureInfo.CurrentCulture, format, args);
@@ -577,8 +574,6 @@ public partial class MainViewModel : ViewModelBase
     {
         DiagnosticLog += $"[{DateTime.Now:HH:mm:ss}] {line}{Environment.NewLine}";
     }
-
-    private void E(string line) => AppendDiagnostic(line);
 
     private static string GetEnabledText(bool enabled) => enabled ? "开" : "关";
 

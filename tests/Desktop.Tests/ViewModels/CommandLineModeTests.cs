@@ -83,19 +83,19 @@ public sealed class CommandLineModeTests
     {
         MemoryKey key = new();
         string run = Random.Shared.NextInt64(1, long.MaxValue).ToString();
-        string runFolder = Path.Combine(MediaResolving.CacheKeyBuilder.B(), Auth.Keys.QzonePhotoReportContract.RootDirectoryName, "run-" + key.ComputeTag(Auth.Keys.AliasPurpose.Generation, run, 16));
+        string runFolder = Path.Combine(MediaResolving.CacheKeyBuilder.DataDirectory(), Auth.Keys.QzonePhotoReportContract.RootDirectoryName, "run-" + key.ComputeTag(Auth.Keys.AliasPurpose.Generation, run, 16));
         try
         {
-            var publisher = new Auth.Keys.PhotoReportPublisher(MediaResolving.CacheKeyBuilder.B(), key, TimeProvider.System);
+            var publisher = new Auth.Keys.PhotoReportPublisher(MediaResolving.CacheKeyBuilder.DataDirectory(), key, TimeProvider.System);
             DateTimeOffset now = DateTimeOffset.UtcNow;
             var step = new BatchRequest(ExportResultKind.Zero, null, FlushKind.Zero, "album-1", true, StageKind.Zero, Array.Empty<PageLayout>(), StepState.Zero, null);
             Assert.True((await publisher.Send(new DocumentVersion(Guid.NewGuid(), run, now, now), step, CancellationToken.None)).IsSuccess);
 
             var verb = new QzoneReadBackVerb(key, ThisBinary());
-            Assert.Equal(0, await verb.A(run, CancellationToken.None));
+            Assert.Equal(0, await verb.RunAsync(run, CancellationToken.None));
             // Another run, or the same run under another installation's key, has no report.
-            Assert.Equal(1, await verb.A(run + "0", CancellationToken.None));
-            Assert.Equal(1, await new QzoneReadBackVerb(new MemoryKey(), ThisBinary()).A(run, CancellationToken.None));
+            Assert.Equal(1, await verb.RunAsync(run + "0", CancellationToken.None));
+            Assert.Equal(1, await new QzoneReadBackVerb(new MemoryKey(), ThisBinary()).RunAsync(run, CancellationToken.None));
         }
         finally
         {
@@ -111,16 +111,16 @@ public sealed class CommandLineModeTests
         var verb = new Sources.QzoneWindowVerb(new MemoryKey(), ThisBinary());
         Guid request = Guid.NewGuid();
         var window = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("report.json"), null));
-        Assert.Equal(0, await verb.A(request.ToString(), new LauncherReportFetcher(window), CancellationToken.None));
+        Assert.Equal(0, await verb.RunAsync(request.ToString(), new LauncherReportFetcher(window), CancellationToken.None));
         Assert.Equal(request, window.Asked!.RequestId);
         Assert.True(window.Disposed);
 
         var closed = new OneLoader(new ResolutionResult<RecoveryReport>(false, null!, new ErrorInfo("closed")));
-        Assert.Equal(1, await verb.A(request.ToString(), new LauncherReportFetcher(closed), CancellationToken.None));
+        Assert.Equal(1, await verb.RunAsync(request.ToString(), new LauncherReportFetcher(closed), CancellationToken.None));
         Assert.True(closed.Disposed);
 
         var untouched = new OneLoader(new ResolutionResult<RecoveryReport>(true, new RecoveryReport("x"), null));
-        Assert.Equal(2, await verb.A("not-a-request", new LauncherReportFetcher(untouched), CancellationToken.None));
+        Assert.Equal(2, await verb.RunAsync("not-a-request", new LauncherReportFetcher(untouched), CancellationToken.None));
         Assert.Null(untouched.Asked);
     }
 
