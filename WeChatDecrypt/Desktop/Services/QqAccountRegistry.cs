@@ -35,9 +35,8 @@ public static class QqAccountRegistry
     {
         // The stored id carries the Core_Qq prefix, so one number always maps to one id.
         var accountId = Localization.UiStrings.Core_Qq + qqNumber;
-        var entries = File.Exists(registryFilePath)
-            ? JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(registryFilePath)) ?? []
-            : new List<Entry>();
+        // Read strictly: a locked or broken file throws instead of being replaced by an empty list.
+        var entries = ReadEntries(registryFilePath);
 
         // Matching is ordinal, so registering a number again replaces its DbDirectory instead of
         // adding a second entry.
@@ -87,15 +86,21 @@ public static class QqAccountRegistry
     {
         try
         {
-            if (File.Exists(filePath))
-            {
-                var json = File.ReadAllText(filePath);
-                return JsonSerializer.Deserialize<List<Entry>>(json) ?? [];
-            }
+            return ReadEntries(filePath);
         }
         catch (Exception)
         {
             // 登记文件不可读或损坏时返回空列表
+        }
+        return [];
+    }
+
+    private static List<Entry> ReadEntries(string filePath)
+    {
+        if (File.Exists(filePath))
+        {
+            var json = File.ReadAllText(filePath);
+            return JsonSerializer.Deserialize<List<Entry>>(json) ?? [];
         }
         return [];
     }
