@@ -93,8 +93,15 @@ public sealed class ProtectedDirectoryGate
             if (segments.Length == rootSegmentCount)
                 return Deny("drive-root", "Target path is a drive root.", reportedPath);
             string firstSegment = segments[rootSegmentCount];
+            if (string.Equals(firstSegment, "System Volume Information", StringComparison.OrdinalIgnoreCase))
+            {
+                if (segments.Length == rootSegmentCount + 1)
+                    return Deny("virtual-root", "Target path is a protected system directory.", reportedPath);
+                if (segments.Length == rootSegmentCount + 2)
+                    return Deny("hidden-runtime-directory", "Target path is a hidden runtime directory.", reportedPath);
+            }
             foreach (var name in VirtualRootNames)
-                if (string.Equals(firstSegment, name, StringComparison.OrdinalIgnoreCase) && !(segments.Length == rootSegmentCount + 2 && string.Equals(firstSegment, "System Volume Information", StringComparison.OrdinalIgnoreCase)))
+                if (string.Equals(firstSegment, name, StringComparison.OrdinalIgnoreCase))
                     return Deny("virtual-root", "Target path is a virtual or third-party root.", reportedPath);
             if (OperatingSystem.IsWindows())
                 foreach (var folder in ProtectedSpecialFolders)
@@ -105,13 +112,6 @@ public sealed class ProtectedDirectoryGate
                     if (folderPath.Length != 0 && Overlaps(path, folderPath))
                         return Deny("virtual-root", "Target path is a virtual or third-party root.", reportedPath);
                 }
-            if (string.Equals(firstSegment, "System Volume Information", StringComparison.OrdinalIgnoreCase))
-            {
-                if (segments.Length == rootSegmentCount + 1)
-                    return Deny("virtual-root", "Target path is a protected system directory.", reportedPath);
-                if (segments.Length == rootSegmentCount + 2)
-                    return Deny("hidden-runtime-directory", "Target path is a hidden runtime directory.", reportedPath);
-            }
             if (isUnixStyle & hasDrive)
             {
                 var drivePath = path;
