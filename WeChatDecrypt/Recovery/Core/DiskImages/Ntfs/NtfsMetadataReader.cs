@@ -582,7 +582,7 @@ public static class NtfsMetadataReader
             boot,
             totalRecordCount
         );
-        snapshot.SetCurrentRecord(clusterAllocation.TotalReads);
+        snapshot.SetCurrentRecord(0);
         return Complete(
             NtfsMetadataReadResult.CreateSuccess(snapshot)
         );
