@@ -33,6 +33,7 @@ internal sealed partial class BackupEntryExtractor {
     /// </summary>
     private static readonly HashSet<string> KnownDomains = new(StringComparer.Ordinal)
     {
+        "obb", "k", "f", "nb", "db", "sp", "c", "ef", "d_r", "d_f", "d_nb", "d_db", "d_sp", "d_c",
         "a/_bizMsgTime", "a/config_backup_account", "a/config_emotion", "a/emoji_set_v2.sqlcipher", "a/f/i/o.db",
         "a/image2/f/30e043ec3e3cb2e02fbf34e8be74a654.db", "a/image2/f/7f2f405e7eb4660809261758b30e6f73.db", "a/image2/fa/96801a03f4a840b7488b2929817226c9", "a/image2/fb/a7fcfd061e7caa360ade2def3f7a95f7", "a/shared_pref/notify_key_pref.xml", "a/shared_pref/remote_reminder_send_level", "a/shared_pref/remote_reminder_send_level.xml", "a/shared_pref/update_key_pref.xml", "a/voice2/67/83/msg_41b47b0bc057a2c208b67f5f1151379c.silk", "a/voice2/9a/5a/msg_c82da0eef87091b72f659e6843d5ba03.silk", "r/0c43497606c00b6f4c84b18b2026b1ab"
     };

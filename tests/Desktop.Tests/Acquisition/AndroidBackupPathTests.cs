@@ -20,6 +20,7 @@ public sealed class AndroidBackupPathTests
         var other = extractor.Extract(File(512, "apps/com.android.phone/f/calls.db"));
         var repeat = Assert.Throws<BudgetException>(() => extractor.Extract(File(1024, "apps/com.tencent.mm/r/con.txt")));
         var escape = Assert.Throws<BudgetException>(() => extractor.Extract(File(1536, "apps/com.tencent.mm/../../evil")));
+        var database = extractor.Extract(File(2048, "apps/com.tencent.mm/db/EnMicroMsg.db"));
 
         Assert.True(mapped.IsMaterialized);
         Assert.Equal("apps/com.tencent.mm/r/%63on.txt", mapped.MaterializedRelativePath);
@@ -27,6 +28,8 @@ public sealed class AndroidBackupPathTests
         Assert.False(other.IsMaterialized);
         Assert.Equal(AndroidBackupIssueCode.UnsafeArchivePath, repeat.Issue.Code);
         Assert.Equal(AndroidBackupIssueCode.UnsafeArchivePath, escape.Issue.Code);
+        Assert.Equal("db", database.KnownDomain);
+        Assert.DoesNotContain(database.Diagnostics, diagnostic => diagnostic.Code == AndroidBackupDiagnosticCode.UnknownTargetDomain);
     }
 
     [Fact]
