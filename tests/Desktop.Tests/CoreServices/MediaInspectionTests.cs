@@ -55,6 +55,19 @@ public sealed class MediaInspectionTests
     }
 
     [Fact]
+    public void Cr3IsProvenThroughItsMovieAndMediaDataBoxes()
+    {
+        byte[] cr3 = [0, 0, 0, 20, .. "ftypcrx "u8, 0, 0, 0, 1, .. "crx "u8,
+            0, 0, 0, 8, .. "moov"u8, 0, 0, 0, 12, .. "mdat"u8, 1, 2, 3, 4];
+
+        MediaInspectionResult result = MediaContainerInspector.Inspect(cr3);
+
+        Assert.Equal(MediaInspectionStatus.Success, result.Status);
+        Assert.Equal(MediaContainerFormat.Cr3, result.Format);
+        Assert.Equal(cr3.Length, result.ExactLength);
+    }
+
+    [Fact]
     public void XorKeysFindTheHiddenSignature()
     {
         byte[] png = BuildPng();
