@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using WeChatDecrypt.Recovery.Core.Acquisition.Oppo;
+using WeChatDecrypt.Recovery.Core.Stability;
 using Xunit;
 
 namespace Desktop.Tests.Acquisition;
@@ -25,6 +26,42 @@ public sealed class OppoMinaTests
         Assert.Equal("com.tencent.mm/EnMicroMsg.db", item.RelativeFileName);
         Assert.Equal(content, received.ToArray());
         Assert.Equal(item.Sha256, download.Sha256);
+    }
+
+    [Fact]
+    public async Task Orchestrator_EndsEachRunInATerminalStateTheUserCanAcknowledge()
+    {
+        using var folder = new TestFolder();
+        Directory.CreateDirectory(folder.PathOf("phone"));
+        File.WriteAllBytes(folder.PathOf("phone/backup.db"), RandomNumberGenerator.GetBytes(1000));
+        Directory.CreateDirectory(folder.PathOf("empty"));
+        OppoMinaAcquisitionRequest Request(int port) => new()
+        {
+            Host = "127.0.0.1", Port = port, DeviceKey = "usb-" + Guid.NewGuid().ToString("N"),
+            OutputDirectory = folder.PathOf("out"), StagingDirectory = folder.PathOf("staging"), AutoExtractBackup = false
+        };
+
+        await using (var phone = new OppoMinaPhoneStandIn(folder.PathOf("phone")))
+        {
+            var orchestrator = new OppoMinaNoRootAcquisitionOrchestrator();
+            var result = await orchestrator.AcquireAsync(Request(phone.Port));
+            var done = orchestrator.GetSnapshot();
+
+            Assert.Single(result.Items);
+            Assert.Equal(AcquisitionGuidanceState.Done, done.State);
+            Assert.True(orchestrator.AcknowledgeTerminal(done.Sequence));
+        }
+
+        // A phone with nothing to back up fails the run, and the guidance says so.
+        await using (var phone = new OppoMinaPhoneStandIn(folder.PathOf("empty")))
+        {
+            var orchestrator = new OppoMinaNoRootAcquisitionOrchestrator();
+            await Assert.ThrowsAnyAsync<Exception>(() => orchestrator.AcquireAsync(Request(phone.Port)));
+            var failed = orchestrator.GetSnapshot();
+
+            Assert.Equal(AcquisitionGuidanceState.Failed, failed.State);
+            Assert.True(orchestrator.AcknowledgeTerminal(failed.Sequence));
+        }
     }
 
     [Fact]
