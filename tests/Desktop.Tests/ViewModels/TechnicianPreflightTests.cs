@@ -57,6 +57,17 @@ public sealed class TechnicianPreflightTests
     }
 
     [Fact]
+    public void Report_ShowsTheLegacyDataOnItsOwnLineAndExportsTheSixFieldText()
+    {
+        var facts = Facts() with { DataDirectories = new DataDirectoryFacts(0, 0, null, true, 2L << 30, 0, 0) };
+        var report = new TechnicianPreflightEngine(new ScriptedProbe(facts, failFirst: false)).Run();
+
+        Assert.Contains("微信 3.9:".PadRight(10) + " 2.0 GB", report.Diagnostic.SixFieldText);
+        using var json = System.Text.Json.JsonDocument.Parse(TechnicianPreflightEngine.BuildDiagnosticJson(report));
+        Assert.Equal(report.Diagnostic.SixFieldText, json.RootElement.GetProperty("sixField").GetString());
+    }
+
+    [Fact]
     public void SystemProbe_CountsTheBackupsTheLocatorsFindAndTellsWhetherAdbRuns()
     {
         string root = Path.Combine(Path.GetTempPath(), "p6-" + Guid.NewGuid().ToString("N"));
