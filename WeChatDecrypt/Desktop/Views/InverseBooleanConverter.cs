@@ -19,14 +19,14 @@ public sealed class InverseBooleanConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // 如果 b 满足要求，就这里处理。
-        if (value is not bool b || !b)
+        if (value is not bool b)
         {
             // 返回 Binding.DoNothing，把当前流程的结果交回给调用方继续往下走。
             return Binding.DoNothing;
         }
 
 
-        // Only true maps back to false; false or non-bool leaves the source unchanged.
-        return false;
+        // True maps back to false and false to true; a non-bool leaves the source unchanged.
+        return !b;
     }
 }
