@@ -187,11 +187,11 @@ internal sealed class LanBackupViewModel : ViewModelBase, IDisposable
 
         if (item.IsUploading)
         {
-            await current.GetUploadManager().Resume(item.UploadId);
+            await current.GetUploadManager().Pause(item.UploadId);
         }
         else
         {
-            await current.GetUploadManager().Pause(item.UploadId);
+            await current.GetUploadManager().Resume(item.UploadId);
         }
 
         // The refresh runs after the await so the row shows the state the manager now reports.
