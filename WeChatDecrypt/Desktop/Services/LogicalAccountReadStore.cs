@@ -231,8 +231,7 @@ public sealed class LogicalAccountReadStore(
                             if (!members.TryGetValue(key, out var name))
                                 members.Add(key, name = new ChatroomMemberNameRecord { MemberUsername = key, RoomUsername = session.Username });
                             if (string.IsNullOrWhiteSpace(name.GroupAlias)) name.GroupAlias = ColumnValue(1, reader);
-                            if (string.IsNullOrWhiteSpace(name.Remark)) name.Remark = ColumnValue(2, reader);
-                            if (string.IsNullOrWhiteSpace(name.NickName)) name.NickName = ColumnValue(3, reader);
+                            if (string.IsNullOrWhiteSpace(name.NickName)) name.NickName = ColumnValue(2, reader);
                         }
                     }
                 }
@@ -304,10 +303,10 @@ public sealed class LogicalAccountReadStore(
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = """
-            SELECT count(*) FROM pragma_table_info('chatroom_members')
-            WHERE name = @column
+            SELECT count(*) FROM sqlite_master
+            WHERE type = 'table' AND name = @table
             """;
-        command.Parameters.AddWithValue("@column", table);
+        command.Parameters.AddWithValue("@table", table);
         return Convert.ToInt64(command.ExecuteScalar()) > 0;
     }
     /// <summary>

@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services;
 using WeChatDecrypt.Recovery.Core.Models;
 using Xunit;
@@ -65,5 +66,36 @@ public sealed class AccountMergeTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => otherPrimary.LoadAsync());
         var otherSet = new LogicalAccountReadStore(workflow, sources, account.LogicalId, members[0], [members[0]]);
         await Assert.ThrowsAsync<InvalidOperationException>(() => otherSet.LoadAsync());
+    }
+
+    [Fact]
+    public async Task MergedViewReadsChatroomMemberNamesAndAvatarsFromTheCopiesThatHoldThem()
+    {
+        MergeWorkflowSource[] sources = [Source("pc", MemberChannel.Pc4x), Source("ios", MemberChannel.IosBackup)];
+        var avatar = Path.Combine(root, "friend.jpg");
+        File.WriteAllBytes(avatar, [1]);
+        using (var connection = new SqliteConnection($"Data Source={sources[1].CachePath};Pooling=False"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText =
+                "CREATE TABLE chatroom_members (chatroom_wxid TEXT, member_wxid TEXT, display_name TEXT, nick_name TEXT);" +
+                "INSERT INTO chatroom_members VALUES ('room@chatroom', 'wxid_friend', 'Group alias', 'Nick');" +
+                "CREATE TABLE avatar_images (username TEXT, path TEXT);" +
+                "INSERT INTO avatar_images VALUES ('wxid_friend', $avatar);";
+            command.Parameters.AddWithValue("$avatar", avatar);
+            command.ExecuteNonQuery();
+        }
+        var workflow = new AccountMergeWorkflow(Path.Combine(root, "logical.json"), Path.Combine(root, "accounts"));
+        await workflow.DetectAsync(sources);
+        var account = Assert.Single((await workflow.ResolveAsync(sources, "pc", "ios", MergeUserChoice.Link)).Snapshot.LogicalAccounts);
+
+        // A merged row, as the load gives it, has no source filter and reads every copy.
+        var presentation = await new LogicalAccountReadStore(workflow, sources, account.LogicalId)
+            .ReadPresentationAsync(new SessionInfo { Username = "room@chatroom", LogicalSourceFilter = null! }, ["wxid_friend"]);
+
+        Assert.Equal(avatar, presentation.Avatars["wxid_friend"]);
+        var member = presentation.Members["wxid_friend"];
+        Assert.Equal(("Group alias", null, "Nick"), (member.GroupAlias, member.Remark, member.NickName));
     }
 }
