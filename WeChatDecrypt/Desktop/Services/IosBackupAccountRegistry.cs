@@ -55,7 +55,7 @@ public static class IosBackupAccountRegistry
         return Directory.Exists(messageDir) && Directory.EnumerateFiles(messageDir, "*.db").Any();
     }
 
-    public static IReadOnlyList<Entry> Load(string registryFilePath)
+    public static IReadOnlyList<Entry> Load(string registryFilePath, bool strict = false)
     {
         try
         {
@@ -65,12 +65,13 @@ public static class IosBackupAccountRegistry
             }
 
             // Missing, unreadable or unparsable files all load as an empty list, and entries with
-            // a blank root are dropped.
+            // a blank root are dropped. A strict load, which each rewrite of the file rests on,
+            // rethrows a failed read, so a locked file is not overwritten with an empty list.
             var registryFile = JsonSerializer.Deserialize<RegistryFile>(File.ReadAllText(registryFilePath));
             return registryFile?.Accounts.Where(e => !string.IsNullOrWhiteSpace(e.AccountRootDirectory)).ToList()
                    ?? (IReadOnlyList<Entry>)Array.Empty<Entry>();
         }
-        catch (Exception)
+        catch (Exception exception) when (!strict || exception is JsonException)
         {
             return Array.Empty<Entry>();
         }
@@ -81,7 +82,7 @@ public static class IosBackupAccountRegistry
         var normalizedRoot = NormalizePath(accountRootDirectory);
         // Entries are matched on the normalized full path, ignoring case, so "C:\a\" and "c:\A"
         // refer to the same entry.
-        var entries = Load(registryFilePath).ToList();
+        var entries = Load(registryFilePath, strict: true).ToList();
 
         var existingIndex = entries.FindIndex(
             e => string.Equals(NormalizePath(e.AccountRootDirectory), normalizedRoot, StringComparison.OrdinalIgnoreCase));
@@ -121,7 +122,7 @@ public static class IosBackupAccountRegistry
     public static bool Unregister(string registryFilePath, string accountRootDirectory)
     {
         var normalizedRoot = NormalizePath(accountRootDirectory);
-        var entries = Load(registryFilePath).ToList();
+        var entries = Load(registryFilePath, strict: true).ToList();
 
         // Removes every matching entry, so duplicates left in the file by hand are cleared
         // together.
@@ -147,7 +148,7 @@ public static class IosBackupAccountRegistry
 
         var normalizedAccountRoot = NormalizePath(accountRootDirectory);
         var normalizedBackupRoot = NormalizePath(backupRootDirectory);
-        var entries = Load(registryFilePath).ToList();
+        var entries = Load(registryFilePath, strict: true).ToList();
         var existingIndex = entries.FindIndex(
             e => string.Equals(NormalizePath(e.AccountRootDirectory), normalizedAccountRoot, StringComparison.OrdinalIgnoreCase));
         if (existingIndex < 0)
@@ -173,7 +174,7 @@ public static class IosBackupAccountRegistry
     public static bool ClearBackupRoot(string registryFilePath, string accountRootDirectory)
     {
         var normalizedAccountRoot = NormalizePath(accountRootDirectory);
-        var entries = Load(registryFilePath).ToList();
+        var entries = Load(registryFilePath, strict: true).ToList();
         var existingIndex = entries.FindIndex(
             e => string.Equals(NormalizePath(e.AccountRootDirectory), normalizedAccountRoot, StringComparison.OrdinalIgnoreCase));
         if (existingIndex < 0)
