@@ -179,7 +179,7 @@ public sealed class FavoriteImportResult
             case "size_candidate":
                 SizeCandidateFiles++;
                 break;
-            case "derived_mid":
+            case "mid_derived":
                 DerivedMidFiles++;
                 break;
         }

@@ -201,7 +201,7 @@ public sealed class FavoriteSearchImportResult
     {
         rows.Add(row with
         {
-            Status = RuntimeSchema.Indexed,
+            Status = FavoriteSearchRowStatuses.Rejected,
             FailureReason = reason
         });
         RawRows++;

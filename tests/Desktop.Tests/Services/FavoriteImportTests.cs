@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services;
 using Xunit;
 
@@ -44,5 +45,36 @@ public sealed class FavoriteImportTests : IDisposable
         var favorite = Assert.Single(result.Favorites);
         Assert.Equal((501L, 1700000000L, 42L), (favorite.ServerId, favorite.UpdateTime, favorite.UpdateSequence));
         Assert.Equal(("note text", "wxid_a", 1699999999L), (favorite.Description, favorite.Source.FromUser, favorite.Source.CreateTime));
+    }
+
+    [Fact]
+    public async Task SearchIndex_StampsARowThatFailsValidationAsRejected()
+    {
+        var database = Path.Combine(root, "favorite_fts.db");
+        using (var connection = new SqliteConnection($"Data Source={database};Pooling=False"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText =
+                "CREATE TABLE fav_fts_v1_content (id INTEGER, c0 INTEGER, c1 INTEGER, c2 INTEGER, c3 TEXT);" +
+                "INSERT INTO fav_fts_v1_content VALUES (1, 1, 1, 1700000000, 'note text');" +
+                "INSERT INTO fav_fts_v1_content VALUES (2, NULL, 1, 1700000000, 'no favourite id');";
+            command.ExecuteNonQuery();
+        }
+
+        var result = await FavoriteSearchParser.ParseAsync(database, [new FavoriteRecord { LocalId = 1, Type = 1, UpdateTime = 1700000000 }]);
+
+        Assert.Equal((1, 1), (result.ResolvedRows, result.RejectedRows));
+        Assert.Equal([FavoriteSearchRowStatuses.Resolved, FavoriteSearchRowStatuses.Rejected], result.Rows.Select(row => row.Status));
+    }
+
+    [Fact]
+    public void ResourceFiles_AreCountedUnderTheirDeclaredClassification()
+    {
+        var result = new FavoriteImportResult();
+        result.AddResourceFile(new FavoriteResourceFileRecord { Classification = FavoriteResourceClassifications.SizeCandidate });
+        result.AddResourceFile(new FavoriteResourceFileRecord { Classification = FavoriteResourceClassifications.MidDerived });
+
+        Assert.Equal((2, 1, 1), (result.ParsedResourceFiles, result.SizeCandidateFiles, result.DerivedMidFiles));
     }
 }
