@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using App.DiskPhotos;
 using WeChatDecrypt.Recovery.Core.Acquisition;
 using Xunit;
 
@@ -16,6 +17,7 @@ public sealed class LanUploadTests
 
         var session = manager.InitSession("backup.zip", content.Length, 4096, sha256);
         var id = session.Transfer.UploadId;
+        Assert.True(new LanUploadItemViewModel(session.Transfer).IsUploading);
         await Assert.ThrowsAsync<InvalidDataException>(() => manager.WriteChunk(id, 0, content.AsMemory(0, 4096), new string('0', 64)));
         foreach (var index in new[] { 2, 0, 1 })
         {
@@ -26,6 +28,7 @@ public sealed class LanUploadTests
         var done = await manager.CompleteSession(id);
 
         Assert.Equal(LanUploadState.VerifiedReady, done.State);
+        Assert.True(new LanUploadItemViewModel(done).IsCompleted);
         Assert.Equal(content, File.ReadAllBytes(folder.PathOf("backup.zip")));
         Assert.Throws<ArgumentException>(() => manager.InitSession("../outside.zip", 10, 10));
         for (var index = 0; index < 128; index++)

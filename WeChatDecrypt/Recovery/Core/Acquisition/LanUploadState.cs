@@ -3,12 +3,13 @@ namespace WeChatDecrypt.Recovery.Core.Acquisition;
 public enum LanUploadState
 {
     Queued,
-    Uploading,
     Receiving,
     Paused,
     Verifying,
     VerifiedReady,
-    Completed,
     Failed,
     Cancelled,
+    // The transfer list's names for the states the upload manager reports as Receiving and VerifiedReady.
+    Uploading = Receiving,
+    Completed = VerifiedReady,
 }
