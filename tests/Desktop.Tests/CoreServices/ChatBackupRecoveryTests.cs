@@ -77,4 +77,26 @@ public sealed class ChatBackupRecoveryTests : IDisposable
         Assert.Contains(report.Databases, status => status.Status == DatabaseReadStatus.EncryptedOrOpaque);
         Assert.True(report.AllSourcesUnchanged);
     }
+
+    [Fact]
+    public void MobileQq_CountsACarvedCopyOfALiveRowWithABlobAsADuplicate()
+    {
+        string path = Path.Combine(root, "backup", "com.tencent.mobileqq", "123456.db");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using (var connection = new SqliteConnection($"Data Source={path};Pooling=False"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "PRAGMA secure_delete=OFF; PRAGMA journal_mode=DELETE; CREATE TABLE ChatMsgTable(talker TEXT, content TEXT, extra BLOB);"
+                + $"INSERT INTO ChatMsgTable VALUES ('friend1', '{Deleted}', x'0102030405060708'); INSERT INTO ChatMsgTable VALUES ('friend1', '{Deleted}', x'0102030405060708');"
+                + "DELETE FROM ChatMsgTable WHERE rowid = 2;";
+            command.ExecuteNonQuery();
+        }
+
+        var report = MobileQqBackupRecoveryService.Recover(Path.Combine(root, "backup"));
+
+        Assert.Single(report.LiveMessages);
+        Assert.Equal(1, report.DuplicateLiveCount);
+        Assert.DoesNotContain(report.CarvedRecords, record => record.Values.Any(value => value.Text == Deleted));
+    }
 }

@@ -806,14 +806,15 @@ public static class MobileQqBackupRecoveryService
     private static string FormatValue(object? value)
     {
         // Type prefixes keep values apart that would print alike, e.g. integer 5 gives "i:5" and
-        // text "5" gives "s:5", and a text "null" gives "s:null", unlike a real null.
+        // text "5" gives "s:5", and a text "null" gives "s:null", unlike a real null. A blob gives
+        // its byte length, as a carved candidate holds no more of it.
         return value switch
         {
             null => "null",
             long integer => "i:" + integer.ToString(CultureInfo.InvariantCulture),
             double real => "r:" + real.ToString("R", CultureInfo.InvariantCulture),
             string text => "s:" + text,
-            byte[] bytes => "b:" + Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(),
+            byte[] bytes => "b:" + bytes.Length.ToString(CultureInfo.InvariantCulture),
             _ => "o:" + (Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty),
         };
     }
