@@ -99,9 +99,9 @@ INSERT INTO MSG VALUES (1, 21, 3, 1700000001, 'friend_b', NULL, NULL, NULL, NULL
         using var result = new SqliteConnection($"Data Source={output};Mode=ReadOnly;Pooling=False");
         result.Open();
         using var query = result.CreateCommand();
-        query.CommandText = $"SELECT MsgSvrID, DisplayContent IS NULL FROM \"{table.TableName}\"";
+        query.CommandText = $"SELECT MsgSvrID, DisplayContent IS NULL, (SELECT userName FROM Name2Id WHERE rowid = TalkerId) FROM \"{table.TableName}\"";
         using var reader = query.ExecuteReader();
         Assert.True(reader.Read());
-        Assert.Equal((21L, 1L), (reader.GetInt64(0), reader.GetInt64(1)));
+        Assert.Equal((21L, 1L, "friend_b"), (reader.GetInt64(0), reader.GetInt64(1), reader.IsDBNull(2) ? null : reader.GetString(2)));
     }
 }

@@ -2,7 +2,7 @@
  * Builds a fresh SQLite database from decrypted message shards and an optional contacts/sessions
  * database. Transform checks the input paths, deletes any existing output and creates the shared
  * tables. It then calls CopyMessages, which reads every shard into memory grouped by talker, gives
- * chatroom senders IDs through TalkerIdMap, writes Name2Id and then writes one hashed-name table
+ * talkers and chatroom senders IDs through TalkerIdMap, writes Name2Id, then one hashed-name table
  * per talker. CopyContacts and CopySessions then each reopen the second source read-only and copy
  * its Friend and Session rows. All writes go through one destination connection that stays open
  * for the whole run, and each bulk insert runs in its own transaction.
@@ -136,7 +136,7 @@ FROM MSG
             while (reader.Read())
             {
                 var localId = reader.IsDBNull(0) ? 0 : reader.GetInt64(0);
-                var talkerRowId = reader.IsDBNull(1) ? 0 : reader.GetInt64(1);
+                var talkerRowId = senderIds.GetOrAddId(reader.GetString(4));
                 var type = reader.IsDBNull(2) ? 0 : reader.GetInt64(2);
                 var createTime = reader.IsDBNull(3) ? 0 : reader.GetInt64(3);
                 // COALESCE in the query makes this column non-null, so rows with no talker are
@@ -163,9 +163,10 @@ FROM MSG
                 // gives no sender.
                 if (isChatRoom && !string.IsNullOrEmpty(decoded.SenderWxid))
                 {
-                    // IDs start at 1 and are shared across all chatrooms and shards. For example,
-                    // if the first two group messages read are from senders A then B, A gets 1 and
-                    // B gets 2, and a later message from A reuses 1.
+                    // IDs start at 1 and are shared with the talkers across all chatrooms and
+                    // shards. For example, if the first two group messages read from chatroom C
+                    // are from senders A then B, C gets 1, A gets 2 and B gets 3, and a later
+                    // message from A reuses 2.
                     senderRowId = senderIds.GetOrAddId(decoded.SenderWxid!);
                 }
 
@@ -491,8 +492,8 @@ VALUES ($userName, $time, $content, $unread);
     }
 
     /// <summary>
-    /// Gives sender wxids sequential numeric IDs in first-seen order. GetOrAddId must be called for
-    /// every sender before SaveTalkerIds writes the table.
+    /// Gives talker and sender wxids sequential numeric IDs in first-seen order. GetOrAddId must be
+    /// called for every talker and sender before SaveTalkerIds writes the table.
     /// </summary>
     private sealed class TalkerIdMap
     {
@@ -513,7 +514,7 @@ VALUES ($userName, $time, $content, $unread);
 
         public void SaveTalkerIds(SqliteConnection dest)
         {
-            // Name2Id is emptied first, and it stays empty when no chatroom sender was seen.
+            // Name2Id is emptied first, and it stays empty when no message was read.
             Execute(dest, "DELETE FROM Name2Id;");
             if (_ids.Count == 0)
             {
