@@ -143,11 +143,11 @@ public class ImportService : IImportService
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var fileName = Path.GetFileNameWithoutExtension(txtPath);
-                var underscoreIndex = fileName.LastIndexOf('_');
+                var underscoreIndex = fileName.IndexOf('_');
 
                 // A name with no underscore, a leading underscore or a trailing one yields no
-                // username, so the file is skipped without being reported. The last underscore
-                // splits the name, so "a_b_c" gives username "c".
+                // username, so the file is skipped without being reported. The first underscore
+                // splits the name, so "a_wxid_c" gives username "wxid_c".
                 if (underscoreIndex <= 0 || underscoreIndex >= fileName.Length - 1)
                 {
                     // 文件名格式不正确: {昵称}_{用户名}.txt

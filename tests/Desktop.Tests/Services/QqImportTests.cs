@@ -1,6 +1,8 @@
+using System.Reflection;
 using Microsoft.Data.Sqlite;
 using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services;
+using WeChatDecrypt.Desktop.Services.Interfaces;
 using WeChatDecrypt.Recovery.Core.Qq;
 using Xunit;
 
@@ -9,7 +11,8 @@ namespace Desktop.Tests.Services;
 /// <summary>
 /// The QQ account registry (one entry a number), and a decrypted QQ NT message database read by the import's dry run (the real run
 /// writes into the offline store, whose connection string is hidden text): the uid map and the
-/// message rows are read from their numbered columns. Media are linked from nt_data by MD5.
+/// message rows are read from their numbered columns. Media are linked from nt_data by MD5. A text
+/// export's chat file is saved under the user id its name ends with.
 /// </summary>
 public sealed class QqImportTests : IDisposable
 {
@@ -78,5 +81,27 @@ public sealed class QqImportTests : IDisposable
             Path.Combine(root, "nt_data"));
 
         Assert.Equal((1, 1, photo), (result.ImagesLinked, result.NotFound, linked.FilePath));
+    }
+
+    [Fact]
+    public async Task ImportAll_SavesAChatFileUnderItsWholeUserId()
+    {
+        File.WriteAllText(Path.Combine(root, "Alice_wxid_abc123.txt"), "[2025-06-12 20:40:44] Alice: hello");
+        var store = DispatchProxy.Create<IOfflineDataStore, SavedChats>();
+
+        Assert.True((await new ImportService(store).ImportAllAsync(root)).Success);
+        Assert.Equal(["wxid_abc123"], ((SavedChats)(object)store).Usernames);
+    }
+
+    /// <summary>Takes the offline store's place and notes whose messages are saved.</summary>
+    public class SavedChats : DispatchProxy
+    {
+        public List<string> Usernames { get; } = [];
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            Usernames.Add((string)args![0]!);
+            return Task.CompletedTask;
+        }
     }
 }
