@@ -1,12 +1,15 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Desktop.Tests.FileSystems;
+using WeChatDecrypt.Desktop.Models;
 using WeChatDecrypt.Desktop.Services;
 using Xunit;
 
 namespace Desktop.Tests.Services;
 
-/// <summary>A chat image's .dat file (XOR, or V1 with its fixed AES key) decrypted and saved under its real extension.</summary>
+/// <summary>A chat image's .dat file (XOR, or V1 with its fixed AES key) decrypted and saved under its real extension; an emoticon's CDN download.</summary>
 public sealed class ChatImageDecryptTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("p5-image-").FullName;
@@ -48,5 +51,18 @@ public sealed class ChatImageDecryptTests : IDisposable
 
         Assert.Null(await service.DecryptAndSaveAsync(Write("noise.dat", RandomNumberGenerator.GetBytes(3000)), output));
         Assert.Equal(2, Directory.GetFiles(output).Length);
+    }
+
+    [Fact]
+    public async Task Emoticons_ACdnDownloadThatTimesOut_FailsThatMessageAlone()
+    {
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var service = new EmoticonDecryptService { CdnUrlResolver = _ => Task.FromResult<string?>($"http://{silent.LocalEndpoint}/e.gif") };
+        var message = new MessageInfo { MessageType = 47, Content = $"<msg><emoji md5=\"{new string('a', 32)}\"/></msg>" };
+
+        await service.ApplyToMessagesAsync([message], folder, Path.Combine(folder, "out"), null);
+
+        Assert.Equal(EmoticonDecryptService.ReasonLocalFileMissing, message.EmoticonStatusNote);
     }
 }
