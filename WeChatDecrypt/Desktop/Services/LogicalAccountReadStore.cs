@@ -102,7 +102,7 @@ public sealed class LogicalAccountReadStore(
                 // These extra conversation sources are read only for iOS backup copies.
                 if (member.Channel == MemberChannel.IosBackup)
                 {
-                    if (ColumnExists(connection, transaction, "chat_conversations"))
+                    if (TableExists(connection, transaction, "chat_conversations"))
                     {
                         command.CommandText = """
                             SELECT conversation_key FROM chat_conversations
@@ -111,7 +111,7 @@ public sealed class LogicalAccountReadStore(
                         using var reader = command.ExecuteReader();
                         while (reader.Read()) AddConversation(reader.GetString(0), conversations, entry, member);
                     }
-                    if (ColumnExists(connection, transaction, "fmessage_msg"))
+                    if (TableExists(connection, transaction, "fmessage_msg"))
                     {
                         command.CommandText = "SELECT 1 FROM fmessage_msg LIMIT 1";
                         // On an empty table ExecuteScalar returns null and Convert.ToInt64 gives
@@ -205,7 +205,7 @@ public sealed class LogicalAccountReadStore(
                     var placeholders = string.Join(", ", chunk.Select((_, index) => "@u" + index));
                     for (var index = 0; index < chunk.Length; index++)
                         command.Parameters.AddWithValue("@u" + index, chunk[index]);
-                    if (ColumnExists(connection, transaction, "avatar_images"))
+                    if (TableExists(connection, transaction, "avatar_images"))
                     {
                         command.CommandText = $"SELECT username, path FROM avatar_images WHERE username IN ({placeholders})";
                         using var reader = command.ExecuteReader();
@@ -218,7 +218,7 @@ public sealed class LogicalAccountReadStore(
                             if (!images.ContainsKey(key) && Path.IsPathFullyQualified(path) && !path.StartsWith(@"\\", StringComparison.Ordinal) && File.Exists(path)) images[key] = path;
                         }
                     }
-                    if (ColumnExists(connection, transaction, "chatroom_members"))
+                    if (TableExists(connection, transaction, "chatroom_members"))
                     {
                         command.CommandText = $"SELECT DISTINCT member_wxid, display_name, nick_name FROM chatroom_members WHERE chatroom_wxid = @room AND member_wxid IN ({placeholders})";
                         command.Parameters.AddWithValue("@room", session.Username);
@@ -298,7 +298,7 @@ public sealed class LogicalAccountReadStore(
         try { connection.Open(); return connection; }
         catch { connection.Dispose(); throw; }
     }
-    static bool ColumnExists(SqliteConnection connection, SqliteTransaction transaction, string table)
+    static bool TableExists(SqliteConnection connection, SqliteTransaction transaction, string table)
     {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
