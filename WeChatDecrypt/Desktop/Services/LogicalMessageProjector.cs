@@ -951,7 +951,7 @@ internal static LogicalMessagePage ReadPage(LogicalAccountEntry logical, IReadOn
                 using var pragma = connection.CreateCommand();
                 pragma.CommandText = QueryOnlyPragma;
                 pragma.ExecuteNonQuery();
-                return new SourceDatabase(member, databasePath, connection, connection.BeginTransaction());
+                return new SourceDatabase(member, databasePath, connection, connection.BeginTransaction(deferred: true));
             }
             catch
             {
