@@ -31,8 +31,9 @@ public sealed class LogicalAccountReadStore(
                 using var connection = Open(sourcePaths[member.SourceId]);
                 using var transaction = connection.BeginTransaction();
                 using var command = connection.CreateCommand();
-                // The first branch takes profile rows, falling back to the identity username when
-                // m_nsUsrName is blank, and counts items newer than the header's last-read time.
+                // The first branch takes profile rows, finding the identity by the profile's username
+                // and falling back to the identity username when m_nsUsrName is blank, and counts
+                // items newer than the header's last-read time.
                 // The second branch adds contacts no profile covers, limited to names of at most
                 // 512 characters from letters, digits and -_.@.
                 command.Transaction = transaction; command.CommandText = """
@@ -43,7 +44,9 @@ public sealed class LogicalAccountReadStore(
                            g.m_uiDelFlagv2, g.m_uiVerifyFlag, g.m_uiBizFlag, g.m_uiContactSource,
                            COALESCE(SUM(CASE WHEN i.local_id IS NOT NULL AND i.created_time > chi.local_last_read_time THEN 1 ELSE 0 END), 0)
                     FROM galaxy_friend_profile_v1 AS g
-                    INNER JOIN galaxy_identity_v1 AS gi ON gi.wxid = g.m_nsUsrName AND gi.account_wxid = g.account_wxid
+                    INNER JOIN galaxy_identity_v1 AS gi ON
+                        (gi.wxid = g.m_nsUsrName OR ((g.m_nsUsrName IS NULL OR TRIM(g.m_nsUsrName) = '') AND gi.username = g.username))
+                        AND gi.account_wxid = g.account_wxid
                     INNER JOIN Contact AS c ON
                         ((g.m_nsUsrName IS NOT NULL AND TRIM(g.m_nsUsrName) <> '' AND c.UsrName = g.m_nsUsrName)
                         OR ((g.m_nsUsrName IS NULL OR TRIM(g.m_nsUsrName) = '') AND c.UsrName = gi.username))

@@ -69,6 +69,41 @@ public sealed class AccountMergeTests : IDisposable
     }
 
     [Fact]
+    public async Task MergedContactListKeepsAFriendWhoseProfileHasNoWxid()
+    {
+        MergeWorkflowSource[] sources = [Source("pc", MemberChannel.Pc4x), Source("ios", MemberChannel.IosBackup)];
+        var workflow = new AccountMergeWorkflow(Path.Combine(root, "logical.json"), Path.Combine(root, "accounts"));
+        await workflow.DetectAsync(sources);
+        var account = Assert.Single((await workflow.ResolveAsync(sources, "pc", "ios", MergeUserChoice.Link)).Snapshot.LogicalAccounts);
+        foreach (var source in sources)
+        {
+            using var connection = new SqliteConnection($"Data Source={source.CachePath};Pooling=False");
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText =
+                "DROP TABLE messages;" +
+                "CREATE TABLE messages (local_id INTEGER, username TEXT, server_id INTEGER, create_time INTEGER, type INTEGER, is_sender INTEGER, message_content_raw TEXT, message_content TEXT, compress_content BLOB, source_database_role TEXT, source_database_path TEXT, table_name TEXT, source_local_id INTEGER, file_path TEXT, thumb_path TEXT, resource_id TEXT, detail_blob BLOB);" +
+                "CREATE TABLE galaxy_friend_profile_v1 (account_wxid TEXT, username TEXT, m_nsUsrName TEXT, m_nsFullPY TEXT, m_nsReMark TEXT, m_nsAliasName TEXT, m_uiType INTEGER, m_uiFriendScene INTEGER, m_uiDelFlagv2 INTEGER, m_uiVerifyFlag INTEGER, m_uiBizFlag INTEGER, m_uiContactSource INTEGER);" +
+                "CREATE TABLE galaxy_identity_v1 (account_wxid TEXT, wxid TEXT, username TEXT);" +
+                "CREATE TABLE galaxy_chat_header_v1 (account_wxid TEXT, wxid TEXT, entity_id INTEGER, local_last_read_time INTEGER);" +
+                "CREATE TABLE galaxy_chat_item_v1 (account_wxid TEXT, wxid TEXT, entity_id INTEGER, local_id INTEGER, created_time INTEGER, item_name TEXT, name TEXT, nickname TEXT, remark TEXT);" +
+                "CREATE TABLE Contact (UsrName TEXT, NickName TEXT, Remark TEXT, Alias TEXT, Type INTEGER, ContactFlag INTEGER, DeleteFlag INTEGER, VerifyFlag INTEGER);";
+            if (source.SourceId == "pc")
+                command.CommandText +=
+                    "INSERT INTO galaxy_friend_profile_v1 VALUES ('wxid_me', 'wxid_friend', NULL, '', 'Best friend', NULL, 3, 0, 0, 0, 0, 0);" +
+                    "INSERT INTO galaxy_identity_v1 VALUES ('wxid_me', 'wxid_friend_id', 'wxid_friend');" +
+                    "INSERT INTO Contact VALUES ('wxid_friend', 'Friend', '', '', 3, 0, 0, 0);";
+            command.ExecuteNonQuery();
+        }
+
+        // The profile row has no m_nsUsrName, so it is found by its username and still names the contact.
+        var snapshot = await new LogicalAccountReadStore(workflow, sources, account.LogicalId).LoadAsync();
+
+        var friend = Assert.Single(snapshot.Sessions);
+        Assert.Equal(("wxid_friend", "Best friend"), (friend.Username, friend.DisplayName));
+    }
+
+    [Fact]
     public async Task MergedViewReadsChatroomMemberNamesAndAvatarsFromTheCopiesThatHoldThem()
     {
         MergeWorkflowSource[] sources = [Source("pc", MemberChannel.Pc4x), Source("ios", MemberChannel.IosBackup)];
