@@ -440,7 +440,7 @@ public sealed class UnifiedSearchStore : IUnifiedSearchStore
                     conversation_username UNINDEXED, favorite_local_id UNINDEXED,
                     resolved_target_database_path UNINDEXED, resolved_target_table UNINDEXED,
                     title, body, keywords, normalized_text,
-                    tokenize = 'trigram'
+                    tokenize = 'unicode61'
                 );
                 """;
             command.ExecuteNonQuery();

@@ -25,7 +25,7 @@ public sealed class SearchIndexTests : IDisposable
             new MessageInfo { Username = "wxid_peer", Content = "hello harbour", SourceDatabasePath = "message/message_0.db", SourceTable = "Msg_1", SourceLocalId = 7, CreateTime = 1 },
             new MessageInfo { Username = "wxid_peer", Content = "no source" },
         };
-        var contacts = new[] { new ContactInfo { Username = "wxid_peer", NickName = "Peer Lighthouse" }, new ContactInfo { Username = "" } };
+        var contacts = new[] { new ContactInfo { Username = "wxid_peer", NickName = "Peer Lighthouse 张三" }, new ContactInfo { Username = "" } };
         var favorites = new FavoriteImportResult { RawFavoriteRows = 1 };
         favorites.AddFavorite(new FavoriteRecord { LocalId = 3, Title = "saved recipe", SourceDatabasePath = "favorite/favorite.db", SourceTable = "FavItemTab", SourceRowId = 3 });
 
@@ -40,6 +40,8 @@ public sealed class SearchIndexTests : IDisposable
         var message = Assert.Single(await store.SearchAsync("wxid_me", "harbour"));
         Assert.Equal((UnifiedSearchDomain.Message, "message:message/message_0.db:Msg_1:7"), (message.Domain, message.CanonicalKey));
         Assert.Equal(UnifiedSearchDomain.Contact, Assert.Single(await store.SearchAsync("wxid_me", "lighthouse", UnifiedSearchDomain.Contact)).Domain);
+        // A two-character CJK name is indexed as its own fragment and found by it.
+        Assert.Equal(UnifiedSearchDomain.Contact, Assert.Single(await store.SearchAsync("wxid_me", "张三")).Domain);
         Assert.Equal(3L, Assert.Single(await store.SearchAsync("wxid_me", "recipe")).FavoriteLocalId);
     }
 }
