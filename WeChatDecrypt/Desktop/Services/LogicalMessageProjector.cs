@@ -252,7 +252,7 @@ public static async Task<LogicalMessageProjection> ReadSessionAsync(
             await pragma.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction(deferred: true);
         await using var load = connection.CreateCommand();
         load.Transaction = transaction;
         load.CommandText = SessionMessagesSql;

@@ -101,6 +101,8 @@ public sealed class AccountMergeTests : IDisposable
 
         var friend = Assert.Single(snapshot.Sessions);
         Assert.Equal(("wxid_friend", "Best friend"), (friend.Username, friend.DisplayName));
+        // A whole session reads every copy under query_only too.
+        Assert.Empty((await workflow.ReadSessionAsync(sources, account.LogicalId, "wxid_friend")).Messages);
     }
 
     [Fact]
